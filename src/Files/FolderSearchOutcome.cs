@@ -1,0 +1,11 @@
+namespace TalnoLor.Files;
+
+/// <summary>Result of one folder-panel search operation, reported to the UI thread.</summary>
+internal enum FolderSearchOutcome
+{
+    Completed,
+    Cancelled,
+    Superseded,
+    RootUnavailable,
+    Failed,
+}

@@ -1,0 +1,5 @@
+namespace TalnoLor.HdlEngine.SymbolInfo;
+
+internal sealed record HdlParameterEffectiveValue(
+    string InstancePath,
+    HdlParameterOverrideInfo Binding);

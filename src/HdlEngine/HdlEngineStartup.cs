@@ -1,0 +1,9 @@
+namespace TalnoLor.HdlEngine;
+
+internal enum HdlEngineStartupStatus
+{
+    Succeeded,
+    RuleRegistryFailed,
+    GrammarRegistryFailed,
+    ValidationFailed,
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace TalnoLor.Logging;
+
+internal interface IAppClock
+{
+    DateTimeOffset Now { get; }
+}

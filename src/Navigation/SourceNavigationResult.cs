@@ -1,0 +1,13 @@
+namespace TalnoLor;
+
+internal enum SourceNavigationResult
+{
+    Success,
+    FileNotFound,
+    InvalidPath,
+    NoLocation,
+    UnsupportedTarget,
+    OpenFailed,
+    EditorUnavailable,
+    Canceled
+}

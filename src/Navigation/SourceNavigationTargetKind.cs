@@ -1,0 +1,11 @@
+namespace TalnoLor;
+
+internal enum SourceNavigationTargetKind
+{
+    Diagnostic,
+    ModuleDefinition,
+    ModuleInstance,
+    GenerateDeclaration,
+    SearchResult,
+    Reference
+}

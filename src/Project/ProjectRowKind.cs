@@ -1,0 +1,19 @@
+namespace TalnoLor;
+
+internal enum ProjectRowKind
+{
+    Module,
+    Instance,
+    TestFile,
+    SupportedFile,
+    MissingFile,
+    SupportRoleFile,
+    InactiveFile,
+    UnresolvedModule,
+    UnresolvedReference,
+    IpComponentModule,
+    IpComponentReference,
+    DuplicateDefinition,
+    EmptyArea,
+    NotInActiveDesignSection
+}

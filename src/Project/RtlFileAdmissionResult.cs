@@ -1,0 +1,12 @@
+namespace TalnoLor;
+
+/// <summary>Outcome of routing one validated path through the single project-file collection.</summary>
+internal enum RtlFileAdmissionResult
+{
+    Added,
+    AlreadyExists,
+    UnsupportedFileType,
+    ProjectMetadata,
+    ConstraintFile,
+    InvalidPath
+}

@@ -1,0 +1,87 @@
+using System.Buffers;
+using System.Globalization;
+using System.Text;
+using System.Text.Unicode;
+
+namespace TalnoLor.Files.Binary
+{
+    /// <summary>
+    /// Builds the Binary Inspector decoder values for a byte window (issue #111). Pure - no UI, clipboard or file access.
+    /// </summary>
+    internal static class HexInspector
+    {
+        /// <summary>The largest window the decoders see.</summary>
+        public const int MaxInspectedBytes = 64;
+
+        /// <summary>Hex preview cap: 16 bytes, then "...".</summary>
+        public const int HexPreviewBytes = 16;
+
+        /// <summary>Binary preview cap: 4 bytes, then "...".</summary>
+        public const int BinaryPreviewBytes = 4;
+
+        private static HexEndianValues Unsigned(ulong le, ulong be, int digits)
+            => new(FormatUnsigned(le, digits), FormatUnsigned(be, digits));
+
+        private static HexEndianValues Signed(long le, long be)
+            => new(le.ToString(CultureInfo.InvariantCulture), be.ToString(CultureInfo.InvariantCulture));
+
+        /// <summary>Decimal followed by zero-padded hex, e.g. "240 (0xF0)".</summary>
+        private static string FormatUnsigned(ulong value, int digits)
+            => value.ToString(CultureInfo.InvariantCulture)
+                + " (0x" + value.ToString("X" + digits.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture) + ")";
+
+        private static string Preview(ReadOnlySpan<byte> bytes, int maxBytes, long selectionLength, Func<byte, string> format, string separator)
+        {
+            int count = Math.Min(bytes.Length, maxBytes);
+            var sb = new StringBuilder();
+            for (int index = 0; index < count; index++)
+            {
+                if (index > 0)
+                    sb.Append(separator);
+                sb.Append(format(bytes[index]));
+            }
+            if (selectionLength > count)
+                sb.Append(" ...");
+            return sb.ToString();
+        }
+
+        private static string DecodeAscii(ReadOnlySpan<byte> bytes, long selectionLength)
+        {
+            var sb = new StringBuilder(bytes.Length + 4);
+            foreach (byte value in bytes)
+                sb.Append(HexByteDecoder.Decode(value));
+            if (selectionLength > bytes.Length)
+                sb.Append(" ...");
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// Decodes the window as UTF-8: control characters show as '.', invalid data as "Invalid UTF-8". When the
+        /// selection runs past the window, a sequence cut off at the window's end is held back rather than judged
+        /// invalid, and " ..." is appended.
+        /// </summary>
+        public static string DecodeUtf8(ReadOnlySpan<byte> bytes, long selectionLength)
+        {
+            if (bytes.IsEmpty)
+                return "";
+            bool truncated = selectionLength > bytes.Length;
+            var chars = new char[bytes.Length];
+            OperationStatus status = Utf8.ToUtf16(bytes, chars.AsSpan(), out _, out int written, replaceInvalidSequences: false, isFinalBlock: !truncated);
+            if (status == OperationStatus.InvalidData)
+                return "Invalid UTF-8";
+
+            var sb = new StringBuilder(written + 4);
+            for (int i = 0; i < written; i++)
+            {
+                char c = chars[i];
+                if (c < ' ' || c == '\x7F')
+                    sb.Append('.');
+                else
+                    sb.Append(c);
+            }
+            if (truncated)
+                sb.Append(" ...");
+            return sb.ToString();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace TalnoLor.HdlEngine.Preprocessor
+{
+    internal sealed record HdlMacroEvent(
+        int AfterExpandedLine,
+        HdlMacroEventKind Kind,
+        string Name,
+        HdlMacroDefinition? Definition);
+}

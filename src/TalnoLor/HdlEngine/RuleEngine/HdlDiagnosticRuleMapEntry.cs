@@ -1,0 +1,7 @@
+namespace TalnoLor.HdlEngine.RuleEngine
+{
+    internal sealed record HdlDiagnosticRuleMapEntry(
+        string InternalId,
+        string VerilogRuleId,
+        string SystemVerilogRuleId);
+}
