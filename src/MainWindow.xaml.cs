@@ -213,7 +213,7 @@ namespace TalnoLor
         /// Presents the recursive selection dialog and, on confirmation, persists the chosen files
         /// via the backend service. Summarizes what actually happened in the console.
         /// </summary>
-        private void ShowFolderImportReview(TalnoLor project, FolderImportResult result)
+        private void ShowFolderImportReview(RtlProject project, FolderImportResult result)
         {
             var dlg = new FolderImportReviewWindow(result) { Owner = this };
             if (dlg.ShowDialog() != true) return;
@@ -273,7 +273,7 @@ namespace TalnoLor
             FolderImportProgressBar.Visibility = Visibility.Collapsed;
         }
 
-        private void OnFolderImportProgress(long requestId, TalnoLor project, FolderImportProgress progress)
+        private void OnFolderImportProgress(long requestId, RtlProject project, FolderImportProgress progress)
         {
             if (!_folderImportCoordinator.IsCurrent(requestId, project)) return;
 

@@ -30,7 +30,7 @@ internal static class RtlProjectAnalysisScope
     /// </summary>
     public static ProjectAnalysisScopeSnapshot Resolve(
         AnalysisPolicy policy,
-        TalnoLor project,
+        RtlProject project,
         string? projectDir,
         RtlProjectModuleIndex? designIndex,
         bool designIndexIsStale)
@@ -54,7 +54,7 @@ internal static class RtlProjectAnalysisScope
     public static ProjectAnalysisScopeSnapshot Compute(
         RtlActiveDesignResult design,
         RtlProjectModuleIndex index,
-        TalnoLor project,
+        RtlProject project,
         string? projectDir)
     {
         // Every project member with its resolved full path and entry metadata.

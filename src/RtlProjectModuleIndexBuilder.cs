@@ -70,7 +70,7 @@ namespace TalnoLor
         /// <summary>
         /// Returns the explicit TopModuleName if set, else null.
         /// </summary>
-        internal static string? ResolveEffectiveTopModuleName(TalnoLor project, RtlProjectModuleIndex index)
+        internal static string? ResolveEffectiveTopModuleName(RtlProject project, RtlProjectModuleIndex index)
         {
             if (!string.IsNullOrEmpty(project.TopModuleName))
                 return project.TopModuleName;
@@ -107,7 +107,7 @@ namespace TalnoLor
             IsTestbenchName(Path.GetFileNameWithoutExtension(def.FilePath));
 
         internal static List<RtlProjectModuleDefinition> FindDisconnectedModules(
-            TalnoLor project,
+            RtlProject project,
             RtlProjectModuleIndex index,
             string? projectDir = null)
         {
@@ -158,7 +158,7 @@ namespace TalnoLor
             return brackets;
         }
 
-        private static Dictionary<string, RtlProjectFile>? BuildEntryByPathIndex(TalnoLor project, string? projectDir)
+        private static Dictionary<string, RtlProjectFile>? BuildEntryByPathIndex(RtlProject project, string? projectDir)
         {
             if (string.IsNullOrEmpty(projectDir))
                 return null;

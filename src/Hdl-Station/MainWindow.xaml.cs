@@ -254,7 +254,7 @@ namespace TalnoLor
         private bool _descriptorPlaceholderActive;
         private const int StreamFlushIntervalMs = 250;
         // Project whose syntax errors are appended at the next flush tick.
-        private TalnoLor? _streamProject;
+        private RtlProject? _streamProject;
         // Errors already merged into that project record before the flush armed.
         private List<HdlSyntaxError>? _streamSavedStore;
         private bool _streamFlushPending;

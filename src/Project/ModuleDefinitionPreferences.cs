@@ -41,7 +41,7 @@ internal sealed record ModulePreferenceResult(
 internal static class ModuleDefinitionPreferences
 {
     public static ModulePreferenceResult Apply(
-        TalnoLor project,
+        RtlProject project,
         string projectDirectory,
         RtlProjectModuleIndex index)
     {
@@ -132,7 +132,7 @@ internal static class ModuleDefinitionPreferences
     }
 
     /// <summary>The saved choice for <paramref name="moduleName"/>, or null.</summary>
-    public static RtlModuleDefinitionPreference? Find(TalnoLor? project, string moduleName)
+    public static RtlModuleDefinitionPreference? Find(RtlProject? project, string moduleName)
     {
         if (project is null) return null;
         return project.ModuleDefinitionPreferences.FirstOrDefault(
@@ -140,12 +140,12 @@ internal static class ModuleDefinitionPreferences
     }
 
     public static bool IsChosenFile(
-        TalnoLor project, string projectDirectory, string moduleName, string filePath)
+        RtlProject project, string projectDirectory, string moduleName, string filePath)
     {
         var pref = Find(project, moduleName);
         if (pref is null) return false;
         return Matches(new RtlProjectModuleDefinition { FilePath = filePath }, pref, projectDirectory);
     }
 
-    public static bool HasPreference(TalnoLor project, string moduleName) => Find(project, moduleName) is not null;
+    public static bool HasPreference(RtlProject project, string moduleName) => Find(project, moduleName) is not null;
 }

@@ -16,14 +16,14 @@ namespace TalnoLor
     {
         // --------------------------------------------------- Project section
 
-        private TalnoLor CurrentProject => ProjectService?.Project;
+        private RtlProject CurrentProject => ProjectService?.Project;
 
         /// <summary>
         /// Hosts every Project-scope block.
         /// </summary>
         private void RenderProjectSection()
         {
-            TalnoLor project = CurrentProject;
+            RtlProject project = CurrentProject;
             if (project == null || ProjectService == null)
             {
                 SettingsContentHost.Children.Add(new TextBlock
@@ -81,7 +81,7 @@ namespace TalnoLor
 
         private FrameworkElement BuildTopModuleBlock()
         {
-            TalnoLor project = CurrentProject;
+            RtlProject project = CurrentProject;
             StackPanel panel = new StackPanel();
             panel.Children.Add(new TextBlock
             {
@@ -147,7 +147,7 @@ namespace TalnoLor
         /// <summary>
         /// True only when a stored top-module path actually resolves to an existing file.
         /// </summary>
-        private bool TopModuleFileExists(TalnoLor project)
+        private bool TopModuleFileExists(RtlProject project)
         {
             string stored = project.TopModuleFilePath;
             if (stored == null || stored.Length == 0)
@@ -181,7 +181,7 @@ namespace TalnoLor
 
         private FrameworkElement BuildIncludeDirectoriesBlock()
         {
-            TalnoLor project = CurrentProject;
+            RtlProject project = CurrentProject;
             StackPanel panel = new StackPanel();
             panel.Children.Add(new TextBlock
             {
@@ -282,7 +282,7 @@ namespace TalnoLor
 
         private FrameworkElement BuildProjectFilesBlock()
         {
-            TalnoLor project = CurrentProject;
+            RtlProject project = CurrentProject;
             StackPanel panel = new StackPanel();
             panel.Children.Add(new TextBlock
             {
@@ -523,7 +523,7 @@ namespace TalnoLor
 
         private FrameworkElement BuildRefreshAfterChangesBlock()
         {
-            TalnoLor project = CurrentProject;
+            RtlProject project = CurrentProject;
             StackPanel panel = new StackPanel();
             bool isDefault = project.RefreshAfterChanges == null;
             bool enabled = project.RefreshAfterChanges ?? Owner1()?.EffectiveRefreshAfterChanges == true;
@@ -568,7 +568,7 @@ namespace TalnoLor
 
         private FrameworkElement BuildWorkspaceCacheBlock()
         {
-            TalnoLor project = CurrentProject;
+            RtlProject project = CurrentProject;
             StackPanel panel = new StackPanel();
             bool isDefault = project.UseWorkspaceCache == null;
             bool enabled = project.UseWorkspaceCache != false;
@@ -630,7 +630,7 @@ namespace TalnoLor
 
         private FrameworkElement BuildNotesBlock()
         {
-            TalnoLor project = CurrentProject;
+            RtlProject project = CurrentProject;
             StackPanel panel = new StackPanel();
             panel.Children.Add(new TextBlock
             {
@@ -687,7 +687,7 @@ namespace TalnoLor
 
         private FrameworkElement BuildDiagnosticSuppressionsBlock()
         {
-            TalnoLor project = CurrentProject;
+            RtlProject project = CurrentProject;
             StackPanel panel = new StackPanel();
             panel.Children.Add(new TextBlock
             {
@@ -762,7 +762,7 @@ namespace TalnoLor
         /// refreshes. A failure is shown to the user rather than swallowed.
         /// </summary>
         private void ApplyProjectMutation(string operation,
-            Func<TalnoLor, bool> mutate, bool rerender = true,
+            Func<RtlProject, bool> mutate, bool rerender = true,
             bool affectsProjectModel = true, bool includeDirectoriesChanged = false,
             bool compilationUnitsChanged = false, bool suppressionsChanged = false)
         {

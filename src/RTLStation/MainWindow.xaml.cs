@@ -501,7 +501,7 @@ namespace TalnoLor
         /// </summary>
         internal bool ProjectDiagnosticsStreaming => _streamRequestId >= 0 && _streamSavedStore != null;
 
-        private void OnProjectFileDiagnostics(long requestId, TalnoLor project, AnalysisFileDiagnostics batch)
+        private void OnProjectFileDiagnostics(long requestId, RtlProject project, AnalysisFileDiagnostics batch)
         {
             if (!_analysisCoordinator.IsProjectRequestCurrent(requestId, project))
             {
@@ -583,7 +583,7 @@ namespace TalnoLor
                 return;
             }
 
-            TalnoLor? requestProject = _streamProject;
+            RtlProject? requestProject = _streamProject;
             bool current = requestProject is not null &&
                            _analysisCoordinator.IsProjectRequestCurrent(requestId, requestProject);
             if (restore && current && _streamSavedStore is { } saved)

@@ -76,7 +76,7 @@ namespace TalnoLor
     internal static class RtlProjectAnalysisService
     {
         public static RtlProjectCheckResult CheckProject(
-            TalnoLor project,
+            RtlProject project,
             string projectDir,
             HdlProjectAnalysisCache? cache = null,
             IReadOnlyDictionary<string, string>? sourceOverrides = null,
@@ -122,7 +122,7 @@ namespace TalnoLor
 
         // Anchor file for the containment diagnostic: the first project-relative
         // source path, resolved against the project dir, or the dir itself.
-        private static string InternalFailureAnchorFile(TalnoLor project, string projectDir)
+        private static string InternalFailureAnchorFile(RtlProject project, string projectDir)
         {
             try
             {
@@ -141,7 +141,7 @@ namespace TalnoLor
         }
 
         private static RtlProjectCheckResult CheckProjectCore(
-            TalnoLor project,
+            RtlProject project,
             string projectDir,
             HdlProjectAnalysisCache? cache = null,
             IReadOnlyDictionary<string, string>? sourceOverrides = null,
@@ -360,7 +360,7 @@ namespace TalnoLor
         }
 
         public static RtlProjectFileCheckResult CheckFile(
-            TalnoLor project,
+            RtlProject project,
             string projectDir,
             string targetFilePath,
             HdlProjectAnalysisCache? cache = null,
@@ -451,7 +451,7 @@ namespace TalnoLor
     {
         // The end-of-check summary lines.
         public static IReadOnlyList<string> Build(
-            TalnoLor project,
+            RtlProject project,
             RtlProjectCheckResult result,
             RtlProjectWarningSummary warnings)
         {

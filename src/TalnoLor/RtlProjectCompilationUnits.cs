@@ -54,7 +54,7 @@ internal static class RtlProjectCompilationUnits
     public static RtlCompilationRole EffectiveRole(
         RtlProjectFile entry,
         string path,
-        TalnoLor project = null,
+        RtlProject project = null,
         IReadOnlySet<string> includedDesignless = null)
     {
         // Include-only file kinds are fragments regardless of any override.
@@ -96,7 +96,7 @@ internal static class RtlProjectCompilationUnits
     }
 
     /// <summary>True when the file's effective role is IncludeFragment.</summary>
-    public static bool IsIncludeFragment(TalnoLor project, string path)
+    public static bool IsIncludeFragment(RtlProject project, string path)
     {
         if (string.IsNullOrEmpty(path)) return false;
         var entry = FindEntry(project, path);
@@ -105,7 +105,7 @@ internal static class RtlProjectCompilationUnits
 
     /// <summary>Included sources without a design of their own, as found by the
     /// included-source probe for the project's directory.</summary>
-    public static IReadOnlySet<string> IncludedDesignlessOf(TalnoLor project)
+    public static IReadOnlySet<string> IncludedDesignlessOf(RtlProject project)
     {
         string dir;
         try
@@ -123,7 +123,7 @@ internal static class RtlProjectCompilationUnits
         return RtlIncludedSourceProbe.IncludedDesignlessSources(project, dir);
     }
 
-    public static RtlProjectFile FindEntry(TalnoLor project, string path)
+    public static RtlProjectFile FindEntry(RtlProject project, string path)
     {
         if (project == null) return null;
         var projectDir = ProjectDirectoryOf(project);
@@ -140,7 +140,7 @@ internal static class RtlProjectCompilationUnits
 
     /// <summary>Normalized paths of every project source whose effective
     /// role is IncludeFragment.</summary>
-    public static HashSet<string> IncludeFragmentPaths(TalnoLor project, string projectDir)
+    public static HashSet<string> IncludeFragmentPaths(RtlProject project, string projectDir)
     {
         var result = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
         var includedDesignless = RtlIncludedSourceProbe.IncludedDesignlessSources(project, projectDir);
@@ -168,7 +168,7 @@ internal static class RtlProjectCompilationUnits
         return isExplicit ? "standalone source (explicit)" : "standalone source";
     }
 
-    private static string ProjectDirectoryOf(TalnoLor project)
+    private static string ProjectDirectoryOf(RtlProject project)
     {
         try
         {

@@ -25,7 +25,7 @@ internal static class RtlProjectLintAnalyzer
 {
     public static List<HdlSyntaxError> Analyze(
         RtlProjectModuleIndex index,
-        TalnoLor project,
+        RtlProject project,
         string projectDir,
         CancellationToken cancellationToken = default)
     {
@@ -53,7 +53,7 @@ internal static class RtlProjectLintAnalyzer
     /// </summary>
     public static List<HdlSyntaxError> AnalyzeProjectMembership(
         RtlProjectModuleIndex index,
-        TalnoLor project,
+        RtlProject project,
         string projectDir)
     {
         var diagnostics = new List<HdlSyntaxError>();
@@ -209,7 +209,7 @@ internal static class RtlProjectLintAnalyzer
 
     private static void CheckUnusedModules(
         RtlProjectModuleIndex index,
-        TalnoLor project,
+        RtlProject project,
         string projectDir,
         List<HdlSyntaxError> diagnostics)
     {

@@ -24,7 +24,7 @@ namespace TalnoLor
 
         private void ProjectPanelCtx_LocateMissingFiles()
         {
-            TalnoLor project = ProjectService.Project;
+            RtlProject project = ProjectService.Project;
             if (project == null)
                 return;
 

@@ -118,7 +118,7 @@ namespace TalnoLor
             try
             {
                 string projectDir;
-                TalnoLor project;
+                RtlProject project;
                 if (!ProjectService.IsProjectOpen || ProjectService.ProjectDirectory is not { } dir ||
                     ProjectService.Project is not { } openProject)
                 {

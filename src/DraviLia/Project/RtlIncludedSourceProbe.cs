@@ -55,7 +55,7 @@ static class RtlIncludedSourceProbe
   /// 读取失败只能代表"本次没读到"，不能反向制造"宽限 package"。
   /// </summary>
   public static IReadOnlySet<string> IncludedDesignlessSources(
-      TalnoLor project, string projectDir)
+      RtlProject project, string projectDir)
   {
     var files = new List<(string Path, FileFacts Facts)>();
     var fp = new StringBuilder(projectDir).Append('|');

@@ -753,7 +753,7 @@ namespace TalnoLor
                 return false;
             }
 
-            TalnoLor project = this.ProjectService.Project;
+            RtlProject project = this.ProjectService.Project;
             if (project == null)
             {
                 return false;
@@ -785,7 +785,7 @@ namespace TalnoLor
 
         private bool ProjectHasMissingFiles()
         {
-            TalnoLor project = this.ProjectService.Project;
+            RtlProject project = this.ProjectService.Project;
             if (project == null)
             {
                 return false;

@@ -238,7 +238,7 @@ internal static partial class RtlProjectModuleIndexBuilder
     private sealed partial class BuildContext
     {
         public RtlProjectModuleIndex index;
-        public TalnoLor? project;
+        public RtlProject? project;
         public IReadOnlySet<string>? includedDesignlessForBuild;
         public RtlProjectRunSources? runSources;
         public Dictionary<string, HdlParsedFileCacheEntry>? parsedEntries;

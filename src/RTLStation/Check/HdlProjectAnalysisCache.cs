@@ -459,7 +459,7 @@ internal sealed class HdlProjectAnalysisCache
     }
 
     public static string ComputeFingerprint(
-        TalnoLor project,
+        RtlProject project,
         string projectDir,
         IReadOnlyDictionary<string, string> contentFingerprintsByNormalizedPath,
         HdlProjectAnalysisCache cache = null,

@@ -29,7 +29,7 @@ internal static class ConstraintSemanticAnalyzer
     /// between files.
     /// </summary>
     public static ConstraintSemanticResult Analyze(
-        TalnoLor project,
+        RtlProject project,
         RtlProjectModuleIndex moduleIndex,
         IReadOnlyList<LoadedConstraintFile> files,
         CancellationToken cancellationToken = default)
@@ -90,7 +90,7 @@ internal static class ConstraintSemanticAnalyzer
     /// reported ambiguous and resolves no ports.
     /// </summary>
     private static (ConstraintTopModuleState State, string? TopName, IReadOnlyList<ConstraintTopPort> Ports)
-        ResolveTopModule(TalnoLor project, RtlProjectModuleIndex moduleIndex)
+        ResolveTopModule(RtlProject project, RtlProjectModuleIndex moduleIndex)
     {
         string? effectiveName = RtlProjectModuleIndexBuilder.ResolveEffectiveTopModuleName(project, moduleIndex);
         if (string.IsNullOrEmpty(effectiveName))

@@ -28,10 +28,10 @@ namespace TalnoLor.Project
     internal interface IProjectPersistence
     {
         /// <summary>Writes the project to disk.</summary>
-        void Save(TalnoLor project, string projectFilePath);
+        void Save(RtlProject project, string projectFilePath);
 
         /// <summary>Reads a project model from disk.</summary>
-        TalnoLor Load(string projectFilePath);
+        RtlProject Load(string projectFilePath);
 
         /// <summary>Fingerprint of the current saved project file on disk.</summary>
         ProjectFileFingerprint Fingerprint(string projectFilePath);

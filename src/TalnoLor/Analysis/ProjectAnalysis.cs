@@ -13,7 +13,7 @@ internal sealed record ProjectAnalysisContext
     public required AnalysisPolicy Policy { get; init; }
     public required ProjectAnalysisScopeSnapshot Scope { get; init; }
     public required ProjectAnalysisStages Stages { get; init; }
-    public required TalnoLor Project { get; init; }
+    public required RtlProject Project { get; init; }
     public required string ProjectDirectory { get; init; }
     public HdlProjectAnalysisCache? Cache { get; init; }
     public IReadOnlyDictionary<string, string>? SourceOverrides { get; init; }

@@ -13,12 +13,12 @@ internal sealed class RealProjectPersistence : IProjectPersistence
     /// <summary>The one instance the triad resolves to.</summary>
     internal static readonly RealProjectPersistence Instance = new();
 
-    public void Save(TalnoLor project, string projectFilePath)
+    public void Save(RtlProject project, string projectFilePath)
     {
         RtlProjectFileStore.Save(project, projectFilePath);
     }
 
-    public TalnoLor Load(string projectFilePath)
+    public RtlProject Load(string projectFilePath)
     {
         return RtlProjectFileStore.Load(projectFilePath);
     }

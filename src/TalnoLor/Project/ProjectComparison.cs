@@ -8,7 +8,7 @@ internal readonly record struct ProjectDifference(string Field, string Mine, str
 /// comparison key.</summary>
 internal static class ProjectComparison
 {
-    internal static IReadOnlyList<ProjectDifference> Compare(TalnoLor mine, TalnoLor theirs)
+    internal static IReadOnlyList<ProjectDifference> Compare(RtlProject mine, RtlProject theirs)
     {
         var differences = new List<ProjectDifference>();
         if (mine is null || theirs is null)
@@ -58,7 +58,7 @@ internal static class ProjectComparison
 
     // The file metadata described for an equality check - path, id, fingerprint,
     // classification, index state and declared units, sorted by path.
-    private static string DescribeFileMetadata(TalnoLor project)
+    private static string DescribeFileMetadata(RtlProject project)
     {
         return string.Join("|", project.RtlFiles
             .OrderBy(f => ProjectPathPolicy.ComparisonKey(f.FilePath), StringComparer.Ordinal)
@@ -74,7 +74,7 @@ internal static class ProjectComparison
     private static string DescribeUseWorkspaceCache(bool? value)
         => value switch { true => "on", false => "off", null => "(on, not set)" };
 
-    internal static bool AreEquivalent(TalnoLor mine, TalnoLor theirs)
+    internal static bool AreEquivalent(RtlProject mine, RtlProject theirs)
         => Compare(mine, theirs).Count == 0;
 
     /// <summary>A single line saying whether the two documents match.</summary>
@@ -126,21 +126,21 @@ internal static class ProjectComparison
         return $"{total} entries ({exclusive.Count} {label}: {shown}{more})";
     }
 
-    private static string DescribeModulePreferences(TalnoLor project)
+    private static string DescribeModulePreferences(RtlProject project)
         => project.ModuleDefinitionPreferences.Count == 0
             ? "none"
             : string.Join(", ", project.ModuleDefinitionPreferences
                 .OrderBy(p => p.ModuleName, StringComparer.Ordinal)
                 .Select(p => p.ModuleName + " -> " + p.FilePath));
 
-    private static string DescribeIpComponents(TalnoLor project)
+    private static string DescribeIpComponents(RtlProject project)
         => project.IpComponents.Count == 0
             ? "none"
             : string.Join(", ", project.IpComponents.OrderBy(n => n, StringComparer.Ordinal));
 
     /// <summary>Reports when two projects hold the same files in a different order - otherwise
     /// the file lists would sit apparently identical despite the order actually mattering.</summary>
-    private static string DescribeSourceOrder(TalnoLor project, TalnoLor other)
+    private static string DescribeSourceOrder(RtlProject project, RtlProject other)
     {
         var mine = project.RtlFiles.Select(f => ProjectPathPolicy.ComparisonKey(f.FilePath)).ToList();
         var theirs = other.RtlFiles.Select(f => ProjectPathPolicy.ComparisonKey(f.FilePath)).ToList();
@@ -153,7 +153,7 @@ internal static class ProjectComparison
     }
 
     /// <summary>The per-file compilation roles, sorted by path.</summary>
-    private static string DescribeCompilationRoles(TalnoLor project)
+    private static string DescribeCompilationRoles(RtlProject project)
     {
         var roles = project.RtlFiles
             .Where(f => f.CompilationRole is not null)
@@ -163,13 +163,13 @@ internal static class ProjectComparison
         return roles.Count == 0 ? "none set" : string.Join(", ", roles);
     }
 
-    private static string DescribeSupportedFiles(TalnoLor project)
+    private static string DescribeSupportedFiles(RtlProject project)
     {
         int count = project.RtlFiles.Count(f => f.IsSupportedFile == true);
         return count == 0 ? "none marked" : $"{count} marked";
     }
 
-    private static string DescribeTestFiles(TalnoLor project)
+    private static string DescribeTestFiles(RtlProject project)
     {
         var tests = project.RtlFiles
             .Where(f => f.IsTestFile == true)
@@ -178,7 +178,7 @@ internal static class ProjectComparison
         return tests.Count == 0 ? "none marked" : $"{tests.Count} marked";
     }
 
-    private static string DescribeLanguageOverrides(TalnoLor project)
+    private static string DescribeLanguageOverrides(RtlProject project)
     {
         var overrides = project.RtlFiles
             .Where(f => f.Language is not null)

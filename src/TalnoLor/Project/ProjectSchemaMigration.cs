@@ -38,7 +38,7 @@ internal readonly record struct ProjectSchemaMigrationReport(int FromSchema, int
 }
 
 /// <summary>
-/// Upgrades a <see cref="TalnoLor"/> loaded at an older schema to the current one.
+/// Upgrades a <see cref="RtlProject"/> loaded at an older schema to the current one.
 ///
 /// <para>It is deliberately conservative: it only fills in information that can be derived
 /// losslessly, it never rewrites a path, a language, an include list or a constraint, and it
@@ -56,7 +56,7 @@ internal static class ProjectSchemaMigration
     /// Idempotent: applying it to an already-current project returns
     /// <see cref="ProjectSchemaMigrationReport.None"/> and changes nothing.
     /// </summary>
-    internal static ProjectSchemaMigrationReport Apply(TalnoLor project)
+    internal static ProjectSchemaMigrationReport Apply(RtlProject project)
     {
         if (project is null)
         {
@@ -103,7 +103,7 @@ internal static class ProjectSchemaMigration
 
     /// <summary>True when <paramref name="project"/> is already at the current schema with every
     /// entry carrying a unique id — i.e. <see cref="Apply"/> would be a no-op.</summary>
-    internal static bool IsCurrent(TalnoLor project)
+    internal static bool IsCurrent(RtlProject project)
     {
         return project.SchemaVersion == 2
             && project.MetadataSchemaVersion == 1

@@ -38,7 +38,7 @@ internal sealed class ProjectSnapshot
     private readonly List<RtlModuleDefinitionPreference> _modulePreferences;
     private readonly List<string> _ipComponents;
 
-    private ProjectSnapshot(TalnoLor project)
+    private ProjectSnapshot(RtlProject project)
     {
         _files = [.. project.RtlFiles.Select(Clone)];
         _includeDirectories = [.. project.IncludeDirectories];
@@ -60,7 +60,7 @@ internal sealed class ProjectSnapshot
         _useWorkspaceCache = project.UseWorkspaceCache;
     }
 
-    internal static ProjectSnapshot Capture(TalnoLor project)
+    internal static ProjectSnapshot Capture(RtlProject project)
     {
         return new ProjectSnapshot(project);
     }
@@ -71,7 +71,7 @@ internal sealed class ProjectSnapshot
     /// failed rollback leaves an explicit signal instead of half-restored state
     /// believed to be consistent.
     /// </summary>
-    internal bool RestoreTo(TalnoLor project)
+    internal bool RestoreTo(RtlProject project)
     {
         try
         {
@@ -106,7 +106,7 @@ internal sealed class ProjectSnapshot
     /// Used to prove a rollback actually restored the previous value rather
     /// than merely reporting success.
     /// </summary>
-    internal bool MatchesContentOf(TalnoLor project)
+    internal bool MatchesContentOf(RtlProject project)
     {
         if (project.RtlFiles.Count != _files.Count
             || project.IncludeDirectories.Count != _includeDirectories.Count

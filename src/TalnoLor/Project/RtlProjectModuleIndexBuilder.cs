@@ -21,7 +21,7 @@ namespace TalnoLor;
 internal static partial class RtlProjectModuleIndexBuilder
 {
     public static RtlProjectModuleIndex Build(
-        TalnoLor project,
+        RtlProject project,
         string projectDir,
         HdlProjectAnalysisCache? cache = null,
         HdlProjectAnalysisMetrics? metrics = null,

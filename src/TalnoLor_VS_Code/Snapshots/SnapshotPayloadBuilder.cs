@@ -15,7 +15,7 @@ internal static class SnapshotPayloadBuilder
 		long hierarchyStamp,
 		long analysisVersion,
 		Func<string, string> fingerprintOf,
-		TalnoLor project,
+		RtlProject project,
 		string projectDir)
 	{
 		var files = MemberFiles(project, projectDir, fingerprintOf);
@@ -40,7 +40,7 @@ internal static class SnapshotPayloadBuilder
 	/// language, skipping members that cannot be resolved, duplicates, and files of unknown language.
 	/// </summary>
 	public static List<SnapshotFileEntry> MemberFiles(
-		TalnoLor project, string projectDir, Func<string, string> fingerprintOf)
+		RtlProject project, string projectDir, Func<string, string> fingerprintOf)
 	{
 		var entries = new List<SnapshotFileEntry>(project.RtlFiles.Count);
 		var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -191,7 +191,7 @@ internal static class HdlCompatibilityCorpus
     private static HdlCompatibilityCaseResult RunProject(string repoRoot, HdlCompatibilityCase c)
     {
         string dir = Path.Combine(RootPath(repoRoot), c.RelativePath.Replace('/', Path.DirectorySeparatorChar));
-        var project = new TalnoLor
+        var project = new RtlProject
         {
             SchemaVersion = 1,
             ProjectName = Path.GetFileName(dir),

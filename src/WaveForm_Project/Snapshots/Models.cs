@@ -64,11 +64,11 @@ internal sealed record SnapshotIdentity
         MembershipKey,
         EngineCompat]));
 
-    public static SnapshotIdentity ForProject(TalnoLor project, string projectId,
+    public static SnapshotIdentity ForProject(RtlProject project, string projectId,
         AnalysisPolicy policy, string engineCompat)
         => Build(project, projectId, SnapshotScope.Project, fileKey: "", policy, engineCompat);
 
-    public static SnapshotIdentity ForFile(TalnoLor? project, string projectId,
+    public static SnapshotIdentity ForFile(RtlProject? project, string projectId,
         string normalizedFilePath, AnalysisPolicy policy, string engineCompat)
     {
         if (project is null)
@@ -82,7 +82,7 @@ internal sealed record SnapshotIdentity
     }
 
     private static SnapshotIdentity Build(
-        TalnoLor project,
+        RtlProject project,
         string projectId,
         SnapshotScope scope,
         string fileKey,

@@ -482,7 +482,7 @@ public partial class MainWindow
             : "This diagnostic is still hidden by a broader suppression rule.");
     }
 
-    private void RunProjectSuppressionCommand(string commandName, Func<TalnoLor, bool> change)
+    private void RunProjectSuppressionCommand(string commandName, Func<RtlProject, bool> change)
     {
         var outcome = ProjectService.ApplySuppressionChangeAndSave(change);
         if (outcome == SuppressionSaveOutcome.SaveFailed)

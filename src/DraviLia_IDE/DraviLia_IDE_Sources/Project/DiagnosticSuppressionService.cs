@@ -6,7 +6,7 @@ namespace TalnoLor
     internal static class DiagnosticSuppressionService
     {
         public static DiagnosticSuppressionIndex BuildIndex(
-            TalnoLor project,
+            RtlProject project,
             string projectDirectory,
             IReadOnlyCollection<string> tabIgnoredDiagnosticKeys,
             IReadOnlyCollection<string> tabIgnoredRuleIds,
@@ -112,7 +112,7 @@ namespace TalnoLor
         }
 
         /// <summary>Suppress one syntax row; drops its individual restore exception.</summary>
-        public static bool IgnoreIndividual(TalnoLor project, HdlSyntaxError err, string projectDirectory)
+        public static bool IgnoreIndividual(RtlProject project, HdlSyntaxError err, string projectDirectory)
         {
             string fp = RtlDiagnosticKeyBuilder.BuildFingerprint(err, projectDirectory);
             string key = RtlDiagnosticKeyBuilder.BuildKey(err);
@@ -130,7 +130,7 @@ namespace TalnoLor
         }
 
         /// <summary>Suppress all of one rule in a file; drops this file's restore exceptions for that rule.</summary>
-        public static bool IgnoreFileScope(TalnoLor project, string ruleId, string storedRelPath)
+        public static bool IgnoreFileScope(RtlProject project, string ruleId, string storedRelPath)
         {
             string canon = RtlDiagnosticKeyBuilder.NormalizeRelPathForCompare(storedRelPath);
             bool changed = project.DiagnosticRestoreExceptions.RemoveAll(e =>
@@ -158,7 +158,7 @@ namespace TalnoLor
         }
 
         /// <summary>Suppress all of one rule in every file under a directory; drops covered restore exceptions.</summary>
-        public static bool IgnoreFolderScope(TalnoLor project, string ruleId, string storedFolder)
+        public static bool IgnoreFolderScope(RtlProject project, string ruleId, string storedFolder)
         {
             string canon = FolderCanon(storedFolder);
             if (canon.Length == 0)
@@ -191,7 +191,7 @@ namespace TalnoLor
         }
 
         /// <summary>Remove ignores governing one folder subtree (folder rule, individual ignores and restore exceptions beneath it).</summary>
-        public static bool RestoreFolderScope(TalnoLor project, string ruleId, string storedFolder)
+        public static bool RestoreFolderScope(RtlProject project, string ruleId, string storedFolder)
         {
             string canon = FolderCanon(storedFolder);
             if (canon.Length == 0)
@@ -218,7 +218,7 @@ namespace TalnoLor
         }
 
         /// <summary>Remove a stored suppression rule by scope, rule and (canonical) path.</summary>
-        public static bool RemoveSuppressionRule(TalnoLor project, RtlDiagnosticSuppressionScope scope, string ruleId, string? storedPath)
+        public static bool RemoveSuppressionRule(RtlProject project, RtlDiagnosticSuppressionScope scope, string ruleId, string? storedPath)
         {
             string? canon = storedPath == null ? null : PathCanon(scope, storedPath);
             return project.DiagnosticSuppressionRules.RemoveAll(r =>
@@ -233,7 +233,7 @@ namespace TalnoLor
                 : RtlDiagnosticKeyBuilder.NormalizeRelPathForCompare(stored);
 
         /// <summary>Folder rules for a rule id whose canonical folder prefix covers a file, most specific folder first.</summary>
-        public static IReadOnlyList<string> CoveringFolderRules(TalnoLor project, string ruleId, string fileRelCanon) =>
+        public static IReadOnlyList<string> CoveringFolderRules(RtlProject project, string ruleId, string fileRelCanon) =>
             project.DiagnosticSuppressionRules
                 .Where(r => r.Scope == RtlDiagnosticSuppressionScope.Folder
                             && r.RuleId == ruleId
@@ -273,7 +273,7 @@ namespace TalnoLor
         }
 
         /// <summary>Suppress a rule project-wide; group ignore supersedes other scopes.</summary>
-        public static bool IgnoreProjectScope(TalnoLor project, string ruleId)
+        public static bool IgnoreProjectScope(RtlProject project, string ruleId)
         {
             bool changed = project.DiagnosticRestoreExceptions.RemoveAll(e => e.RuleId == ruleId) > 0;
 
@@ -293,7 +293,7 @@ namespace TalnoLor
         }
 
         /// <summary>Restore one row; records a restore exception only when broader ignores would otherwise hide it.</summary>
-        public static bool RestoreIndividual(TalnoLor project, HdlSyntaxError err, string projectDirectory)
+        public static bool RestoreIndividual(RtlProject project, HdlSyntaxError err, string projectDirectory)
         {
             string fp = RtlDiagnosticKeyBuilder.BuildFingerprint(err, projectDirectory);
             string key = RtlDiagnosticKeyBuilder.BuildKey(err);
@@ -325,7 +325,7 @@ namespace TalnoLor
         /// Restore all of one rule in a file: drop file-scoped ignore rules, individual ignores
         /// and individual restore exceptions on that file. Insert a file-scoped restore exception if broader ignores remain.
         /// </summary>
-        public static bool RestoreFileScope(TalnoLor project, string ruleId, string storedRelPath)
+        public static bool RestoreFileScope(RtlProject project, string ruleId, string storedRelPath)
         {
             string canon = RtlDiagnosticKeyBuilder.NormalizeRelPathForCompare(storedRelPath);
             bool changed = false;
@@ -371,7 +371,7 @@ namespace TalnoLor
         }
 
         /// <summary>Clear project-wide ignore; removes all per-rule suppression records in the project.</summary>
-        public static bool RestoreProjectScope(TalnoLor project, string ruleId)
+        public static bool RestoreProjectScope(RtlProject project, string ruleId)
         {
             bool changed = project.DiagnosticSuppressionRules.RemoveAll(r => r.RuleId == ruleId) > 0;
             changed |= project.IgnoredDiagnostics.RemoveAll(i => i.RuleId == ruleId) > 0;
@@ -380,7 +380,7 @@ namespace TalnoLor
         }
 
         private static bool IsCoveredByUnshieldedRule(
-            TalnoLor project,
+            RtlProject project,
             string ruleId,
             string filePath,
             string projectDirectory)

@@ -81,7 +81,7 @@ namespace TalnoLor
                             global::TalnoLor.Constraints.ConstraintDesignIndex constraints = mainWindow.CurrentHierarchy.Constraints;
                             bool vhdlStructuralCheckEnabled = analysisPolicy.VhdlStructuralCheckEnabled;
                             string projectPath = mainWindow.ProjectService.ProjectDirectory;
-                            TalnoLor project = mainWindow.ProjectService.Project;
+                            RtlProject project = mainWindow.ProjectService.Project;
                             IEnumerable<string> enumerable;
                             if (project == null)
                             {

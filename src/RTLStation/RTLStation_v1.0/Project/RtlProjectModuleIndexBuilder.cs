@@ -9,7 +9,7 @@ namespace TalnoLor;
 internal static partial class RtlProjectModuleIndexBuilder
 {
     /// <summary>The project's designated IP-scope unit names, when any are set.</summary>
-    internal static IReadOnlySet<string> DesignatedIpModulesOf(TalnoLor project)
+    internal static IReadOnlySet<string> DesignatedIpModulesOf(RtlProject project)
     {
         if (project.IpComponents is not { Count: > 0 } components)
             return null;
@@ -25,7 +25,7 @@ internal static partial class RtlProjectModuleIndexBuilder
     }
 
     /// <summary>Paths of the project files marked library-only.</summary>
-    internal static HashSet<string> LibraryOnlyFilePaths(TalnoLor project, string projectDir)
+    internal static HashSet<string> LibraryOnlyFilePaths(RtlProject project, string projectDir)
     {
         HashSet<string> result = new(StringComparer.OrdinalIgnoreCase);
         foreach (RtlProjectFile file in project.RtlFiles)
@@ -330,7 +330,7 @@ internal static partial class RtlProjectModuleIndexBuilder
     /// that is not loaded records its coverage state.
     /// </summary>
     internal static (List<(string Path, RtlLanguage Language, string Text, string Fingerprint)> Files, List<HdlSyntaxError> LoadDiagnostics) LoadProjectFiles(
-        TalnoLor project, string projectDir,
+        RtlProject project, string projectDir,
         IReadOnlyDictionary<string, string> sourceOverrides, CancellationToken cancellationToken = default,
         ICollection<Analysis.ProjectFileCoverageEntry> coverage = null,
         IReadOnlySet<string> excludedPaths = null,

@@ -27,23 +27,23 @@ internal static class RtlProjectFileStore
 
     /// <summary>Reads and parses the given .rtlstation file. Missing project collections are initialized empty
     /// (deserialization bypasses constructors, which would otherwise leave them null).</summary>
-    internal static TalnoLor Load(string projectFilePath)
+    internal static RtlProject Load(string projectFilePath)
     {
-        TalnoLor? project = Deserialize(BoundedTextFileReader.ReadMetadata(projectFilePath));
+        RtlProject? project = Deserialize(BoundedTextFileReader.ReadMetadata(projectFilePath));
         if (project is null) throw new InvalidDataException("Project file is empty or not valid RTLStation project JSON.");
         project.ProjectFilePath = Path.GetFullPath(projectFilePath);      // runtime-only, never serialized
         project.IsDirty = false;
         return project;
     }
 
-    internal static TalnoLor? Deserialize(string json) =>
-        Normalize(JsonSerializer.Deserialize<TalnoLor>(json, JsonOpts));
+    internal static RtlProject? Deserialize(string json) =>
+        Normalize(JsonSerializer.Deserialize<RtlProject>(json, JsonOpts));
 
-    internal static TalnoLor Clone(TalnoLor project) =>
+    internal static RtlProject Clone(RtlProject project) =>
         Deserialize(JsonSerializer.Serialize(project, JsonOpts))
         ?? throw new InvalidOperationException("The project could not be copied.");
 
-    private static TalnoLor? Normalize(TalnoLor? project)
+    private static RtlProject? Normalize(RtlProject? project)
     {
         if (project is null) return null;
         project.RtlFiles ??= [];
@@ -82,7 +82,7 @@ internal static class RtlProjectFileStore
 
     /// <summary>Atomically saves the project to the given .rtlstation file path: the final path is never
     /// replaced by a partially written file, and a move that fails falls back to a replace.</summary>
-    internal static void Save(TalnoLor project, string projectFilePath)
+    internal static void Save(RtlProject project, string projectFilePath)
     {
         project.ProjectFilePath = Path.GetFullPath(projectFilePath);
         project.ModifiedAt = DateTimeOffset.Now;

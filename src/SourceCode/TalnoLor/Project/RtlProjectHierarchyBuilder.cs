@@ -52,7 +52,7 @@ internal static class RtlProjectHierarchyBuilder
     internal static string SelectionReasonFor(bool explicitlyChosen) =>
         explicitlyChosen ? ChosenSelectionReasonText : SelectionReasonText;
 
-    public static RtlProjectHierarchyResult Build(TalnoLor project, string projectDir,
+    public static RtlProjectHierarchyResult Build(RtlProject project, string projectDir,
         HdlProjectAnalysisCache? cache = null, HdlProjectAnalysisMetrics? metrics = null,
         IReadOnlyDictionary<string, string>? sourceOverrides = null, IAnalysisStageObserver? observer = null,
         CancellationToken cancellationToken = default,
@@ -91,7 +91,7 @@ internal static class RtlProjectHierarchyBuilder
     internal static RtlProjectHierarchyResult FromCheckResult(RtlProjectCheckResult check)
         => new(check.Hierarchy, FilterHierarchyDiagnostics(check.ModuleIndex.Diagnostics), check.ModuleIndex);
 
-    private static RtlProjectHierarchyNode? BuildTopModuleNode(TalnoLor project, string projectDir,
+    private static RtlProjectHierarchyNode? BuildTopModuleNode(RtlProject project, string projectDir,
         RtlProjectModuleIndex index, List<HdlSyntaxError> diagnostics,
         CancellationToken cancellationToken = default)
     {

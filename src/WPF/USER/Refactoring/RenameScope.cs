@@ -38,7 +38,7 @@ namespace TalnoLor.Refactoring
         /// when no top is named.
         /// </summary>
         public static RenameScope Resolve(ProjectAnalysisScopeSnapshot? hierarchyScope,
-                                          TalnoLor? project, string? projectDir,
+                                          RtlProject? project, string? projectDir,
                                           RtlProjectModuleIndex? fullIndex)
         {
             if (project is null)
@@ -77,7 +77,7 @@ namespace TalnoLor.Refactoring
         }
 
         private static RenameScope FromSnapshot(ProjectAnalysisScopeSnapshot snapshot, string? top,
-                                                TalnoLor project)
+                                                RtlProject project)
         {
             IReadOnlySet<string> excluded = snapshot.ExcludedPaths.Count > 0
                 ? new HashSet<string>(snapshot.ExcludedPaths, StringComparer.OrdinalIgnoreCase)

@@ -124,7 +124,7 @@ internal static class ProjectFilesWindowModel
     /// visible list.
     /// </summary>
     public static IReadOnlyList<ProjectFileRow> Build(
-        TalnoLor project, string projectDirectory,
+        RtlProject project, string projectDirectory,
         RtlActiveDesignResult design = null,
         RtlProjectModuleIndex index = null)
     {
