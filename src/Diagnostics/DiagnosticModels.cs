@@ -75,7 +75,7 @@ internal enum ProblemsTab
 internal enum SuppressionPersistenceTarget
 {
     ProjectFile,
-    EditorSession
+    CurrentTabOnly
 }
 
 internal enum SuppressionScopeKind

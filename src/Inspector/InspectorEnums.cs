@@ -187,6 +187,8 @@ internal enum InspectorValueState
     Unresolved,
     NotApplicable,
     Unavailable,
+    PropertyNotSet,
+    NotReady,
 }
 
 internal enum InspectorWidthComparison

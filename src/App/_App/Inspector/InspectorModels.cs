@@ -39,28 +39,6 @@ namespace TalnoLor.Inspector
             string.Create(CultureInfo.InvariantCulture, $"Source location, {(FileName.Length > 0 ? FileName : "current file")}, line {Line}");
     }
 
-    internal enum InspectorRowKind
-    {
-        /// <summary>値を持つ通常行。</summary>
-        Value,
-        /// <summary>アクション案内の補足行（既定イタリック）。</summary>
-        Notice,
-        /// <summary>警告・衝突行（前景色を警告色へ）。</summary>
-        Warning,
-        /// <summary>Source系の遷移行。</summary>
-        Link
-    }
-
-    /// <summary>未確定値の状態。色・Enabledには絶対に紐づけない。</summary>
-    internal enum InspectorValueState
-    {
-        Known,
-        PropertyNotSet,
-        NotReady,
-        Unresolved,
-        NotApplicable
-    }
-
     /// <summary>Inspector表示と同じ行モデルから派生する安全なUI Automationテキスト。</summary>
     internal sealed record InspectorAccessibleSection(string Header, IReadOnlyList<string> Rows);
 

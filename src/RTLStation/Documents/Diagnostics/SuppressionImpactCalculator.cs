@@ -75,7 +75,7 @@ internal sealed class SuppressionImpact
                 : "This hides only the diagnostic listed above; future checks are unaffected by it."));
 
         sb.AppendLine();
-        sb.Append(PersistsTo == SuppressionPersistenceTarget.Project
+        sb.Append(PersistsTo == SuppressionPersistenceTarget.ProjectFile
             ? "The change is written to the project file (.rtlstation) and saved immediately. " +
               "If the save fails, the change is rolled back and reported."
             : "The change applies to this editing session only and is not written to disk.");
