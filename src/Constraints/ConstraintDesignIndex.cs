@@ -234,7 +234,7 @@ internal sealed class ConstraintDesignIndex
         var bounds = (low: port.Low!.Value, high: port.High!.Value);
         bool inBounds = idx >= bounds.low && idx <= bounds.high;
         return new ConstraintPortResolution(
-            inBounds ? ConstraintPortResolutionState.Resolved : ConstraintPortResolutionState.OutOfBounds,
+            inBounds ? ConstraintPortResolutionState.Resolved : ConstraintPortResolutionState.OutOfRange,
             query,
             new[] { match })
         {

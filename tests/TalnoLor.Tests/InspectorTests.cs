@@ -1,0 +1,75 @@
+using System.Linq;
+using TalnoLor.ConstraintEngine;
+using TalnoLor.Constraints;
+
+namespace TalnoLor.Tests;
+
+public class InspectorTests
+{
+    private static ConstraintDesignIndex TopIndex() => new(
+        ConstraintTopModuleState.Resolved, "top",
+        [
+            new ConstraintTopPort("clk", "input", "top.sv", 2, 11, null, null),
+            new ConstraintTopPort("led", "output", "top.sv", 3, 24, 0, 7),
+        ],
+        [], []);
+
+    private static IReadOnlyList<ConstraintPortResolution> ResolveAll(string xdc)
+    {
+        ConstraintDocument doc = ConstraintParser.Parse("pins.xdc", xdc, ConstraintDialect.Xdc);
+        ConstraintDesignIndex index = TopIndex();
+        return doc.Commands
+            .SelectMany(c => c.Arguments.Where(a => a.NestedCommand is { Kind: ConstraintCommandKind.GetPorts }))
+            .SelectMany(a => a.NestedCommand!.PositionalArguments)
+            .SelectMany(ConstraintQueryMatcher.NamesIn)
+            .Select(index.Resolve)
+            .ToList();
+    }
+
+    [Fact]
+    public void ConstraintNamingAMissingPortResolvesNotFoundWithItsSpanAndNearMiss()
+    {
+        const string xdc = "# pins\nset_property PACKAGE_PIN W5 [get_ports clk]\nset_property -dict { PACKAGE_PIN U16 IOSTANDARD LVCMOS33 } [get_ports {ledd[2] clk}]\n";
+
+        var results = ResolveAll(xdc);
+
+        Assert.Equal(3, results.Count);
+        Assert.Equal(ConstraintPortResolutionState.Resolved, results[0].State);
+        ConstraintPortResolution missing = results[1];
+        Assert.Equal(ConstraintPortResolutionState.NotFound, missing.State);
+        Assert.True(missing.IsProvableDefect);
+        Assert.Equal("led", missing.NearMiss);
+        Assert.Equal(2, missing.BitIndex);
+        Assert.Equal(("ledd[2]", 3, 72, 7), (missing.Query.Text, missing.Query.Span.Line, missing.Query.Span.Column, missing.Query.Span.Length));
+        Assert.Equal(ConstraintPortResolutionState.Resolved, results[2].State);
+    }
+
+    [Fact]
+    public void BitOutsideThePortRangeIsADefectAndAWildcardIsNot()
+    {
+        var results = ResolveAll("set_property PACKAGE_PIN E19 [get_ports {led[8]}]\nset_property IOSTANDARD LVCMOS33 [get_ports {c*}]\nset_property IOSTANDARD LVCMOS33 [get_ports {x*}]\n");
+
+        Assert.Equal(ConstraintPortResolutionState.OutOfRange, results[0].State);
+        Assert.Equal((0L, 7L), results[0].Bounds);
+        Assert.Equal(ConstraintPortResolutionState.ResolvedWildcard, results[1].State);
+        Assert.Equal("clk", results[1].Matches.Single().PortName);
+        Assert.Equal(ConstraintPortResolutionState.NotFound, results[2].State);
+        Assert.True(results[2].IsPattern);
+    }
+
+    [Fact]
+    public void ParserReadsPropertiesOptionsAndReportsAnUnclosedBracket()
+    {
+        ConstraintDocument doc = ConstraintParser.Parse("t.sdc",
+            "create_clock -period 10.000 -name sys_clk [get_ports clk]; set_property -dict {PACKAGE_PIN W5 IOSTANDARD LVCMOS33} [get_ports clk]\nset_input_delay -clock sys_clk 2 [get_ports {a b}\n",
+            ConstraintDialect.Sdc);
+
+        Assert.Equal([ConstraintCommandKind.CreateClock, ConstraintCommandKind.SetProperty, ConstraintCommandKind.SetInputDelay],
+            doc.Commands.Select(c => c.Kind));
+        Assert.Equal("10.000", doc.Commands[0].OptionValue("-period")!.Value);
+        Assert.Equal([("PACKAGE_PIN", "W5"), ("IOSTANDARD", "LVCMOS33")],
+            ConstraintPropertyReader.PropertiesOf(doc.Commands[1]).Select(p => (p.Name, p.Value)));
+        Assert.True(doc.Commands[2].IsMalformed);
+        Assert.Equal(("CSTR0002", 2), (doc.Diagnostics.Single().DiagnosticId, doc.Diagnostics.Single().Span.Line));
+    }
+}
