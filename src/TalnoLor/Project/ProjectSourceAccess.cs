@@ -97,7 +97,7 @@ internal static class ProjectSourceAccess
             // Not a path at all.
             default:
                 return new ProjectSourceAccessDecision(
-                    ProjectSourceAccessOutcome.Unusable,
+                    ProjectSourceAccessOutcome.BlockedInvalidPath,
                     null, stored,
                     $"'{stored}' is not a usable file path" +
                     (!string.IsNullOrEmpty(resolution.Reason)
