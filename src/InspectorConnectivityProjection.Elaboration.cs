@@ -110,8 +110,8 @@ internal static partial class InspectorConnectivityProjection
                 }
                 return (InspectorConnectionAssessment.Connected, "");
             case InspectorConnectionState.Unconnected:
-            case InspectorConnectionState.EmptyConnected:
-                var direction = row.DirectionState == InspectorValueState.Exact && row.Direction.Length > 0 ? row.Direction + " port" : "port";
+            case InspectorConnectionState.ExplicitlyUnconnected:
+                var direction = row.DirectionState == InspectorValueState.Known && row.Direction.Length > 0 ? row.Direction + " port" : "port";
                 return (InspectorConnectionAssessment.NoConnectionWritten, "No connection is written for this " + direction + " at this instantiation.");
             default:
                 // Unknown and unparsed connections make no assertion: the

@@ -50,7 +50,7 @@ internal static class InspectorConstraintProjection
         {
             if (shown == MaxRows)
                 break;
-            rows.Add(InspectorRow.LinkTo(LabelFor(usage), new InspectorSourceLink(usage.FilePath, usage.Span.Line, usage.Span.Column, ExactLocation: true)));
+            rows.Add(InspectorRow.LinkTo(LabelFor(usage), new InspectorSourceLink(usage.FilePath, usage.Span.Line, usage.Span.Column, IsCrossFile: true)));
             shown++;
         }
         if (usages.Count > shown)

@@ -52,7 +52,7 @@ internal static class InspectorConstraintTraceProjection
                 PinDisplayName = usage.DisplayName ?? "",
                 PackagePin = usage.PackagePin ?? "",
                 IoStandard = usage.IoStandard ?? "",
-                Link = new InspectorSourceLink(usage.FilePath, usage.Span.Line, usage.Span.Column, ExactLocation: true),
+                Link = new InspectorSourceLink(usage.FilePath, usage.Span.Line, usage.Span.Column, IsCrossFile: true),
             });
         }
         if (usages.Count > MaxPinSteps)

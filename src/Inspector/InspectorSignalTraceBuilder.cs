@@ -1262,7 +1262,7 @@ internal static class InspectorSignalTraceBuilder
 
                         children.Add(Notice(
                             ChildKey(isIp ? "ipboundary" : "outside"),
-                            isIp ? InspectorTraceNoticeKind.IpBoundary : InspectorTraceNoticeKind.OutsideActiveDesign,
+                            isIp ? InspectorTraceNoticeKind.IpComponentBoundary : InspectorTraceNoticeKind.OutsideActiveDesign,
                             InspectorTraceMove.IntoParent,
                             InspectorTraceRelation.Source,
                             scope,
@@ -1379,7 +1379,7 @@ internal static class InspectorSignalTraceBuilder
 
                             children.Add(Notice(
                                 ChildKey(isIp ? "ipboundary" : "unresolved"),
-                                isIp ? InspectorTraceNoticeKind.IpBoundary : InspectorTraceNoticeKind.UnresolvedModule,
+                                isIp ? InspectorTraceNoticeKind.IpComponentBoundary : InspectorTraceNoticeKind.UnresolvedModule,
                                 InspectorTraceMove.IntoChild, InspectorTraceRelation.Destination, scope, name, path, instance, link));
                         }
                         else if (!InScope(child, _analysisScope))
@@ -1462,7 +1462,7 @@ internal static class InspectorSignalTraceBuilder
                         bool isIp = IsIpComponent(parent.Name, _moduleIndex);
                         children.Add(Notice(
                             ChildKey(isIp ? "ipboundary" : "outside"),
-                            isIp ? InspectorTraceNoticeKind.IpBoundary : InspectorTraceNoticeKind.OutsideActiveDesign,
+                            isIp ? InspectorTraceNoticeKind.IpComponentBoundary : InspectorTraceNoticeKind.OutsideActiveDesign,
                             InspectorTraceMove.IntoParent, InspectorTraceRelation.Destination, scope, name, path, instance, link));
                     }
                     else if (actualName != null && DeclaresAtModuleLevel(parent, actualName, _moduleIndex))
@@ -1610,7 +1610,7 @@ internal static class InspectorSignalTraceBuilder
                 children.Add(new InspectorTraceNode
                 {
                     Key = childKey(writes ? "write" : "read"),
-                    Kind = writes ? InspectorTraceNodeKind.Write : InspectorTraceNodeKind.Read,
+                    Kind = writes ? InspectorTraceNodeKind.Writer : InspectorTraceNodeKind.Read,
                     Relation = relation,
                     Scope = scope,
                     Name = name,

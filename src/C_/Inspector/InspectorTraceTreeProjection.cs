@@ -1,6 +1,4 @@
 using System.Windows;
-using System.Windows.Automation.Peers;
-using System.Windows.Controls;
 using TalnoLor.HdlEngine.Analysis;
 
 namespace TalnoLor.Inspector;
@@ -171,7 +169,7 @@ internal static class InspectorTraceStepProjection
         int pendingBranch = enteredViaCrossing ? 1 : 0;
         foreach (InspectorTraceNode descriptor in node.Children)
         {
-            if (descriptor.Relation != InspectorTraceRelation.Origin) continue;
+            if (descriptor.Relation != InspectorTraceRelation.Source) continue;
             switch (descriptor.Kind)
             {
                 case InspectorTraceNodeKind.Writer:

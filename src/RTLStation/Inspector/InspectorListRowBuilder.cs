@@ -1,5 +1,4 @@
 using System.Globalization;
-using TalnoLor.Selection;
 
 namespace TalnoLor.Inspector;
 

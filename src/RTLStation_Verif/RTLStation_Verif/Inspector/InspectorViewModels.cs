@@ -148,7 +148,7 @@ internal sealed record InspectorPortSummary
             if (Width.Length > 0) sb.Append(", ").Append(Width);
             if (SignednessState == InspectorValueState.Known && Signedness.Length > 0)
                 sb.Append(", ").Append(Signedness);
-            if (ConnectionState != InspectorConnectionState.StaticConnectionUnknown)
+            if (ConnectionState != InspectorConnectionState.Unknown)
             {
                 sb.Append(", ").Append(ConnectionText);
             }

@@ -64,7 +64,7 @@ internal sealed record InspectorPortMappingRow
         get
         {
             var expected = ExpectedWidthState == InspectorValueState.Known ? ExpectedWidth : "port width " + ExpectedWidth.ToLowerInvariant();
-            if (ConnectionState is InspectorConnectionState.Omitted or InspectorConnectionState.ExplicitlyUnconnected or InspectorConnectionState.ImplicitWildcard)
+            if (ConnectionState is InspectorConnectionState.Unconnected or InspectorConnectionState.ExplicitlyUnconnected or InspectorConnectionState.WildcardImplicit)
                 return expected;
             var connected = ConnectedWidthState == InspectorValueState.Known ? ConnectedWidth : ConnectedWidth.ToLowerInvariant();
             return WidthComparison switch
@@ -118,7 +118,7 @@ internal sealed record InspectorPortMappingRow
             var text = new System.Text.StringBuilder(180).Append("Port ").Append(PortName);
             text.Append(", ").Append(DirectionState == InspectorValueState.Known && Direction.Length > 0 ? Direction : "direction unknown");
             text.Append(", ").Append(ExpectedWidthState == InspectorValueState.Known ? "expected width " + ExpectedWidth : "expected width unknown");
-            if (ConnectionState is not (InspectorConnectionState.Omitted or InspectorConnectionState.ExplicitlyUnconnected or InspectorConnectionState.ImplicitWildcard))
+            if (ConnectionState is not (InspectorConnectionState.Unconnected or InspectorConnectionState.ExplicitlyUnconnected or InspectorConnectionState.WildcardImplicit))
                 text.Append(", ").Append(ConnectedWidthState == InspectorValueState.Known ? "connected width " + ConnectedWidth : "connected width unknown");
             if (SignednessState == InspectorValueState.Known && Signedness.Length > 0) text.Append(", ").Append(Signedness);
             text.Append(", ").Append(ConnectionText);

@@ -65,7 +65,7 @@ internal sealed record InspectorTraceHierarchy
     }
 
     /// <summary>
-    /// Walks one subtree: the node's <see cref="InspectorTraceRelation.Origin"/> children's subtrees
+    /// Walks one subtree: the node's <see cref="InspectorTraceRelation.Source"/> children's subtrees
     /// come before the node, its <see cref="InspectorTraceRelation.Destination"/> children's subtrees
     /// after it.
     /// </summary>
@@ -73,7 +73,7 @@ internal sealed record InspectorTraceHierarchy
     {
         foreach (var child in node.Children)
         {
-            if (child.Relation == InspectorTraceRelation.Origin)
+            if (child.Relation == InspectorTraceRelation.Source)
             {
                 foreach (var descendant in WalkSubtree(child))
                 {

@@ -24,7 +24,7 @@ internal sealed record InspectorTraceNode
     public InspectorTraceMove Move { get; init; }
 
     /// <summary>
-    /// How this node relates to its PARENT tree. <see cref="InspectorTraceRelation.Origin"/> children
+    /// How this node relates to its PARENT tree. <see cref="InspectorTraceRelation.Source"/> children
     /// are listed before their parent in forest order, <see cref="InspectorTraceRelation.Destination"/>
     /// children after it. Defaults to <see cref="InspectorTraceRelation.Destination"/>.
     /// </summary>
@@ -134,7 +134,7 @@ internal sealed record InspectorTraceNode
     /// <summary>
     /// A crossing — moved a signal OR followed one.
     /// </summary>
-    public bool IsCrossing => Kind is InspectorTraceNodeKind.Crossing or InspectorTraceNodeKind.CrossRow;
+    public bool IsCrossing => Kind is InspectorTraceNodeKind.EnterInstance or InspectorTraceNodeKind.LeaveInstance;
 
     /// <summary>
     /// True when this node offers nothing to drill into: a node without children that is not an
