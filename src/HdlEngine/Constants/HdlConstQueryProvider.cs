@@ -12,7 +12,7 @@ internal interface IHdlConstQueryProvider
 
     bool? TryGetTypeSignedness(string typeName);
 
-    /// <summary>Slice (high, low) of a named field of a struct type/signal, for a
+    /// <summary>Slice (offset, width) of a named field of a struct type/signal, for a
     /// packed struct with constant member ranges (IEEE 1800-2023 §7.2.1).</summary>
-    (int High, int Low)? TryGetMemberSlice(string symbolOrTypeName, string memberName);
+    (int offsetBits, int widthBits)? TryGetMemberSlice(string symbolOrTypeName, string memberName);
 }
