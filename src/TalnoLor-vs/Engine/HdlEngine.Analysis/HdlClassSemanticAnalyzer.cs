@@ -242,7 +242,7 @@ namespace TalnoLor.HdlEngine.Analysis
             if (basedParamCount >= 0 && derivedParamCount != basedParamCount)
                 problems.Add($"the base takes {basedParamCount} argument(s) but this takes {derivedParamCount}");
 
-            var (_, derivedVisibility) = HdlClassMemberQualifierRules.Parse(derived.Modifiers);
+            var (_, derivedVisibility, _) = HdlClassMemberQualifierRules.Parse(derived.Modifiers);
             if (derivedVisibility != baseSym.Visibility)
                 problems.Add($"the base declares it '{Describe(baseSym.Visibility)}' but this declares it '{Describe(derivedVisibility)}'");
 
@@ -357,7 +357,7 @@ namespace TalnoLor.HdlEngine.Analysis
             bool hasBaseClass = classScope.BaseScope != null || !string.IsNullOrEmpty(cd.BaseClassName);
             foreach (var method in cd.Methods)
             {
-                var (methodQualifiers, _) = HdlClassMemberQualifierRules.Parse(method.Modifiers);
+                var (methodQualifiers, _, _) = HdlClassMemberQualifierRules.Parse(method.Modifiers);
                 bool isStatic = methodQualifiers.HasFlag(HdlClassMemberQualifiers.Static);
 
                 foreach (var stmt in method.Body)
