@@ -21,7 +21,7 @@ internal static class HdlSensitivityListAnalyzer
     /// True for wires, regs, internal nets and integers: values whose changes matter at simulation time.
     /// </summary>
     private static bool IsRuntimeKind(HdlSymbolKind kind) =>
-        kind is HdlSymbolKind.Wire or HdlSymbolKind.Reg or HdlSymbolKind.InternalNet or HdlSymbolKind.Integer;
+        kind is HdlSymbolKind.Net or HdlSymbolKind.Variable or HdlSymbolKind.Integer;
 
     public static List<HdlSyntaxError> Analyze(
         ParseResult parse,

@@ -140,7 +140,7 @@ namespace TalnoLor.HdlEngine.Analysis
                 return false;
 
             // Must be a declared reg/variable variable
-            if (symbol.Kind != HdlSymbolKind.Reg && symbol.Kind != HdlSymbolKind.Variable && symbol.Kind != HdlSymbolKind.Integer)
+            if (symbol.Kind != HdlSymbolKind.Variable && symbol.Kind != HdlSymbolKind.Integer)
                 return false;
 
             // Does it have EXACTLY ONE driver within this module?

@@ -114,7 +114,7 @@ internal static class HdlSemanticAnalyzer
     {
         foreach (var symbol in moduleScope.Symbols)
         {
-            if (symbol.Kind != HdlSymbolKind.Signal && symbol.Kind != HdlSymbolKind.Variable && symbol.Kind != HdlSymbolKind.Integer && symbol.Kind != HdlSymbolKind.Genvar)
+            if (symbol.Kind != HdlSymbolKind.Net && symbol.Kind != HdlSymbolKind.Variable && symbol.Kind != HdlSymbolKind.Integer && symbol.Kind != HdlSymbolKind.Genvar)
                 continue;
             if (symbol.DeclaringScope?.IsInactiveGenerateBranch() == true)
                 continue;
@@ -1380,7 +1380,7 @@ internal static class HdlSemanticAnalyzer
                 if (!seen.Add(identifier.Name))
                     return;
                 var resolved = scope.Resolve(identifier.Name);
-                if (resolved != null && (resolved.Kind == HdlSymbolKind.Variable || resolved.Kind == HdlSymbolKind.Signal || resolved.Kind == HdlSymbolKind.Port || resolved.Kind == HdlSymbolKind.Integer))
+                if (resolved != null && (resolved.Kind == HdlSymbolKind.Variable || resolved.Kind == HdlSymbolKind.Net || resolved.Kind == HdlSymbolKind.Port || resolved.Kind == HdlSymbolKind.Integer))
                 {
                     found.Add((identifier.Name, identifier.Line, identifier.Column));
                 }

@@ -118,7 +118,7 @@ internal sealed class HdlSymbol
             },
             HdlSymbolKind.Net or HdlSymbolKind.Variable => (r: true, w: true),
             HdlSymbolKind.Parameter or HdlSymbolKind.LocalParam or
-            HdlSymbolKind.EnumMember => (r: true, w: false),
+            HdlSymbolKind.EnumLiteral => (r: true, w: false),
             _                        => (r: true, w: false),
         };
 
@@ -142,7 +142,7 @@ internal sealed class SymbolTableResult
     // Phase-3 task/function scopes — set of scope objects for task/function bodies
     public System.Collections.Generic.IReadOnlyDictionary<TaskOrFunctionSyntax, HdlScope> TaskFunctionScopes    { get; }
     public System.Collections.Generic.IReadOnlyDictionary<GenerateForSyntax,   HdlScope>  GenerateForScopes      { get; }
-    public System.Collections.Generic.IReadOnlyDictionary<GenerateIfSyntax,    (HdlScope? Then, HdlScope? Else)> GenerateIfScopes { get; }
+    public System.Collections.Generic.IReadOnlyDictionary<GenerateIfSyntax,    (HdlScope? ThenScope, HdlScope? ElseScope)> GenerateIfScopes { get; }
     public System.Collections.Generic.IReadOnlyDictionary<GenerateCaseItemSyntax, HdlScope> GenerateCaseItemScopes { get; }
     public System.Collections.Generic.IReadOnlyDictionary<GenerateRegionSyntax, HdlScope>   GenerateRegionScopes   { get; }
 
@@ -158,7 +158,7 @@ internal sealed class SymbolTableResult
         Dictionary<BlockStatementSyntax, HdlScope> blockScopes,
         Dictionary<TaskOrFunctionSyntax, HdlScope> taskFunctionScopes,
         Dictionary<GenerateForSyntax, HdlScope>    generateForScopes,
-        Dictionary<GenerateIfSyntax, (HdlScope? Then, HdlScope? Else)> generateIfScopes,
+        Dictionary<GenerateIfSyntax, (HdlScope? ThenScope, HdlScope? ElseScope)> generateIfScopes,
         Dictionary<GenerateCaseItemSyntax, HdlScope> generateCaseItemScopes,
         Dictionary<GenerateRegionSyntax, HdlScope>   generateRegionScopes,
         List<SymbolDiagnostic> diagnostics)

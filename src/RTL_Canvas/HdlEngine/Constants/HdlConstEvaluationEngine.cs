@@ -241,7 +241,7 @@ namespace TalnoLor.HdlEngine.Constants
             if (symbol == null)
                 return HdlConstResult.Fail(HdlConstFailureReason.UnresolvedSymbol, name);
 
-            if (symbol.Kind != HdlSymbolKind.Parameter && symbol.Kind != HdlSymbolKind.Constant
+            if (symbol.Kind != HdlSymbolKind.Parameter && symbol.Kind != HdlSymbolKind.LocalParam
                 && symbol.Kind != HdlSymbolKind.EnumLiteral)
             {
                 return HdlConstResult.Fail(HdlConstFailureReason.NonConstantSymbol, name);

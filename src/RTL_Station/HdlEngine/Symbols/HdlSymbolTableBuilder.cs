@@ -978,7 +978,7 @@ internal static class HdlSymbolTableBuilder
     {
         if (!string.IsNullOrEmpty(ed.DeclaredName))
         {
-            var kind = ed.IsTypedef ? HdlSymbolKind.EnumType : HdlSymbolKind.Variable;
+            var kind = ed.IsTypedef ? HdlSymbolKind.Enum : HdlSymbolKind.Variable;
             var enumSym = new HdlSymbol(ed.DeclaredName, kind, HdlPortDirection.None, ed.BaseTypeText, "", containerName, ed.Line, ed.Column, ed.IsTypedef ? "EnumTypedefDeclaration" : "EnumVariableDeclaration")
             {
                 RangeExpression = ed.RangeExpression,
@@ -1016,7 +1016,7 @@ internal static class HdlSymbolTableBuilder
     private static void DeclareStruct(StructDeclarationSyntax sd, HdlScope scope, string containerName, System.Collections.Generic.List<SymbolDiagnostic> diagnostics)
     {
         if (string.IsNullOrEmpty(sd.DeclaredName)) return;
-        var kind = sd.IsTypedef ? HdlSymbolKind.DataType : HdlSymbolKind.Variable;
+        var kind = sd.IsTypedef ? HdlSymbolKind.Struct : HdlSymbolKind.Variable;
         var sym = new HdlSymbol(sd.DeclaredName, kind, HdlPortDirection.None,
             sd.IsPacked ? "struct packed" : "struct", "",
             containerName, sd.Line, sd.Column, sd.IsTypedef ? "StructTypedefDeclaration" : "StructVariableDeclaration")

@@ -227,7 +227,7 @@ namespace TalnoLor.HdlEngine.Analysis
             HdlSymbolKind.Integer or HdlSymbolKind.Unknown;
 
         private static bool IsNamedConstantKind(HdlSymbolKind kind) => kind is
-            HdlSymbolKind.Parameter or HdlSymbolKind.LocalParam or HdlSymbolKind.Define or
+            HdlSymbolKind.Parameter or HdlSymbolKind.LocalParam or HdlSymbolKind.Macro or
             HdlSymbolKind.EnumLiteral;
 
         private static string? StateValueText(HdlSymbol symbol)

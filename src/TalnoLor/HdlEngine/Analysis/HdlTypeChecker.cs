@@ -386,7 +386,7 @@ internal static class HdlTypeChecker
             case IdentifierExpressionSyntax id:
                 var symbol = scope.Resolve(id.Name);
                 return symbol != null
-                    && symbol.Kind is not (HdlSymbolKind.Parameter or HdlSymbolKind.LocalParameter or HdlSymbolKind.EnumLiteral);
+                    && symbol.Kind is not (HdlSymbolKind.Parameter or HdlSymbolKind.LocalParam or HdlSymbolKind.EnumLiteral);
 
             case UnaryExpressionSyntax unary:
                 return ReferencesNonConstantSymbol(unary.Operand, scope);
@@ -518,7 +518,7 @@ internal static class HdlTypeChecker
             return;
 
         var (kind, _) = HdlSymbolTableBuilder.ClassifyDeclaration(decl.TypeText);
-        if (kind is not (HdlSymbolKind.Parameter or HdlSymbolKind.LocalParameter))
+        if (kind is not (HdlSymbolKind.Parameter or HdlSymbolKind.LocalParam))
             return;
 
         var symbol = scope.FindLocal(decl.Name);
