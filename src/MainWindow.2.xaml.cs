@@ -191,7 +191,7 @@ namespace TalnoLor
         {
             var path = directory.AbsolutePath;
             if (path == null) return;
-            if (WindowsFileExplorerService.RevealInExplorer(path) != OperationResult.Succeeded)
+            if (WindowsFileExplorerService.RevealInExplorer(path) != FileExplorerResult.Success)
             {
                 ShowToolbarStatus("Could not open this location in File Explorer.", StatusWarningBrush());
             }

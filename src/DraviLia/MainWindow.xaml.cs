@@ -165,7 +165,7 @@ namespace TalnoLor
 
         private void OpenTabFilePath(EditorTab tab)
         {
-            if (RevealTabPath(tab) == FileExplorerResult.Launched)
+            if (RevealTabPath(tab) == FileExplorerResult.Success)
                 return;
 
             RtlMessageBox.Show(

@@ -28,6 +28,9 @@ internal enum SettingsValidationKind
     /// <summary>A label or file name longer than the limit.</summary>
     TooLong,
 
+    /// <summary>A path that cannot be used.</summary>
+    InvalidPath,
+
     /// <summary>Two values that are individually legal but cannot be used together.</summary>
     InvalidCombination,
 }

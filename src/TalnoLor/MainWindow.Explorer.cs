@@ -230,7 +230,7 @@ public partial class MainWindow
 
     private void FolderCtx_RevealInExplorer(string path)
     {
-        if (WindowsFileExplorerService.RevealInExplorer(path) == WindowsFileExplorerReveal.Succeeded) return;
+        if (WindowsFileExplorerService.RevealInExplorer(path) == FileExplorerResult.Success) return;
         ShowToolbarStatus("Could not open this location in File Explorer.",
                           StatusWarningBrush(), 3.5);
     }

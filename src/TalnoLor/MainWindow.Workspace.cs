@@ -392,7 +392,7 @@ namespace TalnoLor
         {
             string logDir = AppLog.Logger.LogDirectory;
             try { Directory.CreateDirectory(logDir); } catch { }
-            if (WindowsFileExplorerService.RevealInExplorer(logDir, null, null) != RevealExplorerResult.Opened)
+            if (WindowsFileExplorerService.RevealInExplorer(logDir, null, null) != FileExplorerResult.Success)
                 RtlMessageBox.Show("Could not open the log folder:\n" + logDir, "Open Log Folder",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
         }

@@ -116,7 +116,7 @@ public partial class RecoveryDialog : Window
     {
         try { Directory.CreateDirectory(_recoveryFolder); } catch { }
         var result = WindowsFileExplorerService.RevealInExplorer(_recoveryFolder);
-        if (result != PlatformFileLaunchResult.Success)
+        if (result != FileExplorerResult.Success)
         {
             RtlMessageBox.Show(this, $"Could not open the recovery folder:\n{_recoveryFolder}",
                 "Open Recovery Folder", MessageBoxButton.OK, MessageBoxImage.Warning);

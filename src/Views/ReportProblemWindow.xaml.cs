@@ -94,7 +94,7 @@ namespace TalnoLor
             {
                 // A folder that cannot be created shows up as a failed reveal below.
             }
-            if (WindowsFileExplorerService.RevealInExplorer(folder) != FileRevealResult.Opened)
+            if (WindowsFileExplorerService.RevealInExplorer(folder) != FileExplorerResult.Success)
                 RtlMessageBox.Show(this, "Could not open the log folder:\n" + folder,
                                    "Open Log Folder", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
