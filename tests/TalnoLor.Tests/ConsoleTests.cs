@@ -1,3 +1,4 @@
+using TalnoLor.ConsoleModel;
 using TalnoLor.Logging;
 
 namespace TalnoLor.Tests;
@@ -31,5 +32,34 @@ public class ConsoleTests
         Assert.EndsWith(".2.log", log.CurrentLogPath);
         Assert.Contains("[ERROR] [Project] after the split", File.ReadAllText(log.CurrentLogPath));
         Assert.Contains("disk gone", File.ReadAllText(first) + File.ReadAllText(log.CurrentLogPath));
+    }
+
+    [Fact]
+    public void SeverityFilterAndSearchNarrowTheViewAndTheExportKeepsItsScope()
+    {
+        var buffer = new ConsoleBuffer();
+        var t = new DateTimeOffset(2026, 12, 10, 18, 0, 0, TimeSpan.Zero);
+        var app = buffer.StartSession(ConsoleSessionType.Application, "RTLStation", t);
+        var run = buffer.StartSession(ConsoleSessionType.FileAnalysis, "File: top.v", t);
+        buffer.Append(app, "Project opened", ConsoleSeverity.Information, ConsoleSource.Project, ConsoleCategory.General, t);
+        buffer.Append(run, "Undeclared signal 'clk'", ConsoleSeverity.Error, ConsoleSource.FileAnalysis,
+            ConsoleCategory.Analysis, t, "declare it first", new ConsoleSourceLocation("/w/top.v", 12, 3));
+        buffer.Append(run, "Unused signal 'rst'", ConsoleSeverity.Warning, ConsoleSource.FileAnalysis, ConsoleCategory.Analysis, t);
+        Assert.True(buffer.EndSession(run, ConsoleSessionState.Completed, t));
+        Assert.False(buffer.EndSession(run, ConsoleSessionState.Failed, t));
+
+        var snapshot = buffer.Snapshot();
+        var errors = ConsoleViewProjection.Project(snapshot,
+            ConsoleFilter.None with { Severities = new HashSet<ConsoleSeverity> { ConsoleSeverity.Error } });
+        Assert.Equal("1 of 3 entries", errors.ResultText);
+        var search = ConsoleViewProjection.Project(snapshot, ConsoleFilter.None with { Query = "  TOP.V " });
+        Assert.Equal(2, search.ShownCount); // the session name matches both of the run's entries
+
+        string text = ConsoleExportFormatter.FormatEntries(errors.Entries, snapshot, ConsoleExportFormatter.VisibleScopeHeader(errors));
+        string[] lines = text.Split(Environment.NewLine);
+        Assert.Equal("# RTLStation console - visible entries: 1 of 3 entries (filtered)", lines[0]);
+        Assert.Equal("2026-12-10 18:00:00.000 +00:00 [Error] [File Analysis] [File: top.v] Undeclared signal 'clk'", lines[1]);
+        Assert.Equal("    at /w/top.v:12:3", lines[2]);
+        Assert.Equal("    declare it first", lines[3]);
     }
 }
