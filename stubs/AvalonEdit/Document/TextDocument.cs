@@ -103,7 +103,11 @@ public sealed class TextDocument : ITextSource
         _text.Insert(offset, inserted);
         RebuildLines();
         _version = _version.Append(new TextChange(offset, removed.Length, inserted.Length));
+        Changed?.Invoke(this, new DocumentChangeEventArgs(offset, removed.Length, inserted.Length));
     }
+
+    /// <summary>Raised after each change of the text.</summary>
+    public event EventHandler<DocumentChangeEventArgs>? Changed;
 
     private void CheckRange(int offset, int length)
     {

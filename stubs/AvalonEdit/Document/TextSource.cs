@@ -23,6 +23,14 @@ internal sealed class StringTextSource(string text, ITextSourceVersion version) 
 
 internal readonly record struct TextChange(int Offset, int RemovalLength, int InsertionLength);
 
+/// <summary>Where a change of the document happened.</summary>
+public sealed class DocumentChangeEventArgs(int offset, int removalLength, int insertionLength) : EventArgs
+{
+    public int Offset { get; } = offset;
+    public int RemovalLength { get; } = removalLength;
+    public int InsertionLength { get; } = insertionLength;
+}
+
 internal sealed class TextSourceVersion(object owner, int index) : ITextSourceVersion
 {
     private TextChange _change;
