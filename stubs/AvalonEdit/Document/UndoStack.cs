@@ -9,13 +9,16 @@ public interface IUndoableOperation
 }
 
 /// <summary>The undo and redo history of a document.</summary>
-public sealed class UndoStack
+public sealed class UndoStack : System.ComponentModel.INotifyPropertyChanged
 {
     private readonly List<Step> _undo = new();
     private readonly List<Step> _redo = new();
     private Step? _open;
     private int _openDepth;
     private bool _replaying;
+
+    /// <summary>Raised when <see cref="CanUndo"/> or <see cref="CanRedo"/> may have changed.</summary>
+    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
 
     public bool CanUndo => _undo.Count > 0;
     public bool CanRedo => _redo.Count > 0;
@@ -29,6 +32,7 @@ public sealed class UndoStack
         _redo.Clear();
         if (_open is not null) _open.Operations.Add(operation);
         else _undo.Add(new Step(null, [operation]));
+        Notify();
     }
 
     public void Undo()
@@ -38,6 +42,7 @@ public sealed class UndoStack
         _undo.RemoveAt(_undo.Count - 1);
         Replay(() => { for (int i = step.Operations.Count - 1; i >= 0; i--) step.Operations[i].Undo(); });
         _redo.Add(step);
+        Notify();
     }
 
     public void Redo()
@@ -47,12 +52,14 @@ public sealed class UndoStack
         _redo.RemoveAt(_redo.Count - 1);
         Replay(() => { foreach (IUndoableOperation op in step.Operations) op.Redo(); });
         _undo.Add(step);
+        Notify();
     }
 
     public void ClearAll()
     {
         _undo.Clear();
         _redo.Clear();
+        Notify();
     }
 
     internal void StartUndoGroup(object? descriptor)
@@ -65,6 +72,13 @@ public sealed class UndoStack
         if (--_openDepth > 0 || _open is null) return;
         if (_open.Operations.Count > 0) _undo.Add(_open);
         _open = null;
+        Notify();
+    }
+
+    private void Notify()
+    {
+        PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(CanUndo)));
+        PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(CanRedo)));
     }
 
     private void Replay(Action action)
