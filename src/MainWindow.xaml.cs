@@ -541,7 +541,7 @@ namespace TalnoLor
                 {
                     outcome = FolderSearchOutcome.RootUnavailable;
                 }
-                if (outcome is FolderSearchOutcome.Canceled or FolderSearchOutcome.Stale)
+                if (outcome is FolderSearchOutcome.Canceled or FolderSearchOutcome.Superseded)
                 {
                     _folderSearch.CompleteRequest(generation);
                     return;

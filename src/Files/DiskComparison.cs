@@ -14,8 +14,8 @@ internal enum DiskComparison
     /// The file still exists but its timestamp/size differ from the
     /// remembered stamp.
     /// </summary>
-    Modified,
-    Deleted,
+    Changed,
+    Missing,
     Created,
     Unknown
 }

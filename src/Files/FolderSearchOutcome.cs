@@ -4,7 +4,7 @@ namespace TalnoLor.Files;
 internal enum FolderSearchOutcome
 {
     Completed,
-    Cancelled,
+    Canceled,
     Superseded,
     RootUnavailable,
     Failed,

@@ -416,7 +416,7 @@ public partial class MainWindow
             if (tab.HasUnsavedChanges && tab.IsTextDocument)
             {
                 _recoveryService.NotifyDirty(
-                    tab.DocumentId, remapped, tab.DisplayName, synchronizeImmediately: false,
+                    tab.DocumentId, remapped, tab.DisplayName, isUntitled: false,
                     CaptureTextForRecovery(tab));
             }
             RefreshTabHeader(tab);

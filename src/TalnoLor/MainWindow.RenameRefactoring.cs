@@ -136,7 +136,7 @@ namespace TalnoLor
 
         internal bool RestoreRecoveryEntry(RecoveryEntry entry)
         {
-            if (entry.Classification != RecoveryClassification.Valid || entry.Metadata == null)
+            if (entry.Classification != RecoveryEntryClassification.Valid || entry.Metadata == null)
             {
                 return false;
             }
@@ -185,7 +185,7 @@ namespace TalnoLor
                     ApplyRecoveredTextToTab(openTab, recoveredText);
                     restoredTab = openTab;
                 }
-                else if (entry.OriginalStatus == OriginalFileStatus.Present && File.Exists(metadata.OriginalPath))
+                else if (entry.OriginalStatus == OriginalFileStatus.Unchanged && File.Exists(metadata.OriginalPath))
                 {
                     OpenOrSwitchTab(metadata.OriginalPath, true);
                     var openedTab = _openTabs.Find(t => t.FilePath != null &&

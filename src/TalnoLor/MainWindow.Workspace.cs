@@ -431,12 +431,11 @@ namespace TalnoLor
             };
             _ = Task.Run(() =>
             {
-                var maintenance = new StorageMaintenanceService(options);
                 var logger = AppLog.Logger;
-                StorageMaintenanceSummary summary;
+                StorageMaintenanceReport summary;
                 try
                 {
-                    summary = maintenance.Run(cts.Token);
+                    summary = StorageMaintenance.Run(options, cancellationToken: cts.Token);
                 }
                 catch (OperationCanceledException)
                 {

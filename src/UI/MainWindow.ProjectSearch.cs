@@ -316,12 +316,12 @@ public partial class MainWindow
 
         _projectContentSearchRunning = false;
         SyncProjectSearchOptionButtons();
-        if (outcome is FolderSearchOutcome.Superseded or FolderSearchOutcome.ShowNothing)
+        if (outcome is FolderSearchOutcome.Superseded or FolderSearchOutcome.Canceled)
         {
             _projectSearch.CompleteRequest(generation);
             return;
         }
-        if (outcome != FolderSearchOutcome.Published)
+        if (outcome != FolderSearchOutcome.Completed)
         {
             AppLog.Logger.Warning("ProjectContentSearch",
                 $"Content search of '{projectPath}' failed ({outcome}).", failure);

@@ -20,7 +20,7 @@ internal sealed record SaveAllResult(SaveAllStatus Status, IReadOnlyList<Documen
     /// <summary>
     /// Outcomes for documents the user did not save and that remain dirty.
     /// </summary>
-    public IEnumerable<DocumentSaveOutcome> Canceled => Outcomes.Where(o => o.Status is DocumentSaveStatus.UntitledCanceled or DocumentSaveStatus.FileBecameUnavailable);
+    public IEnumerable<DocumentSaveOutcome> Canceled => Outcomes.Where(o => o.Status is DocumentSaveStatus.Canceled or DocumentSaveStatus.ConflictUnresolved);
 
     /// <summary>
     /// Outcomes for documents whose write failed and that still remain dirty.

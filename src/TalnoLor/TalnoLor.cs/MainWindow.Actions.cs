@@ -581,7 +581,7 @@ namespace TalnoLor
         internal void SaveAll_Click(object sender, RoutedEventArgs e)
         {
             SaveAllResult result = SaveAllDocuments();
-            if (result.Status == SaveAllStatus.NoChanges)
+            if (result.Status == SaveAllStatus.NothingToSave)
             {
                 ShowToolbarStatus("Save All: there were no unsaved changes.");
                 return;
