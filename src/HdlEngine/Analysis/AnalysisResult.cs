@@ -27,7 +27,7 @@ internal sealed class AnalysisResult {
         Rtl = rtl; Ast = ast; References = references; ModulePorts = modulePorts;
         Success =
             !preprocess.Diagnostics.Any(d => d.Severity == PreprocessorSeverity.Error) &&
-            !lex.Diagnostics.Any(d => d.Severity == LexerDiagnosticSeverity.Error) &&
+            !lex.Diagnostics.Any(d => d.Severity == DiagnosticSeverity.Error) &&
             parse.Success &&
             !symbols.AllDiagnostics.Any(d => d.Severity == SymbolSeverity.Error) &&
             !semantic.Diagnostics.Any(d => d.Severity == SemanticSeverity.Error) &&

@@ -95,6 +95,8 @@ internal enum HdlAstNodeStatus
     Recovered,
 
     Unknown,
+
+    Unsupported,
 }
 
 internal enum HdlAssignmentPatternKeyKind

@@ -218,7 +218,7 @@ internal static class HdlStructureExtractor
     {
         foreach (HdlAstNode child in children)
         {
-            if (child.Kind is HdlAstNodeKind.GenerateBranch
+            if (child.Kind is HdlAstNodeKind.GenerateCaseItem
                 or HdlAstNodeKind.GenerateFor
                 or HdlAstNodeKind.GenerateIf
                 or HdlAstNodeKind.GenerateCase)

@@ -18,7 +18,9 @@ internal enum HdlExpressionParseContext
     Condition,
     PortConnection,
     Constraint,
-    Coverage
+    Coverage,
+    CoverpointOption,
+    BinsRange
 }
 
 internal enum HdlOperatorCategory
@@ -131,7 +133,7 @@ internal interface IHdlBodyItemTarget
     List<AssignmentSyntax> Assignments { get; }
     List<ProceduralBlockSyntax> ProceduralBlocks { get; }
     List<ModuleInstantiationSyntax> Instantiations { get; }
-    List<(string RawText, int Line, int Column)> InstantiationPortExprs { get; }
+    List<(string Text, int Line, int Column)> InstantiationPortExprs { get; }
     List<TaskOrFunctionSyntax> TasksAndFunctions { get; }
     List<TypedefDeclarationSyntax> Typedefs { get; }
     List<EnumDeclarationSyntax> Enums { get; }

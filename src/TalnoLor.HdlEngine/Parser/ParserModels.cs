@@ -396,6 +396,8 @@ internal sealed class TimeScopeDeclarationSyntax
 
     public TimeScopeKind Kind { get; }
     public string ValueText { get; }
+    public int Line { get; }
+    public int Column { get; }
 
     /// <summary>
     /// Normalized magnitude for timeunit/timeprecision arguments. For `timeunit

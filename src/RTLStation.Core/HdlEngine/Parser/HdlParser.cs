@@ -70,7 +70,7 @@ internal sealed class ModuleDeclarationSyntax : IHdlBodyItemTarget
     public List<AssignmentSyntax> Assignments { get; } = new();
     public List<ProceduralBlockSyntax> ProceduralBlocks { get; } = new();
     public List<ModuleInstantiationSyntax> Instantiations { get; } = new();
-    public List<(string Expression, int Line, int Column)> InstantiationPortExprs { get; } = new();
+    public List<(string Text, int Line, int Column)> InstantiationPortExprs { get; } = new();
     public List<TaskOrFunctionSyntax> TasksAndFunctions { get; } = new();
     public List<GenerateRegionSyntax> GenerateRegions { get; } = new();
     public List<TypedefDeclarationSyntax> Typedefs { get; } = new();

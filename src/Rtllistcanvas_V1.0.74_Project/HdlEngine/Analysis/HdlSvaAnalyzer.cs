@@ -309,7 +309,7 @@ internal static class HdlSvaAnalyzer
                 ruleId: "PROJ0067",
                 ruleTitle: "Unresolved clocking block");
             diagnostic.RelatedLocations.Add(new HdlRelatedLocation(
-                RelationKind: "declaration",
+                Role: "declaration",
                 FilePath: filePath,
                 Line: symbol.Line,
                 Column: symbol.Column,
@@ -599,7 +599,7 @@ internal static class HdlSvaAnalyzer
                     ruleId: "PROJ0064",
                     ruleTitle: "Sequence/property argument count mismatch");
                 diag.RelatedLocations.Add(new HdlRelatedLocation(
-                    RelationKind: declKindLiteral,
+                    Role: declKindLiteral,
                     FilePath: filePath,
                     Line: callableDecl.DeclLine,
                     Column: callableDecl.DeclColumn,
@@ -620,7 +620,7 @@ internal static class HdlSvaAnalyzer
                     ruleId: "PROJ0066",
                     ruleTitle: "Missing required sequence/property argument");
                 diag.RelatedLocations.Add(new HdlRelatedLocation(
-                    RelationKind: declKindLiteral,
+                    Role: declKindLiteral,
                     FilePath: filePath,
                     Line: callableDecl.DeclLine,
                     Column: callableDecl.DeclColumn,

@@ -26,7 +26,7 @@ internal static class HdlExpressionParser
             Token extra = tokens[c.Pos];
             c.Error("HDLP0058", $"Unexpected '{extra.Text}' after expression.",
                 extra.Line, extra.Column, extra.Text,
-                c.Diagnostics.Count > 0 ? HdlDiagnosticOrigin.Cascade : HdlDiagnosticOrigin.Direct);
+                c.Diagnostics.Count > 0 ? HdlDiagnosticOrigin.Recovery : HdlDiagnosticOrigin.Direct);
         }
         return new HdlExpressionParseResult(expr, c.Diagnostics);
     }
@@ -903,7 +903,7 @@ internal static class HdlExpressionParser
         {
             // A key is an identifier, a literal, `default`, or a castable type keyword, followed by ':'.
             bool isIdentKey = Current.Kind is TokenKind.Identifier or TokenKind.EscapedIdentifier;
-            bool isCharKey = Current.Kind is TokenKind.CharacterLiteral or TokenKind.IntegerLiteral;
+            bool isCharKey = Current.Kind is TokenKind.BasedIntegerLiteral or TokenKind.IntegerLiteral;
             bool isDefaultKey = Current.Kind == TokenKind.Keyword && Current.Text == "default";
             bool isCastTypeKeyKeyword = Current.Kind == TokenKind.Keyword && CastableTypeKeywords.Contains(Current.Text);
 
@@ -921,8 +921,8 @@ internal static class HdlExpressionParser
             Advance(); // consume ':'
             AssignmentPatternKeyKind kind = isDefaultKey ? AssignmentPatternKeyKind.Default
                 : isCastTypeKeyKeyword ? AssignmentPatternKeyKind.Type
-                : isCharKey ? AssignmentPatternKeyKind.Character
-                : AssignmentPatternKeyKind.Named;
+                : isCharKey ? AssignmentPatternKeyKind.Index
+                : AssignmentPatternKeyKind.Member;
             return (key, kind);
         }
 

@@ -1,5 +1,4 @@
 using TalnoLor.HdlEngine.Diagnostics;
-using TalnoLor.HdlEngine.Parser.Keywords;
 using System;
 using System.Collections.Generic;
 using System.Text;
