@@ -155,11 +155,11 @@ internal static class HdlPreprocessor
         var stateSummary = new HdlConditionalStateSummary(ctx.MaxNestingDepth, ctx.UnterminatedIfDirectiveLines);
 
         return new HdlPreprocessResult(
-            preprocessedSource: preprocessedSource,
-            map: ctx.SourceMap,
+            preprocessedText: preprocessedSource,
+            sourceMap: ctx.SourceMap,
             diagnostics: ctx.Diagnostics,
-            finalMacroTable: ctx.Macros,
-            finalConditionalStateSummary: stateSummary,
+            macros: ctx.Macros,
+            conditionals: stateSummary,
             includes: ctx.Includes,
             unresolvedIncludes: ctx.UnresolvedIncludes,
             activeTimescale: ctx.ActiveTimescale,
@@ -1077,7 +1077,7 @@ internal static class HdlPreprocessor
         {
             ctx.MacroEvents.Add(new HdlMacroEvent(ctx.Output.Count, HdlMacroEventKind.Undef, name, null));
             ctx.MacroUsages.Add(new HdlMacroUsage(name, filePath, line,
-                ArgumentColumn(args, argStart), reliableColumn: true, ctx.InsideInclude,
+                ArgumentColumn(args, argStart), ColumnReliable: true, ctx.InsideInclude,
                 HdlMacroUsageKind.Undef, def));
         }
     }
@@ -1180,12 +1180,12 @@ internal static class HdlPreprocessor
         if (resolvedFile == null)
         {
             ctx.UnresolvedIncludes.Add(new HdlUnresolvedIncludeRecord(
-                raw, line, reason: "File not found",
+                raw, line, Reason: "File not found",
                 filePath, resolution, expandedLineIndex));
             ctx.Diagnostics.Add(new HdlPreprocessorDiagnostic(
                 "HDLX0009", PreprocessorSeverity.Error,
                 BuildIncludeNotFoundMessage(resolution, currentDir), line, 1, filePath,
-                resolution: resolution));
+                IncludeResolution: resolution));
             return;
         }
 
@@ -1193,7 +1193,7 @@ internal static class HdlPreprocessor
         if (ctx.OpenFiles.Contains(normalized))
         {
             ctx.UnresolvedIncludes.Add(new HdlUnresolvedIncludeRecord(
-                raw, line, reason: "Recursive include cycle",
+                raw, line, Reason: "Recursive include cycle",
                 filePath, resolution, expandedLineIndex));
             var chain = new List<string>(ctx.IncludeChain) { Path.GetFileName(raw) };
             var chainStr = string.Join(" -> ", chain);
@@ -1205,7 +1205,7 @@ internal static class HdlPreprocessor
         if (includeDepth >= MaxIncludeDepth)
         {
             ctx.UnresolvedIncludes.Add(new HdlUnresolvedIncludeRecord(
-                raw, line, reason: "Maximum include depth exceeded",
+                raw, line, Reason: "Maximum include depth exceeded",
                 filePath, resolution, expandedLineIndex));
             AddDiagnostic(ctx, "HDLX0010",
                 PreprocessorSeverity.Error,
@@ -1234,7 +1234,7 @@ internal static class HdlPreprocessor
                 if (outcome.Status == HdlSourceLoadStatus.TooLarge)
                 {
                     ctx.UnresolvedIncludes.Add(new HdlUnresolvedIncludeRecord(
-                        raw, line, reason: "File exceeds the safe size limit",
+                        raw, line, Reason: "File exceeds the safe size limit",
                         filePath, resolution, expandedLineIndex));
                     AddDiagnostic(ctx, "HDLX0021", PreprocessorSeverity.Error,
                         BuildTooLargeMessage(resolvedFile, outcome.ObservedBytes),
@@ -1244,7 +1244,7 @@ internal static class HdlPreprocessor
                 if (outcome.Status == HdlSourceLoadStatus.Unavailable)
                 {
                     ctx.UnresolvedIncludes.Add(new HdlUnresolvedIncludeRecord(
-                        raw, line, reason: "File could not be read",
+                        raw, line, Reason: "File could not be read",
                         filePath, resolution, expandedLineIndex));
                     AddDiagnostic(ctx, "HDLX0009", PreprocessorSeverity.Error,
                         "Could not read include file '" + resolvedFile + "'.", line, filePath);
@@ -1265,7 +1265,7 @@ internal static class HdlPreprocessor
             catch (Exception)
             {
                 ctx.UnresolvedIncludes.Add(new HdlUnresolvedIncludeRecord(
-                    raw, line, reason: "File could not be read",
+                    raw, line, Reason: "File could not be read",
                     filePath, resolution, expandedLineIndex));
                 AddDiagnostic(ctx, "HDLX0009", PreprocessorSeverity.Error,
                     "Could not read include file '" + resolvedFile + "'.", line, filePath);
@@ -1426,7 +1426,7 @@ internal static class HdlPreprocessor
             bool exists;
             try { exists = File.Exists(full); } catch { exists = false; }
             candidates.Add(new HdlIncludeCandidate(
-                searchSource, searchDir, full, exists ? HdlIncludeCandidateOutcome.Found : HdlIncludeCandidateOutcome.Missing, searchIndex));
+                searchSource, searchDir, full, exists ? HdlIncludeCandidateOutcome.Found : HdlIncludeCandidateOutcome.NotFound, searchIndex));
             if (exists) return BuildResolution();
         }
 
@@ -1454,7 +1454,7 @@ internal static class HdlPreprocessor
         bool bareExists;
         try { bareExists = File.Exists(bare); } catch { bareExists = false; }
         candidates.Add(new HdlIncludeCandidate(HdlIncludeCandidateSource.WorkingDirectory, "", bare,
-            bareExists ? HdlIncludeCandidateOutcome.Found : HdlIncludeCandidateOutcome.Missing));
+            bareExists ? HdlIncludeCandidateOutcome.Found : HdlIncludeCandidateOutcome.NotFound));
         return BuildResolution();
 
         HdlIncludeResolution BuildResolution() =>
@@ -1811,8 +1811,8 @@ internal static class HdlPreprocessor
             {
                 ctx.Macros.TryGet(name, out var usedDef);
                 ctx.MacroUsages.Add(new HdlMacroUsage(
-                    name, filePath, originalLine, start + 2, reliableColumn: ctx.LineColumnsReliable,
-                    fromInclude: ctx.InsideInclude, HdlMacroUsageKind.Expansion, usedDef));
+                    name, filePath, originalLine, start + 2, ColumnReliable: ctx.LineColumnsReliable,
+                    IsFromInclude: ctx.InsideInclude, HdlMacroUsageKind.Expansion, usedDef));
             }
 
             // Undefined macro - report and consume the reference so downstream
@@ -2342,12 +2342,12 @@ internal static class HdlPreprocessor
         ctx.Output.Add(text);
         ctx.SourceMap.Append(new HdlPreprocessedLineMapping(
             filePath, originalLine, isFromInclude,
-            columnsReliable: columnsReliable,
-            argumentSegments: argumentSegments,
-            expandedMacroName: expandedMacroName,
-            macroDefFilePath: macroDefFilePath,
-            macroDefLine: macroDefLine,
-            undefinedMacroColumn: undefinedMacroColumn));
+            ColumnsReliable: columnsReliable,
+            ArgumentSegments: argumentSegments,
+            ExpandedMacroName: expandedMacroName,
+            MacroDefFilePath: macroDefFilePath,
+            MacroDefLine: macroDefLine,
+            UndefinedMacroColumn: undefinedMacroColumn));
     }
 
     private static void AddDiagnostic(PreprocessContext ctx, string id, PreprocessorSeverity severity,
