@@ -1,5 +1,9 @@
 using System.IO;
+using TalnoLor.AppServices;
+using TalnoLor.Import;
 using TalnoLor.Project;
+using TalnoLor.ProjectExport;
+using TalnoLor.ProjectImport;
 
 namespace TalnoLor.Tests;
 
@@ -27,27 +31,247 @@ public sealed class ProjectTests : IDisposable
         return path;
     }
 
+    private RtlProjectService NewService(out string projectFile)
+    {
+        projectFile = Path.Combine(_projectDir, "demo.rtlstation");
+        var service = new RtlProjectService(null);
+        service.NewProject(projectFile, "demo");
+        return service;
+    }
+
     [Fact]
     public void SavedAndLoadedProjectKeepsFilesProjectRelative()
     {
         string top = WriteFile("rtl/top.v", "module top; endmodule\n");
-        string projectFile = Path.Combine(_projectDir, "demo.rtlstation");
-        var project = new RtlProject { ProjectName = "demo", TopModuleName = "top" };
-        project.RtlFiles.Add(new RtlProjectFile { FilePath = ProjectPathPolicy.ToStoredPath(_projectDir, top) });
-        project.IsDirty = true;
+        RtlProjectService service = NewService(out string projectFile);
 
-        RtlProjectFileStore.Save(project, projectFile);
-        RtlProject loaded = RtlProjectFileStore.Load(projectFile);
+        var (results, mutation) = service.AddFilesAndSave([top, top, Path.Combine(_projectDir, "notes.txt")], "Add files");
+        var reopened = new RtlProjectService(null);
+        ProjectLoadResult load = reopened.OpenProjectChecked(projectFile, out ProjectPathMigrationReport migration);
 
-        Assert.False(project.IsDirty);
-        string stored = Assert.Single(loaded.RtlFiles).FilePath;
-        Assert.Equal("rtl/top.v", stored);
-        Assert.DoesNotContain(_projectDir, File.ReadAllText(projectFile));
-        Assert.DoesNotContain("projectFilePath", File.ReadAllText(projectFile), StringComparison.OrdinalIgnoreCase);
-        Assert.Equal(Path.GetFullPath(projectFile), loaded.ProjectFilePath);
-        ProjectPathResolution resolution = ProjectPathPolicy.Resolve(_projectDir, stored);
-        Assert.Equal(ProjectPathKind.ProjectRelative, resolution.Kind);
-        Assert.True(ProjectPathPolicy.AreSameFile(top, resolution.Absolute));
+        Assert.True(mutation.Succeeded);
+        Assert.Equal([RtlFileAdmissionResult.Added, RtlFileAdmissionResult.AlreadyExists, RtlFileAdmissionResult.UnsupportedFileType], results);
+        Assert.True(load.Succeeded);
+        Assert.False(migration.AnyChange);
+        RtlProjectFile stored = Assert.Single(reopened.Project!.RtlFiles);
+        Assert.Equal("rtl/top.v", stored.FilePath);
+        Assert.False(stored.IsMissing);
+        Assert.Equal(Path.GetFullPath(top), reopened.ResolveFilePath(stored));
+        string json = File.ReadAllText(projectFile);
+        Assert.DoesNotContain(_projectDir, json);
+        Assert.DoesNotContain("projectFilePath", json, StringComparison.OrdinalIgnoreCase);
+    }
+
+    [Fact]
+    public void OpeningRejectsDamagedAndNewerProjectsAndKeepsTheOpenOne()
+    {
+        RtlProjectService service = NewService(out string projectFile);
+        string damaged = Path.Combine(_projectDir, "bad.rtlstation");
+        File.WriteAllText(damaged, "{ not json");
+        string newer = Path.Combine(_projectDir, "newer.rtlstation");
+        File.WriteAllText(newer, "{\"schemaVersion\": 9}");
+
+        Assert.Equal(ProjectLoadStatus.Corrupt, service.OpenProjectChecked(damaged, out _).Status);
+        Assert.Equal(ProjectLoadStatus.NewerSchema, service.OpenProjectChecked(newer, out _).Status);
+        Assert.Equal(ProjectLoadStatus.NotFound, service.OpenProjectChecked(Path.Combine(_projectDir, "none.rtlstation"), out _).Status);
+        Assert.Equal(ProjectLoadStatus.UnsupportedExtension, service.OpenProjectChecked(Path.Combine(_projectDir, "x.v"), out _).Status);
+        Assert.Equal(Path.GetFullPath(projectFile), service.ProjectFilePath);
+    }
+
+    [Fact]
+    public void OpeningAnOldProjectCanonicalizesItsPathsAndSavesThem()
+    {
+        string a = WriteFile("rtl/a.v", "module a; endmodule\n");
+        string projectFile = Path.Combine(_projectDir, "old.rtlstation");
+        File.WriteAllText(projectFile,
+            "{\"schemaVersion\":1,\"rtlFiles\":[{\"filePath\":\"" + a.Replace("\\", "\\\\") + "\"},{\"filePath\":\"../elsewhere/b.v\"}]}");
+        var service = new RtlProjectService(null);
+
+        ProjectLoadResult load = service.OpenProjectChecked(projectFile, out ProjectPathMigrationReport migration);
+        RtlProject saved = RtlProjectFileStore.Load(projectFile);
+
+        Assert.True(load.Succeeded);
+        Assert.Equal(1, migration.Count);
+        Assert.True(migration.PersistResult!.Succeeded);
+        Assert.Equal(["rtl/a.v", "../elsewhere/b.v"], saved.RtlFiles.Select(f => f.FilePath));
+        Assert.Equal(2, saved.SchemaVersion);
+        Assert.All(saved.RtlFiles, f => Assert.False(string.IsNullOrEmpty(f.Id)));
+        Assert.True(service.Project!.RtlFiles[1].IsMissing);
+    }
+
+    [Fact]
+    public void ChangeIsRefusedWhenTheProjectFileChangedOnDiskUntilThePromptChoosesOverwrite()
+    {
+        string top = WriteFile("rtl/top.v", "module top; endmodule\n");
+        RtlProjectService service = NewService(out string projectFile);
+        var outside = RtlProjectFileStore.Load(projectFile);
+        outside.TopModuleName = "other";
+        RtlProjectFileStore.Save(outside, projectFile);
+
+        ProjectMutationResult refused = service.SetTopModuleAndSave(top, "top");
+        var prompt = new RecordingPrompt(ProjectConflictChoice.Overwrite);
+        ProjectMutationResult overwritten = service.Mutate("Set top module", p => { p.TopModuleName = "top"; return true; }, prompt);
+
+        Assert.Equal(ProjectMutationOutcome.ExternalConflict, refused.Outcome);
+        Assert.Equal("other", prompt.Differences!.Single(d => d.Field == "Top module").Theirs);
+        Assert.Equal(ProjectFileChange.ModifiedExternally, prompt.Change);
+        Assert.True(overwritten.Succeeded);
+        Assert.Equal("top", RtlProjectFileStore.Load(projectFile).TopModuleName);
+    }
+
+    private sealed class RecordingPrompt(ProjectConflictChoice choice) : IProjectConflictPrompt
+    {
+        public ProjectFileChange Change { get; private set; }
+        public IReadOnlyList<ProjectDifference>? Differences { get; private set; }
+
+        public ProjectConflictChoice Ask(string projectPath, ProjectFileChange change, IReadOnlyList<ProjectDifference> differences)
+        {
+            Change = change;
+            Differences = differences;
+            return choice;
+        }
+    }
+
+    [Fact]
+    public void FailedSaveRollsTheChangeBack()
+    {
+        string top = WriteFile("rtl/top.v", "module top; endmodule\n");
+        var persistence = new FailingPersistence();
+        var service = new RtlProjectService(persistence);
+        service.NewProject(Path.Combine(_projectDir, "demo.rtlstation"), "demo");
+        persistence.Fail = true;
+
+        var (_, mutation) = service.AddFilesAndSave([top], "Add files");
+
+        Assert.Equal(ProjectMutationOutcome.PersistenceFailed, mutation.Outcome);
+        Assert.True(mutation.RolledBack);
+        Assert.Empty(service.Project!.RtlFiles);
+    }
+
+    private sealed class FailingPersistence : IProjectPersistence
+    {
+        public bool Fail { get; set; }
+        public void Save(RtlProject project, string projectFilePath)
+        {
+            if (Fail) throw new IOException("disk full");
+            RtlProjectFileStore.Save(project, projectFilePath);
+        }
+        public RtlProject Load(string projectFilePath) => RtlProjectFileStore.Load(projectFilePath);
+        public ProjectFileFingerprint Fingerprint(string projectFilePath) => ProjectFingerprintService.Capture(projectFilePath);
+    }
+
+    [Fact]
+    public void MarkingsTopModuleRemovalAndRelocationAreSaved()
+    {
+        string top = WriteFile("rtl/top.v", "module top; endmodule\n");
+        string sub = WriteFile("rtl/sub.v", "module sub; endmodule\n");
+        RtlProjectService service = NewService(out string projectFile);
+        service.AddFilesAndSave([top, sub], "Add files");
+
+        service.SetSupportedFileMarkingAndSave(sub, true);
+        ProjectMutationResult test = service.SetTestFileMarkingAndSave(sub, true);
+        ProjectMutationResult again = service.SetTestFileMarkingAndSave(sub, true);
+        service.SetTopModuleAndSave(top, "top");
+        service.SetIpComponentAndSave("vendor_ip", true);
+        string moved = Path.Combine(_projectDir, "src", "top.v");
+        Directory.CreateDirectory(Path.GetDirectoryName(moved)!);
+        File.Move(top, moved);
+        service.RefreshFileAvailability();
+        bool missingBefore = service.Project!.RtlFiles[0].IsMissing;
+        ProjectMutationResult relocated = service.RelocateFileAndSave(top, moved);
+        RemoveFileOutcome removed = service.RemoveFileAndSave(moved);
+        RtlProject saved = RtlProjectFileStore.Load(projectFile);
+
+        Assert.True(test.DiskChanged);
+        Assert.Equal(ProjectMutationOutcome.SuccessNoDiskChange, again.Outcome);
+        Assert.True(missingBefore);
+        Assert.True(relocated.Succeeded);
+        Assert.Equal(RemoveFileOutcome.Removed, removed);
+        RtlProjectFile left = Assert.Single(saved.RtlFiles);
+        Assert.Equal("rtl/sub.v", left.FilePath);
+        Assert.True(left.IsTestFile);
+        Assert.False(left.IsSupportedFile);
+        Assert.Equal("", saved.TopModuleName);
+        Assert.Equal(["vendor_ip"], saved.IpComponents);
+        Assert.Equal(RemoveFileOutcome.NotFound, service.RemoveFileAndSave(moved));
+    }
+
+    [Fact]
+    public void SaveAsRebasesProjectRelativePaths()
+    {
+        string top = WriteFile("rtl/top.v", "module top; endmodule\n");
+        RtlProjectService service = NewService(out _);
+        service.AddFilesAndSave([top], "Add files");
+        string elsewhere = Path.Combine(_root, "demo.rtlstation");
+
+        Assert.True(service.SaveProjectAs(elsewhere).Succeeded);
+
+        Assert.Equal("proj/rtl/top.v", RtlProjectFileStore.Load(elsewhere).RtlFiles[0].FilePath);
+        Assert.Equal(Path.GetFullPath(top), service.ResolveFilePath(service.Project!.RtlFiles[0]));
+    }
+
+    [Fact]
+    public void FileListIsPlannedLineByLineAgainstTheProject()
+    {
+        string a = WriteFile("rtl/a.v", "module a; endmodule\n");
+        WriteFile("rtl/b.sv", "module b; endmodule\n");
+        string list = WriteFile("sources.f",
+            "// sources\n+incdir+rtl\nrtl/a.v\nrtl/b.sv # main\nrtl/b.sv\nrtl/gone.v\ndoc/readme.txt\n");
+
+        ProjectFileListPlan plan = ProjectFileListPlanner.Plan(list, File.ReadAllText(list), new HashSet<string> { Path.GetFullPath(a) });
+        ProjectFileListResult result = ProjectFileListResult.Build(plan, plan.NewPaths, [RtlFileAdmissionResult.Added]);
+
+        Assert.True(ProjectImportSources.IsImportSource(list));
+        Assert.Equal(
+            [ProjectFileListStatus.AlreadyInProject, ProjectFileListStatus.New, ProjectFileListStatus.Repeated, ProjectFileListStatus.Missing, ProjectFileListStatus.Unsupported],
+            plan.Entries.Select(e => e.Status));
+        Assert.Equal(4, plan.Entries[1].Line);
+        Assert.True(result.HasProblems);
+        Assert.Equal(2, result.DetailLines.Count);
+        Assert.StartsWith("Add files from list 'sources.f': 1 file(s) added, 1 already in project", result.ConsoleLine);
+    }
+
+    [Fact]
+    public void FolderScanListsProjectFilesAndMarksMembers()
+    {
+        string a = WriteFile("rtl/a.v", "module a; endmodule\n");
+        WriteFile("rtl/deep/c.vhd", "entity c is end;\n");
+        WriteFile("rtl/readme.txt", "x");
+        var reports = new List<FolderImportProgress>();
+
+        FolderImportResult result = FolderDiscoveryService.Discover(Path.Combine(_projectDir, "rtl"),
+            new HashSet<string>(StringComparer.OrdinalIgnoreCase) { RtlProjectFilePolicy.NormalizePath(a) },
+            new SyncProgress(reports.Add), CancellationToken.None);
+        FolderImportResult missing = FolderDiscoveryService.Discover(Path.Combine(_projectDir, "nope"), new HashSet<string>(), null, CancellationToken.None);
+        using var cancelled = new CancellationTokenSource();
+        cancelled.Cancel();
+
+        Assert.Equal(["a.v", Path.Combine("deep", "c.vhd")], result.Candidates.Select(c => c.RelativePath));
+        Assert.Equal([true, false], result.Candidates.Select(c => c.AlreadyInProject));
+        Assert.Equal(2, result.DirectoriesScanned);
+        Assert.Equal(2, reports.Count);
+        Assert.True(missing.RootFailed);
+        Assert.True(FolderDiscoveryService.Discover(_projectDir, new HashSet<string>(), null, cancelled.Token).WasCanceled);
+    }
+
+    private sealed class SyncProgress(Action<FolderImportProgress> report) : IProgress<FolderImportProgress>
+    {
+        public void Report(FolderImportProgress value) => report(value);
+    }
+
+    [Fact]
+    public void TclExportJoinsProjectSourcesOntoTheProjectFolder()
+    {
+        string top = WriteFile("rtl/top.v", "module top; endmodule\n");
+        string external = Path.Combine(_root, "ip [x]", "ip.v");
+
+        string tcl = ProjectTclExporter.Build("demo", "top", _projectDir, [top, external]);
+
+        Assert.Equal("demo_sources.tcl", ProjectTclExporter.SuggestedFileName("demo"));
+        Assert.Contains("set rtlstation_top \"top\"", tcl);
+        Assert.Contains("[file join $rtlstation_project_dir \"rtl/top.v\"]", tcl);
+        Assert.Contains("ip \\[x\\]/ip.v\"", tcl);
+        Assert.Contains("set rtlstation_project_dir \"" + _projectDir.Replace('\\', '/') + "\"", tcl);
     }
 
     [Fact]
