@@ -23,7 +23,7 @@ internal enum AnalysisOutcome
 
 internal enum AnalysisScope
 {
-    ActiveFile,
+    CurrentFile,
     ActiveProject
 }
 

@@ -690,7 +690,7 @@ namespace TalnoLor
                 UnwatchFileUnlessStillNeeded(tab.FilePath);
             _recoveryService.RemoveSnapshot(tab.DocumentId);
             _analysisCoordinator.CancelActiveFileRequest(tab.DocumentId);
-            _analysisCoordinator.ForgetTarget(AnalysisScope.ActiveFile, tab.DocumentId);
+            _analysisCoordinator.ForgetTarget(AnalysisScope.CurrentFile, tab.DocumentId);
 
             if (_activeTab == tab)
             {

@@ -1,4 +1,5 @@
 using System.IO;
+using TalnoLor.Analysis;
 using TalnoLor.AppServices;
 using TalnoLor.Import;
 using TalnoLor.Project;
@@ -317,5 +318,28 @@ public sealed class ProjectTests : IDisposable
         Assert.True(ProjectPathPolicy.AreSameFile(sibling, described.AbsolutePath));
         Assert.Null(ProjectIncludeDirectoryService.ValidateForAdd(sibling, _projectDir, []));
         Assert.NotNull(ProjectIncludeDirectoryService.ValidateForAdd(sibling, _projectDir, [stored]));
+    }
+
+    [Fact]
+    public void CancellingTheProjectCheckCancelsItsTokenAndANewCheckSupersedesIt()
+    {
+        var coordinator = new AnalysisCoordinator();
+        var project = new RtlProject();
+
+        using AnalysisRequest first = coordinator.BeginProjectRequest(project);
+        coordinator.CancelProjectRequest();
+        bool stillRunning = coordinator.IsProjectRunning;
+        using AnalysisRequest second = coordinator.BeginProjectRequest(project);
+        coordinator.CompleteProjectRequest(first.RequestId);
+
+        Assert.True(first.CancellationToken.IsCancellationRequested);
+        Assert.True(stillRunning);
+        Assert.False(second.CancellationToken.IsCancellationRequested);
+        Assert.False(coordinator.IsProjectRequestCurrent(first.RequestId, project));
+        Assert.True(coordinator.IsProjectRequestCurrent(second.RequestId, project));
+        Assert.Equal(1, coordinator.ActiveOperationCount);
+        coordinator.CompleteProjectRequest(second.RequestId);
+        Assert.False(coordinator.IsProjectRunning);
+        Assert.Equal(0, coordinator.ActiveOperationCount);
     }
 }

@@ -30,7 +30,7 @@ internal sealed record AnalysisSession
     {
         if (Outcome != AnalysisOutcome.Completed)
             return false;
-        if (Scope == AnalysisScope.File)
+        if (Scope == AnalysisScope.CurrentFile)
             return DocumentRevision >= 0 && DocumentRevision != currentDocumentRevision;
         return ProjectRevision >= 0 && ProjectRevision != currentProjectRevision;
     }
@@ -38,7 +38,7 @@ internal sealed record AnalysisSession
     public AnalysisRerunDescriptor ToRerunDescriptor() =>
         new(Scope, TargetId, TargetPath, TargetDisplayName);
 
-    public string ScopeLabel => Scope == AnalysisScope.File ? "File check" : "Project check";
+    public string ScopeLabel => Scope == AnalysisScope.CurrentFile ? "File check" : "Project check";
 
     public string StageLabel => Stage switch
     {

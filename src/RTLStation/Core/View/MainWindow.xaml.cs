@@ -97,7 +97,7 @@ namespace TalnoLor
                             gxw.session = new AnalysisSession
                             {
                                 SessionId = gxw.request.RequestId,
-                                Scope = AnalysisScope.ActiveFile,
+                                Scope = AnalysisScope.CurrentFile,
                                 Trigger = ((!useConsoleRunSession) ? AnalysisTrigger.Automatic : AnalysisTrigger.Manual),
                                 TargetId = tab.DocumentId,
                                 TargetDisplayName = tab.DisplayName,
