@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Data;
 using System.IO;
 using System.Text;
-using TalnoLor.CodeAnalyzer;
 using TalnoLor.HdlEngine.Lexer;
 using TalnoLor.HdlEngine.Preprocessor;
 using TalnoLor.Project;
