@@ -342,4 +342,28 @@ public sealed class ProjectTests : IDisposable
         Assert.False(coordinator.IsProjectRunning);
         Assert.Equal(0, coordinator.ActiveOperationCount);
     }
+
+    [Fact]
+    public void HierarchyRowStateCombinesIdentityAmbiguityAndIpNesting()
+    {
+        var pinned = new RtlProjectHierarchyNode
+        {
+            ModuleName = "fifo",
+            EnclosingIpComponent = "vendor_ip",
+            AllDefinitions = [new RtlProjectModuleDefinition { Name = "fifo" }, new RtlProjectModuleDefinition { Name = "fifo" }],
+            SelectionWasExplicit = true,
+        };
+        var missing = new RtlProjectHierarchyNode { FilePath = "rtl/gone.v", IsMissingFile = true, IsTestFile = true };
+
+        ProjectRowState state = ProjectRowStateResolver.Resolve(pinned, isTopModule: false);
+        ProjectRowState missingState = ProjectRowStateResolver.Resolve(missing, isTopModule: false);
+
+        Assert.Equal(ProjectRowState.Normal, ProjectRowStateResolver.IdentityOf(state));
+        Assert.True(state.HasFlag(ProjectRowState.DuplicateDefinition | ProjectRowState.PinnedDefinition | ProjectRowState.InsideIpComponent));
+        Assert.Equal(ProjectRowSeverity.Warning, ProjectRowStateResolver.SeverityOf(state));
+        Assert.Equal(ProjectRowState.Missing, ProjectRowStateResolver.IdentityOf(missingState));
+        Assert.Equal(ProjectRowSeverity.Error, ProjectRowStateResolver.SeverityOf(missingState));
+        Assert.False(ProjectRowStateResolver.Resolve(new RtlProjectHierarchyNode { ModuleName = "vendor_ip", EnclosingIpComponent = "vendor_ip", IsIpComponent = true }, false)
+            .HasFlag(ProjectRowState.InsideIpComponent));
+    }
 }

@@ -49,7 +49,7 @@ internal static class ProjectRowPresentationBuilder
                       "It is tracked by the project, saved and reloaded with it, and opens normally in the editor - but it is never parsed as HDL and never takes part in the module hierarchy."
                     : includeOnlyFragment
                     ? $"{node.FilePath}\nA Verilog task file. It is `included inside a module by a project source and is analysed there; it is never parsed on its own and never declares a design unit."
-                    : compilationRole is { Role: RtlCompilationRole.Unit }
+                    : compilationRole is { Role: RtlCompilationRole.Standalone }
                         ? $"{node.FilePath}\nAnalyzed as a standalone source: its own compilation unit, with a fresh macro and directive state. " +
                           "Right-click to analyze it as an include fragment instead."
                     : compilationRole.HasValue

@@ -1,0 +1,12 @@
+using TalnoLor.HdlEngine.Ast;
+
+namespace TalnoLor;
+
+/// <summary>A defparam statement: the hierarchical path it names, the value it assigns and where it is written.</summary>
+internal sealed record RtlProjectDefparamDirective(
+    IReadOnlyList<string> PathSegments,
+    string TargetText,
+    HdlExpressionAstNode? ValueExpression,
+    string FilePath,
+    int Line,
+    int Column);
