@@ -366,4 +366,25 @@ public sealed class ProjectTests : IDisposable
         Assert.False(ProjectRowStateResolver.Resolve(new RtlProjectHierarchyNode { ModuleName = "vendor_ip", EnclosingIpComponent = "vendor_ip", IsIpComponent = true }, false)
             .HasFlag(ProjectRowState.InsideIpComponent));
     }
+
+    [Fact]
+    public void ProjectWarningsCountOnlyProjectRulesByKind()
+    {
+        HdlSyntaxError Diag(string? rule, string? title, HdlDiagnosticSeverity severity) =>
+            new("top.v", RtlLanguage.Verilog, 1, 1, "m", severity) { RuleId = rule, RuleTitle = title };
+
+        RtlProjectWarningSummary summary = RtlProjectWarningClassifier.Classify(
+        [
+            Diag("PROJ0003", "Unresolved module instance", HdlDiagnosticSeverity.Warning),
+            Diag("PROJ0003", "Unresolved module instance", HdlDiagnosticSeverity.Warning),
+            Diag("PROJ0002", "Duplicate module definition", HdlDiagnosticSeverity.Warning),
+            Diag("PROJ0036", "File has no reachable module", HdlDiagnosticSeverity.Info),
+            Diag("V1364_0001", "Syntax", HdlDiagnosticSeverity.Error),
+        ]);
+
+        Assert.Equal(["Unresolved module instance (PROJ0003): 2", "Duplicate module definition (PROJ0002): 1"], summary.Warnings);
+        Assert.Equal(["Project Warnings (3)", "- Unresolved module instance (PROJ0003): 2", "- Duplicate module definition (PROJ0002): 1"],
+            RtlProjectWarningConsoleFormatter.Format(summary));
+        Assert.False(RtlProjectWarningClassifier.Classify([]).HasWarnings);
+    }
 }
