@@ -136,7 +136,7 @@ internal static class HdlSensitivityListAnalyzer
 
         foreach (HdlReference r in refs)
         {
-            if (r.Kind is not (HdlReferenceKind.FunctionCall or HdlReferenceKind.TaskEnableCall))
+            if (r.Kind is not (HdlReferenceKind.FunctionCall or HdlReferenceKind.TaskCall))
                 continue;
 
             TaskOrFunctionSyntax? callee = module.TasksAndFunctions.FirstOrDefault(tf => tf.Name == r.Name);
@@ -374,7 +374,7 @@ internal static class HdlSensitivityListAnalyzer
             {
                 result.Add(r.ResolvedSymbol);
             }
-            else if (r.Kind is HdlReferenceKind.FunctionCall or HdlReferenceKind.TaskEnableCall)
+            else if (r.Kind is HdlReferenceKind.FunctionCall or HdlReferenceKind.TaskCall)
             {
                 TaskOrFunctionSyntax? nested = module.TasksAndFunctions.FirstOrDefault(tf => tf.Name == r.Name);
                 if (nested is not null)
