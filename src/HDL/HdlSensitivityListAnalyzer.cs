@@ -21,7 +21,7 @@ internal static class HdlSensitivityListAnalyzer
     /// True for wires, regs, internal nets and integers: values whose changes matter at simulation time.
     /// </summary>
     private static bool IsRuntimeKind(HdlSymbolKind kind) =>
-        kind is HdlSymbolKind.Wire or HdlSymbolKind.Reg or HdlSymbolKind.InternalNet or HdlSymbolKind.Integer;
+        kind is HdlSymbolKind.Net or HdlSymbolKind.Variable or HdlSymbolKind.Integer;
 
     public static List<HdlSyntaxError> Analyze(
         ParseResult parse,
@@ -136,7 +136,7 @@ internal static class HdlSensitivityListAnalyzer
 
         foreach (HdlReference r in refs)
         {
-            if (r.Kind is not (HdlReferenceKind.FunctionCall or HdlReferenceKind.TaskEnableCall))
+            if (r.Kind is not (HdlReferenceKind.FunctionCall or HdlReferenceKind.TaskCall))
                 continue;
 
             TaskOrFunctionSyntax? callee = module.TasksAndFunctions.FirstOrDefault(tf => tf.Name == r.Name);
@@ -374,7 +374,7 @@ internal static class HdlSensitivityListAnalyzer
             {
                 result.Add(r.ResolvedSymbol);
             }
-            else if (r.Kind is HdlReferenceKind.FunctionCall or HdlReferenceKind.TaskEnableCall)
+            else if (r.Kind is HdlReferenceKind.FunctionCall or HdlReferenceKind.TaskCall)
             {
                 TaskOrFunctionSyntax? nested = module.TasksAndFunctions.FirstOrDefault(tf => tf.Name == r.Name);
                 if (nested is not null)
