@@ -63,7 +63,7 @@ internal static class HdlSensitivityListAnalyzer
         RtlLanguage language,
         List<HdlSyntaxError> diagnostics)
     {
-        if (block.Kind != HdlBlockKind.Always)
+        if (block.Kind != ProceduralBlockKind.Always)
             return; // sensitivity-list analysis only applies to always blocks
 
         if (block.IsStarSensitivity)
@@ -92,7 +92,7 @@ internal static class HdlSensitivityListAnalyzer
     /// </summary>
     internal static bool IsExplicitLevelSensitiveAlways(ProceduralBlockSyntax block)
     {
-        if (block.Kind == HdlBlockKind.Always && !block.IsStarSensitivity && block.SensitivityEntries.Count > 0)
+        if (block.Kind == ProceduralBlockKind.Always && !block.IsStarSensitivity && block.SensitivityEntries.Count > 0)
             return block.SensitivityEntries.All(e => e.EdgeKind == HdlSensitivityEdgeKind.None);
 
         return false;

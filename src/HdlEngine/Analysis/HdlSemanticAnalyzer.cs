@@ -835,7 +835,7 @@ internal static class HdlSemanticAnalyzer
             foreach (var item in imp.Imports)
             {
                 string packageName = item.PackageName;
-                string symbolName = item.SymbolName;
+                string symbolName = item.MemberName;
                 int line = item.Line;
                 int column = item.Column;
 
@@ -1104,7 +1104,7 @@ internal static class HdlSemanticAnalyzer
             {
                 diags.Add(new HdlSemanticDiagnostic(
                     "HDLW0102", SemanticSeverity.Error,
-                    $"'{(ts.Kind == TimeScopeDeclarationKind.TimeUnit ? "timeunit" : "timeprecision")}' " +
+                    $"'{(ts.Kind == TimeScopeKind.TimeUnit ? "timeunit" : "timeprecision")}' " +
                     $"must appear before every other item in its time scope; the first non-time item in " +
                     $"{ownerLabel} '{ownerName}' is at line {firstNonTimeItemLine}.",
                     ownerName,
@@ -1115,7 +1115,7 @@ internal static class HdlSemanticAnalyzer
             if (mainExponent == int.MinValue)
                 continue; // couldn't classify - nothing reliable to compare below
 
-            if (ts.Kind == TimeScopeDeclarationKind.TimeUnit)
+            if (ts.Kind == TimeScopeKind.TimeUnit)
             {
                 RecordTimeValue(ownerName, ts, ts.ValueText, mainExponent, ref firstUnit, ref firstUnitExponent, "timeunit", diags);
                 int precisionExponentFromCombined = TimeScopeDeclarationSyntax.ExponentOf(ts.SecondMagnitude, ts.SecondUnitExponent);

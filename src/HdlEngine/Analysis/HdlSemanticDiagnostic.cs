@@ -13,4 +13,8 @@ internal sealed record HdlSemanticDiagnostic(
     int Column,
     (int Line, int Column)? Related = null,
     bool IsNoBuild = false,
-    bool IsHardError = false);
+    bool IsHardError = false)
+{
+    /// <summary>The name the diagnostic is about (an unknown type's text), when it names one.</summary>
+    public string? SubjectName { get; init; }
+}

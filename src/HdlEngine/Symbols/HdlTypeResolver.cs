@@ -418,7 +418,7 @@ internal static class HdlTypeResolver
             return null;
         HdlModportInfo? modport = modportName != null && interfaceScope.Modports.TryGetValue(modportName, out var mp) ? mp : null;
         var signal = interfaceScope.FindLocal(memberName);
-        var entry = modport?.Entries.FirstOrDefault(e => string.Equals(e.Name, memberName, StringComparison.Ordinal));
+        var entry = modport?.Entries.FirstOrDefault(e => string.Equals(e.SignalName, memberName, StringComparison.Ordinal));
         return (interfaceName, modportName, modport, signal, entry);
     }
 

@@ -180,17 +180,17 @@ internal static class HdlCoverageSemanticAnalyzer
             }
 
             cgScope.TryDeclare(new HdlSymbol(
-                    name: f.Name,
-                    kind: HdlSymbolKind.CovergroupFormal,
-                    direction: HdlPortDirection.None,
-                    typeName: f.TypeText.Length > 0 ? f.TypeText : "logic",
-                    packedDimensions: "",
-                    parentContainer: containerName,
-                    declLine: f.Line,
-                    declCol: f.Column,
-                    declKind: "CovergroupFormal",
-                    bitWidth: "",
-                    hasInitializer: false),
+                    f.Name,
+                    HdlSymbolKind.CovergroupFormal,
+                    HdlPortDirection.None,
+                    f.TypeText.Length > 0 ? f.TypeText : "logic",
+                    "",
+                    containerName,
+                    f.Line,
+                    f.Column,
+                    "CovergroupFormal",
+                    "",
+                    false),
                 out _);
         }
     }
@@ -213,17 +213,17 @@ internal static class HdlCoverageSemanticAnalyzer
                 continue;
 
             var symbol = new HdlSymbol(
-                name: cp.Label!,
-                kind: HdlSymbolKind.Coverpoint,
-                direction: HdlPortDirection.None,
-                typeName: "coverpoint",
-                packedDimensions: "",
-                parentContainer: containerName,
-                declLine: cp.LabelLine,
-                declCol: cp.LabelColumn,
-                declKind: "Coverpoint",
-                bitWidth: "",
-                hasInitializer: false);
+                cp.Label!,
+                HdlSymbolKind.Coverpoint,
+                HdlPortDirection.None,
+                "coverpoint",
+                "",
+                containerName,
+                cp.LabelLine,
+                cp.LabelColumn,
+                "Coverpoint",
+                "",
+                false);
 
             if (!cgScope.TryDeclare(symbol, out HdlSymbol? existing))
             {
@@ -269,17 +269,17 @@ internal static class HdlCoverageSemanticAnalyzer
                 continue;
 
             var symbol = new HdlSymbol(
-                name: bin.Name,
-                kind: HdlSymbolKind.CoverageBin,
-                direction: HdlPortDirection.None,
-                typeName: DescribeBinKind(bin),
-                packedDimensions: "",
-                parentContainer: containerName,
-                declLine: bin.NameLine,
-                declCol: bin.NameColumn,
-                declKind: "CoverageBin",
-                bitWidth: "",
-                hasInitializer: false);
+                bin.Name,
+                HdlSymbolKind.CoverageBin,
+                HdlPortDirection.None,
+                DescribeBinKind(bin),
+                "",
+                containerName,
+                bin.NameLine,
+                bin.NameColumn,
+                "CoverageBin",
+                "",
+                false);
 
             if (!binScope.TryDeclare(symbol, out HdlSymbol? existing))
                 diags.Add(Diag("HDLW0083",
@@ -314,17 +314,17 @@ internal static class HdlCoverageSemanticAnalyzer
                 continue;
 
             var symbol = new HdlSymbol(
-                name: cx.Label!,
-                kind: HdlSymbolKind.Cross,
-                direction: HdlPortDirection.None,
-                typeName: "cross",
-                packedDimensions: "",
-                parentContainer: containerName,
-                declLine: cx.LabelLine,
-                declCol: cx.LabelColumn,
-                declKind: "Cross",
-                bitWidth: "",
-                hasInitializer: false);
+                cx.Label!,
+                HdlSymbolKind.Cross,
+                HdlPortDirection.None,
+                "cross",
+                "",
+                containerName,
+                cx.LabelLine,
+                cx.LabelColumn,
+                "Cross",
+                "",
+                false);
 
             cgScope.TryDeclare(symbol, out _);
         }
@@ -617,5 +617,5 @@ internal static class HdlCoverageSemanticAnalyzer
         int column,
         (int line, int col)? relatedDeclaration = null)
         => new(id, SemanticSeverity.Error, message, containerName, line, column,
-               relatedDeclaration, justified: true);
+               relatedDeclaration);
 }

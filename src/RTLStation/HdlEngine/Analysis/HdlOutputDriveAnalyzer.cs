@@ -72,10 +72,10 @@ internal static class HdlOutputDriveAnalyzer
                 port.Span.StartLine,
                 port.Span.StartColumn,
                 driven.Contains(port.Name)
-                    ? HdlOutputDriveEvidence.LocalDriverFound
+                    ? HdlOutputDriveEvidence.ProvenDriven
                     : unknownActuals.Contains(port.Name)
-                        ? HdlOutputDriveEvidence.UnknownDriverConnection
-                        : HdlOutputDriveEvidence.VisibleNoDriverFound));
+                        ? HdlOutputDriveEvidence.DrivenEvidenceIncomplete
+                        : HdlOutputDriveEvidence.ProvenUndriven));
 
         return facts;
     }

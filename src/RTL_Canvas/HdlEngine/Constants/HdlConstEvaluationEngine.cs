@@ -5,7 +5,6 @@ using System.Threading;
 using TalnoLor.HdlEngine.Ast;
 using TalnoLor.HdlEngine.Lexer;
 using TalnoLor.HdlEngine.Parser;
-using TalnoLor.HdlEngine.Parser.Declarations;
 using TalnoLor.HdlEngine.Symbols;
 
 namespace TalnoLor.HdlEngine.Constants

@@ -102,7 +102,7 @@ internal static class HdlConstraintSemanticAnalyzer
             // The body sees the receiver object's visible members. With neither a lexical
             // class nor a resolvable receiver there is nothing to check the body against.
             ClassSite? visibleOwner = lexical ?? receiver;
-            if (visibleOwner is null || call.Form == RandomizeCallForm.Instance)
+            if (visibleOwner is null || call.Form == RandomizeCallForm.ObjectMethod)
                 continue;
 
             // A §18.7 argument list and a §18.11 controlling expression are elaborated in the
@@ -170,7 +170,7 @@ internal static class HdlConstraintSemanticAnalyzer
         RandomizeCallSyntax call, ClassSite? lexical, IReadOnlyList<ClassSite> classSites,
         SymbolTableResult symbols)
     {
-        if (call.Form != RandomizeCallForm.Instance)
+        if (call.Form != RandomizeCallForm.ObjectMethod)
             return null;
         if (call.Receiver is not IdentifierExpressionSyntax named)
             return null;
@@ -285,17 +285,17 @@ internal static class HdlConstraintSemanticAnalyzer
         if (string.IsNullOrEmpty(name) || target.FindLocal(name) is not null)
             return;
         target.TryDeclare(new HdlSymbol(
-            name: name,
-            kind: HdlSymbolKind.Variable,
-            direction: HdlPortDirection.None,
-            dataTypeText: typeText,
-            rangeText: "",
-            definitionPath: "",
-            line: line,
-            column: col,
-            declarationKind: "InlineConstraintVisibleName",
-            assignKind: "",
-            hasInitialValue: false), out _);
+            name,
+            HdlSymbolKind.Variable,
+            HdlPortDirection.None,
+            typeText,
+            "",
+            "",
+            line,
+            col,
+            "InlineConstraintVisibleName",
+            "",
+            false), out _);
     }
 
     private static void AnalyzeClass(
@@ -604,17 +604,17 @@ internal static class HdlConstraintSemanticAnalyzer
                 continue;
             }
             loopScope.TryDeclare(new HdlSymbol(
-                name: index.Name,
-                kind: HdlSymbolKind.Variable,
-                direction: HdlPortDirection.None,
-                dataTypeText: "int",
-                rangeText: "",
-                definitionPath: containerName,
-                line: index.Line,
-                column: index.Column,
-                declarationKind: "ForeachIndex",
-                assignKind: "",
-                hasInitialValue: false), out _);
+                index.Name,
+                HdlSymbolKind.Variable,
+                HdlPortDirection.None,
+                "int",
+                "",
+                containerName,
+                index.Line,
+                index.Column,
+                "ForeachIndex",
+                "",
+                false), out _);
         }
 
         AnalyzeItem(fe.Body, loopScope, cd, containerName, cascade, diags);
@@ -858,5 +858,5 @@ internal static class HdlConstraintSemanticAnalyzer
         string id, string message, string containerName, int line, int column,
         (int Line, int Column)? relatedDeclaration = null)
         => new(id, SemanticSeverity.Error, message, containerName, line, column,
-            RelatedDeclaration: relatedDeclaration, Suppressible: true);
+            relatedDeclaration);
 }

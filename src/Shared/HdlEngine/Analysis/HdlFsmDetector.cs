@@ -145,7 +145,7 @@ namespace TalnoLor.HdlEngine.Analysis
             if (sameVar)
             {
                 // Single-block form: the state register is assigned inside the case itself.
-                if (blockKind is not RtlBlockKind.AlwaysFF) return null;
+                if (blockKind is not RtlBlockKind.Sequential) return null;
             }
             else
             {
@@ -396,7 +396,7 @@ namespace TalnoLor.HdlEngine.Analysis
             {
                 sourceBlock = module.ProceduralBlocks.FirstOrDefault(b =>
                     b.Body is not null &&
-                    HdlRtlAnalyzer.ClassifyBlock(b) is RtlBlockKind.AlwaysFF &&
+                    HdlRtlAnalyzer.ClassifyBlock(b) is RtlBlockKind.Sequential &&
                     AssignsVariable(HdlRtlAnalyzer.GetDirectStatements(b.Body), stateVar));
             }
 

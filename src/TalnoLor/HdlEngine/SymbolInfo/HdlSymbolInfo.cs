@@ -54,7 +54,7 @@ internal sealed record HdlConstantInfo(
         null);
 
     public bool HasDisplayableValue =>
-        State is HdlConstantValueState.Evaluated or HdlConstantValueState.Partial &&
+        State is HdlConstantValueState.Known or HdlConstantValueState.PartiallyUnknown &&
         !string.IsNullOrEmpty(Display);
 }
 
