@@ -281,6 +281,15 @@ internal sealed class HdlParser
         or "always" or "always_ff" or "always_comb" or "always_latch" or "initial" or "endclass" or "endproperty"
         or "endsequence" or "endclocking" or "endgroup" or "endspecify" or "endchecker" or "endprimitive";
 
+    // A keyword that cannot stand inside brackets, so an unclosed bracket ends before it. `always`, `if`, `else` and
+    // `case` ... `endcase` can, in a property expression; `always` followed by @, # or begin is a procedural block.
+    bool IsBracketBoundary(int i)
+    {
+        string kw = _t[i].Text;
+        if (kw == "always") return _t[i + 1].Kind is TokenKind.At or TokenKind.Hash || IsKw(_t[i + 1], "begin");
+        return kw is not ("else" or "endcase") && IsHardBoundary(kw);
+    }
+
     // Index of the token that closes the bracket opened at `open`, or -1.
     int MatchClose(int open)
     {
@@ -296,7 +305,7 @@ internal sealed class HdlParser
                 if (depth == 0) return i;
             }
             else if (k == TokenKind.Semicolon && _t[open].Kind != TokenKind.LParen && _t[open].Kind != TokenKind.LBrace) return -1;
-            else if (_t[i].Kind == TokenKind.Keyword && IsHardBoundary(_t[i].Text)) return -1;
+            else if (_t[i].Kind == TokenKind.Keyword && IsBracketBoundary(i)) return -1;
         }
         return -1;
     }
@@ -3101,8 +3110,9 @@ internal sealed class HdlParser
         ErrorSvOnly(kw, "A property declaration");
         string name = AtIdent ? Advance().Text : "";
         if (name.Length == 0) ErrorAt(Cur, ParseDiagnosticId.ExpectedPropertyOperand, $"Expected a property name, found {Describe(Cur)}.");
-        string body = ParseSvaDeclarationBody("endproperty", ParseDiagnosticId.ExpectedEndProperty, name, out int endLine);
-        return new PropertyDeclarationSyntax(name, body, kw.Line, kw.Column) { EndLine = endLine };
+        List<SvaFormalArgSyntax> formals = At(TokenKind.LParen) ? ParseSvaFormals() : new List<SvaFormalArgSyntax>();
+        string body = ParseSvaDeclarationBody("endproperty", ParseDiagnosticId.ExpectedEndProperty, name, out int endLine, out SvaBodySyntax sva);
+        return new PropertyDeclarationSyntax(name, body, kw.Line, kw.Column) { EndLine = endLine, Formals = formals, Sva = sva };
     }
 
     SequenceDeclarationSyntax ParseSequenceDeclaration()
@@ -3111,27 +3121,27 @@ internal sealed class HdlParser
         ErrorSvOnly(kw, "A sequence declaration");
         string name = AtIdent ? Advance().Text : "";
         if (name.Length == 0) ErrorAt(Cur, ParseDiagnosticId.ExpectedSequenceOperand, $"Expected a sequence name, found {Describe(Cur)}.");
-        string body = ParseSvaDeclarationBody("endsequence", ParseDiagnosticId.ExpectedEndSequence, name, out int endLine);
-        return new SequenceDeclarationSyntax(name, body, kw.Line, kw.Column) { EndLine = endLine };
+        List<SvaFormalArgSyntax> formals = At(TokenKind.LParen) ? ParseSvaFormals() : new List<SvaFormalArgSyntax>();
+        string body = ParseSvaDeclarationBody("endsequence", ParseDiagnosticId.ExpectedEndSequence, name, out int endLine, out SvaBodySyntax sva);
+        return new SequenceDeclarationSyntax(name, body, kw.Line, kw.Column) { EndLine = endLine, Formals = formals, Sva = sva };
     }
 
-    // [( formals )] ; body endproperty|endsequence [: name] — returns the body text.
-    string ParseSvaDeclarationBody(string endKeyword, string missingEndId, string name, out int endLine)
+    // ; body endproperty|endsequence [: name] — returns the body text; `sva` is the structured body.
+    string ParseSvaDeclarationBody(string endKeyword, string missingEndId, string name, out int endLine, out SvaBodySyntax sva)
     {
-        if (At(TokenKind.LParen)) { int c = MatchClose(_p); _p = c > 0 ? c + 1 : _p + 1; }
         Expect(TokenKind.Semicolon, ParseDiagnosticId.ExpectedSemicolon, "';' after the header");
         int s = _p;
         int skipped = 0;
         while (!AtEnd && !AtKw(endKeyword))
         {
-            if (Cur.Kind == TokenKind.Keyword && (DesignUnitEndKeywords.Contains(Cur.Text) || ItemStartKeywords.Contains(Cur.Text) && Cur.Text is not ("property" or "sequence")))
-                break;
+            if (Cur.Kind == TokenKind.Keyword && (DesignUnitEndKeywords.Contains(Cur.Text) || IsSvaDeclarationBoundary(_p))) break;
             Advance();
             if (++skipped > MaxRecoveryTokens) break;
         }
         int e = _p;
         while (e > s && _t[e - 1].Kind == TokenKind.Semicolon) e--;
         string body = Text(s, e);
+        sva = ParseSvaBody(s, e, allowLocals: true);
         if (AtKw(endKeyword))
         {
             endLine = Advance().Line;
@@ -3143,6 +3153,16 @@ internal sealed class HdlParser
             ErrorAt(Cur, missingEndId, $"Expected '{endKeyword}' to close '{name}', found {Describe(Cur)}.");
         }
         return body;
+    }
+
+    // A keyword that cannot stand in a property or sequence body: the declaration's end keyword is missing.
+    bool IsSvaDeclarationBoundary(int i)
+    {
+        string kw = _t[i].Text;
+        if (kw == "always") return _t[i + 1].Kind is TokenKind.At or TokenKind.Hash || IsKw(_t[i + 1], "begin");
+        return kw is "module" or "macromodule" or "assign" or "initial" or "always_ff" or "always_comb" or "always_latch" or "final"
+            or "generate" or "endgenerate" or "function" or "task" or "endfunction" or "endtask" or "property" or "sequence"
+            or "endproperty" or "endsequence" or "endclocking" or "covergroup" or "class" or "clocking" or "modport";
     }
 
     // assert|assume|cover|restrict property ( spec ) [action_block] — a concurrent assertion;
@@ -3168,8 +3188,9 @@ internal sealed class HdlParser
                 return;
             }
             string spec = Text(_p + 1, close);
+            SvaBodySyntax sva = ParseSvaBody(_p + 1, close, allowLocals: false);
             _p = close + 1;
-            target.ConcurrentAssertions.Add(new ConcurrentAssertionSyntax(kw.Text, spec, kw.Line, kw.Column) { Label = label });
+            target.ConcurrentAssertions.Add(new ConcurrentAssertionSyntax(kw.Text, spec, kw.Line, kw.Column) { Label = label, Sva = sva });
             ParseActionBlock();
             return;
         }
@@ -3227,10 +3248,10 @@ internal sealed class HdlParser
         Token kw = Advance();
         ErrorSvOnly(kw, "A clocking block");
         string name = AtIdent ? Advance().Text : "";
-        if (isDefault && name.Length > 0 && At(TokenKind.Semicolon))
+        if ((isDefault || isGlobal) && name.Length > 0 && At(TokenKind.Semicolon))
         {
             Advance();
-            var reference = new ClockingReferenceSyntax(name, false, start.Line, start.Column);
+            var reference = new ClockingReferenceSyntax(name, isGlobal, start.Line, start.Column);
             if (target is ModuleDeclarationSyntax m) m.ClockingReferences.Add(reference);
             else if (target is InterfaceDeclarationSyntax i) i.ClockingReferences.Add(reference);
             return;
@@ -4913,7 +4934,12 @@ internal sealed class HdlParser
         {
             // A concurrent assertion written in procedural code: its property is kept only as text.
             Advance();
-            if (At(TokenKind.LParen)) { int c = MatchClose(_p); _p = c > 0 ? c + 1 : _p + 1; }
+            if (At(TokenKind.LParen))
+            {
+                int c = MatchClose(_p);
+                if (c > 0) ParseSvaBody(_p + 1, c, allowLocals: false);
+                _p = c > 0 ? c + 1 : _p + 1;
+            }
             ParseActionBlock();
             return null;
         }
@@ -5231,5 +5257,666 @@ internal sealed class HdlParser
         result.FileScopeOutOfBlockMethods.AddRange(_fileScopeOutOfBlockMethods);
         result.Diagnostics.AddRange(_diagnostics);
         return result;
+    }
+
+    // ------------------------------------------------------------------ SVA bodies
+
+    static readonly HashSet<string> SvaKeywordOperators = new(StringComparer.Ordinal)
+    {
+        "and", "or", "not", "iff", "until", "s_until", "until_with", "s_until_with", "implies", "intersect", "within",
+        "throughout", "always", "s_always", "eventually", "s_eventually", "nexttime", "s_nexttime", "accept_on", "reject_on",
+        "sync_accept_on", "sync_reject_on", "first_match", "strong", "weak", "if", "else", "case",
+    };
+
+    int _svaEnd;
+
+    // ( [local] [direction] [type] name [= default] {, ...} ) of a property or sequence declaration.
+    List<SvaFormalArgSyntax> ParseSvaFormals()
+    {
+        var formals = new List<SvaFormalArgSyntax>();
+        int close = MatchClose(_p);
+        if (close < 0)
+        {
+            ErrorAt(Cur, ParseDiagnosticId.ExpectedClosingParen, "Expected ')' to close the formal argument list.");
+            return formals;
+        }
+        int i = _p + 1;
+        while (i < close)
+        {
+            int e = i;
+            int depth = 0;
+            int eq = -1;
+            while (e < close && !(depth == 0 && _t[e].Kind == TokenKind.Comma))
+            {
+                if (IsOpen(_t[e].Kind)) depth++;
+                else if (IsClose(_t[e].Kind)) depth--;
+                else if (depth == 0 && _t[e].Kind == TokenKind.Assign && eq < 0) eq = e;
+                e++;
+            }
+            int s = i;
+            while (s < e && _t[s].Kind == TokenKind.Keyword && _t[s].Text is "local" or "input" or "output" or "inout") s++;
+            int nameEnd = eq >= 0 ? eq : e;
+            int n = nameEnd - 1;
+            while (n > s && _t[n].Kind == TokenKind.RBracket) { int depthB = 0; while (n > s) { if (_t[n].Kind == TokenKind.RBracket) depthB++; else if (_t[n].Kind == TokenKind.LBracket && --depthB == 0) { n--; break; } n--; } }
+            if (n < s || !IsIdent(_t[n]))
+                ErrorAt(_t[Math.Min(n < s ? s : n, close)], ParseDiagnosticId.ExpectedSvaPrimary, "Expected a formal argument name.");
+            else
+            {
+                string? def = null;
+                if (eq >= 0)
+                {
+                    def = Text(eq + 1, e);
+                    if (def.Length == 0) ErrorAt(_t[eq], ParseDiagnosticId.MalformedSvaFormalDefault, "Expected a default value after '='.");
+                }
+                formals.Add(new SvaFormalArgSyntax(Text(s, n), _t[n].Text, def, _t[n].Line, _t[n].Column));
+            }
+            i = e + 1;
+        }
+        _p = close + 1;
+        return formals;
+    }
+
+    // [@(clocking event)] [disable iff (expr)] [local variables] property_expr, over tokens [start, end).
+    SvaBodySyntax ParseSvaBody(int start, int end, bool allowLocals)
+    {
+        var sva = new SvaBodySyntax();
+        if (end <= start) return sva;
+        int saveP = _p;
+        int saveEnd = _svaEnd;
+        _p = start;
+        _svaEnd = end;
+        try
+        {
+            if (allowLocals) ParseSvaLocalVariables(sva);
+            if (At(TokenKind.At)) sva.ClockingEvent = ParseSvaClockingEvent();
+            if (AtKw("disable") && IsKw(Peek(), "iff"))
+            {
+                Advance();
+                Advance();
+                int close = At(TokenKind.LParen) ? MatchClose(_p) : -1;
+                if (close < 0 || close >= end)
+                {
+                    ErrorAt(Cur, ParseDiagnosticId.ExpectedAbortCondition, $"Expected '(' and a condition after 'disable iff', found {Describe(Cur)}.");
+                    return sva;
+                }
+                sva.DisableIff = ParseExpr(_p + 1, close, HdlExpressionParseContext.Condition);
+                _p = close + 1;
+            }
+            if (_p >= end)
+            {
+                ErrorAt(_t[Math.Max(end - 1, start)], ParseDiagnosticId.ExpectedPropertyOperand, "Expected a property expression.");
+                return sva;
+            }
+            int before = _diagnostics.Count;
+            SvaExprSyntax body = ParseSvaProperty();
+            if (_p < end)
+                ErrorAt(Cur, ParseDiagnosticId.UnexpectedToken, $"Unexpected {Describe(Cur)} in the property expression.");
+            if (_diagnostics.Count == before) sva.Body = body;
+            return sva;
+        }
+        finally
+        {
+            _p = saveP;
+            _svaEnd = saveEnd;
+        }
+    }
+
+    bool SvaAtEnd => _p >= _svaEnd;
+
+    // Local variable declarations at the head of a property/sequence body: `type name [= init] ;`.
+    void ParseSvaLocalVariables(SvaBodySyntax sva)
+    {
+        while (!SvaAtEnd)
+        {
+            bool typed = Cur.Kind == TokenKind.Keyword && (VariableTypes.Contains(Cur.Text) || Cur.Text is "untyped" or "local")
+                || AtIdent && (IsIdent(Peek()) || Peek().Kind == TokenKind.LBracket && ClassifyIdentifierItem() == HdlBodyItemCategory.TypedDeclaration);
+            if (!typed) return;
+            int semi = SemicolonBefore(_p, _svaEnd);
+            if (semi < 0) return;
+            int s = _p;
+            AcceptKw("local");
+            string type = ReadDataTypeWords(out List<RangeExpressionSyntax> _, out string _);
+            if (type.Length == 0 && AtIdent && IsIdent(Peek())) type = Advance().Text;
+            while (AtIdent && _p < semi)
+            {
+                Token name = Advance();
+                ExpressionSyntax? init = null;
+                if (Accept(TokenKind.Assign))
+                {
+                    int e = ScanTo(_p, x => x.Kind == TokenKind.Comma);
+                    init = ParseExpr(_p, Math.Min(e, semi), HdlExpressionParseContext.Normal);
+                    _p = Math.Min(e, semi);
+                }
+                sva.LocalVariables.Add(new SvaLocalVariableSyntax(type.Length > 0 ? type : Text(s, name == Prev ? _p - 1 : _p), name.Text, init, name.Line, name.Column));
+                if (!Accept(TokenKind.Comma)) break;
+            }
+            _p = semi + 1;
+        }
+    }
+
+    // @(posedge clk) | @(clk) | @clk | @(posedge clk iff en) | @(posedge a or posedge b)
+    SvaClockingEventSyntax? ParseSvaClockingEvent()
+    {
+        Token at = Advance();
+        if (AtIdent)
+        {
+            Token sig = Advance();
+            return new SvaClockingEventSyntax("", sig.Text, sig.Line, sig.Column, at.Line, at.Column);
+        }
+        int close = At(TokenKind.LParen) ? MatchClose(_p) : -1;
+        if (close < 0 || close >= _svaEnd)
+        {
+            ErrorAt(Cur, ParseDiagnosticId.MalformedEventControl, $"Expected '(' and the clocking event after '@', found {Describe(Cur)}.");
+            return null;
+        }
+        Advance();
+        string edge = "";
+        if (At(TokenKind.Keyword) && Cur.Text is "posedge" or "negedge" or "edge") edge = Advance().Text;
+        SvaClockingEventSyntax? clk = null;
+        if (AtIdent)
+        {
+            int s = _p;
+            Advance();
+            while (At(TokenKind.Dot) && IsIdent(Peek())) { Advance(); Advance(); }
+            clk = new SvaClockingEventSyntax(edge, Text(s, _p), _t[s].Line, _t[s].Column, at.Line, at.Column);
+            if ((AtKw("iff") || AtKw("or") || At(TokenKind.Comma)) && _p < close)
+            {
+                Advance();
+                if (At(TokenKind.Keyword) && Cur.Text is "posedge" or "negedge" or "edge") Advance();
+                if (At(TokenKind.LParen)) Advance();
+                if (AtIdent)
+                {
+                    Token second = Cur;
+                    clk.SecondSignalName = second.Text;
+                    clk.SecondSignalLine = second.Line;
+                    clk.SecondSignalColumn = second.Column;
+                }
+            }
+        }
+        else
+            ErrorAt(Cur, ParseDiagnosticId.MalformedEventControl, $"Expected a clock signal in the clocking event, found {Describe(Cur)}.");
+        ParseExpr(_p, close, HdlExpressionParseContext.Normal);
+        _p = close + 1;
+        return clk;
+    }
+
+    SvaExprSyntax SvaMissing(string id, string message)
+    {
+        Token at = SvaAtEnd ? _t[Math.Max(_svaEnd - 1, 0)] : Cur;
+        Token where = SvaAtEnd ? Cur : at;
+        // One report per spot: a missing operand right after a reported delay or operator is the same fault.
+        if (_diagnostics.Count == 0 || _diagnostics[^1].Line != where.Line || _diagnostics[^1].Column != where.Column)
+            ErrorAt(where, id, message);
+        return new SvaBooleanExprSyntax(new MissingExpressionSyntax(at.Line, at.Column), at.Line, at.Column);
+    }
+
+    bool AtSvaKw(string text) => !SvaAtEnd && AtKw(text);
+
+    // Lowest precedence: always/eventually, abort operators, property if and case, then implication.
+    SvaExprSyntax ParseSvaProperty()
+    {
+        if (SvaAtEnd) return SvaMissing(ParseDiagnosticId.ExpectedPropertyOperand, "Expected a property expression.");
+        if (!Enter()) return new SvaBooleanExprSyntax(new MissingExpressionSyntax(Cur.Line, Cur.Column), Cur.Line, Cur.Column);
+        try
+        {
+            Token t = Cur;
+            if (t.Kind == TokenKind.Keyword)
+            {
+                switch (t.Text)
+                {
+                    case "always":
+                    case "s_always":
+                    case "eventually":
+                    case "s_eventually":
+                    {
+                        Advance();
+                        (ExpressionSyntax? min, ExpressionSyntax? max) = ParseSvaOptionalRange();
+                        SvaExprSyntax operand = ParseSvaProperty();
+                        return new SvaTemporalQuantifierSyntax(t.Text, min, max, operand, t.Line, t.Column);
+                    }
+                    case "accept_on":
+                    case "reject_on":
+                    case "sync_accept_on":
+                    case "sync_reject_on":
+                    {
+                        Advance();
+                        ExpressionSyntax? cond = ParseSvaParenCondition(ParseDiagnosticId.ExpectedAbortCondition, t.Text);
+                        SvaExprSyntax operand = ParseSvaProperty();
+                        return new SvaAbortPropertySyntax(t.Text, cond ?? new MissingExpressionSyntax(t.Line, t.Column), operand, t.Line, t.Column);
+                    }
+                    case "if":
+                    {
+                        Advance();
+                        ExpressionSyntax? cond = ParseSvaParenCondition(ParseDiagnosticId.ExpectedPropertyIf, "if");
+                        SvaExprSyntax then = ParseSvaProperty();
+                        SvaExprSyntax? elseProp = null;
+                        if (AtSvaKw("else")) { Advance(); elseProp = ParseSvaProperty(); }
+                        return new SvaIfPropertySyntax(cond ?? new MissingExpressionSyntax(t.Line, t.Column), then, elseProp, t.Line, t.Column);
+                    }
+                    case "case":
+                        return ParseSvaCaseProperty();
+                }
+            }
+            SvaExprSyntax left = ParseSvaUntil();
+            if (!SvaAtEnd && (At(TokenKind.PropertyImpliesOverlapped) || At(TokenKind.PropertyImpliesNonOverlapped)
+                || At(TokenKind.Hash) && Peek().Kind is TokenKind.Minus or TokenKind.Assign && Peek(2).Kind == TokenKind.Hash))
+            {
+                Token op = Cur;
+                string opText;
+                if (At(TokenKind.Hash)) { opText = "#" + Peek().Text + "#"; Advance(); Advance(); Advance(); }
+                else opText = Advance().Text;
+                SvaExprSyntax right = ParseSvaProperty();
+                return new SvaImplicationExprSyntax(left, opText, right, op.Line, op.Column);
+            }
+            return left;
+        }
+        finally { Leave(); }
+    }
+
+    // ( expr ) of a property if/abort operator.
+    ExpressionSyntax? ParseSvaParenCondition(string id, string what)
+    {
+        int close = At(TokenKind.LParen) ? MatchClose(_p) : -1;
+        if (close < 0 || close >= _svaEnd)
+        {
+            ErrorAt(Cur, id, $"Expected '(' and a condition after '{what}', found {Describe(Cur)}.");
+            return null;
+        }
+        ExpressionSyntax? cond = ParseExpr(_p + 1, close, HdlExpressionParseContext.Condition);
+        _p = close + 1;
+        return cond;
+    }
+
+    SvaExprSyntax ParseSvaCaseProperty()
+    {
+        Token kw = Advance();
+        ExpressionSyntax? selector = ParseSvaParenCondition(ParseDiagnosticId.MalformedPropertyCase, "case");
+        var items = new List<SvaCasePropertyItemSyntax>();
+        while (!SvaAtEnd && !AtKw("endcase"))
+        {
+            int before = _p;
+            bool isDefault = AcceptKw("default");
+            var labels = new List<ExpressionSyntax>();
+            if (isDefault) Accept(TokenKind.Colon);
+            else
+            {
+                int colon = ScanTo(_p, x => x.Kind == TokenKind.Colon);
+                if (colon >= _svaEnd || _t[colon].Kind != TokenKind.Colon)
+                {
+                    ErrorAt(Cur, ParseDiagnosticId.MalformedPropertyCase, $"Expected a case item label and ':', found {Describe(Cur)}.");
+                    _p = _svaEnd;
+                    break;
+                }
+                int s = _p;
+                while (s < colon)
+                {
+                    int e = ScanTo(s, x => x.Kind is TokenKind.Comma or TokenKind.Colon);
+                    ExpressionSyntax? l = ParseExpr(s, Math.Min(e, colon), HdlExpressionParseContext.Normal);
+                    if (l != null) labels.Add(l);
+                    s = Math.Min(e, colon) + 1;
+                }
+                _p = colon + 1;
+            }
+            int semi = SemicolonBefore(_p, _svaEnd);
+            int saveEnd = _svaEnd;
+            _svaEnd = semi < 0 ? _svaEnd : semi;
+            SvaExprSyntax prop = ParseSvaProperty();
+            _svaEnd = saveEnd;
+            if (semi >= 0) _p = semi + 1;
+            items.Add(new SvaCasePropertyItemSyntax(labels, prop, isDefault));
+            if (_p == before) break;
+        }
+        if (!AcceptKw("endcase"))
+            ErrorAt(Cur, ParseDiagnosticId.MalformedPropertyCase, $"Expected 'endcase' to close the property case, found {Describe(Cur)}.");
+        return new SvaCasePropertySyntax(selector ?? new MissingExpressionSyntax(kw.Line, kw.Column), items, kw.Line, kw.Column);
+    }
+
+    SvaExprSyntax ParseSvaUntil()
+    {
+        SvaExprSyntax left = ParseSvaBinary(0);
+        while (!SvaAtEnd && At(TokenKind.Keyword) && Cur.Text is "until" or "s_until" or "until_with" or "s_until_with" or "implies")
+        {
+            Token op = Advance();
+            SvaExprSyntax right = ParseSvaBinary(0);
+            left = new SvaPropertyBinarySyntax(left, op.Text, right, op.Line, op.Column);
+        }
+        return left;
+    }
+
+    static readonly string[][] SvaBinaryLevels =
+    {
+        new[] { "iff" },
+        new[] { "or" },
+        new[] { "and" },
+    };
+
+    // iff, or, and — binary keyword operators from the loosest.
+    SvaExprSyntax ParseSvaBinary(int level)
+    {
+        if (level == SvaBinaryLevels.Length) return ParseSvaUnary();
+        SvaExprSyntax left = ParseSvaBinary(level + 1);
+        while (!SvaAtEnd && Cur.Kind == TokenKind.Keyword && Array.IndexOf(SvaBinaryLevels[level], Cur.Text) >= 0)
+        {
+            Token op = Advance();
+            SvaExprSyntax right = ParseSvaBinary(level + 1);
+            left = op.Text == "iff"
+                ? new SvaPropertyBinarySyntax(left, op.Text, right, op.Line, op.Column)
+                : new SvaSequenceBinaryExprSyntax(left, op.Text, right, op.Line, op.Column);
+        }
+        return left;
+    }
+
+    SvaExprSyntax ParseSvaUnary()
+    {
+        if (SvaAtEnd) return SvaMissing(ParseDiagnosticId.ExpectedPropertyOperand, "Expected a property operand.");
+        Token t = Cur;
+        if (t.Kind == TokenKind.Keyword)
+        {
+            switch (t.Text)
+            {
+                case "not":
+                    Advance();
+                    return new SvaUnaryPropertySyntax("not", ParseSvaUnary(), t.Line, t.Column);
+                case "nexttime":
+                case "s_nexttime":
+                {
+                    Advance();
+                    (ExpressionSyntax? min, ExpressionSyntax? max) = ParseSvaOptionalRange();
+                    return new SvaTemporalQuantifierSyntax(t.Text, min, max, ParseSvaUnary(), t.Line, t.Column);
+                }
+                case "strong":
+                case "weak":
+                {
+                    Advance();
+                    int close = At(TokenKind.LParen) ? MatchClose(_p) : -1;
+                    if (close < 0 || close >= _svaEnd)
+                        return SvaMissing(ParseDiagnosticId.ExpectedSequenceOperand, $"Expected '(' and a sequence after '{t.Text}'.");
+                    SvaExprSyntax inner = ParseSvaSubrange(_p + 1, close);
+                    _p = close + 1;
+                    return new SvaStrengthExprSyntax(t.Text, inner, t.Line, t.Column);
+                }
+                case "always":
+                case "s_always":
+                case "eventually":
+                case "s_eventually":
+                case "accept_on":
+                case "reject_on":
+                case "sync_accept_on":
+                case "sync_reject_on":
+                case "if":
+                case "case":
+                    return ParseSvaProperty();
+            }
+        }
+        return ParseSvaSequenceOperators(0);
+    }
+
+    static readonly string[] SvaSequenceLevels = { "intersect", "within", "throughout" };
+
+    SvaExprSyntax ParseSvaSequenceOperators(int level)
+    {
+        if (level == SvaSequenceLevels.Length) return ParseSvaDelayChain();
+        SvaExprSyntax left = ParseSvaSequenceOperators(level + 1);
+        while (AtSvaKw(SvaSequenceLevels[level]))
+        {
+            Token op = Advance();
+            SvaExprSyntax right = ParseSvaSequenceOperators(level + 1);
+            left = new SvaSequenceBinaryExprSyntax(left, op.Text, right, op.Line, op.Column);
+        }
+        return left;
+    }
+
+    // [##delay] term {##delay term}
+    SvaExprSyntax ParseSvaDelayChain()
+    {
+        Token start = Cur;
+        var terms = new List<SvaExprSyntax>();
+        var delays = new List<SvaCycleDelaySyntax>();
+        if (!SvaAtEnd && At(TokenKind.CycleDelay)) delays.Add(ParseSvaCycleDelay());
+        terms.Add(ParseSvaRepetition());
+        while (!SvaAtEnd && At(TokenKind.CycleDelay))
+        {
+            delays.Add(ParseSvaCycleDelay());
+            terms.Add(ParseSvaRepetition());
+        }
+        return delays.Count == 0 ? terms[0] : new SvaDelayChainExprSyntax(terms, delays, start.Line, start.Column);
+    }
+
+    // ##n | ##name | ##(expr) | ##[m:n] | ##[m:$] | ##[*] | ##[+]
+    SvaCycleDelaySyntax ParseSvaCycleDelay()
+    {
+        Token hash = Advance();
+        if (SvaAtEnd)
+        {
+            ErrorAt(Cur, ParseDiagnosticId.ExpectedCycleDelayValue, "Expected a cycle count after '##'.");
+            return new SvaCycleDelaySyntax(null, null, false, hash.Line, hash.Column);
+        }
+        if (At(TokenKind.LBracket))
+        {
+            int close = MatchClose(_p);
+            if (close < 0 || close >= _svaEnd)
+            {
+                ErrorAt(Cur, ParseDiagnosticId.ExpectedCycleDelayValue, "Expected ']' to close the cycle delay range.");
+                _p = _svaEnd;
+                return new SvaCycleDelaySyntax(null, null, false, hash.Line, hash.Column);
+            }
+            (ExpressionSyntax? min, ExpressionSyntax? max, bool unbounded) = ParseSvaRangeInside(_p + 1, close, ParseDiagnosticId.ExpectedCycleDelayValue);
+            _p = close + 1;
+            return new SvaCycleDelaySyntax(min, max, unbounded, hash.Line, hash.Column);
+        }
+        if (At(TokenKind.LParen))
+        {
+            int close = MatchClose(_p);
+            if (close < 0 || close >= _svaEnd)
+            {
+                ErrorAt(Cur, ParseDiagnosticId.ExpectedCycleDelayValue, "Expected ')' to close the cycle delay.");
+                _p = _svaEnd;
+                return new SvaCycleDelaySyntax(null, null, false, hash.Line, hash.Column);
+            }
+            ExpressionSyntax? v = ParseExpr(_p + 1, close, HdlExpressionParseContext.Constant);
+            _p = close + 1;
+            return new SvaCycleDelaySyntax(v, null, false, hash.Line, hash.Column);
+        }
+        if (At(TokenKind.IntegerLiteral) || AtIdent)
+        {
+            ExpressionSyntax? v = ParseExpr(_p, _p + 1, HdlExpressionParseContext.Constant);
+            Advance();
+            return new SvaCycleDelaySyntax(v, null, false, hash.Line, hash.Column);
+        }
+        ErrorAt(Cur, ParseDiagnosticId.ExpectedCycleDelayValue, $"Expected a cycle count after '##', found {Describe(Cur)}.");
+        return new SvaCycleDelaySyntax(null, null, false, hash.Line, hash.Column);
+    }
+
+    // The inside of [m:n], [m:$], [n], [*] or [+]: (min, max, unbounded).
+    (ExpressionSyntax? Min, ExpressionSyntax? Max, bool Unbounded) ParseSvaRangeInside(int start, int end, string id)
+    {
+        if (end == start + 1 && _t[start].Kind is TokenKind.Star or TokenKind.Plus)
+        {
+            Token t = _t[start];
+            return (t.Kind == TokenKind.Plus ? One(t) : Zero(t), null, true);
+        }
+        int colon = -1;
+        int depth = 0;
+        for (int i = start; i < end; i++)
+        {
+            if (IsOpen(_t[i].Kind)) depth++;
+            else if (IsClose(_t[i].Kind)) depth--;
+            else if (depth == 0 && _t[i].Kind == TokenKind.Colon) { colon = i; break; }
+        }
+        if (end == start)
+        {
+            ErrorAt(_t[end], id, "Expected a value in the range.");
+            return (null, null, false);
+        }
+        if (colon < 0) return (ParseExpr(start, end, HdlExpressionParseContext.Constant), null, false);
+        ExpressionSyntax? min = ParseExpr(start, colon, HdlExpressionParseContext.Constant);
+        bool unbounded = colon + 2 == end && _t[colon + 1].Text == "$";
+        ExpressionSyntax? max = unbounded ? null : ParseExpr(colon + 1, end, HdlExpressionParseContext.Constant);
+        if (min == null || !unbounded && max == null) ErrorAt(_t[colon], id, "Expected both bounds of the range.");
+        return (min, max, unbounded);
+    }
+
+    ExpressionSyntax? Zero(Token at)
+    {
+        var zero = new List<Token> { new Token(TokenKind.IntegerLiteral, "0", at.Line, at.Column, at.StartOffset, at.EndOffset) };
+        return HdlExpressionParser.Parse(zero, _lang, HdlExpressionParseContext.Constant, new HdlExpressionParseAnchor(at.Line, at.Column), _ct, _budget).Expression;
+    }
+
+    // An optional [range] after always/eventually/nexttime.
+    (ExpressionSyntax? Min, ExpressionSyntax? Max) ParseSvaOptionalRange()
+    {
+        if (SvaAtEnd || !At(TokenKind.LBracket)) return (null, null);
+        int close = MatchClose(_p);
+        if (close < 0 || close >= _svaEnd)
+        {
+            ErrorAt(Cur, ParseDiagnosticId.ExpectedClosingBracket, "Expected ']' to close the range.");
+            return (null, null);
+        }
+        (ExpressionSyntax? min, ExpressionSyntax? max, _) = ParseSvaRangeInside(_p + 1, close, ParseDiagnosticId.ExpectedCycleDelayValue);
+        _p = close + 1;
+        return (min, max);
+    }
+
+    // primary [*n] [*m:n] [*] [+] [=n] [->n]
+    SvaExprSyntax ParseSvaRepetition()
+    {
+        SvaExprSyntax inner = ParseSvaPrimary();
+        while (!SvaAtEnd && At(TokenKind.LBracket) && Peek().Kind is TokenKind.Star or TokenKind.Assign or TokenKind.Arrow or TokenKind.Plus)
+        {
+            Token open = Cur;
+            int close = MatchClose(_p);
+            if (close < 0 || close >= _svaEnd)
+            {
+                ErrorAt(open, ParseDiagnosticId.ExpectedClosingBracket, "Expected ']' to close the repetition.");
+                _p = _svaEnd;
+                break;
+            }
+            Token op = Peek();
+            if (op.Kind == TokenKind.Plus && close == _p + 2)
+            {
+                inner = new SvaRepeatedExprSyntax(inner, "[+]", One(op), null, open.Line, open.Column);
+                _p = close + 1;
+                continue;
+            }
+            string opText = op.Kind switch { TokenKind.Star => "[*", TokenKind.Assign => "[=", TokenKind.Arrow => "[->", _ => "[+" };
+            ExpressionSyntax? min;
+            ExpressionSyntax? max;
+            if (close == _p + 2 && op.Kind == TokenKind.Star)
+            {
+                min = Zero(op);
+                max = null;
+            }
+            else
+                (min, max, _) = ParseSvaRangeInside(_p + 2, close, ParseDiagnosticId.ExpectedCycleDelayValue);
+            inner = new SvaRepeatedExprSyntax(inner, opText + "]", min, max, open.Line, open.Column);
+            _p = close + 1;
+        }
+        return inner;
+    }
+
+    SvaExprSyntax ParseSvaPrimary()
+    {
+        if (SvaAtEnd || IsSvaOperatorToken(_p) && !AtKw("first_match"))
+            return SvaMissing(ParseDiagnosticId.ExpectedSvaPrimary, $"Expected a sequence or boolean operand, found {Describe(SvaAtEnd ? _t[_svaEnd] : Cur)}.");
+        Token t = Cur;
+        if (AtKw("first_match"))
+        {
+            Advance();
+            int close = At(TokenKind.LParen) ? MatchClose(_p) : -1;
+            if (close < 0 || close >= _svaEnd)
+                return SvaMissing(ParseDiagnosticId.ExpectedSequenceOperand, "Expected '(' and a sequence after 'first_match'.");
+            int comma = ScanTo(_p + 1, x => x.Kind == TokenKind.Comma);
+            SvaExprSyntax seq = ParseSvaSubrange(_p + 1, Math.Min(comma, close));
+            _p = close + 1;
+            return new SvaFirstMatchExprSyntax(seq, t.Line, t.Column);
+        }
+        if (At(TokenKind.LParen))
+        {
+            int close = MatchClose(_p);
+            if (close > 0 && close < _svaEnd && ContainsSvaOperator(_p + 1, close))
+            {
+                int comma = ScanTo(_p + 1, x => x.Kind == TokenKind.Comma);
+                SvaExprSyntax inner = ParseSvaSubrange(_p + 1, Math.Min(comma, close));
+                _p = close + 1;
+                SvaExprSyntax group = new SvaGroupExprSyntax(inner, t.Line, t.Column);
+                return AtSequenceMethod() ? ParseSequenceMethod(group) : group;
+            }
+        }
+        // A boolean term: everything up to the next SVA operator at depth 0.
+        int end = _p;
+        int depth = 0;
+        while (end < _svaEnd)
+        {
+            TokenKind k = _t[end].Kind;
+            if (depth == 0 && (IsSvaOperatorToken(end) || k is TokenKind.Comma or TokenKind.Semicolon)) break;
+            if (depth == 0 && k == TokenKind.LBracket && _t[end + 1].Kind is TokenKind.Star or TokenKind.Assign or TokenKind.Arrow
+                || depth == 0 && k == TokenKind.LBracket && _t[end + 1].Kind == TokenKind.Plus && _t[end + 2].Kind == TokenKind.RBracket)
+                break;
+            if (IsOpen(k)) depth++;
+            else if (IsClose(k)) { if (depth == 0) break; depth--; }
+            end++;
+        }
+        if (end == _p)
+        {
+            Token bad = Advance();
+            return SvaMissing(ParseDiagnosticId.ExpectedSvaPrimary, $"Unexpected {Describe(bad)} in the property expression.");
+        }
+        if (end - _p == 3 && IsIdent(_t[_p]) && _t[_p + 1].Kind == TokenKind.Dot && _t[_p + 2].Text is "triggered" or "ended" or "matched")
+        {
+            var receiver = new SvaBooleanExprSyntax(ParseExpr(_p, _p + 1, HdlExpressionParseContext.Normal)!, t.Line, t.Column);
+            _p = end;
+            return new SvaSequenceMethodSyntax(receiver, _t[end - 1].Text, t.Line, t.Column);
+        }
+        ExpressionSyntax? expr = ParseExpr(_p, end, HdlExpressionParseContext.Normal);
+        _p = end;
+        return new SvaBooleanExprSyntax(expr ?? new MissingExpressionSyntax(t.Line, t.Column), t.Line, t.Column);
+    }
+
+    bool AtSequenceMethod() => !SvaAtEnd && At(TokenKind.Dot) && Peek().Text is "triggered" or "ended" or "matched";
+
+    SvaExprSyntax ParseSequenceMethod(SvaExprSyntax receiver)
+    {
+        Advance();
+        Token name = Advance();
+        return new SvaSequenceMethodSyntax(receiver, name.Text, name.Line, name.Column);
+    }
+
+    // Parses [start, end) as a property on its own and checks that it is used up.
+    SvaExprSyntax ParseSvaSubrange(int start, int end)
+    {
+        int saveEnd = _svaEnd;
+        _p = start;
+        _svaEnd = end;
+        try
+        {
+            SvaExprSyntax e = ParseSvaProperty();
+            if (_p < end) ErrorAt(Cur, ParseDiagnosticId.UnexpectedToken, $"Unexpected {Describe(Cur)} in the sequence.");
+            return e;
+        }
+        finally { _svaEnd = saveEnd; }
+    }
+
+    bool IsSvaOperatorToken(int i)
+    {
+        Token t = _t[i];
+        return t.Kind is TokenKind.CycleDelay or TokenKind.PropertyImpliesOverlapped or TokenKind.PropertyImpliesNonOverlapped
+            || t.Kind == TokenKind.Keyword && SvaKeywordOperators.Contains(t.Text)
+            || t.Kind == TokenKind.Hash && _t[i + 1].Kind is TokenKind.Minus or TokenKind.Assign && _t[i + 2].Kind == TokenKind.Hash;
+    }
+
+    bool ContainsSvaOperator(int start, int end)
+    {
+        int depth = 0;
+        for (int i = start; i < end; i++)
+        {
+            if (IsOpen(_t[i].Kind))
+            {
+                if (_t[i].Kind == TokenKind.LBracket && _t[i + 1].Kind is TokenKind.Star or TokenKind.Assign or TokenKind.Arrow) return true;
+                depth++;
+            }
+            else if (IsClose(_t[i].Kind)) depth--;
+            else if (IsSvaOperatorToken(i)) return true;
+        }
+        return false;
     }
 }
