@@ -384,11 +384,70 @@ internal sealed class HdlParser
     ExpressionSyntax? ParseExpr(int start, int end, HdlExpressionParseContext context)
     {
         if (end <= start) return null;
-        var slice = _t.GetRange(start, end - start);
+        List<Token> slice = WithoutRandomizeClauses(start, end);
         var anchor = new HdlExpressionParseAnchor(_t[start].Line, _t[start].Column);
         HdlExpressionParseResult r = HdlExpressionParser.Parse(slice, _lang, context, anchor, _ct, _budget);
         _diagnostics.AddRange(r.Diagnostics);
         return r.Expression;
+    }
+
+    // The tokens [start, end) with each randomize() call recorded and its `with {...}` clause, which the
+    // expression grammar does not hold, left out.
+    List<Token> WithoutRandomizeClauses(int start, int end)
+    {
+        int first = -1;
+        for (int i = start; i + 1 < end; i++)
+            if (IsRandomizeCall(i)) { first = i; break; }
+        if (first < 0) return _t.GetRange(start, end - start);
+        var slice = new List<Token>(end - start);
+        int k = start;
+        while (k < end)
+        {
+            if (k + 1 < end && IsRandomizeCall(k))
+            {
+                int close = _t[k + 1].Kind == TokenKind.LParen ? MatchCloseAt(k + 1) : k;
+                int after = RecordRandomizeCall(k, ReceiverStart(k, start));
+                for (int j = k; j <= close && j < end; j++) slice.Add(_t[j]);
+                k = Math.Max(after, close + 1);
+                continue;
+            }
+            slice.Add(_t[k++]);
+        }
+        return slice;
+    }
+
+    bool IsRandomizeCall(int i) => _t[i].Kind == TokenKind.Identifier && _t[i].Text == "randomize" && _t[i + 1].Kind == TokenKind.LParen
+        || IsKw(_t[i], "randomize");
+
+    // Start of the receiver `a.b[i].` before a `.randomize` at `name`, not before `lower`.
+    int ReceiverStart(int name, int lower)
+    {
+        int i = name - 1;
+        if (i < lower || _t[i].Kind != TokenKind.Dot && _t[i].Kind != TokenKind.ColonColon) return name;
+        i--;
+        while (i >= lower)
+        {
+            Token t = _t[i];
+            if (t.Kind == TokenKind.RBracket)
+            {
+                int depth = 0;
+                while (i >= lower)
+                {
+                    if (_t[i].Kind == TokenKind.RBracket) depth++;
+                    else if (_t[i].Kind == TokenKind.LBracket && --depth == 0) break;
+                    i--;
+                }
+                i--;
+                continue;
+            }
+            if (IsIdent(t) || t.Kind == TokenKind.Keyword && t.Text is "this" or "super" or "std")
+            {
+                if (i - 1 >= lower && _t[i - 1].Kind is TokenKind.Dot or TokenKind.ColonColon) { i -= 2; continue; }
+                return i;
+            }
+            return i + 1;
+        }
+        return lower;
     }
 
     // Parses the expression from the cursor up to (not including) the first depth-0 token matching `stop`.
@@ -558,6 +617,9 @@ internal sealed class HdlParser
                 return;
             case "config":
                 SkipToEndKeyword("config", "endconfig", out _);
+                return;
+            case "constraint":
+                _fileScopeConstraintDefinitions.Add(ParseConstraintDeclaration(new List<string>(), out _));
                 return;
             case "library":
             case "include":
@@ -803,6 +865,9 @@ internal sealed class HdlParser
                     return;
                 case "covergroup":
                     pkg.Covergroups.Add(ParseCovergroupDeclaration());
+                    return;
+                case "constraint":
+                    _fileScopeConstraintDefinitions.Add(ParseConstraintDeclaration(new List<string>(), out _));
                     return;
                 case "property":
                     pkg.Properties.Add(ParsePropertyDeclaration());
@@ -3600,7 +3665,8 @@ internal sealed class HdlParser
                     cls.Methods.Add(ParseClassMethod(modifiers));
                     return;
                 case "constraint":
-                    cls.Constraints.Add(ParseConstraintBlock());
+                    cls.ConstraintDeclarations.Add(ParseConstraintDeclaration(modifiers, out ConstraintBlockSyntax block));
+                    cls.Constraints.Add(block);
                     return;
                 case "covergroup":
                     cls.Covergroups.Add(ParseCovergroupDeclaration());
@@ -3662,35 +3728,6 @@ internal sealed class HdlParser
             ExtentStartColumn = d.ExtentStartColumn,
         };
         return r;
-    }
-
-    // constraint name { ... }  — the body is kept as text.
-    ConstraintBlockSyntax ParseConstraintBlock()
-    {
-        Token kw = Advance();
-        string name = AtIdent ? Advance().Text : "";
-        if (name.Length == 0) ErrorAt(Cur, ParseDiagnosticId.MalformedConstraintBlock, $"Expected a constraint name, found {Describe(Cur)}.");
-        if (At(TokenKind.Semicolon))
-        {
-            Advance();
-            return new ConstraintBlockSyntax(name, "", kw.Line, kw.Column) { EndLine = kw.Line };
-        }
-        if (!At(TokenKind.LBrace))
-        {
-            ErrorAt(Cur, ParseDiagnosticId.MalformedConstraintBlock, $"Expected '{{' to start constraint '{name}', found {Describe(Cur)}.");
-            RecoverToItemBoundary();
-            return new ConstraintBlockSyntax(name, "", kw.Line, kw.Column) { EndLine = kw.Line };
-        }
-        int c = BraceClose(_p);
-        if (c < 0)
-        {
-            ErrorAt(Cur, ParseDiagnosticId.MalformedConstraintBlock, $"Expected '}}' to close constraint '{name}'.");
-            RecoverToItemBoundary();
-            return new ConstraintBlockSyntax(name, "", kw.Line, kw.Column) { EndLine = Prev.Line };
-        }
-        string body = Text(_p + 1, c);
-        _p = c + 1;
-        return new ConstraintBlockSyntax(name, body, kw.Line, kw.Column) { EndLine = Prev.Line };
     }
 
     // The '}' matching the '{' at `open`, across ';' (constraint and bins bodies hold statements).
@@ -5155,6 +5192,14 @@ internal sealed class HdlParser
             RecoverStatement();
             return null;
         }
+        if (nameEnd > s && IsRandomizeCall(nameEnd - 1))
+        {
+            // obj.randomize() [with {...}] ; as a statement
+            var rcall = new TaskCallStatementSyntax(Text(s, nameEnd).Replace(" ", ""), false, start.Line, start.Column);
+            _p = RecordRandomizeCall(nameEnd - 1, s);
+            ExpectStatementSemicolon("the randomize() call");
+            return rcall;
+        }
         string name = Text(s, nameEnd).Replace(" ", "");
         bool hierarchical = name.Contains('.') && !name.Contains("::");
         var call = new TaskCallStatementSyntax(name, false, start.Line, start.Column)
@@ -5255,6 +5300,8 @@ internal sealed class HdlParser
         result.FileScopeImports.AddRange(_fileScopeImports);
         result.FileScopeCovergroups.AddRange(_fileScopeCovergroups);
         result.FileScopeOutOfBlockMethods.AddRange(_fileScopeOutOfBlockMethods);
+        result.FileScopeConstraintDefinitions.AddRange(_fileScopeConstraintDefinitions);
+        result.RandomizeCalls.AddRange(_randomizeCalls);
         result.Diagnostics.AddRange(_diagnostics);
         return result;
     }
@@ -5918,5 +5965,415 @@ internal sealed class HdlParser
             else if (IsSvaOperatorToken(i)) return true;
         }
         return false;
+    }
+
+    // ------------------------------------------------------------------ constraints and randomize calls
+
+    readonly List<ConstraintDeclarationSyntax> _fileScopeConstraintDefinitions = new();
+    readonly List<RandomizeCallSyntax> _randomizeCalls = new();
+
+    // [static|extern] constraint name { ... } | constraint name ; | constraint Class::name { ... }
+    ConstraintDeclarationSyntax ParseConstraintDeclaration(List<string> modifiers, out ConstraintBlockSyntax block)
+    {
+        Token kw = Advance();
+        ErrorSvOnly(kw, "A constraint");
+        Token nameTok = Cur;
+        string owner = "";
+        Token ownerTok = Cur;
+        if (AtIdent && Peek().Kind == TokenKind.ColonColon && IsIdent(Peek(2)))
+        {
+            ownerTok = Advance();
+            owner = ownerTok.Text;
+            Advance();
+            nameTok = Cur;
+        }
+        string name = "";
+        if (AtIdent) name = Advance().Text;
+        else ErrorAt(Cur, ParseDiagnosticId.MalformedConstraintDeclaration, $"Expected a constraint name, found {Describe(Cur)}.");
+        var decl = new ConstraintDeclarationSyntax(name, kw.Line, kw.Column)
+        {
+            IsStatic = modifiers.Contains("static"),
+            IsExtern = modifiers.Contains("extern"),
+            NameLine = nameTok.Line,
+            NameColumn = nameTok.Column,
+        };
+        if (owner.Length > 0)
+        {
+            decl.OwnerClassName = owner;
+            decl.OwnerLine = ownerTok.Line;
+            decl.OwnerColumn = ownerTok.Column;
+        }
+        if (Accept(TokenKind.Semicolon))
+        {
+            decl.EndLine = Prev.Line;
+            block = new ConstraintBlockSyntax(name, "", kw.Line, kw.Column) { EndLine = Prev.Line };
+            return decl;
+        }
+        if (!At(TokenKind.LBrace))
+        {
+            ErrorAt(Cur, ParseDiagnosticId.MalformedConstraintBlock, $"Expected '{{' to start constraint '{name}', found {Describe(Cur)}.");
+            RecoverToItemBoundary();
+            block = new ConstraintBlockSyntax(name, "", kw.Line, kw.Column) { EndLine = Prev.Line };
+            return decl;
+        }
+        int close = BraceClose(_p);
+        string text = close > 0 ? Text(_p + 1, close) : "";
+        decl.Body = ParseConstraintSet();
+        decl.EndLine = Prev.Line;
+        block = new ConstraintBlockSyntax(name, text, kw.Line, kw.Column) { EndLine = Prev.Line };
+        return decl;
+    }
+
+    // { constraint_item ... } at the cursor.
+    ConstraintSetSyntax ParseConstraintSet()
+    {
+        Token open = Advance();
+        var set = new ConstraintSetSyntax(open.Line, open.Column) { IsBraced = true };
+        while (!AtEnd && !At(TokenKind.RBrace))
+        {
+            if (Cur.Kind == TokenKind.Keyword && (DesignUnitEndKeywords.Contains(Cur.Text) || Cur.Text is "endfunction" or "endtask" or "function" or "task" or "constraint"))
+                break;
+            int before = _p;
+            ConstraintItemSyntax? item = ParseConstraintItem();
+            if (item != null) set.Items.Add(item);
+            if (_p == before) Advance();
+        }
+        if (Accept(TokenKind.RBrace)) set.EndLine = Prev.Line;
+        else ErrorAt(Cur, ParseDiagnosticId.MalformedConstraintBlock, $"Expected '}}' to close the constraint block opened on line {open.Line}, found {Describe(Cur)}.");
+        return set;
+    }
+
+    ConstraintItemSyntax? ParseConstraintItem()
+    {
+        if (!Enter()) { SkipConstraintItem(); return null; }
+        try { return ParseConstraintItemCore(); }
+        finally { Leave(); }
+    }
+
+    ConstraintItemSyntax? ParseConstraintItemCore()
+    {
+        Token t = Cur;
+        if (At(TokenKind.Semicolon)) { Advance(); return null; }
+        if (At(TokenKind.LBrace)) return ParseConstraintSet();
+        if (AtKw("if"))
+        {
+            Advance();
+            var cond = new ConditionalConstraintSyntax(t.Line, t.Column);
+            int close = At(TokenKind.LParen) ? MatchClose(_p) : -1;
+            if (close < 0)
+            {
+                ErrorAt(Cur, ParseDiagnosticId.MalformedConditionalConstraint, $"Expected '(' and a condition after 'if', found {Describe(Cur)}.");
+                SkipConstraintItem();
+                return null;
+            }
+            cond.Condition = ParseExpr(_p + 1, close, HdlExpressionParseContext.Constraint);
+            _p = close + 1;
+            cond.Then = ParseConstraintItem();
+            if (AtKw("else"))
+            {
+                Token e = Advance();
+                cond.ElseLine = e.Line;
+                cond.ElseColumn = e.Column;
+                cond.Else = ParseConstraintItem();
+            }
+            cond.EndLine = Prev.Line;
+            return cond;
+        }
+        if (AtKw("foreach"))
+        {
+            Advance();
+            var fe = new ForeachConstraintSyntax(t.Line, t.Column);
+            int close = At(TokenKind.LParen) ? MatchClose(_p) : -1;
+            int open = -1;
+            for (int i = _p + 1; close > 0 && i < close; i++) if (_t[i].Kind == TokenKind.LBracket) open = i;
+            if (close < 0 || open < 0 || _t[close - 1].Kind != TokenKind.RBracket)
+            {
+                ErrorAt(Cur, ParseDiagnosticId.MalformedForeachConstraint, "Expected 'foreach (array[indices])' in the constraint.");
+                SkipConstraintItem();
+                return null;
+            }
+            fe.Target = ParseExpr(_p + 1, open, HdlExpressionParseContext.Constraint);
+            int s = open + 1;
+            while (s <= close - 1)
+            {
+                int e = s;
+                while (e < close - 1 && _t[e].Kind != TokenKind.Comma) e++;
+                fe.Indices.Add(e > s && IsIdent(_t[s]) ? new ForeachIndexSyntax(_t[s].Text, _t[s].Line, _t[s].Column) : new ForeachIndexSyntax(null, _t[s].Line, _t[s].Column));
+                s = e + 1;
+            }
+            _p = close + 1;
+            fe.Body = ParseConstraintItem();
+            fe.EndLine = Prev.Line;
+            return fe;
+        }
+        if (AtKw("soft"))
+        {
+            Advance();
+            var (softExpr, _) = ParseExprUntil(x => IsKw(x, "dist"), HdlExpressionParseContext.Constraint);
+            if (AtKw("dist")) { SkipConstraintItem(); }
+            else ExpectConstraintSemicolon(ParseDiagnosticId.MalformedConstraintItem);
+            return new SoftConstraintSyntax(softExpr ?? new MissingExpressionSyntax(t.Line, t.Column), t.Line, t.Column) { EndLine = Prev.Line };
+        }
+        if (AtKw("disable") && IsKw(Peek(), "soft"))
+        {
+            Advance();
+            Advance();
+            var (target, _) = ParseExprUntil(x => false, HdlExpressionParseContext.Constraint);
+            if (target == null) ErrorAt(Cur, ParseDiagnosticId.MalformedDisableSoft, $"Expected a variable after 'disable soft', found {Describe(Cur)}.");
+            ExpectConstraintSemicolon(ParseDiagnosticId.MalformedDisableSoft);
+            return new DisableSoftConstraintSyntax(target ?? new MissingExpressionSyntax(t.Line, t.Column), t.Line, t.Column) { EndLine = Prev.Line };
+        }
+        if (AtKw("solve"))
+        {
+            Advance();
+            var sb = new SolveBeforeConstraintSyntax(t.Line, t.Column);
+            ParseConstraintExprList(sb.SolveTargets, x => IsKw(x, "before"));
+            if (!AtKw("before"))
+            {
+                ErrorAt(Cur, ParseDiagnosticId.MalformedSolveBefore, $"Expected 'before' in the solve constraint, found {Describe(Cur)}.");
+                SkipConstraintItem();
+                return sb;
+            }
+            Token before = Advance();
+            sb.BeforeLine = before.Line;
+            sb.BeforeColumn = before.Column;
+            ParseConstraintExprList(sb.BeforeTargets, x => false);
+            if (sb.SolveTargets.Count == 0 || sb.BeforeTargets.Count == 0)
+                ErrorAt(before, ParseDiagnosticId.MalformedSolveBefore, "Both sides of 'solve ... before ...' need at least one variable.");
+            ExpectConstraintSemicolon(ParseDiagnosticId.MalformedSolveBefore);
+            sb.EndLine = Prev.Line;
+            return sb;
+        }
+        if (AtKw("unique"))
+        {
+            Advance();
+            var u = new UniquenessConstraintSyntax(t.Line, t.Column);
+            if (!At(TokenKind.LBrace))
+            {
+                ErrorAt(Cur, ParseDiagnosticId.MalformedUniquenessConstraint, $"Expected '{{' after 'unique', found {Describe(Cur)}.");
+                SkipConstraintItem();
+                return null;
+            }
+            int close = BraceClose(_p);
+            u.OpenBraceLine = Cur.Line;
+            u.OpenBraceColumn = Cur.Column;
+            Advance();
+            while (close > 0 && _p < close)
+            {
+                int e = ScanTo(_p, x => x.Kind == TokenKind.Comma);
+                if (e > close) e = close;
+                ExpressionSyntax? item = ParseExpr(_p, e, HdlExpressionParseContext.Constraint);
+                if (item != null) u.Items.Add(item);
+                _p = e;
+                if (!Accept(TokenKind.Comma)) break;
+            }
+            if (close > 0) _p = close + 1;
+            ExpectConstraintSemicolon(ParseDiagnosticId.MalformedUniquenessConstraint);
+            u.EndLine = Prev.Line;
+            return u;
+        }
+        // expression ; | expression -> item | expression dist { ... } ;
+        int start = _p;
+        int end = ScanTo(start, x => x.Kind == TokenKind.Arrow || IsKw(x, "dist"));
+        if (end == start)
+        {
+            ErrorAt(Cur, ParseDiagnosticId.MalformedConstraintItem, $"Unexpected {Describe(Cur)} in the constraint block.");
+            SkipConstraintItem();
+            return null;
+        }
+        if (_t[end].Kind == TokenKind.Arrow)
+        {
+            ExpressionSyntax? cond = ParseExpr(start, end, HdlExpressionParseContext.Constraint);
+            Token arrow = _t[end];
+            _p = end + 1;
+            var imp = new ImplicationConstraintSyntax(cond ?? new MissingExpressionSyntax(t.Line, t.Column), t.Line, t.Column)
+            {
+                ArrowLine = arrow.Line,
+                ArrowColumn = arrow.Column,
+            };
+            imp.Consequent = ParseConstraintItem();
+            if (imp.Consequent == null) ErrorAt(Cur, ParseDiagnosticId.MalformedImplicationConstraint, "Expected a constraint after '->'.");
+            imp.EndLine = Prev.Line;
+            return imp;
+        }
+        if (IsKw(_t[end], "dist")) return ParseDistribution(start, end);
+        int assign = -1;
+        int depth = 0;
+        for (int i = start; i < end; i++)
+        {
+            if (IsOpen(_t[i].Kind)) depth++;
+            else if (IsClose(_t[i].Kind)) depth--;
+            else if (depth == 0 && _t[i].Kind == TokenKind.Assign) { assign = i; break; }
+        }
+        ExpressionSyntax? expr = ParseExpr(start, assign >= 0 ? assign : end, HdlExpressionParseContext.Constraint);
+        if (assign >= 0) ParseExpr(assign + 1, end, HdlExpressionParseContext.Constraint);
+        _p = end;
+        ExpectConstraintSemicolon(ParseDiagnosticId.MalformedConstraintItem);
+        var ec = new ExpressionConstraintSyntax(expr ?? new MissingExpressionSyntax(t.Line, t.Column), t.Line, t.Column) { EndLine = Prev.Line };
+        if (assign >= 0)
+        {
+            ec.HasIllegalAssignment = true;
+            ec.AssignmentLine = _t[assign].Line;
+            ec.AssignmentColumn = _t[assign].Column;
+        }
+        return ec;
+    }
+
+    // target dist { value [:= | :/ weight], [lo:hi] [:= | :/ weight], ... } ;
+    DistributionConstraintSyntax ParseDistribution(int start, int distIndex)
+    {
+        Token t = _t[start];
+        ExpressionSyntax? target = ParseExpr(start, distIndex, HdlExpressionParseContext.Constraint);
+        var dist = new DistributionConstraintSyntax(target ?? new MissingExpressionSyntax(t.Line, t.Column), t.Line, t.Column);
+        _p = distIndex + 1;
+        if (!At(TokenKind.LBrace))
+        {
+            ErrorAt(Cur, ParseDiagnosticId.MalformedDistribution, $"Expected '{{' after 'dist', found {Describe(Cur)}.");
+            SkipConstraintItem();
+            return dist;
+        }
+        int close = BraceClose(_p);
+        dist.OpenBraceLine = Cur.Line;
+        dist.OpenBraceColumn = Cur.Column;
+        Advance();
+        while (close > 0 && _p < close)
+        {
+            Token vs = Cur;
+            int e = ScanTo(_p, x => x.Kind is TokenKind.Comma or TokenKind.ColonAssign or TokenKind.ColonSlash);
+            if (e > close) e = close;
+            ExpressionSyntax? value;
+            if (At(TokenKind.LBracket))
+            {
+                int rb = MatchClose(_p);
+                int colon = rb > 0 ? ScanTo(_p + 1, x => x.Kind == TokenKind.Colon) : -1;
+                if (rb < 0 || colon < 0 || colon > rb)
+                {
+                    ErrorAt(Cur, ParseDiagnosticId.MalformedValueRange, "Expected '[low:high]' in the distribution.");
+                    value = null;
+                }
+                else
+                {
+                    ExpressionSyntax lo = ParseExpr(_p + 1, colon, HdlExpressionParseContext.Constraint) ?? new MissingExpressionSyntax(vs.Line, vs.Column);
+                    ExpressionSyntax hi = ParseExpr(colon + 1, rb, HdlExpressionParseContext.Constraint) ?? new MissingExpressionSyntax(vs.Line, vs.Column);
+                    value = new ValueRangeExpressionSyntax(lo, hi, vs.Line, vs.Column);
+                }
+            }
+            else
+                value = ParseExpr(_p, e, HdlExpressionParseContext.Constraint);
+            _p = e;
+            var item = new DistributionItemSyntax(value ?? new MissingExpressionSyntax(vs.Line, vs.Column), vs.Line, vs.Column);
+            if (At(TokenKind.ColonAssign) || At(TokenKind.ColonSlash))
+            {
+                Token op = Advance();
+                item.WeightKind = op.Kind == TokenKind.ColonAssign ? DistWeightKind.PerValue : DistWeightKind.Divided;
+                item.WeightOperatorLine = op.Line;
+                item.WeightOperatorColumn = op.Column;
+                int we = ScanTo(_p, x => x.Kind == TokenKind.Comma);
+                if (we > close) we = close;
+                item.WeightExpression = ParseExpr(_p, we, HdlExpressionParseContext.Constraint);
+                if (item.WeightExpression == null) ErrorAt(Cur, ParseDiagnosticId.MalformedDistribution, $"Expected a weight after '{op.Text}'.");
+                _p = we;
+            }
+            dist.Items.Add(item);
+            if (!Accept(TokenKind.Comma)) break;
+        }
+        if (close > 0) _p = close + 1;
+        else ErrorAt(Cur, ParseDiagnosticId.MalformedDistribution, "Expected '}' to close the distribution.");
+        ExpectConstraintSemicolon(ParseDiagnosticId.MalformedDistribution);
+        dist.EndLine = Prev.Line;
+        return dist;
+    }
+
+    void ParseConstraintExprList(List<ExpressionSyntax> into, Func<Token, bool> stop)
+    {
+        while (!AtEnd)
+        {
+            int e = ScanTo(_p, x => x.Kind == TokenKind.Comma || stop(x));
+            if (e == _p) break;
+            ExpressionSyntax? x = ParseExpr(_p, e, HdlExpressionParseContext.Constraint);
+            if (x != null) into.Add(x);
+            _p = e;
+            if (!Accept(TokenKind.Comma)) break;
+        }
+    }
+
+    void ExpectConstraintSemicolon(string id)
+    {
+        if (Accept(TokenKind.Semicolon)) return;
+        ErrorAt(Cur, id, $"Expected ';' after the constraint, found {Describe(Cur)}.");
+        SkipConstraintItem();
+    }
+
+    void SkipConstraintItem()
+    {
+        int depth = 0;
+        int skipped = 0;
+        while (!AtEnd && skipped++ < MaxRecoveryTokens)
+        {
+            if (At(TokenKind.RBrace) && depth == 0) return;
+            if (IsOpen(Cur.Kind)) depth++;
+            else if (IsClose(Cur.Kind)) depth--;
+            Token t = Advance();
+            if (t.Kind == TokenKind.Semicolon && depth == 0) return;
+        }
+    }
+
+    // obj.randomize(...) [with [(...)] { ... }] | std::randomize(...) | randomize(...), at token `name` (the `randomize`).
+    // Records the call; returns the index after its with-clause (or after ')').
+    int RecordRandomizeCall(int name, int receiverStart)
+    {
+        Token at = _t[receiverStart];
+        RandomizeCallForm form = RandomizeCallForm.Bare;
+        ExpressionSyntax? receiver = null;
+        if (name >= 2 && _t[name - 1].Kind == TokenKind.ColonColon && _t[name - 2].Text == "std")
+            form = RandomizeCallForm.StdScope;
+        else if (name > receiverStart && _t[name - 1].Kind == TokenKind.Dot)
+        {
+            form = RandomizeCallForm.ObjectMethod;
+            var r = HdlExpressionParser.Parse(_t.GetRange(receiverStart, name - 1 - receiverStart), _lang, HdlExpressionParseContext.Normal,
+                new HdlExpressionParseAnchor(at.Line, at.Column), _ct, new HdlDiagnosticBudget(0));
+            receiver = r.Expression;
+        }
+        var call = new RandomizeCallSyntax(form, receiver, at.Line, at.Column);
+        int next = name + 1;
+        if (_t[next].Kind == TokenKind.LParen)
+        {
+            int close = MatchCloseAt(next);
+            if (close < 0) return next;
+            int s = next + 1;
+            while (s < close)
+            {
+                int e = s;
+                int depth = 0;
+                while (e < close && !(depth == 0 && _t[e].Kind == TokenKind.Comma))
+                {
+                    if (IsOpen(_t[e].Kind)) depth++;
+                    else if (IsClose(_t[e].Kind)) depth--;
+                    e++;
+                }
+                if (e > s)
+                {
+                    ExpressionSyntax? arg = ParseExpr(s, e, HdlExpressionParseContext.Normal);
+                    if (arg != null) call.Arguments.Add(arg);
+                }
+                s = e + 1;
+            }
+            next = close + 1;
+        }
+        if (IsKw(_t[next], "with"))
+        {
+            Token with = _t[next];
+            int save = _p;
+            _p = next + 1;
+            if (At(TokenKind.LParen)) { int c = MatchClose(_p); _p = c > 0 ? c + 1 : _p + 1; }
+            if (At(TokenKind.LBrace))
+                call.With = new InlineConstraintClauseSyntax(ParseConstraintSet(), with.Line, with.Column);
+            else
+                ErrorAt(Cur, ParseDiagnosticId.MalformedInlineConstraint, $"Expected '{{' after 'with', found {Describe(Cur)}.");
+            next = _p;
+            _p = save;
+        }
+        _randomizeCalls.Add(call);
+        return next;
     }
 }
