@@ -1729,6 +1729,9 @@ internal sealed class HdlParser
     void ParseParameterDeclaration(List<DeclarationSyntax> declarations, List<HdlAttributeSyntax> attrs)
     {
         Token kw = Advance();
+        var made = new List<DeclarationSyntax>();
+        var ends = new List<Token>();
+        var commas = new List<Token>();
         bool isType = AcceptKw("type");
         List<RangeExpressionSyntax> dims = new();
         string rangeText = "";
@@ -1746,9 +1749,17 @@ internal sealed class HdlParser
             DeclarationSyntax decl = ParseDeclaratorTail(Join(kw.Text, words), name, rangeText, dims, IsCommaOrSemi,
                 HdlExpressionParseContext.Parameter, attrs);
             decl.IsTypeParameter = isType;
+            decl.ExtentStartLine = kw.Line;
+            decl.ExtentStartColumn = kw.Column;
             declarations.Add(decl);
-            if (Accept(TokenKind.Comma)) continue;
-            if (Accept(TokenKind.Semicolon)) return;
+            made.Add(decl);
+            ends.Add(Prev);
+            if (At(TokenKind.Comma)) { commas.Add(Advance()); continue; }
+            if (At(TokenKind.Semicolon))
+            {
+                SetGeometry(made, ends, commas, kw, Advance());
+                return;
+            }
             ErrorAt(Cur, ParseDiagnosticId.ExpectedSemicolon, $"Expected ';' after the parameter declaration, found {Describe(Cur)}.");
             RecoverToItemBoundary();
             return;
@@ -1824,7 +1835,9 @@ internal sealed class HdlParser
             ErrorAt(first, ParseDiagnosticId.RealDeclarationCannotHaveRange, $"A '{words}' declaration cannot have a packed range.");
         if (words == "void")
             ErrorAt(first, ParseDiagnosticId.VoidObjectDeclaration, "'void' is not a legal type for a data object.");
-        int count = 0;
+        var made = new List<DeclarationSyntax>();
+        var ends = new List<Token>();
+        var commas = new List<Token>();
         while (true)
         {
             if (!AtIdent)
@@ -1841,12 +1854,30 @@ internal sealed class HdlParser
             decl.ExtentStartLine = first.Line;
             decl.ExtentStartColumn = first.Column;
             declarations.Add(decl);
-            count++;
-            if (Accept(TokenKind.Comma)) continue;
-            if (Accept(TokenKind.Semicolon)) return;
+            made.Add(decl);
+            ends.Add(Prev);
+            if (At(TokenKind.Comma)) { commas.Add(Advance()); continue; }
+            if (At(TokenKind.Semicolon))
+            {
+                SetGeometry(made, ends, commas, first, Advance());
+                return;
+            }
             ErrorAt(Cur, ParseDiagnosticId.ExpectedSemicolon, $"Expected ';' after the declaration of '{name.Text}', found {Describe(Cur)}.");
             RecoverToItemBoundary();
             return;
+        }
+    }
+
+    // Where each declarator of one `type a, b, c;` statement sits, for edits that remove one name.
+    static void SetGeometry(List<DeclarationSyntax> made, List<Token> ends, List<Token> commas, Token first, Token semi)
+    {
+        for (int i = 0; i < made.Count; i++)
+        {
+            Token? before = i > 0 ? commas[i - 1] : null;
+            Token? after = i < commas.Count ? commas[i] : null;
+            made[i].Geometry = new DeclaratorGeometry(i, made.Count, first.Line, first.Column, semi.Line, semi.Column + 1,
+                ends[i].Line, ends[i].Column + ends[i].Text.Length,
+                before?.Line ?? 0, before?.Column ?? 0, after?.Line ?? 0, after?.Column ?? 0);
         }
     }
 
