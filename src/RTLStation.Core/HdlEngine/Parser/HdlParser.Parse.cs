@@ -1029,7 +1029,7 @@ internal sealed class HdlParser
             }
             Token name = Advance();
             DeclarationSyntax decl = ParseDeclaratorTail(Join(keyword, typeWords), name, rangeText, dims,
-                x => x.Kind is TokenKind.Comma or TokenKind.RParen, HdlExpressionParseContext.Parameter, attrs);
+                x => x.Kind is TokenKind.Comma or TokenKind.RParen, HdlExpressionParseContext.Parameter, attrs, valueIsType: isType);
             decl.IsTypeParameter = isType;
             declarations.Add(decl);
             if (Accept(TokenKind.Comma)) continue;
@@ -1106,7 +1106,7 @@ internal sealed class HdlParser
 
     // After a declarator's name: unpacked dimensions and an optional `= value` that ends where `stop` holds at depth 0.
     DeclarationSyntax ParseDeclaratorTail(string typeText, Token name, string rangeText, List<RangeExpressionSyntax> packed,
-        Func<Token, bool> stop, HdlExpressionParseContext valueContext, List<HdlAttributeSyntax> attrs)
+        Func<Token, bool> stop, HdlExpressionParseContext valueContext, List<HdlAttributeSyntax> attrs, bool valueIsType = false)
     {
         string unpackedText = "";
         List<RangeExpressionSyntax> unpacked = At(TokenKind.LBracket)
@@ -1121,7 +1121,7 @@ internal sealed class HdlParser
             valueText = Text(s, e);
             if (e == s)
                 ErrorAt(Cur, ParseDiagnosticId.ExpectedExpressionOperand, $"Expected a value after '=', found {Describe(Cur)}.");
-            else
+            else if (!valueIsType)
                 value = ParseExpr(s, e, valueContext);
             _p = e;
         }
@@ -1747,7 +1747,7 @@ internal sealed class HdlParser
             }
             Token name = Advance();
             DeclarationSyntax decl = ParseDeclaratorTail(Join(kw.Text, words), name, rangeText, dims, IsCommaOrSemi,
-                HdlExpressionParseContext.Parameter, attrs);
+                HdlExpressionParseContext.Parameter, attrs, valueIsType: isType);
             decl.IsTypeParameter = isType;
             decl.ExtentStartLine = kw.Line;
             decl.ExtentStartColumn = kw.Column;
@@ -1995,7 +1995,7 @@ internal sealed class HdlParser
                 ParseConnectionList(close, (formal, text, expr, tok) =>
                 {
                     var o = new ParameterOverrideSyntax(formal, text, tok.Line, tok.Column) { ValueExpression = expr };
-                    o.IsTypeLikeValue = expr == null && text.Length > 0 || IsTypeLikeText(text);
+                    o.IsTypeLikeValue = expr == null && text.Length > 0;
                     overrides.Add(o);
                 }, HdlExpressionParseContext.Parameter, out _, out _);
             }
@@ -2058,9 +2058,11 @@ internal sealed class HdlParser
         }
     }
 
-    static bool IsTypeLikeText(string text) => text is "logic" or "bit" or "int" or "integer" or "byte" or "shortint" or "longint"
-        or "real" or "shortreal" or "string" or "reg" || text.StartsWith("logic ", StringComparison.Ordinal) || text.StartsWith("logic[", StringComparison.Ordinal)
-        || text.StartsWith("bit ", StringComparison.Ordinal) || text.StartsWith("bit[", StringComparison.Ordinal);
+    // A parameter value written as a data type (`logic [7:0]`, `int unsigned`): kept as text, not parsed as an expression.
+    bool IsTypeValue(int start, int end, HdlExpressionParseContext context) =>
+        context == HdlExpressionParseContext.Parameter && _t[start].Kind == TokenKind.Keyword
+        && (VariableTypes.Contains(_t[start].Text) || NetTypes.Contains(_t[start].Text) || _t[start].Text is "struct" or "enum" or "union" or "type")
+        && _t[start + 1].Kind != TokenKind.Apostrophe;
 
     // ( .name(expr), .name, .*, expr, ... ) — calls `add` for each connection; returns true when the list closed cleanly.
     bool ParseConnectionList(int close, Action<string, string, ExpressionSyntax?, Token> add, HdlExpressionParseContext context,
@@ -2102,7 +2104,7 @@ internal sealed class HdlParser
                         break;
                     }
                     string text = Text(_p + 1, c);
-                    ExpressionSyntax? expr = c > _p + 1 ? ParseExpr(_p + 1, c, context) : null;
+                    ExpressionSyntax? expr = c > _p + 1 && !IsTypeValue(_p + 1, c, context) ? ParseExpr(_p + 1, c, context) : null;
                     add(formal.Text, text, expr, formal);
                     _p = c + 1;
                 }
@@ -2118,7 +2120,7 @@ internal sealed class HdlParser
             {
                 int e = ScanTo(_p, x => x.Kind == TokenKind.Comma);
                 string text = Text(_p, e);
-                ExpressionSyntax? expr = ParseExpr(_p, e, context);
+                ExpressionSyntax? expr = IsTypeValue(_p, e, context) ? null : ParseExpr(_p, e, context);
                 add("", text, expr, start);
                 _p = e;
             }
