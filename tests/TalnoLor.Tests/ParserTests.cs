@@ -166,4 +166,24 @@ public class ParserTests
         var assign = Assert.IsType<ProceduralAssignmentSyntax>(Assert.Single(block.Statements));
         Assert.Equal(("a", "=", "2", "+="), (assign.LeftText, assign.OperatorText, assign.RightText, assign.CompoundOperatorText));
     }
+
+    [Fact]
+    public void InstantiationTemplateOfAModuleListsItsParametersAndPorts()
+    {
+        const string source = """
+            module adder #(parameter WIDTH = 8, parameter CARRY = 1) (
+                input  [WIDTH-1:0] a, b,
+                output [WIDTH:0]   sum
+            );
+                localparam HALF = WIDTH / 2;
+                assign sum = a + b;
+            endmodule
+            """;
+
+        string template = ModuleInstantiationService.BuildEmptyInstantiation(source, isSystemVerilog: false);
+
+        Assert.Equal(
+            "adder #(\n    .WIDTH(),\n    .CARRY()\n) adder_inst\n(\n    .a(),\n    .b(),\n    .sum()\n);",
+            template.Replace("\r\n", "\n"));
+    }
 }
