@@ -1,4 +1,5 @@
 using System.Buffers;
+using System.Buffers.Binary;
 using System.Globalization;
 using System.Text;
 using System.Text.Unicode;
@@ -18,6 +19,29 @@ namespace TalnoLor.Files.Binary
 
         /// <summary>Binary preview cap: 4 bytes, then "...".</summary>
         public const int BinaryPreviewBytes = 4;
+
+        /// <summary>
+        /// Decodes the window (at most <see cref="MaxInspectedBytes"/> bytes) of a selection of
+        /// <paramref name="selectionLength"/> bytes: hex and binary previews, the first byte, 16-, 32- and 64-bit
+        /// integers in both byte orders (blank when the window is shorter), ASCII and UTF-8 text.
+        /// </summary>
+        public static HexInspectionResult Inspect(ReadOnlySpan<byte> bytes, long selectionLength)
+        {
+            ReadOnlySpan<byte> window = bytes.Length > MaxInspectedBytes ? bytes[..MaxInspectedBytes] : bytes;
+            var none = new HexEndianValues("", "");
+            return new HexInspectionResult(
+                Preview(window, HexPreviewBytes, selectionLength, b => b.ToString("X2", CultureInfo.InvariantCulture), " "),
+                Preview(window, BinaryPreviewBytes, selectionLength, b => Convert.ToString(b, 2).PadLeft(8, '0'), " "),
+                window.IsEmpty ? "" : FormatUnsigned(window[0], 2) + ", signed " + ((sbyte)window[0]).ToString(CultureInfo.InvariantCulture),
+                window.Length >= 2 ? Unsigned(BinaryPrimitives.ReadUInt16LittleEndian(window), BinaryPrimitives.ReadUInt16BigEndian(window), 4) : none,
+                window.Length >= 2 ? Signed(BinaryPrimitives.ReadInt16LittleEndian(window), BinaryPrimitives.ReadInt16BigEndian(window)) : none,
+                window.Length >= 4 ? Unsigned(BinaryPrimitives.ReadUInt32LittleEndian(window), BinaryPrimitives.ReadUInt32BigEndian(window), 8) : none,
+                window.Length >= 4 ? Signed(BinaryPrimitives.ReadInt32LittleEndian(window), BinaryPrimitives.ReadInt32BigEndian(window)) : none,
+                window.Length >= 8 ? Unsigned(BinaryPrimitives.ReadUInt64LittleEndian(window), BinaryPrimitives.ReadUInt64BigEndian(window), 16) : none,
+                window.Length >= 8 ? Signed(BinaryPrimitives.ReadInt64LittleEndian(window), BinaryPrimitives.ReadInt64BigEndian(window)) : none,
+                DecodeAscii(window, selectionLength),
+                DecodeUtf8(window, selectionLength));
+        }
 
         private static HexEndianValues Unsigned(ulong le, ulong be, int digits)
             => new(FormatUnsigned(le, digits), FormatUnsigned(be, digits));
