@@ -1,3 +1,5 @@
+using TalnoLor.Files;
+
 namespace TalnoLor.Tests;
 
 public class FilesTests
@@ -37,5 +39,51 @@ public class FilesTests
         Assert.Equal(DropActionKind.Rejected, DroppedItemRequest.Classify([a, dir]).Action);
         Assert.Equal(DropActionKind.OpenFolder, DroppedItemRequest.Classify([dir]).Action);
         Assert.False(DroppedItemRequest.Classify([b]).IsAcceptable);
+    }
+
+    [Fact]
+    public void RenameNamesFollowTheWindowsRules()
+    {
+        Assert.True(FileNameValidator.Validate(" alu.sv ", allowDot: false).IsValid);
+        Assert.Equal(NameRejection.InvalidCharacters, FileNameValidator.Validate("a<b.v", false).Rejection);
+        Assert.Equal(NameRejection.ReservedDeviceName, FileNameValidator.Validate("con.v", false).Rejection);
+        Assert.Equal(NameRejection.TrailingDotOrSpace, FileNameValidator.Validate("top.", true).Rejection);
+        Assert.False(FileNameValidator.Validate(".v", allowDot: false).IsValid);
+        Assert.True(FileNameValidator.Validate(".git", allowDot: true).IsValid);
+        Assert.True(FileNameValidator.IsCaseOnlyChange("Top.v", "top.v"));
+        Assert.False(FileNameValidator.IsCaseOnlyChange("top.v", "top.v"));
+    }
+
+    [Fact]
+    public void DeletingAFileWithUnsavedChangesWaitsForTheRecoveryCopyOrTheSave()
+    {
+        string dir = Directory.CreateTempSubdirectory("rtl-delete").FullName;
+        string file = Path.Combine(dir, "top.v");
+        File.WriteAllText(file, "module top; endmodule");
+        var dirty = new DirtyDocumentRef { DocumentId = Guid.NewGuid(), DisplayName = "top.v", FilePath = file };
+        Assert.True(FileDeleteScope.IsAffected(file, dir, isFile: false));
+        var closed = new List<Guid>();
+        FileDeletionCallbacks Callbacks(DirtyDeleteDecision decision, bool saves, bool captures) => new()
+        {
+            Prompt = _ => decision,
+            SaveDocument = _ => saves,
+            CaptureRecovery = _ => captures,
+            RetainRecovery = _ => { },
+            ReleaseRecovery = _ => { },
+            DeleteFromDisk = () => { File.Delete(file); return true; },
+            CloseDocument = d => closed.Add(d.DocumentId),
+        };
+
+        Assert.Equal(FileDeletionOutcome.AbortedRecoveryUnavailable,
+            new FileDeletionCoordinator(Callbacks(DirtyDeleteDecision.DeleteWithoutSaving, true, false), null).Execute([dirty]));
+        Assert.Equal(FileDeletionOutcome.AbortedSaveFailed,
+            new FileDeletionCoordinator(Callbacks(DirtyDeleteDecision.SaveAndDelete, false, true), null).Execute([dirty]));
+        Assert.True(File.Exists(file));
+        Assert.Empty(closed);
+
+        Assert.Equal(FileDeletionOutcome.Deleted,
+            new FileDeletionCoordinator(Callbacks(DirtyDeleteDecision.SaveAndDelete, true, true), null).Execute([dirty]));
+        Assert.False(File.Exists(file));
+        Assert.Equal([dirty.DocumentId], closed);
     }
 }
