@@ -66,7 +66,7 @@ namespace TalnoLor
         // OPEN, never COPY: the mail app opens a composer with the TO address prefilled.
         private void SupportEmail_Click(object sender, RoutedEventArgs e)
         {
-            if (OpenExternal(SupportInfo.SupportMailto) != UrlLaunchResult.Opened)
+            if (OpenExternal(SupportInfo.SupportMailto) != UrlLaunchResult.Success)
             {
                 ActionStatusText.Text = "Could not open your email program. Send your report to "
                                         + "support@rtlstation.example from any email program.";
