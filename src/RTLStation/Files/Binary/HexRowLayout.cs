@@ -97,5 +97,20 @@ namespace TalnoLor.Files.Binary
         /// <summary>Formats one row's offsets cell - zero-padded upper-case hex at this width.</summary>
         public string FormatOffset(long offset)
             => offset.ToString("X" + this.OffsetDigits, CultureInfo.InvariantCulture);
+
+        /// <summary>The three cells of the row starting at <paramref name="offset"/>: its offset, its bytes as space-separated hex pairs, and their decoded text.</summary>
+        public HexRowText FormatRow(long offset, ReadOnlySpan<byte> bytes, HexTextDecoding decoding)
+        {
+            var hex = new StringBuilder(bytes.Length * 3);
+            var text = new StringBuilder(bytes.Length);
+            for (int index = 0; index < bytes.Length; index++)
+            {
+                if (index > 0)
+                    hex.Append(' ');
+                hex.Append(bytes[index].ToString("X2", CultureInfo.InvariantCulture));
+                text.Append(HexByteDecoder.Decode(bytes[index], decoding));
+            }
+            return new HexRowText(this.FormatOffset(offset), hex.ToString(), text.ToString());
+        }
     }
 }
