@@ -152,6 +152,7 @@ public class TextView : FrameworkElement
     /// <summary>Scrolls so that the line and column are in view.</summary>
     internal void MakeVisible(int line, double x)
     {
+        if (ActualHeight <= 0 || ActualWidth <= 0) return;
         double lineHeight = DefaultLineHeight;
         double top = (line - 1) * lineHeight;
         var offset = _scrollOffset;
