@@ -37,13 +37,3 @@ internal interface ICodeActionProvider
     bool Handles(string internalDiagnosticId);
     CodeActionResult Provide(CodeActionRequest request);
 }
-
-/// <summary>Why a set of source edits could not be applied.</summary>
-internal enum SourceEditFailure
-{
-    None,
-    NoEdits,
-    OutOfRange,
-    ExpectedTextMismatch,
-    OverlappingEdits
-}

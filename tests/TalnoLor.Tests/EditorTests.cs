@@ -1,0 +1,97 @@
+using ICSharpCode.AvalonEdit.Document;
+using TalnoLor.Editor;
+using TalnoLor.Files;
+
+namespace TalnoLor.Tests;
+
+public class EditorTests
+{
+    [Fact]
+    public void ReplaceAllWholeWordLeavesLongerNamesAndUndoesInOneStep()
+    {
+        const string text = "wire data;\nassign data_out = data & DATA;\n";
+        var document = new TextDocument(text);
+
+        int count = SearchReplaceEngine.ReplaceAll(document, "data", "din", wholeWord: true, matchCase: true);
+
+        Assert.Equal(2, count);
+        Assert.Equal("wire din;\nassign data_out = din & DATA;\n", document.Text);
+        document.UndoStack.Undo();
+        Assert.Equal(text, document.Text);
+    }
+
+    [Fact]
+    public void FindMatchesIgnoresCaseUnlessAskedAndSkipsJoinedWords()
+    {
+        const string text = "clk Clk clk_en $clk";
+        Assert.Equal([0, 4, 8, 16], SearchMatcher.FindMatches(text, "clk"));
+        Assert.Equal([0], SearchMatcher.FindMatches(text, "clk", wholeWord: true, caseSensitive: true));
+    }
+
+    [Fact]
+    public void ToggleCommentOnTwoLinesAndBack()
+    {
+        const string text = "module m;\n  wire a;\n    wire b;\nendmodule\n";
+        var document = new TextDocument(text);
+
+        LineCommentEngine.Toggle(document, 2, 3, "//");
+        Assert.Equal("module m;\n  // wire a;\n  //   wire b;\nendmodule\n", document.Text);
+
+        LineCommentEngine.Toggle(document, 2, 3, "//");
+        Assert.Equal(text, document.Text);
+    }
+
+    [Fact]
+    public void ToggleCommentOnPartlyCommentedLinesCommentsThemAll()
+    {
+        var document = new TextDocument("// a;\nb;\n");
+        LineCommentEngine.Toggle(document, 1, 2, "--");
+        Assert.Equal("-- // a;\n-- b;\n", document.Text);
+    }
+
+    [Fact]
+    public void BookmarksSavedThenFoundAgainAfterLinesAreInserted()
+    {
+        const string saved = "module m;\n  wire a;\n  assign a = 1;\nendmodule\n";
+        var lines = LineMarkerPersistenceService.SplitLines(saved);
+        PersistedFileMarkers? record = LineMarkerPersistenceService.BuildRecord("c:/p/m.v", "m.v", [3, 3, 9], lines, null);
+        Assert.NotNull(record);
+        var records = new List<PersistedFileMarkers>();
+        LineMarkerPersistenceService.Upsert(records, record!);
+
+        string edited = "// header\n\n" + saved;
+        PersistedFileMarkers found = LineMarkerPersistenceService.Find(records, "C:/P/M.V")!;
+        var result = LineMarkerRelocationCalculator.Relocate(found, LineMarkerPersistenceService.SplitLines(edited));
+
+        Assert.Equal([5], result.ResolvedLines);
+        Assert.Empty(result.Unresolved);
+        Assert.Equal(5, LineMarkerNavigationCalculator.NextLine(result.ResolvedLines, 9));
+        Assert.Equal(5, LineMarkerNavigationCalculator.PreviousLine(result.ResolvedLines, 2));
+    }
+
+    [Fact]
+    public void CodeHeaderIsRecognisedAsOneAndNamesUnsetSettings()
+    {
+        string header = CodeHeaderBuilder.Build("top.sv", "Acme", "", "Jo", 2026, "\r\n", "//");
+
+        Assert.StartsWith("// ====", header);
+        Assert.Contains("// File        : top.sv\r\n", header);
+        Assert.Contains("Copyright (c) 2026 Acme", header);
+        Assert.Contains("Settings > Code Header", header);
+        Assert.DoesNotContain("\n", header.Replace("\r\n", ""));
+        Assert.True(CodeHeaderBuilder.StartsWithHeaderBorder("\n" + header + "module top;"));
+        Assert.False(CodeHeaderBuilder.StartsWithHeaderBorder("// plain comment\nmodule top;"));
+    }
+
+    [Fact]
+    public void StatusBarDetectsIndentationAndLineEndings()
+    {
+        Assert.Equal(new IndentationInfo(IndentationKind.Spaces, 4),
+            IndentationDetector.Detect("module m;\n    if (a)\n        b = 1;\n    c = 2;\nendmodule\n", 500));
+        Assert.Equal(IndentationKind.Mixed, IndentationDetector.Detect("a\n\tb\n  c\n", 500).Kind);
+        Assert.Equal(IndentationInfo.Unknown, IndentationDetector.Detect("a\n  b\n", 1));
+        Assert.Equal(NewlineStyle.CrLf, NewlineStyleDetector.Detect("a\r\nb\r\n"));
+        Assert.Equal(NewlineStyle.Mixed, NewlineStyleDetector.Detect("a\r\nb\n"));
+        Assert.Equal(NewlineStyle.None, NewlineStyleDetector.Detect("a"));
+    }
+}
