@@ -70,6 +70,28 @@ public class EditorTests
     }
 
     [Fact]
+    public void BookmarkFollowsInsertedLinesAndUndo()
+    {
+        var document = new TextDocument("a\nb\nc\n");
+        var markers = new EditorLineMarkerCollection();
+        markers.AttachToDocument(document);
+        Assert.True(markers.Toggle(2));
+
+        document.Insert(0, "x\ny\n");
+        Assert.Equal(4, markers.Markers.Single().CurrentLine);
+        document.UndoStack.Undo();
+        Assert.Equal(2, markers.Markers.Single().CurrentLine);
+
+        document.Insert(document.GetLineByNumber(2).Offset, "new\n");
+        markers.DetachFromDocument();
+        Assert.Equal(3, markers.Markers.Single().Line);
+        markers.AttachToDocument(new TextDocument("only"));
+        Assert.Equal(1, markers.Markers.Single().Line);
+        Assert.False(markers.Toggle(1));
+        Assert.Empty(markers.Markers);
+    }
+
+    [Fact]
     public void CodeHeaderIsRecognisedAsOneAndNamesUnsetSettings()
     {
         string header = CodeHeaderBuilder.Build("top.sv", "Acme", "", "Jo", 2026, "\r\n", "//");
