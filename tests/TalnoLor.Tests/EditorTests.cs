@@ -116,4 +116,13 @@ public class EditorTests
         Assert.Equal(NewlineStyle.Mixed, NewlineStyleDetector.Detect("a\r\nb\n"));
         Assert.Equal(NewlineStyle.None, NewlineStyleDetector.Detect("a"));
     }
+
+    [Fact]
+    public void FsmPictureSizeIsDoubledAndBoundedByThePixelCeiling()
+    {
+        Assert.True(FsmPngExportLimits.TryGetPixelSize(240.5, 60, out int width, out int height));
+        Assert.Equal((481, 120), (width, height));
+        Assert.False(FsmPngExportLimits.TryGetPixelSize(5000, 5000, out _, out _));
+        Assert.False(FsmPngExportLimits.TryGetPixelSize(0, 60, out _, out _));
+    }
 }
