@@ -64,13 +64,6 @@ internal interface ICompletionProvider
     ValueTask<IReadOnlyList<CompletionItem>> GetCompletionsAsync(CompletionContext context, CancellationToken cancellationToken);
 }
 
-internal enum InstantiationCaretKind
-{
-    ParameterList,
-    PortList,
-    ConnectionValue
-}
-
 internal enum PortSignalFit
 {
     Match,

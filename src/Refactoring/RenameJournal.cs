@@ -1,35 +1,5 @@
 namespace TalnoLor.Refactoring;
 
-/// <summary>
-/// One file changed by a cross-file rename, with the content needed to move between the
-/// two sides of the rename without reading the file from disk.
-/// </summary>
-/// <remarks>
-/// Used by BOTH the undo and the redo path, and by the staged disk write. Reading the
-/// "before" content from disk at undo time would be unreliable: another part of the program
-/// may have rewritten the file in between, and restoring from that would silently keep part
-/// of the change.
-/// </remarks>
-/// <param name="Path">Normalised full path of the changed file.</param>
-/// <param name="LineSeparator">The separator already in use, so edited lines keep it.</param>
-/// <param name="Encoding">The encoding already in use.</param>
-/// <param name="HadByteOrderMark">Whether the file was written with a byte order mark.</param>
-/// <param name="BeforeContent">The file's complete text before the rename.</param>
-/// <param name="AfterContent">The file's complete text after the rename.</param>
-/// <param name="SelectionBefore">The editor selection (old coordinates) for undo.</param>
-/// <param name="SelectionAfter">The selection (new coordinates) after the rename.</param>
-/// <param name="Reference">The finding that was renamed, kept for diagnostics and display.</param>
-internal sealed record RenameJournalFile(
-    string Path,
-    string LineSeparator,
-    System.Text.Encoding Encoding,
-    bool HadByteOrderMark,
-    string BeforeContent,
-    string AfterContent,
-    Editors.UnifiedEditor.TextSelectionSnapshot? SelectionBefore,
-    Editors.UnifiedEditor.TextSelectionSnapshot? SelectionAfter,
-    RenamedReference Reference);
-
 /// <summary>Which state a <see cref="RenameJournalEntry"/> is in.</summary>
 internal enum RenameHistoryState
 {

@@ -59,24 +59,24 @@ internal static class EditorStatusModel
             Language: EditorLanguageResolver.DisplayName(inputs.Language),
             LanguageTooltip: EditorLanguageResolver.CapabilityNote(inputs.Language),
             Encoding: DescribeEncoding(inputs),
-            Newline: DescribeNewline(inputs.Newline),
-            NewlineTooltip: NewlineTooltip(inputs.Newline),
+            LineEndings: DescribeNewline(inputs.Newline),
+            LineEndingsTooltip: NewlineTooltip(inputs.Newline),
             Indentation: inputs.Indentation.DisplayName,
             IndentationTooltip: IndentationTooltip(inputs),
             Project: DescribeProject(inputs),
             TopModule: DescribeTopModule(inputs),
             Diagnostics: DescribeDiagnostics(inputs, state),
             DiagnosticsTooltip: DiagnosticsTooltip(inputs, state),
-            Analysis: analysis,
+            AnalysisState: analysis,
             AnalysisTooltip: sessionTooltip ?? AnalysisTooltip(inputs, state));
     }
 
     /// Nothing worth reporting: the Welcome page, or an editor with no document. Blanks
     /// are used rather than dashes, which would look broken rather than empty.
     public static EditorStatusInfo Empty => new(
-        Language: "", LanguageTooltip: null, Encoding: "", Newline: "", NewlineTooltip: null,
+        Language: "", LanguageTooltip: null, Encoding: "", LineEndings: "", LineEndingsTooltip: null,
         Indentation: "", IndentationTooltip: null, Project: "", TopModule: "",
-        Diagnostics: "", DiagnosticsTooltip: null, Analysis: "", AnalysisTooltip: null);
+        Diagnostics: "", DiagnosticsTooltip: null, AnalysisState: "", AnalysisTooltip: null);
 
     /// <summary>
     /// A document whose diagnostics came from the project it belongs to is "within" that

@@ -48,13 +48,6 @@ namespace TalnoLor.Refactoring
         Failed,
     }
 
-    /// <summary>Lifecycle state of one rename history entry.</summary>
-    internal enum RenameHistoryState
-    {
-        Applied,
-        Undone,
-    }
-
     /// <summary>Problems a proposed new name can have.</summary>
     internal enum RenameNameProblem
     {

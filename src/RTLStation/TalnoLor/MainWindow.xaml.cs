@@ -807,7 +807,7 @@ namespace TalnoLor
                         string.Equals(CurrentProjectId, projectId, StringComparison.Ordinal),
                         _editorSettingsService.Current.EnableAutocomplete &&
                         (!automatic || _editorSettingsService.Current.AutomaticCompletion))
-                    != CompletionPublicationOutcome.Publish)
+                    != CompletionPublicationVerdict.Publish)
                 {
                     return;
                 }
