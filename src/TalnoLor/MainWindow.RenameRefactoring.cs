@@ -635,6 +635,7 @@ namespace TalnoLor
                     outcome.Kind == RenameOutcomeKind.Failed ? RtlDialogKind.Error : RtlDialogKind.Warning);
                 return;
             }
+            entry.State = RenameHistoryState.Applied;
             this.AfterRenameTransaction(outcome);
             ShowToolbarStatus(RenameText.Applied(plan.OldName, plan.NewName, outcome.FilesChanged.Count,
                 plan.SiteCount), duration: 3.5);

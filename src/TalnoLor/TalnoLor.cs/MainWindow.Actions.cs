@@ -45,7 +45,7 @@ namespace TalnoLor
                 return false;
 
             RenameHistoryRoute route = _renameJournal.RouteFor(tab.Document, redo, out RenameJournalEntry entry);
-            if (route == RenameHistoryRoute.NotApplicable || entry == null)
+            if (route == RenameHistoryRoute.None || entry == null)
                 return false;
 
             bool undoing = route == RenameHistoryRoute.UndoRename;
