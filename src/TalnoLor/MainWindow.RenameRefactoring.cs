@@ -617,7 +617,7 @@ namespace TalnoLor
                     index = fileSemantics.Index;
                 }
                 result.Add(new RenameSourceDocument(source.Path, text, source.IsSystemVerilog,
-                    IsOpen: source.BufferText != null, source.DocumentId, source.Revision,
+                    IsOpenTab: source.BufferText != null, source.DocumentId, source.Revision,
                     encoding, baseline, index));
             }
             return result;
