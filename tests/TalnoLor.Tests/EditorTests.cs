@@ -82,7 +82,7 @@ public class EditorTests
         document.UndoStack.Undo();
         Assert.Equal(2, markers.Markers.Single().CurrentLine);
 
-        document.Insert(document.GetLineByNumber(2).Offset, "new\n");
+        document.Insert(0, "new\n");
         markers.DetachFromDocument();
         Assert.Equal(3, markers.Markers.Single().Line);
         markers.AttachToDocument(new TextDocument("only"));
