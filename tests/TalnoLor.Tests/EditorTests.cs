@@ -106,6 +106,24 @@ public class EditorTests
     }
 
     [Fact]
+    public void NewFileTemplateReplacesTheTextUnderHeaderAndUndoesAsOneStep()
+    {
+        var document = new TextDocument("scratch");
+        var header = new CodeHeaderInputs("Acme", "Core", "Jo", 2026);
+
+        HdlFileTemplateText applied = HdlFileTemplateInserter.Apply(document, HdlFileTemplates.Vhdl, "\r\n", header);
+
+        Assert.Equal(applied.Text, document.Text);
+        Assert.True(CodeHeaderBuilder.StartsWithHeaderBorder(document.Text));
+        Assert.StartsWith("-- ====", document.Text);
+        Assert.Contains("-- File        : new_entity.vhd", document.Text);
+        Assert.Equal("new_entity", document.Text.Substring(applied.NameOffset, applied.NameLength));
+        Assert.Contains("\r\nentity new_entity is\r\n", document.Text);
+        document.UndoStack.Undo();
+        Assert.Equal("scratch", document.Text);
+    }
+
+    [Fact]
     public void StatusBarDetectsIndentationAndLineEndings()
     {
         Assert.Equal(new IndentationInfo(IndentationKind.Spaces, 4),
