@@ -1,6 +1,7 @@
 using ICSharpCode.AvalonEdit.Document;
 using TalnoLor.Editor;
 using TalnoLor.Files;
+using TalnoLor.HdlEngine.Lexer;
 
 namespace TalnoLor.Tests;
 
@@ -142,5 +143,28 @@ public class EditorTests
         Assert.Equal((481, 120), (width, height));
         Assert.False(FsmPngExportLimits.TryGetPixelSize(5000, 5000, out _, out _));
         Assert.False(FsmPngExportLimits.TryGetPixelSize(0, 60, out _, out _));
+    }
+
+    [Fact]
+    public void TodoScanFindsTagsInCommentsOnlyAndFilters()
+    {
+        const string source =
+            "module m; // TODO: add reset\n" +
+            "  wire TODO_count; /* FIXME widen\n   later TODO check */\n" +
+            "  // TODOS are not tags\n" +
+            "endmodule\n";
+        var tokens = HdlLexer.Lex(source, false).Tokens;
+
+        List<HdlCommentTag> tags = HdlCommentTagScanner.Scan(tokens);
+
+        Assert.Equal(["TODO", "FIXME", "TODO"], tags.Select(t => t.Tag));
+        Assert.Equal(("add reset", 1), (tags[0].Text, tags[0].Line));
+        Assert.Equal(source.IndexOf("TODO:", StringComparison.Ordinal), tags[0].StartOffset);
+        Assert.Equal(("widen", 2), (tags[1].Text, tags[1].Line));
+        Assert.Equal(("check", 3), (tags[2].Text, tags[2].Line));
+        Assert.Equal(source.IndexOf("TODO check", StringComparison.Ordinal), tags[2].StartOffset);
+        Assert.Single(HdlCommentTagScanner.Filter(tags, "FIXME"));
+        Assert.Equal(3, HdlCommentTagScanner.Filter(tags, "All").Count);
+        Assert.Equal("2 comments", HdlCommentTagScanner.CountLabel(2));
     }
 }
