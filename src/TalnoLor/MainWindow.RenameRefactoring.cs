@@ -136,7 +136,7 @@ namespace TalnoLor
 
         internal bool RestoreRecoveryEntry(RecoveryEntry entry)
         {
-            if (entry.Classification != RecoveryClassification.Valid || entry.Metadata == null)
+            if (entry.Classification != RecoveryEntryClassification.Valid || entry.Metadata == null)
             {
                 return false;
             }
@@ -185,7 +185,7 @@ namespace TalnoLor
                     ApplyRecoveredTextToTab(openTab, recoveredText);
                     restoredTab = openTab;
                 }
-                else if (entry.OriginalStatus == OriginalFileStatus.Present && File.Exists(metadata.OriginalPath))
+                else if (entry.OriginalStatus == OriginalFileStatus.Unchanged && File.Exists(metadata.OriginalPath))
                 {
                     OpenOrSwitchTab(metadata.OriginalPath, true);
                     var openedTab = _openTabs.Find(t => t.FilePath != null &&
@@ -617,7 +617,7 @@ namespace TalnoLor
                     index = fileSemantics.Index;
                 }
                 result.Add(new RenameSourceDocument(source.Path, text, source.IsSystemVerilog,
-                    IsOpen: source.BufferText != null, source.DocumentId, source.Revision,
+                    IsOpenTab: source.BufferText != null, source.DocumentId, source.Revision,
                     encoding, baseline, index));
             }
             return result;
@@ -635,6 +635,7 @@ namespace TalnoLor
                     outcome.Kind == RenameOutcomeKind.Failed ? RtlDialogKind.Error : RtlDialogKind.Warning);
                 return;
             }
+            entry.State = RenameHistoryState.Applied;
             this.AfterRenameTransaction(outcome);
             ShowToolbarStatus(RenameText.Applied(plan.OldName, plan.NewName, outcome.FilesChanged.Count,
                 plan.SiteCount), duration: 3.5);
