@@ -4331,7 +4331,7 @@ internal sealed class HdlParser
     {
         if (!Enter())
         {
-            RecoverToItemBoundary();
+            SkipNestedStatement();
             return null;
         }
         try { return ParseStatementCore(); }
@@ -4491,6 +4491,35 @@ internal sealed class HdlParser
         Advance();
         RecoverStatement();
         return null;
+    }
+
+    // Skips one statement whole, nested blocks included, when nesting is too deep to parse it.
+    void SkipNestedStatement()
+    {
+        int nest = 0;
+        int skipped = 0;
+        while (!AtEnd && skipped++ < MaxRecoveryTokens * 16)
+        {
+            Token t = Cur;
+            if (t.Kind == TokenKind.Keyword)
+            {
+                if (t.Text is "begin" or "fork" or "case" or "casex" or "casez" or "randcase") nest++;
+                else if (t.Text is "end" or "join" or "join_any" or "join_none" or "endcase")
+                {
+                    if (nest == 0) return;
+                    if (--nest == 0)
+                    {
+                        Advance();
+                        if (!(AtKw("else") || At(TokenKind.Colon))) return;
+                        continue;
+                    }
+                }
+                else if (nest == 0 && IsStatementTerminator(t)) return;
+                else if (DesignUnitEndKeywords.Contains(t.Text) || DesignUnitStartKeywords.Contains(t.Text)) return;
+            }
+            Advance();
+            if (t.Kind == TokenKind.Semicolon && nest == 0 && !AtKw("else")) return;
+        }
     }
 
     // Skips to the end of a broken statement: past its ';', or up to a keyword that closes or starts a construct.
