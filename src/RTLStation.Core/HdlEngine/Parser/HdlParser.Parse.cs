@@ -1213,12 +1213,15 @@ internal sealed class HdlParser
                 string words = "";
                 List<RangeExpressionSyntax> d = new();
                 string r = "";
-                if (AtIdent && Peek().Kind == TokenKind.Dot && IsIdent(Peek(2)) && IsIdent(Peek(3)))
+                if (AtIdent && Peek().Kind == TokenKind.Dot && IsIdent(Peek(2)) && IsIdent(Peek(3))
+                    || AtKw("interface"))
                 {
-                    // interface_name.modport_name port_name
+                    // interface_name.modport_name port_name, or a generic `interface[.modport] port_name`: no direction
                     int s = _p;
-                    _p += 3;
+                    Advance();
+                    if (At(TokenKind.Dot) && IsIdent(Peek())) { Advance(); Advance(); }
                     words = Text(s, _p);
+                    if (!newDirection) direction = PortDirection.Unknown;
                 }
                 else if (!(AtIdent && Peek().Kind is TokenKind.Comma or TokenKind.RParen or TokenKind.Assign or TokenKind.LBracket))
                     words = ReadDataTypeWords(out d, out r);
