@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using TalnoLor.HdlEngine;
-using TalnoLor.HdlEngine.AST;
 using TalnoLor.HdlEngine.Parser;
 using TalnoLor.HdlEngine.Symbols;
 
