@@ -3,7 +3,7 @@ namespace TalnoLor;
 /// <summary>Outcome of routing one validated path through the single project-file collection.</summary>
 internal enum RtlFileAdmissionResult
 {
-    Added,
+    Success,
     AlreadyExists,
     UnsupportedFileType,
     ProjectMetadata,

@@ -776,7 +776,7 @@ namespace TalnoLor
                 RtlMessageBox.Show(this, result.BuildUserMessage(), operation,
                     MessageBoxButton.OK, MessageBoxImage.Warning);
             }
-            else if (result.Outcome == ProjectMutationOutcome.Saved)
+            else if (result.Outcome == ProjectMutationOutcome.SuccessDiskChanged)
             {
                 Owner1()?.ShowToolbarStatus(operation + ": saved to the project.");
                 // These changes write no source file, so the watcher stays

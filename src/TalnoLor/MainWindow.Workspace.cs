@@ -363,10 +363,10 @@ namespace TalnoLor
             }
 
             var scope = _diagnosticSession == DiagnosticSessionKind.ActiveProject
-                ? AnalysisScope.Project : AnalysisScope.File;
+                ? AnalysisScope.ActiveProject : AnalysisScope.CurrentFile;
             var last = _analysisCoordinator.LastEndedSession(scope);
             if (last is not { Outcome: not AnalysisOutcome.Completed }) return null;
-            if (scope == AnalysisScope.File)
+            if (scope == AnalysisScope.CurrentFile)
             {
                 // A file session survives only as long as the tab whose text it analysed; its TargetId is that
                 // document id.

@@ -158,7 +158,7 @@ namespace TalnoLor
             {
                 switch (result)
                 {
-                    case RtlFileAdmissionResult.Added:
+                    case RtlFileAdmissionResult.Success:
                         added++;
                         break;
                     case RtlFileAdmissionResult.AlreadyExists:

@@ -51,7 +51,7 @@ public sealed class ProjectTests : IDisposable
         ProjectLoadResult load = reopened.OpenProjectChecked(projectFile, out ProjectPathMigrationReport migration);
 
         Assert.True(mutation.Succeeded);
-        Assert.Equal([RtlFileAdmissionResult.Added, RtlFileAdmissionResult.AlreadyExists, RtlFileAdmissionResult.UnsupportedFileType], results);
+        Assert.Equal([RtlFileAdmissionResult.Success, RtlFileAdmissionResult.AlreadyExists, RtlFileAdmissionResult.UnsupportedFileType], results);
         Assert.True(load.Succeeded);
         Assert.False(migration.AnyChange);
         RtlProjectFile stored = Assert.Single(reopened.Project!.RtlFiles);
@@ -220,7 +220,7 @@ public sealed class ProjectTests : IDisposable
             "// sources\n+incdir+rtl\nrtl/a.v\nrtl/b.sv # main\nrtl/b.sv\nrtl/gone.v\ndoc/readme.txt\n");
 
         ProjectFileListPlan plan = ProjectFileListPlanner.Plan(list, File.ReadAllText(list), new HashSet<string> { Path.GetFullPath(a) });
-        ProjectFileListResult result = ProjectFileListResult.Build(plan, plan.NewPaths, [RtlFileAdmissionResult.Added]);
+        ProjectFileListResult result = ProjectFileListResult.Build(plan, plan.NewPaths, [RtlFileAdmissionResult.Success]);
 
         Assert.True(ProjectImportSources.IsImportSource(list));
         Assert.Equal(

@@ -245,7 +245,7 @@ namespace TalnoLor.AppServices
         {
             if (Project is null) return RtlFileAdmissionResult.InvalidPath;
             RtlFileAdmissionResult result = Admit(Project, path);
-            if (result == RtlFileAdmissionResult.Added) Project.IsDirty = true;
+            if (result == RtlFileAdmissionResult.Success) Project.IsDirty = true;
             return result;
         }
 
@@ -257,7 +257,7 @@ namespace TalnoLor.AppServices
             {
                 results.Clear();
                 foreach (string path in paths) results.Add(Admit(project, path));
-                return results.Contains(RtlFileAdmissionResult.Added);
+                return results.Contains(RtlFileAdmissionResult.Success);
             });
             return (results, mutation);
         }
@@ -272,7 +272,7 @@ namespace TalnoLor.AppServices
                 if (!File.Exists(path)) { missing++; continue; }
                 switch (Admit(Project, path))
                 {
-                    case RtlFileAdmissionResult.Added: added++; break;
+                    case RtlFileAdmissionResult.Success: added++; break;
                     case RtlFileAdmissionResult.AlreadyExists: existing++; break;
                     default: rejected++; break;
                 }
@@ -304,7 +304,7 @@ namespace TalnoLor.AppServices
                 Id = RtlProjectFileMetadata.NewId(),
                 IsMissing = !File.Exists(full),
             });
-            return RtlFileAdmissionResult.Added;
+            return RtlFileAdmissionResult.Success;
         }
 
         /// <summary>Removes one file and saves.</summary>

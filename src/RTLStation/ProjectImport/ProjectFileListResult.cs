@@ -12,7 +12,7 @@ namespace TalnoLor.ProjectImport
             int added = 0, existing = 0;
             for (int i = 0; i < candidates.Count && i < admissions.Count; i++)
             {
-                if (admissions[i] == RtlFileAdmissionResult.Added) added++;
+                if (admissions[i] == RtlFileAdmissionResult.Success) added++;
                 else if (admissions[i] == RtlFileAdmissionResult.AlreadyExists) existing++;
                 else rejected[candidates[i]] = admissions[i];
             }

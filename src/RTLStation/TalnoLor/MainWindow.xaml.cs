@@ -67,7 +67,7 @@ namespace TalnoLor
             AutomationProperties.SetHelpText(CheckProjectSyntaxSidebarBtn, projectTip);
             var last = _analysisCoordinator.LastManualRequest;
             string rerunTip = last is { } l
-                ? $"Run {(l.Scope == AnalysisScope.DocumentHierarchy ? "the file check" : "the project check")} " +
+                ? $"Run {(l.Scope == AnalysisScope.CurrentFile ? "the file check" : "the project check")} " +
                   $"for '{l.TargetDisplayName}' again"
                 : "No previous check to re-run";
             AnalysisRerunItem.ToolTip = rerunTip;
@@ -96,7 +96,7 @@ namespace TalnoLor
         private void RefreshProblemsScopeLabel()
         {
             AnalysisScope scope = _diagnosticSession == DiagnosticSessionKind.ActiveProject
-                ? AnalysisScope.ActiveProject : AnalysisScope.DocumentHierarchy;
+                ? AnalysisScope.ActiveProject : AnalysisScope.CurrentFile;
             if (scope == AnalysisScope.ActiveProject)
             {
                 // A streaming manual project check labels what is coming in
@@ -124,7 +124,7 @@ namespace TalnoLor
             // The results belong to a different document - this one has none of
             // its own yet. Saying they belong to it again would mislabel results
             // that can no longer be corrected by editing this file.
-            if (scope == AnalysisScope.DocumentHierarchy
+            if (scope == AnalysisScope.CurrentFile
                 && (_activeTab == null || !_activeTab.IsTextDocument
                     || _activeTab.DocumentId != session.TargetId))
             {
@@ -135,7 +135,7 @@ namespace TalnoLor
 
             bool stale = session.IsStaleFor(CurrentDocumentRevision, CurrentProjectRevision);
             var last = _analysisCoordinator.LastEndedSession(scope);
-            string label = scope == AnalysisScope.DocumentHierarchy
+            string label = scope == AnalysisScope.CurrentFile
                 ? "Active file results - " + session.TargetDisplayName
                 : "Active project results";
             if (stale) label += " (stale - the source has changed since this check)";

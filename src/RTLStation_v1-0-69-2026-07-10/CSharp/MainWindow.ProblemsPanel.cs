@@ -191,8 +191,8 @@ namespace TalnoLor
                 return;
 
             var scope = _diagnosticSession == DiagnosticSessionKind.ActiveProject
-                ? AnalysisScope.Project
-                : AnalysisScope.SingleFileHandoff;
+                ? AnalysisScope.ActiveProject
+                : AnalysisScope.CurrentFile;
             var session = _analysisCoordinator.CompletedSession(scope);
             if (session == null || !session.IsStaleFor(CurrentDocumentRevision, CurrentProjectRevision))
                 return;
@@ -266,8 +266,8 @@ namespace TalnoLor
         private ProblemsSessionInfo BuildProblemsSessionInfo()
         {
             var scope = _diagnosticSession == DiagnosticSessionKind.ActiveProject
-                ? AnalysisScope.Project
-                : AnalysisScope.SingleFileHandoff;
+                ? AnalysisScope.ActiveProject
+                : AnalysisScope.CurrentFile;
             var completed = _analysisCoordinator.CompletedSession(scope);
             var ended = _analysisCoordinator.LastEndedSession(scope);
             var current = _analysisCoordinator.CurrentSession(scope);
