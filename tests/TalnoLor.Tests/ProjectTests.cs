@@ -387,4 +387,21 @@ public sealed class ProjectTests : IDisposable
             RtlProjectWarningConsoleFormatter.Format(summary));
         Assert.False(RtlProjectWarningClassifier.Classify([]).HasWarnings);
     }
+
+    [Fact]
+    public void HierarchySearchKeepsTheAncestorsOfEveryMatchVisible()
+    {
+        var leaf = new RtlProjectHierarchyNode { ModuleName = "fifo", InstanceName = "u_rx_fifo", FilePath = "rtl/fifo.v" };
+        var mid = new RtlProjectHierarchyNode { ModuleName = "uart", InstanceName = "u_uart", FilePath = "rtl/uart.v", Children = { leaf } };
+        var other = new RtlProjectHierarchyNode { ModuleName = "timer", InstanceName = "u_timer", FilePath = "rtl/timer.v" };
+        var top = new RtlProjectHierarchyNode { ModuleName = "top", FilePath = "rtl/top.v", Children = { mid, other } };
+
+        HashSet<RtlProjectHierarchyNode> visible = ProjectHierarchySearch.CollectVisible([top], "RX");
+
+        Assert.Equal(new HashSet<RtlProjectHierarchyNode> { top, mid, leaf }, visible);
+        Assert.Equal(ProjectSearchMatchKind.FileName, ProjectHierarchySearch.MatchKind(leaf, "fifo.v"));
+        Assert.Equal(ProjectSearchMatchKind.None, ProjectHierarchySearch.MatchKind(leaf, "rx", wholeWord: true));
+        Assert.Equal(ProjectSearchMatchKind.Instance, ProjectHierarchySearch.MatchKind(leaf, "u_rx_fifo", wholeWord: true));
+        Assert.Equal("  - module + file name match", ProjectHierarchySearch.MatchSuffix(ProjectSearchMatchKind.Module | ProjectSearchMatchKind.FileName));
+    }
 }
