@@ -9,4 +9,10 @@ internal sealed record RtlProjectDefparamDirective(
     HdlExpressionAstNode? ValueExpression,
     string FilePath,
     int Line,
-    int Column);
+    int Column)
+{
+    /// <summary>The value already evaluated where the defparam was collected (inside a generate scope).</summary>
+    public long? PreEvaluatedValue { get; init; }
+
+    public bool HasPreEvaluatedValue { get; init; }
+}

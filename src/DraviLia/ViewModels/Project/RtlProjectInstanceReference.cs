@@ -15,4 +15,15 @@ internal sealed class RtlProjectInstanceReference
     public int TypeColumn { get; set; }
     public string? GeneratedScopePath { get; set; }
     public HdlAstNode? InstantiationNode { get; set; }
+
+    /// <summary>Parameter values of the generate scope the instance sits in, when they differ from its module's.</summary>
+    public Dictionary<string, long?>? LocalParamContext { get; set; }
+
+    /// <summary>Set by elaboration once the instantiated module or interface is found.</summary>
+    public bool IsResolved { get; set; }
+
+    public RtlProjectModuleDefinition? ResolvedDefinition { get; set; }
+
+    /// <summary>The instance name as the hierarchy shows it: prefixed by its generate scope path, if any.</summary>
+    public string DisplayName => string.IsNullOrEmpty(GeneratedScopePath) ? InstanceName : GeneratedScopePath + "." + InstanceName;
 }
