@@ -1213,12 +1213,15 @@ internal sealed class HdlParser
                 string words = "";
                 List<RangeExpressionSyntax> d = new();
                 string r = "";
-                if (AtIdent && Peek().Kind == TokenKind.Dot && IsIdent(Peek(2)) && IsIdent(Peek(3)))
+                if (AtIdent && Peek().Kind == TokenKind.Dot && IsIdent(Peek(2)) && IsIdent(Peek(3))
+                    || AtKw("interface"))
                 {
-                    // interface_name.modport_name port_name
+                    // interface_name.modport_name port_name, or a generic `interface[.modport] port_name`: no direction
                     int s = _p;
-                    _p += 3;
+                    Advance();
+                    if (At(TokenKind.Dot) && IsIdent(Peek())) { Advance(); Advance(); }
                     words = Text(s, _p);
+                    if (!newDirection) direction = PortDirection.Unknown;
                 }
                 else if (!(AtIdent && Peek().Kind is TokenKind.Comma or TokenKind.RParen or TokenKind.Assign or TokenKind.LBracket))
                     words = ReadDataTypeWords(out d, out r);
@@ -4331,7 +4334,7 @@ internal sealed class HdlParser
     {
         if (!Enter())
         {
-            RecoverToItemBoundary();
+            SkipNestedStatement();
             return null;
         }
         try { return ParseStatementCore(); }
@@ -4491,6 +4494,35 @@ internal sealed class HdlParser
         Advance();
         RecoverStatement();
         return null;
+    }
+
+    // Skips one statement whole, nested blocks included, when nesting is too deep to parse it.
+    void SkipNestedStatement()
+    {
+        int nest = 0;
+        int skipped = 0;
+        while (!AtEnd && skipped++ < MaxRecoveryTokens * 16)
+        {
+            Token t = Cur;
+            if (t.Kind == TokenKind.Keyword)
+            {
+                if (t.Text is "begin" or "fork" or "case" or "casex" or "casez" or "randcase") nest++;
+                else if (t.Text is "end" or "join" or "join_any" or "join_none" or "endcase")
+                {
+                    if (nest == 0) return;
+                    if (--nest == 0)
+                    {
+                        Advance();
+                        if (!(AtKw("else") || At(TokenKind.Colon))) return;
+                        continue;
+                    }
+                }
+                else if (nest == 0 && IsStatementTerminator(t)) return;
+                else if (DesignUnitEndKeywords.Contains(t.Text) || DesignUnitStartKeywords.Contains(t.Text)) return;
+            }
+            Advance();
+            if (t.Kind == TokenKind.Semicolon && nest == 0 && !AtKw("else")) return;
+        }
     }
 
     // Skips to the end of a broken statement: past its ';', or up to a keyword that closes or starts a construct.
