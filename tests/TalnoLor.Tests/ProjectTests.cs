@@ -51,7 +51,7 @@ public sealed class ProjectTests : IDisposable
         ProjectLoadResult load = reopened.OpenProjectChecked(projectFile, out ProjectPathMigrationReport migration);
 
         Assert.True(mutation.Succeeded);
-        Assert.Equal([RtlFileAdmissionResult.Added, RtlFileAdmissionResult.AlreadyExists, RtlFileAdmissionResult.UnsupportedFileType], results);
+        Assert.Equal([RtlFileAdmissionResult.Success, RtlFileAdmissionResult.AlreadyExists, RtlFileAdmissionResult.UnsupportedFileType], results);
         Assert.True(load.Succeeded);
         Assert.False(migration.AnyChange);
         RtlProjectFile stored = Assert.Single(reopened.Project!.RtlFiles);
@@ -220,7 +220,7 @@ public sealed class ProjectTests : IDisposable
             "// sources\n+incdir+rtl\nrtl/a.v\nrtl/b.sv # main\nrtl/b.sv\nrtl/gone.v\ndoc/readme.txt\n");
 
         ProjectFileListPlan plan = ProjectFileListPlanner.Plan(list, File.ReadAllText(list), new HashSet<string> { Path.GetFullPath(a) });
-        ProjectFileListResult result = ProjectFileListResult.Build(plan, plan.NewPaths, [RtlFileAdmissionResult.Added]);
+        ProjectFileListResult result = ProjectFileListResult.Build(plan, plan.NewPaths, [RtlFileAdmissionResult.Success]);
 
         Assert.True(ProjectImportSources.IsImportSource(list));
         Assert.Equal(
@@ -386,5 +386,22 @@ public sealed class ProjectTests : IDisposable
         Assert.Equal(["Project Warnings (3)", "- Unresolved module instance (PROJ0003): 2", "- Duplicate module definition (PROJ0002): 1"],
             RtlProjectWarningConsoleFormatter.Format(summary));
         Assert.False(RtlProjectWarningClassifier.Classify([]).HasWarnings);
+    }
+
+    [Fact]
+    public void HierarchySearchKeepsTheAncestorsOfEveryMatchVisible()
+    {
+        var leaf = new RtlProjectHierarchyNode { ModuleName = "fifo", InstanceName = "u_rx_fifo", FilePath = "rtl/fifo.v" };
+        var mid = new RtlProjectHierarchyNode { ModuleName = "uart", InstanceName = "u_uart", FilePath = "rtl/uart.v", Children = { leaf } };
+        var other = new RtlProjectHierarchyNode { ModuleName = "timer", InstanceName = "u_timer", FilePath = "rtl/timer.v" };
+        var top = new RtlProjectHierarchyNode { ModuleName = "top", FilePath = "rtl/top.v", Children = { mid, other } };
+
+        HashSet<RtlProjectHierarchyNode> visible = ProjectHierarchySearch.CollectVisible([top], "RX");
+
+        Assert.Equal(new HashSet<RtlProjectHierarchyNode> { top, mid, leaf }, visible);
+        Assert.Equal(ProjectSearchMatchKind.FileName, ProjectHierarchySearch.MatchKind(leaf, "fifo.v"));
+        Assert.Equal(ProjectSearchMatchKind.None, ProjectHierarchySearch.MatchKind(leaf, "rx", wholeWord: true));
+        Assert.Equal(ProjectSearchMatchKind.Instance, ProjectHierarchySearch.MatchKind(leaf, "u_rx_fifo", wholeWord: true));
+        Assert.Equal("  - module + file name match", ProjectHierarchySearch.MatchSuffix(ProjectSearchMatchKind.Module | ProjectSearchMatchKind.FileName));
     }
 }
