@@ -23,6 +23,9 @@ internal sealed record InspectorReferenceSet
     /// <summary>True when references could be computed for the symbol at all.</summary>
     public bool Available { get; init; }
 
+    /// <summary>The file whose include context the references were computed in, when the symbol sits in an included file.</summary>
+    public string? IncludeContextFilePath { get; init; }
+
     public int TotalCount => Rows.Count + Truncated;
 
     /// <summary>What the list leaves out, or null when it is complete.</summary>
