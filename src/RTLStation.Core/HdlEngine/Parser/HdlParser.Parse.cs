@@ -3473,7 +3473,7 @@ internal sealed class HdlParser
         return skew;
     }
 
-    // covergroup name [( formals )] [@(event) | with function sample(...)] ; items endgroup
+    // covergroup name [( formals )] [@(event) | @@(block event) | with function sample( formals )] ; items endgroup
     CovergroupDeclarationSyntax ParseCovergroupDeclaration()
     {
         Token kw = Advance();
@@ -3481,19 +3481,61 @@ internal sealed class HdlParser
         Token nameTok = Cur;
         string name = AtIdent ? Advance().Text : "";
         if (name.Length == 0) ErrorAt(Cur, ParseDiagnosticId.MalformedCovergroup, $"Expected a covergroup name, found {Describe(Cur)}.");
-        if (At(TokenKind.LParen)) { int c = MatchClose(_p); _p = c > 0 ? c + 1 : _p + 1; }
+        var formals = new List<CovergroupFormalSyntax>();
+        if (At(TokenKind.LParen)) ParseCovergroupFormals(formals, ParseDiagnosticId.MalformedCovergroupFormal);
         string eventText = "";
+        CovergroupSamplingEventSyntax? sampling = null;
+        CovergroupSampleMethodSyntax? sample = null;
         int evStart = _p;
-        if (At(TokenKind.At) || At(TokenKind.CycleDelay) || AtKw("with"))
+        if (At(TokenKind.At))
         {
-            _p = ScanTo(_p, x => false);
+            Token at = Advance();
+            Accept(TokenKind.At);
+            int close = At(TokenKind.LParen) ? MatchClose(_p) : -1;
+            if (close < 0)
+            {
+                ErrorAt(Cur, ParseDiagnosticId.MalformedSamplingEvent, $"Expected '(' and the sampling event after '@', found {Describe(Cur)}.");
+                _p = ScanTo(_p, x => false);
+            }
+            else
+            {
+                int s = _p + 1;
+                string edge = _t[s].Kind == TokenKind.Keyword && _t[s].Text is "posedge" or "negedge" or "edge" ? _t[s].Text : "";
+                ExpressionSyntax? ev = ParseExpr(edge.Length > 0 ? s + 1 : s, close, HdlExpressionParseContext.Normal);
+                _p = close + 1;
+                sampling = new CovergroupSamplingEventSyntax(Text(evStart, _p), at.Line, at.Column) { EdgeKeyword = edge, Expression = ev };
+            }
             eventText = Text(evStart, _p);
         }
-        var cg = new CovergroupDeclarationSyntax(name, eventText, kw.Line, kw.Column) { NameLine = nameTok.Line, NameColumn = nameTok.Column };
+        else if (AtKw("with"))
+        {
+            Token with = Advance();
+            if (!AcceptKw("function") || !(AtIdent && Cur.Text == "sample"))
+            {
+                ErrorAt(Cur, ParseDiagnosticId.MalformedSampleMethod, $"Expected 'with function sample(...)', found {Describe(Cur)}.");
+                _p = ScanTo(_p, x => false);
+            }
+            else
+            {
+                Advance();
+                sample = new CovergroupSampleMethodSyntax(with.Line, with.Column);
+                if (At(TokenKind.LParen)) ParseCovergroupFormals(sample.Formals, ParseDiagnosticId.MalformedSampleMethod);
+            }
+            eventText = Text(evStart, _p);
+        }
+        var cg = new CovergroupDeclarationSyntax(name, eventText, kw.Line, kw.Column)
+        {
+            NameLine = nameTok.Line,
+            NameColumn = nameTok.Column,
+            SamplingEvent = sampling,
+            SampleMethod = sample,
+        };
+        cg.Formals.AddRange(formals);
         Expect(TokenKind.Semicolon, ParseDiagnosticId.MalformedCovergroup, "';' after the covergroup header");
         while (!AtEnd && !AtKw("endgroup"))
         {
-            if (Cur.Kind == TokenKind.Keyword && (DesignUnitEndKeywords.Contains(Cur.Text) || Cur.Text is "always" or "initial" or "assign")) break;
+            if (Cur.Kind == TokenKind.Keyword && (DesignUnitEndKeywords.Contains(Cur.Text) || DesignUnitStartKeywords.Contains(Cur.Text)
+                || Cur.Text is "always" or "initial" or "assign" or "endfunction" or "endtask")) break;
             int before = _p;
             ParseCovergroupItem(cg);
             if (_p == before) Advance();
@@ -3511,75 +3553,587 @@ internal sealed class HdlParser
         return cg;
     }
 
+    // ( [direction] [type] name [= default] {, ...} ) of a covergroup or of its sample method.
+    void ParseCovergroupFormals(List<CovergroupFormalSyntax> formals, string id)
+    {
+        int close = MatchClose(_p);
+        if (close < 0)
+        {
+            ErrorAt(Cur, id, "Expected ')' to close the formal arguments.");
+            RecoverToItemBoundary();
+            return;
+        }
+        Advance();
+        string direction = "";
+        while (_p < close)
+        {
+            if (At(TokenKind.Keyword) && Cur.Text is "ref" or "input" or "output" or "inout" or "const")
+            {
+                direction = AcceptKw("const") ? "const ref" : Cur.Text;
+                Advance();
+            }
+            int s = _p;
+            string type = ReadDataTypeWords(out List<RangeExpressionSyntax> _, out string _);
+            if (type.Length == 0 && AtIdent && IsIdent(Peek())) type = Advance().Text;
+            if (!AtIdent)
+            {
+                ErrorAt(Cur, id, $"Expected a formal argument name, found {Describe(Cur)}.");
+                break;
+            }
+            Token n = Advance();
+            var formal = new CovergroupFormalSyntax(n.Text, n.Line, n.Column) { Direction = direction, TypeText = type.Length > 0 ? type : Text(s, _p - 1) };
+            if (Accept(TokenKind.Assign))
+            {
+                int e = ScanTo(_p, x => x.Kind == TokenKind.Comma);
+                if (e > close) e = close;
+                formal.DefaultValue = ParseExpr(_p, e, HdlExpressionParseContext.Normal);
+                _p = e;
+            }
+            formals.Add(formal);
+            if (!Accept(TokenKind.Comma)) break;
+        }
+        if (_p != close) ErrorAt(Cur, id, $"Unexpected {Describe(Cur)} in the formal arguments.");
+        _p = close + 1;
+    }
+
     void ParseCovergroupItem(CovergroupDeclarationSyntax cg)
     {
         Token start = Cur;
         string label = "";
-        if (AtIdent && Peek().Kind == TokenKind.Colon) { label = Advance().Text; Advance(); }
+        Token labelTok = Cur;
+        if (AtIdent && Peek().Kind == TokenKind.Colon && Peek(2).Kind == TokenKind.Keyword && Peek(2).Text is "coverpoint" or "cross")
+        {
+            label = Advance().Text;
+            Advance();
+        }
         if (AtKw("coverpoint"))
         {
-            Token kw = Advance();
+            Advance();
+            var cp = new CoverpointDeclarationSyntax(start.Line, start.Column);
+            if (label.Length > 0) { cp.Label = label; cp.LabelLine = labelTok.Line; cp.LabelColumn = labelTok.Column; }
             var (expr, text) = ParseExprUntil(x => x.Kind == TokenKind.LBrace || IsKw(x, "iff"), HdlExpressionParseContext.Coverage);
-            cg.Coverpoints.Add(new CoverpointSyntax(label, text, label.Length > 0 ? start.Line : kw.Line, label.Length > 0 ? start.Column : kw.Column) { Expression = expr });
-            SkipCoverageItemTail();
+            if (expr == null) ErrorAt(Cur, ParseDiagnosticId.MalformedCoverpoint, $"Expected the coverpoint expression, found {Describe(Cur)}.");
+            cp.Expression = expr;
+            cp.ExpressionText = text;
+            cp.Iff = ParseCoverageIff();
+            if (At(TokenKind.LBrace)) ParseCoverageBody(bin => cp.Bins.Add(bin), cross: null, opt => cp.Options.Add(opt));
+            else if (!Accept(TokenKind.Semicolon))
+            {
+                ErrorAt(Cur, ParseDiagnosticId.MalformedCoverpoint, $"Expected ';' or '{{' after the coverpoint, found {Describe(Cur)}.");
+                RecoverToItemBoundary();
+            }
+            cp.EndLine = Prev.Line;
+            cg.Items.Add(cp);
+            cg.Coverpoints.Add(new CoverpointSyntax(label, text, start.Line, start.Column) { Expression = expr });
             return;
         }
         if (AtKw("cross"))
         {
             Token kw = Advance();
-            var cross = new CoverCrossSyntax(label, label.Length > 0 ? start.Line : kw.Line, label.Length > 0 ? start.Column : kw.Column);
+            var cross = new CrossDeclarationSyntax(start.Line, start.Column);
+            if (label.Length > 0) { cross.Label = label; cross.LabelLine = labelTok.Line; cross.LabelColumn = labelTok.Column; }
+            var simple = new CoverCrossSyntax(label, start.Line, start.Column);
             while (AtIdent)
             {
-                cross.ItemNames.Add(Advance().Text);
+                Token item = Advance();
+                cross.Items.Add(new CrossItemReferenceSyntax(item.Text, item.Line, item.Column));
+                simple.ItemNames.Add(item.Text);
                 if (!Accept(TokenKind.Comma)) break;
             }
-            if (cross.ItemNames.Count < 2)
+            if (cross.Items.Count < 2)
                 ErrorAt(kw, ParseDiagnosticId.MalformedCross, "A cross needs at least two coverpoints or variables.");
-            cg.Crosses.Add(cross);
-            SkipCoverageItemTail();
+            cross.Iff = ParseCoverageIff();
+            if (At(TokenKind.LBrace)) ParseCoverageBody(bin: null, b => cross.CrossBins.Add(b), opt => cross.Options.Add(opt));
+            else if (!Accept(TokenKind.Semicolon))
+            {
+                ErrorAt(Cur, ParseDiagnosticId.MalformedCross, $"Expected ';' or '{{' after the cross, found {Describe(Cur)}.");
+                RecoverToItemBoundary();
+            }
+            cross.EndLine = Prev.Line;
+            cg.Items.Add(cross);
+            cg.Crosses.Add(simple);
             return;
         }
-        // option.x = v; type_option.x = v; function sample ...
+        if (AtIdent && Cur.Text is "option" or "type_option" && Peek().Kind == TokenKind.Dot)
+        {
+            CoverageOptionAssignmentSyntax? opt = ParseCoverageOption();
+            if (opt != null) { cg.Options.Add(opt); cg.Items.Add(opt); }
+            return;
+        }
         if (AtKw("function"))
         {
             ParseTaskOrFunction(new List<HdlAttributeSyntax>());
             return;
         }
-        int e = ScanTo(_p, x => false);
-        _p = e;
-        if (!Accept(TokenKind.Semicolon))
-        {
-            ErrorAt(Cur, ParseDiagnosticId.MalformedCoverageOption, $"Expected ';' in the covergroup body, found {Describe(Cur)}.");
-            RecoverToItemBoundary();
-        }
+        ErrorAt(Cur, ParseDiagnosticId.MalformedCovergroup, $"Unexpected {Describe(Cur)} in the covergroup body.");
+        Advance();
+        RecoverToItemBoundary();
     }
 
-    // [iff (expr)] ( { bins ... } | ; )
-    void SkipCoverageItemTail()
+    CoverageIffClauseSyntax? ParseCoverageIff()
     {
-        if (AcceptKw("iff"))
+        if (!AtKw("iff")) return null;
+        Token iff = Advance();
+        var clause = new CoverageIffClauseSyntax(iff.Line, iff.Column);
+        int close = At(TokenKind.LParen) ? MatchClose(_p) : -1;
+        if (close < 0)
         {
-            if (At(TokenKind.LParen)) { int c = MatchClose(_p); _p = c > 0 ? c + 1 : _p + 1; }
-            else ErrorAt(Cur, ParseDiagnosticId.MalformedCoverageIff, $"Expected '(' after 'iff', found {Describe(Cur)}.");
+            ErrorAt(Cur, ParseDiagnosticId.MalformedCoverageIff, $"Expected '(' and a condition after 'iff', found {Describe(Cur)}.");
+            return clause;
         }
-        if (At(TokenKind.LBrace))
+        clause.Condition = ParseExpr(_p + 1, close, HdlExpressionParseContext.Condition);
+        _p = close + 1;
+        return clause;
+    }
+
+    // option.name = value ;  |  type_option.name = value ;
+    CoverageOptionAssignmentSyntax? ParseCoverageOption()
+    {
+        Token head = Advance();
+        var opt = new CoverageOptionAssignmentSyntax(head.Text == "type_option", head.Line, head.Column);
+        Advance();
+        if (!AtIdent)
         {
-            int c = MatchClose(_p);
-            if (c < 0)
-            {
-                ErrorAt(Cur, ParseDiagnosticId.MalformedCoverageBin, "Expected '}' to close the bins.");
-                RecoverToItemBoundary();
-                return;
-            }
-            _p = c + 1;
-            Accept(TokenKind.Semicolon);
-            return;
+            ErrorAt(Cur, ParseDiagnosticId.MalformedCoverageOption, $"Expected an option name after '{head.Text}.', found {Describe(Cur)}.");
+            RecoverToItemBoundary();
+            return null;
         }
+        Token name = Advance();
+        opt.OptionName = name.Text;
+        opt.NameLine = name.Line;
+        opt.NameColumn = name.Column;
+        if (!At(TokenKind.Assign))
+        {
+            ErrorAt(Cur, ParseDiagnosticId.MalformedCoverageOption, $"Expected '=' after '{head.Text}.{name.Text}', found {Describe(Cur)}.");
+            RecoverToItemBoundary();
+            return null;
+        }
+        Token assign = Advance();
+        opt.AssignLine = assign.Line;
+        opt.AssignColumn = assign.Column;
+        var (value, text) = ParseExprUntil(x => false, HdlExpressionParseContext.Normal);
+        opt.Value = value;
+        opt.ValueText = text;
+        if (value == null) ErrorAt(Cur, ParseDiagnosticId.MalformedCoverageOption, $"Expected a value for '{head.Text}.{name.Text}'.");
         if (!Accept(TokenKind.Semicolon))
         {
-            ErrorAt(Cur, ParseDiagnosticId.MalformedCoverpoint, $"Expected ';' or '{{' after the coverage item, found {Describe(Cur)}.");
+            ErrorAt(Cur, ParseDiagnosticId.MalformedCoverageOption, $"Expected ';' after the option, found {Describe(Cur)}.");
             RecoverToItemBoundary();
         }
+        opt.EndLine = Prev.Line;
+        return opt;
+    }
+
+    // { bins ... ; option.x = v ; } of a coverpoint (bin != null) or of a cross (cross != null).
+    void ParseCoverageBody(Action<CoverageBinSyntax>? bin, Action<CrossBinSyntax>? cross, Action<CoverageOptionAssignmentSyntax> option)
+    {
+        Token open = Advance();
+        int close = BraceClose(_p - 1);
+        while (!AtEnd && !At(TokenKind.RBrace))
+        {
+            if (close > 0 && _p >= close) break;
+            int before = _p;
+            if (AtIdent && Cur.Text is "option" or "type_option" && Peek().Kind == TokenKind.Dot)
+            {
+                CoverageOptionAssignmentSyntax? opt = ParseCoverageOption();
+                if (opt != null) option(opt);
+            }
+            else if (AtKw("wildcard") || AtKw("bins") || AtKw("ignore_bins") || AtKw("illegal_bins"))
+            {
+                if (bin != null) { CoverageBinSyntax? b = ParseCoverageBin(); if (b != null) bin(b); }
+                else { CrossBinSyntax? b = ParseCrossBin(); if (b != null) cross!(b); }
+            }
+            else if (AtKw("function"))
+                ParseTaskOrFunction(new List<HdlAttributeSyntax>());
+            else
+            {
+                ErrorAt(Cur, bin != null ? ParseDiagnosticId.MalformedCoverageBin : ParseDiagnosticId.MalformedCrossBin,
+                    $"Unexpected {Describe(Cur)} in the bins.");
+                SkipConstraintItem();
+            }
+            if (_p == before) Advance();
+        }
+        if (!Accept(TokenKind.RBrace))
+            ErrorAt(Cur, ParseDiagnosticId.MalformedCoverageBin, $"Expected '}}' to close the bins opened on line {open.Line}, found {Describe(Cur)}.");
+        Accept(TokenKind.Semicolon);
+    }
+
+    static CoverageBinKind BinKindOf(string kw) => kw switch
+    {
+        "ignore_bins" => CoverageBinKind.IgnoreBins,
+        "illegal_bins" => CoverageBinKind.IllegalBins,
+        _ => CoverageBinKind.Bins,
+    };
+
+    // [wildcard] bins name [[] | [n]] = { values } | default | default sequence | (transitions) [with (expr)] [iff (expr)] ;
+    CoverageBinSyntax? ParseCoverageBin()
+    {
+        Token start = Cur;
+        bool wildcard = AcceptKw("wildcard");
+        if (!(AtKw("bins") || AtKw("ignore_bins") || AtKw("illegal_bins")))
+        {
+            ErrorAt(Cur, ParseDiagnosticId.MalformedCoverageBin, $"Expected 'bins' after 'wildcard', found {Describe(Cur)}.");
+            SkipConstraintItem();
+            return null;
+        }
+        var b = new CoverageBinSyntax(BinKindOf(Advance().Text), start.Line, start.Column) { IsWildcard = wildcard };
+        if (!AtIdent)
+        {
+            ErrorAt(Cur, ParseDiagnosticId.MalformedCoverageBin, $"Expected a bin name, found {Describe(Cur)}.");
+            SkipConstraintItem();
+            return null;
+        }
+        Token name = Advance();
+        b.Name = name.Text;
+        b.NameLine = name.Line;
+        b.NameColumn = name.Column;
+        if (At(TokenKind.LBracket))
+        {
+            int rb = MatchClose(_p);
+            if (rb == _p + 1) b.ArrayKind = CoverageBinArrayKind.Unsized;
+            else if (rb > 0)
+            {
+                b.ArrayKind = CoverageBinArrayKind.Sized;
+                b.ArraySize = ParseExpr(_p + 1, rb, HdlExpressionParseContext.Constant);
+            }
+            _p = rb > 0 ? rb + 1 : _p + 1;
+        }
+        if (!Accept(TokenKind.Assign))
+        {
+            ErrorAt(Cur, ParseDiagnosticId.MalformedCoverageBin, $"Expected '=' after bin '{name.Text}', found {Describe(Cur)}.");
+            SkipConstraintItem();
+            return b;
+        }
+        if (AtKw("default"))
+        {
+            Advance();
+            b.IsDefault = true;
+            if (AtKw("sequence")) { Advance(); b.IsDefaultSequence = true; }
+        }
+        else if (At(TokenKind.LBrace))
+            b.ValueSet = ParseCoverageValueSet(ParseDiagnosticId.MalformedCoverageValueSet);
+        else if (At(TokenKind.LParen))
+        {
+            while (At(TokenKind.LParen))
+            {
+                CoverageTransitionSyntax? tr = ParseCoverageTransition();
+                if (tr != null) b.Transitions.Add(tr);
+                if (!Accept(TokenKind.Comma)) break;
+            }
+        }
+        else
+        {
+            // bins x = expression (an array-valued expression)
+            var (e, _) = ParseExprUntil(x => IsKw(x, "with") || IsKw(x, "iff"), HdlExpressionParseContext.BinsRange);
+            b.ValueSet = new CoverageValueSetSyntax(Cur.Line, Cur.Column);
+            if (e != null) b.ValueSet.Items.Add(e);
+            else ErrorAt(Cur, ParseDiagnosticId.MalformedCoverageValueSet, $"Expected the bin values, found {Describe(Cur)}.");
+        }
+        if (AtKw("with"))
+        {
+            Token with = Advance();
+            var clause = new CoverageWithClauseSyntax(with.Line, with.Column);
+            int close = At(TokenKind.LParen) ? MatchClose(_p) : -1;
+            if (close < 0) ErrorAt(Cur, ParseDiagnosticId.MalformedCoverageWith, $"Expected '(' after 'with', found {Describe(Cur)}.");
+            else
+            {
+                clause.Expression = ParseExpr(_p + 1, close, HdlExpressionParseContext.Coverage);
+                _p = close + 1;
+            }
+            b.With = clause;
+        }
+        b.Iff = ParseCoverageIff();
+        if (!Accept(TokenKind.Semicolon))
+        {
+            ErrorAt(Cur, ParseDiagnosticId.MalformedCoverageBin, $"Expected ';' after bin '{name.Text}', found {Describe(Cur)}.");
+            SkipConstraintItem();
+        }
+        b.EndLine = Prev.Line;
+        return b;
+    }
+
+    // { value | [lo:hi] | [lo:$] , ... }
+    CoverageValueSetSyntax ParseCoverageValueSet(string id)
+    {
+        Token open = Advance();
+        var set = new CoverageValueSetSyntax(open.Line, open.Column);
+        int close = MatchCloseAt(_p - 1);
+        if (close < 0)
+        {
+            ErrorAt(open, id, "Expected '}' to close the value set.");
+            SkipConstraintItem();
+            return set;
+        }
+        while (_p < close)
+        {
+            Token vs = Cur;
+            int e = ScanTo(_p, x => x.Kind == TokenKind.Comma);
+            if (e > close) e = close;
+            if (e == _p)
+            {
+                ErrorAt(Cur, id, $"Expected a value in the set, found {Describe(Cur)}.");
+                break;
+            }
+            ExpressionSyntax? v = At(TokenKind.LBracket) && MatchCloseAt(_p) == e - 1 ? ParseValueRange(_p, e - 1, id) : ParseExpr(_p, e, HdlExpressionParseContext.BinsRange);
+            if (v != null) set.Items.Add(v);
+            _p = e;
+            if (!Accept(TokenKind.Comma)) break;
+        }
+        _p = close + 1;
+        return set;
+    }
+
+    // [lo:hi] between `open` and `close`: a value range, `$` allowed as either bound.
+    ExpressionSyntax? ParseValueRange(int open, int close, string id)
+    {
+        Token at = _t[open];
+        int colon = -1;
+        int depth = 0;
+        for (int i = open + 1; i < close; i++)
+        {
+            if (IsOpen(_t[i].Kind)) depth++;
+            else if (IsClose(_t[i].Kind)) depth--;
+            else if (depth == 0 && _t[i].Kind == TokenKind.Colon) { colon = i; break; }
+        }
+        if (colon < 0)
+        {
+            ErrorAt(at, ParseDiagnosticId.MalformedValueRange, "Expected '[low:high]' in the value set.");
+            return null;
+        }
+        ExpressionSyntax lo = ParseExpr(open + 1, colon, HdlExpressionParseContext.BinsRange) ?? new MissingExpressionSyntax(at.Line, at.Column);
+        ExpressionSyntax hi = ParseExpr(colon + 1, close, HdlExpressionParseContext.BinsRange) ?? new MissingExpressionSyntax(at.Line, at.Column);
+        return new ValueRangeExpressionSyntax(lo, hi, at.Line, at.Column);
+    }
+
+    // ( item => item => ... ) where item is a value, a range or a set, with an optional [*n] [->n] [=n] repetition.
+    CoverageTransitionSyntax? ParseCoverageTransition()
+    {
+        Token open = Cur;
+        int close = MatchClose(_p);
+        if (close < 0)
+        {
+            ErrorAt(open, ParseDiagnosticId.MalformedTransitionBin, "Expected ')' to close the transition.");
+            SkipConstraintItem();
+            return null;
+        }
+        var tr = new CoverageTransitionSyntax(open.Line, open.Column);
+        Advance();
+        while (_p < close)
+        {
+            Token s = Cur;
+            var item = new CoverageTransitionItemSyntax(s.Line, s.Column);
+            int e = _p;
+            int depth = 0;
+            while (e < close && !(depth == 0 && (_t[e].Kind == TokenKind.Assign && _t[e + 1].Kind == TokenKind.GreaterThan
+                || _t[e].Kind == TokenKind.LBracket && _t[e + 1].Kind is TokenKind.Star or TokenKind.Arrow or TokenKind.Assign)))
+            {
+                if (IsOpen(_t[e].Kind)) depth++;
+                else if (IsClose(_t[e].Kind)) depth--;
+                e++;
+            }
+            if (e == _p)
+            {
+                ErrorAt(Cur, ParseDiagnosticId.MalformedTransitionBin, $"Expected a value in the transition, found {Describe(Cur)}.");
+                break;
+            }
+            if (ScanTo(_p, x => x.Kind == TokenKind.Comma) < e)
+            {
+                item.ValueSet = new CoverageValueSetSyntax(s.Line, s.Column);
+                int k = _p;
+                while (k < e)
+                {
+                    int ke = ScanTo(k, x => x.Kind == TokenKind.Comma);
+                    if (ke > e) ke = e;
+                    ExpressionSyntax? v = _t[k].Kind == TokenKind.LBracket && MatchCloseAt(k) == ke - 1
+                        ? ParseValueRange(k, ke - 1, ParseDiagnosticId.MalformedTransitionBin) : ParseExpr(k, ke, HdlExpressionParseContext.BinsRange);
+                    if (v != null) item.ValueSet.Items.Add(v);
+                    k = ke + 1;
+                }
+            }
+            else
+                item.Value = _t[_p].Kind == TokenKind.LBracket && MatchCloseAt(_p) == e - 1
+                    ? ParseValueRange(_p, e - 1, ParseDiagnosticId.MalformedTransitionBin) : ParseExpr(_p, e, HdlExpressionParseContext.BinsRange);
+            _p = e;
+            if (At(TokenKind.LBracket))
+            {
+                Token rb = Cur;
+                int rclose = MatchClose(_p);
+                Token op = Peek();
+                CoverageRepetitionKind kind = op.Kind switch
+                {
+                    TokenKind.Arrow => CoverageRepetitionKind.GoTo,
+                    TokenKind.Assign => CoverageRepetitionKind.NonConsecutive,
+                    _ => CoverageRepetitionKind.Consecutive,
+                };
+                var rep = new CoverageTransitionRepetitionSyntax(kind, rb.Line, rb.Column);
+                if (rclose < 0 || rclose > close)
+                {
+                    ErrorAt(rb, ParseDiagnosticId.MalformedTransitionRepetition, "Expected ']' to close the repetition.");
+                    break;
+                }
+                int colon = ScanTo(_p + 2, x => x.Kind == TokenKind.Colon);
+                if (colon < rclose)
+                {
+                    rep.Min = ParseExpr(_p + 2, colon, HdlExpressionParseContext.Constant);
+                    rep.Max = ParseExpr(colon + 1, rclose, HdlExpressionParseContext.Constant);
+                }
+                else
+                    rep.Min = ParseExpr(_p + 2, rclose, HdlExpressionParseContext.Constant);
+                if (rep.Min == null) ErrorAt(rb, ParseDiagnosticId.MalformedTransitionRepetition, "Expected a repetition count.");
+                item.Repetition = rep;
+                _p = rclose + 1;
+            }
+            tr.Items.Add(item);
+            if (At(TokenKind.Assign) && Peek().Kind == TokenKind.GreaterThan)
+            {
+                tr.ArrowSpans.Add((Cur.Line, Cur.Column));
+                Advance();
+                Advance();
+                continue;
+            }
+            if (_p < close)
+            {
+                ErrorAt(Cur, ParseDiagnosticId.MalformedTransitionBin, $"Expected '=>' or ')' in the transition, found {Describe(Cur)}.");
+                break;
+            }
+        }
+        _p = close + 1;
+        return tr;
+    }
+
+    // bins name = select_expression [with (expr)] ; of a cross (binsof(cp) [intersect {...}], &&, ||, !, parentheses).
+    CrossBinSyntax? ParseCrossBin()
+    {
+        Token start = Cur;
+        if (AtKw("wildcard")) Advance();
+        var b = new CrossBinSyntax(BinKindOf(Advance().Text), start.Line, start.Column);
+        if (!AtIdent)
+        {
+            ErrorAt(Cur, ParseDiagnosticId.MalformedCrossBin, $"Expected a bin name, found {Describe(Cur)}.");
+            SkipConstraintItem();
+            return null;
+        }
+        Token name = Advance();
+        b.Name = name.Text;
+        b.NameLine = name.Line;
+        b.NameColumn = name.Column;
+        if (!Accept(TokenKind.Assign))
+        {
+            ErrorAt(Cur, ParseDiagnosticId.MalformedCrossBin, $"Expected '=' after bin '{name.Text}', found {Describe(Cur)}.");
+            SkipConstraintItem();
+            return b;
+        }
+        if (AtKw("default")) { Advance(); b.IsDefault = true; }
+        else b.Selection = ParseCrossSelect(0);
+        if (!Accept(TokenKind.Semicolon))
+        {
+            ErrorAt(Cur, ParseDiagnosticId.MalformedCrossSelection, $"Expected ';' after bin '{name.Text}', found {Describe(Cur)}.");
+            SkipConstraintItem();
+        }
+        b.EndLine = Prev.Line;
+        return b;
+    }
+
+    CrossSelectExpressionSyntax? ParseCrossSelect(int level)
+    {
+        if (!Enter()) return null;
+        try
+        {
+            if (level < 2)
+            {
+                TokenKind op = level == 0 ? TokenKind.LogicalOr : TokenKind.LogicalAnd;
+                CrossSelectExpressionSyntax? left = ParseCrossSelect(level + 1);
+                while (At(op))
+                {
+                    Token o = Advance();
+                    left = new CrossSelectBinarySyntax(o.Line, o.Column)
+                    {
+                        Left = left,
+                        Right = ParseCrossSelect(level + 1),
+                        OperatorText = o.Text,
+                        OperatorLine = o.Line,
+                        OperatorColumn = o.Column,
+                    };
+                }
+                return left;
+            }
+            Token t = Cur;
+            CrossSelectExpressionSyntax? primary;
+            if (Accept(TokenKind.Bang))
+                return new CrossSelectUnarySyntax(t.Line, t.Column) { Operand = ParseCrossSelect(2) };
+            if (At(TokenKind.LParen))
+            {
+                Advance();
+                primary = new CrossSelectParenSyntax(t.Line, t.Column) { Inner = ParseCrossSelect(0) };
+                if (!Accept(TokenKind.RParen)) ErrorAt(Cur, ParseDiagnosticId.MalformedCrossSelection, $"Expected ')' in the cross selection, found {Describe(Cur)}.");
+            }
+            else if (AtKw("binsof"))
+            {
+                Advance();
+                var bo = new BinsofExpressionSyntax(t.Line, t.Column);
+                if (!Accept(TokenKind.LParen) || !AtIdent)
+                {
+                    ErrorAt(Cur, ParseDiagnosticId.MalformedBinsof, $"Expected 'binsof(coverpoint)', found {Describe(Cur)}.");
+                    return bo;
+                }
+                Token cp = Advance();
+                bo.CoverpointName = cp.Text;
+                bo.CoverpointLine = cp.Line;
+                bo.CoverpointColumn = cp.Column;
+                if (Accept(TokenKind.Dot) && AtIdent)
+                {
+                    Token bn = Advance();
+                    bo.BinName = bn.Text;
+                    bo.BinLine = bn.Line;
+                    bo.BinColumn = bn.Column;
+                }
+                if (!Accept(TokenKind.RParen)) ErrorAt(Cur, ParseDiagnosticId.MalformedBinsof, $"Expected ')' after the binsof target, found {Describe(Cur)}.");
+                if (AtKw("intersect"))
+                {
+                    Token it = Advance();
+                    bo.IntersectLine = it.Line;
+                    bo.IntersectColumn = it.Column;
+                    if (At(TokenKind.LBrace)) bo.Intersect = ParseCoverageValueSet(ParseDiagnosticId.MalformedIntersect);
+                    else ErrorAt(Cur, ParseDiagnosticId.MalformedIntersect, $"Expected '{{' after 'intersect', found {Describe(Cur)}.");
+                }
+                primary = bo;
+            }
+            else if (AtIdent)
+            {
+                Token n = Advance();
+                primary = new CrossSelectItemReferenceSyntax(n.Text, n.Line, n.Column);
+            }
+            else
+            {
+                ErrorAt(Cur, ParseDiagnosticId.MalformedCrossSelection, $"Expected 'binsof(...)' in the cross selection, found {Describe(Cur)}.");
+                return null;
+            }
+            if (AtKw("with"))
+            {
+                Token w = Advance();
+                var with = new CrossSelectWithSyntax(t.Line, t.Column) { Target = primary, WithLine = w.Line, WithColumn = w.Column };
+                int close = At(TokenKind.LParen) ? MatchClose(_p) : -1;
+                if (close < 0) ErrorAt(Cur, ParseDiagnosticId.MalformedCrossSelectWith, $"Expected '(' after 'with', found {Describe(Cur)}.");
+                else
+                {
+                    with.WithExpression = ParseExpr(_p + 1, close, HdlExpressionParseContext.Coverage);
+                    _p = close + 1;
+                }
+                if (AtKw("matches"))
+                {
+                    Token m = Advance();
+                    with.HasMatches = true;
+                    with.MatchesLine = m.Line;
+                    with.MatchesColumn = m.Column;
+                    var (me, _) = ParseExprUntil(x => x.Kind is TokenKind.LogicalAnd or TokenKind.LogicalOr, HdlExpressionParseContext.Coverage);
+                    with.MatchesExpression = me;
+                    if (me == null) ErrorAt(Cur, ParseDiagnosticId.MalformedMatchesClause, $"Expected a value after 'matches', found {Describe(Cur)}.");
+                }
+                primary = with;
+            }
+            return primary;
+        }
+        finally { Leave(); }
     }
 
     // ------------------------------------------------------------------ classes
