@@ -436,7 +436,7 @@ namespace TalnoLor.HdlEngine.Ast
 
         private static HdlImportDeclarationNode BuildImport(ImportDeclarationSyntax id, HdlSourceMap sourceMap, string path, HdlLanguageMode language, string langKey)
         {
-            List<(string Package, string Symbol)> imports = id.Imports.Select(i => (i.Package, i.Symbol)).ToList();
+            List<(string Package, string Symbol)> imports = id.Imports.Select(i => (i.PackageName, i.MemberName)).ToList();
             HdlImportDeclarationNode node = new HdlImportDeclarationNode(imports) { Language = language };
             node.Status = imports.Count > 0 ? HdlAstNodeStatus.Complete : HdlAstNodeStatus.Unknown;
             node.Span = MakeSpan(sourceMap, path, id.Line, id.Column);
