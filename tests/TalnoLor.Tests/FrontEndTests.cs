@@ -1,3 +1,5 @@
+using TalnoLor.Editor;
+using TalnoLor.HdlEngine.Lexer;
 using TalnoLor.HdlEngine.Preprocessor;
 
 namespace TalnoLor.Tests;
@@ -89,5 +91,45 @@ public sealed class FrontEndTests : IDisposable
 
         Assert.Equal("1ns/10ps", ok.ActiveTimescale);
         Assert.Contains(coarse.Diagnostics, d => d.Id == "HDLX0006");
+    }
+
+    [Fact]
+    public void FoldingRegionsOfAModuleNestInSourceOrder()
+    {
+        const string source =
+            "module top (input clk);\n" +        // 1
+            "  /* two-line\n" +                   // 2
+            "     comment */\n" +                 // 3
+            "  always @(posedge clk) begin\n" +   // 4
+            "    case (x)\n" +                    // 5
+            "      1: y <= 0;\n" +                // 6
+            "    endcase\n" +                     // 7
+            "  end\n" +                           // 8
+            "  begin end\n" +                     // 9: one line, no fold
+            "  function automatic logic [3:0] f(input a);\n" + // 10
+            "    f = a;\n" +                      // 11
+            "  endfunction\n" +                   // 12
+            "endmodule\n";                        // 13
+
+        IReadOnlyList<HdlFoldRegion> regions = HdlFoldingScanner.Scan(HdlLexer.Lex(source, isSystemVerilog: true).Tokens);
+
+        Assert.Equal(
+            [(HdlFoldKind.Module, 1, 13), (HdlFoldKind.BlockComment, 2, 3), (HdlFoldKind.Begin, 4, 8),
+             (HdlFoldKind.Case, 5, 7), (HdlFoldKind.Function, 10, 12)],
+            regions.Select(r => (r.Kind, r.StartLine, r.EndLine)));
+        Assert.Equal("module top ...", regions[0].Label);
+        Assert.Equal("f", regions[4].Name);
+        Assert.Equal(2, regions[3].Depth);
+    }
+
+    [Fact]
+    public void StrayCloserIsIgnoredAndAnUnclosedOpenerIsDiscarded()
+    {
+        const string source = "module m;\n  end\n  begin\n    x = 1;\nendmodule\n";
+
+        IReadOnlyList<HdlFoldRegion> regions = HdlFoldingScanner.Scan(HdlLexer.Lex(source).Tokens);
+
+        HdlFoldRegion module = Assert.Single(regions);
+        Assert.Equal((HdlFoldKind.Module, 1, 5), (module.Kind, module.StartLine, module.EndLine));
     }
 }
