@@ -66,7 +66,7 @@ namespace TalnoLor
         // OPEN, never COPY: the mail app opens a composer with the TO address prefilled.
         private void SupportEmail_Click(object sender, RoutedEventArgs e)
         {
-            if (OpenExternal(SupportInfo.SupportMailto) != UrlLaunchResult.Opened)
+            if (OpenExternal(SupportInfo.SupportMailto) != UrlLaunchResult.Success)
             {
                 ActionStatusText.Text = "Could not open your email program. Send your report to "
                                         + "support@rtlstation.example from any email program.";
@@ -94,7 +94,7 @@ namespace TalnoLor
             {
                 // A folder that cannot be created shows up as a failed reveal below.
             }
-            if (WindowsFileExplorerService.RevealInExplorer(folder) != FileRevealResult.Opened)
+            if (WindowsFileExplorerService.RevealInExplorer(folder) != FileExplorerResult.Success)
                 RtlMessageBox.Show(this, "Could not open the log folder:\n" + folder,
                                    "Open Log Folder", MessageBoxButton.OK, MessageBoxImage.Warning);
         }

@@ -1,0 +1,89 @@
+using TalnoLor.Files;
+
+namespace TalnoLor.Tests;
+
+public class FilesTests
+{
+    [Fact]
+    public void CommandLineOpensTheFirstArgumentAndCountsTheRest()
+    {
+        string dir = Directory.CreateTempSubdirectory("rtl-files").FullName;
+        string source = Path.Combine(dir, "top.sv");
+        string image = Path.Combine(dir, "notes.docx");
+        File.WriteAllText(source, "module top; endmodule");
+        File.WriteAllText(image, "x");
+
+        var file = StartupOpenRequest.Parse(["", source, dir]);
+        Assert.Equal(StartupOpenKind.EditorFile, file.Kind);
+        Assert.Equal(1, file.IgnoredArgumentCount);
+        Assert.Equal(StartupOpenKind.Project, StartupOpenRequest.Parse([dir]).Kind);
+        Assert.Equal(StartupOpenKind.None, StartupOpenRequest.Parse([]).Kind);
+        var unsupported = StartupOpenRequest.Parse([image]);
+        Assert.Equal(StartupOpenKind.Unsupported, unsupported.Kind);
+        Assert.Contains(".docx", unsupported.Reason);
+        Assert.Equal(StartupOpenKind.Unsupported, StartupOpenRequest.Parse([Path.Combine(dir, "gone.v")]).Kind);
+    }
+
+    [Fact]
+    public void DroppedFilesOpenTheSupportedOnesAndRejectAMixWithAFolder()
+    {
+        string dir = Directory.CreateTempSubdirectory("rtl-drop").FullName;
+        string a = Path.Combine(dir, "a.v"), b = Path.Combine(dir, "b.exe");
+        File.WriteAllText(a, "");
+        File.WriteAllText(b, "");
+
+        var files = DroppedItemRequest.Classify([a, b]);
+        Assert.Equal(DropActionKind.OpenFiles, files.Action);
+        Assert.Equal([a], files.Files);
+        Assert.Equal([b], files.SkippedFiles);
+        Assert.Equal(DropActionKind.Rejected, DroppedItemRequest.Classify([a, dir]).Action);
+        Assert.Equal(DropActionKind.OpenFolder, DroppedItemRequest.Classify([dir]).Action);
+        Assert.False(DroppedItemRequest.Classify([b]).IsAcceptable);
+    }
+
+    [Fact]
+    public void RenameNamesFollowTheWindowsRules()
+    {
+        Assert.True(FileNameValidator.Validate(" alu.sv ", allowDot: false).IsValid);
+        Assert.Equal(NameRejection.InvalidCharacters, FileNameValidator.Validate("a<b.v", false).Rejection);
+        Assert.Equal(NameRejection.ReservedDeviceName, FileNameValidator.Validate("con.v", false).Rejection);
+        Assert.Equal(NameRejection.TrailingDotOrSpace, FileNameValidator.Validate("top.", true).Rejection);
+        Assert.False(FileNameValidator.Validate(".v", allowDot: false).IsValid);
+        Assert.True(FileNameValidator.Validate(".git", allowDot: true).IsValid);
+        Assert.True(FileNameValidator.IsCaseOnlyChange("Top.v", "top.v"));
+        Assert.False(FileNameValidator.IsCaseOnlyChange("top.v", "top.v"));
+    }
+
+    [Fact]
+    public void DeletingAFileWithUnsavedChangesWaitsForTheRecoveryCopyOrTheSave()
+    {
+        string dir = Directory.CreateTempSubdirectory("rtl-delete").FullName;
+        string file = Path.Combine(dir, "top.v");
+        File.WriteAllText(file, "module top; endmodule");
+        var dirty = new DirtyDocumentRef { DocumentId = Guid.NewGuid(), DisplayName = "top.v", FilePath = file };
+        Assert.True(FileDeleteScope.IsAffected(file, dir, isFile: false));
+        var closed = new List<Guid>();
+        FileDeletionCallbacks Callbacks(DirtyDeleteDecision decision, bool saves, bool captures) => new()
+        {
+            Prompt = _ => decision,
+            SaveDocument = _ => saves,
+            CaptureRecovery = _ => captures,
+            RetainRecovery = _ => { },
+            ReleaseRecovery = _ => { },
+            DeleteFromDisk = () => { File.Delete(file); return true; },
+            CloseDocument = d => closed.Add(d.DocumentId),
+        };
+
+        Assert.Equal(FileDeletionOutcome.AbortedRecoveryUnavailable,
+            new FileDeletionCoordinator(Callbacks(DirtyDeleteDecision.DeleteWithoutSaving, true, false), null).Execute([dirty]));
+        Assert.Equal(FileDeletionOutcome.AbortedSaveFailed,
+            new FileDeletionCoordinator(Callbacks(DirtyDeleteDecision.SaveAndDelete, false, true), null).Execute([dirty]));
+        Assert.True(File.Exists(file));
+        Assert.Empty(closed);
+
+        Assert.Equal(FileDeletionOutcome.Deleted,
+            new FileDeletionCoordinator(Callbacks(DirtyDeleteDecision.SaveAndDelete, true, true), null).Execute([dirty]));
+        Assert.False(File.Exists(file));
+        Assert.Equal([dirty.DocumentId], closed);
+    }
+}

@@ -1,0 +1,135 @@
+using TalnoLor.Editor;
+using TalnoLor.HdlEngine.Lexer;
+using TalnoLor.HdlEngine.Preprocessor;
+
+namespace TalnoLor.Tests;
+
+public sealed class FrontEndTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("fe-tests-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private string Write(string relative, string text)
+    {
+        string path = Path.Combine(_dir, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    [Fact]
+    public void DefineIfdefAndIncludeAreExpandedWithTheIncludeFoundInAGivenDirectory()
+    {
+        Write("inc/widths.vh", "`define WIDTH 8\n");
+        string top = Path.Combine(_dir, "rtl", "top.v");
+        string source =
+            "`include \"widths.vh\"\n" +
+            "`define FAST\n" +
+            "`ifdef FAST\n" +
+            "wire [`WIDTH-1:0] a;\n" +
+            "`else\n" +
+            "wire slow;\n" +
+            "`endif\n";
+
+        HdlPreprocessResult result = HdlPreprocessor.Process(source, false, top, _dir, [Path.Combine(_dir, "inc")]);
+
+        Assert.Empty(result.Diagnostics);
+        Assert.Contains("wire [8-1:0] a;", result.PreprocessedText);
+        Assert.DoesNotContain("slow", result.PreprocessedText);
+        HdlIncludeRecord include = Assert.Single(result.Includes);
+        Assert.Equal(Path.Combine(_dir, "inc", "widths.vh"), include.ResolvedFilePath);
+        Assert.True(result.Macros.Contains("WIDTH"));
+        // The line that used the macro maps back to line 4 of the including file.
+        int expandedLine = result.PreprocessedText.Split('\n').ToList().FindIndex(l => l.Contains("wire [8-1:0]")) + 1;
+        Assert.Equal(4, result.SourceMap.Resolve(expandedLine).OriginalLine);
+    }
+
+    [Fact]
+    public void MissingIncludeIsReportedAndUndefinedMacroUseIsAnError()
+    {
+        string top = Path.Combine(_dir, "top.v");
+
+        HdlPreprocessResult result = HdlPreprocessor.Process("`include \"nowhere.vh\"\nassign x = `NOPE;\n", false, top, _dir);
+
+        Assert.Contains(result.Diagnostics, d => d.Id == "HDLX0009" && d.Line == 1);
+        Assert.Contains(result.Diagnostics, d => d.Id == "HDLX0007" && d.Line == 2);
+        Assert.Single(result.UnresolvedIncludes);
+    }
+
+    [Fact]
+    public void FunctionLikeMacroTakesArgumentsAndDefaults()
+    {
+        HdlPreprocessResult result = HdlPreprocessor.Process(
+            "`define ADD(a, b = 1) ((a) + (b))\nassign y = `ADD(x, 2);\nassign z = `ADD(x);\n", false, "m.v");
+
+        Assert.Empty(result.Diagnostics);
+        string text = result.PreprocessedText.Replace(" ", "");
+        Assert.Contains("assigny=((x)+(2));", text);
+        Assert.Contains("assignz=((x)+(1));", text);
+    }
+
+    [Fact]
+    public void GoToIncludedFileResolvesThroughTheIncludeDirectories()
+    {
+        string header = Write("hdr/defs.svh", "// defs\n");
+        string top = Write("src/top.sv", "`include \"defs.svh\"\n");
+
+        string? resolved = HdlPreprocessor.ResolveIncludeForNavigation("  `include \"defs.svh\"", top, _dir,
+            [Path.Combine(_dir, "hdr")], null, out string? requested);
+
+        Assert.Equal("defs.svh", requested);
+        Assert.Equal(header, resolved);
+        Assert.Null(HdlPreprocessor.ResolveIncludeForNavigation("wire a;", top, _dir, null, null, out _));
+    }
+
+    [Fact]
+    public void TimescaleIsCheckedAndNormalized()
+    {
+        HdlPreprocessResult ok = HdlPreprocessor.Process("`timescale 1 ns / 10 ps\n", false, "t.v");
+        HdlPreprocessResult coarse = HdlPreprocessor.Process("`timescale 1ps/1ns\n", false, "t.v");
+
+        Assert.Equal("1ns/10ps", ok.ActiveTimescale);
+        Assert.Contains(coarse.Diagnostics, d => d.Id == "HDLX0006");
+    }
+
+    [Fact]
+    public void FoldingRegionsOfAModuleNestInSourceOrder()
+    {
+        const string source =
+            "module top (input clk);\n" +        // 1
+            "  /* two-line\n" +                   // 2
+            "     comment */\n" +                 // 3
+            "  always @(posedge clk) begin\n" +   // 4
+            "    case (x)\n" +                    // 5
+            "      1: y <= 0;\n" +                // 6
+            "    endcase\n" +                     // 7
+            "  end\n" +                           // 8
+            "  begin end\n" +                     // 9: one line, no fold
+            "  function automatic logic [3:0] f(input a);\n" + // 10
+            "    f = a;\n" +                      // 11
+            "  endfunction\n" +                   // 12
+            "endmodule\n";                        // 13
+
+        IReadOnlyList<HdlFoldRegion> regions = HdlFoldingScanner.Scan(HdlLexer.Lex(source, isSystemVerilog: true).Tokens);
+
+        Assert.Equal(
+            [(HdlFoldKind.Module, 1, 13), (HdlFoldKind.BlockComment, 2, 3), (HdlFoldKind.Begin, 4, 8),
+             (HdlFoldKind.Case, 5, 7), (HdlFoldKind.Function, 10, 12)],
+            regions.Select(r => (r.Kind, r.StartLine, r.EndLine)));
+        Assert.Equal("module top ...", regions[0].Label);
+        Assert.Equal("f", regions[4].Name);
+        Assert.Equal(2, regions[3].Depth);
+    }
+
+    [Fact]
+    public void StrayCloserIsIgnoredAndAnUnclosedOpenerIsDiscarded()
+    {
+        const string source = "module m;\n  end\n  begin\n    x = 1;\nendmodule\n";
+
+        IReadOnlyList<HdlFoldRegion> regions = HdlFoldingScanner.Scan(HdlLexer.Lex(source).Tokens);
+
+        HdlFoldRegion module = Assert.Single(regions);
+        Assert.Equal((HdlFoldKind.Module, 1, 5), (module.Kind, module.StartLine, module.EndLine));
+    }
+}
