@@ -186,4 +186,60 @@ public class ParserTests
             "adder #(\n    .WIDTH(),\n    .CARRY()\n) adder_inst\n(\n    .a(),\n    .b(),\n    .sum()\n);",
             template.Replace("\r\n", "\n"));
     }
+
+    [Fact]
+    public void ConcurrentAssertionAndPropertyBodiesAreStructured()
+    {
+        const string source = """
+            module m(input logic clk, rst, req, gnt);
+              a1: assert property (@(posedge clk) disable iff (rst) req |-> ##[1:2] gnt);
+              property p(x); @(posedge clk) x |=> !x; endproperty
+              a2: assert property (@(posedge clk) req |-> ##);
+            endmodule
+            """;
+
+        ParseResult result = Parse(source, systemVerilog: true);
+
+        ParseDiagnostic error = Assert.Single(result.Diagnostics);
+        Assert.Equal((ParseDiagnosticId.ExpectedCycleDelayValue, 4), (error.Id, error.Line));
+        ModuleDeclarationSyntax m = result.Modules[0];
+        ConcurrentAssertionSyntax a1 = m.ConcurrentAssertions[0];
+        Assert.Equal("a1", a1.Label);
+        Assert.Equal(("posedge", "clk"), (a1.Sva!.ClockingEvent!.EdgeKeyword, a1.Sva.ClockingEvent.SignalName));
+        Assert.NotNull(a1.Sva.DisableIff);
+        var implication = Assert.IsType<SvaImplicationExprSyntax>(a1.Sva.Body);
+        Assert.Equal("|->", implication.Operator);
+        var chain = Assert.IsType<SvaDelayChainExprSyntax>(implication.Consequent);
+        SvaCycleDelaySyntax delay = Assert.Single(chain.Delays);
+        Assert.NotNull(delay.Max);
+        PropertyDeclarationSyntax p = Assert.Single(m.Properties);
+        Assert.Equal("x", Assert.Single(p.Formals).Name);
+        Assert.Equal("|=>", Assert.IsType<SvaImplicationExprSyntax>(p.Sva.Body).Operator);
+        Assert.False(m.ConcurrentAssertions[1].Sva!.IsStructured);
+    }
+
+    [Fact]
+    public void ConstraintsAndInlineRandomizeConstraintsAreStructured()
+    {
+        const string source = """
+            class pkt;
+              rand bit [3:0] len;
+              constraint c { len inside {[1:4]}; len dist {1 := 2, [2:3] :/ 1}; }
+              function void go(); void'(this.randomize() with { len == 2; }); endfunction
+            endclass
+            """;
+
+        ParseResult result = Parse(source, systemVerilog: true);
+
+        Assert.Empty(result.Diagnostics);
+        ConstraintDeclarationSyntax c = Assert.Single(Assert.Single(result.FileScopeClasses).ConstraintDeclarations);
+        Assert.IsType<ExpressionConstraintSyntax>(c.Body!.Items[0]);
+        var dist = Assert.IsType<DistributionConstraintSyntax>(c.Body.Items[1]);
+        Assert.Equal(2, dist.Items.Count);
+        Assert.True(dist.Items[1].IsRange);
+        Assert.Equal(DistWeightKind.Divided, dist.Items[1].WeightKind);
+        RandomizeCallSyntax call = Assert.Single(result.RandomizeCalls);
+        Assert.Equal(RandomizeCallForm.ObjectMethod, call.Form);
+        Assert.Single(call.With!.Body.Items);
+    }
 }

@@ -13,7 +13,7 @@ internal sealed class HdlParser
     /// <summary>Body keywords whose items are consumed with no syntax node.</summary>
     public static readonly IReadOnlySet<string> SkippedBodyItems = new HashSet<string>(StringComparer.Ordinal)
     {
-        "alias", "nettype", "interconnect", "config", "extern", "net_alias",
+        "alias", "nettype", "interconnect", "extern",
     };
 
     /// <summary>SVA constructs recognised but not parsed structurally; empty, every supported construct is parsed.</summary>
@@ -739,6 +739,7 @@ internal sealed class HdlParser
     void ParseModuleDeclaration(List<HdlAttributeSyntax> attrs)
     {
         Token kw = Advance();
+        _explicitHeaderPorts.Clear();
         if (AtKw("automatic") || AtKw("static")) Advance();
         string name = ExpectDesignUnitName(ParseDiagnosticId.ExpectedModuleName, "module");
         var module = new ModuleDeclarationSyntax(name, kw.Line, kw.Column) { Attributes = attrs };
@@ -1175,9 +1176,11 @@ internal sealed class HdlParser
                 }
                 else if (At(TokenKind.Dot) && IsIdent(Peek()))
                 {
+                    // .external_name(internal_expression): the body declares the internal names, not this one
                     Advance();
                     Token n = Advance();
                     portNames.Add((n.Text, n.Line, n.Column));
+                    _explicitHeaderPorts.Add(n.Text);
                     if (At(TokenKind.LParen)) { int c = MatchClose(_p); _p = c > 0 ? c + 1 : _p; }
                 }
                 else if (At(TokenKind.LBrace))
@@ -5882,6 +5885,8 @@ internal sealed class HdlParser
 
     // ------------------------------------------------------------------ results
 
+    readonly HashSet<string> _explicitHeaderPorts = new(StringComparer.Ordinal);
+
     // A non-ANSI header port needs an input/output/inout declaration in the body (IEEE 1364-2005 12.3.3).
     void CheckHeaderPortDirections(ModuleDeclarationSyntax module)
     {
@@ -5889,7 +5894,7 @@ internal sealed class HdlParser
         var declared = new HashSet<string>(module.Ports.Select(p => p.Name), StringComparer.Ordinal);
         foreach ((string name, int line, int column) in module.PortNames)
         {
-            if (!declared.Contains(name))
+            if (!declared.Contains(name) && !_explicitHeaderPorts.Contains(name))
                 Report(ParseDiagnosticId.NonAnsiPortMissingDirection, ParseSeverity.Error,
                     $"Port '{name}' of module '{module.Name}' is listed in the header but has no input, output or inout declaration.",
                     line, column, name, HdlDiagnosticOrigin.Direct);
