@@ -48,6 +48,7 @@ public class ParserTests
         Assert.Equal("[WIDTH-1:0]", top.Ports[1].RangeText);
 
         ProceduralBlockSyntax always = Assert.Single(top.ProceduralBlocks);
+        Assert.Equal("@(posedge clk)", always.HeaderText);
         SensitivityEntrySyntax edge = Assert.Single(always.SensitivityEntries);
         Assert.Equal((HdlSensitivityEdgeKind.Posedge, "clk"), (edge.EdgeKind, edge.SignalName));
         var block = Assert.IsType<BlockStatementSyntax>(always.Body);
@@ -136,6 +137,7 @@ public class ParserTests
         ParseResult result = Parse("module m(input logic d, output logic q);\n  always_ff q <= d;\nendmodule\n", systemVerilog: true);
 
         Assert.Equal(ParseDiagnosticId.AlwaysFfRequiresEventControl, Assert.Single(result.Diagnostics).Id);
+        Assert.Equal("", result.Modules[0].ProceduralBlocks[0].HeaderText);
     }
 
     [Fact]

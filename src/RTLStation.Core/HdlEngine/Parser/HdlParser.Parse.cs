@@ -204,9 +204,6 @@ internal sealed class HdlParser
     void ErrorAt(Token at, string id, string message, HdlDiagnosticOrigin origin = HdlDiagnosticOrigin.Direct) =>
         Report(id, ParseSeverity.Error, message, at.Line, at.Column, at.Text, origin);
 
-    void WarningAt(Token at, string id, string message) =>
-        Report(id, ParseSeverity.Warning, message, at.Line, at.Column, at.Text, HdlDiagnosticOrigin.Direct);
-
     void Report(string id, ParseSeverity severity, string message, int line, int column, string? tokenText, HdlDiagnosticOrigin origin)
     {
         if (!_budget.TryRecord())
@@ -4752,7 +4749,6 @@ internal sealed class HdlParser
 
     ProceduralBlockSyntax ParseProceduralBlock(List<HdlAttributeSyntax> attrs)
     {
-        int kwIndex = _p;
         Token kw = Advance();
         ProceduralBlockKind kind = kw.Text switch
         {
@@ -4767,6 +4763,7 @@ internal sealed class HdlParser
         var entries = new List<SensitivityEntrySyntax>();
         bool star = false;
         bool hasEvent = false;
+        int eventStart = _p;
         if (kind is ProceduralBlockKind.Always or ProceduralBlockKind.AlwaysFf or ProceduralBlockKind.AlwaysComb or ProceduralBlockKind.AlwaysLatch
             && At(TokenKind.At))
         {
@@ -4780,7 +4777,8 @@ internal sealed class HdlParser
         }
         if (kind == ProceduralBlockKind.AlwaysFf && !hasEvent)
             ErrorAt(Cur, ParseDiagnosticId.AlwaysFfRequiresEventControl, "'always_ff' must begin with an event control such as @(posedge clk).");
-        string header = Text(kwIndex, _p);
+        // The header is the block's event control ("@(posedge clk)"); empty when it has none.
+        string header = Text(eventStart, _p);
         var pb = new ProceduralBlockSyntax(kind, header, kw.Line, kw.Column)
         {
             Attributes = attrs,
