@@ -5253,11 +5253,10 @@ internal sealed class HdlParser
                     else if (IsClose(_t[e].Kind)) depth--;
                     e++;
                 }
-                if (!(inside && _t[s].Kind == TokenKind.LBracket))
-                {
-                    ExpressionSyntax? l = ParseExpr(s, e, HdlExpressionParseContext.Normal);
-                    if (l != null) labels.Add(l);
-                }
+                ExpressionSyntax? l = inside && _t[s].Kind == TokenKind.LBracket && MatchCloseAt(s) == e - 1
+                    ? ParseValueRange(s, e - 1, ParseDiagnosticId.InvalidCaseItem)
+                    : ParseExpr(s, e, HdlExpressionParseContext.Normal);
+                if (l != null) labels.Add(l);
                 s = e + 1;
             }
             string labelText = Text(_p, labelEnd);
