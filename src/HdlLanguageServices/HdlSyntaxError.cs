@@ -58,6 +58,15 @@ internal sealed class HdlSyntaxError
 
     public string FileName => Path.GetFileName(FilePath);
 
+    /// <summary>Short name of the file's language, shown beside the location.</summary>
+    public string LangLabel => Language switch
+    {
+        RtlLanguage.SystemVerilog => "SystemVerilog",
+        RtlLanguage.Vhdl => "VHDL",
+        RtlLanguage.Constraint => "Constraints",
+        _ => "Verilog",
+    };
+
     public bool HasRuleMapping => !string.IsNullOrEmpty(RuleId);
 
     /// <summary>Detection category: syntax for the front end, semantic, lint, or information.</summary>

@@ -190,7 +190,7 @@ public partial class MainWindow
             if (language == RtlLanguage.Vhdl) return new List<string>();
 
             var loaded = TalnoLor.HdlEngine.Preprocessor.HdlSourceTextLoader.TryLoad(path);
-            if (loaded.Status != TalnoLor.HdlEngine.Preprocessor.HdlSourceLoadStatus.Succeeded) return new List<string>();
+            if (loaded.Status != TalnoLor.HdlEngine.Preprocessor.HdlSourceLoadStatus.Loaded) return new List<string>();
             var result = TalnoLor.HdlEngine.HdlAnalysisService.Check(path, loaded.Result!.Text, language);
             if (result.Ast == null) return new List<string>();
             return TalnoLor.HdlEngine.Ast.HdlAstQuery.FindModules(result.Ast).Select(m => m.Name).ToList();

@@ -131,7 +131,7 @@ static class RtlIncludedSourceProbe
     if (info.Length > MaxProbeBytes)
       return new FileFacts(info.Length, info.LastWriteTimeUtc, false, false, Array.Empty<string>());
     HdlSourceLoadOutcome loaded = HdlSourceTextLoader.TryLoad(path, MaxProbeBytes);
-    if (loaded.Status != HdlSourceLoadStatus.Ok)
+    if (loaded.Status != HdlSourceLoadStatus.Loaded)
       return new FileFacts(info.Length, info.LastWriteTimeUtc, false, false, Array.Empty<string>());
     string text = loaded.Result!.Text;
     var includeLines = new List<string>();

@@ -91,7 +91,7 @@ namespace TalnoLor.Editor
                 if (text == null)
                 {
                     HdlSourceLoadOutcome load = HdlSourceTextLoader.TryLoad(hostPath, 16L * 1024 * 1024, cancellationToken);
-                    if (load.Status != HdlSourceLoadStatus.Ok) continue;
+                    if (load.Status != HdlSourceLoadStatus.Loaded) continue;
                     text = load.Result.Text;
                 }
 

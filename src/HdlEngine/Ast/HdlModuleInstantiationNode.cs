@@ -3,11 +3,6 @@ namespace TalnoLor.HdlEngine.Ast;
 /// <summary>An instantiation of a module: its type, parameter overrides and (as child) the instance.</summary>
 internal sealed class HdlModuleInstantiationNode(string moduleType, string parameterOverrideText) : HdlAstNode
 {
-    private readonly List<HdlExpressionAstNode> _parameterOverrideExpressions = [];
-    private readonly List<string?> _parameterOverrideNames = [];
-    private readonly List<string> _parameterOverrideRawTexts = [];
-    private readonly List<bool> _parameterOverrideIsType = [];
-
     public override HdlAstNodeKind Kind => HdlAstNodeKind.ModuleInstantiation;
 
     public string ModuleType { get; } = moduleType;
@@ -24,28 +19,28 @@ internal sealed class HdlModuleInstantiationNode(string moduleType, string param
 
     public HdlRangeExpressionNode? ArrayRange { get; private set; }
 
-    /// <summary>Override values in source order; a positional override has a null name.</summary>
-    public IReadOnlyList<HdlExpressionAstNode> ParameterOverrideExpressions => _parameterOverrideExpressions;
+    public List<HdlExpressionAstNode> ParameterOverrideExpressions { get; } = [];
 
-    public IReadOnlyList<string?> ParameterOverrideNames => _parameterOverrideNames;
+    /// <summary>Override names in source order; null for a positional override.</summary>
+    public List<string> ParameterOverrideNames { get; } = [];
 
-    public IReadOnlyList<string> ParameterOverrideRawTexts => _parameterOverrideRawTexts;
+    public List<string> ParameterOverrideRawTexts { get; } = [];
 
-    public IReadOnlyList<bool> ParameterOverrideIsType => _parameterOverrideIsType;
+    public List<bool> ParameterOverrideIsType { get; } = [];
 
     public void SetArrayRange(HdlRangeExpressionNode node) { ArrayRange = node; AddChild(node); }
 
     public void AddParameterOverride(string? name, HdlExpressionAstNode value, string rawText, bool isType)
     {
-        _parameterOverrideNames.Add(name);
-        _parameterOverrideRawTexts.Add(rawText ?? "");
-        _parameterOverrideIsType.Add(isType);
+        ParameterOverrideNames.Add(name!);
+        ParameterOverrideRawTexts.Add(rawText ?? "");
+        ParameterOverrideIsType.Add(isType);
         AddParameterOverrideExpression(value);
     }
 
     public void AddParameterOverrideExpression(HdlExpressionAstNode value)
     {
-        _parameterOverrideExpressions.Add(value);
+        ParameterOverrideExpressions.Add(value);
         AddChild(value);
     }
 }

@@ -2231,7 +2231,7 @@ internal static class HdlPreprocessor
     /// (case-sensitive word matching). Identifiers preceded by a single
     /// backtick are left alone (they are directives or macro references).
     /// </summary>
-    private static string SubstituteParameters(string body, IReadOnlyList<HdlMacroParameter> parameters,
+    internal static string SubstituteParameters(string body, IReadOnlyList<HdlMacroParameter> parameters,
         IReadOnlyList<string> argValues)
     {
         if (parameters.Count == 0) return body;

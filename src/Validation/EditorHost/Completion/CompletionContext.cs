@@ -80,11 +80,11 @@ internal static class CompletionCaretProbe
         kind is TokenKind.LineComment or TokenKind.BlockComment or TokenKind.UnterminatedBlockComment;
 
     private static bool IsNumericKind(TokenKind kind) =>
-        kind is TokenKind.NumericLiteral or TokenKind.FixedFormatNumericLiteral
-                or TokenKind.TimeLiteral or TokenKind.SystemVerilogNumericLiteral;
+        kind is TokenKind.IntegerLiteral or TokenKind.RealLiteral
+                or TokenKind.TimeLiteral or TokenKind.BasedIntegerLiteral;
 
     private static bool IsStringKind(TokenKind kind) =>
-        kind is TokenKind.StringLiteral or TokenKind.TripleQuotedStringLiteral
+        kind is TokenKind.StringLiteral or TokenKind.TripleQuotedString
                 or TokenKind.UnterminatedString or TokenKind.UnterminatedTripleQuotedString;
 
     private static int EndOf(Token token) =>
