@@ -102,7 +102,7 @@ public partial class RecoveryDialog : Window
             // removed right now and will be cleaned up on a later run.
             RtlMessageBox.Show(this,
                 $"The recovery data for '{row.Name}' was marked as discarded, but its files could not " +
-                $"be deleted right now. {AppIdentity.AppName} will not offer it again, and will clean it up later.",
+                $"be deleted right now. {AppInfo.ProductName} will not offer it again, and will clean it up later.",
                 "Discard Recovery", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         _discardedCount++;

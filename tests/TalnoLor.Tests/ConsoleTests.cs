@@ -62,4 +62,17 @@ public class ConsoleTests
         Assert.Equal("    at /w/top.v:12:3", lines[2]);
         Assert.Equal("    declare it first", lines[3]);
     }
+
+    [Fact]
+    public void ReportAProblemInformationNamesVersionLogAndMailAddress()
+    {
+        AppLog.Logger.Information("Test", "support information");
+
+        string info = SupportInfo.BuildDiagnosticInformation();
+
+        Assert.StartsWith(AppInfo.FullDisplayName, info);
+        Assert.Contains("Log folder: " + AppLog.Logger.LogDirectory, info);
+        Assert.Contains("Current log: " + FileAppLogger.FilePrefix, info);
+        Assert.StartsWith("mailto:" + SupportInfo.SupportAddress + "?subject=", SupportInfo.SupportMailto);
+    }
 }

@@ -1,4 +1,5 @@
 using TalnoLor.Recovery;
+using TalnoLor.Shutdown;
 
 namespace TalnoLor.Tests;
 
@@ -52,5 +53,29 @@ public class RecoveryTests
         var entry = Assert.Single(next.LoadRecoverableDocuments());
         Assert.Equal(RecoveryDisposition.Corrupt, entry.Disposition);
         Assert.Contains("checksum", entry.CorruptReason);
+    }
+
+    [Fact]
+    public void ShutdownStopsWhenTheUserCancelsAndLeavesDiscardedWorkToRecovery()
+    {
+        var ran = new List<ShutdownStep>();
+        ShutdownCallbacks Steps(ShutdownStepStatus documents) => new()
+        {
+            PersistDocuments = () => { ran.Add(ShutdownStep.Documents); return new(ShutdownStep.Documents, documents); },
+            PersistProject = () => { ran.Add(ShutdownStep.Project); return new(ShutdownStep.Project, ShutdownStepStatus.NothingToDo); },
+            PersistSessionState = () => { ran.Add(ShutdownStep.SessionState); return new(ShutdownStep.SessionState, ShutdownStepStatus.Saved); },
+            PersistSettings = () => throw new IOException("settings.json is locked"),
+            FinalizeRecovery = () => new(ShutdownStep.RecoveryFinalization, ShutdownStepStatus.NothingToDo),
+        };
+
+        var cancelled = new ShutdownCoordinator(Steps(ShutdownStepStatus.CanceledByUser), null).Execute();
+        Assert.False(cancelled.ShouldClose);
+        Assert.Equal([ShutdownStep.Documents], ran);
+
+        var discarded = new ShutdownCoordinator(Steps(ShutdownStepStatus.Discarded), null).Execute();
+        Assert.True(discarded.ShouldClose);
+        Assert.True(discarded.HasFailures);
+        Assert.False(discarded.MayMarkSessionClean);
+        Assert.Contains("Settings: settings.json is locked", discarded.BuildFailureSummary());
     }
 }
