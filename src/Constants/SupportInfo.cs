@@ -1,51 +1,62 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
-using System.Text;
 using TalnoLor.Logging;
 
 namespace TalnoLor;
 
-/// <summary>The report-a-problem texts: where to write, and the version and diagnostic information to attach.</summary>
+/// <summary>What the Report a Problem window offers: the support address, and the version and diagnostic text a report carries.</summary>
 internal static class SupportInfo
 {
-    /// <summary>The support address; empty when the build has none.</summary>
-    public const string SupportAddress = "support@rtlstation.example";
+    /// <summary>The address problem reports go to; empty when the build has no support contact.</summary>
+    internal const string SupportAddress = "support@rtlstation.example";
 
-    public static bool HasSupportContact => SupportAddress.Length > 0;
+    internal static bool HasSupportContact => !string.IsNullOrWhiteSpace(SupportAddress);
 
-    public static string SupportMailto =>
-        "mailto:" + SupportAddress + "?subject=" + Uri.EscapeDataString($"{AppInfo.DisplayName} problem report (v{AppInfo.Version})");
+    /// <summary>How to reach support, as the first sentence of the window.</summary>
+    internal static string SupportChannelSentence => HasSupportContact
+        ? $"To report a problem with {AppInfo.ProductName}, email {SupportAddress}."
+        : $"To report a problem with {AppInfo.ProductName}, attach the log file and the information below to your report.";
 
-    public static string SupportChannelSentence => HasSupportContact
-        ? $"Report problems by email to {SupportAddress}."
-        : "Report problems to the person or team who gave you RTLStation.";
+    /// <summary>A mailto address that opens a new message to support with the product in the subject.</summary>
+    internal static string SupportMailto =>
+        "mailto:" + SupportAddress + "?subject=" + Uri.EscapeDataString(AppInfo.FullDisplayName + " problem report");
 
-    /// <summary>The name of the log file this session is writing, or empty when there is none yet.</summary>
-    public static string CurrentLogFileName()
+    /// <summary>The file name of the log this session writes, or empty when there is none.</summary>
+    internal static string CurrentLogFileName()
     {
-        string path = AppLog.Logger.CurrentLogPath;
-        return File.Exists(path) ? Path.GetFileName(path) : "";
+        try
+        {
+            string path = AppLog.Logger.CurrentLogPath;
+            return string.IsNullOrEmpty(path) ? string.Empty : Path.GetFileName(path);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return string.Empty;
+        }
     }
 
-    public static string BuildVersionInformation() => new StringBuilder()
-        .AppendLine(AppInfo.FullDisplayName)
-        .AppendLine($"Edition: {AppInfo.Edition}, released {AppInfo.ReleaseDate}")
-        .AppendLine($"Operating system: {RuntimeInformation.OSDescription} ({RuntimeInformation.OSArchitecture})")
-        .Append($".NET: {RuntimeInformation.FrameworkDescription} ({RuntimeInformation.ProcessArchitecture})")
-        .ToString();
-
-    /// <summary>Version information plus the folders, log and process facts support asks for. No file contents.</summary>
-    public static string BuildDiagnosticInformation()
+    /// <summary>Product, version and platform, one fact a line.</summary>
+    internal static string BuildVersionInformation() => string.Join(Environment.NewLine, new[]
     {
-        using var process = System.Diagnostics.Process.GetCurrentProcess();
-        var uptime = DateTime.Now - process.StartTime;
-        return new StringBuilder(BuildVersionInformation()).AppendLine()
-            .AppendLine($"Data folder: {AppDataLocation.RootDirectory}")
-            .AppendLine($"Log folder: {AppLog.Logger.LogDirectory}")
-            .AppendLine($"Current log: {CurrentLogFileName()}")
-            .AppendLine(string.Create(CultureInfo.InvariantCulture, $"Running for: {(int)uptime.TotalMinutes} min"))
-            .AppendLine(string.Create(CultureInfo.InvariantCulture, $"Memory: {process.WorkingSet64 / (1024 * 1024)} MB working set"))
-            .Append($"Culture: {CultureInfo.CurrentCulture.Name}, UI {CultureInfo.CurrentUICulture.Name}")
-            .ToString();
+        AppInfo.FullDisplayName,
+        "Edition: " + AppInfo.Edition,
+        "Released: " + AppInfo.ReleaseDate,
+        "Runtime: " + RuntimeInformation.FrameworkDescription,
+        "OS: " + RuntimeInformation.OSDescription + " (" + RuntimeInformation.OSArchitecture + ")",
+    });
+
+    /// <summary>The version information plus the process, culture and log facts support needs.</summary>
+    internal static string BuildDiagnosticInformation()
+    {
+        string log = CurrentLogFileName();
+        return string.Join(Environment.NewLine, new[]
+        {
+            BuildVersionInformation(),
+            "Process: " + RuntimeInformation.ProcessArchitecture + (Environment.Is64BitProcess ? ", 64-bit" : ", 32-bit"),
+            "Culture: " + CultureInfo.CurrentCulture.Name + " / UI " + CultureInfo.CurrentUICulture.Name,
+            "Processors: " + Environment.ProcessorCount.ToString(CultureInfo.InvariantCulture),
+            "Log folder: " + AppLog.Logger.LogDirectory,
+            "Log file: " + (log.Length > 0 ? log : "(none)"),
+        });
     }
 }

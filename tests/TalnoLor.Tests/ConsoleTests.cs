@@ -72,7 +72,7 @@ public class ConsoleTests
 
         Assert.StartsWith(AppInfo.FullDisplayName, info);
         Assert.Contains("Log folder: " + AppLog.Logger.LogDirectory, info);
-        Assert.Contains("Current log: " + FileAppLogger.FilePrefix, info);
+        Assert.Contains("Log file: " + FileAppLogger.FilePrefix, info);
         Assert.StartsWith("mailto:" + SupportInfo.SupportAddress + "?subject=", SupportInfo.SupportMailto);
     }
 }
