@@ -1,4 +1,5 @@
 using TalnoLor.Files;
+using TalnoLor.HdlEngine.Preprocessor;
 
 namespace TalnoLor.Tests;
 
@@ -85,5 +86,69 @@ public class FilesTests
             new FileDeletionCoordinator(Callbacks(DirtyDeleteDecision.SaveAndDelete, true, true), null).Execute([dirty]));
         Assert.False(File.Exists(file));
         Assert.Equal([dirty.DocumentId], closed);
+    }
+
+    private sealed class LockedOnReplace : IEditorFileSystem
+    {
+        private readonly RealEditorFileSystem _disk = new();
+        public bool FileExists(string path) => _disk.FileExists(path);
+        public byte[] ReadAllBytes(string path) => _disk.ReadAllBytes(path);
+        public void WriteAllBytesWithFlush(string path, byte[] bytes) => _disk.WriteAllBytesWithFlush(path, bytes);
+        public void Replace(string s, string d, string b) => throw new IOException("in use", unchecked((int)0x80070020));
+        public void Move(string s, string d) => _disk.Move(s, d);
+        public void Delete(string path) => _disk.Delete(path);
+        public FileStamp GetStamp(string path) => _disk.GetStamp(path);
+    }
+
+    [Fact]
+    public void SavesKeepTheEncodingAndAFailedSaveIsClassifiedAndLeavesTheFileIntact()
+    {
+        string dir = Directory.CreateTempSubdirectory("rtl-save").FullName;
+        string path = Path.Combine(dir, "top.sv");
+        var utf16 = new SourceTextEncoding(HdlSourceEncodingKind.Utf16Le);
+
+        var saved = new AtomicSourceFileWriter().Save(path, "module top;\r\nendmodule", utf16);
+        Assert.True(saved.Succeeded);
+        var loaded = SourceFileService.Load(path);
+        Assert.Equal("module top;\r\nendmodule", loaded.Text);
+        Assert.Equal(utf16, loaded.Encoding);
+        Assert.Equal(NewlineStyle.CrLf, loaded.Newline);
+        Assert.True(loaded.IsSafeToRoundTrip);
+        var baseline = DocumentDiskBaseline.Capture(path);
+        byte[] before = File.ReadAllBytes(path);
+
+        var failed = new AtomicSourceFileWriter(new LockedOnReplace()).Save(path, "changed", utf16);
+        var failure = SaveFailureClassifier.Classify(failed.Exception, failed.FailedStage, path);
+        Assert.False(failed.Succeeded);
+        Assert.Equal(SourceSaveStage.Replace, failed.FailedStage);
+        Assert.Equal(SaveFailureCategory.FileLocked, failure.Category);
+        Assert.True(failure.CanRetry);
+        Assert.Equal(before, File.ReadAllBytes(path));
+        Assert.Single(Directory.GetFiles(dir)); // the temporary copy is gone
+        Assert.Equal(DiskComparison.Unchanged, baseline.CompareWith(DocumentDiskBaseline.Capture(path)));
+
+        var missingFolder = new AtomicSourceFileWriter().Save(Path.Combine(dir, "gone", "a.v"), "x", SourceTextEncoding.Default);
+        Assert.Equal(SaveFailureCategory.MissingDirectory,
+            SaveFailureClassifier.Classify(missingFolder.Exception, missingFolder.FailedStage, "a.v").Category);
+    }
+
+    [Fact]
+    public void AFileChangedOrDeletedOnDiskIsAConflict()
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory("rtl-disk").FullName, "a.v");
+        File.WriteAllText(path, "module a; endmodule");
+        var baseline = DocumentDiskBaseline.Capture(path);
+
+        File.AppendAllText(path, "// edited elsewhere");
+        File.SetLastWriteTimeUtc(path, baseline.LastWriteTimeUtc.AddSeconds(5));
+        var changed = DocumentDiskBaseline.Capture(path);
+        Assert.Equal(DiskComparison.Changed, baseline.CompareWith(changed));
+        var conflict = SaveFailureClassifier.ExternalConflict(path, baseline.DescribeChange(changed), DiskComparison.Changed);
+        Assert.Equal(SaveFailureCategory.FileReplacedExternally, conflict.Category);
+        Assert.True(conflict.Actions.HasFlag(SaveRecoveryActions.Reload));
+
+        File.Delete(path);
+        Assert.Equal(DiskComparison.Missing, baseline.CompareWith(DocumentDiskBaseline.Capture(path)));
+        Assert.False(SaveFailureClassifier.ExternalConflict(path, "", DiskComparison.Missing).Actions.HasFlag(SaveRecoveryActions.Reload));
     }
 }
