@@ -45,7 +45,7 @@ namespace TalnoLor
                 return false;
 
             RenameHistoryRoute route = _renameJournal.RouteFor(tab.Document, redo, out RenameJournalEntry entry);
-            if (route == RenameHistoryRoute.NotApplicable || entry == null)
+            if (route == RenameHistoryRoute.None || entry == null)
                 return false;
 
             bool undoing = route == RenameHistoryRoute.UndoRename;
@@ -581,7 +581,7 @@ namespace TalnoLor
         internal void SaveAll_Click(object sender, RoutedEventArgs e)
         {
             SaveAllResult result = SaveAllDocuments();
-            if (result.Status == SaveAllStatus.NoChanges)
+            if (result.Status == SaveAllStatus.NothingToSave)
             {
                 ShowToolbarStatus("Save All: there were no unsaved changes.");
                 return;
