@@ -1,5 +1,6 @@
 using TalnoLor.Editor;
 using TalnoLor.HdlEngine.Lexer;
+using TalnoLor.HdlEngine.Parser;
 using TalnoLor.HdlEngine.Preprocessor;
 
 namespace TalnoLor.Tests;
@@ -131,5 +132,91 @@ public sealed class FrontEndTests : IDisposable
 
         HdlFoldRegion module = Assert.Single(regions);
         Assert.Equal((HdlFoldKind.Module, 1, 5), (module.Kind, module.StartLine, module.EndLine));
+    }
+
+    [Fact]
+    public void LexerGivesKindsPositionsAndOffsets()
+    {
+        LexResult lex = HdlLexer.Lex("wire [7:0] a = 8'hFF; // c\n$display(\"x\");", isSystemVerilog: false);
+
+        Token[] significant = lex.Tokens.Where(t => !t.IsTrivia).ToArray();
+        Assert.Empty(lex.Diagnostics);
+        Assert.Equal((TokenKind.Keyword, "wire", 1, 1), (significant[0].Kind, significant[0].Text, significant[0].Line, significant[0].Column));
+        Assert.Equal(TokenKind.BasedIntegerLiteral, significant.Single(t => t.Text == "8'hFF").Kind);
+        Token display = significant.Single(t => t.Kind == TokenKind.SystemTask);
+        Assert.Equal(("$display", 2, 1), (display.Text, display.Line, display.Column));
+        Assert.Equal(display.Text.Length, display.Length);
+        Assert.Contains(lex.Tokens, t => t.Kind == TokenKind.LineComment);
+    }
+
+    [Fact]
+    public void LexerReportsMalformedInputAndGoesOn()
+    {
+        LexResult lex = HdlLexer.Lex("wire a;\n  # ok\n\"open\nwire b; /* never closed", isSystemVerilog: false);
+
+        Assert.Contains(lex.Diagnostics, d => d.Id == LexerDiagnosticId.UnterminatedString && d.Line == 3);
+        Assert.Contains(lex.Diagnostics, d => d.Id == LexerDiagnosticId.UnterminatedBlockComment && d.Line == 4);
+        Assert.Contains(lex.Tokens, t => t.Kind == TokenKind.Identifier && t.Text == "b" && t.Line == 4);
+    }
+
+    [Fact]
+    public void KeywordsDependOnTheLanguage()
+    {
+        Token logicInVerilog = HdlLexer.Lex("logic x;", isSystemVerilog: false).Tokens[0];
+        Token logicInSv = HdlLexer.Lex("logic x;", isSystemVerilog: true).Tokens[0];
+
+        Assert.Equal(TokenKind.Identifier, logicInVerilog.Kind);
+        Assert.Equal(TokenKind.Keyword, logicInSv.Kind);
+    }
+
+    [Fact]
+    public void SystemVerilogCastInAVerilogFileIsReported()
+    {
+        List<Token> tokens = HdlLexer.Lex("int'(a + 1)", isSystemVerilog: false).Tokens.Where(t => !t.IsTrivia && t.Kind != TokenKind.EndOfFile).ToList();
+
+        HdlExpressionParseResult result = HdlExpressionParser.Parse(tokens, HdlLanguageMode.Verilog,
+            HdlExpressionParseContext.Normal, new HdlExpressionParseAnchor(1, 1));
+
+        var cast = Assert.IsType<CastExpressionSyntax>(result.Expression);
+        Assert.Equal("int", cast.TypeName);
+        Assert.IsType<BinaryExpressionSyntax>(cast.Operand);
+        ParseDiagnostic diagnostic = Assert.Single(result.Diagnostics);
+        Assert.Equal((ParseDiagnosticId.SystemVerilogConstructInVerilog, 1, 1), (diagnostic.Id, diagnostic.Line, diagnostic.Column));
+    }
+
+    [Fact]
+    public void StreamingConcatenationKeepsDirectionAndSliceSize()
+    {
+        List<Token> tokens = HdlLexer.Lex("{<< byte {a, b}}", isSystemVerilog: true).Tokens.Where(t => !t.IsTrivia && t.Kind != TokenKind.EndOfFile).ToList();
+
+        HdlExpressionParseResult result = HdlExpressionParser.Parse(tokens, HdlLanguageMode.SystemVerilog,
+            HdlExpressionParseContext.Normal, new HdlExpressionParseAnchor(1, 1));
+
+        var stream = Assert.IsType<StreamingConcatenationExpressionSyntax>(result.Expression);
+        Assert.Empty(result.Diagnostics);
+        Assert.False(stream.IsLeftToRight);
+        Assert.Equal("byte", stream.SliceSizeTypeText);
+        Assert.Equal(2, stream.Items.Items.Count);
+    }
+
+    [Fact]
+    public void SourceLoaderDecodesByByteOrderMarkAndReportsBadBytesAndSize()
+    {
+        string utf16 = Path.Combine(_dir, "u16.v");
+        File.WriteAllBytes(utf16, [0xFF, 0xFE, (byte)'w', 0, (byte)'i', 0]);
+        string bad = Path.Combine(_dir, "bad.v");
+        File.WriteAllBytes(bad, [(byte)'a', 0xC3, (byte)'b']);
+
+        HdlSourceLoadOutcome u16 = HdlSourceTextLoader.TryLoad(utf16);
+        HdlSourceLoadOutcome invalid = HdlSourceTextLoader.TryLoad(bad);
+        HdlSourceLoadOutcome big = HdlSourceTextLoader.TryLoad(bad, maxBytes: 2);
+        HdlSourceLoadOutcome missing = HdlSourceTextLoader.TryLoad(Path.Combine(_dir, "none.v"));
+
+        Assert.Equal(("wi", "UTF-16 LE", false), (u16.Result.Text, u16.Result.EncodingName, u16.Result.HadDecodingErrors));
+        Assert.True(invalid.IsLoaded);
+        Assert.True(invalid.Result.HadDecodingErrors);
+        Assert.Equal("a\uFFFDb", invalid.Result.Text);
+        Assert.Equal((HdlSourceLoadStatus.TooLarge, 3L), (big.Status, big.ObservedBytes));
+        Assert.Equal(HdlSourceLoadStatus.Unavailable, missing.Status);
     }
 }
