@@ -287,19 +287,26 @@ internal sealed class HdlParser
         return kw is not ("else" or "endcase") && IsHardBoundary(kw);
     }
 
-    // Index of the token that closes the bracket opened at `open`, or -1.
+    static TokenKind CloserOf(TokenKind open) => open switch
+    {
+        TokenKind.LParen => TokenKind.RParen,
+        TokenKind.LBracket => TokenKind.RBracket,
+        _ => TokenKind.RBrace,
+    };
+
+    // Index of the token that closes the bracket opened at `open`, or -1 (also when a closer of another kind comes first).
     int MatchClose(int open)
     {
-        int depth = 0;
+        var expected = new Stack<TokenKind>();
         for (int i = open; i < _t.Count; i++)
         {
             TokenKind k = _t[i].Kind;
             if (k == TokenKind.EndOfFile) return -1;
-            if (IsOpen(k)) depth++;
+            if (IsOpen(k)) expected.Push(CloserOf(k));
             else if (IsClose(k))
             {
-                depth--;
-                if (depth == 0) return i;
+                if (expected.Count == 0 || expected.Pop() != k) return -1;
+                if (expected.Count == 0) return i;
             }
             else if (k == TokenKind.Semicolon && _t[open].Kind != TokenKind.LParen && _t[open].Kind != TokenKind.LBrace) return -1;
             else if (_t[i].Kind == TokenKind.Keyword && IsBracketBoundary(i)) return -1;
@@ -614,6 +621,10 @@ internal sealed class HdlParser
                 return;
             case "config":
                 SkipToEndKeyword("config", "endconfig", out _);
+                return;
+            case "extern":
+                // extern module/primitive/interface/program prototype: a header only, with no body.
+                RecoverToItemBoundary();
                 return;
             case "constraint":
                 _fileScopeConstraintDefinitions.Add(ParseConstraintDeclaration(new List<string>(), out _));
@@ -4819,8 +4830,9 @@ internal sealed class HdlParser
         int close = MatchClose(_p);
         if (close < 0)
         {
+            // Skip the broken event expression up to the statement it controls (or the ';' that ends it).
             ErrorAt(Cur, ParseDiagnosticId.MalformedEventControl, "Expected ')' to close the event control.");
-            RecoverToItemBoundary();
+            _p = ScanTo(_p + 1, x => false);
             return false;
         }
         Advance();
