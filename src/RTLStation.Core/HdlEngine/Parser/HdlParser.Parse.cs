@@ -4999,6 +4999,26 @@ internal sealed class HdlParser
                 case "assume":
                 case "cover":
                     return ParseImmediateAssertion();
+                case "expect":
+                case "wait_order":
+                {
+                    // expect ( property_spec ) action_block  /  wait_order ( events ) action_block
+                    Advance();
+                    ErrorSvOnly(t, $"'{t.Text}'");
+                    _timingControls++;
+                    _subroutine?.TimingLocations.Add((t.Line, t.Column));
+                    int close = At(TokenKind.LParen) ? MatchClose(_p) : -1;
+                    if (close < 0)
+                    {
+                        ErrorAt(Cur, ParseDiagnosticId.InvalidProceduralStatement, $"Expected '(' after '{t.Text}', found {Describe(Cur)}.");
+                        RecoverStatement();
+                        return null;
+                    }
+                    if (t.Text == "expect") ParseSvaBody(_p + 1, close, allowLocals: false);
+                    _p = close + 1;
+                    ParseActionBlock();
+                    return null;
+                }
                 case "void" when Peek().Kind == TokenKind.Apostrophe:
                     return ParseVoidCastStatement();
                 case "this":
@@ -5512,11 +5532,6 @@ internal sealed class HdlParser
             Advance();
             ExpectStatementSemicolon("'wait fork'");
             return new WaitStatementSyntax("fork", null, kw.Line, kw.Column);
-        }
-        if (AtKw("wait_order") || IsIdent(Cur) && Cur.Text == "wait_order")
-        {
-            RecoverStatement();
-            return null;
         }
         if (!ParseParenCondition(ParseDiagnosticId.MalformedWaitCondition, ParseDiagnosticId.MalformedWaitCondition, "wait", out string text, out ExpressionSyntax? cond))
             return null;
