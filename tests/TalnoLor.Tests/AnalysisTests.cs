@@ -1,4 +1,8 @@
 using TalnoLor.HdlEngine.Analysis;
+using TalnoLor.HdlEngine.Lexer;
+using TalnoLor.HdlEngine.Parser;
+using TalnoLor.HdlEngine.RuleEngine;
+using TalnoLor.HdlEngine.Symbols;
 
 namespace TalnoLor.Tests;
 
@@ -50,5 +54,212 @@ public class AnalysisTests
     {
         Assert.Throws<ArgumentException>(() =>
             FsmDiagramLayout.Compute(ThreeStateFsm(), [new FsmNodeSize(60, 26)]));
+    }
+    private sealed record Analysis(
+        ParseResult Parse, SymbolTableResult Symbols,
+        IReadOnlyList<HdlSemanticDiagnostic> Semantic, IReadOnlyList<HdlRtlDiagnostic> Rtl, List<HdlSyntaxError> Cases);
+
+    /// <summary>The file check's analysis stages over one Verilog text.</summary>
+    private static Analysis Analyze(string source)
+    {
+        var parse = HdlParser.Parse(HdlLexer.Lex(source, false));
+        Assert.Empty(parse.Diagnostics);
+        var symbols = HdlSymbolTableBuilder.Build(parse, null, default);
+        HdlTypeResolver.ResolveAll(symbols);
+        var references = HdlReferenceGraphBuilder.Build(parse, symbols);
+        var semantic = HdlSemanticAnalyzer.Analyze(parse, symbols, references);
+        var rtl = HdlRtlAnalyzer.Analyze(parse, symbols);
+        var cases = HdlIncompleteCaseAnalyzer.Analyze(parse, symbols, "t.v", RtlLanguage.Verilog);
+        return new Analysis(parse, symbols, semantic.Diagnostics, rtl.Diagnostics, cases);
+    }
+
+    [Fact]
+    public void UndeclaredSignalIsReportedAtItsUse()
+    {
+        var a = Analyze("""
+            module m(input clk, output reg q);
+              always @(posedge clk) q <= d_in;
+            endmodule
+            """);
+
+        var d = Assert.Single(a.Semantic);
+        Assert.Equal(("HDLW0001", SemanticSeverity.Warning, 2), (d.Id, d.Severity, d.Line));
+        Assert.Contains("'d_in'", d.Message);
+    }
+
+    [Fact]
+    public void WidthMismatchIsReportedAsTruncation()
+    {
+        var a = Analyze("""
+            module m(input [7:0] a, output [3:0] y);
+              assign y = a;
+            endmodule
+            """);
+
+        var d = Assert.Single(a.Semantic);
+        Assert.Equal(("HDLW0007", SemanticSeverity.Warning, 2), (d.Id, d.Severity, d.Line));
+        Assert.Contains("8-bit value to 4 bits", d.Message);
+    }
+
+    [Fact]
+    public void IncompleteCaseNamesTheMissingValuesAndItsRule()
+    {
+        var a = Analyze("""
+            module m(input [1:0] sel, output reg [3:0] y);
+              always @(*) begin
+                case (sel)
+                  2'b00: y = 4'd1;
+                  2'b01: y = 4'd2;
+                endcase
+              end
+            endmodule
+            """);
+
+        var d = Assert.Single(a.Cases);
+        Assert.Equal(("HDLR0005", "V1364_0059", HdlDiagnosticSeverity.Warning, 3),
+            (d.InternalId, d.RuleId, d.Severity, d.Line));
+        Assert.Contains("Values 2 through 3 are not handled", d.Message);
+        Assert.Contains(a.Rtl, r => r.Id == "HDLR0001" && r.Line == 3);
+    }
+
+    [Fact]
+    public void CasezWildcardLabelsCoverTheSelector()
+    {
+        var a = Analyze("""
+            module m(input [1:0] sel, output reg y);
+              always @(*) begin
+                casez (sel)
+                  2'b1?: y = 1'b1;
+                  2'b0?: y = 1'b0;
+                endcase
+              end
+            endmodule
+            """);
+
+        Assert.Empty(a.Cases);
+    }
+
+    [Fact]
+    public void SignalDrivenFromTwoAlwaysBlocksIsReportedWithItsFirstDriver()
+    {
+        var a = Analyze("""
+            module m(input clk, input a, input b, output reg q);
+              always @(posedge clk) q <= a;
+              always @(posedge clk) q <= b;
+            endmodule
+            """);
+
+        var d = Assert.Single(a.Rtl);
+        Assert.Equal(("HDLR0002", SemanticSeverity.Warning, 3), (d.Id, d.Severity, d.Line));
+        Assert.Equal(2, d.Related?.Line);
+    }
+
+    [Fact]
+    public void CleanFileGivesNoDiagnostics()
+    {
+        var a = Analyze("""
+            module counter #(parameter W = 4) (input clk, input rst, output reg [W-1:0] count);
+              always @(posedge clk) begin
+                if (rst) count <= {W{1'b0}};
+                else count <= count + 1'b1;
+              end
+            endmodule
+            """);
+
+        Assert.Empty(a.Semantic);
+        Assert.Empty(a.Rtl);
+        Assert.Empty(a.Cases);
+        Assert.Empty(a.Symbols.Diagnostics);
+    }
+
+    [Fact]
+    public void ConstantsFoldThroughParametersSystemAndUserFunctions()
+    {
+        var a = Analyze("""
+            module m #(parameter DEPTH = 16) (input [ADDR-1:0] addr, output [HALF-1:0] h);
+              function integer half(input integer n);
+                half = n / 2;
+              endfunction
+              localparam ADDR = $clog2(DEPTH);
+              localparam HALF = half(DEPTH) + 8'shFF;
+              assign h = addr;
+            endmodule
+            """);
+
+        var scope = a.Symbols.ModuleScopes["m"];
+        Assert.Equal(4, scope.Resolve("ADDR")!.TypeInfo!.ConstantValue.Value);
+        Assert.Equal(4, scope.Resolve("addr")!.TypeInfo!.PackedWidth.BitWidth);
+        // 8'shFF is -1 (signed), so HALF is 16/2 - 1.
+        Assert.Equal(7, scope.Resolve("HALF")!.TypeInfo!.ConstantValue.Value);
+        Assert.Equal(7, scope.Resolve("h")!.TypeInfo!.PackedWidth.BitWidth);
+    }
+
+    [Fact]
+    public void TwoProcessFsmIsDetectedAndLaidOut()
+    {
+        var a = Analyze("""
+            module ctrl(input clk, input rst, input go, input done, output busy);
+              localparam IDLE = 2'd0, RUN = 2'd1, STOP = 2'd2;
+              reg [1:0] state, next_state;
+              always @(posedge clk) begin
+                if (rst) state <= IDLE;
+                else state <= next_state;
+              end
+              always @(*) begin
+                next_state = state;
+                case (state)
+                  IDLE: if (go) next_state = RUN;
+                  RUN: if (done) next_state = STOP;
+                  STOP: next_state = IDLE;
+                  default: next_state = IDLE;
+                endcase
+              end
+              assign busy = state == RUN;
+            endmodule
+            """);
+
+        var fsm = Assert.Single(HdlFsmDetector.Detect(a.Parse, a.Symbols));
+        Assert.Equal(("state", "next_state", "IDLE", 2), (fsm.StateVariableName, fsm.NextStateVariableName, fsm.ResetStateName, fsm.StateWidth));
+        Assert.Equal(["IDLE", "RUN", "STOP"], fsm.States.Select(s => s.Name));
+        Assert.Contains(fsm.Transitions, t => t.FromState == "IDLE" && t.ToState == "RUN" && t.ConditionText == "go");
+        Assert.Contains(fsm.Transitions, t => t.FromState == "STOP" && t.ToState == "IDLE");
+
+        var layout = FsmDiagramLayout.Compute(fsm, fsm.States.Select(_ => new FsmNodeSize(50, 24)).ToList());
+        Assert.Equal("IDLE", layout.Nodes[0].StateName);
+        Assert.Equal(fsm.Transitions.Count, layout.Edges.Count);
+    }
+
+    [Fact]
+    public void RuleRegistryLoadsClassifiesAndEnrichesDiagnostics()
+    {
+        const string verilogRules = """
+            { "rulesetId": "v", "language": "verilog", "standard": "IEEE 1364-2005", "rules": [
+              { "id": "V1364_0059", "title": "Incomplete case", "severity": "warning", "category": "rtl", "checkType": "semantic-check" },
+              { "id": "V1364_0999", "title": "Style", "severity": "info", "checkType": "lint-style" },
+              { "id": "V1364_0998", "title": "Off", "severity": "warning", "enabled": false },
+              { "title": "No id", "severity": "error" } ] }
+            """;
+        try
+        {
+            HdlRuleRegistry.ResetForTests();
+            HdlRuleRegistry.InitializeForTests(verilogRules, """{ "rulesetId": "sv", "language": "systemverilog", "rules": [] }""");
+
+            Assert.Equal(3, HdlRuleRegistry.TotalRuleCount);
+            Assert.Equal(HdlRuleImplementationStatus.Implemented, HdlRuleRegistry.GetRuleById("V1364_0059", "verilog")!.ImplementationStatus);
+            Assert.Equal(HdlRuleImplementationStatus.MetadataOnly, HdlRuleRegistry.GetRuleById("V1364_0999", "verilog")!.ImplementationStatus);
+            Assert.Equal(HdlRuleExecutionStatus.Disabled, HdlRuleRegistry.GetRuleById("V1364_0998", "verilog")!.ExecutionStatus);
+            Assert.Single(HdlRuleRegistry.InvalidRuleDefinitions);
+
+            var a = Analyze("""
+                module m(input sel, output reg y);
+                  always @(*) case (sel) 1'b0: y = 1'b1; endcase
+                endmodule
+                """);
+            Assert.Equal("Incomplete case", Assert.Single(a.Cases).RuleTitle);
+        }
+        finally
+        {
+            HdlRuleRegistry.ResetForTests();
+        }
     }
 }
