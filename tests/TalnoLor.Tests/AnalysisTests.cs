@@ -262,4 +262,51 @@ public class AnalysisTests
             HdlRuleRegistry.ResetForTests();
         }
     }
+    [Fact]
+    public void OutlineOfAModuleListsBlocksAndInstancesInLineOrder()
+    {
+        var parse = HdlParser.Parse(HdlLexer.Lex("""
+            module top(input clk, input d, output q);
+              always @(posedge clk or negedge rst_n) r <= d;
+              sub u_sub(.a(d), .b(q));
+              always @(*) x = d;
+            endmodule
+            """, false));
+
+        var items = HdlEngine.FileStructure.HdlStructureExtractor.Extract(parse);
+
+        Assert.Equal(
+            [("top", 1), ("always", 2), ("u_sub", 3), ("always", 4)],
+            items.Select(i => (i.Name, i.LineNumber)));
+        Assert.Equal("sub", items[2].Detail);
+        Assert.Equal(2, items[3].BlockIndex);
+        Assert.Contains("clk", items[1].ClockDisplay);
+    }
+
+    [Fact]
+    public void VhdlEntityWithSyntaxErrorsIsReported()
+    {
+        var errors = VhdlSyntaxChecker.Check("e.vhd", """
+            entity e is
+              port (a : in std_logic;
+            end entity;
+            architecture rtl of e is
+            begin
+              process (a)
+              begin
+              end process;
+            """);
+
+        Assert.Contains(errors, e => e.InternalId == "VHDL0013" && e.Line == 2 && e.Severity == HdlDiagnosticSeverity.Error);
+        Assert.Contains(errors, e => e.InternalId == "VHDL0008" && e.Line == 4);
+        Assert.All(errors, e => Assert.Equal(RtlLanguage.Vhdl, e.Language));
+        Assert.Empty(VhdlSyntaxChecker.Check("ok.vhd", """
+            entity e is
+              port (a : in std_logic);
+            end entity;
+            architecture rtl of e is
+            begin
+            end architecture;
+            """));
+    }
 }
