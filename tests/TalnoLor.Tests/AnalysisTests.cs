@@ -309,4 +309,36 @@ public class AnalysisTests
             end architecture;
             """));
     }
+    [Fact]
+    public void BeginEndAndBracketsMatchAcrossNestingAndComments()
+    {
+        const string src = "module m;\n  always begin // end\n    if (a[1]) begin x = (b); end\n  end\nendmodule\n";
+        var tokens = HdlLexer.Lex(src, false).Tokens;
+        int outerBegin = src.IndexOf("begin", StringComparison.Ordinal);
+        int outerEnd = src.LastIndexOf("  end", StringComparison.Ordinal) + 2;
+
+        var m = Editor.HdlDelimiterMatcher.FindAt(tokens, outerBegin)!;
+        Assert.Equal((outerBegin, 5, outerEnd, 3), (m.FirstOffset, m.FirstLength, m.SecondOffset, m.SecondLength));
+
+        int paren = src.IndexOf("(b)", StringComparison.Ordinal);
+        m = Editor.HdlDelimiterMatcher.FindAt(tokens, paren + 3)!; // caret just after ')'
+        Assert.Equal((paren, paren + 2), (m.FirstOffset, m.SecondOffset));
+
+        int module = src.IndexOf("endmodule", StringComparison.Ordinal);
+        Assert.Equal(0, Editor.HdlDelimiterMatcher.FindAt(tokens, module)!.FirstOffset);
+        Assert.Null(Editor.HdlDelimiterMatcher.FindAt(tokens, src.IndexOf("x =", StringComparison.Ordinal)));
+    }
+
+    [Fact]
+    public void DelimiterWithoutPartnerIsUnmatched()
+    {
+        const string src = "module m;\n  initial begin\n    wait fork;\n    x = (a;\nendmodule\n";
+        var tokens = HdlLexer.Lex(src, true).Tokens;
+
+        var begin = Editor.HdlDelimiterMatcher.FindAt(tokens, src.IndexOf("begin", StringComparison.Ordinal))!;
+        Assert.False(begin.IsMatched);
+        Assert.False(Editor.HdlDelimiterMatcher.FindAt(tokens, src.IndexOf("(a", StringComparison.Ordinal))!.IsMatched);
+        Assert.Null(Editor.HdlDelimiterMatcher.FindAt(tokens, src.IndexOf("fork", StringComparison.Ordinal) + 1));
+        Assert.True(Editor.HdlDelimiterMatcher.FindAt(tokens, 0)!.IsMatched);
+    }
 }
