@@ -45,6 +45,7 @@ internal enum HdlScopeKind
     Constraint,
     Covergroup,
     Checker,
+    Program,
 }
 
 internal enum HdlSignedness

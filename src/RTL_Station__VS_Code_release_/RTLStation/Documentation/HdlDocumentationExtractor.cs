@@ -5,6 +5,7 @@ using System.Threading;
 using TalnoLor.HdlEngine.Analysis;
 using TalnoLor.HdlEngine.Parser;
 using TalnoLor.HdlEngine.Symbols;
+using TalnoLor.HdlEngine.Types;
 
 namespace TalnoLor.Documentation
 {
@@ -160,7 +161,7 @@ namespace TalnoLor.Documentation
             }
             string note = hasCompletePortList ? PortWidthNote : IncompletePortListNote + " " + PortWidthNote;
             return new HdlDocSection("Ports", new[] { "Name", "Direction", "Type", "Width" }, rows,
-                note: rows.Count > 0 ? note : null);
+                Note: rows.Count > 0 ? note : null);
         }
 
         private static HdlDocSection BuildModportsSection(List<ModportDeclarationSyntax> modports)
@@ -186,7 +187,7 @@ namespace TalnoLor.Documentation
                         rows.Add(Row(symbol.Name, type, Cell(symbol.ValueText)));
                     }
             return new HdlDocSection(title, new[] { "Name", "Type", "Default" }, rows,
-                note: rows.Count > 0 ? NormalizedValuesNote : null);
+                Note: rows.Count > 0 ? NormalizedValuesNote : null);
         }
 
         private static string StripParameterKeyword(string dataTypeText)
@@ -202,7 +203,7 @@ namespace TalnoLor.Documentation
             var rows = new List<IReadOnlyList<string>>();
             if (scope != null)
                 foreach (var symbol in scope.Symbols)
-                    if (symbol.Kind == HdlSymbolKind.Wire || symbol.Kind == HdlSymbolKind.Variable
+                    if (symbol.Kind == HdlSymbolKind.Net || symbol.Kind == HdlSymbolKind.Variable
                         || symbol.Kind == HdlSymbolKind.LocalParam || symbol.Kind == HdlSymbolKind.Parameter)
                     {
                         string name = symbol.UnpackedDimensionText is { Length: > 0 }
@@ -230,19 +231,19 @@ namespace TalnoLor.Documentation
                 summary.Add(Row(FsmStatesTitle, fsm.States.Count.ToString()));
                 if (!string.IsNullOrEmpty(fsm.ResetStateName))
                     summary.Add(Row("Reset state", fsm.ResetStateName!));
-                yield return new HdlDocSection(FsmTitlePrefix + fsm.Name, new[] { "Property", "Value" }, summary, level: 1);
+                yield return new HdlDocSection(FsmTitlePrefix + fsm.Name, new[] { "Property", "Value" }, summary, Level: 1);
 
                 var states = fsm.States.Select(s => Row(s.Name, Cell(s.ValueText))).ToList();
-                yield return new HdlDocSection(FsmStatesTitle, new[] { "State", "Value" }, states, level: 2);
+                yield return new HdlDocSection(FsmStatesTitle, new[] { "State", "Value" }, states, Level: 2);
 
                 var transitions = fsm.Transitions.Select(t => Row(t.FromState, Cell(t.ConditionText), t.ToState)).ToList();
                 yield return new HdlDocSection(FsmTransitionsTitle, new[] { "From", "Condition", "To" }, transitions,
-                    note: transitions.Count > 0 ? FsmConditionNote : null, level: 2);
+                    Note: transitions.Count > 0 ? FsmConditionNote : null, Level: 2);
 
                 string? diagram = renderStateDiagram?.Invoke(fsm);
                 if (!string.IsNullOrEmpty(diagram))
                     yield return new HdlDocSection(FsmDiagramTitle, Array.Empty<string>(), Array.Empty<IReadOnlyList<string>>(),
-                        rawText: diagram!, level: 2);
+                        DiagramSvg: diagram!, Level: 2);
             }
         }
 
