@@ -58,7 +58,7 @@ internal sealed class HdlSyntaxError
 
     public string FileName => Path.GetFileName(FilePath);
 
-    /// <summary>The source language as the Problems rows name it.</summary>
+    /// <summary>Short name of the file's language, shown beside the location.</summary>
     public string LangLabel => Language switch
     {
         RtlLanguage.SystemVerilog => "SystemVerilog",
