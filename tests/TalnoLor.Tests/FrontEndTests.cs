@@ -1,4 +1,5 @@
 using TalnoLor.Editor;
+using TalnoLor.HdlEngine.Ast;
 using TalnoLor.HdlEngine.Lexer;
 using TalnoLor.HdlEngine.Parser;
 using TalnoLor.HdlEngine.Preprocessor;
@@ -218,5 +219,58 @@ public sealed class FrontEndTests : IDisposable
         Assert.Equal("a\uFFFDb", invalid.Result.Text);
         Assert.Equal((HdlSourceLoadStatus.TooLarge, 3L), (big.Status, big.ObservedBytes));
         Assert.Equal(HdlSourceLoadStatus.Unavailable, missing.Status);
+    }
+
+    [Fact]
+    public void ModuleParsesIntoTheExpectedAstNodes()
+    {
+        const string source =
+            "`define W 8\n" +
+            "module top #(parameter N = 4) (\n" +
+            "  input wire clk,\n" +
+            "  input wire [`W-1:0] d,\n" +
+            "  output reg [1:0] q\n" +
+            ");\n" +
+            "  always @(posedge clk) begin\n" +
+            "    case (d[1:0])\n" +
+            "      2'd0: q <= 2'b01;\n" +
+            "      default: q <= 2'b00;\n" +
+            "    endcase\n" +
+            "  end\n" +
+            "  genvar i;\n" +
+            "  generate\n" +
+            "    for (i = 0; i < N; i = i + 1) begin : g\n" +
+            "      leaf #(.W(`W)) u_leaf (.clk(clk), .x(d[i]));\n" +
+            "    end\n" +
+            "  endgenerate\n" +
+            "endmodule\n";
+        string path = Path.Combine(_dir, "top.v");
+
+        HdlPreprocessResult pre = HdlPreprocessor.Process(source, false, path);
+        LexResult lex = HdlLexer.Lex(pre.PreprocessedText);
+        ParseResult parse = HdlParser.Parse(lex);
+        HdlAstResult ast = HdlAstBuilder.Build(parse, lex, pre.SourceMap, path, HdlLanguageMode.Verilog);
+
+        Assert.Empty(parse.Diagnostics);
+        HdlModuleNode top = Assert.Single(HdlAstQuery.FindModules(ast));
+        Assert.Equal(("top", 2, 19), (top.Name, top.Span.StartLine, top.Span.EndLine));
+        Assert.Equal("module_declaration", top.GrammarProductionName);
+        Assert.Equal(["clk", "d", "q"], top.Children.OfType<HdlPortNode>().Select(p => p.Name));
+        HdlPortNode d = top.Children.OfType<HdlPortNode>().Single(p => p.Name == "d");
+        Assert.Equal(("input", 4), (d.Direction, d.Span.StartLine));
+        Assert.IsType<HdlBinaryExpressionNode>(d.RangeExpression!.Msb);
+        Assert.Equal("N", Assert.Single(top.Children.OfType<HdlParameterNode>()).Name);
+        HdlAlwaysBlockNode always = Assert.Single(top.Children.OfType<HdlAlwaysBlockNode>());
+        HdlCaseStatementNode caseNode = Assert.Single(HdlAstQuery.Descendants(always).OfType<HdlCaseStatementNode>());
+        Assert.Equal((2, true, 8), (caseNode.CaseItemCount, caseNode.HasDefault, caseNode.Span.StartLine));
+        HdlGenerateForNode loop = Assert.Single(HdlAstQuery.Descendants(top).OfType<HdlGenerateForNode>());
+        Assert.Equal(("i", "g"), (loop.GenVar, loop.BlockLabel));
+        HdlModuleInstantiationNode leaf = Assert.Single(loop.Instantiations);
+        Assert.Equal(("leaf", "W", "8"), (leaf.ModuleType, leaf.ParameterOverrideNames[0], leaf.ParameterOverrideRawTexts[0]));
+        HdlModuleInstanceNode instance = Assert.IsType<HdlModuleInstanceNode>(Assert.Single(leaf.Children.OfType<HdlModuleInstanceNode>()));
+        Assert.Equal("u_leaf", instance.InstanceName);
+        Assert.Equal([("clk", "clk"), ("x", "d[i]")],
+            instance.Children.OfType<HdlPortConnectionNode>().Select(c => (c.FormalName, c.ActualText)));
+        Assert.IsType<HdlBitSelectExpressionNode>(instance.Children.OfType<HdlPortConnectionNode>().Last().Expression);
     }
 }
