@@ -125,13 +125,27 @@ public class EditorTests
     }
 
     [Fact]
-    public void StatusBarDetectsIndentationAndLineEndings()
+    public void StatusBarShowsTheDetectedLineEndingsAndIndentation()
     {
-        Assert.Equal(new IndentationInfo(IndentationKind.Spaces, 4),
-            IndentationDetector.Detect("module m;\n    if (a)\n        b = 1;\n    c = 2;\nendmodule\n", 500));
+        const string text = "module m;\r\n    if (a)\r\n        b = 1;\r\n    c = 2;\r\nendmodule\r\n";
+        var inputs = new EditorStatusInputs(true, false, EditorLanguage.Verilog, SourceTextEncoding.Default, true,
+            NewlineStyleDetector.Detect(text), IndentationDetector.Detect(text, 500), true, 4,
+            null, null, false, EditorDiagnosticScope.ActiveFile, 1, 0, false, true, false, false, 3, 3);
+
+        EditorStatusInfo status = EditorStatusModel.Build(in inputs);
+
+        Assert.Equal("CRLF", status.LineEndings);
+        Assert.Equal("Spaces: 4", status.Indentation);
+        Assert.StartsWith("This document is indented with 4 spaces.", status.IndentationTooltip);
+        Assert.Equal("File: 1 error, 0 warnings", status.Diagnostics);
+        Assert.Equal("Analysis: current", status.AnalysisState);
+    }
+
+    [Fact]
+    public void IndentationAndLineEndingDetectionEdgeCases()
+    {
         Assert.Equal(IndentationKind.Mixed, IndentationDetector.Detect("a\n\tb\n  c\n", 500).Kind);
         Assert.Equal(IndentationInfo.Unknown, IndentationDetector.Detect("a\n  b\n", 1));
-        Assert.Equal(NewlineStyle.CrLf, NewlineStyleDetector.Detect("a\r\nb\r\n"));
         Assert.Equal(NewlineStyle.Mixed, NewlineStyleDetector.Detect("a\r\nb\n"));
         Assert.Equal(NewlineStyle.None, NewlineStyleDetector.Detect("a"));
     }
