@@ -14,7 +14,7 @@ internal enum DiagnosticExportSource
 }
 
 /// <summary>Whether a finished diagnostic result may replace the published one.</summary>
-internal enum DiagnosticPublicationVerdict
+internal enum DiagnosticPublicationOutcome
 {
     Publish,
     RejectSuperseded,

@@ -181,4 +181,40 @@ public class ProblemsTests
         Assert.Single(project.DiagnosticRestoreExceptions);
         Assert.Equal([2, 4], diagnostics.Where(Index(project).IsIgnored).Select(d => d.Line).Order());
     }
+
+    [Fact]
+    public void JumpResolvesTheSpanAndClampsAPositionPastTheText()
+    {
+        var document = new ICSharpCode.AvalonEdit.Document.TextDocument("module top;\n  wire q;\nendmodule\n");
+
+        var span = DiagnosticNavigationCalculator.ResolveSpan(document, 2, 8, null, null, 20);
+        var past = DiagnosticNavigationCalculator.ResolveSpan(document, 9, 3, null, null, 2);
+
+        Assert.Equal((19, 2, 8, 2, false, true), (span.Offset, span.Line, span.Column, span.Length, span.WasClamped, span.SpanWasTruncated));
+        Assert.True(past.WasClamped);
+        Assert.Equal(4, past.Line);
+    }
+
+    [Fact]
+    public void TrackedDiagnosticFollowsItsTextAfterAnEditAbove()
+    {
+        var document = new ICSharpCode.AvalonEdit.Document.TextDocument("module top;\n  wire q;\n  assign q = 1;\nendmodule\n");
+        var error = new HdlSyntaxError(TopFile, RtlLanguage.SystemVerilog, 3, 10, "Lint: constant", HdlDiagnosticSeverity.Warning);
+        var untracked = new HdlSyntaxError(TopFile, RtlLanguage.SystemVerilog, 1, 1, "other", HdlDiagnosticSeverity.Error);
+        var tracking = new DiagnosticTracking(document);
+        tracking.Publish([error], DiagnosticBaseline.Current(document));
+        Assert.True(tracking.ConsumeLayoutDirty());
+
+        document.Insert(0, "// header\n// more\n");
+
+        Assert.True(tracking.ConsumeLayoutDirty());
+        Assert.False(tracking.ConsumeLayoutDirty());
+        Assert.True(tracking.TryGetCurrentLine(error, out int line, out bool valid));
+        Assert.Equal((5, true), (line, valid));
+        Assert.Equal([error], tracking.DiagnosticsOnLine(5));
+        Assert.False(tracking.TryGetCurrentLine(untracked, out _, out _));
+        Assert.Empty(tracking.CurrentMarkers(e => e.Severity == HdlDiagnosticSeverity.Error));
+        tracking.Detach();
+        Assert.Empty(tracking.DiagnosticsOnLine(5));
+    }
 }
