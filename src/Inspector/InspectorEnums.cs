@@ -41,7 +41,8 @@ internal enum InspectorContextCompleteness
 
 internal enum InspectorFollowDecision
 {
-    Follow,
+    Proceed,
+    UseResolvedSymbol,
     FollowingDisabled,
     PanelNotVisible,
     Pinned,
