@@ -315,7 +315,7 @@ internal static partial class RtlProjectModuleIndexBuilder
         {
             if (!File.Exists(path))
                 return "MISSING";
-            HdlSourceText source = HdlSourceTextLoader.Load(path);
+            HdlSourceLoadResult source = HdlSourceTextLoader.Load(path);
             return RtlSourceFingerprint.Compute(source.Text);
         }
         catch

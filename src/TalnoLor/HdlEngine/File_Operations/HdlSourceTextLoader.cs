@@ -22,6 +22,14 @@ internal static class HdlSourceTextLoader
         return HdlSourceLoadOutcome.Loaded(Decode(bytes), bytes.Length);
     }
 
+    /// <summary>Reads and decodes the file; throws when it cannot be read or is over <paramref name="maxBytes"/>.</summary>
+    public static HdlSourceLoadResult Load(string path, long maxBytes = HdlSourceSizeLimit.MaxSourceBytes)
+    {
+        byte[] bytes = ReadBounded(path, maxBytes, CancellationToken.None, out bool tooLarge, out long length);
+        if (tooLarge) throw new HdlSourceTooLargeException(path, length);
+        return Decode(bytes);
+    }
+
     /// <summary>The file's bytes, or none with <paramref name="tooLarge"/> set when it is longer than <paramref name="maxBytes"/>.</summary>
     public static byte[] ReadBounded(string path, long maxBytes, CancellationToken cancellationToken, out bool tooLarge, out long length)
     {
