@@ -273,4 +273,57 @@ public sealed class FrontEndTests : IDisposable
             instance.Children.OfType<HdlPortConnectionNode>().Select(c => (c.FormalName, c.ActualText)));
         Assert.IsType<HdlBitSelectExpressionNode>(instance.Children.OfType<HdlPortConnectionNode>().Last().Expression);
     }
+
+    [Fact]
+    public void TranslateOffRegionIsBlankedAndCasePragmasAreRecorded()
+    {
+        const string source =
+            "wire a;\n" +
+            "// synopsys translate_off\n" +
+            "initial $display(\"sim only\");\n" +
+            "// synopsys translate_on\n" +
+            "case (s) // synopsys full_case parallel_case\n" +
+            "// translate_on\n";
+
+        HdlPreprocessResult result = HdlPreprocessor.Process(source, false, "p.v");
+
+        Assert.DoesNotContain("sim only", result.PreprocessedText);
+        Assert.Equal(("p.v", 2, 4), (result.TranslateOffRegions[0].FilePath, result.TranslateOffRegions[0].StartLine, result.TranslateOffRegions[0].EndLine));
+        HdlCasePragmaRecord pragma = Assert.Single(result.CasePragmas);
+        Assert.Equal((5, true, true), (pragma.Line, pragma.FullCase, pragma.ParallelCase));
+        HdlPreprocessorDiagnostic unmatched = Assert.Single(result.Diagnostics);
+        Assert.Equal(("HDLX0016", 6), (unmatched.Id, unmatched.Line));
+    }
+
+    [Fact]
+    public void UndefIfndefAndUnbalancedConditionalsFollowTheirRules()
+    {
+        const string source =
+            "`define A\n" +
+            "`undef A\n" +
+            "`ifndef A\n" +
+            "wire kept;\n" +
+            "`endif\n" +
+            "`endif\n" +
+            "`ifdef B\n";
+
+        HdlPreprocessResult result = HdlPreprocessor.Process(source, false, "c.v");
+
+        Assert.Contains("wire kept;", result.PreprocessedText);
+        Assert.False(result.Macros.Contains("A"));
+        Assert.Contains(result.Diagnostics, d => d.Id == "HDLX0004" && d.Line == 6);
+        Assert.Contains(result.Diagnostics, d => d.Id == "HDLX0004" && d.Line == 7);
+    }
+
+    [Fact]
+    public void IncludeCycleIsReportedOnceAndExpansionStops()
+    {
+        string a = Write("a.vh", "`include \"b.vh\"\nwire from_a;\n");
+        Write("b.vh", "`include \"a.vh\"\nwire from_b;\n");
+
+        HdlPreprocessResult result = HdlPreprocessor.Process(File.ReadAllText(a), false, a, _dir);
+
+        Assert.Contains(result.Diagnostics, d => d.Id == "HDLX0010");
+        Assert.Single(result.PreprocessedText.Split('\n'), l => l.Contains("from_b"));
+    }
 }
