@@ -109,7 +109,7 @@ internal static class HdlGrammarParserBridge
             if (!string.Equals(entry.Production, productionName, StringComparison.Ordinal)) continue;
             if (entry.SystemVerilogOnly && !isSystemVerilog) continue;
             return new HdlGrammarProduction(productionName, isSystemVerilog ? "systemverilog" : "verilog",
-                HdlGrammarProductionStatus.Partial, []);
+                HdlGrammarProductionStatus.Unknown, []);
         }
         return null;
     }
