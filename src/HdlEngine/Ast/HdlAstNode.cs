@@ -11,8 +11,6 @@ internal abstract class HdlAstNode
 
     public IReadOnlyList<HdlAstNode> Children => _children;
 
-    public HdlAstNode? Parent { get; private set; }
-
     public HdlAstSourceSpan Span { get; set; } = HdlAstSourceSpan.Unknown;
 
     public HdlAstSourceExtent Extent { get; set; } = HdlAstSourceExtent.None;
@@ -29,7 +27,6 @@ internal abstract class HdlAstNode
 
     public void AddChild(HdlAstNode child)
     {
-        child.Parent = this;
         _children.Add(child);
     }
 }

@@ -16,8 +16,6 @@ internal static class HdlAstQuery
         }
     }
 
-    public static IEnumerable<HdlAstNode> Descendants(HdlAstResult ast) => Descendants(ast.Root);
-
     public static IEnumerable<HdlModuleNode> FindModules(HdlAstResult ast) => FindModules(ast.Root);
 
     public static IEnumerable<HdlModuleNode> FindModules(HdlAstNode node) => Descendants(node).OfType<HdlModuleNode>();

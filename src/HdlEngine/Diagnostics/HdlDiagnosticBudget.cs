@@ -5,14 +5,10 @@ internal sealed class HdlDiagnosticBudget(int capacity)
 {
     private int _recorded;
 
-    public int Capacity { get; } = capacity;
-
-    public int Recorded => _recorded;
-
     /// <summary>True while the budget has room, counting the diagnostic about to be recorded.</summary>
     public bool TryRecord()
     {
-        if (_recorded >= Capacity) return false;
+        if (_recorded >= capacity) return false;
         _recorded++;
         return true;
     }

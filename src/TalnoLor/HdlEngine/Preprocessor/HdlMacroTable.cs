@@ -5,10 +5,6 @@ namespace TalnoLor.HdlEngine.Preprocessor
     {
         private readonly Dictionary<string, HdlMacroDefinition> _definitions = new(StringComparer.Ordinal);
 
-        public int Count => _definitions.Count;
-
-        public IEnumerable<HdlMacroDefinition> Definitions => _definitions.Values;
-
         /// <summary>Adds the macro, replacing an earlier definition of the same name.</summary>
         public void Define(HdlMacroDefinition definition) => _definitions[definition.Name] = definition;
 
