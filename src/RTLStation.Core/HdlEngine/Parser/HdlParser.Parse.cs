@@ -118,8 +118,13 @@ internal sealed class HdlParser
             _rawIndex.Add(i);
         }
         Token last = _raw.Count > 0 ? _raw[^1] : new Token(TokenKind.EndOfFile, "", 1, 1, 0, 0);
-        _t.Add(last.Kind == TokenKind.EndOfFile ? last : new Token(TokenKind.EndOfFile, "", last.Line, last.Column + last.Text.Length, last.EndOffset, last.EndOffset));
-        _rawIndex.Add(_raw.Count);
+        Token eof = last.Kind == TokenKind.EndOfFile ? last : new Token(TokenKind.EndOfFile, "", last.Line, last.Column + last.Text.Length, last.EndOffset, last.EndOffset);
+        // End-of-file plus sentinels, so that a look-ahead of a few tokens past any index stays in range.
+        for (int i = 0; i < 4; i++)
+        {
+            _t.Add(eof);
+            _rawIndex.Add(_raw.Count);
+        }
     }
 
     /// <summary>Parses the tokens of one preprocessed file into its design units and file-scope items.</summary>
@@ -366,7 +371,13 @@ internal sealed class HdlParser
                     break;
             }
             Advance();
-            if (++skipped >= MaxRecoveryTokens * 4) break;
+            if (++skipped >= MaxRecoveryTokens * 4)
+            {
+                ErrorAt(Cur, ParseDiagnosticId.RecoveryLimitExceeded,
+                    $"Recovery skipped {MaxRecoveryTokens * 4} tokens without finding '{close}'; parsing resumes here.",
+                    HdlDiagnosticOrigin.Recovery);
+                break;
+            }
         }
         endToken = Cur;
         return false;
@@ -1546,6 +1557,7 @@ internal sealed class HdlParser
                 else
                 {
                     ErrorAt(Cur, ParseDiagnosticId.InvalidModuleItem, "A 'begin' block is not a module item outside a generate construct.");
+                    Advance();
                     SkipToEndKeyword("begin", "end", out _);
                 }
                 return;
@@ -2415,6 +2427,19 @@ internal sealed class HdlParser
     }
 
     string? ParseGenerateBlockInto(GenerateBodySyntax body, out Token? end)
+    {
+        end = null;
+        if (!Enter())
+        {
+            Advance();
+            SkipToEndKeyword("begin", "end", out _);
+            return null;
+        }
+        try { return ParseGenerateBlockCore(body, out end); }
+        finally { Leave(); }
+    }
+
+    string? ParseGenerateBlockCore(GenerateBodySyntax body, out Token? end)
     {
         Token begin = Advance();
         string? label = null;
@@ -4151,6 +4176,20 @@ internal sealed class HdlParser
 
     // [virtual] class [lifetime] name [#(params)] [extends base [#(args)]] [implements i {, i}] ; items endclass
     ClassDeclarationSyntax ParseClassDeclaration(List<HdlAttributeSyntax> attrs, bool isInterfaceClass)
+    {
+        if (!Enter())
+        {
+            Token at = Cur;
+            while (!AtEnd && !AtKw("class")) Advance();
+            Advance();
+            SkipToEndKeyword("class", "endclass", out _);
+            return new ClassDeclarationSyntax("", false, "", "", at.Line, at.Column);
+        }
+        try { return ParseClassDeclarationCore(attrs, isInterfaceClass); }
+        finally { Leave(); }
+    }
+
+    ClassDeclarationSyntax ParseClassDeclarationCore(List<HdlAttributeSyntax> attrs, bool isInterfaceClass)
     {
         Token start = Cur;
         bool isVirtual = AcceptKw("virtual");
@@ -6304,6 +6343,17 @@ internal sealed class HdlParser
     SvaExprSyntax ParseSvaUnary()
     {
         if (SvaAtEnd) return SvaMissing(ParseDiagnosticId.ExpectedPropertyOperand, "Expected a property operand.");
+        if (!Enter())
+        {
+            _p = _svaEnd;
+            return new SvaBooleanExprSyntax(new MissingExpressionSyntax(Cur.Line, Cur.Column), Cur.Line, Cur.Column);
+        }
+        try { return ParseSvaUnaryCore(); }
+        finally { Leave(); }
+    }
+
+    SvaExprSyntax ParseSvaUnaryCore()
+    {
         Token t = Cur;
         if (t.Kind == TokenKind.Keyword)
         {
