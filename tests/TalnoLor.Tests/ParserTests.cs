@@ -244,4 +244,17 @@ public class ParserTests
         Assert.Equal(RandomizeCallForm.ObjectMethod, call.Form);
         Assert.Single(call.With!.Body.Items);
     }
+
+    [Fact]
+    public void NestingPastTheDepthLimitIsReportedOnceAndTheNextModuleStillParses()
+    {
+        string source = "module deep;\n  initial " + string.Concat(Enumerable.Repeat("begin ", 300)) + "x = 1;"
+            + string.Concat(Enumerable.Repeat(" end", 300)) + "\nendmodule\nmodule next_one;\n  wire w;\nendmodule\n";
+
+        ParseResult result = Parse(source);
+
+        Assert.Equal(ParseDiagnosticId.RecursionLimitExceeded, Assert.Single(result.Diagnostics).Id);
+        Assert.Equal(["deep", "next_one"], result.Modules.Select(m => m.Name));
+        Assert.Equal(3, result.Modules[0].EndLine);
+    }
 }
