@@ -1941,7 +1941,8 @@ internal sealed class HdlParser
     {
         Token open = Cur;
         int c = MatchClose(_p);
-        string text = c > 0 ? Text(_p, c + 1) : Cur.Text;
+        // The strengths inside the parentheses: "strong0, pull1".
+        string text = c > 0 ? Text(_p + 1, c) : "";
         string first = Peek().Text;
         NetStrengthKind kind = first is "small" or "medium" or "large" ? NetStrengthKind.Charge
             : StrengthWords.Contains(first) ? NetStrengthKind.Drive : NetStrengthKind.Unrecognized;
