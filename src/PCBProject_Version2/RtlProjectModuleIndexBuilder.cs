@@ -5,7 +5,6 @@ using System.Linq;
 using TalnoLor.HdlEngine.Ast;
 using TalnoLor.HdlEngine.Diagnostics;
 using TalnoLor.HdlEngine.Parser;
-using TalnoLor.HdlEngine.SourceFiles;
 using TalnoLor.HdlEngine.Symbols;
 
 namespace TalnoLor

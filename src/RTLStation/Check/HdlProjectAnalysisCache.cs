@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Text;
-using TalnoLor.HdlEngine.Source;
+using TalnoLor.HdlEngine;
 using TalnoLor.HdlEngine.Symbols;
 using TalnoLor.Project;
 

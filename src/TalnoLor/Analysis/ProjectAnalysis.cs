@@ -1,5 +1,4 @@
 using System.Linq;
-using TalnoLor.Actions;
 using TalnoLor.WorkspaceCache;
 
 namespace TalnoLor.Analysis;

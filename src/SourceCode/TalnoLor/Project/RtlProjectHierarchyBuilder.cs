@@ -9,7 +9,6 @@ using System.Threading;
 using TalnoLor.Analysis;
 using TalnoLor.Diagnostics;
 using TalnoLor.Project;
-using TalnoLor.Symbols;
 using TalnoLor.WorkspaceCache;
 
 namespace TalnoLor;

@@ -223,7 +223,7 @@ internal static partial class RtlProjectModuleIndexBuilder
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct LoadPrepassGraphOptions
+    private struct LoadContext
     {
         public ICollection<ProjectFileCoverageEntry>? coverage;
 
