@@ -341,4 +341,29 @@ public class AnalysisTests
         Assert.Null(Editor.HdlDelimiterMatcher.FindAt(tokens, src.IndexOf("fork", StringComparison.Ordinal) + 1));
         Assert.True(Editor.HdlDelimiterMatcher.FindAt(tokens, 0)!.IsMatched);
     }
+    [Fact]
+    public void HoverCardOfAPortShowsTypeWidthAndDirection()
+    {
+        const string src = """
+            module m #(parameter W = 8) (input clk, output reg signed [W-1:0] q);
+              always @(posedge clk) q <= q + 1;
+            endmodule
+            """;
+        var parse = HdlParser.Parse(HdlLexer.Lex(src, false));
+        var symbols = HdlSymbolTableBuilder.Build(parse, null, default);
+        HdlTypeResolver.ResolveAll(symbols);
+        var references = HdlReferenceGraphBuilder.Build(parse, symbols);
+        var check = new HdlEngine.HdlCheckResult([], null, [], null, null, null, symbols, references, parse, null, null);
+
+        var index = HdlEngine.SymbolInfo.HdlSymbolInfoExtractor.Build(check, "m.v", "p", 1, 1);
+        var info = Assert.Single(index.Resolve(2, 25, "q"));
+        var card = Editor.SymbolHoverCardBuilder.Build(info);
+
+        Assert.Equal("q", card.Title);
+        Assert.Contains("8 bits", card.AccessibleName);
+        Assert.Contains("output", card.AccessibleName);
+        var rows = card.Sections.SelectMany(s => s.Rows).Select(r => r.Label + ": " + r.Value).ToList();
+        Assert.Contains(rows, r => r.Contains("signed"));
+        Assert.Contains(rows, r => r.Contains("[7:0]"));
+    }
 }

@@ -5,6 +5,7 @@ using TalnoLor.HdlEngine.Ast;
 using TalnoLor.HdlEngine.Constants;
 using TalnoLor.HdlEngine.Preprocessor;
 using TalnoLor.HdlEngine.Symbols;
+using TalnoLor.HdlEngine.Types;
 
 namespace TalnoLor.HdlEngine.SymbolInfo;
 
@@ -120,7 +121,7 @@ static class HdlSymbolInfoExtractor
 
             if (isOwnFile && location.Line > 0)
                 entries.Add(new HdlSymbolInfoIndex.Entry(location.Line, location.Column,
-                    location.ColumnReliable, symbol.Name, key, PreferNameMatch: true));
+                    location.ColumnReliable, symbol.Name, key, IsDeclaration: true));
 
             // Struct/union members get navigator entries of their own.
             if (symbol.StructFields is { Count: > 0 })
@@ -203,7 +204,7 @@ static class HdlSymbolInfoExtractor
             if (string.Equals(u.OriginalFilePath, filePath, StringComparison.OrdinalIgnoreCase)
                 && u.OriginalLine > 0)
                 entries.Add(new HdlSymbolInfoIndex.Entry(u.OriginalLine, u.Column,
-                    u.ColumnReliable, u.Name, key, PreferNameMatch: false));
+                    u.ColumnReliable, u.Name, key, IsDeclaration: false));
         }
 
         // Replaying the history through a scratch table, rather than asking the
@@ -261,7 +262,7 @@ static class HdlSymbolInfoExtractor
 
             if (isOwnFile && def.OriginalLine > 0)
                 entries.Add(new HdlSymbolInfoIndex.Entry(def.OriginalLine, def.OriginalColumn,
-                    def.OriginalColumn > 0, def.Name, key, PreferNameMatch: true));
+                    def.OriginalColumn > 0, def.Name, key, IsDeclaration: true));
         }
     }
 
@@ -335,7 +336,7 @@ static class HdlSymbolInfoExtractor
         keysByName[name] = key;
         if (IsOwnFile(span, filePath))
             entries.Add(new HdlSymbolInfoIndex.Entry(span.StartLine, span.StartColumn, span.StartColumn > 0,
-                name, key, PreferNameMatch: true));
+                name, key, IsDeclaration: true));
     }
 
     private static bool IsOwnFile(HdlAstSourceSpan span, string filePath)
@@ -361,7 +362,7 @@ static class HdlSymbolInfoExtractor
                     && IsOwnFile(inst.Span, filePath))
                     entries.Add(new HdlSymbolInfoIndex.Entry(inst.TypeNameLine,
                         inst.TypeNameColumn, inst.TypeNameColumn > 0,
-                        inst.ModuleType, key, PreferNameMatch: false));
+                        inst.ModuleType, key, IsDeclaration: false));
         }
     }
 
@@ -443,7 +444,7 @@ static class HdlSymbolInfoExtractor
 
             if (isOwnFile && location.Line > 0)
                 entries.Add(new HdlSymbolInfoIndex.Entry(location.Line, location.Column,
-                    location.ColumnReliable, reference.Name, key, PreferNameMatch: false));
+                    location.ColumnReliable, reference.Name, key, IsDeclaration: false));
         }
     }
 
@@ -477,9 +478,9 @@ static class HdlSymbolInfoExtractor
             PackedDimensions = DescribePackedDimensions(symbol, type),
             UnpackedDimensions = DescribeUnpackedDimensions(symbol, type),
             DirectionState = symbol.Kind != HdlSymbolKind.Port ? HdlSymbolInfoState.NotApplicable
-                : symbol.Direction == HdlPortDirection.Unknown ? HdlSymbolInfoState.Unresolved
+                : symbol.Direction == HdlPortDirection.None ? HdlSymbolInfoState.Unresolved
                 : HdlSymbolInfoState.Known,
-            Direction = symbol.Kind == HdlSymbolKind.Port && symbol.Direction != HdlPortDirection.Unknown
+            Direction = symbol.Kind == HdlSymbolKind.Port && symbol.Direction != HdlPortDirection.None
                 ? symbol.Direction.ToString().ToLowerInvariant() : null,
             Declaration = declaration.Line > 0 ? declaration : null,
             DeclarationState = declaration.Line > 0 ? HdlSymbolInfoState.Known : HdlSymbolInfoState.Unavailable,
@@ -488,7 +489,7 @@ static class HdlSymbolInfoExtractor
             ModuleType = symbol.Kind == HdlSymbolKind.Instance && symbol.DataTypeText.Length > 0
                 ? symbol.DataTypeText : null,
             ElaborationState = symbol.Kind == HdlSymbolKind.Instance
-                ? HdlElaborationState.ParsedNotElaborated : HdlElaborationState.NotApplicable,
+                ? HdlElaborationState.NotElaborated : HdlElaborationState.NotApplicable,
             Constant = DescribeConstant(symbol, cancellationToken),
             // Nets, variables, ports and class properties carry runtime values
             // that static analysis cannot know.
@@ -502,8 +503,8 @@ static class HdlSymbolInfoExtractor
                         ? "in this file, from the current analysis - partial: some references come from an unstructured scan"
                         : "in this file, from the current analysis",
                     counts.pu,
-                    driverEvidenceState: counts.pu == 0 ? HdlDriverEvidenceState.NotApplicable
-                        : counts.w > 0 ? HdlDriverEvidenceState.Provable
+                    DriverEvidence: counts.pu == 0 ? HdlDriverEvidenceState.Complete
+                        : counts.w > 0 ? HdlDriverEvidenceState.Complete
                         : HdlDriverEvidenceState.Unknown)
                 : HdlUsageCounts.NotApplicable,
             ReferencesAvailable = referenceCount > 0,
@@ -732,7 +733,7 @@ static class HdlSymbolInfoExtractor
             };
             if (location.Line > 0 && string.Equals(location.FilePath, filePath, StringComparison.OrdinalIgnoreCase))
                 entries.Add(new HdlSymbolInfoIndex.Entry(location.Line, location.Column,
-                    location.ColumnReliable, field.Name, key, PreferNameMatch: true));
+                    location.ColumnReliable, field.Name, key, IsDeclaration: true));
         }
     }
 
@@ -805,7 +806,7 @@ static class HdlSymbolInfoExtractor
     private static HdlConstantInfo FromConstValue(HdlConstValue v)
     {
         if (v.IsAllUnknown)
-            return new HdlConstantInfo(HdlConstantValueState.AllUnknown,
+            return new HdlConstantInfo(HdlConstantValueState.Unknown,
                 v.Width is { } w ? $"{w}'x" : "'x", null, null, null,
                 v.Width, v.IsSigned, true, false,
                 "Every bit of the value is unknown.");
