@@ -262,4 +262,108 @@ public class AnalysisTests
             HdlRuleRegistry.ResetForTests();
         }
     }
+    [Fact]
+    public void OutlineOfAModuleListsBlocksAndInstancesInLineOrder()
+    {
+        var parse = HdlParser.Parse(HdlLexer.Lex("""
+            module top(input clk, input d, output q);
+              always @(posedge clk or negedge rst_n) r <= d;
+              sub u_sub(.a(d), .b(q));
+              always @(*) x = d;
+            endmodule
+            """, false));
+
+        var items = HdlEngine.FileStructure.HdlStructureExtractor.Extract(parse);
+
+        Assert.Equal(
+            [("top", 1), ("always", 2), ("u_sub", 3), ("always", 4)],
+            items.Select(i => (i.Name, i.LineNumber)));
+        Assert.Equal("sub", items[2].Detail);
+        Assert.Equal(2, items[3].BlockIndex);
+        Assert.Contains("clk", items[1].ClockDisplay);
+    }
+
+    [Fact]
+    public void VhdlEntityWithSyntaxErrorsIsReported()
+    {
+        var errors = VhdlSyntaxChecker.Check("e.vhd", """
+            entity e is
+              port (a : in std_logic;
+            end entity;
+            architecture rtl of e is
+            begin
+              process (a)
+              begin
+              end process;
+            """);
+
+        Assert.Contains(errors, e => e.InternalId == "VHDL0013" && e.Line == 2 && e.Severity == HdlDiagnosticSeverity.Error);
+        Assert.Contains(errors, e => e.InternalId == "VHDL0008" && e.Line == 4);
+        Assert.All(errors, e => Assert.Equal(RtlLanguage.Vhdl, e.Language));
+        Assert.Empty(VhdlSyntaxChecker.Check("ok.vhd", """
+            entity e is
+              port (a : in std_logic);
+            end entity;
+            architecture rtl of e is
+            begin
+            end architecture;
+            """));
+    }
+    [Fact]
+    public void BeginEndAndBracketsMatchAcrossNestingAndComments()
+    {
+        const string src = "module m;\n  always begin // end\n    if (a[1]) begin x = (b); end\n  end\nendmodule\n";
+        var tokens = HdlLexer.Lex(src, false).Tokens;
+        int outerBegin = src.IndexOf("begin", StringComparison.Ordinal);
+        int outerEnd = src.LastIndexOf("  end", StringComparison.Ordinal) + 2;
+
+        var m = Editor.HdlDelimiterMatcher.FindAt(tokens, outerBegin)!;
+        Assert.Equal((outerBegin, 5, outerEnd, 3), (m.FirstOffset, m.FirstLength, m.SecondOffset, m.SecondLength));
+
+        int paren = src.IndexOf("(b)", StringComparison.Ordinal);
+        m = Editor.HdlDelimiterMatcher.FindAt(tokens, paren + 3)!; // caret just after ')'
+        Assert.Equal((paren, paren + 2), (m.FirstOffset, m.SecondOffset));
+
+        int module = src.IndexOf("endmodule", StringComparison.Ordinal);
+        Assert.Equal(0, Editor.HdlDelimiterMatcher.FindAt(tokens, module)!.FirstOffset);
+        Assert.Null(Editor.HdlDelimiterMatcher.FindAt(tokens, src.IndexOf("x =", StringComparison.Ordinal)));
+    }
+
+    [Fact]
+    public void DelimiterWithoutPartnerIsUnmatched()
+    {
+        const string src = "module m;\n  initial begin\n    wait fork;\n    x = (a;\nendmodule\n";
+        var tokens = HdlLexer.Lex(src, true).Tokens;
+
+        var begin = Editor.HdlDelimiterMatcher.FindAt(tokens, src.IndexOf("begin", StringComparison.Ordinal))!;
+        Assert.False(begin.IsMatched);
+        Assert.False(Editor.HdlDelimiterMatcher.FindAt(tokens, src.IndexOf("(a", StringComparison.Ordinal))!.IsMatched);
+        Assert.Null(Editor.HdlDelimiterMatcher.FindAt(tokens, src.IndexOf("fork", StringComparison.Ordinal) + 1));
+        Assert.True(Editor.HdlDelimiterMatcher.FindAt(tokens, 0)!.IsMatched);
+    }
+    [Fact]
+    public void HoverCardOfAPortShowsTypeWidthAndDirection()
+    {
+        const string src = """
+            module m #(parameter W = 8) (input clk, output reg signed [W-1:0] q);
+              always @(posedge clk) q <= q + 1;
+            endmodule
+            """;
+        var parse = HdlParser.Parse(HdlLexer.Lex(src, false));
+        var symbols = HdlSymbolTableBuilder.Build(parse, null, default);
+        HdlTypeResolver.ResolveAll(symbols);
+        var references = HdlReferenceGraphBuilder.Build(parse, symbols);
+        var check = new HdlEngine.HdlCheckResult([], null, [], null, null, null, symbols, references, parse, null, null);
+
+        var index = HdlEngine.SymbolInfo.HdlSymbolInfoExtractor.Build(check, "m.v", "p", 1, 1);
+        var info = Assert.Single(index.Resolve(2, 25, "q"));
+        var card = Editor.SymbolHoverCardBuilder.Build(info);
+
+        Assert.Equal("q", card.Title);
+        Assert.Contains("8 bits", card.AccessibleName);
+        Assert.Contains("output", card.AccessibleName);
+        var rows = card.Sections.SelectMany(s => s.Rows).Select(r => r.Label + ": " + r.Value).ToList();
+        Assert.Contains(rows, r => r.Contains("signed"));
+        Assert.Contains(rows, r => r.Contains("[7:0]"));
+    }
 }
