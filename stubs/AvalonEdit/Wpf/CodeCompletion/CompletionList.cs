@@ -10,6 +10,15 @@ namespace ICSharpCode.AvalonEdit.CodeCompletion;
 /// <summary>The list box the completion list shows its entries in.</summary>
 public class CompletionListBox : ListBox
 {
+    protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
+    {
+        base.PrepareContainerForItemOverride(element, item);
+        if (element is ListBoxItem container && item is ICompletionData data)
+        {
+            container.Content = data.Content;
+            container.ToolTip = data.Description;
+        }
+    }
 }
 
 /// <summary>The entries of a completion window.</summary>
@@ -19,7 +28,7 @@ public class CompletionList : Control
 
     public CompletionList()
     {
-        ListBox = new CompletionListBox { ItemsSource = _data, DisplayMemberPath = nameof(ICompletionData.Content) };
+        ListBox = new CompletionListBox { ItemsSource = _data };
         ListBox.MouseDoubleClick += (_, e) => { RequestInsertion(e); e.Handled = true; };
         AddVisualChild(ListBox);
         AddLogicalChild(ListBox);
