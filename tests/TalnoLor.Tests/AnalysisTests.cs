@@ -55,56 +55,46 @@ public class AnalysisTests
         Assert.Throws<ArgumentException>(() =>
             FsmDiagramLayout.Compute(ThreeStateFsm(), [new FsmNodeSize(60, 26)]));
     }
-    private sealed record Analysis(
-        ParseResult Parse, SymbolTableResult Symbols,
-        IReadOnlyList<HdlSemanticDiagnostic> Semantic, IReadOnlyList<HdlRtlDiagnostic> Rtl, List<HdlSyntaxError> Cases);
-
-    /// <summary>The file check's analysis stages over one Verilog text.</summary>
-    private static Analysis Analyze(string source)
+    /// <summary>The active-file check (F7) of one Verilog text.</summary>
+    private static HdlEngine.HdlCheckResult Check(string source, string path = "t.v")
     {
-        var parse = HdlParser.Parse(HdlLexer.Lex(source, false));
-        Assert.Empty(parse.Diagnostics);
-        var symbols = HdlSymbolTableBuilder.Build(parse, null, default);
-        HdlTypeResolver.ResolveAll(symbols);
-        var references = HdlReferenceGraphBuilder.Build(parse, symbols);
-        var semantic = HdlSemanticAnalyzer.Analyze(parse, symbols, references);
-        var rtl = HdlRtlAnalyzer.Analyze(parse, symbols);
-        var cases = HdlIncompleteCaseAnalyzer.Analyze(parse, symbols, "t.v", RtlLanguage.Verilog);
-        return new Analysis(parse, symbols, semantic.Diagnostics, rtl.Diagnostics, cases);
+        var result = HdlEngine.HdlAnalysisService.Check(path, source, RtlLanguage.Verilog);
+        Assert.DoesNotContain(result.Diagnostics, d => d.SourceStage is HdlDiagnosticSourceStage.Parser or HdlDiagnosticSourceStage.InternalFailure);
+        return result;
     }
 
     [Fact]
     public void UndeclaredSignalIsReportedAtItsUse()
     {
-        var a = Analyze("""
+        var r = Check("""
             module m(input clk, output reg q);
               always @(posedge clk) q <= d_in;
             endmodule
             """);
 
-        var d = Assert.Single(a.Semantic);
-        Assert.Equal(("HDLW0001", SemanticSeverity.Warning, 2), (d.Id, d.Severity, d.Line));
+        var d = Assert.Single(r.Diagnostics);
+        Assert.Equal(("HDLW0001", HdlDiagnosticSeverity.Warning, 2), (d.InternalId, d.Severity, d.Line));
         Assert.Contains("'d_in'", d.Message);
     }
 
     [Fact]
     public void WidthMismatchIsReportedAsTruncation()
     {
-        var a = Analyze("""
+        var r = Check("""
             module m(input [7:0] a, output [3:0] y);
               assign y = a;
             endmodule
             """);
 
-        var d = Assert.Single(a.Semantic);
-        Assert.Equal(("HDLW0007", SemanticSeverity.Warning, 2), (d.Id, d.Severity, d.Line));
+        var d = Assert.Single(r.Diagnostics);
+        Assert.Equal(("HDLW0007", HdlDiagnosticSeverity.Warning, 2), (d.InternalId, d.Severity, d.Line));
         Assert.Contains("8-bit value to 4 bits", d.Message);
     }
 
     [Fact]
     public void IncompleteCaseNamesTheMissingValuesAndItsRule()
     {
-        var a = Analyze("""
+        var r = Check("""
             module m(input [1:0] sel, output reg [3:0] y);
               always @(*) begin
                 case (sel)
@@ -115,17 +105,16 @@ public class AnalysisTests
             endmodule
             """);
 
-        var d = Assert.Single(a.Cases);
-        Assert.Equal(("HDLR0005", "V1364_0059", HdlDiagnosticSeverity.Warning, 3),
-            (d.InternalId, d.RuleId, d.Severity, d.Line));
+        var d = Assert.Single(r.Diagnostics, x => x.InternalId == "HDLR0005");
+        Assert.Equal(("V1364_0059", HdlDiagnosticSeverity.Warning, 3), (d.RuleId, d.Severity, d.Line));
         Assert.Contains("Values 2 through 3 are not handled", d.Message);
-        Assert.Contains(a.Rtl, r => r.Id == "HDLR0001" && r.Line == 3);
+        Assert.Contains(r.Diagnostics, x => x.InternalId == "HDLR0001" && x.Line == 3);
     }
 
     [Fact]
     public void CasezWildcardLabelsCoverTheSelector()
     {
-        var a = Analyze("""
+        var r = Check("""
             module m(input [1:0] sel, output reg y);
               always @(*) begin
                 casez (sel)
@@ -136,28 +125,28 @@ public class AnalysisTests
             endmodule
             """);
 
-        Assert.Empty(a.Cases);
+        Assert.DoesNotContain(r.Diagnostics, d => d.InternalId == "HDLR0005");
     }
 
     [Fact]
     public void SignalDrivenFromTwoAlwaysBlocksIsReportedWithItsFirstDriver()
     {
-        var a = Analyze("""
+        var r = Check("""
             module m(input clk, input a, input b, output reg q);
               always @(posedge clk) q <= a;
               always @(posedge clk) q <= b;
             endmodule
             """);
 
-        var d = Assert.Single(a.Rtl);
-        Assert.Equal(("HDLR0002", SemanticSeverity.Warning, 3), (d.Id, d.Severity, d.Line));
-        Assert.Equal(2, d.Related?.Line);
+        var d = Assert.Single(r.Diagnostics);
+        Assert.Equal(("HDLR0002", HdlDiagnosticSeverity.Warning, 3), (d.InternalId, d.Severity, d.Line));
+        Assert.Equal(2, Assert.Single(d.RelatedLocations).Line);
     }
 
     [Fact]
     public void CleanFileGivesNoDiagnostics()
     {
-        var a = Analyze("""
+        var r = Check("""
             module counter #(parameter W = 4) (input clk, input rst, output reg [W-1:0] count);
               always @(posedge clk) begin
                 if (rst) count <= {W{1'b0}};
@@ -166,16 +155,14 @@ public class AnalysisTests
             endmodule
             """);
 
-        Assert.Empty(a.Semantic);
-        Assert.Empty(a.Rtl);
-        Assert.Empty(a.Cases);
-        Assert.Empty(a.Symbols.Diagnostics);
+        Assert.Empty(r.Diagnostics);
+        Assert.Empty(r.SecondaryDiagnostics);
     }
 
     [Fact]
     public void ConstantsFoldThroughParametersSystemAndUserFunctions()
     {
-        var a = Analyze("""
+        var r = Check("""
             module m #(parameter DEPTH = 16) (input [ADDR-1:0] addr, output [HALF-1:0] h);
               function integer half(input integer n);
                 half = n / 2;
@@ -186,7 +173,7 @@ public class AnalysisTests
             endmodule
             """);
 
-        var scope = a.Symbols.ModuleScopes["m"];
+        var scope = r.Scopes!.ModuleScopes["m"];
         Assert.Equal(4, scope.Resolve("ADDR")!.TypeInfo!.ConstantValue.Value);
         Assert.Equal(4, scope.Resolve("addr")!.TypeInfo!.PackedWidth.BitWidth);
         // 8'shFF is -1 (signed), so HALF is 16/2 - 1.
@@ -197,7 +184,7 @@ public class AnalysisTests
     [Fact]
     public void TwoProcessFsmIsDetectedAndLaidOut()
     {
-        var a = Analyze("""
+        var r = Check("""
             module ctrl(input clk, input rst, input go, input done, output busy);
               localparam IDLE = 2'd0, RUN = 2'd1, STOP = 2'd2;
               reg [1:0] state, next_state;
@@ -218,7 +205,7 @@ public class AnalysisTests
             endmodule
             """);
 
-        var fsm = Assert.Single(HdlFsmDetector.Detect(a.Parse, a.Symbols));
+        var fsm = Assert.Single(HdlFsmDetector.Detect(r.Parse!, r.Scopes!));
         Assert.Equal(("state", "next_state", "IDLE", 2), (fsm.StateVariableName, fsm.NextStateVariableName, fsm.ResetStateName, fsm.StateWidth));
         Assert.Equal(["IDLE", "RUN", "STOP"], fsm.States.Select(s => s.Name));
         Assert.Contains(fsm.Transitions, t => t.FromState == "IDLE" && t.ToState == "RUN" && t.ConditionText == "go");
@@ -250,12 +237,12 @@ public class AnalysisTests
             Assert.Equal(HdlRuleExecutionStatus.Disabled, HdlRuleRegistry.GetRuleById("V1364_0998", "verilog")!.ExecutionStatus);
             Assert.Single(HdlRuleRegistry.InvalidRuleDefinitions);
 
-            var a = Analyze("""
+            var r = Check("""
                 module m(input sel, output reg y);
                   always @(*) case (sel) 1'b0: y = 1'b1; endcase
                 endmodule
                 """);
-            Assert.Equal("Incomplete case", Assert.Single(a.Cases).RuleTitle);
+            Assert.Equal("Incomplete case", Assert.Single(r.Diagnostics, d => d.InternalId == "HDLR0005").RuleTitle);
         }
         finally
         {
@@ -349,13 +336,7 @@ public class AnalysisTests
               always @(posedge clk) q <= q + 1;
             endmodule
             """;
-        var parse = HdlParser.Parse(HdlLexer.Lex(src, false));
-        var symbols = HdlSymbolTableBuilder.Build(parse, null, default);
-        HdlTypeResolver.ResolveAll(symbols);
-        var references = HdlReferenceGraphBuilder.Build(parse, symbols);
-        var check = new HdlEngine.HdlCheckResult([], null, [], null, null, null, symbols, references, parse, null, null);
-
-        var index = HdlEngine.SymbolInfo.HdlSymbolInfoExtractor.Build(check, "m.v", "p", 1, 1);
+        var index = HdlEngine.SymbolInfo.HdlSymbolInfoExtractor.Build(Check(src, "m.v"), "m.v", "p", 1, 1);
         var info = Assert.Single(index.Resolve(2, 25, "q"));
         var card = Editor.SymbolHoverCardBuilder.Build(info);
 
