@@ -11,6 +11,9 @@ internal abstract class HdlAstNode
 
     public IReadOnlyList<HdlAstNode> Children => _children;
 
+    /// <summary>The node this one was added to; null for the root.</summary>
+    public HdlAstNode? Parent { get; private set; }
+
     public HdlAstSourceSpan Span { get; set; } = HdlAstSourceSpan.Unknown;
 
     public HdlAstSourceExtent Extent { get; set; } = HdlAstSourceExtent.None;
@@ -27,6 +30,7 @@ internal abstract class HdlAstNode
 
     public void AddChild(HdlAstNode child)
     {
+        child.Parent = this;
         _children.Add(child);
     }
 }
