@@ -404,4 +404,17 @@ public sealed class ProjectTests : IDisposable
         Assert.Equal(ProjectSearchMatchKind.Instance, ProjectHierarchySearch.MatchKind(leaf, "u_rx_fifo", wholeWord: true));
         Assert.Equal("  - module + file name match", ProjectHierarchySearch.MatchSuffix(ProjectSearchMatchKind.Module | ProjectSearchMatchKind.FileName));
     }
+
+    [Fact]
+    public void RecentProjectsListSkipsBlanksAndRepeatsAndStopsAtTheLimit()
+    {
+        string a = Path.Combine(_projectDir, "a.rtlstation");
+        string b = Path.Combine(_root, "other", "b.rtlstation");
+
+        IReadOnlyList<RecentProjectEntry> entries = RecentProjectsModel.Build(["", a, a, b, Path.Combine(_root, "c.rtlstation")], 2);
+
+        Assert.Equal(["a", "b"], entries.Select(e => e.ProjectName));
+        Assert.Equal(Path.GetFullPath(_projectDir), entries[0].Directory);
+        Assert.Contains(Path.GetFullPath(b), RecentProjectsModel.DescribeForTooltip(entries[1]));
+    }
 }
