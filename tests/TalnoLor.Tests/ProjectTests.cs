@@ -417,4 +417,28 @@ public sealed class ProjectTests : IDisposable
         Assert.Equal(Path.GetFullPath(_projectDir), entries[0].Directory);
         Assert.Contains(Path.GetFullPath(b), RecentProjectsModel.DescribeForTooltip(entries[1]));
     }
+
+    [Fact]
+    public void ReloadDiffNamesEveryChangedFieldAndPathsCompareBySpelling()
+    {
+        RtlProject Make(params string[] files)
+        {
+            var project = new RtlProject { TopModuleName = "top" };
+            foreach (string file in files) project.RtlFiles.Add(new RtlProjectFile { FilePath = file });
+            return project;
+        }
+
+        RtlProject mine = Make("rtl/a.v", "rtl/b.v");
+        RtlProject reordered = Make("rtl/b.v", "RTL\\A.v");
+        RtlProject changed = Make("rtl/a.v", "rtl/c.v");
+        changed.TopModuleName = "other";
+
+        IReadOnlyList<ProjectDifference> order = ProjectComparison.Compare(mine, reordered);
+        IReadOnlyList<ProjectDifference> diff = ProjectComparison.Compare(mine, changed);
+
+        Assert.Equal(["Source order"], order.Select(d => d.Field));
+        Assert.Equal(["Top module", "Project files", "File metadata"], diff.Select(d => d.Field));
+        Assert.Equal("3 differences: Top module, Project files, File metadata.", ProjectComparison.Summarize(diff));
+        Assert.True(ProjectComparison.AreEquivalent(mine, Make("rtl/a.v", "rtl/b.v")));
+    }
 }
