@@ -16,17 +16,6 @@ namespace TalnoLor.Project
         Missing,
     }
 
-    /// <summary>Whether a project module/design came from analysis or a structural fallback.</summary>
-    internal enum ProjectHierarchyState
-    {
-        NoAnalysis,
-        StructuralFallback,
-        Elaborating,
-        Elaborated,
-        ElaborationFailedWithFallback,
-        Unavailable,
-    }
-
     /// <summary>How a path is interpreted at project-open time.</summary>
     internal enum ProjectPathKind
     {
