@@ -347,4 +347,33 @@ public class AnalysisTests
         Assert.Contains(rows, r => r.Contains("signed"));
         Assert.Contains(rows, r => r.Contains("[7:0]"));
     }
+    [Fact]
+    public void IncludeFragmentIsCheckedThroughItsIncluder()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "rtl-include-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            string host = Path.Combine(dir, "top.v");
+            string fragment = Path.Combine(dir, "body.vh");
+            File.WriteAllText(host, "module top(input a, output y);\n`include \"body.vh\"\nendmodule\n");
+            const string fragmentText = "// shared body\nassign y = a & missing_b;\n";
+            File.WriteAllText(fragment, fragmentText);
+
+            var result = Editor.IncludeContextAnalyzer.Analyze(new Editor.IncludeContextRequest(
+                fragment, fragmentText, [new Editor.IncludeContextHost(host, RtlLanguage.Verilog, null!, 1)],
+                dir, [], [], "p", 1, 1));
+
+            Assert.Equal(Editor.IncludeContextKind.Single, result.Kind);
+            Assert.Equal([host], result.Includers);
+            var d = Assert.Single(result.Diagnostics);
+            Assert.Equal(("HDLW0001", 2), (d.InternalId, d.Line));
+            Assert.Equal(Path.GetFullPath(fragment), Path.GetFullPath(d.FilePath));
+            Assert.Equal("top.v", Path.GetFileName(result.Context.IncluderPath));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
 }

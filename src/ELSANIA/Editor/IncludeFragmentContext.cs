@@ -97,9 +97,8 @@ namespace TalnoLor.Editor
 
                 HdlCheckResult check = HdlAnalysisService.Check(
                     hostPath, text, host.Language,
-                    request.ProjectDirectory, parserInputs: null, optionalFeatures: null, excludedFilePaths: null,
-                    extraIncludeDirectories: request.IncludeDirectories, cachePolicy: null, cancellationToken: cancellationToken,
-                    preResolvedIncludePath: null, projectMemberPaths: request.ProjectMemberDirectories, analysisTextOverrides: textOverrides);
+                    request.ProjectDirectory, includeDirectories: request.IncludeDirectories, cancellationToken: cancellationToken,
+                    projectMemberDirectories: request.ProjectMemberDirectories, includeTextOverrides: textOverrides);
                 List<HdlIncludeInstance> instances = check.IncludeInstances
                     .Where(i => IncludeCaretTranslator.SamePath(i.ResolvedFilePath, fragment))
                     .ToList();
@@ -125,7 +124,7 @@ namespace TalnoLor.Editor
                 .SelectMany(a => a.Check.Diagnostics)
                 .Where(d => IncludeCaretTranslator.SamePath(d.FilePath, fragment)), cancellationToken);
 
-            IncludeContextKind kind = totalInstances <= 1 ? IncludeContextKind.HasContext : IncludeContextKind.Ambiguous;
+            IncludeContextKind kind = totalInstances <= 1 ? IncludeContextKind.Single : IncludeContextKind.Multiple;
 
             // The preprocessor-aware symbol index is built whenever the fragment is found in at least one host, from the
             // first (MRU / project-list) host.
@@ -133,7 +132,7 @@ namespace TalnoLor.Editor
             string firstHost = IncludeCaretTranslator.FullPath(first.Host.Path);
             HdlSymbolInfoIndex symbolIndex = HdlSymbolInfoExtractor.Build(
                 first.Check, fragment, request.ProjectId, request.DocumentRevision, request.AnalysisVersion,
-                cancellationToken, expectedIncluderPath: firstHost);
+                cancellationToken, includeContextFilePath: firstHost);
 
             return new IncludeContextResult
             {
