@@ -250,24 +250,39 @@ public class AnalysisTests
         }
     }
     [Fact]
-    public void OutlineOfAModuleListsBlocksAndInstancesInLineOrder()
+    public void OutlineOfAModuleIsGroupedSearchedAndFollowsTheCaret()
     {
-        var parse = HdlParser.Parse(HdlLexer.Lex("""
-            module top(input clk, input d, output q);
-              always @(posedge clk or negedge rst_n) r <= d;
-              sub u_sub(.a(d), .b(q));
-              always @(*) x = d;
+        const string src = """
+            module top #(parameter W = 4) (input clk, output [W-1:0] cnt);
+              reg [W-1:0] count_q;
+              always @(posedge clk) begin
+                count_q <= count_q + 1'b1;
+              end
+              assign cnt = count_q;
             endmodule
-            """, false));
+            """;
+        var check = Check(src, "top.v");
+        var index = HdlEngine.SymbolInfo.HdlSymbolInfoExtractor.Build(check, "top.v", "p", 1, 1);
 
-        var items = HdlEngine.FileStructure.HdlStructureExtractor.Extract(parse);
+        var model = HdlEngine.FileStructure.HdlOutlineBuilder.Build(check.Structure, index, null, "top.v", 1);
+        var settings = new HdlFileStructureSettings { ShowDesignUnits = true, ShowPorts = true, ShowSignalsAndVariables = true, ShowProceduralBlocks = true };
+        var view = HdlEngine.FileStructure.HdlOutlineViewProjection.Project(
+            model, settings, HdlEngine.FileStructure.HdlOutlineSearchResult.Inactive, new HashSet<string>());
 
-        Assert.Equal(
-            [("top", 1), ("always", 2), ("u_sub", 3), ("always", 4)],
-            items.Select(i => (i.Name, i.LineNumber)));
-        Assert.Equal("sub", items[2].Detail);
-        Assert.Equal(2, items[3].BlockIndex);
-        Assert.Contains("clk", items[1].ClockDisplay);
+        var headers = view.Rows.Where(r => r.RowKind == HdlEngine.FileStructure.HdlOutlineRowKind.CategoryHeader)
+            .Select(r => r.Category).ToList();
+        Assert.Equal(HdlEngine.FileStructure.HdlStructureCategory.DesignUnits, headers[0]);
+        Assert.Contains(view.VisibleItems, i => i.Name == "cnt" && i.Category == HdlEngine.FileStructure.HdlStructureCategory.Ports && i.WidthBits == 4);
+
+        var search = HdlEngine.FileStructure.HdlOutlineSearch.Match(model, "COUNT");
+        Assert.Equal(["count_q"], search.Matches.Select(m => m.Name));
+        var filtered = HdlEngine.FileStructure.HdlOutlineViewProjection.Project(model, settings, search, new HashSet<string>());
+        Assert.Equal(["count_q"], filtered.VisibleItems.Select(i => i.Name));
+
+        var atIncrement = HdlEngine.FileStructure.HdlOutlineCaretResolver.Resolve(model, 4, 5, view.VisibleIdentities);
+        Assert.Equal(HdlEngine.FileStructure.HdlStructureItemKind.AlwaysBlock, atIncrement!.Kind);
+        var trail = HdlEngine.FileStructure.ScopeTrailBuilder.Build(model, 4, "top.v");
+        Assert.StartsWith("top.v \u203A top \u203A always", trail.Text);
     }
 
     [Fact]
