@@ -352,7 +352,10 @@ public class AnalysisTests
             endmodule
             """;
         var index = HdlEngine.SymbolInfo.HdlSymbolInfoExtractor.Build(Check(src, "m.v"), "m.v", "p", 1, 1);
-        var info = Assert.Single(index.Resolve(2, 25, "q"));
+        int pointer = src.IndexOf("q <=", StringComparison.Ordinal) + 1; // mouse at the end of 'q'
+        var token = Editor.SymbolTokenResolver.Resolve(HdlLexer.Lex(src, false).Tokens, pointer)!;
+        Assert.Null(Editor.SymbolTokenResolver.Resolve(HdlLexer.Lex(src, false).Tokens, src.IndexOf("<=", StringComparison.Ordinal) + 1));
+        var info = Assert.Single(index.Resolve(token.Line, token.Column, token.Text));
         var card = Editor.SymbolHoverCardBuilder.Build(info);
 
         Assert.Equal("q", card.Title);
