@@ -250,24 +250,39 @@ public class AnalysisTests
         }
     }
     [Fact]
-    public void OutlineOfAModuleListsBlocksAndInstancesInLineOrder()
+    public void OutlineOfAModuleIsGroupedSearchedAndFollowsTheCaret()
     {
-        var parse = HdlParser.Parse(HdlLexer.Lex("""
-            module top(input clk, input d, output q);
-              always @(posedge clk or negedge rst_n) r <= d;
-              sub u_sub(.a(d), .b(q));
-              always @(*) x = d;
+        const string src = """
+            module top #(parameter W = 4) (input clk, output [W-1:0] cnt);
+              reg [W-1:0] count_q;
+              always @(posedge clk) begin
+                count_q <= count_q + 1'b1;
+              end
+              assign cnt = count_q;
             endmodule
-            """, false));
+            """;
+        var check = Check(src, "top.v");
+        var index = HdlEngine.SymbolInfo.HdlSymbolInfoExtractor.Build(check, "top.v", "p", 1, 1);
 
-        var items = HdlEngine.FileStructure.HdlStructureExtractor.Extract(parse);
+        var model = HdlEngine.FileStructure.HdlOutlineBuilder.Build(check.Structure, index, null, "top.v", 1);
+        var settings = new HdlFileStructureSettings { ShowDesignUnits = true, ShowPorts = true, ShowSignalsAndVariables = true, ShowProceduralBlocks = true };
+        var view = HdlEngine.FileStructure.HdlOutlineViewProjection.Project(
+            model, settings, HdlEngine.FileStructure.HdlOutlineSearchResult.Inactive, new HashSet<string>());
 
-        Assert.Equal(
-            [("top", 1), ("always", 2), ("u_sub", 3), ("always", 4)],
-            items.Select(i => (i.Name, i.LineNumber)));
-        Assert.Equal("sub", items[2].Detail);
-        Assert.Equal(2, items[3].BlockIndex);
-        Assert.Contains("clk", items[1].ClockDisplay);
+        var headers = view.Rows.Where(r => r.RowKind == HdlEngine.FileStructure.HdlOutlineRowKind.CategoryHeader)
+            .Select(r => r.Category).ToList();
+        Assert.Equal(HdlEngine.FileStructure.HdlStructureCategory.DesignUnits, headers[0]);
+        Assert.Contains(view.VisibleItems, i => i.Name == "cnt" && i.Category == HdlEngine.FileStructure.HdlStructureCategory.Ports && i.WidthBits == 4);
+
+        var search = HdlEngine.FileStructure.HdlOutlineSearch.Match(model, "COUNT");
+        Assert.Equal(["count_q"], search.Matches.Select(m => m.Name));
+        var filtered = HdlEngine.FileStructure.HdlOutlineViewProjection.Project(model, settings, search, new HashSet<string>());
+        Assert.Equal(["count_q"], filtered.VisibleItems.Select(i => i.Name));
+
+        var atIncrement = HdlEngine.FileStructure.HdlOutlineCaretResolver.Resolve(model, 4, 5, view.VisibleIdentities);
+        Assert.Equal(HdlEngine.FileStructure.HdlStructureItemKind.AlwaysBlock, atIncrement!.Kind);
+        var trail = HdlEngine.FileStructure.ScopeTrailBuilder.Build(model, 4, "top.v");
+        Assert.StartsWith("top.v \u203A top \u203A always", trail.Text);
     }
 
     [Fact]
@@ -337,7 +352,10 @@ public class AnalysisTests
             endmodule
             """;
         var index = HdlEngine.SymbolInfo.HdlSymbolInfoExtractor.Build(Check(src, "m.v"), "m.v", "p", 1, 1);
-        var info = Assert.Single(index.Resolve(2, 25, "q"));
+        int pointer = src.IndexOf("q <=", StringComparison.Ordinal) + 1; // mouse at the end of 'q'
+        var token = Editor.SymbolTokenResolver.Resolve(HdlLexer.Lex(src, false).Tokens, pointer)!;
+        Assert.Null(Editor.SymbolTokenResolver.Resolve(HdlLexer.Lex(src, false).Tokens, src.IndexOf("<=", StringComparison.Ordinal) + 1));
+        var info = Assert.Single(index.Resolve(token.Line, token.Column, token.Text));
         var card = Editor.SymbolHoverCardBuilder.Build(info);
 
         Assert.Equal("q", card.Title);
@@ -346,5 +364,34 @@ public class AnalysisTests
         var rows = card.Sections.SelectMany(s => s.Rows).Select(r => r.Label + ": " + r.Value).ToList();
         Assert.Contains(rows, r => r.Contains("signed"));
         Assert.Contains(rows, r => r.Contains("[7:0]"));
+    }
+    [Fact]
+    public void IncludeFragmentIsCheckedThroughItsIncluder()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "rtl-include-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            string host = Path.Combine(dir, "top.v");
+            string fragment = Path.Combine(dir, "body.vh");
+            File.WriteAllText(host, "module top(input a, output y);\n`include \"body.vh\"\nendmodule\n");
+            const string fragmentText = "// shared body\nassign y = a & missing_b;\n";
+            File.WriteAllText(fragment, fragmentText);
+
+            var result = Editor.IncludeContextAnalyzer.Analyze(new Editor.IncludeContextRequest(
+                fragment, fragmentText, [new Editor.IncludeContextHost(host, RtlLanguage.Verilog, null!, 1)],
+                dir, [], [], "p", 1, 1));
+
+            Assert.Equal(Editor.IncludeContextKind.Single, result.Kind);
+            Assert.Equal([host], result.Includers);
+            var d = Assert.Single(result.Diagnostics);
+            Assert.Equal(("HDLW0001", 2), (d.InternalId, d.Line));
+            Assert.Equal(Path.GetFullPath(fragment), Path.GetFullPath(d.FilePath));
+            Assert.Equal("top.v", Path.GetFileName(result.Context.IncluderPath));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
     }
 }
