@@ -44,6 +44,7 @@ public class DocumentationTests
     {
         ParseResult parse = HdlParser.Parse(HdlLexer.Lex(Controller, false));
         SymbolTableResult symbols = HdlSymbolTableBuilder.Build(parse);
+        HdlTypeResolver.ResolveAll(symbols);
 
         HdlDocumentationModel model = HdlDocumentationExtractor.Extract(parse, symbols, "ctrl.v", RtlLanguage.Verilog,
             new DocumentationSettings().ToSections(), Diagram);
@@ -54,6 +55,7 @@ public class DocumentationTests
         Assert.Equal("ctrl", unit.Name);
         HdlDocSection ports = unit.Sections.Single(s => s.Title == "Ports");
         Assert.Equal(["clk", "rst_n", "start", "count"], ports.Rows.Select(r => r[0]));
+        Assert.Equal("8 bits", ports.Rows[3][3]);
         Assert.Contains(unit.Sections.Single(s => s.Title == "Parameters").Rows, r => r[0] == "WIDTH");
         Assert.Contains(unit.Sections, s => s.Title == "FSM: state");
         Assert.Contains("<svg", html);
