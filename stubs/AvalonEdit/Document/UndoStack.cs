@@ -62,12 +62,12 @@ public sealed class UndoStack : System.ComponentModel.INotifyPropertyChanged
         Notify();
     }
 
-    internal void StartUndoGroup(object? descriptor)
+    public void StartUndoGroup(object? descriptor)
     {
         if (_openDepth++ == 0) _open = new Step(descriptor, new List<IUndoableOperation>());
     }
 
-    internal void EndUndoGroup()
+    public void EndUndoGroup()
     {
         if (--_openDepth > 0 || _open is null) return;
         if (_open.Operations.Count > 0) _undo.Add(_open);

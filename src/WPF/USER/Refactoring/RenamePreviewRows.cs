@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using TalnoLor.Inspector;
-using TalnoLor.Parsing;
-using TalnoLor.Parsing.Semantics;
 
 namespace TalnoLor.Refactoring
 {

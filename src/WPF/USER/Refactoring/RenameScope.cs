@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TalnoLor.Analysis;
-using TalnoLor.Elaboration;
 
 namespace TalnoLor.Refactoring
 {
