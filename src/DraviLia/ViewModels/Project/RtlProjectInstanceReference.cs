@@ -14,7 +14,7 @@ internal sealed class RtlProjectInstanceReference
     public int TypeLine { get; set; }
     public int TypeColumn { get; set; }
     public string? GeneratedScopePath { get; set; }
-    public HdlAstNode? InstantiationNode { get; set; }
+    public HdlModuleInstantiationNode? InstantiationNode { get; set; }
 
     /// <summary>Parameter values of the generate scope the instance sits in, when they differ from its module's.</summary>
     public Dictionary<string, long?>? LocalParamContext { get; set; }
