@@ -1,5 +1,7 @@
 using TalnoLor.Recovery;
 using TalnoLor.Shutdown;
+using TalnoLor.Storage;
+using TalnoLor.WorkspaceCache;
 
 namespace TalnoLor.Tests;
 
@@ -77,5 +79,59 @@ public class RecoveryTests
         Assert.True(discarded.HasFailures);
         Assert.False(discarded.MayMarkSessionClean);
         Assert.Contains("Settings: settings.json is locked", discarded.BuildFailureSummary());
+    }
+
+    [Fact]
+    public void ClearingTheRebuildableCacheDeletesOnlyTheIndex()
+    {
+        string project = Path.Combine(Directory.CreateTempSubdirectory("rtl-cache").FullName, "demo.rtlstation");
+        var store = new WorkspaceCacheStore(project);
+        Directory.CreateDirectory(store.RecordsDirectory);
+        File.WriteAllText(Path.Combine(store.RecordsDirectory, "a.json"), "{}");
+        File.WriteAllText(store.ManifestPath, "{}");
+        string foreign = Path.Combine(store.Directory, "notes.txt");
+        File.WriteAllText(foreign, "kept");
+        try
+        {
+            store.Clear();
+
+            Assert.False(Directory.Exists(store.RecordsDirectory));
+            Assert.False(File.Exists(store.ManifestPath));
+            Assert.False(store.HasManifest);
+            Assert.Equal(0, store.RecordFileCount);
+            Assert.True(File.Exists(foreign));
+        }
+        finally
+        {
+            Directory.Delete(store.Directory, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void StorageUpkeepRemovesExpiredLeftoversAndKeepsTheRest()
+    {
+        string root = Directory.CreateTempSubdirectory("rtl-storage").FullName;
+        string settings = Path.Combine(root, "settings.json");
+        File.WriteAllText(settings, "{}");
+        string staleTemp = Path.Combine(root, "settings.tmp.0123.json");
+        string freshTemp = Path.Combine(root, "settings.tmp.4567.json");
+        File.WriteAllText(staleTemp, "{");
+        File.WriteAllText(freshTemp, "{");
+        File.SetLastWriteTimeUtc(staleTemp, DateTime.UtcNow.AddHours(-3));
+        string recovery = Path.Combine(root, "Recovery");
+        var crashed = new DocumentRecoveryService(recovery, new RealRecoveryFileSystem());
+        crashed.StartSession();
+        var id = Guid.NewGuid();
+        crashed.NotifyDirty(id, null, "Untitled-1", true, () => "unsaved");
+        crashed.CaptureNow(id);
+
+        var report = StorageMaintenance.Run(new StorageMaintenanceOptions(root, settings, recovery,
+            Path.Combine(root, "Logs"), Path.Combine(root, "Cache"), null, RecoveryEnabled: false, CurrentRecoverySession: null));
+
+        Assert.False(File.Exists(staleTemp));
+        Assert.True(File.Exists(freshTemp));
+        Assert.True(File.Exists(settings));
+        Assert.Equal(1, report.TotalRemoved);
+        Assert.Single(new DocumentRecoveryService(recovery, new RealRecoveryFileSystem()).LoadRecoverableDocuments());
     }
 }

@@ -6,7 +6,6 @@ using TalnoLor.HdlEngine.RuleEngine;
 using TalnoLor.HdlEngine.Symbols;
 using TalnoLor.Logging;
 using TalnoLor.Project;
-using TalnoLor.RTLProjet;
 
 namespace TalnoLor.Snapshots;
 

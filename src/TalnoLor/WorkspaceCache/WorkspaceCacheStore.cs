@@ -384,6 +384,22 @@ internal sealed class WorkspaceCacheStore
         }
     }
 
+    /// <summary>
+    /// Deletes this project's records and manifest and forgets them in memory, so the next walk rebuilds
+    /// the index from the source files. Nothing outside the project's cache directory is touched.
+    /// </summary>
+    public void Clear()
+    {
+        lock (_lock)
+        {
+            _manifest = new Dictionary<string, ManifestEntry>(StringComparer.Ordinal);
+            _memo.Clear();
+            _includeDirectoriesKey = null;
+            CompactionPending = false;
+        }
+        ClearFilesOnly();
+    }
+
     private void ClearFilesOnly()
     {
         try

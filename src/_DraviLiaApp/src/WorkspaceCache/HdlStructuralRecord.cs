@@ -1,4 +1,4 @@
-using TalnoLor.Core;
+using TalnoLor.HdlEngine;
 using TalnoLor.HdlEngine.Preprocessor;
 using TalnoLor.HdlEngine.Ast;
 using TalnoLor.HdlEngine.Parser;
