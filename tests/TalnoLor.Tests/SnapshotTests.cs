@@ -1,0 +1,52 @@
+using TalnoLor.Snapshots;
+
+namespace TalnoLor.Tests;
+
+public class SnapshotTests
+{
+    private static SnapshotIdentity Identity(string top) => new("p1", SnapshotScope.Project, "", top, "/w/top.v",
+        "policy", "", "", "", "", "top.v", "engine-1");
+
+    private static long Publish(SqliteSnapshotStore store, SnapshotIdentity identity, string diagnostic, bool commit = true)
+    {
+        using var tx = store.BeginImmediate();
+        long id = store.InsertSnapshot(tx, SnapshotScope.Project, "", "1.0.74", identity, 7, 3, 1, 1);
+        using (var files = store.FileInserter(tx)) files.Insert(id, "/w/top.v", "abc", RtlLanguage.Verilog.ToString());
+        using (var diagnostics = store.DiagnosticInserter(tx)) diagnostics.Insert(id, 0, 2, "/w/top.v", 4, 1, "R1", diagnostic);
+        using (var documents = store.DocumentInserter(tx)) documents.Insert(id, "/w/top.v", SnapshotSchema.DocumentStructure, new byte[] { 1, 2 });
+        store.FinishSnapshot(tx, id, 1, 1);
+        store.MakeCurrent(tx, id, SnapshotScope.Project, "");
+        if (commit) tx.Commit(); else tx.Rollback();
+        return id;
+    }
+
+    [Fact]
+    public void APublishedSnapshotLoadsBackAndReplacesTheOldGeneration()
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory("rtl-snap").FullName, "analysis.sqlite");
+        var store = new SqliteSnapshotStore(path);
+        store.OpenOrCreate(out string? quarantined);
+        Assert.Null(quarantined);
+
+        long first = Publish(store, Identity("top"), "{\"m\":\"first\"}");
+        long second = Publish(store, Identity("top"), "{\"m\":\"second\"}");
+        Publish(store, Identity("other"), "{\"m\":\"superseded\"}", commit: false);
+
+        var current = store.ReadCurrent(SnapshotScope.Project, "")!;
+        Assert.Equal(second, current.Id);
+        Assert.Equal(Identity("top").Hash, current.IdentityHash);
+        Assert.Equal((1, 1, 7L), (current.DiagnosticCount, current.FileCount, current.HierarchyStamp));
+        Assert.Equal(["{\"m\":\"second\"}"], store.ReadDiagnosticPage(second, 0, 10));
+        Assert.Equal(RtlLanguage.Verilog, store.ReadFiles(second).Single().Language);
+        Assert.Equal(new byte[] { 1, 2 }, store.ReadDocument(second, "/w/top.v", SnapshotSchema.DocumentStructure));
+        Assert.Equal(0, store.CountDiagnostics(first));
+        store.Close();
+
+        File.WriteAllText(path, "this is not a database file at all, just text");
+        var reopened = new SqliteSnapshotStore(path);
+        reopened.OpenOrCreate(out quarantined);
+        Assert.Equal(path + ".bad", quarantined);
+        Assert.Null(reopened.ReadCurrent(SnapshotScope.Project, ""));
+        reopened.Close();
+    }
+}
