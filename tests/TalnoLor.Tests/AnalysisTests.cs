@@ -394,4 +394,43 @@ public class AnalysisTests
             Directory.Delete(dir, true);
         }
     }
+    [Fact]
+    public void CircularParametersStayUnknownInsteadOfLooping()
+    {
+        var r = Check("""
+            module m(output [3:0] y);
+              localparam A = B + 1;
+              localparam B = A + 1;
+              assign y = A;
+            endmodule
+            """);
+
+        var scope = r.Scopes!.ModuleScopes["m"];
+        Assert.False(scope.Resolve("A")!.TypeInfo!.ConstantValue.IsKnown);
+        Assert.False(scope.Resolve("B")!.TypeInfo!.ConstantValue.IsKnown);
+    }
+
+    [Fact]
+    public void NonAnsiPortsMergeTheirDeclarationsAndRejectARedeclaration()
+    {
+        var r = Check("""
+            module m(a, q, z);
+              input [3:0] a;
+              output q;
+              reg q;
+              output reg z;
+              reg z;
+              always @(*) q = a[0];
+              always @(*) z = a[1];
+            endmodule
+            """);
+
+        var scope = r.Scopes!.ModuleScopes["m"];
+        var q = scope.Resolve("q")!;
+        Assert.Equal((HdlSymbolKind.Port, HdlPortDirection.Output, HdlSymbolKind.Variable), (q.Kind, q.Direction, q.PortObjectKind));
+        Assert.Equal(4, scope.Resolve("a")!.TypeInfo!.PackedWidth.BitWidth);
+        var d = Assert.Single(r.Diagnostics, x => x.InternalId == "HDLS0006");
+        Assert.Equal((HdlDiagnosticSeverity.Error, 6), (d.Severity, d.Line));
+        Assert.DoesNotContain(r.Diagnostics, x => x.RuleId == "V1364_0052");
+    }
 }
