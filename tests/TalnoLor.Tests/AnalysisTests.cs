@@ -279,6 +279,13 @@ public class AnalysisTests
         var filtered = HdlEngine.FileStructure.HdlOutlineViewProjection.Project(model, settings, search, new HashSet<string>());
         Assert.Equal(["count_q"], filtered.VisibleItems.Select(i => i.Name));
 
+        settings.CategoryOrder = HdlEngine.FileStructure.HdlOutlineCategoryOrder.Move(
+            settings.CategoryOrder, HdlEngine.FileStructure.HdlStructureCategory.Ports, -10);
+        var reordered = HdlEngine.FileStructure.HdlOutlineViewProjection.Project(
+            model, settings, HdlEngine.FileStructure.HdlOutlineSearchResult.Inactive, new HashSet<string> { "DesignUnits" });
+        Assert.Equal(HdlEngine.FileStructure.HdlStructureCategory.Ports, reordered.Rows[0].Category);
+        Assert.Contains(reordered.CollapsedIdentities, id => id.EndsWith("Module:top", StringComparison.Ordinal));
+
         var atIncrement = HdlEngine.FileStructure.HdlOutlineCaretResolver.Resolve(model, 4, 5, view.VisibleIdentities);
         Assert.Equal(HdlEngine.FileStructure.HdlStructureItemKind.AlwaysBlock, atIncrement!.Kind);
         var trail = HdlEngine.FileStructure.ScopeTrailBuilder.Build(model, 4, "top.v");

@@ -26,7 +26,7 @@ internal static class HdlOutlineViewProjection
             return new HdlOutlineProjection(rows, collapsed);
         }
 
-        foreach (var category in HdlStructureCategories.Ordered(settings))
+        foreach (var category in HdlOutlineCategoryOrder.Resolve(settings.CategoryOrder))
         {
             if (!HdlStructureCategories.IsVisible(category, settings))
                 continue;

@@ -65,18 +65,4 @@ internal static class HdlStructureCategories
         HdlStructureCategory.GenerateConstructs => settings.ShowGenerateConstructs,
         _ => settings.ShowOtherDeclarations,
     };
-
-    /// <summary>The categories in the user's saved order, unknown ids ignored and unlisted categories appended in default order.</summary>
-    public static IReadOnlyList<HdlStructureCategory> Ordered(HdlFileStructureSettings settings)
-    {
-        var ordered = new List<HdlStructureCategory>();
-        foreach (string id in settings.CategoryOrder ?? new List<string>())
-        {
-            var match = AllInOrder.FirstOrDefault(c => StableId(c) == id);
-            if (StableId(match) == id && !ordered.Contains(match))
-                ordered.Add(match);
-        }
-        ordered.AddRange(AllInOrder.Where(c => !ordered.Contains(c)));
-        return ordered;
-    }
 }
