@@ -11,6 +11,7 @@ internal abstract class HdlAstNode
 
     public IReadOnlyList<HdlAstNode> Children => _children;
 
+    /// <summary>The node this one was added to; null for the root.</summary>
     public HdlAstNode? Parent { get; private set; }
 
     public HdlAstSourceSpan Span { get; set; } = HdlAstSourceSpan.Unknown;
