@@ -440,4 +440,23 @@ public class AnalysisTests
         Assert.Equal((HdlDiagnosticSeverity.Error, 6), (d.Severity, d.Line));
         Assert.DoesNotContain(r.Diagnostics, x => x.RuleId == "V1364_0052");
     }
+    [Fact]
+    public void GenerateLoopUsesItsGenvarAndAnInactiveBranchIsNotChecked()
+    {
+        var r = Check("""
+            module m #(parameter N = 4) (input [N-1:0] a, output [N-1:0] y);
+              genvar i;
+              generate
+                for (i = 0; i < N; i = i + 1) begin : g
+                  assign y[i] = ~a[i];
+                end
+              endgenerate
+              generate if (N > 8) begin : big
+                assign y = undeclared_x;
+              end endgenerate
+            endmodule
+            """);
+
+        Assert.Empty(r.Diagnostics);
+    }
 }

@@ -160,8 +160,10 @@ internal static class HdlReferenceGraphBuilder
             WalkExpr(forGen.InitValue, scope, HdlReferenceKind.Read, refs);
             WalkExpr(forGen.BoundValue, forScope, HdlReferenceKind.Read, refs);
             WalkExpr(forGen.StepValue, forScope, HdlReferenceKind.Read, refs);
+            // The loop assigns the genvar declared before it, unless the header declares its own.
             if (!string.IsNullOrEmpty(forGen.GenVar))
-                Add(forGen.GenVar, HdlReferenceKind.Write, forGen.GenVarLine, forGen.GenVarColumn, forScope, refs);
+                Add(forGen.GenVar, HdlReferenceKind.Write, forGen.GenVarLine, forGen.GenVarColumn,
+                    forGen.HasInlineGenvar ? forScope : scope, refs);
             WalkGenerateBody(forGen.Body, forScope, symbols, refs);
         }
         foreach (var ifGen in body.NestedConditionals)
