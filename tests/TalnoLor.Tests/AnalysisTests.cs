@@ -89,6 +89,13 @@ public class AnalysisTests
         var d = Assert.Single(r.Diagnostics);
         Assert.Equal(("HDLW0007", HdlDiagnosticSeverity.Warning, 2), (d.InternalId, d.Severity, d.Line));
         Assert.Contains("8-bit value to 4 bits", d.Message);
+
+        // An unsized literal's 32 bits are headroom, not a truncation.
+        Assert.Empty(Check("""
+            module m(input clk, output reg [3:0] c);
+              always @(posedge clk) c <= c + 1;
+            endmodule
+            """).Diagnostics);
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using TalnoLor.HdlEngine.Constants;
+using TalnoLor.HdlEngine.Lexer;
 using TalnoLor.HdlEngine.Parser;
 using TalnoLor.HdlEngine.Types;
 
@@ -9,8 +11,12 @@ namespace TalnoLor.HdlEngine.Symbols;
 /// </summary>
 internal static class HdlExpressionSizing
 {
-    /// <summary>An assignment source: its self-determined width and sign, constant value, and whether it is an explicit cast.</summary>
-    internal readonly record struct Source(HdlWidthInfo Width, HdlSignedness Signedness, HdlResolvedValue ConstantValue, bool IsCast);
+    /// <summary>
+    /// An assignment source: its self-determined width and sign, constant value, whether it is an
+    /// explicit cast, and whether an unsized literal operand (32 bits of headroom) sets its width.
+    /// </summary>
+    internal readonly record struct Source(HdlWidthInfo Width, HdlSignedness Signedness, HdlResolvedValue ConstantValue, bool IsCast,
+        bool HasUnsizedOperand);
 
     /// <summary>The outcome for one source and destination.</summary>
     internal readonly record struct Conversion(HdlWidthConversionKind Kind, int ReportedSourceWidth, int DestinationWidth)
@@ -24,8 +30,20 @@ internal static class HdlExpressionSizing
         var inner = expression;
         while (inner is ParenthesizedExpressionSyntax paren)
             inner = paren.Inner;
-        return new Source(info.Width, info.Signedness, info.ConstantValue, inner is CastExpressionSyntax);
+        return new Source(info.Width, info.Signedness, info.ConstantValue, inner is CastExpressionSyntax, HasUnsizedOperand(inner));
     }
+
+    /// <summary>Whether an operand of the expression's arithmetic is an unsized literal (<c>1</c>, <c>'d3</c>).</summary>
+    private static bool HasUnsizedOperand(ExpressionSyntax? expression) => expression switch
+    {
+        LiteralExpressionSyntax literal => literal.Token.Kind == TokenKind.IntegerLiteral
+            || (literal.Token.Kind == TokenKind.BasedIntegerLiteral && literal.Token.Text.TrimStart().StartsWith('\'')),
+        ParenthesizedExpressionSyntax paren => HasUnsizedOperand(paren.Inner),
+        UnaryExpressionSyntax unary => HasUnsizedOperand(unary.Operand),
+        BinaryExpressionSyntax binary => HasUnsizedOperand(binary.Left) || HasUnsizedOperand(binary.Right),
+        ConditionalExpressionSyntax conditional => HasUnsizedOperand(conditional.TrueExpression) || HasUnsizedOperand(conditional.FalseExpression),
+        _ => false,
+    };
 
     public static Conversion ClassifyConversion(Source source, HdlWidthInfo destinationWidth, HdlSignedness destinationSignedness)
     {
@@ -38,6 +56,10 @@ internal static class HdlExpressionSizing
         if (source.IsCast)
             return new Conversion(HdlWidthConversionKind.SuppressedByCast, from, to);
         if (source.ConstantValue.IsKnown && FitsIn(source.ConstantValue.Value, to, destinationSignedness))
+            return new Conversion(HdlWidthConversionKind.SuppressedByHeadroom, from, to);
+
+        // The 32 bits an unsized literal brings are headroom, not data the destination loses.
+        if (from > to && source.HasUnsizedOperand && from == HdlConstValue.IntegerWidth)
             return new Conversion(HdlWidthConversionKind.SuppressedByHeadroom, from, to);
 
         bool signed = source.Signedness == HdlSignedness.Signed;
