@@ -466,4 +466,21 @@ public class AnalysisTests
 
         Assert.Empty(r.Diagnostics);
     }
+    [Fact]
+    public void UnreadableRulePackIsALoadErrorNotAFailure()
+    {
+        try
+        {
+            HdlRuleRegistry.ResetForTests();
+            HdlRuleRegistry.InitializeForTests("{ not json", """{ "rulesetId": "sv", "language": "systemverilog", "rules": [] }""");
+
+            Assert.True(HdlRuleRegistry.IsInitialized);
+            Assert.Contains(HdlRuleRegistry.LoadErrors, e => e.Contains("not valid JSON", StringComparison.Ordinal));
+            Assert.Empty(HdlRuleRegistry.GetRulesForLanguage("verilog"));
+        }
+        finally
+        {
+            HdlRuleRegistry.ResetForTests();
+        }
+    }
 }
