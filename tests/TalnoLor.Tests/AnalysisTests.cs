@@ -89,6 +89,13 @@ public class AnalysisTests
         var d = Assert.Single(r.Diagnostics);
         Assert.Equal(("HDLW0007", HdlDiagnosticSeverity.Warning, 2), (d.InternalId, d.Severity, d.Line));
         Assert.Contains("8-bit value to 4 bits", d.Message);
+
+        // An unsized literal's 32 bits are headroom, not a truncation.
+        Assert.Empty(Check("""
+            module m(input clk, output reg [3:0] c);
+              always @(posedge clk) c <= c + 1;
+            endmodule
+            """).Diagnostics);
     }
 
     [Fact]
@@ -439,5 +446,41 @@ public class AnalysisTests
         var d = Assert.Single(r.Diagnostics, x => x.InternalId == "HDLS0006");
         Assert.Equal((HdlDiagnosticSeverity.Error, 6), (d.Severity, d.Line));
         Assert.DoesNotContain(r.Diagnostics, x => x.RuleId == "V1364_0052");
+    }
+    [Fact]
+    public void GenerateLoopUsesItsGenvarAndAnInactiveBranchIsNotChecked()
+    {
+        var r = Check("""
+            module m #(parameter N = 4) (input [N-1:0] a, output [N-1:0] y);
+              genvar i;
+              generate
+                for (i = 0; i < N; i = i + 1) begin : g
+                  assign y[i] = ~a[i];
+                end
+              endgenerate
+              generate if (N > 8) begin : big
+                assign y = undeclared_x;
+              end endgenerate
+            endmodule
+            """);
+
+        Assert.Empty(r.Diagnostics);
+    }
+    [Fact]
+    public void UnreadableRulePackIsALoadErrorNotAFailure()
+    {
+        try
+        {
+            HdlRuleRegistry.ResetForTests();
+            HdlRuleRegistry.InitializeForTests("{ not json", """{ "rulesetId": "sv", "language": "systemverilog", "rules": [] }""");
+
+            Assert.True(HdlRuleRegistry.IsInitialized);
+            Assert.Contains(HdlRuleRegistry.LoadErrors, e => e.Contains("not valid JSON", StringComparison.Ordinal));
+            Assert.Empty(HdlRuleRegistry.GetRulesForLanguage("verilog"));
+        }
+        finally
+        {
+            HdlRuleRegistry.ResetForTests();
+        }
     }
 }
