@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using TalnoLor.HdlEngine.Lexer;
+using TalnoLor.HdlEngine.Symbols;
 using TalnoLor.Refactoring;
 
 namespace TalnoLor.Refactoring {
@@ -50,9 +51,9 @@ namespace TalnoLor.Refactoring {
     static RenameNameVerdict CheckCollisions(RenameAnalysis analysis, string name) {
       RenameTarget target = analysis.Target;
 
-      if (target.Kind == RenameEntryKind.Module && analysis.DesignUnitNames.Contains(name))
+      if (target.Kind == HdlSymbolKind.Module && analysis.DesignUnitNames.Contains(name))
         return new RenameNameVerdict(RenameNameProblem.Collision, RenameText.NameIsDesignUnit(name));
-      if (target.Kind != RenameEntryKind.Module && analysis.InstantiatedTypesInModule.Contains(name))
+      if (target.Kind != HdlSymbolKind.Module && analysis.InstantiatedTypesInModule.Contains(name))
         return new RenameNameVerdict(RenameNameProblem.Collision, RenameText.NameIsDesignUnit(name));
 
       foreach (RenameDeclaration other in analysis.Declarations) {
@@ -72,7 +73,7 @@ namespace TalnoLor.Refactoring {
         }
       }
 
-      if (target.Kind != RenameEntryKind.Module && target.ModuleName is { } module
+      if (target.Kind != HdlSymbolKind.Module && target.ModuleName is { } module
           && analysis.IsImportedIntoModule(name))
         return new RenameNameVerdict(RenameNameProblem.Collision, RenameText.NameIsImported(name, module));
 

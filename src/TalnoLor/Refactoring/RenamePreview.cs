@@ -2,7 +2,7 @@ using System;
 
 namespace TalnoLor.Refactoring {
   /// <summary>A row of the preview tree; a file group row is a heading.</summary>
-  internal abstract record RenamePreviewRow(string AccessibleName) {
+  internal abstract record RenamePreviewRow(string AccessibleName = "") {
     public bool IsHeading => this is RenamePreviewGroupRow;
   }
 
