@@ -125,7 +125,7 @@ internal static class ConstraintSemanticAnalyzer
                 port, bindings, top.ConstantFunctions);
             ports.Add(new ConstraintTopPort(
                 port.Name, port.Direction, top.FilePath, port.Line, port.Column,
-                bounds?.Msb, bounds?.Lsb));
+                bounds is { } b ? Math.Min(b.Msb, b.Lsb) : null, bounds is { } c ? Math.Max(c.Msb, c.Lsb) : null));
         }
 
         return (ConstraintTopModuleState.Resolved, effectiveName, ports);
@@ -197,7 +197,7 @@ internal static class ConstraintSemanticAnalyzer
 
         foreach (ConstraintArgument argument in getPorts.PositionalArguments)
         {
-            if (argument.Kind is ConstraintArgumentKind.Word or ConstraintArgumentKind.BraceList)
+            if (argument.Kind is not (ConstraintArgumentKind.Word or ConstraintArgumentKind.Braced))
             {
                 continue;
             }

@@ -50,6 +50,35 @@ internal static class HdlDiagnosticFactory
         };
     }
 
+    /// <summary>A constraint file that does not parse (an unclosed brace, bracket or quote).</summary>
+    public static HdlSyntaxError Constraint(string filePath, int line, int column, string ruleId, string message, int? length)
+        => new(filePath, RtlLanguage.Constraint, line, column, message, HdlDiagnosticSeverity.Error)
+        {
+            InternalId = ruleId,
+            RuleId = ruleId,
+            Length = length,
+            SourceStage = HdlDiagnosticSourceStage.ConstraintParser,
+        };
+
+    /// <summary>
+    /// A constraint that disagrees with the design (a port the top module does not declare, a bit
+    /// outside its range, a pin assigned twice), with links to the places it concerns.
+    /// </summary>
+    public static HdlSyntaxError ConstraintSemantic(string filePath, int line, int column, string ruleId, string message,
+        int? length, IEnumerable<HdlRelatedLocation>? relatedLocations, IReadOnlyList<string> stableArguments)
+    {
+        var diagnostic = new HdlSyntaxError(filePath, RtlLanguage.Constraint, line, column, message, HdlDiagnosticSeverity.Warning)
+        {
+            InternalId = ruleId,
+            RuleId = ruleId,
+            Length = length,
+            SourceStage = HdlDiagnosticSourceStage.ConstraintSemantic,
+            StableArguments = stableArguments,
+        };
+        if (relatedLocations is not null) diagnostic.RelatedLocations.AddRange(relatedLocations);
+        return diagnostic;
+    }
+
     private static HdlDiagnosticSeverity SeverityOf(string? catalogSeverity) => catalogSeverity switch
     {
         "warning" => HdlDiagnosticSeverity.Warning,
