@@ -1,6 +1,7 @@
 using System.Linq;
 using TalnoLor.ConstraintEngine;
 using TalnoLor.Constraints;
+using TalnoLor.Inspector;
 
 namespace TalnoLor.Tests;
 
@@ -71,5 +72,19 @@ public class InspectorTests
             ConstraintPropertyReader.PropertiesOf(doc.Commands[1]).Select(p => (p.Name, p.Value)));
         Assert.True(doc.Commands[2].IsMalformed);
         Assert.Equal(("CSTR0002", 2), (doc.Diagnostics.Single().DiagnosticId, doc.Diagnostics.Single().Span.Line));
+    }
+
+    [Fact]
+    public void CaretFollowingShowsOnlyOneNewResolvedSymbol()
+    {
+        var shown = new InspectorSelectionRequest { Kind = InspectorTargetKind.Symbol, FilePath = "top.sv", SymbolKey = "a", Line = 3 };
+        var other = shown with { SymbolKey = "b", Line = 4, DocumentRevision = 9 };
+
+        Assert.Equal(InspectorFollowDecision.Pinned, InspectorFollowPolicy.Decide(true, true, true, 1, other, shown));
+        Assert.Equal(InspectorFollowDecision.Ambiguous, InspectorFollowPolicy.Decide(true, true, false, 2, other, shown));
+        Assert.Equal(InspectorFollowDecision.AlreadyShown, InspectorFollowPolicy.Decide(true, true, false, 1, shown with { DocumentRevision = 5 }, shown));
+        Assert.Equal(InspectorFollowDecision.UseResolvedSymbol, InspectorFollowPolicy.Decide(true, true, false, 1, other, shown));
+        Assert.Equal(new InspectorAdjacentSymbols(null, "b"), InspectorSymbolNavigator.Locate(["a", "b", "c"], "a"));
+        Assert.Equal(InspectorAdjacentSymbols.None, InspectorSymbolNavigator.Locate(["a", "b"], "z"));
     }
 }
