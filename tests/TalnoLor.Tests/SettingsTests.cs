@@ -74,4 +74,20 @@ public class SettingsTests
         Assert.Equal([SettingsSection.Recovery], result.Sections);
         Assert.Contains(SettingsSearchIndex.Search("mru").Matches, d => d.Id == "general.recentFileCount");
     }
+
+    [Fact]
+    public void TypedValuesAreRefusedOrClampedWithAReason()
+    {
+        Assert.Equal(SettingsValidationKind.NotANumber,
+            SettingsValidationService.ValidateInteger("editor.indentWidth", "four", 1, 16, out int indent)!.Kind);
+        Assert.Equal(1, indent);
+        var clamped = SettingsValidationService.ValidateInteger("editor.indentWidth", "40", 1, 16, out indent)!;
+        Assert.True(clamped.WasClamped);
+        Assert.Equal(16, indent);
+        Assert.Null(SettingsValidationService.ValidateInteger("editor.indentWidth", "8", 1, 16, out _));
+
+        var settings = new AppSettings { RecoveryIdleDelaySeconds = 30, RecoveryMaxIntervalSeconds = 20 };
+        var errors = SettingsValidationService.Validate(settings);
+        Assert.Contains(errors, e => e.SettingId == "recovery.maxIntervalSeconds" && e.Kind == SettingsValidationKind.InvalidCombination);
+    }
 }
