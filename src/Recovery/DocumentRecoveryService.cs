@@ -440,9 +440,13 @@ internal sealed class DocumentRecoveryService : IDisposable
         _timer.Change(wait, Timeout.InfiniteTimeSpan);
     }
 
+    /// <summary>
+    /// Removes resolved and expired entries, then the oldest entries beyond the count and total-size budgets.
+    /// </summary>
     private void RemoveExpiredEntries()
     {
         var now = _clock.Now;
+        var kept = new List<(string Meta, DateTimeOffset Snapshot, long Bytes)>();
         foreach (string meta in _fs.EnumerateFiles(EntriesDirectory, "*" + MetaSuffix))
         {
             try
@@ -454,8 +458,22 @@ internal sealed class DocumentRecoveryService : IDisposable
                     _fs.Delete(meta);
                     TryDelete(ContentPathFor(meta));
                 }
+                else if (metadata is not null)
+                {
+                    string content = ContentPathFor(meta);
+                    kept.Add((meta, metadata.SnapshotUtc, _fs.FileExists(content) ? _fs.GetFileLength(content) : 0));
+                }
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
+        }
+        long total = 0;
+        int count = 0;
+        foreach (var entry in kept.OrderByDescending(e => e.Snapshot))
+        {
+            if (++count <= Limits.MaxEntryCount && (total += entry.Bytes) <= Limits.MaxTotalBytes)
+                continue;
+            TryDelete(entry.Meta);
+            TryDelete(ContentPathFor(entry.Meta));
         }
         foreach (string temp in _fs.EnumerateFiles(EntriesDirectory, "*" + TempInfix + "*"))
         {

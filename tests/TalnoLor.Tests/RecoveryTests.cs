@@ -134,4 +134,25 @@ public class RecoveryTests
         Assert.Equal(1, report.TotalRemoved);
         Assert.Single(new DocumentRecoveryService(recovery, new RealRecoveryFileSystem()).LoadRecoverableDocuments());
     }
+
+    [Fact]
+    public void TheOldestEntriesBeyondTheCountBudgetAreRemovedAtStart()
+    {
+        string root = Directory.CreateTempSubdirectory("rtl-recovery").FullName;
+        var crashed = new DocumentRecoveryService(root, new RealRecoveryFileSystem());
+        crashed.StartSession();
+        foreach (string text in new[] { "oldest", "middle", "newest" })
+        {
+            var id = Guid.NewGuid();
+            crashed.NotifyDirty(id, null, text, true, () => text);
+            crashed.CaptureNow(id);
+            Thread.Sleep(20);
+        }
+
+        var next = new DocumentRecoveryService(root, new RealRecoveryFileSystem());
+        next.ApplyLimits(new RecoveryLimits { MaxEntryCount = 2 });
+        next.StartSession();
+
+        Assert.Equal(["newest", "middle"], next.LoadRecoverableDocuments().Select(e => e.Metadata!.DisplayName));
+    }
 }
