@@ -12,7 +12,7 @@ internal static class LeftRailState
     internal static string ToSetting(LeftPanel panel) => panel.ToString();
 
     /// <summary>
-    /// The active panel: the preferred one while it is shown, else the other shown panel, else none.
+    /// The active panel: the preferred one while it is shown, else the other shown panel (the folder first), else none.
     /// A panel without its folder or project open is never active.
     /// </summary>
     internal static LeftPanel Resolve(LeftPanel preferred, bool folderExists, bool folderVisible,
@@ -20,9 +20,7 @@ internal static class LeftRailState
     {
         bool folderShown = folderExists && folderVisible;
         bool projectShown = projectExists && projectVisible;
-        if (preferred == LeftPanel.Folder && folderShown) return LeftPanel.Folder;
         if (preferred == LeftPanel.Project && projectShown) return LeftPanel.Project;
-        if (projectShown && preferred != LeftPanel.Folder) return LeftPanel.Project;
         if (folderShown) return LeftPanel.Folder;
         return projectShown ? LeftPanel.Project : LeftPanel.None;
     }
