@@ -224,11 +224,11 @@ namespace TalnoLor
                 {
                     case "Problems":
                         if (PanelProblems.Visibility == Visibility.Visible)
-                            ProblemsList.Focus();
+                            CurrentProblemsListBox().Focus();
                         break;
                     case "DesignInspector":
                         if (PanelDesignInspector.Visibility == Visibility.Visible)
-                            InspectorTreeView.Focus();
+                            DesignInspectorReferenceList.Focus();
                         break;
                     case "Fsm":
                         if (PanelFsm.Visibility == Visibility.Visible)
@@ -236,11 +236,11 @@ namespace TalnoLor
                         break;
                     case "Console":
                         if (PanelConsole.Visibility == Visibility.Visible)
-                            ConsoleListBox.Focus();
+                            ConsoleList.Focus();
                         break;
                     case "HexViewer":
                         if (PanelHexViewer.Visibility == Visibility.Visible)
-                            HexViewerView?.FocusContent();
+                            HexViewSurface.Focus();
                         break;
                 }
             }));
