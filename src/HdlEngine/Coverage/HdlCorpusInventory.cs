@@ -90,6 +90,8 @@ internal enum HdlCorpusFindingDisposition
     IntentionallyConservativeWarning,
 
     NeedsInvestigation,
+
+    Uncategorized,
 }
 
 /// <summary>Corpus coverage is vertical: depth in one language region, never

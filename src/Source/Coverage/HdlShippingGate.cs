@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text.Json;
-using TalnoLor.HdlEngine.Corpus;
 using TalnoLor.HdlEngine.Grammar.Features;
 using TalnoLor.HdlEngine.RuleEngine;
 

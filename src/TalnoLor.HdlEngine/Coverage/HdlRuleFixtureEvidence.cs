@@ -1,5 +1,3 @@
-using TalnoLor.Hdl.Model;
-using TalnoLor.HdlEngine.Model;
 using System.Collections.Generic;
 
 namespace TalnoLor.HdlEngine.Coverage;

@@ -279,8 +279,8 @@ internal static class HdlCompatibilityCorpus
 
     private static bool IsSyntaxStage(HdlSyntaxError d)
         => d.SourceStage is HdlDiagnosticSourceStage.Preprocessor
-            or HdlDiagnosticSourceStage.Lex
-            or HdlDiagnosticSourceStage.Parse;
+            or HdlDiagnosticSourceStage.Lexer
+            or HdlDiagnosticSourceStage.Parser;
 
     public static IReadOnlyList<HdlCompatibilityCaseResult> RunAll(string repoRoot)
         => Enumerate(repoRoot).Select(c => Run(repoRoot, c)).ToList();

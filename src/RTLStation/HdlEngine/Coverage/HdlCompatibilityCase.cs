@@ -10,4 +10,4 @@ internal sealed record HdlCompatibilityCase(
     string Category,
     HdlCompatibilityExpectation Expectation,
     string RelativePath,
-    string ExpectedErrorId);
+    string? ExpectedErrorId = null);

@@ -25,6 +25,9 @@ namespace TalnoLor.HdlEngine.RuleEngine
         [JsonPropertyName("severity")]
         public string? Severity { get; set; }
 
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+
         [JsonPropertyName("suggestion")]
         public string? Suggestion { get; set; }
 
@@ -61,6 +64,8 @@ namespace TalnoLor.HdlEngine.RuleEngine
         public string SafeCategory => Category ?? "";
         [JsonIgnore]
         public string SafeSeverity => Severity ?? "";
+        [JsonIgnore]
+        public string SafeMessage => Message ?? "";
         [JsonIgnore]
         public string SafeSuggestion => Suggestion ?? "";
         [JsonIgnore]

@@ -1,0 +1,127 @@
+using System.Text.Json;
+using TalnoLor.HdlEngine.Coverage;
+using TalnoLor.HdlEngine.Grammar.Features;
+using TalnoLor.HdlEngine.RuleEngine;
+
+namespace TalnoLor.Tests;
+
+/// <summary>The reports read the process-wide rule registry, which these tests reload; they run alone.</summary>
+[CollectionDefinition("HdlRuleRegistry", DisableParallelization = true)]
+public class HdlRuleRegistryCollection { }
+
+[Collection("HdlRuleRegistry")]
+public class CoverageTests
+{
+    private static string Pack(string id, string language, IEnumerable<string> ruleIds) =>
+        JsonSerializer.Serialize(new
+        {
+            rulesetId = id,
+            language,
+            rules = ruleIds.Select(r => new { id = r, title = "Rule " + r, severity = "warning", checkType = "semantic-check" }),
+        });
+
+    [Fact]
+    public void RuleCoverageReportListsEveryRegisteredRule()
+    {
+        const string verilog = """
+            { "rulesetId": "v", "language": "verilog", "rules": [
+              { "id": "V1364_0059", "title": "Incomplete case", "severity": "warning", "message": "case not full", "checkType": "semantic-check" },
+              { "id": "V1364_0999", "title": "Style", "severity": "info", "checkType": "lint-style" } ] }
+            """;
+        const string systemVerilog = """
+            { "rulesetId": "sv", "language": "systemverilog", "rules": [
+              { "id": "SV1800_0118", "title": "Unexpected construct", "severity": "error", "checkType": "parser-check" } ] }
+            """;
+        try
+        {
+            HdlRuleRegistry.ResetForTests();
+            HdlRuleRegistry.InitializeForTests(verilog, systemVerilog);
+            var registered = HdlRuleRegistry.AllRuleSets.SelectMany(s => s.SafeRules).ToDictionary(r => r.SafeId);
+
+            var (markdown, json) = HdlCoverageReportWriter.BuildRuleImplementationCoverage();
+
+            using var doc = JsonDocument.Parse(json);
+            var rows = doc.RootElement.GetProperty("rules").EnumerateArray().ToList();
+            Assert.Equal(registered.Keys.Order(), rows.Select(r => r.GetProperty("ruleId").GetString()!).Order());
+            foreach (var row in rows)
+            {
+                var rule = registered[row.GetProperty("ruleId").GetString()!];
+                Assert.Equal(rule.ImplementationStatus.ToString(), row.GetProperty("implementationStatus").GetString());
+                Assert.Contains(rule.SafeId, markdown);
+            }
+            Assert.Equal(3, doc.RootElement.GetProperty("totals").GetProperty("totalRuleCount").GetInt32());
+            Assert.Equal(registered.Values.Count(r => r.ImplementationStatus == HdlRuleImplementationStatus.Implemented),
+                doc.RootElement.GetProperty("totals").GetProperty("implementedCount").GetInt32());
+        }
+        finally
+        {
+            HdlRuleRegistry.ResetForTests();
+        }
+    }
+
+    [Fact]
+    public void CapabilityDocumentMetricsMatchTheFeatureCatalog()
+    {
+        var features = HdlSyntaxFeatureCatalog.Features;
+
+        var (markdown, json) = HdlCapabilityDocumentBuilder.Build();
+
+        using var doc = JsonDocument.Parse(json);
+        var metrics = doc.RootElement.GetProperty("metrics");
+        var listed = doc.RootElement.GetProperty("features").EnumerateArray().ToList();
+        Assert.Equal(features.Count, metrics.GetProperty("totalFeatures").GetInt32());
+        Assert.Equal(features.Count(f => f.Dialect == HdlFeatureDialect.Verilog), metrics.GetProperty("verilogFeatures").GetInt32());
+        Assert.Equal(features.Count(f => f.Dialect == HdlFeatureDialect.SystemVerilog), metrics.GetProperty("systemVerilogFeatures").GetInt32());
+        Assert.Equal(features.Count(f => f.HasCompleteFixtureSet), metrics.GetProperty("featuresWithCompleteFixtureSet").GetInt32());
+        Assert.Equal(features.Select(f => f.FeatureId).Order(StringComparer.Ordinal), listed.Select(f => f.GetProperty("featureId").GetString()!));
+
+        // Every feature lands in exactly one bucket, and each bucket's count is the number of its features.
+        int bucketTotal = 0;
+        foreach (var (bucket, key) in new[] { ("FullySupported", "fullySupported"), ("PartiallySupported", "partiallySupported"),
+                     ("RecognizedButLimited", "recognizedButLimited"), ("ExplicitlyUnsupported", "explicitlyUnsupported"), ("NotApplicable", "notApplicable") })
+        {
+            int n = listed.Count(f => f.GetProperty("classification").GetString() == bucket);
+            Assert.Equal(n, metrics.GetProperty(key).GetInt32());
+            bucketTotal += n;
+        }
+        Assert.Equal(features.Count, bucketTotal);
+        Assert.Contains($"| Tracked syntax features | {features.Count} |", markdown);
+        Assert.All(features.Where(f => f.Support.SyntaxOverall == HdlFeatureSupport.NotApplicable),
+            f => Assert.Equal("NotApplicable", listed.Single(l => l.GetProperty("featureId").GetString() == f.FeatureId).GetProperty("classification").GetString()));
+    }
+
+    [Fact]
+    public void ShippingGateVerdictFollowsTheRuleCatalogs()
+    {
+        var mapped = HdlDiagnosticRuleMapper.AllEntries;
+        try
+        {
+            // As shipped: no rule pack is embedded, so every mapped diagnostic points at a rule nobody loaded.
+            HdlRuleRegistry.ResetForTests();
+            var shipped = HdlShippingGate.Evaluate();
+            int withRule = HdlDiagnosticRegistry.AllInternalDiagnosticIds().Count(id => mapped.Any(e => e.InternalId == id
+                && ((e.VerilogRuleId ?? "").Length > 0 || (e.SystemVerilogRuleId ?? "").Length > 0)));
+            Assert.True(withRule > 0);
+            Assert.Equal(withRule, shipped.BrokenRuleReferenceCount);
+            Assert.False(shipped.GatesPassed);
+            Assert.Equal("NotQualified", shipped.ShippingStatus);
+            Assert.Equal(HdlSyntaxFeatureCatalog.Features.Count(f => f.Support.SyntaxOverall == HdlFeatureSupport.Supported), shipped.FeaturesSupported);
+            Assert.Contains("\"ShippingStatus\": \"NotQualified\"", HdlShippingGate.BuildManifestJson());
+
+            // With packs holding every rule the mapper names, the references resolve.
+            HdlRuleRegistry.ResetForTests();
+            HdlRuleRegistry.InitializeForTests(
+                Pack("v", "verilog", mapped.Select(e => e.VerilogRuleId ?? "").Where(id => id.Length > 0).Distinct()),
+                Pack("sv", "systemverilog", mapped.Select(e => e.SystemVerilogRuleId ?? "").Where(id => id.Length > 0).Distinct()));
+            var loaded = HdlShippingGate.Evaluate();
+            Assert.Equal(0, loaded.BrokenRuleReferenceCount);
+            Assert.Equal(HdlDiagnosticRegistry.ClassifyAll().Count(c => !c.IsApproved), loaded.UnapprovedIdCount);
+            Assert.Equal(loaded.UnapprovedIdCount == 0 ? "QualifiedWithDocumentedLimitations" : "NotQualified", loaded.ShippingStatus);
+            Assert.Equal(HdlRuleRegistry.GetRulesForLanguage("verilog").Count, loaded.VerilogRuleCount);
+        }
+        finally
+        {
+            HdlRuleRegistry.ResetForTests();
+        }
+    }
+}
