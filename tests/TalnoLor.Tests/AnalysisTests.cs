@@ -224,11 +224,10 @@ public class AnalysisTests
     }
 
     [Fact]
-    public void RuleRegistryLoadsClassifiesAndEnrichesDiagnostics()
+    public void RuleRegistryLoadsTheShippedCatalogsClassifiesAndEnrichesDiagnostics()
     {
-        const string verilogRules = """
-            { "rulesetId": "v", "language": "verilog", "standard": "IEEE 1364-2005", "rules": [
-              { "id": "V1364_0059", "title": "Incomplete case", "severity": "warning", "category": "rtl", "checkType": "semantic-check" },
+        const string brokenRules = """
+            { "rulesetId": "v", "language": "verilog", "rules": [
               { "id": "V1364_0999", "title": "Style", "severity": "info", "checkType": "lint-style" },
               { "id": "V1364_0998", "title": "Off", "severity": "warning", "enabled": false },
               { "title": "No id", "severity": "error" } ] }
@@ -236,20 +235,41 @@ public class AnalysisTests
         try
         {
             HdlRuleRegistry.ResetForTests();
-            HdlRuleRegistry.InitializeForTests(verilogRules, """{ "rulesetId": "sv", "language": "systemverilog", "rules": [] }""");
+            HdlRuleRegistry.Initialize();
 
-            Assert.Equal(3, HdlRuleRegistry.TotalRuleCount);
-            Assert.Equal(HdlRuleImplementationStatus.Implemented, HdlRuleRegistry.GetRuleById("V1364_0059", "verilog")!.ImplementationStatus);
-            Assert.Equal(HdlRuleImplementationStatus.MetadataOnly, HdlRuleRegistry.GetRuleById("V1364_0999", "verilog")!.ImplementationStatus);
-            Assert.Equal(HdlRuleExecutionStatus.Disabled, HdlRuleRegistry.GetRuleById("V1364_0998", "verilog")!.ExecutionStatus);
-            Assert.Single(HdlRuleRegistry.InvalidRuleDefinitions);
+            Assert.Empty(HdlRuleRegistry.LoadErrors);
+            Assert.Empty(HdlRuleRegistry.LoadWarnings);
+            Assert.Empty(HdlRuleRegistry.InvalidRuleDefinitions);
+            Assert.Empty(HdlRuleRegistry.DuplicateRuleIds);
+            Assert.Equal(["verilog", "systemverilog"], HdlRuleRegistry.AllRuleSets.Select(s => s.SafeLanguage));
+            Assert.All(HdlRuleRegistry.AllRuleSets, s => Assert.NotEmpty(s.SafeRules));
+            // Every rule with fixtures is in the catalogs, with the fixtures' severity.
+            foreach (var f in HdlEngine.Coverage.HdlRuleFixtureCatalog.Entries)
+            {
+                var fixtureRule = HdlRuleRegistry.GetRuleById(f.RuleId, f.Language == RtlLanguage.SystemVerilog ? "systemverilog" : "verilog");
+                Assert.Equal(f.ExpectedSeverity.ToString().ToLowerInvariant(), fixtureRule?.SafeSeverity);
+            }
+            var (_, coverageJson) = HdlEngine.Coverage.HdlCoverageReportWriter.BuildRuleImplementationCoverage();
+            using (var coverage = System.Text.Json.JsonDocument.Parse(coverageJson))
+                Assert.Equal(HdlRuleRegistry.TotalRuleCount, coverage.RootElement.GetProperty("totals").GetProperty("totalRuleCount").GetInt32());
 
+            var rule = HdlRuleRegistry.GetRuleById("V1364_0059", "verilog")!;
+            Assert.Equal(HdlRuleImplementationStatus.Implemented, rule.ImplementationStatus);
             var r = Check("""
                 module m(input sel, output reg y);
                   always @(*) case (sel) 1'b0: y = 1'b1; endcase
                 endmodule
                 """);
-            Assert.Equal("Incomplete case", Assert.Single(r.Diagnostics, d => d.InternalId == "HDLR0005").RuleTitle);
+            var d = Assert.Single(r.Diagnostics, d => d.InternalId == "HDLR0005");
+            Assert.Equal(("V1364_0059", rule.SafeTitle, "Verilog-1364-2005"), (d.RuleId, d.RuleTitle, d.RuleStandard));
+            Assert.NotEmpty(rule.SafeTitle);
+
+            HdlRuleRegistry.ResetForTests();
+            HdlRuleRegistry.InitializeForTests(brokenRules, """{ "rulesetId": "sv", "language": "systemverilog", "rules": [] }""");
+            Assert.Equal(HdlRuleExecutionStatus.Disabled, HdlRuleRegistry.GetRuleById("V1364_0998", "verilog")!.ExecutionStatus);
+            Assert.Equal(HdlRuleImplementationStatus.MetadataOnly, HdlRuleRegistry.GetRuleById("V1364_0999", "verilog")!.ImplementationStatus);
+            Assert.Single(HdlRuleRegistry.InvalidRuleDefinitions);
+            Assert.Equal(2, HdlRuleRegistry.TotalRuleCount);
         }
         finally
         {

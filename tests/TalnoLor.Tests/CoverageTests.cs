@@ -96,8 +96,9 @@ public class CoverageTests
         var mapped = HdlDiagnosticRuleMapper.AllEntries;
         try
         {
-            // As shipped: no rule pack is embedded, so every mapped diagnostic points at a rule nobody loaded.
+            // With empty packs, every mapped diagnostic points at a rule nobody loaded.
             HdlRuleRegistry.ResetForTests();
+            HdlRuleRegistry.InitializeForTests(Pack("v", "verilog", []), Pack("sv", "systemverilog", []));
             var shipped = HdlShippingGate.Evaluate();
             int withRule = HdlDiagnosticRegistry.AllInternalDiagnosticIds().Count(id => mapped.Any(e => e.InternalId == id
                 && ((e.VerilogRuleId ?? "").Length > 0 || (e.SystemVerilogRuleId ?? "").Length > 0)));
@@ -108,11 +109,8 @@ public class CoverageTests
             Assert.Equal(HdlSyntaxFeatureCatalog.Features.Count(f => f.Support.SyntaxOverall == HdlFeatureSupport.Supported), shipped.FeaturesSupported);
             Assert.Contains("\"ShippingStatus\": \"NotQualified\"", HdlShippingGate.BuildManifestJson());
 
-            // With packs holding every rule the mapper names, the references resolve.
+            // As shipped, the embedded catalogs hold every rule the mapper names, so the references resolve.
             HdlRuleRegistry.ResetForTests();
-            HdlRuleRegistry.InitializeForTests(
-                Pack("v", "verilog", mapped.Select(e => e.VerilogRuleId ?? "").Where(id => id.Length > 0).Distinct()),
-                Pack("sv", "systemverilog", mapped.Select(e => e.SystemVerilogRuleId ?? "").Where(id => id.Length > 0).Distinct()));
             var loaded = HdlShippingGate.Evaluate();
             Assert.Equal(0, loaded.BrokenRuleReferenceCount);
             Assert.Equal(HdlDiagnosticRegistry.ClassifyAll().Count(c => !c.IsApproved), loaded.UnapprovedIdCount);
