@@ -27,13 +27,11 @@ using TalnoLor.Analysis;
 using TalnoLor.Diagnostics;
 using TalnoLor.Editor;
 using TalnoLor.Logging;
-using TalnoLor.Parsing;
 using TalnoLor.Project;
-using TalnoLor.RuleEngine;
-using TalnoLor.Urt;
 
 namespace TalnoLor
 {
+#if DECOMPILED_REPEAT // repeat of CheckSyntaxForActiveFileAsync (src/RTLStation/MainWindow/MainWindow.xaml.cs): the compiler-generated state machine of that method, decompiled
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
         private partial struct sg : IAsyncStateMachine
@@ -268,6 +266,7 @@ namespace TalnoLor
             }
         }
     }
+#endif
 
     internal readonly record struct EditorDeclarationTarget(string FilePath, int Line, int Column, string Description);
 
