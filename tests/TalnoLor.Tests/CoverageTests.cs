@@ -124,4 +124,28 @@ public class CoverageTests
             HdlRuleRegistry.ResetForTests();
         }
     }
+    [Fact]
+    public void ShippingManifestBlocksOnMissingOrFailingRobustnessCampaigns()
+    {
+        static List<string> Blocking(HdlShippingManifestInputs? inputs)
+        {
+            using var doc = JsonDocument.Parse(HdlShippingManifest.BuildJson(inputs));
+            Assert.Equal("NotPassed", doc.RootElement.GetProperty("releaseStatus").GetString());
+            return doc.RootElement.GetProperty("blockingReasons").EnumerateArray().Select(e => e.GetString()!).ToList();
+        }
+
+        var none = Blocking(null);
+        Assert.Contains("robustness campaign results were not supplied to the generator", none);
+        Assert.Contains("known-clean corpus results were not supplied to the generator", none);
+
+        var crashed = new HdlRobustnessCampaignSummary("mutations", 4, 40, 1, 0, 0, 0, 0, 0, 0, 0);
+        var clean = crashed with { CrashCount = 0 };
+        Assert.False(crashed.Passed);
+        var failing = Blocking(new HdlShippingManifestInputs(RobustnessCampaigns: [clean, crashed], CorpusErrorSeverityCount: 0, CorpusResolutionWarningCount: 0));
+        Assert.Contains("a robustness campaign reported a crash, hang, bound violation or integrity failure", failing);
+        Assert.DoesNotContain(failing, r => r.StartsWith("known-clean corpus", StringComparison.Ordinal));
+
+        var passing = Blocking(new HdlShippingManifestInputs(RobustnessCampaigns: [clean]));
+        Assert.DoesNotContain(passing, r => r.Contains("robustness campaign", StringComparison.Ordinal));
+    }
 }
