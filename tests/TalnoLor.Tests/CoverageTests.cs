@@ -116,7 +116,9 @@ public class CoverageTests
             var loaded = HdlShippingGate.Evaluate();
             Assert.Equal(0, loaded.BrokenRuleReferenceCount);
             Assert.Equal(HdlDiagnosticRegistry.ClassifyAll().Count(c => !c.IsApproved), loaded.UnapprovedIdCount);
-            Assert.Equal(loaded.UnapprovedIdCount == 0 ? "QualifiedWithDocumentedLimitations" : "NotQualified", loaded.ShippingStatus);
+            Assert.Equal(0, loaded.UnapprovedIdCount);
+            Assert.True(loaded.GatesPassed);
+            Assert.Equal("QualifiedWithDocumentedLimitations", loaded.ShippingStatus);
             Assert.Equal(HdlRuleRegistry.GetRulesForLanguage("verilog").Count, loaded.VerilogRuleCount);
         }
         finally
@@ -147,5 +149,30 @@ public class CoverageTests
 
         var passing = Blocking(new HdlShippingManifestInputs(RobustnessCampaigns: [clean]));
         Assert.DoesNotContain(passing, r => r.Contains("robustness campaign", StringComparison.Ordinal));
+    }
+    [Fact]
+    public void GrammarCoverageReportCountsOnlyGrammarCasesByStatus()
+    {
+        var manifest = JsonSerializer.Deserialize<HdlGrammarCoverageManifest>("""
+            { "cases": [
+              { "testId": "G002", "construct": "always_ff", "language": "SystemVerilog", "category": "Grammar/Positive", "expectedStatus": "supported", "expectedDiagnosticIds": [] },
+              { "testId": "G001", "construct": "missing endmodule", "language": "Verilog", "category": "Grammar/Negative", "expectedStatus": "invalid", "expectedDiagnosticIds": ["HDLP0001"] },
+              { "testId": "G003", "construct": "checker", "language": "SystemVerilog", "category": "KnownUnsupported", "expectedStatus": "partial", "notes": "a|b" },
+              { "testId": "R001", "construct": "width", "category": "Rules/Positive", "expectedStatus": "supported" } ] }
+            """)!;
+
+        var (markdown, json) = HdlCoverageReportWriter.BuildGrammarSupportCoverage(manifest);
+
+        using var doc = JsonDocument.Parse(json);
+        var totals = doc.RootElement.GetProperty("totals");
+        Assert.Equal(3, totals.GetProperty("caseCount").GetInt32());
+        Assert.Equal(1, totals.GetProperty("supported").GetInt32());
+        Assert.Equal(1, totals.GetProperty("partial").GetInt32());
+        Assert.Equal(1, totals.GetProperty("provenInvalidNegative").GetInt32());
+        var cases = doc.RootElement.GetProperty("cases").EnumerateArray().ToList();
+        Assert.Equal(["G001", "G002", "G003"], cases.Select(c => c.GetProperty("testId").GetString()!));
+        Assert.Equal("HdlParser", cases[0].GetProperty("component").GetString());
+        Assert.Contains("| G003 | checker | SystemVerilog | partial |", markdown);
+        Assert.Contains("a\\|b", markdown);
     }
 }
