@@ -1,4 +1,5 @@
 using System.Text.Json;
+using TalnoLor.HdlEngine;
 using TalnoLor.HdlEngine.Coverage;
 using TalnoLor.HdlEngine.Grammar.Features;
 using TalnoLor.HdlEngine.RuleEngine;
@@ -174,5 +175,27 @@ public class CoverageTests
         Assert.Equal("HdlParser", cases[0].GetProperty("component").GetString());
         Assert.Contains("| G003 | checker | SystemVerilog | partial |", markdown);
         Assert.Contains("a\\|b", markdown);
+    }
+    [Fact]
+    public void InjectedEngineFaultBecomesAnInternalFailureDiagnostic()
+    {
+        var fault = new InvalidOperationException("injected");
+        try
+        {
+            TalnoLor.HdlEngine.Diagnostics.HdlEngineTestHooks.FaultInjector = () => throw fault;
+
+            var result = HdlAnalysisService.Check("/tmp/f.v", "module f; endmodule\n", RtlLanguage.Verilog);
+
+            var d = Assert.Single(result.Diagnostics);
+            Assert.Equal("RTLC0001", d.InternalId);
+            Assert.Equal(HdlDiagnosticSourceStage.InternalFailure, d.SourceStage);
+            Assert.Same(fault, TalnoLor.HdlEngine.Diagnostics.HdlEngineTestHooks.LastBoundaryException);
+        }
+        finally
+        {
+            TalnoLor.HdlEngine.Diagnostics.HdlEngineTestHooks.FaultInjector = null;
+            TalnoLor.HdlEngine.Diagnostics.HdlEngineTestHooks.LastBoundaryException = null;
+        }
+        Assert.DoesNotContain(HdlAnalysisService.Check("/tmp/f.v", "module f; endmodule\n", RtlLanguage.Verilog).Diagnostics, x => x.InternalId == "RTLC0001");
     }
 }
