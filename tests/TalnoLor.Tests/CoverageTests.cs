@@ -1,4 +1,5 @@
 using System.Text.Json;
+using TalnoLor.HdlEngine;
 using TalnoLor.HdlEngine.Coverage;
 using TalnoLor.HdlEngine.Grammar.Features;
 using TalnoLor.HdlEngine.RuleEngine;
@@ -114,12 +115,85 @@ public class CoverageTests
             var loaded = HdlShippingGate.Evaluate();
             Assert.Equal(0, loaded.BrokenRuleReferenceCount);
             Assert.Equal(HdlDiagnosticRegistry.ClassifyAll().Count(c => !c.IsApproved), loaded.UnapprovedIdCount);
-            Assert.Equal(loaded.UnapprovedIdCount == 0 ? "QualifiedWithDocumentedLimitations" : "NotQualified", loaded.ShippingStatus);
+            Assert.Equal(0, loaded.UnapprovedIdCount);
+            Assert.True(loaded.GatesPassed);
+            Assert.Equal("QualifiedWithDocumentedLimitations", loaded.ShippingStatus);
             Assert.Equal(HdlRuleRegistry.GetRulesForLanguage("verilog").Count, loaded.VerilogRuleCount);
         }
         finally
         {
             HdlRuleRegistry.ResetForTests();
         }
+    }
+    [Fact]
+    public void ShippingManifestBlocksOnMissingOrFailingRobustnessCampaigns()
+    {
+        static List<string> Blocking(HdlShippingManifestInputs? inputs)
+        {
+            using var doc = JsonDocument.Parse(HdlShippingManifest.BuildJson(inputs));
+            Assert.Equal("NotPassed", doc.RootElement.GetProperty("releaseStatus").GetString());
+            return doc.RootElement.GetProperty("blockingReasons").EnumerateArray().Select(e => e.GetString()!).ToList();
+        }
+
+        var none = Blocking(null);
+        Assert.Contains("robustness campaign results were not supplied to the generator", none);
+        Assert.Contains("known-clean corpus results were not supplied to the generator", none);
+
+        var crashed = new HdlRobustnessCampaignSummary("mutations", 4, 40, 1, 0, 0, 0, 0, 0, 0, 0);
+        var clean = crashed with { CrashCount = 0 };
+        Assert.False(crashed.Passed);
+        var failing = Blocking(new HdlShippingManifestInputs(RobustnessCampaigns: [clean, crashed], CorpusErrorSeverityCount: 0, CorpusResolutionWarningCount: 0));
+        Assert.Contains("a robustness campaign reported a crash, hang, bound violation or integrity failure", failing);
+        Assert.DoesNotContain(failing, r => r.StartsWith("known-clean corpus", StringComparison.Ordinal));
+
+        var passing = Blocking(new HdlShippingManifestInputs(RobustnessCampaigns: [clean]));
+        Assert.DoesNotContain(passing, r => r.Contains("robustness campaign", StringComparison.Ordinal));
+    }
+    [Fact]
+    public void GrammarCoverageReportCountsOnlyGrammarCasesByStatus()
+    {
+        var manifest = JsonSerializer.Deserialize<HdlGrammarCoverageManifest>("""
+            { "cases": [
+              { "testId": "G002", "construct": "always_ff", "language": "SystemVerilog", "category": "Grammar/Positive", "expectedStatus": "supported", "expectedDiagnosticIds": [] },
+              { "testId": "G001", "construct": "missing endmodule", "language": "Verilog", "category": "Grammar/Negative", "expectedStatus": "invalid", "expectedDiagnosticIds": ["HDLP0001"] },
+              { "testId": "G003", "construct": "checker", "language": "SystemVerilog", "category": "KnownUnsupported", "expectedStatus": "partial", "notes": "a|b" },
+              { "testId": "R001", "construct": "width", "category": "Rules/Positive", "expectedStatus": "supported" } ] }
+            """)!;
+
+        var (markdown, json) = HdlCoverageReportWriter.BuildGrammarSupportCoverage(manifest);
+
+        using var doc = JsonDocument.Parse(json);
+        var totals = doc.RootElement.GetProperty("totals");
+        Assert.Equal(3, totals.GetProperty("caseCount").GetInt32());
+        Assert.Equal(1, totals.GetProperty("supported").GetInt32());
+        Assert.Equal(1, totals.GetProperty("partial").GetInt32());
+        Assert.Equal(1, totals.GetProperty("provenInvalidNegative").GetInt32());
+        var cases = doc.RootElement.GetProperty("cases").EnumerateArray().ToList();
+        Assert.Equal(["G001", "G002", "G003"], cases.Select(c => c.GetProperty("testId").GetString()!));
+        Assert.Equal("HdlParser", cases[0].GetProperty("component").GetString());
+        Assert.Contains("| G003 | checker | SystemVerilog | partial |", markdown);
+        Assert.Contains("a\\|b", markdown);
+    }
+    [Fact]
+    public void InjectedEngineFaultBecomesAnInternalFailureDiagnostic()
+    {
+        var fault = new InvalidOperationException("injected");
+        try
+        {
+            TalnoLor.HdlEngine.Diagnostics.HdlEngineTestHooks.FaultInjector = () => throw fault;
+
+            var result = HdlAnalysisService.Check("/tmp/f.v", "module f; endmodule\n", RtlLanguage.Verilog);
+
+            var d = Assert.Single(result.Diagnostics);
+            Assert.Equal("RTLC0001", d.InternalId);
+            Assert.Equal(HdlDiagnosticSourceStage.InternalFailure, d.SourceStage);
+            Assert.Same(fault, TalnoLor.HdlEngine.Diagnostics.HdlEngineTestHooks.LastBoundaryException);
+        }
+        finally
+        {
+            TalnoLor.HdlEngine.Diagnostics.HdlEngineTestHooks.FaultInjector = null;
+            TalnoLor.HdlEngine.Diagnostics.HdlEngineTestHooks.LastBoundaryException = null;
+        }
+        Assert.DoesNotContain(HdlAnalysisService.Check("/tmp/f.v", "module f; endmodule\n", RtlLanguage.Verilog).Diagnostics, x => x.InternalId == "RTLC0001");
     }
 }
