@@ -4,6 +4,9 @@ using TalnoLor.HdlEngine.Parser;
 using TalnoLor.HdlEngine.RuleEngine;
 using TalnoLor.HdlEngine.Symbols;
 
+// The rule registry is process-wide and some tests reset it: no two tests run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TalnoLor.Tests;
 
 public class AnalysisTests
