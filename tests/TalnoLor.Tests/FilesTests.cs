@@ -151,4 +151,26 @@ public class FilesTests
         Assert.Equal(DiskComparison.Missing, baseline.CompareWith(DocumentDiskBaseline.Capture(path)));
         Assert.False(SaveFailureClassifier.ExternalConflict(path, "", DiskComparison.Missing).Actions.HasFlag(SaveRecoveryActions.Reload));
     }
+
+    [Fact]
+    public void SaveAllReportsWhatWasSavedAndWhatStillHasChanges()
+    {
+        var a = new SaveAllCandidate(Guid.NewGuid(), "a.v", "/w/a.v");
+        var b = new SaveAllCandidate(Guid.NewGuid(), "b.v", "/w/b.v");
+        var untitled = new SaveAllCandidate(Guid.NewGuid(), "Untitled-1", null);
+        var coordinator = new SaveAllCoordinator(c => c.DocumentId == a.DocumentId
+            ? DocumentSaveOutcome.Success(c.DocumentId, c.DisplayName, c.FilePath!, renamed: false)
+            : c.IsUntitled
+                ? DocumentSaveOutcome.Cancelled(c.DocumentId, c.DisplayName, null)
+                : throw new UnauthorizedAccessException("denied"));
+
+        var result = coordinator.SaveAll([a, b, untitled]);
+
+        Assert.Equal(SaveAllStatus.PartiallySaved, result.Status);
+        Assert.False(result.MayContinueClosing);
+        Assert.Equal(["b.v", "Untitled-1"], result.StillDirty.Select(o => o.DisplayName));
+        Assert.Equal(SaveFailureCategory.UnauthorizedAccess, result.Failed.Single().Failure!.Category);
+        Assert.StartsWith("Saved 1 file(s):\n  a.v (/w/a.v)\n\n2 file(s) still have unsaved changes:", result.BuildSummary());
+        Assert.Equal(SaveAllStatus.NothingToSave, coordinator.SaveAll([]).Status);
+    }
 }
