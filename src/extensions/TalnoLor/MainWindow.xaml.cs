@@ -103,7 +103,7 @@ namespace TalnoLor
         }
 
         private async System.Threading.Tasks.Task RunProjectCheck(bool focusProblemsOnFailure = false,
-            AnalysisTrigger trigger = AnalysisTrigger.UserAction)
+            AnalysisTrigger trigger = AnalysisTrigger.Manual)
         {
             bool quiet = trigger == AnalysisTrigger.Automatic;
             if (!ProjectService.IsProjectOpen || ProjectService.ProjectDirectory == null)

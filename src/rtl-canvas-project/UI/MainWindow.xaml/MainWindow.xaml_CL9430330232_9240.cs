@@ -8,7 +8,7 @@ using TalnoLor.HdlEngine.SymbolInfo;
 
 namespace TalnoLor
 {
-    public partial class MainWindow : System.Windows.Window, System.ComponentModel.INotifyPropertyChanged, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class MainWindow : System.Windows.Window, System.ComponentModel.INotifyPropertyChanged
     {
 
         /// <summary>
