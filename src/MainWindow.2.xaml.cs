@@ -10,13 +10,10 @@ using Microsoft.Win32;
 using ICSharpCode.AvalonEdit.Highlighting;
 using TalnoLor.Analysis;
 using TalnoLor.ConsoleModel;
-using TalnoLor.FsmEditor;
 using TalnoLor.HdlEngine.FileStructure;
-using TalnoLor.HdlEngine.References;
 using TalnoLor.Import;
 using TalnoLor.Logging;
 using TalnoLor.Project;
-using TalnoLor.Project.AdvancedFile;
 using TalnoLor.WorkspaceCache;
 
 namespace TalnoLor

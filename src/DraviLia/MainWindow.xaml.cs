@@ -15,19 +15,9 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using TalnoLor.Analysis;
-using TalnoLor.Debugging;
 using TalnoLor.Diagnostics;
 using TalnoLor.Files;
-using TalnoLor.Projects;
-using TalnoLor.Highlighting;
-using TalnoLor.Hover;
 using TalnoLor.Logging;
-using TalnoLor.Parsing;
-using TalnoLor.Scripting;
-using TalnoLor.Settings;
-using TalnoLor.Stores;
-using TalnoLor.ToolWindows;
-using TalnoLor.Structure;
 
 namespace TalnoLor
 {

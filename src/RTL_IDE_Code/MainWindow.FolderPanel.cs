@@ -12,13 +12,9 @@ using System.Windows.Shapes;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Editing;
 using Microsoft.Win32;
-using TalnoLor.EditorLanguage;
 using TalnoLor.FileWatching;
 using TalnoLor.Files;
 using TalnoLor.Logging;
-using TalnoLor.ProductDocuments;
-using TalnoLor.Search;
-using TalnoLor.UI.Components;
 
 namespace TalnoLor
 {

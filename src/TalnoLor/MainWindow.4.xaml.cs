@@ -27,18 +27,8 @@ using ICSharpCode.AvalonEdit.Rendering;
 using ICSharpCode.AvalonEdit.Search;
 using ICSharpCode.AvalonEdit.Utils;
 using TalnoLor.Accessibility;
-using TalnoLor.Commands;
-using TalnoLor.Commands.Compilation;
-using TalnoLor.Commands.Files;
-using TalnoLor.Commands.Project;
-using TalnoLor.Commands.Verilog;
 using TalnoLor.Diagnostics;
-using TalnoLor.Distribution;
-using TalnoLor.Explorer;
 using TalnoLor.Files;
-using TalnoLor.Interactive;
-using TalnoLor.Regproj;
-using TalnoLor.Verilog.Simulation;
 
 namespace TalnoLor
 {

@@ -1,13 +1,11 @@
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Rendering;
 using TalnoLor.Analysis;
-using TalnoLor.DialogServices;
 using TalnoLor.Editor;
 using TalnoLor.HdlEngine.Analysis;
 using TalnoLor.HdlEngine.FileStructure;
 using TalnoLor.HdlEngine.Semantic;
 using TalnoLor.Logging;
-using TalnoLor.Pipeline;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -19,16 +19,12 @@ using TalnoLor.Analysis;
 using TalnoLor.Diagnostics;
 using TalnoLor.Editor;
 using TalnoLor.Files.Binary;
-using TalnoLor.Files.Hardware;
-using TalnoLor.Hardware;
 using TalnoLor.HdlEngine;
 using TalnoLor.HdlEngine.FileStructure;
 using TalnoLor.Logging;
 using TalnoLor.Recovery;
-using TalnoLor.SimpleWorkspace;
 using TalnoLor.Snapshots;
 using TalnoLor.Storage;
-using TalnoLor.Tools;
 using TalnoLor.WorkspaceCache;
 
 namespace TalnoLor

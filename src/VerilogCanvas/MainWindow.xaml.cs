@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using TalnoLor.Project;
-using TalnoLor.Ui.WorkspaceShell;
 
 namespace TalnoLor
 {

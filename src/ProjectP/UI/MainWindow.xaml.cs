@@ -1,8 +1,5 @@
 using ICSharpCode.AvalonEdit.Document;
-using TalnoLor.Core;
-using TalnoLor.Database;
 using TalnoLor.Editor;
-using TalnoLor.Utils;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -18,7 +18,6 @@ using TalnoLor.Logging;
 using TalnoLor.Project;
 using TalnoLor.WorkspaceCache;
 using TalnoLor.Snapshots;
-using TalnoLor.Views.Accessibility;
 namespace TalnoLor
 {
     /// <summary>
