@@ -43,7 +43,7 @@ namespace TalnoLor
         private sealed record CapturedSource(
             string Path,
             bool IsSystemVerilog,
-            string BufferText,
+            string? BufferText,
             Guid? DocumentId,
             long Revision,
             SourceTextEncoding Encoding,

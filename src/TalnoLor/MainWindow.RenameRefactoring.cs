@@ -25,11 +25,6 @@ namespace TalnoLor
     /// the dialog in <see cref="RenameSymbolWindow"/>.</summary>
     public partial class MainWindow
     {
-        private sealed record CapturedSource(string Path, bool IsSystemVerilog, string? BufferText,
-            Guid? DocumentId, long Revision, SourceTextEncoding Encoding, HdlSymbolInfoIndex? TabIndex);
-
-        private sealed record CapturedRenameSources(List<CapturedSource> Sources, RenameScope Scope);
-
         private void InitializeDocumentRecovery()
         {
             ApplyRecoverySettings();

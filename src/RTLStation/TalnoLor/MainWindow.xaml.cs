@@ -341,8 +341,6 @@ namespace TalnoLor
         // Screen-reader announcements
         // ------------------------------------------------------------------
 
-        private DeduplicatingAnnouncer? _announcer;
-
         /// <summary>
         /// The main window's announcer: a deduplicating wrapper over the WPF
         /// peer. Built on first use.
