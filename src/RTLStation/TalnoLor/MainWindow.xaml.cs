@@ -18,7 +18,6 @@ using TalnoLor.Logging;
 using TalnoLor.Project;
 using TalnoLor.WorkspaceCache;
 using TalnoLor.Snapshots;
-using TalnoLor.Views.Accessibility;
 namespace TalnoLor
 {
     /// <summary>
@@ -341,8 +340,6 @@ namespace TalnoLor
         // ------------------------------------------------------------------
         // Screen-reader announcements
         // ------------------------------------------------------------------
-
-        private DeduplicatingAnnouncer? _announcer;
 
         /// <summary>
         /// The main window's announcer: a deduplicating wrapper over the WPF
