@@ -8,28 +8,12 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using Microsoft.Win32;
 using TalnoLor.Analysis;
-using TalnoLor.Checker;
 using TalnoLor.Diagnostics;
 using TalnoLor.Editor;
-using TalnoLor.Editor.Minimap;
-using TalnoLor.Editor.SymbolInfo;
 using TalnoLor.Files;
-using TalnoLor.HdlEngine.VendorFilters;
-using TalnoLor.HdlEngine.CodePatterns;
-using TalnoLor.HdlEngine.Elaboration;
-using TalnoLor.HdlEngine.ProjectIndex;
 using TalnoLor.HdlEngine.SymbolInfo;
-using TalnoLor.HdlEngine.SyntaxColoring;
-using TalnoLor.HdlEngine.TupleExpansion;
-using TalnoLor.HdlEngine.Typing;
-using TalnoLor.Lifecycle;
 using TalnoLor.Project;
 using TalnoLor.Refactoring;
-using TalnoLor.Tabs;
-using TalnoLor.Theming;
-using TalnoLor.Vcd;
-using TalnoLor.Vcd.ViewModels;
-using TalnoLor.Vcd.Setup;
 using TalnoLor.Constraints;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using ModifierKeys = System.Windows.Input.ModifierKeys;
@@ -46,18 +30,10 @@ using KeyEventHandler = System.Windows.Input.KeyEventHandler;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
 using MessageBoxResult = System.Windows.MessageBoxResult;
-using TalnoLor.Hardware;
 using TalnoLor.HdlEngine;
-using TalnoLor.HdlEngine.CodeActions;
-using TalnoLor.IdeLsp;
 using System.Windows.Threading;
 using WidgetKind = TalnoLor.Parsers.CanvasScriptWidgetKind;
 using WidgetElement = TalnoLor.Parsers.CanvasScriptWidgetElement;
-using TalnoLor.Simulation;
-using TalnoLor.Vcd.Layout;
-using TalnoLor.Vcd.PrimarySelection;
-using TalnoLor.Parsers;
-using TalnoLor.View;
 
 namespace TalnoLor
 {
@@ -67,7 +43,7 @@ namespace TalnoLor
         private sealed record CapturedSource(
             string Path,
             bool IsSystemVerilog,
-            string BufferText,
+            string? BufferText,
             Guid? DocumentId,
             long Revision,
             SourceTextEncoding Encoding,

@@ -9,20 +9,13 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 
-using TalnoLor.Breadcrumbs;
 using TalnoLor.ConsoleModel;
-using TalnoLor.Conversion;
 using TalnoLor.Editor;
 using TalnoLor.Files;
 using TalnoLor.HdlEngine;
 using TalnoLor.HdlEngine.FileStructure;
 using TalnoLor.Logging;
-using TalnoLor.Search;
-using TalnoLor.Settings;
 using TalnoLor.Refactoring;
-using TalnoLor.SystemStructure;
-using TalnoLor.Witer;
-using TalnoLor.Witer.Rule_1;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using Control = System.Windows.Controls.Control;
@@ -224,11 +217,11 @@ namespace TalnoLor
                 {
                     case "Problems":
                         if (PanelProblems.Visibility == Visibility.Visible)
-                            ProblemsList.Focus();
+                            CurrentProblemsListBox().Focus();
                         break;
                     case "DesignInspector":
                         if (PanelDesignInspector.Visibility == Visibility.Visible)
-                            InspectorTreeView.Focus();
+                            DesignInspectorReferenceList.Focus();
                         break;
                     case "Fsm":
                         if (PanelFsm.Visibility == Visibility.Visible)
@@ -236,11 +229,11 @@ namespace TalnoLor
                         break;
                     case "Console":
                         if (PanelConsole.Visibility == Visibility.Visible)
-                            ConsoleListBox.Focus();
+                            ConsoleList.Focus();
                         break;
                     case "HexViewer":
                         if (PanelHexViewer.Visibility == Visibility.Visible)
-                            HexViewerView?.FocusContent();
+                            HexViewSurface.Focus();
                         break;
                 }
             }));
