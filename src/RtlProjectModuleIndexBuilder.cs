@@ -430,7 +430,7 @@ namespace TalnoLor
                     externalInterfaces, externalPackageScopes,
                     HdlAnalysisService.InterfaceView(parsed, blackBoxModules, cancellationToken),
                     includeDirectories, externalModulePorts, cancellationToken,
-                    memberIncludeRoots: memberIncludeRoots);
+                    projectMemberDirectories: memberIncludeRoots);
 
                 HdlSymbolInfoIndex? symbolIndex = symbolIndexRequest is { } req
                     ? TalnoLor.HdlEngine.SymbolInfo.HdlSymbolInfoExtractor.Build(result, path, req.ProjectId, long.MinValue, req.AnalysisVersion, cancellationToken)

@@ -38,12 +38,14 @@ internal enum AnalysisScopeFileReason
     SupportedFile,
     SharedDesignContent,
     NoActiveDesign,
-    NotInActiveDesign,
-    UnusedDuplicateDefinition,
-    UnusedLibraryFile,
+    UnreferencedOutOfScope,
+    UnreferencedMigration,
+    StandardLibrary,
     UnreferencedIncludeFile,
     ConstraintAnalysis,
-    NotHdlAnalysis
+    NotHdlAnalysis,
+    Readme,
+    ProjectReport
 }
 
 /// <summary>Progress stage of a running analysis.</summary>
@@ -77,9 +79,9 @@ internal enum ProjectAnalysisMode
 
 internal enum ProjectAnalysisScopeReason
 {
-    Restricted,
-    NothingOutsideDesign,
-    NoActiveDesign,
+    AnalysisSetRetainedRisky,
+    ActiveDesignClosure,
+    NoActiveDesignRoot,
     OutsideDesignAllowed,
     WholeProjectRequired,
     DesignIndexStale,

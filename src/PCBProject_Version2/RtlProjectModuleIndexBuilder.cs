@@ -89,7 +89,7 @@ namespace TalnoLor
 
             foreach (var imp in pkg.Imports)
             {
-                var impPkg = imp.Package;
+                var impPkg = imp.ImportedPackage;
                 if (!index.PackagesByName.ContainsKey(impPkg))
                     continue;
 

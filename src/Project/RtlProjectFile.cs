@@ -13,6 +13,14 @@ internal sealed class RtlProjectFile
     public bool? IsTestFile { get; set; }
     public bool IsSupportedFile { get; set; }
     public string? CompilationRole { get; set; }
+
+    /// <summary>The compilation role chosen for the file, kept in <see cref="CompilationRole"/>; null when none is chosen.</summary>
+    [JsonIgnore]
+    public RtlCompilationRole? CompilationRoleOverride
+    {
+        get => Enum.TryParse(CompilationRole, out RtlCompilationRole role) && Enum.IsDefined(role) ? role : null;
+        set => CompilationRole = value?.ToString();
+    }
     public string? Id { get; set; }
     public string? Fingerprint { get; set; }
     public List<RtlProjectDeclaredUnit>? DeclaredUnits { get; set; }

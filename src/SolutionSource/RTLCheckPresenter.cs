@@ -328,8 +328,7 @@ namespace TalnoLor
                 topNameSpecified,
                 topModuleName,
                 topDefinition != null,
-                topDefinition?.FilePath,
-                symbolIndexComplete: false);
+                topDefinition?.FilePath);
 
             var result = new RtlProjectCheckResult(
                 consolidatedDiagnostics,

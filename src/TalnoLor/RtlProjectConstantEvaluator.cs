@@ -32,8 +32,8 @@ internal static class RtlProjectConstantEvaluator
     {
         var binary = HdlConstOperatorMap.BinaryFromText(op);
         if (binary is not (HdlConstBinaryOp.Equal or HdlConstBinaryOp.NotEqual
-            or HdlConstBinaryOp.LessThan or HdlConstBinaryOp.GreaterThan
-            or HdlConstBinaryOp.LessThanOrEqual or HdlConstBinaryOp.GreaterThanOrEqual))
+            or HdlConstBinaryOp.Less or HdlConstBinaryOp.Greater
+            or HdlConstBinaryOp.LessEqual or HdlConstBinaryOp.GreaterEqual))
         {
             return null;
         }

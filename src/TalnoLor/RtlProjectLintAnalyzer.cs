@@ -141,8 +141,8 @@ internal static class RtlProjectLintAnalyzer
             diagnostics.Add(RtlProjectModuleIndexBuilder.MakeDiagnostic(
                 def.FilePath, RtlLanguage.Verilog, LineOf(ifNode.Else, def),
                 $"Unreachable branch in module '{def.Name}': the 'else' branch can never execute because the 'if' condition is always true.",
-                code: "PROJ0028",
-                title: "Unreachable branch",
+                ruleId: "PROJ0028",
+                ruleTitle: "Unreachable branch",
                 severity: HdlDiagnosticSeverity.Warning));
             return;
         }
@@ -150,8 +150,8 @@ internal static class RtlProjectLintAnalyzer
         diagnostics.Add(RtlProjectModuleIndexBuilder.MakeDiagnostic(
             def.FilePath, RtlLanguage.Verilog, LineOf(ifNode, def),
             $"Unreachable branch in module '{def.Name}': the 'if' branch can never execute because its condition is always false.",
-            code: "PROJ0028",
-            title: "Unreachable branch",
+            ruleId: "PROJ0028",
+            ruleTitle: "Unreachable branch",
             severity: HdlDiagnosticSeverity.Warning));
     }
 
@@ -195,8 +195,8 @@ internal static class RtlProjectLintAnalyzer
                     def.FilePath, RtlLanguage.Verilog, LineOf(item, def),
                     $"Unreachable case item in module '{def.Name}': this item can never match because the case " +
                     $"selector's value ({selector.Value}) is constant and known.",
-                    code: "PROJ0028",
-                    title: "Unreachable branch",
+                    ruleId: "PROJ0028",
+                    ruleTitle: "Unreachable branch",
                     severity: HdlDiagnosticSeverity.Warning));
             }
         }
@@ -234,7 +234,7 @@ internal static class RtlProjectLintAnalyzer
                 diagnostics.Add(RtlProjectModuleIndexBuilder.MakeDiagnostic(
                     def.FilePath, RtlLanguage.Verilog, def.Line,
                     $"Module '{def.Name}' is marked library-only, so disconnected-module warnings are suppressed.",
-                    code: "PROJ0037", title: "Library-only module", severity: HdlDiagnosticSeverity.Info));
+                    ruleId: "PROJ0037", ruleTitle: "Library-only module", severity: HdlDiagnosticSeverity.Info));
             }
             else if (index.ClassifyModule(def.Name) == RtlModuleClassification.IpComponent)
             {
@@ -242,7 +242,7 @@ internal static class RtlProjectLintAnalyzer
                     def.FilePath, RtlLanguage.Verilog, def.Line,
                     $"Module '{def.Name}' is marked as an IP component and is not instantiated from the " +
                     "selected top module; disconnected-module warnings are suppressed for it.",
-                    code: "PROJ0037", title: "Library-only module", severity: HdlDiagnosticSeverity.Info));
+                    ruleId: "PROJ0037", ruleTitle: "Library-only module", severity: HdlDiagnosticSeverity.Info));
             }
             else
             {
@@ -252,8 +252,8 @@ internal static class RtlProjectLintAnalyzer
                     $"Module '{def.Name}' in file '{fileName}' is not reachable from the selected top module " +
                     $"('{effectiveTop}'). Connect it through an instance, change the selected top, or mark it " +
                     $"as library-only.",
-                    code: "PROJ0027",
-                    title: "Unused module",
+                    ruleId: "PROJ0027",
+                    ruleTitle: "Unused module",
                     severity: HdlDiagnosticSeverity.Warning));
             }
         }
@@ -308,8 +308,8 @@ internal static class RtlProjectLintAnalyzer
                 $"File '{fileName}' contains modules that are not used by selected top module " +
                 $"('{effectiveTop}'). This may be a library file (mark it library-only) or a file " +
                 $"that belongs to a different project.",
-                code: "PROJ0038",
-                title: "Wrong-project file suspected",
+                ruleId: "PROJ0038",
+                ruleTitle: "Wrong-project file suspected",
                 severity: HdlDiagnosticSeverity.Warning));
         }
     }

@@ -52,7 +52,7 @@ internal static partial class RtlProjectModuleIndexBuilder
             ordered.Add((key.Line, key.Col, n));
         }
         var ordered_sorted = ordered.Count <= 1
-            ? ordered
+            ? ordered.AsEnumerable()
             : ordered.OrderBy(e => e.Line).ThenBy(e => e.Col);
         foreach (var e in ordered_sorted)
         {

@@ -441,4 +441,178 @@ public sealed class ProjectTests : IDisposable
         Assert.Equal("3 differences: Top module, Project files, File metadata.", ProjectComparison.Summarize(diff));
         Assert.True(ProjectComparison.AreEquivalent(mine, Make("rtl/a.v", "rtl/b.v")));
     }
+    // A three-file project: the top instantiates "sub" twice (one with a WIDTH override) and a module nobody declares.
+    private RtlProjectService ThreeFileProject()
+    {
+        string top = WriteFile("rtl/top.v",
+            "module top(input clk, output [7:0] a, output [3:0] b);\n" +
+            "  sub #(.WIDTH(8)) u_wide(.clk(clk), .q(a));\n" +
+            "  sub u_narrow(.clk(clk), .q(b));\n" +
+            "  missing_block u_missing(.clk(clk));\n" +
+            "endmodule\n");
+        string sub = WriteFile("rtl/sub.v",
+            "module sub #(parameter WIDTH = 4)(input clk, output reg [WIDTH-1:0] q);\n" +
+            "  always @(posedge clk) q <= q + 1'b1;\n" +
+            "endmodule\n");
+        string tb = WriteFile("rtl/tb_top.v", "module tb_top; reg clk; wire [7:0] a; wire [3:0] b; top dut(.clk(clk), .a(a), .b(b)); endmodule\n");
+        RtlProjectService service = NewService(out _);
+        Assert.True(service.AddFilesAndSave([top, sub, tb], "Add files").Mutation.Succeeded);
+        Assert.True(service.SetTopModuleAndSave(top, "top").Succeeded);
+        return service;
+    }
+
+    [Fact]
+    public void ProjectCheckGivesHierarchyFromTopAndUnresolvedModule()
+    {
+        RtlProjectService service = ThreeFileProject();
+
+        RtlProjectCheckResult result = RtlProjectAnalysisService.CheckProject(service.Project!, service.ProjectDirectory!);
+
+        RtlProjectHierarchyNode root = Assert.IsType<RtlProjectHierarchyNode>(result.Hierarchy);
+        Assert.Equal("top", root.ModuleName);
+        Assert.Equal(["u_wide", "u_narrow", "u_missing"], root.Children.Select(c => c.InstanceName));
+        Assert.Equal(["sub", "sub", "missing_block"], root.Children.Select(c => c.ModuleName));
+        Assert.True(root.Children[2].IsUnresolved);
+        HdlSyntaxError unresolved = Assert.Single(result.Diagnostics, d => d.Message.Contains("'missing_block'", StringComparison.Ordinal));
+        Assert.Equal(Path.GetFullPath(Path.Combine(_projectDir, "rtl", "top.v")), Path.GetFullPath(unresolved.FilePath));
+        Assert.Equal(4, unresolved.Line);
+        var widths = result.Elaboration.Instances
+            .Where(i => i.Instance.InstanceType == "sub")
+            .ToDictionary(i => i.InstancePath, i => (i.ParameterValues["WIDTH"], i.Ports.Single(p => p.Name == "q").Width));
+        Assert.Equal((8L, 8L), widths["tb_top.dut.u_wide"]);
+        Assert.Equal((4L, 4L), widths["tb_top.dut.u_narrow"]);
+    }
+
+    [Fact]
+    public void TopModuleCandidatesAreTheModulesNothingInstantiates()
+    {
+        RtlProjectService service = ThreeFileProject();
+        RtlProjectModuleIndex index = RtlProjectModuleIndexBuilder.Build(service.Project!, service.ProjectDirectory!);
+
+        IReadOnlyList<TopModuleCandidate> candidates = TopModuleCandidates.Build(index, service.ProjectDirectory!);
+
+        TopModuleCandidate only = Assert.Single(candidates);
+        Assert.Equal("tb_top", only.ModuleName);
+        Assert.Equal(Path.GetFullPath(Path.Combine(_projectDir, "rtl", "tb_top.v")), only.DeclaringFilePath);
+    }
+
+    [Fact]
+    public void CancellingARunningProjectCheckStopsItBeforeElaboration()
+    {
+        RtlProjectService service = ThreeFileProject();
+        using var cancellation = new CancellationTokenSource();
+        var observer = new CancelAtStage("Elaborating parameters and generate blocks", cancellation);
+
+        Assert.ThrowsAny<OperationCanceledException>(() => RtlProjectAnalysisService.CheckProject(
+            service.Project!, service.ProjectDirectory!, observer: observer, cancellationToken: cancellation.Token));
+        Assert.Contains("Resolving cross-file references", observer.Stages);
+        Assert.Equal("Elaborating parameters and generate blocks", observer.Stages[^1]);
+    }
+
+    [Fact]
+    public void ActiveDesignFollowsTheTopModuleAndNamesTestbenches()
+    {
+        RtlProjectService service = ThreeFileProject();
+        RtlProject project = service.Project!;
+        string dir = service.ProjectDirectory!;
+        string File(string name) => Path.GetFullPath(Path.Combine(_projectDir, "rtl", name));
+        RtlProjectModuleIndex index = RtlProjectModuleIndexBuilder.Build(project, dir);
+
+        RtlActiveDesignResult fromTop = RtlActiveDesignAnalyzer.Classify(project, dir, index);
+        project.TopModuleName = "sub";
+        RtlActiveDesignResult fromSub = RtlActiveDesignAnalyzer.Classify(project, dir, index);
+
+        Assert.Equal("top", fromTop.EffectiveTopModuleName);
+        Assert.Equal(
+            [RtlActiveDesignFileStatus.Active, RtlActiveDesignFileStatus.Active, RtlActiveDesignFileStatus.TestFile],
+            new[] { "top.v", "sub.v", "tb_top.v" }.Select(f => fromTop.StatusOf(File(f))));
+        Assert.Empty(fromTop.InactiveFiles);
+        Assert.Equal(RtlActiveDesignFileStatus.Inactive, fromSub.StatusOf(File("top.v")));
+        RtlInactiveDesignFile inactive = Assert.Single(fromSub.InactiveFiles);
+        Assert.Equal(["top"], inactive.ModuleNames);
+        Assert.Equal(File("sub.v"), Path.GetFullPath(RtlActiveDesignAnalyzer.TopFilePathOf(project, index)!));
+    }
+
+    [Fact]
+    public void SubroutineOnlySourceIsIncludeMaterialUntilItsRoleIsSet()
+    {
+        string funcs = WriteFile("rtl/funcs.v", "function [3:0] inc(input [3:0] v); inc = v + 1; endfunction\ntask show; $display(\"x\"); endtask\n");
+        string top = WriteFile("rtl/top.v", "module top; endmodule\n");
+        RtlProjectService service = NewService(out _);
+        service.AddFilesAndSave([funcs, top], "Add files");
+        RtlProjectFile entry = service.Project!.RtlFiles[0];
+
+        RtlCompilationRole before = RtlProjectCompilationUnits.EffectiveRole(entry, funcs, service.Project);
+        ProjectMutationResult set = service.SetCompilationRoleAndSave(funcs, RtlCompilationRole.Standalone);
+        ProjectMutationResult again = service.SetCompilationRoleAndSave(funcs, RtlCompilationRole.Standalone);
+
+        Assert.Equal(RtlCompilationRole.IncludeFragment, before);
+        Assert.Equal(RtlCompilationRole.Standalone, RtlProjectCompilationUnits.EffectiveRole(service.Project.RtlFiles[1], top, service.Project));
+        Assert.Equal(ProjectMutationOutcome.SuccessDiskChanged, set.Outcome);
+        Assert.Equal("Standalone", service.Project.RtlFiles[0].CompilationRole);
+        Assert.Equal(RtlCompilationRole.Standalone, RtlProjectCompilationUnits.EffectiveRole(service.Project.RtlFiles[0], funcs, service.Project));
+        Assert.Equal(ProjectMutationOutcome.SuccessNoDiskChange, again.Outcome);
+    }
+
+    [Fact]
+    public void HierarchicalReferencesResolveThroughInstancesAndGenerateScopes()
+    {
+        string leaf = WriteFile("rtl/leaf.v", "module leaf(output [1:0] q); assign q = 2'b01; endmodule\n");
+        string mid = WriteFile("rtl/mid.v",
+            "module mid; genvar i;\n" +
+            "  generate for (i = 0; i < 2; i = i + 1) begin : g\n    leaf u_leaf();\n  end endgenerate\n" +
+            "endmodule\n");
+        string top = WriteFile("rtl/top.v",
+            "module top; wire [1:0] a, b, c;\n  mid u_mid();\n" +
+            "  assign a = mid.g[1].u_leaf.q;\n  assign b = mid.g[5].u_leaf.q;\n  assign c = mid.u_none.q;\n" +
+            "endmodule\n");
+        RtlProjectService service = NewService(out _);
+        service.AddFilesAndSave([leaf, mid, top], "Add files");
+
+        RtlProjectModuleIndex index = RtlProjectModuleIndexBuilder.Build(service.Project!, service.ProjectDirectory!);
+
+        var found = index.Diagnostics.Where(d => d.RuleId is "PROJ0034" or "PROJ0062" or "PROJ0035").ToList();
+        Assert.Equal(["PROJ0034", "PROJ0062"], found.Select(d => d.RuleId).Order());
+        Assert.Contains("no instance named 'u_none' in module 'mid'", found.Single(d => d.RuleId == "PROJ0034").Message);
+        Assert.Contains("(generated indices: 0, 1)", found.Single(d => d.RuleId == "PROJ0062").Message);
+    }
+
+    [Fact]
+    public void CheckScopeKeepsTheActiveDesignAndLeavesUnreferencedFilesOut()
+    {
+        RtlProjectService service = ThreeFileProject();
+        string orphan = WriteFile("rtl/orphan.v", "module orphan; endmodule\n");
+        service.AddFilesAndSave([orphan], "Add files");
+        RtlProject project = service.Project!;
+        string dir = service.ProjectDirectory!;
+        RtlProjectModuleIndex index = RtlProjectModuleIndexBuilder.Build(project, dir);
+        var activeOnly = new AnalysisPolicy(false, false, false);
+
+        ProjectAnalysisContext check = ProjectAnalysisGate.ForCheck(activeOnly, project, dir, index, false, null, null);
+        ProjectAnalysisContext stale = ProjectAnalysisGate.ForCheck(activeOnly, project, dir, index, true, null, null);
+        ProjectAnalysisContext everything = ProjectAnalysisGate.ForCheck(activeOnly with { AnalyzeFilesOutsideActiveDesign = true }, project, dir, index, false, null, null);
+
+        Assert.Equal(ProjectAnalysisScopeState.Restricted, check.Scope.State);
+        Assert.Equal(ProjectAnalysisScopeReason.AnalysisSetRetainedRisky, check.Scope.Reason);
+        Assert.Equal(
+            ["top.v:ActiveHierarchy:True", "sub.v:ActiveHierarchy:True", "tb_top.v:TestFile:True", "orphan.v:UnreferencedOutOfScope:False"],
+            check.Scope.Files.Select(f => $"{Path.GetFileName(f.Path)}:{f.Reason}:{f.InAnalysis}"));
+        Assert.Equal([Path.GetFullPath(orphan)], check.Scope.ExcludedPaths.Select(Path.GetFullPath));
+        Assert.Equal(ProjectAnalysisScopeState.Pending, stale.Scope.State);
+        Assert.Equal(ProjectAnalysisScopeState.Unrestricted, everything.Scope.State);
+    }
+
+    private sealed class CancelAtStage(string stage, CancellationTokenSource cancellation) : IAnalysisStageObserver
+    {
+        public List<string> Stages { get; } = [];
+
+        public void OnStageStarted(string name)
+        {
+            Stages.Add(name);
+            if (name == stage)
+                cancellation.Cancel();
+        }
+
+        public void OnCheckpoint(string? currentFile, int? currentItem, int? totalItems) { }
+    }
 }

@@ -601,7 +601,7 @@ internal sealed class AnalysisSnapshotRepository : IDisposable
         var doc = SnapshotJson.ReadCompressed<SnapshotJson.ScopeDocument>(bytes);
         if (doc == null) { return null; }
         _loadedScopes++;
-        return doc.ToScope();
+        return doc.ToScope(null);
       }, null);
 
   public int CountScopes(long snapshotId) => Guarded(() => _store.CountScopes(snapshotId), 0);

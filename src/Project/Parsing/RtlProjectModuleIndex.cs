@@ -235,7 +235,7 @@ internal static partial class RtlProjectModuleIndexBuilder
 
     internal sealed class GenblkCounter { public int Next = 1; }
 
-    private sealed partial class BuildContext
+    private sealed partial class ModuleIndexBuildScope
     {
         public RtlProjectModuleIndex index;
         public RtlProject? project;
@@ -267,41 +267,41 @@ internal static partial class RtlProjectModuleIndexBuilder
                || RtlProjectFilePolicy.IsIncludeOnlyFragment(normalized)
                || (RtlProjectCompilationUnits.FindEntry(project, normalized) is null
                    && RtlProjectCompilationUnits.EffectiveRole(null, normalized, project, includedDesignlessForBuild) == RtlCompilationRole.IncludeFragment);
-        internal string? CurrentIncludeFingerprint(string includePath) => runSources!.CurrentFingerprint(includePath);
+        internal string? LookupFingerprint(string includePath) => runSources!.CurrentFingerprint(includePath);
     }
 
-    private static void RecordCoverage(
+    private static void RecordFileFault(
         RtlProjectFile file,
         string normalized,
         ProjectFileAnalysisState state,
         string? detail,
-        ref LoadContext args) =>
-        args.coverage?.Add(new ProjectFileCoverageEntry(file.FilePath, normalized, state, detail));
+        ref IngestState args) =>
+        args.Coverage?.Add(new ProjectFileCoverageEntry(file.FilePath, normalized, state, detail));
 
     /// <summary>Reads one project file with a bounded source read. Oversized, unavailable and
     /// unreadable files get a load diagnostic and a coverage record and yield null; files with
     /// decoding errors get a warning and are still returned together with their fingerprint.</summary>
     private static (string NormalizedPath, RtlLanguage Language, string Text, string Fingerprint)?
-        LoadProjectFile(RtlProjectFile file, string resolvedPath, string normalizedPath, RtlLanguage language,
-            ref LoadContext args)
+        TryIngestProjectFile(RtlProjectFile file, string resolvedPath, string normalizedPath, RtlLanguage language,
+            ref IngestState args)
     {
         string text;
         try
         {
             // Bounded read; oversized inputs surface HDLX0021 instead.
-            HdlSourceLoadOutcome loaded = HdlSourceTextLoader.TryLoad(resolvedPath, 16L * 1024 * 1024, args.cancellationToken);
+            HdlSourceLoadOutcome loaded = HdlSourceTextLoader.TryLoad(resolvedPath, 16L * 1024 * 1024, args.CancellationToken);
             if (loaded.Status == HdlSourceLoadStatus.TooLarge)
             {
-                args.loadDiagnostics.Add(MakeDiagnostic(normalizedPath, language, 1,
+                args.LoadDiagnostics.Add(MakeDiagnostic(normalizedPath, language, 1,
                     HdlPreprocessor.BuildTooLargeMessage(resolvedPath, loaded.ObservedBytes),
                     "HDLX0021", "Source file exceeds the safe analysis limit"));
-                RecordCoverage(file, normalizedPath, ProjectFileAnalysisState.TooLarge, null, ref args);
+                RecordFileFault(file, normalizedPath, ProjectFileAnalysisState.TooLarge, null, ref args);
                 return null;
             }
             if (loaded.Status == HdlSourceLoadStatus.Unavailable)
             {
-                args.loadDiagnostics.Add(MakeDiagnostic(normalizedPath, language, 0, $"Could not read project file: {loaded.FailureReason}", "PROJ0001", "Missing project file", HdlDiagnosticSeverity.Warning));
-                RecordCoverage(file, normalizedPath, ProjectFileAnalysisState.Unreadable, loaded.FailureReason, ref args);
+                args.LoadDiagnostics.Add(MakeDiagnostic(normalizedPath, language, 0, $"Could not read project file: {loaded.FailureReason}", "PROJ0001", "Missing project file", HdlDiagnosticSeverity.Warning));
+                RecordFileFault(file, normalizedPath, ProjectFileAnalysisState.Unreadable, loaded.FailureReason, ref args);
                 return null;
             }
 
@@ -310,7 +310,7 @@ internal static partial class RtlProjectModuleIndexBuilder
             if (loadedResult.HadDecodingErrors)
             {
                 // Non-fatal: the file is still analyzed.
-                args.loadDiagnostics.Add(MakeDiagnostic(normalizedPath, language, 1,
+                args.LoadDiagnostics.Add(MakeDiagnostic(normalizedPath, language, 1,
                     $"File {loadedResult.ProblemDescription}. Re-save it as UTF-8.", "PROJ0054", "Source file encoding is not valid", HdlDiagnosticSeverity.Warning));
             }
         }
@@ -320,12 +320,12 @@ internal static partial class RtlProjectModuleIndexBuilder
         }
         catch (Exception ex)
         {
-            args.loadDiagnostics.Add(MakeDiagnostic(normalizedPath, language, 0, $"Could not read project file: {ex.Message}", "PROJ0001", "Missing project file", HdlDiagnosticSeverity.Warning));
-            RecordCoverage(file, normalizedPath, ProjectFileAnalysisState.Unreadable, ex.Message, ref args);
+            args.LoadDiagnostics.Add(MakeDiagnostic(normalizedPath, language, 0, $"Could not read project file: {ex.Message}", "PROJ0001", "Missing project file", HdlDiagnosticSeverity.Warning));
+            RecordFileFault(file, normalizedPath, ProjectFileAnalysisState.Unreadable, ex.Message, ref args);
             return null;
         }
 
-        RecordCoverage(file, normalizedPath, ProjectFileAnalysisState.Analyzed, null, ref args);
+        RecordFileFault(file, normalizedPath, ProjectFileAnalysisState.Analyzed, null, ref args);
         return (normalizedPath, language, text, RtlSourceFingerprint.Compute(text));
     }
 }

@@ -9,6 +9,8 @@ internal sealed class HdlProjectAnalysisMetrics
     public long TotalElapsedMilliseconds { get; set; }
     public bool WholeProjectResultReused { get; set; }
     public bool HierarchyRebuilt { get; set; }
+    public bool ModuleIndexRebuilt { get; set; }
+    public bool PackageIndexRebuilt { get; set; }
     public int WorkerCount { get; set; }
     public int ParsedFileCount { get; set; }
     public int ReusedFileCount { get; set; }
@@ -19,7 +21,7 @@ internal sealed class HdlProjectAnalysisMetrics
     public int EarlyCutoffCount { get; set; }
     public int DependentsInvalidated { get; set; }
     public int PackageRoundCount { get; set; }
-    public int PackageScopesReused { get; set; }
+    public bool PackageScopesReused { get; set; }
     public int LightCheckCount { get; set; }
     public int FullCheckCount { get; set; }
     public int RecordHitCount { get; set; }

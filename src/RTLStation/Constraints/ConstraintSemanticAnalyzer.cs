@@ -197,7 +197,7 @@ internal static class ConstraintSemanticAnalyzer
 
         foreach (ConstraintArgument argument in getPorts.PositionalArguments)
         {
-            if (argument.Kind is ConstraintArgumentKind.Word or ConstraintArgumentKind.BraceList)
+            if (argument.Kind is ConstraintArgumentKind.Word or ConstraintArgumentKind.Braced)
             {
                 continue;
             }

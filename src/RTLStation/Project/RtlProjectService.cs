@@ -478,6 +478,16 @@ namespace TalnoLor.AppServices
                 return true;
             });
 
+        /// <summary>Sets how a file is compiled (its own unit or include material) and saves; a file already compiled that way is left unchanged.</summary>
+        internal ProjectMutationResult SetCompilationRoleAndSave(string path, RtlCompilationRole role) =>
+            MutateEntry("Set compilation role", path, entry =>
+            {
+                string resolved = ResolveFilePath(entry) ?? entry.FilePath;
+                if (RtlProjectCompilationUnits.EffectiveRole(entry, resolved, Project) == role) return false;
+                entry.CompilationRoleOverride = role;
+                return true;
+            });
+
         /// <summary>Designates a module as an IP component (a black box), or clears it, and saves.</summary>
         internal ProjectMutationResult SetIpComponentAndSave(string moduleName, bool designated) =>
             SetIpComponentsAndSave([moduleName], designated);

@@ -90,6 +90,27 @@ internal static partial class MemoryTelemetry
             $"workingSet {MemorySnapshot.Mb(before.WorkingSetBytes)} -> {MemorySnapshot.Mb(after.WorkingSetBytes)}.");
     }
 
+    /// <summary>Reads the process and managed-heap figures now, with the parse cache's and the snapshot repository's statistics, and records the peak working set.</summary>
+    public static MemorySnapshot Read(string label, HdlProjectAnalysisCache? cache = null)
+    {
+        using var process = Process.GetCurrentProcess();
+        long workingSet = process.WorkingSet64;
+        long privateBytes = process.PrivateMemorySize64;
+        GCMemoryInfo info = GC.GetGCMemoryInfo();
+        long largeObjectHeap = info.GenerationInfo.Length > 3 ? info.GenerationInfo[3].SizeAfterBytes : 0;
+
+        long peak;
+        do
+        {
+            peak = Interlocked.Read(ref _peakWorkingSet);
+        }
+        while (workingSet > peak && Interlocked.CompareExchange(ref _peakWorkingSet, workingSet, peak) != peak);
+
+        return new MemorySnapshot(label, workingSet, privateBytes, info.HeapSizeBytes, GC.GetTotalMemory(false),
+            info.TotalCommittedBytes, info.FragmentedBytes, largeObjectHeap, GC.CollectionCount(2),
+            cache?.Statistics!, SnapshotRepository?.Statistics);
+    }
+
     public static MemorySnapshot Log(
         string label,
         HdlProjectAnalysisCache? cache = null,

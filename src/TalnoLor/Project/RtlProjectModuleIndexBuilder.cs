@@ -111,8 +111,8 @@ internal static partial class RtlProjectModuleIndexBuilder
         else
         {
             (sourceFiles, List<HdlSyntaxError> loadErrors) = LoadProjectFiles(
-                project, projectDir, sourceOverrides, cancellationToken, observedStats: declarationsOnly ? observedStats : null,
-                statOnly: declarationsOnly && freshness == WorkspaceCacheFreshness.StatOnly ? workspaceCache : null,
+                project, projectDir, sourceOverrides, cancellationToken, fileStats: declarationsOnly ? observedStats : null,
+                statTrust: declarationsOnly && freshness == WorkspaceCacheFreshness.StatOnly ? workspaceCache : null,
                 trustedPaths: declarationsOnly ? trustedPaths : null,
                 priorityPaths: declarationsOnly ? priorityPaths : null);
             index.Diagnostics.AddRange(loadErrors);
@@ -681,7 +681,7 @@ internal static partial class RtlProjectModuleIndexBuilder
             bool meaningfulRecordPass = recordMisses + recordUncacheable >= 32;
             if (meaningfulRecordPass || workspaceCache.CompactionPending)
                 MemoryTelemetry.CompactAfterLargeBuild(
-                    recordMisses + recordUncacheable, parseCache: cache);
+                    recordMisses + recordUncacheable, cache: cache);
             workspaceCache.CompactionPending = meaningfulRecordPass;
         }
 
@@ -745,15 +745,14 @@ internal static partial class RtlProjectModuleIndexBuilder
             bool overridden = sourceOverrides is not null && sourceOverrides.ContainsKey(path);
             HdlStructuralRecord? record = overridden
                 ? null
-                : workspaceCache?.TryGet(path, language, fingerprintByPath[path]);
+                : workspaceCache?.TryGetRecord(path, language, fingerprintByPath[path]);
             if (record is not null)
             {
                 recordHits++;
             }
             else
             {
-                record = HdlStructuralRecord.FromParse(
-                    path, language, fingerprintByPath[path], EntryFor(path, language, source));
+                record = HdlStructuralRecord.FromEntry(EntryFor(path, language, source));
                 if (record is null)
                     unreadable.Add(path);
                 else if (overridden)

@@ -183,6 +183,86 @@ internal sealed class WorkspaceCacheStore
     }
 
     /// <summary>
+    /// The committed record of a file whose manifest entry has this language and fingerprint:
+    /// from memory when memoised, else read from its record file; null on any mismatch or fault.
+    /// </summary>
+    public HdlStructuralRecord? TryGetRecord(string normalizedPath, RtlLanguage language, string fingerprint)
+    {
+        Dictionary<string, ManifestEntry>? manifest = LoadManifest();
+        if (manifest is null
+            || !manifest.TryGetValue(ProjectPathPolicy.ComparisonKey(normalizedPath), out ManifestEntry? entry)
+            || entry.Language != language
+            || !string.Equals(entry.Fingerprint, fingerprint, StringComparison.Ordinal))
+        {
+            return null;
+        }
+
+        lock (_lock)
+        {
+            if (_memo.TryGetValue(normalizedPath, out HdlStructuralRecord? memo)
+                && string.Equals(memo.ContentFingerprint, fingerprint, StringComparison.Ordinal))
+            {
+                return memo;
+            }
+        }
+
+        try
+        {
+            string path = Path.Combine(RecordsDirectory, WorkspaceCacheLocation.RecordFileName(normalizedPath));
+            if (!File.Exists(path) || new FileInfo(path).Length > MaxRecordBytes)
+            {
+                return null;
+            }
+
+            using FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+            HdlStructuralRecord? record = HdlStructuralRecordJson.Read(stream);
+            if (record is null
+                || record.Language != language
+                || !string.Equals(record.ContentFingerprint, fingerprint, StringComparison.Ordinal))
+            {
+                return null;
+            }
+
+            lock (_lock)
+            {
+                _memo[normalizedPath] = record;
+            }
+
+            return record;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        {
+            AppLog.Logger.Warning(LogCategory, $"The workspace cache record of '{normalizedPath}' could not be read.", exception);
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Publishes the manifest of a completed walk over exactly these live files, last of all its
+    /// writes, and drops the record files it no longer names. Returns the number of records removed.
+    /// </summary>
+    public int Complete(IReadOnlyList<WorkspaceCacheLiveFile> liveFiles)
+    {
+        var entries = new Dictionary<string, ManifestEntry>(StringComparer.Ordinal);
+        var liveFileNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (WorkspaceCacheLiveFile file in liveFiles)
+        {
+            entries[ProjectPathPolicy.ComparisonKey(file.NormalizedPath)] = new ManifestEntry(
+                file.NormalizedPath, file.Language, file.Length, file.LastWriteUtcTicks, file.Fingerprint);
+            liveFileNames.Add(WorkspaceCacheLocation.RecordFileName(file.NormalizedPath));
+        }
+
+        lock (_lock)
+        {
+            WriteManifest(entries);
+            _manifest = entries;
+            _includeDirectoriesKey = _currentIncludeDirectoriesKey;
+        }
+
+        return PruneRecords(liveFileNames);
+    }
+
+    /// <summary>
     /// The number of record files currently on disk, for the benchmark's storage proxy.
     /// </summary>
     public int RecordFileCount

@@ -15,4 +15,7 @@ internal sealed record RtlProjectDefparamDirective(
     public long? PreEvaluatedValue { get; init; }
 
     public bool HasPreEvaluatedValue { get; init; }
+
+    /// <summary>Identifies the directive by where it is written: file, line, column and target.</summary>
+    public string SourceKey => $"{FilePath}|{Line}|{Column}|{TargetText}";
 }

@@ -17,7 +17,7 @@ internal sealed class RtlProjectInstanceReference
     public HdlModuleInstantiationNode? InstantiationNode { get; set; }
 
     /// <summary>Parameter values of the generate scope the instance sits in, when they differ from its module's.</summary>
-    public Dictionary<string, long?>? LocalParamContext { get; set; }
+    public IReadOnlyDictionary<string, long?>? LocalParamContext { get; set; }
 
     /// <summary>Set by elaboration once the instantiated module or interface is found.</summary>
     public bool IsResolved { get; set; }

@@ -44,7 +44,7 @@ internal static partial class RtlProjectModuleIndexBuilder
     private static void CheckFilesWithNoReachableContent(
         List<(string Path, RtlLanguage Language, string Text)> files,
         HashSet<string> filesWithHdlContent,
-        HashSet<string> libraryOnlyPaths,
+        IReadOnlySet<string> libraryOnlyPaths,
         RtlProjectModuleIndex index)
     {
         foreach ((string normalized, RtlLanguage lang, string _) in files)
@@ -303,6 +303,28 @@ internal static partial class RtlProjectModuleIndexBuilder
         }
         return fresh;
     }
+
+    /// <summary>One project file's parsed entry through the project cache, include changes checked against the files on disk.</summary>
+    private static HdlParsedFileCacheEntry ParseFileCached(
+        string normalizedPath,
+        RtlLanguage lang,
+        string text,
+        HdlProjectAnalysisCache cache,
+        HdlProjectAnalysisMetrics metrics,
+        string fingerprint,
+        IReadOnlyList<string> includeDirectories,
+        IReadOnlyList<string> projectMemberDirectories,
+        string projectDir,
+        CancellationToken cancellationToken) =>
+        ParseWithCache(cache, metrics, normalizedPath, lang, text, fingerprint, projectDir,
+            ComputeCurrentFileFingerprint, includeDirectories, null, cancellationToken,
+            projectMemberDirectories, null);
+
+    /// <summary>A file's expected analysis cost: its last measured analysis time when the cache has one, else its text length.</summary>
+    private static long EstimateCost((string Path, RtlLanguage Language, string Text) file, HdlProjectAnalysisCache cache) =>
+        cache?.LastAnalysisDuration(NormalizePath(file.Path)) is { } ticks
+            ? ticks * 1_000_000L
+            : file.Text.Length;
 
     /// <summary>
     /// Computes the current on-disk fingerprint for an include path, used by the project cache to

@@ -35,7 +35,7 @@ internal static class HdlDiagnosticFactory
         int column,
         string message,
         Exception? exception,
-        HdlDiagnosticSourceStage stage)
+        HdlDiagnosticSourceStage stage = HdlDiagnosticSourceStage.InternalFailure)
     {
         var entry = HdlInternalFailureCatalog.TryGet(ruleId);
         string details = exception == null ? message : message + " " + exception.GetType().Name + ": " + exception.Message;
@@ -48,6 +48,32 @@ internal static class HdlDiagnosticFactory
             Details = details,
             SourceStage = stage,
         };
+    }
+
+    /// <summary>A constraint file that does not parse (an unclosed brace, bracket or quote): an error at the parser's span.</summary>
+    public static HdlSyntaxError Constraint(string filePath, int line, int column, string ruleId, string message, int? length) =>
+        new(filePath, RtlLanguage.Constraint, line, column, message, HdlDiagnosticSeverity.Error)
+        {
+            InternalId = ruleId,
+            RuleId = ruleId,
+            Length = length,
+            SourceStage = HdlDiagnosticSourceStage.ConstraintParser,
+        };
+
+    /// <summary>A constraint that disagrees with the design (unknown port, bit out of range, pin conflict): a warning with the declarations it concerns.</summary>
+    public static HdlSyntaxError ConstraintSemantic(string filePath, int line, int column, string ruleId, string message,
+        int length, IEnumerable<HdlRelatedLocation> related, IReadOnlyList<string> stableArguments)
+    {
+        var diagnostic = new HdlSyntaxError(filePath, RtlLanguage.Constraint, line, column, message, HdlDiagnosticSeverity.Warning)
+        {
+            InternalId = ruleId,
+            RuleId = ruleId,
+            Length = length > 0 ? length : null,
+            StableArguments = stableArguments,
+            SourceStage = HdlDiagnosticSourceStage.ConstraintSemantic,
+        };
+        diagnostic.RelatedLocations.AddRange(related);
+        return diagnostic;
     }
 
     private static HdlDiagnosticSeverity SeverityOf(string? catalogSeverity) => catalogSeverity switch

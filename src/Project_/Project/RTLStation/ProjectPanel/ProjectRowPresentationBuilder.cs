@@ -159,7 +159,7 @@ internal static class ProjectRowPresentationBuilder
 
             case ProjectRowState.Disconnected:
                 tooltip = $"Module '{node.ModuleName}' is not reachable from the active design top. " +
-                          $"{BrandTerms.AppName} could not find an instantiation path from the project's top module " +
+                          $"{AppInfo.ProductName} could not find an instantiation path from the project's top module " +
                           $"to '{node.ModuleName}'. Connect it through an instance, change the selected " +
                           $"top, or mark its file as library-only (right-click the file in the folder tree) " +
                           $"if this is intentional - e.g. a library module or a testbench named without " +

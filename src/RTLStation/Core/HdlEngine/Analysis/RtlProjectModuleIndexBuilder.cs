@@ -223,12 +223,12 @@ internal static partial class RtlProjectModuleIndexBuilder
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct LoadContext
+    private struct IngestState
     {
-        public ICollection<ProjectFileCoverageEntry>? coverage;
+        public ICollection<ProjectFileCoverageEntry>? Coverage;
 
-        public CancellationToken cancellationToken;
+        public CancellationToken CancellationToken;
 
-        public List<HdlSyntaxError>? loadDiagnostics;
+        public List<HdlSyntaxError>? LoadDiagnostics;
     }
 }

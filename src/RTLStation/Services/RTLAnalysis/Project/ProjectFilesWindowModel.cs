@@ -312,7 +312,7 @@ internal static class ProjectFilesWindowModel
             case ProjectFileStatus.Inactive:
             case ProjectFileStatus.PartiallyInactive:
                 return ProjectRowStateResolver.ForegroundKeyFor(ProjectRowStateResolver.Resolve(
-                    new RtlProjectHierarchyNode { IsInactiveDesign = true }, isMissing: false));
+                    new RtlProjectHierarchyNode { IsInactiveDesign = true }, isTopModule: false));
             case ProjectFileStatus.Missing:
                 return "ThemeWarningStrongBrush";
             default:
