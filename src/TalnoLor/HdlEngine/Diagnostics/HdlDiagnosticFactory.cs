@@ -35,7 +35,7 @@ internal static class HdlDiagnosticFactory
         int column,
         string message,
         Exception? exception,
-        HdlDiagnosticSourceStage stage = HdlDiagnosticSourceStage.InternalFailure)
+        HdlDiagnosticSourceStage stage)
     {
         var entry = HdlInternalFailureCatalog.TryGet(ruleId);
         string details = exception == null ? message : message + " " + exception.GetType().Name + ": " + exception.Message;
@@ -50,9 +50,9 @@ internal static class HdlDiagnosticFactory
         };
     }
 
-    /// <summary>A constraint file that does not parse (an unclosed brace, bracket or quote): an error at the parser's span.</summary>
-    public static HdlSyntaxError Constraint(string filePath, int line, int column, string ruleId, string message, int? length) =>
-        new(filePath, RtlLanguage.Constraint, line, column, message, HdlDiagnosticSeverity.Error)
+    /// <summary>A constraint file that does not parse (an unclosed brace, bracket or quote).</summary>
+    public static HdlSyntaxError Constraint(string filePath, int line, int column, string ruleId, string message, int? length)
+        => new(filePath, RtlLanguage.Constraint, line, column, message, HdlDiagnosticSeverity.Error)
         {
             InternalId = ruleId,
             RuleId = ruleId,
@@ -60,19 +60,22 @@ internal static class HdlDiagnosticFactory
             SourceStage = HdlDiagnosticSourceStage.ConstraintParser,
         };
 
-    /// <summary>A constraint that disagrees with the design (unknown port, bit out of range, pin conflict): a warning with the declarations it concerns.</summary>
+    /// <summary>
+    /// A constraint that disagrees with the design (a port the top module does not declare, a bit
+    /// outside its range, a pin assigned twice), with links to the places it concerns.
+    /// </summary>
     public static HdlSyntaxError ConstraintSemantic(string filePath, int line, int column, string ruleId, string message,
-        int length, IEnumerable<HdlRelatedLocation> related, IReadOnlyList<string> stableArguments)
+        int? length, IEnumerable<HdlRelatedLocation>? relatedLocations, IReadOnlyList<string> stableArguments)
     {
         var diagnostic = new HdlSyntaxError(filePath, RtlLanguage.Constraint, line, column, message, HdlDiagnosticSeverity.Warning)
         {
             InternalId = ruleId,
             RuleId = ruleId,
-            Length = length > 0 ? length : null,
-            StableArguments = stableArguments,
+            Length = length,
             SourceStage = HdlDiagnosticSourceStage.ConstraintSemantic,
+            StableArguments = stableArguments,
         };
-        diagnostic.RelatedLocations.AddRange(related);
+        if (relatedLocations is not null) diagnostic.RelatedLocations.AddRange(relatedLocations);
         return diagnostic;
     }
 
