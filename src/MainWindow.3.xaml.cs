@@ -32,8 +32,6 @@ using MessageBoxImage = System.Windows.MessageBoxImage;
 using MessageBoxResult = System.Windows.MessageBoxResult;
 using TalnoLor.HdlEngine;
 using System.Windows.Threading;
-using WidgetKind = TalnoLor.Parsers.CanvasScriptWidgetKind;
-using WidgetElement = TalnoLor.Parsers.CanvasScriptWidgetElement;
 
 namespace TalnoLor
 {

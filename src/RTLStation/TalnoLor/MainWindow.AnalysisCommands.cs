@@ -8,8 +8,6 @@ namespace TalnoLor
         // The analysis commands (F7, Shift+F7, the Analysis menu, the sidebar and progress-strip
         // buttons) and the state that enables them.
 
-        private long _projectSourceRevision;
-
         /// <summary>The active document's edit count: a file check computed for another count is stale.</summary>
         internal long CurrentDocumentRevision => _activeTab?.DocumentChangeCounter ?? -1;
 
