@@ -282,6 +282,17 @@ namespace TalnoLor
             WelcomeRecentProjectsList.Visibility = Visibility.Visible;
         }
 
+        /// <summary>Opens a project from the welcome page's recent list, as File > Open Project does for a chosen file.</summary>
+        private void OpenRecentProject(string projectFilePath)
+        {
+            if (!ConfirmCloseDirtyProjectIfNeeded())
+            {
+                return;
+            }
+
+            OpenProjectFromPath(projectFilePath);
+        }
+
         private static Grid BuildWelcomeRecentProjectRow(RecentProjectEntry entry)
         {
             var glyph = new System.Windows.Shapes.Path

@@ -172,6 +172,9 @@ public partial class MainWindow
     internal RtlProjectModuleIndex? ProjectScopeModuleIndex =>
         _scopeModuleIndex ?? CurrentHierarchy.ModuleIndex;
 
+    /// <summary>The include graph of the open project's module index, or null before the project was indexed.</summary>
+    internal RtlIncludeGraph? CurrentIncludeGraph => ProjectScopeModuleIndex?.IncludeGraph;
+
     internal void InvalidateProjectHierarchy()
     {
         _hierarchyRevision.Bump();
