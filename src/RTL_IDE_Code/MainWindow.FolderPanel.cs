@@ -511,6 +511,75 @@ namespace TalnoLor
             viewbox.VerticalAlignment = VerticalAlignment.Center;
             return viewbox;
         }
+        // Untitled files created from the folder panel show under their folder until they are saved.
+        private readonly Dictionary<EditorTab, TreeViewItem> _pendingTreeItems = new();
+
+        /// <summary>Shows the untitled <paramref name="tab"/> under <paramref name="folderPath"/> in the folder tree; activating it shows the tab.</summary>
+        private void AddPendingTreeItem(EditorTab tab, string folderPath)
+        {
+            RemovePendingTreeItem(tab);
+            if (FindTreeViewItem(FolderTree.Items, folderPath) is not { } folderItem)
+            {
+                return;
+            }
+
+            var item = new TreeViewItem
+            {
+                Header = BuildTreeItemHeader(tab.DisplayName, isFolder: false),
+                Tag = tab,
+            };
+            AttachPendingTreeItemActivation(item, tab);
+            folderItem.IsExpanded = true;
+            folderItem.Items.Add(item);
+            _pendingTreeItems[tab] = item;
+        }
+
+        private void RemovePendingTreeItem(EditorTab tab)
+        {
+            if (!_pendingTreeItems.Remove(tab, out TreeViewItem? item))
+            {
+                return;
+            }
+
+            if (item.Parent is TreeViewItem parent)
+            {
+                parent.Items.Remove(item);
+            }
+        }
+
+        /// <summary>Shows the pending untitled files again after the folder tree was rebuilt.</summary>
+        private void RestorePendingTreeItems()
+        {
+            _pendingTreeItems.Clear();
+            foreach (EditorTab tab in _openTabs)
+            {
+                if (tab.FilePath == null && tab.PendingFolderPath is { } folderPath)
+                {
+                    AddPendingTreeItem(tab, folderPath);
+                }
+            }
+        }
+
+        /// <summary>Selects the active tab's file (or its pending item) in the folder tree.</summary>
+        private void SyncFolderTreeSelectionToActiveTab()
+        {
+            if (_activeTab is not { } tab)
+            {
+                return;
+            }
+
+            TreeViewItem? item = tab.FilePath != null
+                ? FindTreeViewItem(FolderTree.Items, tab.FilePath)
+                : _pendingTreeItems.GetValueOrDefault(tab);
+            if (item == null)
+            {
+                return;
+            }
+
+            item.IsSelected = true;
+            item.BringIntoView();
+        }
+
         private void AttachFolderTreeFileActivation(TreeViewItem item, string path)
         {
             item.MouseLeftButtonUp += (_, e) =>
@@ -605,6 +674,23 @@ namespace TalnoLor
             }
 
             ApplyStatesToItems(FolderTree.Items);
+        }
+
+        /// <summary>The state overlay of the file at <paramref name="path"/>: active, unsaved, missing or changed on disk, from its open tab.</summary>
+        private Files.TreeItemStateFlags StateFlagsForPath(string path)
+        {
+            EditorTab? tab = _openTabs.Find(t => t.MatchesPath(path));
+            if (tab == null)
+            {
+                return Files.TreeItemStateFlags.None;
+            }
+
+            Files.TreeItemStateFlags flags = Files.TreeItemStateFlags.None;
+            if (ReferenceEquals(tab, _activeTab)) flags |= Files.TreeItemStateFlags.Active;
+            if (tab.HasUnsavedChanges) flags |= Files.TreeItemStateFlags.Dirty;
+            if (tab.IsMissingOnDisk) flags |= Files.TreeItemStateFlags.Missing;
+            if (tab.IsExternallyModified) flags |= Files.TreeItemStateFlags.ExternallyChanged;
+            return flags;
         }
 
         private void ApplyStatesToItems(ItemCollection items)

@@ -604,6 +604,32 @@ public partial class MainWindow
 
     internal void DisposeProjectSearch() => _projectSearch.Dispose();
 
+    /// <summary>Forgets the project check's per-file indexes and contexts (the project closed or was replaced).</summary>
+    private void ClearProjectSemanticIndexes()
+    {
+        _projectSemanticIndexes.Clear();
+        _projectContextArtifacts.Clear();
+        _projectFragmentContexts.Clear();
+        _projectSemanticCapture.Clear();
+    }
+
+    /// <summary>
+    /// Gives a tab without a symbol index the one the project check built for its file, when the
+    /// check read this very text (same document, same change count, same length).
+    /// </summary>
+    private void TryAttachProjectSemanticIndex(EditorTab tab)
+    {
+        if (!tab.IsTextDocument || tab.SymbolIndex != null || tab.FilePath is not { Length: > 0 } path) return;
+        string canonical;
+        try { canonical = RtlProjectModuleIndexBuilder.NormalizePath(path); }
+        catch { return; }
+        if (!_projectSemanticIndexes.TryGetValue(canonical, out RtlProjectFileSemantics? semantics)) return;
+        if (!_projectSemanticCapture.TryGetValue(canonical, out var captured)
+            || captured.DocumentId != tab.DocumentId || captured.Revision != tab.DocumentChangeCounter
+            || semantics.AnalyzedTextLength != tab.Document.TextLength) return;
+        tab.SymbolIndex = semantics.Index;
+    }
+
     // The cross-file side of a capture pass: open text documents under a known path are recorded
     // by canonical path with their identity and change counter, and get a fresh baseline.
     private RtlSymbolIndexRequest BeginProjectSemanticCapture()
