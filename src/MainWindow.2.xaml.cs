@@ -239,6 +239,13 @@ namespace TalnoLor
             }
         }
 
+        /// <summary>A footer button of the window's small dialogs.</summary>
+        private static Button DlgBtn(string text) => new()
+        {
+            Content = text,
+            Style = (Style)Application.Current.FindResource("DialogFooterButton"),
+        };
+
         /// <summary>
         /// Small single-line input dialog for editing one included directory path, with
         /// Enter to accept and Escape to cancel. Its input is not limited to identifiers, so a

@@ -658,6 +658,14 @@ namespace TalnoLor
             RefreshProjectPanelUI();
         }
 
+        /// <summary>True when <paramref name="path"/> is a file the project's include graph reads, or one an unresolved include could name.</summary>
+        private bool IsIncludeGraphRelevant(string? path) =>
+            !string.IsNullOrEmpty(path) && CurrentIncludeGraph is { } graph
+            && (graph.ContainsFile(path) || graph.IsUnresolvedCandidate(path));
+
+        /// <summary>The project's include graph was rebuilt or dropped: the watched included files follow it.</summary>
+        private void OnIncludeGraphReplaced() => SyncIncludeGraphWatches();
+
         /// <summary>
         /// Keeps the include graph's watchers current as a project is edited:
         /// armed for exactly the external files its files reach, so external
