@@ -703,6 +703,18 @@ namespace TalnoLor
         }
 
         /// <summary>
+        /// Brings <paramref name="filePath"/> to the normalised form the project index uses; false for
+        /// no path, a path that cannot be normalised, or a file that is not analysable HDL source.
+        /// </summary>
+        private static bool TryResolveVerificationFilePath(ref string? filePath)
+        {
+            if (string.IsNullOrWhiteSpace(filePath)) return false;
+            try { filePath = RtlProjectModuleIndexBuilder.NormalizePath(filePath); }
+            catch (Exception ex) when (ex is ArgumentException or IOException or NotSupportedException) { return false; }
+            return RtlProjectFilePolicy.IsAnalyzableHdlSource(filePath);
+        }
+
+        /// <summary>
         /// File paths in verification order: the active tab first, then the other open tabs,
         /// then the project's RTL files that the active design uses. Each path appears once.
         /// </summary>
