@@ -3,7 +3,6 @@ using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
 using ICSharpCode.AvalonEdit.Highlighting;
 using ICSharpCode.AvalonEdit.Highlighting.Xshd;
-using SdcEditor.Services;
 using TalnoLor.ConsoleModel;
 using TalnoLor.Logging;
 using TalnoLor.Project;

@@ -8,8 +8,6 @@ public partial class MainWindow
 {
     // ── High contrast: when Windows runs a high-contrast theme, the window's theme resources take the system colours ──
 
-    private bool _highContrastHookInstalled;
-
     private static bool IsHighContrastActive => SystemParameters.HighContrast;
 
     /// <summary>The editor's background and text colours under a high-contrast theme.</summary>
