@@ -62,6 +62,28 @@ namespace TalnoLor
             return "The project check is running.";
         }
 
+        /// <summary>Keeps the analysis controls, strips and status following the coordinator's sessions.</summary>
+        private void InitAnalysisSurface()
+        {
+            _analysisCoordinator.SessionsChanged += () => Dispatcher.BeginInvoke(new Action(RefreshAnalysisSurface));
+            RefreshAnalysisSurface();
+        }
+
+        private void ShowProjectAnalysisRunning() => RefreshAnalysisSurface();
+
+        private void HideProjectAnalysisBar() => RefreshAnalysisSurface();
+
+        /// <summary>Moves the running project check's session to the stage, file and counts the pipeline reported.</summary>
+        private void ReportProjectAnalysisProgress(AnalysisProgress progress) =>
+            _analysisCoordinator.UpdateSession(progress.RequestId, session => session with
+            {
+                Stage = AnalysisSession.MapPipelineStage(progress.Stage, session.Stage),
+                CurrentFile = progress.CurrentFile ?? session.CurrentFile,
+                CurrentItem = progress.CurrentItem ?? session.CurrentItem,
+                TotalItems = progress.TotalItems ?? session.TotalItems,
+                DiagnosticsSoFar = progress.DiagnosticsSoFar ?? session.DiagnosticsSoFar,
+            });
+
         internal void CheckFileCommand() => _ = CheckSyntaxForActiveFileAsync();
 
         internal void CheckProjectCommand() => _ = RunProjectCheck(focusProblemsOnFailure: true);

@@ -156,7 +156,7 @@ namespace TalnoLor
             AppLog.Logger.Information("Analysis", $"Project check policy: {policy.Describe()}; scope: {check.Scope.Describe()}.");
             long hierarchyRevisionAtStart = _hierarchyRevision.Current;
             var request = _analysisCoordinator.BeginProjectRequest(project);
-            string sessionId = request.RequestId;
+            long sessionId = request.RequestId;
             var session = new AnalysisSession
             {
                 SessionId = sessionId,
