@@ -308,6 +308,21 @@ namespace TalnoLor
             return choice;
         }
 
+        /// <summary>
+        /// The choices a byte document's conflict offers: no text review of binary content, and no
+        /// overwrite of a file that cannot be written.
+        /// </summary>
+        private static SaveFailureInfo ApplyConflictRestrictions(SaveFailureInfo failure, string destination)
+        {
+            SaveRecoveryActions actions = failure.Actions & ~SaveRecoveryActions.Review;
+            if (HexWriteAccess.Probe(destination) != null)
+            {
+                actions &= ~SaveRecoveryActions.Overwrite;
+            }
+
+            return failure with { Actions = actions };
+        }
+
         private string? AskHexSaveAsPath(EditorTab tab, string? initialDirectory)
         {
             return _userDecisions.AskExportPath(
