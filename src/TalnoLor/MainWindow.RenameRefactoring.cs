@@ -310,7 +310,7 @@ namespace TalnoLor
             {
                 ShowToolbarStatus($"Checking {tab.DisplayName} before renaming '{token.Text}'...",
                     duration: 3.5);
-                await RunSyntaxCheckAsync(tab, forceSave: false);
+                await RunSyntaxCheckAsync(tab);
                 if (!StillAtTheSamePlace(tab, revision, offset, token.Text, out token))
                 {
                     return;

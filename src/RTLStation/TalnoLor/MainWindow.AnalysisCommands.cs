@@ -1,5 +1,13 @@
+using System.IO;
 using System.Windows;
+using ICSharpCode.AvalonEdit.Document;
 using TalnoLor.Analysis;
+using TalnoLor.Diagnostics;
+using TalnoLor.Project;
+using TalnoLor.ConsoleModel;
+using TalnoLor.Editor;
+using TalnoLor.HdlEngine.Diagnostics;
+using TalnoLor.Logging;
 
 namespace TalnoLor
 {
@@ -83,6 +91,139 @@ namespace TalnoLor
                 TotalItems = progress.TotalItems ?? session.TotalItems,
                 DiagnosticsSoFar = progress.DiagnosticsSoFar ?? session.DiagnosticsSoFar,
             });
+
+        /// <summary>
+        /// Checks <paramref name="tab"/>'s text off the UI thread as one file-check session and
+        /// publishes the outcome if the request is still current. A run started by the user
+        /// (<paramref name="useConsoleRunSession"/>) also reports to the console and may start the
+        /// automatic project refresh.
+        /// </summary>
+        private async Task RunSyntaxCheckAsync(EditorTab tab, bool useConsoleRunSession = false)
+        {
+            if (_errorMarkerRenderer == null)
+                return;
+
+            string? filePath = tab.FilePath;
+            string content = tab == _activeTab ? Editor.Text : tab.Content;
+            RtlLanguage? language = EffectiveHdlLanguage(filePath);
+            bool supported = language.HasValue && IsLanguageCheckSupported(language.Value);
+            IReadOnlyList<IncludeContextHost>? includeContextHosts =
+                RtlProjectFilePolicy.IsIncludeOnlyFragment(filePath) || IsIncludeFragment(filePath)
+                    ? CaptureIncludeFragmentHosts(filePath) : null;
+            long documentRevision = tab.DocumentChangeCounter;
+            ITextSourceVersion? version = tab.Document.Version;
+            ITextSource snapshot = tab.Document.CreateSnapshot();
+            long analysisVersion = NextSemanticAnalysisVersion();
+            AnalysisPolicy policy = AnalysisPolicyFactory.Create(_appSettings);
+            RtlProject? project = ProjectService.Project;
+            var input = new ActiveFileCheckInput(default(AnalysisKind), filePath, content, language, supported,
+                ProjectService.ProjectDirectory, project?.IncludeDirectories, CurrentProjectId, documentRevision,
+                analysisVersion, tab.DocumentId, CurrentHierarchy.Constraints, policy.VhdlStructuralCheckEnabled,
+                ProjectSourceAccess.BuildMemberIncludeRoots(ProjectService.ProjectDirectory, project?.RtlFiles.Select(f => f.FilePath)),
+                includeContextHosts);
+
+            var request = _analysisCoordinator.BeginActiveFileRequest(tab.DocumentId);
+            var session = new AnalysisSession
+            {
+                SessionId = request.RequestId,
+                Scope = AnalysisScope.CurrentFile,
+                Trigger = useConsoleRunSession ? AnalysisTrigger.Manual : AnalysisTrigger.Automatic,
+                TargetId = tab.DocumentId,
+                TargetDisplayName = tab.DisplayName,
+                TargetPath = filePath,
+                ProjectId = CurrentProjectId,
+                DocumentRevision = documentRevision,
+                StartedUtc = DateTimeOffset.UtcNow,
+                Stage = AnalysisStage.Preparing
+            };
+            _analysisCoordinator.BeginSession(session);
+            ConsoleRunSession? consoleRun = useConsoleRunSession
+                ? BeginConsoleRun(request.RequestId, "Check Syntax for Active File", "File: " + Path.GetFileName(filePath ?? "Untitled"))
+                : null;
+
+            try
+            {
+                ActiveFileCheckOutcome result = await Task.Run(
+                    () => ExecuteActiveFileCheck(input, request.CancellationToken,
+                        stage => _analysisCoordinator.UpdateSession(session.SessionId,
+                            s => s with { Stage = AnalysisSession.MapPipelineStage(stage, s.Stage) })),
+                    request.CancellationToken);
+
+                bool isCurrent = _analysisCoordinator.IsActiveFileRequestCurrent(tab.DocumentId, request.RequestId);
+                if (DiagnosticPublicationModel.ResolveActiveFilePublication(isCurrent, request.CancellationToken.IsCancellationRequested)
+                    != DiagnosticPublicationOutcome.Publish)
+                {
+                    _analysisCoordinator.EndSession(session.SessionId, AnalysisOutcome.Cancelled, 0, 0);
+                    CancelConsoleRun(consoleRun, 0, 0, 0);
+                    return;
+                }
+
+                result.Baseline = DiagnosticBaseline.Of(version, snapshot);
+                ApplyActiveFileCheckResult(tab, result, documentRevision);
+                if (useConsoleRunSession && !result.Disabled)
+                    MaybeStartAutomaticProjectRefresh(tab, language);
+
+                if (consoleRun != null && result.Capability is { Level: HdlAnalysisLevel.LimitedStructural } capability)
+                    WriteConsoleRunLine(consoleRun, capability.StatusText, ConsoleMessageType.Warning);
+                if (consoleRun != null && result.Notice is { Length: > 0 } notice)
+                    WriteConsoleRunLine(consoleRun, notice, ConsoleMessageType.Info);
+
+                var suppression = BuildSuppressionIndexForTab(tab);
+                List<HdlSyntaxError> visible = tab.SyntaxErrors.Where(d => !suppression.IsIgnored(d)).ToList();
+                int errorCount = visible.Count(d => d.Severity == HdlDiagnosticSeverity.Error);
+                int warningCount = visible.Count(d => d.Severity == HdlDiagnosticSeverity.Warning);
+                int infoCount = visible.Count(d => d.Severity == HdlDiagnosticSeverity.Info);
+                _analysisCoordinator.EndSession(session.SessionId, AnalysisOutcome.Completed, errorCount, warningCount);
+                CompleteConsoleRun(consoleRun, errorCount, warningCount, infoCount);
+            }
+            catch (OperationCanceledException)
+            {
+                tab.AnalysisCancelled = true;
+                _analysisCoordinator.EndSession(session.SessionId, AnalysisOutcome.Cancelled, 0, 0);
+                if (tab == _activeTab)
+                    UpdateStatusBar();
+                CancelConsoleRun(consoleRun, 0, 0, 0);
+            }
+            catch (Exception ex)
+            {
+                AppLog.Logger.Error("Analysis", $"Syntax check failed for '{filePath ?? "(untitled)"}' ({language}).", ex);
+                if (consoleRun != null)
+                    WriteConsoleRunLine(consoleRun, ex.Message, ConsoleMessageType.Error);
+                if (_analysisCoordinator.IsActiveFileRequestCurrent(tab.DocumentId, request.RequestId))
+                {
+                    tab.SyntaxErrors.Clear();
+                    tab.LastRuleStats = null;
+                    tab.AnalysisEverRan = true;
+                    tab.AnalysisFailed = true;
+                    if (tab == _activeTab)
+                    {
+                        _diagnosticSession = DiagnosticSessionKind.ActiveFile;
+                        ApplyErrorMarkersForActiveTab();
+                        UpdateProblemsPanel();
+                        UpdateStatusBar();
+                    }
+                }
+                _analysisCoordinator.EndSession(session.SessionId, AnalysisOutcome.Failed, 0, 0);
+                FailConsoleRun(consoleRun, 1, 0, 0);
+            }
+            finally
+            {
+                _analysisCoordinator.CompleteActiveFileRequest(tab.DocumentId, request.RequestId);
+                request.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// After the user checked a project file, brings the project's analysis up to date too when the
+        /// project refreshes after changes.
+        /// </summary>
+        private void MaybeStartAutomaticProjectRefresh(EditorTab tab, RtlLanguage? language)
+        {
+            if (!ProjectService.IsProjectOpen || tab.FilePath is not { } path || language is null
+                || !EffectiveRefreshAfterChanges || !IsFileInProject(path))
+                return;
+            QueueProjectRefresh();
+        }
 
         internal void CheckFileCommand() => _ = CheckSyntaxForActiveFileAsync();
 
