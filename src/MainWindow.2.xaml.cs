@@ -239,6 +239,13 @@ namespace TalnoLor
             }
         }
 
+        /// <summary>A footer button of the window's small dialogs.</summary>
+        private static Button DlgBtn(string text) => new()
+        {
+            Content = text,
+            Style = (Style)Application.Current.FindResource("DialogFooterButton"),
+        };
+
         /// <summary>
         /// Small single-line input dialog for editing one included directory path, with
         /// Enter to accept and Escape to cancel. Its input is not limited to identifiers, so a
@@ -693,6 +700,18 @@ namespace TalnoLor
             ShowToolbarStatus("Workspace cache cleared. Rebuilding the project index from the files.");
             InvalidateProjectHierarchy();
             RefreshProjectPanelUI();
+        }
+
+        /// <summary>
+        /// Brings <paramref name="filePath"/> to the normalised form the project index uses; false for
+        /// no path, a path that cannot be normalised, or a file that is not analysable HDL source.
+        /// </summary>
+        private static bool TryResolveVerificationFilePath(ref string? filePath)
+        {
+            if (string.IsNullOrWhiteSpace(filePath)) return false;
+            try { filePath = RtlProjectModuleIndexBuilder.NormalizePath(filePath); }
+            catch (Exception ex) when (ex is ArgumentException or IOException or NotSupportedException) { return false; }
+            return RtlProjectFilePolicy.IsAnalyzableHdlSource(filePath);
         }
 
         /// <summary>
