@@ -6,11 +6,6 @@ using TalnoLor.HdlEngine.RuleEngine;
 
 namespace TalnoLor.Tests;
 
-/// <summary>The reports read the process-wide rule registry, which these tests reload; they run alone.</summary>
-[CollectionDefinition("HdlRuleRegistry", DisableParallelization = true)]
-public class HdlRuleRegistryCollection { }
-
-[Collection("HdlRuleRegistry")]
 public class CoverageTests
 {
     private static string Pack(string id, string language, IEnumerable<string> ruleIds) =>
