@@ -35,7 +35,7 @@ internal static class HdlDiagnosticFactory
         int column,
         string message,
         Exception? exception,
-        HdlDiagnosticSourceStage stage)
+        HdlDiagnosticSourceStage stage = HdlDiagnosticSourceStage.InternalFailure)
     {
         var entry = HdlInternalFailureCatalog.TryGet(ruleId);
         string details = exception == null ? message : message + " " + exception.GetType().Name + ": " + exception.Message;
