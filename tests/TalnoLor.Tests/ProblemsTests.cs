@@ -153,22 +153,6 @@ public class ProblemsTests
     private static DiagnosticSuppressionIndex Index(RtlProject project) => DiagnosticSuppressionService.BuildIndex(project, Root, [], [], null);
 
     [Fact]
-    public void SuppressingARuleInAFileHidesItsDiagnosticsAndRestoreBringsThemBack()
-    {
-        List<HdlSyntaxError> diagnostics = ManyDiagnostics();
-        RtlProject project = Project();
-
-        Assert.True(DiagnosticSuppressionService.IgnoreFileScope(project, "SV1800_11_8", "rtl/top.sv"));
-        DiagnosticSuppressionIndex suppressed = Index(project);
-
-        Assert.Equal([2, 9], diagnostics.Where(suppressed.IsIgnored).Select(d => d.Line).Order());
-        Assert.NotNull(suppressed.DescribeSuppression(diagnostics.First(d => d.Line == 9)));
-
-        Assert.True(DiagnosticSuppressionService.RestoreFileScope(project, "SV1800_11_8", "rtl/top.sv"));
-        Assert.DoesNotContain(diagnostics, Index(project).IsIgnored);
-    }
-
-    [Fact]
     public void RestoringOneDiagnosticUnderAProjectRuleKeepsTheOthersHidden()
     {
         List<HdlSyntaxError> diagnostics = ManyDiagnostics();
@@ -216,5 +200,149 @@ public class ProblemsTests
         Assert.Empty(tracking.CurrentMarkers(e => e.Severity == HdlDiagnosticSeverity.Error));
         tracking.Detach();
         Assert.Empty(tracking.DiagnosticsOnLine(5));
+    }
+
+    private static ProblemsWorkspaceSnapshot Snapshot(IReadOnlyList<HdlSyntaxError> diagnostics, DiagnosticSuppressionIndex? suppression = null)
+        => ProblemsWorkspaceSnapshot.Build(diagnostics, suppression, new ProblemsSessionInfo
+        {
+            Kind = DiagnosticSessionKind.ActiveProject,
+            SessionId = 1,
+            ProjectRoot = Root,
+            ProjectName = "demo",
+            ActiveFilePath = TopFile,
+            CompletionSummary = "",
+        });
+
+    [Fact]
+    public void ProjectionGroupsBySeverityOnAllTabAndSortsBySourcePosition()
+    {
+        ProblemsWorkspaceSnapshot snapshot = Snapshot(ManyDiagnostics());
+        var state = new ProblemsPanelState();
+
+        ProblemsProjectionResult all = ProblemsViewProjection.Project(snapshot, state);
+
+        Assert.Equal(["Error", "Warning", "Info"], all.GroupKeys);
+        var headers = all.Rows.OfType<ProblemsGroupRow>().Select(g => g.Header).ToList();
+        Assert.Equal(["Errors (1)", "Warnings (4)", "Info (1)"], headers);
+        var warnings = all.Rows.SkipWhile(r => r.RowKey != "Warning").Skip(1).TakeWhile(r => r is ProblemsDiagnosticRow)
+            .Cast<ProblemsDiagnosticRow>().Select(r => (r.Item.FileName, r.Item.Line)).ToList();
+        // Canonical path first (sub.sv before top.sv), then line.
+        Assert.Equal([("sub.sv", 4), ("sub.sv", 12), ("top.sv", 2), ("top.sv", 9)], warnings);
+
+        state.SetGroupExpanded("Warning", false);
+        ProblemsProjectionResult collapsed = ProblemsViewProjection.Project(snapshot, state);
+        Assert.Equal(all.Rows.Count - 4, collapsed.Rows.Count);
+
+        state.ActiveTab = ProblemsTab.Warnings;
+        state.SearchQuery = "  TOP.SV ";
+        ProblemsProjectionResult searched = ProblemsViewProjection.Project(snapshot, state);
+        Assert.Empty(searched.GroupKeys);
+        Assert.Equal([2, 9], searched.Rows.Cast<ProblemsDiagnosticRow>().Select(r => r.Item.Line));
+        Assert.Equal(4, searched.UnfilteredTabCount);
+    }
+
+    [Fact]
+    public void RuleSortPutsBlankRuleIdsLastAndRuleGroupsAreOrdinal()
+    {
+        ProblemsWorkspaceSnapshot snapshot = Snapshot(ManyDiagnostics());
+
+        var sorted = ProblemsViewProjection.Sort(snapshot.ActiveItems, ProblemsSortMode.RuleId);
+        var groups = ProblemsViewProjection.BuildGroups(sorted, ProblemsGroupMode.RuleId);
+
+        Assert.Equal(["SV1800_11_8", "SV1800_11_8", "SV1800_11_8", "SV1800_23_2", "V1364_4_1", null], sorted.Select(i => i.RuleId));
+        Assert.Equal(["Rule SV1800_11_8 (3)", "Rule SV1800_23_2 (1)", "Rule V1364_4_1 (1)", "Unmapped (1)"], groups.Select(g => g.Header));
+        var modules = ProblemsViewProjection.BuildGroups(sorted, ProblemsGroupMode.Module);
+        Assert.Equal(["top (1)", "No design unit (5)"], modules.Select(g => g.Header));
+    }
+
+    [Fact]
+    public void SuppressionImpactCountsSameRuleInFileAcrossSessionAndView()
+    {
+        ProblemsWorkspaceSnapshot snapshot = Snapshot(ManyDiagnostics());
+        ProblemsDiagnosticItem target = snapshot.ActiveItems.First(i => i.RuleId == "SV1800_11_8" && i.FileName == "top.sv");
+        IReadOnlyList<ProblemsDiagnosticItem> visible = snapshot.ActiveItems.Where(i => i.Line == 9).ToList();
+
+        SuppressionImpact inFile = SuppressionImpactCalculator.Compute(target, SuppressionScopeKind.SameRuleInFile, false,
+            snapshot, visible, SuppressionPersistenceTarget.ProjectFile);
+        SuppressionImpact inProject = SuppressionImpactCalculator.Compute(target, SuppressionScopeKind.SameRuleInProject, false,
+            snapshot, visible, SuppressionPersistenceTarget.ProjectFile);
+        SuppressionImpact restore = SuppressionImpactCalculator.Compute(target, SuppressionScopeKind.ThisDiagnostic, true,
+            snapshot, visible, SuppressionPersistenceTarget.ProjectFile);
+
+        Assert.Equal((2, 1, true), (inFile.SessionAffected, inFile.VisibleAffected, inFile.AffectsFutureMatches));
+        Assert.Contains("Suppress rule SV1800_11_8 for the file 'rtl/top.sv'.", inFile.BuildConfirmationText().Replace('\\', '/'));
+        Assert.Contains("hidden by the current tab, search or filters", inFile.BuildConfirmationText());
+        Assert.Equal(3, inProject.SessionAffected);
+        Assert.False(restore.HasEffect); // nothing is ignored yet, so a restore changes nothing
+    }
+
+    [Fact]
+    public void SuppressingARuleInAFileHidesItsRowsAndRestoreBringsThemBack()
+    {
+        List<HdlSyntaxError> diagnostics = ManyDiagnostics();
+        RtlProject project = Project();
+
+        Assert.True(DiagnosticSuppressionService.IgnoreFileScope(project, "SV1800_11_8", "rtl/top.sv"));
+        ProblemsWorkspaceSnapshot suppressed = Snapshot(diagnostics, Index(project));
+
+        Assert.Equal([2, 9], suppressed.IgnoredItems.Select(i => i.Line).Order());
+        Assert.All(suppressed.IgnoredItems, i => Assert.NotNull(i.SuppressionDescription));
+        Assert.Contains(suppressed.ActiveItems, i => i.RuleId == "SV1800_11_8" && i.FileName == "sub.sv");
+        ProblemsDiagnosticItem ignoredRow = suppressed.IgnoredItems[0];
+        SuppressionImpact restoreImpact = SuppressionImpactCalculator.Compute(ignoredRow, SuppressionScopeKind.SameRuleInFile, true,
+            suppressed, suppressed.IgnoredItems, SuppressionPersistenceTarget.ProjectFile);
+        Assert.Equal(2, restoreImpact.SessionAffected);
+        var ignoredTab = ProblemsViewProjection.Project(suppressed, new ProblemsPanelState { ActiveTab = ProblemsTab.Ignored });
+        Assert.Equal(2, ignoredTab.IgnoredCount);
+        Assert.Equal(4, ignoredTab.AllCount);
+
+        Assert.True(DiagnosticSuppressionService.RestoreFileScope(project, "SV1800_11_8", "rtl/top.sv"));
+        ProblemsWorkspaceSnapshot restored = Snapshot(diagnostics, Index(project));
+
+        Assert.Empty(restored.IgnoredItems);
+        Assert.Equal(6, restored.ActiveItems.Count);
+    }
+
+    [Fact]
+    public void ExportRequestChoosesTheSessionOrTheViewAndTheWriterPutsItOnDisk()
+    {
+        RtlProject project = Project();
+        DiagnosticSuppressionService.IgnoreProjectScope(project, "SV1800_11_8");
+        ProblemsWorkspaceSnapshot snapshot = Snapshot(ManyDiagnostics(), Index(project));
+        var now = new DateTimeOffset(2026, 12, 10, 18, 30, 5, TimeSpan.Zero);
+        var view = ProblemsViewProjection.Project(snapshot, new ProblemsPanelState { ActiveTab = ProblemsTab.Errors });
+
+        var session = ProblemsExportRequest.Resolve(snapshot, view.VisibleItems, ProblemsTab.Errors,
+            DiagnosticExportSource.CompleteSession, DiagnosticExportFormat.Sarif, includeIgnored: false, ProblemsSortMode.SourcePosition, now);
+        var withIgnored = ProblemsExportRequest.Resolve(snapshot, view.VisibleItems, ProblemsTab.Errors,
+            DiagnosticExportSource.CompleteSession, DiagnosticExportFormat.PlainText, includeIgnored: true, ProblemsSortMode.SourcePosition, now);
+        var visible = ProblemsExportRequest.Resolve(snapshot, view.VisibleItems, ProblemsTab.Errors,
+            DiagnosticExportSource.VisibleResults, DiagnosticExportFormat.Json, includeIgnored: false, ProblemsSortMode.SourcePosition, now);
+
+        Assert.Equal(3, session.Items.Count);
+        Assert.Empty(session.IgnoredIdentities);
+        Assert.Equal((6, 3), (withIgnored.Items.Count, withIgnored.BuildContext().IgnoredCount));
+        Assert.Equal(["SV1800_23_2"], visible.Items.Select(i => i.RuleId));
+        Assert.Equal("VisibleResults", visible.BuildContext().ExportMode);
+        Assert.Equal("demo_diagnostics_session_20261210-183005.sarif", ExportFileNameBuilder.Build(session));
+        Assert.Equal("demo_diagnostics_visible_errors_20261210-183005.json", ExportFileNameBuilder.Build(visible));
+
+        string dir = Directory.CreateTempSubdirectory("problems-export").FullName;
+        try
+        {
+            string path = Path.Combine(dir, ExportFileNameBuilder.Build(withIgnored));
+            string text = HdlDiagnosticTextReportExporter.Export(withIgnored.Diagnostics, Root, withIgnored.BuildContext(), withIgnored.IgnoredIdentities);
+            Assert.True(DiagnosticExportFileWriter.Write(path, text).Succeeded);
+            Assert.Equal(text, File.ReadAllText(path));
+            Assert.Equal(3, File.ReadAllText(path).Split('\n').Count(l => l.EndsWith("(ignored)")));
+            Assert.Single(Directory.GetFiles(dir));
+            var missingFolder = DiagnosticExportFileWriter.Write(Path.Combine(dir, "no", "such", "x.json"), "{}");
+            Assert.False(missingFolder.Succeeded);
+            Assert.NotNull(missingFolder.UserMessage);
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
     }
 }
