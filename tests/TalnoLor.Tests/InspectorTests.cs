@@ -87,4 +87,37 @@ public class InspectorTests
         Assert.Equal(new InspectorAdjacentSymbols(null, "b"), InspectorSymbolNavigator.Locate(["a", "b", "c"], "a"));
         Assert.Equal(InspectorAdjacentSymbols.None, InspectorSymbolNavigator.Locate(["a", "b"], "z"));
     }
+
+    [Fact]
+    public void ConstraintCheckReportsAMissingPortAndABitOutsideTheRange()
+    {
+        string dir = Directory.CreateTempSubdirectory("constraint-check").FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(dir, "top.v"),
+                "module top(input clk, output [3:0] led);\n  assign led = 4'b0;\nendmodule\n");
+            var project = new RtlProject { ProjectName = "demo", TopModuleName = "top", RtlFiles = [new RtlProjectFile { FilePath = "top.v" }] };
+            RtlProjectModuleIndex index = RtlProjectModuleIndexBuilder.Build(project, dir);
+            string xdc = "set_property PACKAGE_PIN W5 [get_ports clk]\n"
+                + "set_property PACKAGE_PIN U16 [get_ports {led[4]}]\n"
+                + "set_property PACKAGE_PIN E19 [get_ports ledz]\n";
+            var file = new LoadedConstraintFile(Path.Combine(dir, "pins.xdc"), xdc, ConstraintDialect.Xdc, "fp");
+
+            ConstraintSemanticResult result = ConstraintSemanticAnalyzer.Analyze(project, index, [file]);
+
+            Assert.Equal(["CSTR0007", "CSTR0012"], result.Diagnostics.Select(d => d.RuleId).Order());
+            HdlSyntaxError missing = result.Diagnostics.Single(d => d.RuleId == "CSTR0007");
+            Assert.Equal((3, 41), (missing.Line, missing.Column));
+            Assert.Contains("'ledz'", missing.Message);
+            Assert.Contains("It declares 'led'.", missing.Message);
+            HdlSyntaxError range = result.Diagnostics.Single(d => d.RuleId == "CSTR0012");
+            Assert.Contains("[3:0]", range.Message);
+            Assert.Equal("portDefinition", range.RelatedLocations.Single().Role);
+            Assert.True(result.Index.CanProvePortAbsence);
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
 }
