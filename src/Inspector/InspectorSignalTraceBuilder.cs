@@ -4,7 +4,6 @@ using TalnoLor.HdlEngine.Analysis;
 using TalnoLor.HdlEngine.Ast;
 using TalnoLor.HdlEngine.SymbolInfo;
 using TalnoLor.HdlEngine.Symbols;
-using TalnoLor.Settings;
 
 namespace TalnoLor.Inspector;
 
@@ -102,7 +101,7 @@ internal static class InspectorSignalTraceBuilder
         ConstraintDesignIndex constraints,
         ProjectAnalysisScopeSnapshot scope)
     {
-        if (symbol.Kind is not (HdlSymbolKind.Signal or HdlSymbolKind.Variable
+        if (symbol.Kind is not (HdlSymbolKind.Net or HdlSymbolKind.Variable
             or HdlSymbolKind.Port or HdlSymbolKind.Integer))
         {
             return Unavailable(
@@ -549,7 +548,7 @@ internal static class InspectorSignalTraceBuilder
                 continue;
             }
 
-            if (symbol.Kind is not (HdlSymbolKind.Signal or HdlSymbolKind.Variable or HdlSymbolKind.Port or HdlSymbolKind.Integer))
+            if (symbol.Kind is not (HdlSymbolKind.Net or HdlSymbolKind.Variable or HdlSymbolKind.Port or HdlSymbolKind.Integer))
             {
                 continue;
             }
@@ -696,7 +695,8 @@ internal static class InspectorSignalTraceBuilder
                 instance,
                 reference.ResolvedDefinition,
                 parentDefinition is { } p && moduleIndex.TryGetScope(p, out HdlScope scope) ? scope : null,
-                reference)
+                reference,
+                null)
             : instance.Children.OfType<HdlPortConnectionNode>().ToList();
 
         bool anyNamed = actuals.Any(c => c.FormalName is { Length: > 0 });

@@ -622,7 +622,7 @@ internal static class InspectorSnapshotBuilder
     // position and the problem nearest to it.
     public static InspectorSnapshot FromLocation(InspectorSelectionRequest request, InspectorContext context, string? problemContext)
     {
-        var link = new InspectorSourceLink(request.FilePath, request.Line, request.Column, isNavigable: true);
+        var link = new InspectorSourceLink(request.FilePath, request.Line, request.Column, IsCrossFile: true);
         var rows = new List<InspectorRow>
         {
             InspectorRow.Known("Kind", "Source location"),
@@ -773,7 +773,7 @@ internal static class InspectorSnapshotBuilder
             && !string.Equals(loc.FilePath, currentFilePath, StringComparison.OrdinalIgnoreCase);
 
         int column = loc.ColumnReliable ? loc.Column : 0;
-        return new InspectorSourceLink(loc.FilePath, loc.Line, column, isNavigable: outside);
+        return new InspectorSourceLink(loc.FilePath, loc.Line, column, IsCrossFile: outside);
     }
 
     private static InspectorRow ToInspectorRow(Editor.HoverRow row) => row.Kind switch
