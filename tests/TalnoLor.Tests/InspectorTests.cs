@@ -120,4 +120,35 @@ public class InspectorTests
             Directory.Delete(dir, recursive: true);
         }
     }
+
+    [Fact]
+    public void InspectorShowsAModuleWithItsPortsAndWhereItIsInstantiated()
+    {
+        string dir = Directory.CreateTempSubdirectory("inspector-module").FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(dir, "sub.v"),
+                "module sub #(parameter W = 8) (input [W-1:0] a, output y);\n  assign y = ^a;\nendmodule\n");
+            File.WriteAllText(Path.Combine(dir, "top.v"),
+                "module top(input [7:0] d, output q);\n  sub #(.W(8)) u_sub (.a(d), .y(q));\nendmodule\n");
+            var project = new RtlProject
+            {
+                ProjectName = "demo", TopModuleName = "top",
+                RtlFiles = [new RtlProjectFile { FilePath = "top.v" }, new RtlProjectFile { FilePath = "sub.v" }],
+            };
+            RtlProjectModuleIndex index = RtlProjectModuleIndexBuilder.Build(project, dir);
+
+            InspectorDesignUnitData sub = InspectorProjectProjection.FromDefinition(index.DefinitionsByName["sub"][0], index);
+
+            Assert.Equal("sub", sub.Name);
+            Assert.Equal([("a", "input"), ("y", "output")], sub.Ports.Select(p => (p.Name, p.Direction)));
+            Assert.Equal("W", sub.Parameters.Single().Name);
+            Assert.NotNull(sub.DefinitionSite);
+            Assert.Equal(1, sub.DefinitionSite!.Line);
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
 }
