@@ -107,7 +107,8 @@ namespace TalnoLor
                     1,
                     1,
                     "Unhandled exception during project analysis (projectDir='" + projectDir + "').",
-                    ex);
+                    ex,
+                    HdlDiagnosticSourceStage.InternalFailure);
 
                 return new RtlProjectCheckResult(
                     new List<HdlSyntaxError> { fault },
@@ -400,7 +401,8 @@ namespace TalnoLor
                     1,
                     1,
                     "Unhandled exception during active-file analysis of '" + targetFilePath + "'.",
-                    ex);
+                    ex,
+                    HdlDiagnosticSourceStage.InternalFailure);
 
                 return new RtlProjectFileCheckResult(new List<HdlSyntaxError> { fault }, null);
             }

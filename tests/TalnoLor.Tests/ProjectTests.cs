@@ -5,6 +5,7 @@ using TalnoLor.Import;
 using TalnoLor.Project;
 using TalnoLor.ProjectExport;
 using TalnoLor.ProjectImport;
+using TalnoLor.WorkspaceCache;
 
 namespace TalnoLor.Tests;
 
@@ -600,6 +601,23 @@ public sealed class ProjectTests : IDisposable
         Assert.Equal([Path.GetFullPath(orphan)], check.Scope.ExcludedPaths.Select(Path.GetFullPath));
         Assert.Equal(ProjectAnalysisScopeState.Pending, stale.Scope.State);
         Assert.Equal(ProjectAnalysisScopeState.Unrestricted, everything.Scope.State);
+    }
+
+    [Fact]
+    public void HierarchyRefreshAndSearchKeepTheMatchAndItsAncestors()
+    {
+        RtlProjectService service = ThreeFileProject();
+        ProjectAnalysisContext refresh = ProjectAnalysisGate.ForHierarchy(
+            new AnalysisPolicy(false, false, false), service.Project!, service.ProjectDirectory!, null,
+            RtlProjectIndexMode.Full, snapshotProject: true);
+
+        RtlProjectHierarchyResult hierarchy = ProjectAnalysisGate.RunHierarchy(refresh, null, CancellationToken.None);
+        HashSet<RtlProjectHierarchyNode> visible = ProjectHierarchySearch.CollectVisible([hierarchy.Root!], "narrow");
+
+        Assert.NotSame(service.Project, refresh.Project);
+        Assert.Equal([null, "u_narrow"], visible.Select(n => n.InstanceName).Order(StringComparer.Ordinal));
+        Assert.Equal(ProjectSearchMatchKind.Instance, ProjectHierarchySearch.MatchKind(hierarchy.Root!.Children[1], "narrow"));
+        Assert.Equal(ProjectSearchMatchKind.Module | ProjectSearchMatchKind.FileName, ProjectHierarchySearch.MatchKind(hierarchy.Root, "top"));
     }
 
     private sealed class CancelAtStage(string stage, CancellationTokenSource cancellation) : IAnalysisStageObserver
