@@ -620,6 +620,56 @@ public sealed class ProjectTests : IDisposable
         Assert.Equal(ProjectSearchMatchKind.Module | ProjectSearchMatchKind.FileName, ProjectHierarchySearch.MatchKind(hierarchy.Root, "top"));
     }
 
+    [Fact]
+    public void ProjectCheckStreamsEachFilesDiagnosticsToTheObserver()
+    {
+        RtlProjectService service = ThreeFileProject();
+        var stages = new Collect<AnalysisProgress>();
+        var files = new Collect<AnalysisFileDiagnostics>();
+
+        RtlProjectAnalysisService.CheckProject(service.Project!, service.ProjectDirectory!,
+            observer: new AnalysisProgressObserver(7, stages, files));
+
+        Assert.Equal(["sub.v", "tb_top.v", "top.v"], files.Items.Select(f => Path.GetFileName(f.NormalizedPath)).Order(StringComparer.Ordinal));
+        Assert.All(files.Items, f => Assert.Equal(3, f.TotalFiles));
+        Assert.Equal([1, 2, 3], files.Items.Select(f => f.CompletedFiles).Order());
+        Assert.All(stages.Items, p => Assert.Equal(7, p.RequestId));
+        Assert.Contains(stages.Items, p => p.Stage == "Elaborating parameters and generate blocks");
+    }
+
+    private sealed class Collect<T> : IProgress<T>
+    {
+        public List<T> Items { get; } = [];
+
+        public void Report(T value)
+        {
+            lock (Items) Items.Add(value);
+        }
+    }
+
+    [Fact]
+    public void DescriptorMetadataStampsFilesAndListsThemBeforeTheNextBuild()
+    {
+        RtlProjectService service = ThreeFileProject();
+        RtlProject project = service.Project!;
+        string dir = service.ProjectDirectory!;
+        RtlProjectModuleIndex index = RtlProjectModuleIndexBuilder.Build(project, dir);
+        var computed = ProjectDescriptorMetadata.Compute(project, dir, index, RtlActiveDesignAnalyzer.Classify(project, dir, index), null);
+
+        bool first = ProjectDescriptorMetadata.Apply(project, computed);
+        bool second = ProjectDescriptorMetadata.Apply(project, computed);
+        var rows = ProjectDescriptorPlaceholder.Rows(project, dir);
+
+        Assert.True(first);
+        Assert.False(second);
+        Assert.Equal(["Active", "Active", "TestFile"], project.RtlFiles.Select(f => f.Classification));
+        Assert.Equal(["sub"], project.RtlFiles[1].DeclaredUnits!.Select(u => u.Name));
+        Assert.Equal(3, ProjectDescriptorPlaceholder.ClassifiedCount(project));
+        Assert.Equal(
+            [(ProjectPanelSection.Hierarchy, "top"), (ProjectPanelSection.Hierarchy, "sub"), (ProjectPanelSection.TestFiles, "tb_top")],
+            rows.Select(r => (r.Section, r.Node.ModuleName)));
+    }
+
     private sealed class CancelAtStage(string stage, CancellationTokenSource cancellation) : IAnalysisStageObserver
     {
         public List<string> Stages { get; } = [];
