@@ -126,7 +126,7 @@ namespace TalnoLor
         {
             if (!ProjectService.IsProjectOpen || ProjectService.ProjectDirectory == null)
             {
-                ShowToolbarStatus("No project is open.", durationSeconds: 3.5);
+                ShowToolbarStatus("No project is open.", seconds: 3.5);
                 return;
             }
 
@@ -171,7 +171,7 @@ namespace TalnoLor
 
                 if (result.WasCanceled)
                 {
-                    ShowToolbarStatus("Folder import canceled.", durationSeconds: 3.5);
+                    ShowToolbarStatus("Folder import canceled.", seconds: 3.5);
                     AddConsoleMessage("Add Folder to Project: canceled.",
                         ConsoleMessageType.Info,
                         TalnoLor.ConsoleModel.ConsoleSource.Import,
@@ -185,7 +185,7 @@ namespace TalnoLor
             {
                 if (_folderImportCoordinator.IsCurrent(request.RequestId, project))
                 {
-                    ShowToolbarStatus("Folder import canceled.", durationSeconds: 3.5);
+                    ShowToolbarStatus("Folder import canceled.", seconds: 3.5);
                     AddConsoleMessage("Add Folder to Project: canceled.",
                         ConsoleMessageType.Info,
                         TalnoLor.ConsoleModel.ConsoleSource.Import,
@@ -195,7 +195,7 @@ namespace TalnoLor
             catch (Exception ex)
             {
                 AppLog.Logger.Error("Import", $"Folder import failed for '{rootPath}'.", ex);
-                ShowToolbarStatus("Folder import failed - see logs.", durationSeconds: 3.5, color: StatusErrorBrush());
+                ShowToolbarStatus("Folder import failed - see logs.", seconds: 3.5, foreground: StatusErrorBrush());
                 AddConsoleMessage("Add Folder to Project failed: " + ex.Message,
                     ConsoleMessageType.Error,
                     TalnoLor.ConsoleModel.ConsoleSource.Import,
@@ -292,7 +292,7 @@ namespace TalnoLor
         {
             if (_currentFolderPath == null)
             {
-                ShowToolbarStatus("No folder is open. Use File > Open Folder to choose one.", durationSeconds: 3.5);
+                ShowToolbarStatus("No folder is open. Use File > Open Folder to choose one.", seconds: 3.5);
                 return;
             }
 
@@ -312,7 +312,7 @@ namespace TalnoLor
         {
             if (!ProjectService.IsProjectOpen)
             {
-                ShowToolbarStatus("No project is open. Use Project > Open Project to choose one.", durationSeconds: 3.5);
+                ShowToolbarStatus("No project is open. Use Project > Open Project to choose one.", seconds: 3.5);
                 return;
             }
 
@@ -771,7 +771,7 @@ namespace TalnoLor
             if (health == WatcherHealth.Unavailable)
             {
                 ShowToolbarStatus("Folder monitoring stopped - use Refresh to update the tree.",
-                    durationSeconds: 3.5, color: StatusWarningBrush());
+                    seconds: 3.5, foreground: StatusWarningBrush());
             }
         }
     }

@@ -484,7 +484,7 @@ namespace TalnoLor
             // Log every failure with the path, the location and the reason,
             // and tell the user in the status bar.
             AppLog.Logger.Warning("Navigation", report.BuildLogMessage());
-            ShowToolbarStatus(report.UserMessage, timeoutSeconds: 3.5);
+            ShowToolbarStatus(report.UserMessage, seconds: 3.5);
         }
 
         /// <summary>
@@ -579,10 +579,10 @@ namespace TalnoLor
                 // navigating to, but must not pretend nothing happened.
                 if (resolved.WasClamped)
                     ShowToolbarStatus("Diagnostic location has shifted since the last check - showing the closest valid line.",
-                                    timeoutSeconds: 3.5);
+                                    seconds: 3.5);
                 else if (resolved.SpanWasTruncated)
                     ShowToolbarStatus("The recorded span for this diagnostic extends past the current source - showing the part that still exists.",
-                                    timeoutSeconds: 3.5);
+                                    seconds: 3.5);
                 return NavigationFailureKind.None;
             }
             catch (Exception ex)

@@ -606,6 +606,22 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         GoToDeclarationAt(offset);
     }
 
+    private void GoToIncludedFile_Click(object sender, RoutedEventArgs e) => GoToIncludedFileAt(_contextMenuOffset);
+
+    /// <summary>Opens the file the `include directive at <paramref name="offset"/> names, or says why it cannot.</summary>
+    private void GoToIncludedFileAt(int offset)
+    {
+        if (IncludeTargetAt(offset, out string? requested) is { } target)
+        {
+            NavigateEditorToFileAndLine(target, line: 1, column: 1);
+            return;
+        }
+
+        ShowToolbarStatus(requested != null
+            ? $"The included file '{requested}' was not found beside this file, in the include directories or in the project's folders."
+            : "Place the cursor on an `include line to open the file it includes.", seconds: 3.5);
+    }
+
     /// <summary>
     /// The file named by the `include directive on the line at <paramref name="offset"/>,
     /// or <see langword="null"/> when the line holds no resolvable `include.

@@ -46,7 +46,7 @@ namespace TalnoLor
 
         // Transient toolbar message (capture/copy/cursor feedback). Shown to the
         // user and announced; reverts to "Ready" after a short hold.
-        internal void ShowToolbarStatus(string text, Brush foreground = null, double durationSeconds = 3.5)
+        internal void ShowToolbarStatus(string text, Brush foreground = null, double seconds = 3.5)
         {
             var mutedBrush = (Brush)System.Windows.Application.Current.Resources["ThemeMutedTextBrush"];
             ToolbarStatusText.Text = text;
@@ -57,7 +57,7 @@ namespace TalnoLor
             _toolbarStatusTimer?.Stop();
             _toolbarStatusTimer = new System.Windows.Threading.DispatcherTimer
             {
-                Interval = TimeSpan.FromSeconds(durationSeconds)
+                Interval = TimeSpan.FromSeconds(seconds)
             };
             _toolbarStatusTimer.Tick += (_, _) =>
             {

@@ -44,7 +44,7 @@ namespace TalnoLor
                                   "unavailable for this session, but editing and saving are unaffected.",
                     ConsoleMessageType.Warning, ConsoleSource.Recovery, ConsoleCategory.Recovery, null, null);
                 ShowToolbarStatus("Crash recovery is unavailable this session - see the Console for details.",
-                    StatusWarningBrush(), duration: 8);
+                    StatusWarningBrush(), seconds: 8);
                 return;
             }
             var entries = _recoveryService.LoadRecoverableDocuments();
@@ -99,7 +99,7 @@ namespace TalnoLor
                 AddConsoleMessage(message, ConsoleMessageType.Warning, ConsoleSource.Recovery,
                     ConsoleCategory.Recovery, null, null);
                 ShowToolbarStatus("No crash recovery for '" + tab.DisplayName + "' - file too large. See the Console.",
-                    StatusWarningBrush(), duration: 8);
+                    StatusWarningBrush(), seconds: 8);
             }
             if (changed && ReferenceEquals(tab, _activeTab))
             {
@@ -255,13 +255,13 @@ namespace TalnoLor
                     {
                         ShowToolbarStatus($"Line {link.Line} is now line {relocation.Line} in {link.FileName}; the reference " +
                                           "list is from the earlier analysis. Run Find All References to refresh it.",
-                            duration: 3.5);
+                            seconds: 3.5);
                     }
                     link = link with { Line = relocation.Line, Column = relocation.Column };
                     return true;
                 default:
                     ShowToolbarStatus($"The text at {link.FileName} line {link.Line} changed since the search, so this " +
-                                      "reference cannot be located. Run Find All References again.", duration: 3.5);
+                                      "reference cannot be located. Run Find All References again.", seconds: 3.5);
                     return false;
             }
         }
@@ -295,12 +295,12 @@ namespace TalnoLor
             }
             if (!EditorLanguageResolver.SupportsHdlStructure(this.ActiveEditorLanguage))
             {
-                ShowToolbarStatus("This file type has no HDL symbols to rename.", duration: 3.5);
+                ShowToolbarStatus("This file type has no HDL symbols to rename.", seconds: 3.5);
                 return;
             }
             if (SymbolTokenAt(tab, offset) is not { } token)
             {
-                ShowToolbarStatus("Place the cursor on a name to rename it.", duration: 3.5);
+                ShowToolbarStatus("Place the cursor on a name to rename it.", seconds: 3.5);
                 return;
             }
             var revision = tab.DocumentChangeCounter;
@@ -309,7 +309,7 @@ namespace TalnoLor
             if (resolution.Outcome == HdlSymbolInfoOutcome.Unavailable)
             {
                 ShowToolbarStatus($"Checking {tab.DisplayName} before renaming '{token.Text}'...",
-                    duration: 3.5);
+                    seconds: 3.5);
                 await RunSyntaxCheckAsync(tab);
                 if (!StillAtTheSamePlace(tab, revision, offset, token.Text, out token))
                 {
@@ -321,19 +321,19 @@ namespace TalnoLor
             if (resolution.Outcome == HdlSymbolInfoOutcome.Ambiguous)
             {
                 ShowToolbarStatus("Several declarations bind here. Choose one with Go to Declaration " +
-                                  "first, then rename it at its declaration.", duration: 3.5);
+                                  "first, then rename it at its declaration.", seconds: 3.5);
                 return;
             }
             if (resolution is not { Outcome: HdlSymbolInfoOutcome.Resolved, Symbol: { } symbol })
             {
                 ShowToolbarStatus(resolution.Explanation ?? RenameText.Unresolved(token.Text),
-                    duration: 3.5);
+                    seconds: 3.5);
                 return;
             }
             var unsupported = RenameSymbolPlanner.UnsupportedReason(symbol);
             if (unsupported != null)
             {
-                ShowToolbarStatus(unsupported, duration: 3.5);
+                ShowToolbarStatus(unsupported, seconds: 3.5);
                 return;
             }
 
@@ -344,7 +344,7 @@ namespace TalnoLor
             {
                 if (!this.IsProjectAnalysisCurrentForRename())
                 {
-                    ShowToolbarStatus($"Checking the project before renaming '{symbol.Name}'...", duration: 3.5);
+                    ShowToolbarStatus($"Checking the project before renaming '{symbol.Name}'...", seconds: 3.5);
                     await this.RunProjectCheckCoreAsync(AnalysisTrigger.Automatic);
                     if (!StillAtTheSamePlace(tab, revision, offset, token.Text, out token))
                     {
@@ -354,7 +354,7 @@ namespace TalnoLor
                     {
                         ShowToolbarStatus(
                             "Rename Symbol needs a current project analysis. Run Check Project (Shift+F7) and " +
-                            "try again.", duration: 3.5);
+                            "try again.", seconds: 3.5);
                         return;
                     }
                     resolution = ResolveSymbol(tab, BuildSymbolRequest(tab, token),
@@ -363,7 +363,7 @@ namespace TalnoLor
                     {
                         ShowToolbarStatus(resolution.Explanation ??
                             "The document changed while it was being checked - run Rename Symbol again.",
-                            duration: 3.5);
+                            seconds: 3.5);
                         return;
                     }
                     symbol = resolved;
@@ -374,7 +374,7 @@ namespace TalnoLor
             if (index == null || index.DocumentRevision != tab.DocumentChangeCounter)
             {
                 ShowToolbarStatus("The document changed while it was being checked - run Rename Symbol again.",
-                    duration: 3.5);
+                    seconds: 3.5);
                 return;
             }
 
@@ -384,7 +384,7 @@ namespace TalnoLor
             var ct = cts.Token;
             var projectId = this.CurrentProjectId;
             var projectRevision = this.CurrentProjectRevision;
-            ShowToolbarStatus($"Preparing to rename '{symbol.Name}'...", duration: 3.5);
+            ShowToolbarStatus($"Preparing to rename '{symbol.Name}'...", seconds: 3.5);
             RenameAnalysis analysis;
             try
             {
@@ -412,12 +412,12 @@ namespace TalnoLor
             if (!ReferenceEquals(tab, _activeTab) || tab.DocumentChangeCounter != revision ||
                 this.CurrentProjectRevision != projectRevision)
             {
-                ShowToolbarStatus("The document changed while it was being checked - run Rename Symbol again.", duration: 3.5);
+                ShowToolbarStatus("The document changed while it was being checked - run Rename Symbol again.", seconds: 3.5);
                 return;
             }
             ShowToolbarStatus(analysis.IsBlocked
                 ? $"'{symbol.Name}' cannot be renamed safely - see the reasons listed."
-                : $"Review the rename of '{symbol.Name}'.", duration: 3.5);
+                : $"Review the rename of '{symbol.Name}'.", seconds: 3.5);
             var dialog = new RenameSymbolWindow(analysis) { Owner = this };
             var accepted = dialog.ShowDialog();
             if (dialog.NavigateTo != null)
@@ -445,7 +445,7 @@ namespace TalnoLor
             }
             if (accepted != true || dialog.ConfirmedPlan is not { } plan)
             {
-                ShowToolbarStatus("Rename cancelled. Nothing was changed.", duration: 3.5);
+                ShowToolbarStatus("Rename cancelled. Nothing was changed.", seconds: 3.5);
                 return;
             }
             ApplyRenamePlan(plan);
@@ -461,14 +461,14 @@ namespace TalnoLor
             if (!ReferenceEquals(tab, _activeTab) || tab.DocumentChangeCounter != revision)
             {
                 ShowToolbarStatus("The document changed while it was being checked - run Rename Symbol again.",
-                    duration: 3.5);
+                    seconds: 3.5);
                 return false;
             }
             if (SymbolTokenAt(tab, offset) is not { } current ||
                 !string.Equals(current.Text, tokenText, StringComparison.Ordinal))
             {
                 ShowToolbarStatus("The document changed while it was being checked - run Rename Symbol again.",
-                    duration: 3.5);
+                    seconds: 3.5);
                 return false;
             }
             token = current;
@@ -633,7 +633,7 @@ namespace TalnoLor
             entry.State = RenameHistoryState.Applied;
             this.AfterRenameTransaction(outcome);
             ShowToolbarStatus(RenameText.Applied(plan.OldName, plan.NewName, outcome.FilesChanged.Count,
-                plan.SiteCount), duration: 3.5);
+                plan.SiteCount), seconds: 3.5);
         }
     }
 }

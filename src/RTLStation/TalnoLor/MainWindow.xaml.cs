@@ -385,13 +385,13 @@ namespace TalnoLor
         {
             if (!ProjectService.IsProjectOpen || _workspaceCache is null)
             {
-                ShowToolbarStatus("No project is open.", null, durationSeconds: 3.5);
+                ShowToolbarStatus("No project is open.", null, seconds: 3.5);
                 return;
             }
             if (_analysisCoordinator.IsProjectRunning || ProjectRefreshInProgress)
             {
                 ShowToolbarStatus("Wait for the running analysis or refresh to finish, "
-                    + "then clear the cache again.", null, durationSeconds: 3.5);
+                    + "then clear the cache again.", null, seconds: 3.5);
                 return;
             }
 
@@ -444,7 +444,7 @@ namespace TalnoLor
             AppLog.Logger.Information("WorkspaceCache",
                 $"Rebuildable cache cleared ({what}) for '{cache.ProjectFilePath}'.");
             ShowToolbarStatus($"Cleared the {what}. Rebuilding the project index from the files.", null,
-                durationSeconds: 3.5);
+                seconds: 3.5);
             InvalidateProjectHierarchy();
             RefreshProjectPanelUI();
         }
@@ -525,7 +525,7 @@ namespace TalnoLor
         {
             AppLog.Logger.Warning("Clipboard", "Copying to the clipboard failed.", ex);
             ShowToolbarStatus("Could not copy to the clipboard - it may be in use by another program.",
-                StatusWarningBrush(), durationSeconds: 3.5);
+                StatusWarningBrush(), seconds: 3.5);
         }
 
         // ------------------------------------------------------------------
@@ -546,14 +546,14 @@ namespace TalnoLor
         {
             if (_activeTab == null || !_activeTab.IsTextDocument)
             {
-                ShowToolbarStatus("No active file to insert a code header into.", null, durationSeconds: 3.5);
+                ShowToolbarStatus("No active file to insert a code header into.", null, seconds: 3.5);
                 return;
             }
             var language = DetectLanguage(_activeTab.FilePath);
             if (language != RtlLanguage.Verilog && language != RtlLanguage.SystemVerilog)
             {
                 ShowToolbarStatus("Code Header: file is not Verilog or SystemVerilog.", null,
-                    durationSeconds: 3.5);
+                    seconds: 3.5);
                 AddConsoleMessage("Code Header: file is not Verilog or SystemVerilog.",
                     ConsoleMessageType.Info);
                 return;
@@ -563,7 +563,7 @@ namespace TalnoLor
             if (CodeHeaderBuilder.StartsWithHeaderBorder(document.Text))
             {
                 ShowToolbarStatus("Code Header: the file already begins with a code header.", null,
-                    durationSeconds: 3.5);
+                    seconds: 3.5);
                 AddConsoleMessage("Code Header: the file already begins with a code header.",
                     ConsoleMessageType.Info);
                 return;
@@ -589,7 +589,7 @@ namespace TalnoLor
             Editor.CaretOffset = 0;
             Editor.ScrollToLine(1);
             CommitNavigationScroll(_activeTab, 1);
-            ShowToolbarStatus("Inserted code header.", StatusSuccessBrush(), durationSeconds: 3.5);
+            ShowToolbarStatus("Inserted code header.", StatusSuccessBrush(), seconds: 3.5);
             AddConsoleMessage($"Inserted code header into '{_activeTab.DisplayName}'.",
                 ConsoleMessageType.Info);
         }

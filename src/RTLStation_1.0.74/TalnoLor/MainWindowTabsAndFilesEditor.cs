@@ -356,7 +356,7 @@ namespace TalnoLor
                 RefreshHexEditState();
                 SetHexToolStatus("Saving...");
             }
-            ShowToolbarStatus($"Saving '{tab.DisplayName}'...", duration: 3.5);
+            ShowToolbarStatus($"Saving '{tab.DisplayName}'...", seconds: 3.5);
 
             var progress = new Progress<long>(done =>
             {

@@ -77,7 +77,7 @@ public partial class MainWindow
         _lineMarkerMargin?.SetMarkers(tab.LineMarkers);
         var after = tab.LineMarkers.Markers.Select(m => m.Line).ToList();
         if (!before.SequenceEqual(after))
-            ShowToolbarStatus("A line marker's position has shifted since the last check - showing the closest valid line.", durationSeconds: 3.5);
+            ShowToolbarStatus("A line marker's position has shifted since the last check - showing the closest valid line.", seconds: 3.5);
     }
 
     internal void ToggleLineMarker()
@@ -91,7 +91,7 @@ public partial class MainWindow
         if (_activeTab?.IsTextDocument != true) return;
         var added = _activeTab.LineMarkers.Toggle(line);
         _lineMarkerMargin?.InvalidateVisual();
-        ShowToolbarStatus(added ? "Line marker added" : "Line marker removed", durationSeconds: 3.5);
+        ShowToolbarStatus(added ? "Line marker added" : "Line marker removed", seconds: 3.5);
     }
 
     internal void NavigateToPreviousMarker() => NavigateMarker(false);
@@ -105,7 +105,7 @@ public partial class MainWindow
         var target = next
             ? LineMarkerNavigationCalculator.NextLine(lines, Editor.TextArea.Caret.Line)
             : LineMarkerNavigationCalculator.PreviousLine(lines, Editor.TextArea.Caret.Line);
-        if (target is not { } line) { ShowToolbarStatus("No line markers in the current file", durationSeconds: 3.5); return; }
+        if (target is not { } line) { ShowToolbarStatus("No line markers in the current file", seconds: 3.5); return; }
         var safeLine = Math.Clamp(line, 1, Math.Max(1, Editor.Document.LineCount));
         var docLine = Editor.Document.GetLineByNumber(safeLine);
         Editor.CaretOffset = docLine.Offset;

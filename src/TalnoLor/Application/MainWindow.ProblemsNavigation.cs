@@ -124,14 +124,14 @@ public partial class MainWindow
             OpenRightPanel("Problems");
         }
         var visible = _problemsProjection.VisibleItems;
-        if (visible.Count == 0) { ShowToolbarStatus("There are no problems matching the current view.", durationSeconds: 3.5); return; }
+        if (visible.Count == 0) { ShowToolbarStatus("There are no problems matching the current view.", seconds: 3.5); return; }
         var selectedIdentity = SelectedProblemRow()?.Item.Identity ?? _problemsState.SelectedIdentity;
         var currentIndex = selectedIdentity is null ? -1 : IndexOfIdentity(visible, selectedIdentity);
         if (currentIndex < 0) _problemsState.SelectedIdentity = null;
         var target = currentIndex < 0 ? (delta > 0 ? 0 : visible.Count - 1) : currentIndex + delta;
         if (target < 0 || target >= visible.Count)
         {
-            ShowToolbarStatus(delta > 0 ? "Already at the last problem in the current view." : "Already at the first problem in the current view.", durationSeconds: 3.5);
+            ShowToolbarStatus(delta > 0 ? "Already at the last problem in the current view." : "Already at the first problem in the current view.", seconds: 3.5);
             return;
         }
         var next = visible[target];
@@ -189,7 +189,7 @@ public partial class MainWindow
         var identity = diagnostic.DiagnosticKey;
         if (!_problemsSnapshot.ByIdentity.TryGetValue(identity, out var item))
         {
-            ShowToolbarStatus("That problem is no longer reported.", durationSeconds: 3.5);
+            ShowToolbarStatus("That problem is no longer reported.", seconds: 3.5);
             return;
         }
         var visible = _problemsProjection.VisibleItems.Any(i => string.Equals(i.Identity, identity, StringComparison.Ordinal));
