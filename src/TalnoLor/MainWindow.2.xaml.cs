@@ -167,10 +167,10 @@ public partial class MainWindow : Window
         RefreshHexViewerInspector();
     }
 
-    private void SetHexToolStatus(string text, bool isError = false, TextBox invalidBox = null)
+    private void SetHexToolStatus(string text, bool error = false, TextBox invalidBox = null)
     {
         HexViewerToolStatus.Text = text;
-        if (isError)
+        if (error)
             HexViewerToolStatus.SetResourceReference(TextBlock.ForegroundProperty, "ThemeErrorTextBrush");
         else
             HexViewerToolStatus.ClearValue(TextBlock.ForegroundProperty);
@@ -210,7 +210,7 @@ public partial class MainWindow : Window
         if (!HexOffsetParser.TryParse(HexViewerOffsetBox.Text, HexViewSurface.Length,
                 out long offset, out string error))
         {
-            SetHexToolStatus(error, isError: true, invalidBox: HexViewerOffsetBox);
+            SetHexToolStatus(error, error: true, invalidBox: HexViewerOffsetBox);
             return;
         }
         HexViewerOffsetBox.ClearValue(Control.BorderBrushProperty);
@@ -326,7 +326,7 @@ public partial class MainWindow : Window
         HexSearchMode mode = HexViewerSearchMode;
         if (!HexSearchPattern.TryParse(HexViewerSearchBox.Text, mode, out byte[] pattern, out string error))
         {
-            SetHexToolStatus(error, isError: true, invalidBox: HexViewerSearchBox);
+            SetHexToolStatus(error, error: true, invalidBox: HexViewerSearchBox);
             return;
         }
         HexViewerSearchBox.ClearValue(Control.BorderBrushProperty);
@@ -395,7 +395,7 @@ public partial class MainWindow : Window
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             if (generation == _hexSearchGeneration)
-                SetHexToolStatus("The file could not be searched: " + ex.Message, isError: true);
+                SetHexToolStatus("The file could not be searched: " + ex.Message, error: true);
             return;
         }
 
@@ -471,7 +471,7 @@ public partial class MainWindow : Window
         if (selection.Length > 1048576L)
         {
             SetHexToolStatus($"Selections over {HexViewerFileInfo.FormatSize(1048576L)} " +
-                             $"are not copied ({HexViewerFileInfo.FormatSize(selection.Length)} selected).", isError: true);
+                             $"are not copied ({HexViewerFileInfo.FormatSize(selection.Length)} selected).", error: true);
             return;
         }
         string text;
@@ -486,7 +486,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            SetHexToolStatus("The selection could not be read: " + ex.Message, isError: true);
+            SetHexToolStatus("The selection could not be read: " + ex.Message, error: true);
             return;
         }
         if (!TrySetClipboardText(text))

@@ -511,7 +511,7 @@ public partial class MainWindow
             RetainRecovery = doc => _recoveryService.Retain(doc.DocumentId),
             ReleaseRecovery = doc => _recoveryService.Release(doc.DocumentId),
             DeleteFromDisk = () => TryDeleteToRecycleBin(path, isFile),
-            CloseDocument = doc => CloseTab(tabsById[doc.DocumentId], bypassDirtyPrompt: true),
+            CloseDocument = doc => CloseTab(tabsById[doc.DocumentId], unsavedChangesAlreadyConfirmed: true),
         }, null);
 
         var outcome = coordinator.Execute(affectedDirty);

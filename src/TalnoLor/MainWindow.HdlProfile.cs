@@ -248,7 +248,7 @@ public partial class MainWindow
             {
                 // Mirror the handled flag: when the rename history does not
                 // take the key, it is left unhandled for the editor.
-                if (TryRouteRenameHistory(apply: e.Key == Key.Y))
+                if (TryRouteRenameHistory(isRedo: e.Key == Key.Y))
                 {
                     e.Handled = true;
                 }

@@ -69,7 +69,7 @@ namespace TalnoLor
             if (!TryGetHexReplacePatterns(out var find, out var replacement))
                 return;
 
-            CancelHexSearch(restoreSummary: false);
+            CancelHexSearch(clearStatus: false);
             CancelHexReplaceAll();
 
             var cts = new CancellationTokenSource();
@@ -341,7 +341,7 @@ namespace TalnoLor
             // moves those bytes out from under both.
             if (ReferenceEquals(_hexViewerTab, tab))
             {
-                CancelHexSearch(restoreSummary: false);
+                CancelHexSearch(clearStatus: false);
                 CancelHexChecksum();
                 CancelHexReplaceAll();
             }
@@ -762,7 +762,7 @@ namespace TalnoLor
             {
                 RememberHexViewState();
                 // A running find or checksum scanned the previous file.
-                CancelHexSearch(restoreSummary: true);
+                CancelHexSearch(clearStatus: true);
                 CancelHexChecksum();
                 _hexViewerTab = tab;
                 _hexViewerSource = new BinaryFileByteSource(filePath);
@@ -791,7 +791,7 @@ namespace TalnoLor
                 return;
 
             bool wasSearching = _hexSearchCts != null;
-            CancelHexSearch(restoreSummary: false);
+            CancelHexSearch(clearStatus: false);
             if (wasSearching)
                 SetHexToolStatus("The file changed - search again.");
             CancelHexChecksum();

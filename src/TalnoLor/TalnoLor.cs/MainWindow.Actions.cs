@@ -31,13 +31,13 @@ namespace TalnoLor
         /// path that can also reverse an already-saved rename in other project files. Returns
         /// whether the attempt was handled, so native editing and any still-pending rename state
         /// are left alone when it moved.</summary>
-        internal bool TryRouteRenameHistory(bool redo)
+        internal bool TryRouteRenameHistory(bool isRedo)
         {
             EditorTab tab = _activeTab;
             if (tab == null || !tab.IsTextDocument)
                 return false;
 
-            RenameHistoryRoute route = _renameJournal.RouteFor(tab.Document, redo, out RenameJournalEntry entry);
+            RenameHistoryRoute route = _renameJournal.RouteFor(tab.Document, isRedo, out RenameJournalEntry entry);
             if (route == RenameHistoryRoute.None || entry == null)
                 return false;
 
