@@ -603,7 +603,7 @@ namespace TalnoLor
         /// </summary>
         private TreeViewItem BuildFolderSearchResultItem(FolderFileSearchResult result, string? query = null)
         {
-            var header = BuildTreeItemHeader(result.FileName, isDirectory: false, extension: Path.GetExtension(result.FullPath), query: query);
+            var header = BuildTreeItemHeader(result.FileName, isFolder: false, extension: Path.GetExtension(result.FullPath), highlightQuery: query);
             var locationBlock = new TextBlock
             {
                 Text = "   " + FolderFileSearch.DisplayLocation(result),

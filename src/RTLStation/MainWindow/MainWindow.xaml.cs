@@ -123,7 +123,7 @@ namespace TalnoLor
                         result.Explanation ?? "The current analysis did not bind this name to a declaration.", false);
                     break;
                 default: // A Resolved result whose payload is null has nothing to show.
-                    HideSymbolHoverCard(restartHover: false);
+                    HideSymbolHoverCard(keepHoveredToken: false);
                     return;
             }
             _shownSymbolRequest = request;
@@ -267,7 +267,7 @@ namespace TalnoLor
         /// <summary>Close the pop-up without restarting hover and go to the symbol's declaration.</summary>
         internal void NavigateToSymbolDeclaration(HdlSymbolLocation location)
         {
-            HideSymbolHoverCard(restartHover: false);
+            HideSymbolHoverCard(keepHoveredToken: false);
             if (location.Line <= 0)
             {
                 ShowToolbarStatus("No reliable declaration location is recorded for this symbol.",

@@ -463,7 +463,7 @@ namespace TalnoLor
                 ApplyHexTransaction(editorTab, hexEditDocument, hexEditTransaction, quiet: true);
             }
         }
-        private bool ApplyHexTransaction(EditorTab tab, TalnoLor.Files.Binary.HexEditDocument document, TalnoLor.Files.Binary.HexEditTransaction transaction, bool quiet)
+        private bool ApplyHexTransaction(EditorTab tab, TalnoLor.Files.Binary.HexEditDocument document, TalnoLor.Files.Binary.HexEditTransaction transaction, bool quiet = false)
         {
             if (HexEditingBlocked)
             {
@@ -531,7 +531,7 @@ namespace TalnoLor
                 }
                 if (_hexViewerTab != activeTab)
                 {
-                    ShowHexViewerPanel(toggle: false);
+                    ShowHexViewerPanel(moveFocus: false);
                 }
                 HexViewSurface.CancelPendingNibble();
                 TalnoLor.Files.Binary.HexEditTransaction hexEditTransaction = (undo ? hexEditDocument.Undo(ReadOriginalHexByte) : hexEditDocument.Redo(ReadOriginalHexByte));
@@ -551,7 +551,7 @@ namespace TalnoLor
         }
         internal void ShowHexViewerReplace()
         {
-            ShowHexViewerPanel(toggle: false);
+            ShowHexViewerPanel(moveFocus: false);
             FocusHexViewerBox(HexViewerReplaceBox);
         }
         private void HexViewerReplaceBox_TextChanged(object sender, TextChangedEventArgs e)
@@ -642,7 +642,7 @@ namespace TalnoLor
                     SetHexToolStatus("Replaced at " + TalnoLor.Files.Binary.HexViewerFileInfo.FormatOffset(current.Start, offsetDigits) + ".", error: false);
                 }
             }
-            ObserveHexTask(HexViewerFindAsync(advance: true));
+            ObserveHexTask(HexViewerFindAsync(forward: true));
         }
         #endregion
     }
