@@ -560,6 +560,60 @@ public partial class MainWindow : Window
         ObserveHexTask(CalculateHexChecksumsAsync(_hexViewerTab, _hexViewerSource.Path, 0));
     }
 
+    /// <summary>
+    /// Hashes the file on disk off the UI thread and keeps the result with the tab, fenced by the
+    /// checksum generation. A file that changed while it was read is hashed once more
+    /// (<paramref name="attempt"/> counts the tries) before the caption says it kept changing.
+    /// </summary>
+    private async Task CalculateHexChecksumsAsync(EditorTab tab, string path, int attempt)
+    {
+        CancelHexChecksum();
+        long generation = _hexChecksumGeneration;
+        var cts = new CancellationTokenSource();
+        _hexChecksumCts = cts;
+        _hexChecksumPath = path;
+        HexViewerChecksumText.Text = "Calculating checksums...";
+        HexFileFingerprint before = HexFileFingerprint.TryRead(path);
+        try
+        {
+            FileChecksums checksums = await Task.Run(
+                () => FileChecksumCalculator.Compute(new BinaryFileByteSource(path), cts.Token), cts.Token);
+            if (generation != _hexChecksumGeneration)
+                return;
+            HexFileFingerprint after = HexFileFingerprint.TryRead(path);
+            if (before == null || after != before)
+            {
+                if (attempt == 0)
+                {
+                    ObserveHexTask(CalculateHexChecksumsAsync(tab, path, attempt + 1));
+                    return;
+                }
+                HexViewerChecksumText.Text = "Checksums unavailable - the file kept changing while it was read.";
+                return;
+            }
+            tab.HexChecksums = new HexChecksumState(after, checksums);
+            if (ReferenceEquals(tab, _hexViewerTab))
+                ShowHexChecksums(checksums);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            if (generation == _hexChecksumGeneration)
+                HexViewerChecksumText.Text = "Checksums unavailable: " + ex.Message;
+        }
+        finally
+        {
+            if (generation == _hexChecksumGeneration)
+            {
+                _hexChecksumCts = null;
+                _hexChecksumPath = null;
+            }
+            cts.Dispose();
+        }
+    }
+
     private void ShowHexChecksums(FileChecksums checksums)
     {
         _hexShownChecksums = checksums;
