@@ -710,6 +710,11 @@ namespace TalnoLor
             return _rightPanelOpen && _activePanelName == "HexViewer";
         }
 
+        internal bool IsFsmPanelVisible()
+        {
+            return _rightPanelOpen && _activePanelName == "Fsm";
+        }
+
         private void ShowHexViewerPanel(bool moveFocus)
         {
             if (!_rightPanelOpen || _activePanelName != "HexViewer")
