@@ -167,10 +167,10 @@ public partial class MainWindow : Window
         RefreshHexViewerInspector();
     }
 
-    private void SetHexToolStatus(string text, bool isError = false, TextBox invalidBox = null)
+    private void SetHexToolStatus(string text, bool error = false, TextBox invalidBox = null)
     {
         HexViewerToolStatus.Text = text;
-        if (isError)
+        if (error)
             HexViewerToolStatus.SetResourceReference(TextBlock.ForegroundProperty, "ThemeErrorTextBrush");
         else
             HexViewerToolStatus.ClearValue(TextBlock.ForegroundProperty);
@@ -210,7 +210,7 @@ public partial class MainWindow : Window
         if (!HexOffsetParser.TryParse(HexViewerOffsetBox.Text, HexViewSurface.Length,
                 out long offset, out string error))
         {
-            SetHexToolStatus(error, isError: true, invalidBox: HexViewerOffsetBox);
+            SetHexToolStatus(error, error: true, invalidBox: HexViewerOffsetBox);
             return;
         }
         HexViewerOffsetBox.ClearValue(Control.BorderBrushProperty);
@@ -326,7 +326,7 @@ public partial class MainWindow : Window
         HexSearchMode mode = HexViewerSearchMode;
         if (!HexSearchPattern.TryParse(HexViewerSearchBox.Text, mode, out byte[] pattern, out string error))
         {
-            SetHexToolStatus(error, isError: true, invalidBox: HexViewerSearchBox);
+            SetHexToolStatus(error, error: true, invalidBox: HexViewerSearchBox);
             return;
         }
         HexViewerSearchBox.ClearValue(Control.BorderBrushProperty);
@@ -395,7 +395,7 @@ public partial class MainWindow : Window
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             if (generation == _hexSearchGeneration)
-                SetHexToolStatus("The file could not be searched: " + ex.Message, isError: true);
+                SetHexToolStatus("The file could not be searched: " + ex.Message, error: true);
             return;
         }
 
@@ -471,7 +471,7 @@ public partial class MainWindow : Window
         if (selection.Length > 1048576L)
         {
             SetHexToolStatus($"Selections over {HexViewerFileInfo.FormatSize(1048576L)} " +
-                             $"are not copied ({HexViewerFileInfo.FormatSize(selection.Length)} selected).", isError: true);
+                             $"are not copied ({HexViewerFileInfo.FormatSize(selection.Length)} selected).", error: true);
             return;
         }
         string text;
@@ -486,7 +486,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            SetHexToolStatus("The selection could not be read: " + ex.Message, isError: true);
+            SetHexToolStatus("The selection could not be read: " + ex.Message, error: true);
             return;
         }
         if (!TrySetClipboardText(text))
@@ -558,6 +558,60 @@ public partial class MainWindow : Window
             RtlProjectFilePolicy.AreSameFile(_hexChecksumPath, _hexViewerSource.Path))
             return;
         ObserveHexTask(CalculateHexChecksumsAsync(_hexViewerTab, _hexViewerSource.Path, 0));
+    }
+
+    /// <summary>
+    /// Hashes the file on disk off the UI thread and keeps the result with the tab, fenced by the
+    /// checksum generation. A file that changed while it was read is hashed once more
+    /// (<paramref name="attempt"/> counts the tries) before the caption says it kept changing.
+    /// </summary>
+    private async Task CalculateHexChecksumsAsync(EditorTab tab, string path, int attempt)
+    {
+        CancelHexChecksum();
+        long generation = _hexChecksumGeneration;
+        var cts = new CancellationTokenSource();
+        _hexChecksumCts = cts;
+        _hexChecksumPath = path;
+        HexViewerChecksumText.Text = "Calculating checksums...";
+        HexFileFingerprint before = HexFileFingerprint.TryRead(path);
+        try
+        {
+            FileChecksums checksums = await Task.Run(
+                () => FileChecksumCalculator.Compute(new BinaryFileByteSource(path), cts.Token), cts.Token);
+            if (generation != _hexChecksumGeneration)
+                return;
+            HexFileFingerprint after = HexFileFingerprint.TryRead(path);
+            if (before == null || after != before)
+            {
+                if (attempt == 0)
+                {
+                    ObserveHexTask(CalculateHexChecksumsAsync(tab, path, attempt + 1));
+                    return;
+                }
+                HexViewerChecksumText.Text = "Checksums unavailable - the file kept changing while it was read.";
+                return;
+            }
+            tab.HexChecksums = new HexChecksumState(after, checksums);
+            if (ReferenceEquals(tab, _hexViewerTab))
+                ShowHexChecksums(checksums);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            if (generation == _hexChecksumGeneration)
+                HexViewerChecksumText.Text = "Checksums unavailable: " + ex.Message;
+        }
+        finally
+        {
+            if (generation == _hexChecksumGeneration)
+            {
+                _hexChecksumCts = null;
+                _hexChecksumPath = null;
+            }
+            cts.Dispose();
+        }
     }
 
     private void ShowHexChecksums(FileChecksums checksums)

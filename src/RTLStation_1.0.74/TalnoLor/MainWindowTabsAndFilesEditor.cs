@@ -69,7 +69,7 @@ namespace TalnoLor
             if (!TryGetHexReplacePatterns(out var find, out var replacement))
                 return;
 
-            CancelHexSearch(restoreSummary: false);
+            CancelHexSearch(clearStatus: false);
             CancelHexReplaceAll();
 
             var cts = new CancellationTokenSource();
@@ -341,7 +341,7 @@ namespace TalnoLor
             // moves those bytes out from under both.
             if (ReferenceEquals(_hexViewerTab, tab))
             {
-                CancelHexSearch(restoreSummary: false);
+                CancelHexSearch(clearStatus: false);
                 CancelHexChecksum();
                 CancelHexReplaceAll();
             }
@@ -356,7 +356,7 @@ namespace TalnoLor
                 RefreshHexEditState();
                 SetHexToolStatus("Saving...");
             }
-            ShowToolbarStatus($"Saving '{tab.DisplayName}'...", duration: 3.5);
+            ShowToolbarStatus($"Saving '{tab.DisplayName}'...", seconds: 3.5);
 
             var progress = new Progress<long>(done =>
             {
@@ -710,6 +710,11 @@ namespace TalnoLor
             return _rightPanelOpen && _activePanelName == "HexViewer";
         }
 
+        internal bool IsFsmPanelVisible()
+        {
+            return _rightPanelOpen && _activePanelName == "Fsm";
+        }
+
         private void ShowHexViewerPanel(bool moveFocus)
         {
             if (!_rightPanelOpen || _activePanelName != "HexViewer")
@@ -762,7 +767,7 @@ namespace TalnoLor
             {
                 RememberHexViewState();
                 // A running find or checksum scanned the previous file.
-                CancelHexSearch(restoreSummary: true);
+                CancelHexSearch(clearStatus: true);
                 CancelHexChecksum();
                 _hexViewerTab = tab;
                 _hexViewerSource = new BinaryFileByteSource(filePath);
@@ -791,7 +796,7 @@ namespace TalnoLor
                 return;
 
             bool wasSearching = _hexSearchCts != null;
-            CancelHexSearch(restoreSummary: false);
+            CancelHexSearch(clearStatus: false);
             if (wasSearching)
                 SetHexToolStatus("The file changed - search again.");
             CancelHexChecksum();
