@@ -191,4 +191,48 @@ public class CoverageTests
         }
         Assert.DoesNotContain(HdlAnalysisService.Check("/tmp/f.v", "module f; endmodule\n", RtlLanguage.Verilog).Diagnostics, x => x.InternalId == "RTLC0001");
     }
+
+    [Fact]
+    public void CompatibilityCorpusClassifiesPassingAndFailingFixtures()
+    {
+        string repo = Path.Combine(Path.GetTempPath(), "compat-" + Guid.NewGuid().ToString("N"));
+        string root = HdlCompatibilityCorpus.RootPath(repo);
+        void Write(string rel, string text)
+        {
+            string path = Path.Combine(root, rel);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, text);
+        }
+        const string missingSemicolon = "// EXPECT-ERROR: HDLP0043\nmodule broken(input a, output y);\n  assign y = a\nendmodule\n";
+        try
+        {
+            Write("Expressions/valid/add.v", "module add(input [3:0] a, input [3:0] b, output [4:0] y);\n  assign y = a + b;\nendmodule\n");
+            Write("Expressions/valid/broken.v", missingSemicolon);
+            Write("Expressions/invalid/broken.v", missingSemicolon);
+            Write("Expressions/invalid/readme.txt", "not a case");
+            Write("Projects/pair/top.v", "module top(input a, output y);\n  leaf u0(.a(a), .y(y));\nendmodule\n");
+            Write("Projects/pair/leaf.v", "module leaf(input a, output y);\n  assign y = ~a;\nendmodule\n");
+            Write("Projects/orphan/main.v", "module main(input a, output y);\n  assign y = a;\nendmodule\n");
+
+            var results = HdlCompatibilityCorpus.RunAll(repo);
+
+            Assert.Equal(["Expressions/valid/add.v", "Expressions/valid/broken.v", "Expressions/invalid/broken.v", "Projects/orphan", "Projects/pair"],
+                results.Select(r => r.Case.Id));
+            Assert.True(results[0].Passed);
+            Assert.Empty(results[0].ErrorIds);
+            Assert.False(results[1].Passed);
+            Assert.Equal(["HDLP0043"], results[1].ErrorIds);
+            Assert.Equal("HDLP0043", results[2].Case.ExpectedErrorId);
+            Assert.True(results[2].Passed);
+            Assert.False(results[3].Passed);
+            Assert.Equal("top module did not resolve", results[3].Detail);
+            Assert.True(results[4].Passed, results[4].Detail);
+            var expressions = HdlCompatibilityCorpus.Summarize(results).Single(s => s.Category == "Expressions");
+            Assert.Equal((2, 1, 1, 1), (expressions.Valid, expressions.ValidPassing, expressions.Invalid, expressions.InvalidDetected));
+        }
+        finally
+        {
+            if (Directory.Exists(repo)) Directory.Delete(repo, true);
+        }
+    }
 }
