@@ -229,9 +229,16 @@ public class CoverageTests
             Assert.True(results[4].Passed, results[4].Detail);
             var expressions = HdlCompatibilityCorpus.Summarize(results).Single(s => s.Category == "Expressions");
             Assert.Equal((2, 1, 1, 1), (expressions.Valid, expressions.ValidPassing, expressions.Invalid, expressions.InvalidDetected));
+
+            // An engine fault on a valid case is a crash, never a pass.
+            TalnoLor.HdlEngine.Diagnostics.HdlEngineTestHooks.FaultInjector = () => throw new InvalidOperationException("injected");
+            var crashed = HdlCompatibilityCorpus.Run(repo, results[0].Case);
+            Assert.True(crashed.Crashed);
+            Assert.False(crashed.Passed);
         }
         finally
         {
+            TalnoLor.HdlEngine.Diagnostics.HdlEngineTestHooks.FaultInjector = null;
             if (Directory.Exists(repo)) Directory.Delete(repo, true);
         }
     }
