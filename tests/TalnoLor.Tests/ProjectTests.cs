@@ -5,6 +5,7 @@ using TalnoLor.Import;
 using TalnoLor.Project;
 using TalnoLor.ProjectExport;
 using TalnoLor.ProjectImport;
+using TalnoLor.WorkspaceCache;
 
 namespace TalnoLor.Tests;
 
@@ -600,6 +601,73 @@ public sealed class ProjectTests : IDisposable
         Assert.Equal([Path.GetFullPath(orphan)], check.Scope.ExcludedPaths.Select(Path.GetFullPath));
         Assert.Equal(ProjectAnalysisScopeState.Pending, stale.Scope.State);
         Assert.Equal(ProjectAnalysisScopeState.Unrestricted, everything.Scope.State);
+    }
+
+    [Fact]
+    public void HierarchyRefreshAndSearchKeepTheMatchAndItsAncestors()
+    {
+        RtlProjectService service = ThreeFileProject();
+        ProjectAnalysisContext refresh = ProjectAnalysisGate.ForHierarchy(
+            new AnalysisPolicy(false, false, false), service.Project!, service.ProjectDirectory!, null,
+            RtlProjectIndexMode.Full, snapshotProject: true);
+
+        RtlProjectHierarchyResult hierarchy = ProjectAnalysisGate.RunHierarchy(refresh, null, CancellationToken.None);
+        HashSet<RtlProjectHierarchyNode> visible = ProjectHierarchySearch.CollectVisible([hierarchy.Root!], "narrow");
+
+        Assert.NotSame(service.Project, refresh.Project);
+        Assert.Equal([null, "u_narrow"], visible.Select(n => n.InstanceName).Order(StringComparer.Ordinal));
+        Assert.Equal(ProjectSearchMatchKind.Instance, ProjectHierarchySearch.MatchKind(hierarchy.Root!.Children[1], "narrow"));
+        Assert.Equal(ProjectSearchMatchKind.Module | ProjectSearchMatchKind.FileName, ProjectHierarchySearch.MatchKind(hierarchy.Root, "top"));
+    }
+
+    [Fact]
+    public void ProjectCheckStreamsEachFilesDiagnosticsToTheObserver()
+    {
+        RtlProjectService service = ThreeFileProject();
+        var stages = new Collect<AnalysisProgress>();
+        var files = new Collect<AnalysisFileDiagnostics>();
+
+        RtlProjectAnalysisService.CheckProject(service.Project!, service.ProjectDirectory!,
+            observer: new AnalysisProgressObserver(7, stages, files));
+
+        Assert.Equal(["sub.v", "tb_top.v", "top.v"], files.Items.Select(f => Path.GetFileName(f.NormalizedPath)).Order(StringComparer.Ordinal));
+        Assert.All(files.Items, f => Assert.Equal(3, f.TotalFiles));
+        Assert.Equal([1, 2, 3], files.Items.Select(f => f.CompletedFiles).Order());
+        Assert.All(stages.Items, p => Assert.Equal(7, p.RequestId));
+        Assert.Contains(stages.Items, p => p.Stage == "Elaborating parameters and generate blocks");
+    }
+
+    private sealed class Collect<T> : IProgress<T>
+    {
+        public List<T> Items { get; } = [];
+
+        public void Report(T value)
+        {
+            lock (Items) Items.Add(value);
+        }
+    }
+
+    [Fact]
+    public void DescriptorMetadataStampsFilesAndListsThemBeforeTheNextBuild()
+    {
+        RtlProjectService service = ThreeFileProject();
+        RtlProject project = service.Project!;
+        string dir = service.ProjectDirectory!;
+        RtlProjectModuleIndex index = RtlProjectModuleIndexBuilder.Build(project, dir);
+        var computed = ProjectDescriptorMetadata.Compute(project, dir, index, RtlActiveDesignAnalyzer.Classify(project, dir, index), null);
+
+        bool first = ProjectDescriptorMetadata.Apply(project, computed);
+        bool second = ProjectDescriptorMetadata.Apply(project, computed);
+        var rows = ProjectDescriptorPlaceholder.Rows(project, dir);
+
+        Assert.True(first);
+        Assert.False(second);
+        Assert.Equal(["Active", "Active", "TestFile"], project.RtlFiles.Select(f => f.Classification));
+        Assert.Equal(["sub"], project.RtlFiles[1].DeclaredUnits!.Select(u => u.Name));
+        Assert.Equal(3, ProjectDescriptorPlaceholder.ClassifiedCount(project));
+        Assert.Equal(
+            [(ProjectPanelSection.Hierarchy, "top"), (ProjectPanelSection.Hierarchy, "sub"), (ProjectPanelSection.TestFiles, "tb_top")],
+            rows.Select(r => (r.Section, r.Node.ModuleName)));
     }
 
     private sealed class CancelAtStage(string stage, CancellationTokenSource cancellation) : IAnalysisStageObserver
