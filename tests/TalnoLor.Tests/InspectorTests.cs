@@ -122,7 +122,7 @@ public class InspectorTests
     }
 
     [Fact]
-    public void InspectorShowsAModuleWithItsPortsAndWhereItIsInstantiated()
+    public void InspectorShowsAModuleWithItsPortsParameterAndDefinitionSite()
     {
         string dir = Directory.CreateTempSubdirectory("inspector-module").FullName;
         try
