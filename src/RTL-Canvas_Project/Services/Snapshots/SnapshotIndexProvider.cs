@@ -12,7 +12,7 @@ public bool TryGetFileSemantics(string normalizedPath,out RtlProjectFileSemantic
    {
      if (value == null)
        return false;
-       semantics = value.Value;
+       semantics = value;
         return true;
    }
  }
@@ -22,7 +22,7 @@ lock(_lock)
  _semantics.Put(normalizedPath,read);
  if(read==null)
  return false;
-semantics=read.Value;
+semantics=read;
 return true;
  }
 public void Release(){lock(_lock){_scopes.Clear();_semantics.Clear();}}
