@@ -59,6 +59,9 @@ public class TextEditor : Control
     /// <summary>Kept for the callers; the stand-in draws every line unwrapped.</summary>
     public bool WordWrap { get; set; }
 
+    /// <summary>Whether the line-number margin is shown.</summary>
+    public bool ShowLineNumbers { get; set; }
+
     public int CaretOffset
     {
         get => TextArea.Caret.Offset;
