@@ -1,3 +1,4 @@
+using TalnoLor.AppServices;
 using TalnoLor.Snapshots;
 
 namespace TalnoLor.Tests;
@@ -48,5 +49,42 @@ public class SnapshotTests
         Assert.Equal(path + ".bad", quarantined);
         Assert.Null(reopened.ReadCurrent(SnapshotScope.Project, ""));
         reopened.Close();
+    }
+
+    [Fact]
+    public void AProjectCheckPublishedLoadsBackWithItsDiagnosticsAndNamesTheFilesChangedSince()
+    {
+        string root = Directory.CreateTempSubdirectory("rtl-snap-project").FullName;
+        SnapshotLocation.OverrideRootForSession(Path.Combine(root, "snapshots"));
+        string dir = Path.Combine(root, "proj");
+        Directory.CreateDirectory(dir);
+        string top = Path.Combine(dir, "top.v"), sub = Path.Combine(dir, "sub.v");
+        File.WriteAllText(top, "module top(input clk, output [3:0] q);\n  sub u_sub(.clk(clk), .q(q));\n  missing_block u_missing(.clk(clk));\nendmodule\n");
+        File.WriteAllText(sub, "module sub(input clk, output reg [3:0] q);\n  always @(posedge clk) q <= q + 1'b1;\nendmodule\n");
+        string projectFile = Path.Combine(dir, "demo.rtlstation");
+        var service = new RtlProjectService(null);
+        service.NewProject(projectFile, "demo");
+        Assert.True(service.AddFilesAndSave([top, sub], "Add files").Mutation.Succeeded);
+        Assert.True(service.SetTopModuleAndSave(top, "top").Succeeded);
+        RtlProjectCheckResult check = RtlProjectAnalysisService.CheckProject(service.Project!, service.ProjectDirectory!);
+
+        SnapshotIdentity identity = new("demo", SnapshotScope.Project, "", "top", top, "policy", "", "", "", "", "top.v|sub.v",
+            AnalysisSnapshotRepository.EngineCompatibility());
+        ProjectSnapshotPayload payload = SnapshotPayloadBuilder.FromCheck(identity, check, 1, 1,
+            RtlProjectModuleIndexBuilder.ComputeCurrentFileFingerprint, service.Project!, service.ProjectDirectory!);
+        using var repository = new AnalysisSnapshotRepository(projectFile);
+        Assert.Equal(SnapshotPublishOutcome.Published, repository.PublishProject(payload, () => true));
+        Assert.Equal(SnapshotPublishOutcome.Superseded, repository.PublishProject(payload, () => false));
+
+        RestoredSnapshotHeader header = repository.TryLoadProjectHeader(identity, RtlProjectModuleIndexBuilder.ComputeCurrentFileFingerprint)!;
+        Assert.Equal(1L, header.Descriptor.HierarchyStamp);
+        Assert.Equal(2, header.Files.Count);
+        Assert.Empty(header.StaleFiles);
+        Assert.Contains(repository.ReadAllDiagnostics(header.Descriptor.Id), d => d.Message.Contains("'missing_block'", StringComparison.Ordinal));
+
+        File.AppendAllText(sub, "// edited\n");
+        header = repository.TryLoadProjectHeader(identity, RtlProjectModuleIndexBuilder.ComputeCurrentFileFingerprint)!;
+        Assert.Equal([Path.GetFileName(sub)], header.StaleFiles.Select(Path.GetFileName));
+        Assert.Null(repository.TryLoadProjectHeader(identity with { TopModuleName = "sub" }, RtlProjectModuleIndexBuilder.ComputeCurrentFileFingerprint));
     }
 }
