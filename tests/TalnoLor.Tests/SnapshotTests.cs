@@ -66,7 +66,8 @@ public class SnapshotTests
         service.NewProject(projectFile, "demo");
         Assert.True(service.AddFilesAndSave([top, sub], "Add files").Mutation.Succeeded);
         Assert.True(service.SetTopModuleAndSave(top, "top").Succeeded);
-        RtlProjectCheckResult check = RtlProjectAnalysisService.CheckProject(service.Project!, service.ProjectDirectory!);
+        RtlProjectCheckResult check = RtlProjectAnalysisService.CheckProject(service.Project!, service.ProjectDirectory!,
+            symbolIndexRequest: new RtlSymbolIndexRequest("demo", 1));
 
         SnapshotIdentity identity = new("demo", SnapshotScope.Project, "", "top", top, "policy", "", "", "", "", "top.v|sub.v",
             AnalysisSnapshotRepository.EngineCompatibility());
@@ -81,6 +82,12 @@ public class SnapshotTests
         Assert.Equal(2, header.Files.Count);
         Assert.Empty(header.StaleFiles);
         Assert.Contains(repository.ReadAllDiagnostics(header.Descriptor.Id), d => d.Message.Contains("'missing_block'", StringComparison.Ordinal));
+
+        long id = header.Descriptor.Id;
+        var provider = new SnapshotIndexProvider(repository, id, repository.SemanticsPaths(id));
+        string topKey = RtlProjectModuleIndexBuilder.NormalizePath(top);
+        Assert.True(provider.TryGetFileSemantics(topKey, out RtlProjectFileSemantics semantics));
+        Assert.Equal(File.ReadAllText(top).Length, semantics.AnalyzedTextLength);
 
         File.AppendAllText(sub, "// edited\n");
         header = repository.TryLoadProjectHeader(identity, RtlProjectModuleIndexBuilder.ComputeCurrentFileFingerprint)!;
