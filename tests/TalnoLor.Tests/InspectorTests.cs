@@ -1,6 +1,7 @@
 using System.Linq;
 using TalnoLor.ConstraintEngine;
 using TalnoLor.Constraints;
+using TalnoLor.HdlEngine.SymbolInfo;
 using TalnoLor.Inspector;
 
 namespace TalnoLor.Tests;
@@ -150,5 +151,59 @@ public class InspectorTests
         {
             Directory.Delete(dir, recursive: true);
         }
+    }
+
+    /// <summary>A project of two files in a temporary folder, its module index and a symbol index per file built by the active-file check.</summary>
+    private sealed class TwoFileProject : IDisposable
+    {
+        public readonly string Dir = Directory.CreateTempSubdirectory("inspector").FullName;
+        public readonly RtlProject Project;
+        public readonly RtlProjectModuleIndex Index;
+
+        public TwoFileProject(string top, string sub)
+        {
+            File.WriteAllText(Path.Combine(Dir, "top.v"), top);
+            File.WriteAllText(Path.Combine(Dir, "sub.v"), sub);
+            Project = new RtlProject
+            {
+                ProjectName = "demo", TopModuleName = "top",
+                RtlFiles = [new RtlProjectFile { FilePath = "top.v" }, new RtlProjectFile { FilePath = "sub.v" }],
+            };
+            Index = RtlProjectModuleIndexBuilder.Build(Project, Dir);
+        }
+
+        public string PathOf(string name) => Path.Combine(Dir, name);
+
+        public HdlEngine.SymbolInfo.HdlSymbolInfoIndex Symbols(string name)
+        {
+            string path = PathOf(name);
+            var check = HdlEngine.HdlAnalysisService.Check(path, File.ReadAllText(path), RtlLanguage.Verilog);
+            return HdlEngine.SymbolInfo.HdlSymbolInfoExtractor.Build(check, path, "p", 1, 1);
+        }
+
+        public HdlSymbolInfo Symbol(string file, string name)
+        {
+            var symbols = Symbols(file);
+            return symbols.SymbolKeys.Select(k => symbols.GetSymbol(k)!).First(s => s.Name == name);
+        }
+
+        public void Dispose() => Directory.Delete(Dir, recursive: true);
+    }
+
+    private const string TopText = "module top(input [7:0] d, output q);\n  sub u_sub (.a(d), .y(q));\nendmodule\n";
+    private const string SubText = "module sub(input [7:0] a, output y);\n  assign y = ^a;\nendmodule\n";
+
+    [Fact]
+    public void SignalTraceFollowsATopPortIntoTheSubModule()
+    {
+        using var p = new TwoFileProject(TopText, SubText);
+
+        InspectorSignalTrace trace = InspectorSignalTraceBuilder.Build(p.Symbol("top.v", "d"), p.Index);
+
+        Assert.Null(trace.UnavailableReason);
+        Assert.Equal([("top.d", 0, true), ("u_sub : sub", 0, false), ("sub.a", 1, false)],
+            trace.Steps.Select(s => (s.SubjectText, s.Depth, s.IsSelectedSignal)));
+        Assert.Equal(".a(d)", trace.Steps[1].Detail);
+        Assert.Equal((p.PathOf("sub.v"), 1), (trace.Steps[2].Link!.FilePath, trace.Steps[2].Link!.Line));
     }
 }
