@@ -206,4 +206,21 @@ public class InspectorTests
         Assert.Equal(".a(d)", trace.Steps[1].Detail);
         Assert.Equal((p.PathOf("sub.v"), 1), (trace.Steps[2].Link!.FilePath, trace.Steps[2].Link!.Line));
     }
+
+    [Fact]
+    public void ReferencesOfASubModulePortSpanItsOwnFileAndTheInstantiatingFile()
+    {
+        using var p = new TwoFileProject(TopText, SubText);
+        var symbols = p.Symbols("sub.v");
+        HdlSymbolInfo a = symbols.SymbolKeys.Select(k => symbols.GetSymbol(k)!).First(s => s.Name == "a");
+
+        InspectorReferenceSet local = InspectorReferenceBuilder.Build(a, symbols.GetReferences(a.SymbolKey));
+        InspectorReferenceSet all = ProjectReferenceSearch.Find(a, local, p.Index, CancellationToken.None);
+
+        Assert.True(all.IsProjectWide);
+        Assert.Equal([(InspectorReferenceCategory.Declaration, "sub.v", 1), (InspectorReferenceCategory.Read, "sub.v", 2), (InspectorReferenceCategory.Connection, "top.v", 2)],
+            all.Rows.Select(r => (r.Category, Path.GetFileName(r.Link!.FilePath), r.Link.Line)));
+        Assert.Equal(("u_sub: d", "sub"), (all.Rows[2].Annotation, all.Rows[2].ConnectedModuleType));
+        Assert.Equal([("sub.v", true, 2), ("top.v", false, 1)], all.Groups.Select(g => (g.FileName, g.IsDeclaringFile, g.Rows.Count)));
+    }
 }
