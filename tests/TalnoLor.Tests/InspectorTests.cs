@@ -2,6 +2,7 @@ using System.Linq;
 using TalnoLor.ConstraintEngine;
 using TalnoLor.Constraints;
 using TalnoLor.HdlEngine.SymbolInfo;
+using TalnoLor.HdlEngine.Symbols;
 using TalnoLor.Inspector;
 
 namespace TalnoLor.Tests;
@@ -222,5 +223,22 @@ public class InspectorTests
             all.Rows.Select(r => (r.Category, Path.GetFileName(r.Link!.FilePath), r.Link.Line)));
         Assert.Equal(("u_sub: d", "sub"), (all.Rows[2].Annotation, all.Rows[2].ConnectedModuleType));
         Assert.Equal([("sub.v", true, 2), ("top.v", false, 1)], all.Groups.Select(g => (g.FileName, g.IsDeclaringFile, g.Rows.Count)));
+    }
+
+    [Fact]
+    public void GoToDeclarationOfAnInstantiatedTypeAndANamedFormalLandsInTheSubModule()
+    {
+        using var p = new TwoFileProject(TopText, SubText);
+        string top = p.PathOf("top.v");
+
+        var type = ProjectDeclarationCandidates.ForInstantiationType(top, 2, 3, "sub", p.Index);
+        var formal = ProjectDeclarationCandidates.ForNamedFormal(top, 2, 15, "a", p.Index);
+        var byName = ProjectDeclarationCandidates.ForName("sub", top, [], p.Index);
+
+        string sub = p.PathOf("sub.v");
+        Assert.Equal(("sub", HdlSymbolKind.Module, sub, 1), (type.Single().Name, type.Single().Kind, type.Single().Declaration!.Value.FilePath, type.Single().Declaration!.Value.Line));
+        Assert.Equal(("a", HdlSymbolKind.Port, sub, 1, 24), (formal.Single().Name, formal.Single().Kind, formal.Single().Declaration!.Value.FilePath, formal.Single().Declaration!.Value.Line, formal.Single().Declaration!.Value.Column));
+        Assert.Equal(sub, byName.Single().Declaration!.Value.FilePath);
+        Assert.Empty(ProjectDeclarationCandidates.ForNamedFormal(top, 1, 15, "a", p.Index));
     }
 }
