@@ -1,6 +1,8 @@
 using System.Linq;
 using TalnoLor.ConstraintEngine;
 using TalnoLor.Constraints;
+using TalnoLor.HdlEngine.SymbolInfo;
+using TalnoLor.HdlEngine.Symbols;
 using TalnoLor.Inspector;
 
 namespace TalnoLor.Tests;
@@ -150,5 +152,93 @@ public class InspectorTests
         {
             Directory.Delete(dir, recursive: true);
         }
+    }
+
+    /// <summary>A project of two files in a temporary folder, its module index and a symbol index per file built by the active-file check.</summary>
+    private sealed class TwoFileProject : IDisposable
+    {
+        public readonly string Dir = Directory.CreateTempSubdirectory("inspector").FullName;
+        public readonly RtlProject Project;
+        public readonly RtlProjectModuleIndex Index;
+
+        public TwoFileProject(string top, string sub)
+        {
+            File.WriteAllText(Path.Combine(Dir, "top.v"), top);
+            File.WriteAllText(Path.Combine(Dir, "sub.v"), sub);
+            Project = new RtlProject
+            {
+                ProjectName = "demo", TopModuleName = "top",
+                RtlFiles = [new RtlProjectFile { FilePath = "top.v" }, new RtlProjectFile { FilePath = "sub.v" }],
+            };
+            Index = RtlProjectModuleIndexBuilder.Build(Project, Dir);
+        }
+
+        public string PathOf(string name) => Path.Combine(Dir, name);
+
+        public HdlEngine.SymbolInfo.HdlSymbolInfoIndex Symbols(string name)
+        {
+            string path = PathOf(name);
+            var check = HdlEngine.HdlAnalysisService.Check(path, File.ReadAllText(path), RtlLanguage.Verilog);
+            return HdlEngine.SymbolInfo.HdlSymbolInfoExtractor.Build(check, path, "p", 1, 1);
+        }
+
+        public HdlSymbolInfo Symbol(string file, string name)
+        {
+            var symbols = Symbols(file);
+            return symbols.SymbolKeys.Select(k => symbols.GetSymbol(k)!).First(s => s.Name == name);
+        }
+
+        public void Dispose() => Directory.Delete(Dir, recursive: true);
+    }
+
+    private const string TopText = "module top(input [7:0] d, output q);\n  sub u_sub (.a(d), .y(q));\nendmodule\n";
+    private const string SubText = "module sub(input [7:0] a, output y);\n  assign y = ^a;\nendmodule\n";
+
+    [Fact]
+    public void SignalTraceFollowsATopPortIntoTheSubModule()
+    {
+        using var p = new TwoFileProject(TopText, SubText);
+
+        InspectorSignalTrace trace = InspectorSignalTraceBuilder.Build(p.Symbol("top.v", "d"), p.Index);
+
+        Assert.Null(trace.UnavailableReason);
+        Assert.Equal([("top.d", 0, true), ("u_sub : sub", 0, false), ("sub.a", 1, false)],
+            trace.Steps.Select(s => (s.SubjectText, s.Depth, s.IsSelectedSignal)));
+        Assert.Equal(".a(d)", trace.Steps[1].Detail);
+        Assert.Equal((p.PathOf("sub.v"), 1), (trace.Steps[2].Link!.FilePath, trace.Steps[2].Link!.Line));
+    }
+
+    [Fact]
+    public void ReferencesOfASubModulePortSpanItsOwnFileAndTheInstantiatingFile()
+    {
+        using var p = new TwoFileProject(TopText, SubText);
+        var symbols = p.Symbols("sub.v");
+        HdlSymbolInfo a = symbols.SymbolKeys.Select(k => symbols.GetSymbol(k)!).First(s => s.Name == "a");
+
+        InspectorReferenceSet local = InspectorReferenceBuilder.Build(a, symbols.GetReferences(a.SymbolKey));
+        InspectorReferenceSet all = ProjectReferenceSearch.Find(a, local, p.Index, CancellationToken.None);
+
+        Assert.True(all.IsProjectWide);
+        Assert.Equal([(InspectorReferenceCategory.Declaration, "sub.v", 1), (InspectorReferenceCategory.Read, "sub.v", 2), (InspectorReferenceCategory.Connection, "top.v", 2)],
+            all.Rows.Select(r => (r.Category, Path.GetFileName(r.Link!.FilePath), r.Link.Line)));
+        Assert.Equal(("u_sub: d", "sub"), (all.Rows[2].Annotation, all.Rows[2].ConnectedModuleType));
+        Assert.Equal([("sub.v", true, 2), ("top.v", false, 1)], all.Groups.Select(g => (g.FileName, g.IsDeclaringFile, g.Rows.Count)));
+    }
+
+    [Fact]
+    public void GoToDeclarationOfAnInstantiatedTypeAndANamedFormalLandsInTheSubModule()
+    {
+        using var p = new TwoFileProject(TopText, SubText);
+        string top = p.PathOf("top.v");
+
+        var type = ProjectDeclarationCandidates.ForInstantiationType(top, 2, 3, "sub", p.Index);
+        var formal = ProjectDeclarationCandidates.ForNamedFormal(top, 2, 15, "a", p.Index);
+        var byName = ProjectDeclarationCandidates.ForName("sub", top, [], p.Index);
+
+        string sub = p.PathOf("sub.v");
+        Assert.Equal(("sub", HdlSymbolKind.Module, sub, 1), (type.Single().Name, type.Single().Kind, type.Single().Declaration!.Value.FilePath, type.Single().Declaration!.Value.Line));
+        Assert.Equal(("a", HdlSymbolKind.Port, sub, 1, 24), (formal.Single().Name, formal.Single().Kind, formal.Single().Declaration!.Value.FilePath, formal.Single().Declaration!.Value.Line, formal.Single().Declaration!.Value.Column));
+        Assert.Equal(sub, byName.Single().Declaration!.Value.FilePath);
+        Assert.Empty(ProjectDeclarationCandidates.ForNamedFormal(top, 1, 15, "a", p.Index));
     }
 }
