@@ -157,6 +157,8 @@ public class EditorTests
         Assert.Equal((481, 120), (width, height));
         Assert.False(FsmPngExportLimits.TryGetPixelSize(5000, 5000, out _, out _));
         Assert.False(FsmPngExportLimits.TryGetPixelSize(0, 60, out _, out _));
+        Assert.Equal("ctrl_FSM_state.png", FsmExportFileName.For("ctrl", "state", FsmExportFormat.Png));
+        Assert.Equal("module_FSM_fsm.svg", FsmExportFileName.For("", "", FsmExportFormat.Svg));
     }
 
     [Fact]
