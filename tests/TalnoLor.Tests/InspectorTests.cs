@@ -241,4 +241,25 @@ public class InspectorTests
         Assert.Equal(sub, byName.Single().Declaration!.Value.FilePath);
         Assert.Empty(ProjectDeclarationCandidates.ForNamedFormal(top, 1, 15, "a", p.Index));
     }
+
+    [Fact]
+    public void IncludeGraphShowsAHeadersIncluderItsOwnIncludeAndAnUnresolvedOne()
+    {
+        using var p = new TwoFileProject(
+            "`include \"defs.vh\"\nmodule top(input [7:0] d, output q);\n  sub u_sub (.a(d), .y(q));\nendmodule\n", SubText);
+        File.WriteAllText(p.PathOf("defs.vh"), "`include \"inner.vh\"\n`include \"nope.vh\"\n`define W 8\n");
+        File.WriteAllText(p.PathOf("inner.vh"), "`define V 1\n");
+        RtlProjectModuleIndex index = RtlProjectModuleIndexBuilder.Build(p.Project, p.Dir);
+
+        InspectorIncludeSummary defs = InspectorIncludeProjection.FromGraph(index.IncludeGraph, p.PathOf("defs.vh"), Path.GetFileName);
+
+        InspectorIncludeSummary inner = InspectorIncludeProjection.FromGraph(index.IncludeGraph, p.PathOf("inner.vh"), Path.GetFileName);
+
+        Assert.Equal(("defs.vh", 1, 1, 1, 1), (defs.DisplayPath, defs.IncluderFileCount, defs.Depth, defs.DirectIncludeCount, defs.TransitiveIncludeCount));
+        Assert.Equal((p.PathOf("top.v"), 1), (defs.Includers.Single().IncluderPath, defs.Includers.Single().Line));
+        Assert.Equal(p.PathOf("inner.vh"), defs.Includes.Single().IncludedPath);
+        Assert.Equal(("nope.vh", 2), (defs.Unresolved.Single().RequestedPath, defs.Unresolved.Single().Line));
+        Assert.Equal(["top.v", "defs.vh", "inner.vh"], inner.Chains.Single().Files.Select(Path.GetFileName));
+        Assert.Equal(2, inner.Depth);
+    }
 }
