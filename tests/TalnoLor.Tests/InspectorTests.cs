@@ -262,4 +262,20 @@ public class InspectorTests
         Assert.Equal(["top.v", "defs.vh", "inner.vh"], inner.Chains.Single().Files.Select(Path.GetFileName));
         Assert.Equal(2, inner.Depth);
     }
+
+    [Fact]
+    public void ConnectivityOfAnInstanceFlagsAWiderActualAndAConstantTie()
+    {
+        using var p = new TwoFileProject(
+            "module top(input [7:0] d, output q);\n  sub u_sub (.a(d), .b(1'b1), .y(q));\nendmodule\n",
+            "module sub(input [3:0] a, input b, output y);\n  assign y = b & ^a;\nendmodule\n");
+        RtlProjectElaborationResult elaboration = RtlProjectElaborationService.Elaborate(p.Index);
+        RtlProjectElaboratedInstance u = elaboration.Instances.Single(i => i.Instance.InstanceName == "u_sub");
+
+        InspectorInstanceConnectivity page = InspectorConnectivityProjection.FromInstance(u, p.Index, elaboration.Diagnostics);
+
+        Assert.Equal([("a", "8 bits", InspectorConnectionAssessment.WidthDiffers), ("b", "1 bit", InspectorConnectionAssessment.TiedToConstant), ("y", "1 bit", InspectorConnectionAssessment.Connected)],
+            page.PortMappings.Select(r => (r.PortName, r.ConnectedWidth, r.Assessment)));
+        Assert.EndsWith("The upper 4 bits are not carried.", page.PortMappings[0].AssessmentText);
+    }
 }
