@@ -12,7 +12,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using TalnoLor.Diagnostics;
 using TalnoLor.Editor;
-using TalnoLor.HdlEngine.Connectivity;
 using TalnoLor.HdlEngine.Symbols;
 using TalnoLor.HdlEngine.SymbolInfo;
 using TalnoLor.Inspector;

@@ -4,7 +4,6 @@ using TalnoLor.Analysis;
 using TalnoLor.Editor;
 using TalnoLor.HdlEngine.Analysis;
 using TalnoLor.HdlEngine.FileStructure;
-using TalnoLor.HdlEngine.Semantic;
 using TalnoLor.Logging;
 using System;
 using System.Collections.Generic;

@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using TalnoLor.Diagnostics;
 using TalnoLor.HdlEngine.FileStructure;
 using TalnoLor.Inspector;
+using TalnoLor.AppServices;
 using TalnoLor.Project;
 using TalnoLor.SettingsModel;
 using System;
