@@ -277,7 +277,7 @@ namespace TalnoLor
         // Pre-computed project hierarchy built on a background thread.
         private RtlProjectHierarchyResult? _precomputedHierarchy;
         private bool _projectRefreshSpinRunning;
-        private (int Current, int Total)? _projectRefreshProgress;
+        private (int current, int total)? _projectRefreshProgress;
         // Set when a mutation hits WorkspaceProjectState's refresh-in-flight guard while
         // a load is already running; consumed in the load finally block to re-run one
         // pass, so a refused save is picked up even while a load is in flight.

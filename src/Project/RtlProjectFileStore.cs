@@ -1,3 +1,4 @@
+using TalnoLor.AppServices;
 using TalnoLor.Diagnostics;
 using TalnoLor.Project;
 using TalnoLor.SettingsModel;

@@ -22,7 +22,7 @@ namespace TalnoLor
         /// </summary>
         private static ActiveFileCheckOutcome ExecuteActiveFileCheck(ActiveFileCheckInput input, CancellationToken cancellationToken, Action<string>? onStage = null)
         {
-            if (input.Scope != TalnoLor.Ui.DiagnosticsAnalysis.AnalysisKind.ActiveFile)
+            if (input.Scope != TalnoLor.Analysis.AnalysisKind.ActiveFile)
                 throw new InvalidOperationException(
                     "ExecuteActiveFileCheck only serves AnalysisKind.ActiveFile requests; project-scope analysis runs through RtlProjectAnalysisService.CheckProject.");
             var outcome = new ActiveFileCheckOutcome();
@@ -196,8 +196,8 @@ namespace TalnoLor
 
             _diagnosticSession = TalnoLor.Diagnostics.DiagnosticPublicationModel.ResolveSessionAfterActiveFilePublish(_diagnosticSession, indexAvailable: true);
             ApplyErrorMarkersForActiveTab();
-            _lastAnalysisCompletionSummary = outcome.Disabled ? null : TalnoLor.Visualization.HdlAnalysisCompletionSummary.Build(
-                TalnoLor.Visualization.HdlAnalysisCompletionState.Completed, 1,
+            _lastAnalysisCompletionSummary = outcome.Disabled ? null : TalnoLor.HdlAnalysisCompletionSummary.Build(
+                TalnoLor.HdlAnalysisCompletionState.Completed, 1,
                 tab.SyntaxErrors, "1.0.74");
 
             UpdateProblemsPanel();
@@ -606,7 +606,7 @@ namespace TalnoLor
             }
 
             var highlighting = TalnoLor.Editor.EditorLanguageResolver.ToHighlighting(language);
-            if (highlighting != TalnoLor.Editor.HdlLanguage.Unknown)
+            if (highlighting != TalnoLor.HdlLanguage.None)
                 view.LineTransformers.Add(new TalnoLor.Editor.HdlHighlighter(highlighting, CurrentHighlightPalette()));
         }
 

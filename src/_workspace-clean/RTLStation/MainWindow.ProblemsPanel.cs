@@ -241,7 +241,7 @@ public partial class MainWindow
         var storedPath = StoredRelPathFor(err);
         if (storedPath is null || ProjectService.ProjectDirectory is null
             || TalnoLor.Project.ProjectPathPolicy.Resolve(ProjectService.ProjectDirectory, storedPath).Kind
-                != TalnoLor.Project.ProjectPathResolutionKind.Within)
+                != TalnoLor.Project.ProjectPathKind.ProjectRelative)
         {
             return Array.Empty<string>();
         }

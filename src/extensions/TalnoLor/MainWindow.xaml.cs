@@ -5,6 +5,7 @@ using ICSharpCode.AvalonEdit.Highlighting;
 using ICSharpCode.AvalonEdit.Rendering;
 using Microsoft.Win32;
 using TalnoLor.Analysis;
+using TalnoLor.ConsoleModel;
 using TalnoLor.Diagnostics;
 using TalnoLor.HdlEngine.SymbolInfo;
 using TalnoLor.HdlEngine.Symbols;
