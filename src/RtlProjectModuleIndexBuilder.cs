@@ -272,7 +272,7 @@ namespace TalnoLor
         /// Unresolved real module/subsystem references only — not IP components, interfaces,
         /// primitives, or excluded parent scopes.
         /// </summary>
-        internal static List<(string ModuleName, List<RtlProjectInstanceReference> Occurrences)>
+        internal static List<(string ModuleName, List<RtlProjectInstanceReference> References)>
             CollectUnresolvedModuleReferences(RtlProjectModuleIndex index)
         {
             var map = new Dictionary<string, List<RtlProjectInstanceReference>>(StringComparer.Ordinal);
@@ -297,7 +297,7 @@ namespace TalnoLor
         /// <summary>
         /// IP component types with occurrences grouped by type name.
         /// </summary>
-        internal static List<(string ModuleName, List<RtlProjectInstanceReference> Occurrences)>
+        internal static List<(string ModuleName, List<RtlProjectInstanceReference> References)>
             CollectIpComponentReferences(RtlProjectModuleIndex index)
         {
             var map = new Dictionary<string, List<RtlProjectInstanceReference>>(StringComparer.Ordinal);

@@ -29,4 +29,8 @@ internal sealed record ProjectAnalysisScopeSnapshot(
         IReadOnlyList<HdlSyntaxError> retainedDiagnostics) =>
         new(ProjectAnalysisScopeState.Restricted, reason,
             new HashSet<string>(excludedPaths, StringComparer.OrdinalIgnoreCase), files, retainedDiagnostics);
+
+    /// <summary>The scope in one line for the log: state, reason and how many files are left out.</summary>
+    public string Describe() =>
+        $"{State.ToString().ToLowerInvariant()};reason={Reason};excluded={ExcludedPaths.Count}";
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace TalnoLor;
 
@@ -152,6 +153,60 @@ internal static class RtlProjectCompilationUnits
                 result.Add(RtlProjectModuleIndexBuilder.NormalizePath(resolved));
         }
         return result;
+    }
+
+    /// <summary>
+    /// The project's members with their effective roles and direct includers, its standalone
+    /// sources as compilation units in project order (each with the files it transitively
+    /// includes), and every file some unit reaches through an include.
+    /// </summary>
+    public static RtlCompilationUnitModel Describe(RtlProject project, string projectDir, RtlIncludeGraph graph)
+    {
+        var includedDesignless = RtlIncludedSourceProbe.IncludedDesignlessSources(project, projectDir);
+        var sources = new List<(RtlProjectFile Entry, string Resolved, string Normalized)>();
+        var memberPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var entry in project.RtlFiles)
+        {
+            var resolved = RtlProjectFileStore.ResolvePath(projectDir, entry.FilePath);
+            var normalized = RtlProjectModuleIndexBuilder.NormalizePath(resolved);
+            if (memberPaths.Add(normalized))
+                sources.Add((entry, resolved, normalized));
+        }
+
+        var members = new List<RtlCompilationUnitEntry>();
+        var units = new List<RtlCompilationUnit>();
+        var dependencies = new List<string>();
+        var seenDependencies = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var (entry, resolved, normalized) in sources)
+        {
+            var role = EffectiveRole(entry, resolved, project, includedDesignless);
+            var includers = new List<string>();
+            foreach (var edge in graph?.GetFilesIncluding(resolved) ?? Array.Empty<RtlIncludeEdge>())
+            {
+                var includer = RtlProjectModuleIndexBuilder.NormalizePath(edge.IncluderPath);
+                if (!includers.Contains(includer, StringComparer.OrdinalIgnoreCase))
+                    includers.Add(includer);
+            }
+
+            bool includedByMember = includers.Exists(memberPaths.Contains);
+            members.Add(new RtlCompilationUnitEntry(entry.FilePath, normalized, role,
+                entry.CompilationRoleOverride is not null, includers, includedByMember));
+            if (role != RtlCompilationRole.Standalone)
+                continue;
+
+            var includes = new List<string>();
+            foreach (var (file, _) in graph?.GetTransitiveIncludes(resolved) ?? Array.Empty<(string, int)>())
+            {
+                var included = RtlProjectModuleIndexBuilder.NormalizePath(file);
+                includes.Add(included);
+                if (seenDependencies.Add(included))
+                    dependencies.Add(included);
+            }
+
+            units.Add(new RtlCompilationUnit(normalized, units.Count, includes));
+        }
+
+        return new RtlCompilationUnitModel(members, units, dependencies);
     }
 
     public static string DescribeRole(RtlCompilationRole role, bool isExplicit, int includerCount)

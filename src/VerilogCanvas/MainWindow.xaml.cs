@@ -151,7 +151,7 @@ namespace TalnoLor
             {
                 var openTab = _openTabs.FirstOrDefault(t => t.IsTextDocument && t.FilePath is not null && RtlProjectFilePolicy.AreSameFile(t.FilePath, host.IncluderPath));
                 var openText = openTab is null ? null : (ReferenceEquals(openTab, _activeTab) ? Editor.Text : openTab.Content);
-                result.Add(new TalnoLor.Editor.IncludeContextHost(host.IncluderPath, host.Language, openText, host.InstanceCount, ordinal++));
+                result.Add(new TalnoLor.Editor.IncludeContextHost(host.IncluderPath, host.Language, openText, host.IncludeCount, ordinal++));
             }
             return result;
         }

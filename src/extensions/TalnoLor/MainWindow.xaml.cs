@@ -91,15 +91,15 @@ namespace TalnoLor
             var result = snapshot with
             {
                 References = projectReferences,
-                Trace = ProjectSignalTrace(resolvedSymbol, hierarchy, request)
+                Trace = ProjectSignalTrace(resolvedSymbol, hierarchy, request),
+                Parameters = designUnit.Unit?.Parameters ?? snapshot.Parameters,
+                Ports = designUnit.Unit?.Ports ?? snapshot.Ports,
+                ParametersNote = designUnit.Unit?.ParametersNote ?? snapshot.ParametersNote,
+                PortsNote = designUnit.Unit?.PortsNote ?? snapshot.PortsNote,
+                PartialReason = snapshot.PartialReason ?? designUnit.Unit?.PartialReason,
+                Connectivity = designUnit.Connectivity,
+                ModuleSummary = designUnit.ModuleSummary
             };
-            result.Parameters = designUnit.Unit?.Parameters ?? snapshot.Parameters;
-            result.Ports = designUnit.Unit?.Ports ?? snapshot.Ports;
-            result.ParametersNote = designUnit.Unit?.ParametersNote ?? snapshot.ParametersNote;
-            result.PortsNote = designUnit.Unit?.PortsNote ?? snapshot.PortsNote;
-            result.PartialReason = snapshot.PartialReason ?? designUnit.Unit?.PartialReason;
-            result.Connectivity = designUnit.Connectivity;
-            result.ModuleSummary = designUnit.ModuleSummary;
             return result;
         }
 
