@@ -504,7 +504,7 @@ public partial class MainWindow
             _inspectorFollowTimer?.Stop();
         }
 
-        if (result == SourceNavigationResult.Navigated)
+        if (result == SourceNavigationResult.Success)
         {
             return;
         }

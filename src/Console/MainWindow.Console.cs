@@ -513,7 +513,7 @@ public partial class MainWindow
             return;
         }
 
-        if (result == SourceNavigationResult.Navigated)
+        if (result == SourceNavigationResult.Success)
         {
             return;
         }

@@ -213,9 +213,9 @@ namespace TalnoLor
         // ---- Left panels and rail ----
         private bool _projectPanelVisible;
         private bool _projectPanelPreferred;
-        private LeftPanel _activeLeftPanel = LeftPanel.Folders;
-        private LeftRailItemState _folderRailState = LeftRailItemState.Normal;
-        private LeftRailItemState _projectRailState = LeftRailItemState.Normal;
+        private LeftPanel _activeLeftPanel = LeftPanel.Folder;
+        private LeftRailItemState _folderRailState = LeftRailItemState.Visible;
+        private LeftRailItemState _projectRailState = LeftRailItemState.Visible;
         private bool _leftRailVisible;
         // Generation for at most one deferred rail focus restore.
         private long _railFocusGeneration;
@@ -291,7 +291,7 @@ namespace TalnoLor
         private string? _projectTreeStatePath;
         // Single-flight guard for the Top Module popup window: reopening mid-open is ignored.
         private bool _topModulePickerBusy;
-        private PanelSearchMode _projectSearchMode = PanelSearchMode.NameMatch;
+        private PanelSearchMode _projectSearchMode = PanelSearchMode.FileName;
         private bool _projectSearchWholeWord;
         private bool _projectContentSearchRunning;
         private bool _projectDiagnosticsRestoredFromSnapshot;

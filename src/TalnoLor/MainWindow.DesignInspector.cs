@@ -393,7 +393,7 @@ public partial class MainWindow
         if (!request.SameTarget(_inspectorRequest))
             ClearInspectorTraceRows();
 
-        if (_inspectorSnapshot.State == InspectorState.None)
+        if (_inspectorSnapshot.State == InspectorState.Empty)
         {
             _inspectorSnapshot = InspectorSnapshot.Loading(request);
             RenderDesignInspector();
@@ -542,7 +542,7 @@ public partial class MainWindow
 
         bool affected = _inspectorRequest.Kind == InspectorTargetKind.Symbol &&
                         _inspectorRequest.DocumentId == tab.DocumentId &&
-                        _inspectorSnapshot.State is InspectorState.Ready or InspectorState.Loading;
+                        _inspectorSnapshot.State is InspectorState.Current or InspectorState.Loading;
         if (!affected) return;
 
         if (IsDesignInspectorVisible())
@@ -569,7 +569,7 @@ public partial class MainWindow
         bool affected = _inspectorRequest.Kind is InspectorTargetKind.Symbol
             or InspectorTargetKind.ModuleDefinition or InspectorTargetKind.ModuleInstance ||
             _inspectorRequest.Kind == InspectorTargetKind.IncludeFile;
-        affected = affected && _inspectorSnapshot.State is InspectorState.Ready or InspectorState.Loading;
+        affected = affected && _inspectorSnapshot.State is InspectorState.Current or InspectorState.Loading;
         if (!affected) return;
 
         _inspectorSnapshot = _inspectorSnapshot.AsStale();
@@ -601,7 +601,7 @@ public partial class MainWindow
                         return;
                     }
                 }
-                if (_inspectorSnapshot.State is InspectorState.Ready or InspectorState.Loading)
+                if (_inspectorSnapshot.State is InspectorState.Current or InspectorState.Loading)
                 {
                     _inspectorSnapshot = _inspectorSnapshot.AsStale();
                     RenderDesignInspector();

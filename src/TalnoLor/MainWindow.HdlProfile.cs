@@ -87,8 +87,8 @@ public partial class MainWindow
     internal static bool CanHaveIncludeRelationships(string filePath)
     {
         if (!(!string.IsNullOrEmpty(filePath)
-             && (RtlProjectFilePolicy.ClassifyFile(filePath) is RtlProjectFileRole.Verilog
-                                                              or RtlProjectFileRole.SystemVerilog
+             && (RtlProjectFilePolicy.ClassifyFile(filePath) is RtlProjectFileRole.VerilogSource
+                                                              or RtlProjectFileRole.SystemVerilogSource
                                                               or RtlProjectFileRole.VerilogHeader
                                                               or RtlProjectFileRole.SystemVerilogHeader
                  || RtlProjectFilePolicy.IsIncludeOnlyFragment(filePath))))
@@ -927,7 +927,7 @@ public partial class MainWindow
     // are disabled.
     private static void ApplyRailItemAccessibility(Button item, string panelName, LeftRailItemState state, string gesture)
     {
-        item.IsEnabled = state != LeftRailItemState.Unavailable;
+        item.IsEnabled = state != LeftRailItemState.Disabled;
         item.ToolTip = LeftRailState.TooltipFor(panelName, state, gesture);
         AutomationProperties.SetName(item, LeftRailState.AutomationNameFor(panelName, state));
         AutomationProperties.SetHelpText(item, LeftRailState.HelpTextFor(panelName, state));

@@ -350,7 +350,7 @@ namespace TalnoLor
             if (running is not { IsRunning: true })
             {
                 var file = _analysisCoordinator.CurrentFileSession;
-                running = file is { IsRunning: true, Trigger: AnalysisTrigger.UserRequest } ? file : null;
+                running = file is { IsRunning: true, Trigger: AnalysisTrigger.Manual } ? file : null;
             }
             if (running is not null)
             {

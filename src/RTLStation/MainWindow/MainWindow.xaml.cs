@@ -451,7 +451,7 @@ namespace TalnoLor
 
             return info with
             {
-                ElaborationState = values.Count > 0 ? HdlElaborationState.Known : HdlElaborationState.Unknown,
+                ElaborationState = values.Count > 0 ? HdlElaborationState.Available : HdlElaborationState.Unavailable,
                 EffectiveValues = values
             };
         }
@@ -498,7 +498,7 @@ namespace TalnoLor
                 .Distinct(StringComparer.Ordinal).ToList();
             return info with
             {
-                ElaborationState = paths.Count > 0 ? HdlElaborationState.Known : HdlElaborationState.Unknown,
+                ElaborationState = paths.Count > 0 ? HdlElaborationState.Available : HdlElaborationState.Unavailable,
                 InstancePaths = paths,
                 ParameterOverrides = BuildParameterOverrides(matches[0], moduleIndex)
             };

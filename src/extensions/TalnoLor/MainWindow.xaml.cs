@@ -233,7 +233,7 @@ namespace TalnoLor
                 AppLog.Logger.Information("Analysis", DescribeCheckWork(result.Metrics, checkOptions, quiet));
 
                 _analysisCoordinator.EndSession(session.SessionId,
-                    result.Coverage.Faulted ? AnalysisOutcome.Faulted : AnalysisOutcome.Completed,
+                    result.Coverage.Faulted ? AnalysisOutcome.Failed : AnalysisOutcome.Completed,
                     result.Diagnostics.Count(d => d.Severity == HdlDiagnosticSeverity.Error),
                     result.Diagnostics.Count(d => d.Severity == HdlDiagnosticSeverity.Warning));
                 if (result.Coverage.Faulted)
