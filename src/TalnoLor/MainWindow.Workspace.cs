@@ -421,7 +421,7 @@ namespace TalnoLor
                 _snapshotRepository is null ? null : Path.GetDirectoryName(_snapshotRepository.RepositoryPath))
             {
                 ActiveCacheDirectoryProvider = () => _workspaceCache?.Directory
-                    ?? WorkspaceCacheLocation.DirectoryForProject(ProjectService.ProjectFilePath),
+                    ?? WorkspaceCacheLocation.ProjectDirectory(ProjectService.ProjectFilePath),
                 ActiveSnapshotDirectoryProvider = () => _snapshotRepository?.RepositoryPath
                     ?? SnapshotLocation.RootDirectory
             };

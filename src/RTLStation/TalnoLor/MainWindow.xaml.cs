@@ -650,7 +650,7 @@ namespace TalnoLor
             }
             NotifyCompilationUnitsChanged();
             string name = Path.GetFileName(filePath);
-            AddConsoleMessage(role == RtlCompilationRole.StandaloneSource
+            AddConsoleMessage(role == RtlCompilationRole.Standalone
                     ? $"'{name}' is now analyzed as a standalone source (its own compilation unit)."
                     : $"'{name}' is now an include fragment: analyzed inside each project source that includes it.",
                 ConsoleMessageType.Info, ConsoleSource.Project);

@@ -476,7 +476,7 @@ public partial class MainWindow
         // If this diagnostic is still hidden by another rule, say so (hidden-by-another-rule message).
         if (!_problemsSnapshot.ByIdentity.TryGetValue(item.Identity, out var current)) return;
         if (!current.IsIgnored) return;
-        var reason = current.SuppressionReason;
+        var reason = current.SuppressionDescription;
         ShowToolbarStatus(reason is { Length: > 0 }
             ? $"Still hidden: {reason}"
             : "This diagnostic is still hidden by a broader suppression rule.");
