@@ -561,7 +561,7 @@ namespace TalnoLor
         }
 
         /// <summary>Selects the active tab's file (or its pending item) in the folder tree.</summary>
-        private void SyncFolderTreeSelectionToActiveTab()
+        internal void SyncFolderTreeSelectionToActiveTab()
         {
             if (_activeTab is not { } tab)
             {
