@@ -390,7 +390,7 @@ public partial class MainWindow
     {
         switch (row.RowKind)
         {
-            case InspectorRowKind.Text:
+            case InspectorRowKind.Notice:
             case InspectorRowKind.Warning:
                 return new TextBlock
                 {
@@ -423,7 +423,7 @@ public partial class MainWindow
                 FontFamily = Typography.CodeFont,
                 FontSize = Typography.Body,
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = row.ValueState == InspectorValueState.Normal
+                Foreground = row.ValueState == InspectorValueState.Known
                     ? GetThemeBrush("ThemeTextBrush")
                     : GetThemeBrush("ThemeHoverUnknownBrush")
             });

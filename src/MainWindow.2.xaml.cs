@@ -413,7 +413,7 @@ namespace TalnoLor
             if (ProjectService.IsProjectOpen
                 && RtlMessageBox.Show(this,
                     $"Close the current project '{ProjectService.ProjectDisplayName}' and open "
-                    + $"'{RtlProjectNaming.DisplayName(projectFilePath)}'?\n\n"
+                    + $"'{RtlProjectNaming.DisplayName(projectFilePath, null)}'?\n\n"
                     + "Open editor tabs are not affected.",
                     "Open Project",
                     MessageBoxButton.OKCancel,

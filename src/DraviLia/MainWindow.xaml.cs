@@ -617,7 +617,7 @@ namespace TalnoLor
 
             if (tab.HasUnsavedChanges && !unsavedChangesAlreadyConfirmed)
             {
-                var choice = _userDecisions.AskUnsavedChanges("Unsaved Changes", tab.DisplayName);
+                var choice = _userDecisions.AskUnsavedChanges("Unsaved Changes", new[] { tab.DisplayName });
                 if (choice == UnsavedChoice.Cancel)
                     return;
 
@@ -630,7 +630,7 @@ namespace TalnoLor
                         // recovery copy if the user goes ahead.
                         if (
                             !_userDecisions.ConfirmDiscardAfterFailedSave(
-                                DescribeUnsavedForDiscard(outcome)))
+                                new[] { DescribeUnsavedForDiscard(outcome) }))
                             return;
                         _recoveryService.CaptureNow(tab.DocumentId);
                         _recoveryService.Retain(tab.DocumentId);

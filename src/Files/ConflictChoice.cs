@@ -29,4 +29,9 @@ internal enum ConflictChoice
     /// Do nothing.
     /// </summary>
     Cancel,
+
+    /// <summary>
+    /// No choice was made yet: the question is asked again.
+    /// </summary>
+    None,
 }

@@ -247,7 +247,7 @@ namespace TalnoLor
         // Newest pending search query - only the newest query is ever computed.
         private (long Generation, string Query) _pendingProblemsSearch;
         internal long _projectDiagnosticsGeneration;
-        internal WorkspaceCacheStore _workspaceCache = new();
+        internal WorkspaceCacheStore? _workspaceCache;
         private WpfProjectConflictPrompt? _projectConflictPrompt;
         // ---- Large-XML startup streaming ----
         // True only while an XML tab shows its bounded excerpt.

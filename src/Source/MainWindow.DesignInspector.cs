@@ -25,7 +25,7 @@ namespace TalnoLor
         internal void OnInspectorHierarchyChanged()
         {
             _inspectorCache.Clear();
-            if (_inspectorRequest.Kind is InspectorTargetKind.Instance or InspectorTargetKind.Module &&
+            if (_inspectorRequest.Kind is InspectorTargetKind.ModuleInstance or InspectorTargetKind.ModuleDefinition &&
                 _inspectorSnapshot.State is InspectorState.Current or InspectorState.Partial)
             {
                 _inspectorSnapshot = _inspectorSnapshot.AsStale();
@@ -113,14 +113,14 @@ namespace TalnoLor
             return new InspectorContext(
                 LanguageLabel: InspectorLanguageLabel(request),
                 DisplayPath: InspectorDisplayPath(request.FilePath),
-                AnalysisStatus: InspectorAnalysisStatus(request),
+                AnalysisStatusText: InspectorAnalysisStatus(request),
                 State: state,
                 PartialReason: partialReason);
         }
 
         private string InspectorLanguageLabel(InspectorSelectionRequest request)
         {
-            if (request.Kind is InspectorTargetKind.Instance or InspectorTargetKind.Module)
+            if (request.Kind is InspectorTargetKind.ModuleInstance or InspectorTargetKind.ModuleDefinition)
             {
                 RtlProjectModuleDefinition? definition = CurrentHierarchy.ModuleIndex?.GetPrimaryDefinition(request.ModuleName);
                 if (definition != null)
@@ -137,7 +137,7 @@ namespace TalnoLor
 
             TalnoLor.Editor.EditorLanguage language =
                 TalnoLor.Editor.EditorLanguageResolver.Resolve(request.FilePath);
-            return language == TalnoLor.Editor.EditorLanguage.Unknown
+            return language == TalnoLor.Editor.EditorLanguage.PlainText
                 ? "Unknown HDL mode"
                 : TalnoLor.Editor.EditorLanguageResolver.DisplayName(language);
         }
@@ -186,7 +186,7 @@ namespace TalnoLor
                     : "No include graph";
             }
 
-            if (request.Kind is InspectorTargetKind.Instance or InspectorTargetKind.Module)
+            if (request.Kind is InspectorTargetKind.ModuleInstance or InspectorTargetKind.ModuleDefinition)
             {
                 return CurrentHierarchy.State switch
                 {
@@ -243,7 +243,7 @@ namespace TalnoLor
                 return (InspectorState.Current, null);
             }
 
-            if (request.Kind is InspectorTargetKind.Instance or InspectorTargetKind.Module)
+            if (request.Kind is InspectorTargetKind.ModuleInstance or InspectorTargetKind.ModuleDefinition)
             {
                 // Any hierarchy state other than an accepted elaboration leaves
                 // widths/params possibly unresolved.
@@ -330,7 +330,7 @@ namespace TalnoLor
                 return;
             }
 
-            string placeholder = snapshot.State == InspectorState.OutOfScope
+            string placeholder = snapshot.State == InspectorState.Unavailable
                 ? "Select a module or an instance to see its connectivity."
                 : "No connectivity information is available for this item. A module carries a design summary and an instance carries its port mapping; run Check Project (Shift+F7) to elaborate instances.";
             DesignInspectorConnectivityPlaceholder.Text = placeholder;
@@ -367,7 +367,7 @@ namespace TalnoLor
                 return;
             }
 
-            string placeholder = snapshot.State == InspectorState.OutOfScope
+            string placeholder = snapshot.State == InspectorState.Unavailable
                 ? "Select a signal or port to follow it through the design hierarchy. Run Check Project first to build the hierarchy."
                 : "No trace is available for this item. Select a signal or port from the editor.";
             DesignInspectorTracePlaceholder.Text = placeholder;
@@ -413,7 +413,7 @@ namespace TalnoLor
                 DesignInspectorReferenceList.ItemsSource = null;
                 DesignInspectorReferenceList.Visibility = Visibility.Collapsed;
                 DesignInspectorSymbolPlaceholder.Visibility = Visibility.Visible;
-                string placeholder = snapshot.State == InspectorState.OutOfScope
+                string placeholder = snapshot.State == InspectorState.Unavailable
                     ? "Select a symbol to see its references."
                     : "No references found for this symbol.";
                 DesignInspectorSymbolPlaceholder.Text = placeholder;

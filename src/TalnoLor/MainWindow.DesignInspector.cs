@@ -255,7 +255,7 @@ public partial class MainWindow
         InspectorSnapshot snapshot;
         try
         {
-            snapshot = await ProjectInspectorSnapshotAsync(request, token).ConfigureAwait(true);
+            snapshot = await BuildInspectorSnapshotAsync(request, token).ConfigureAwait(true);
         }
         catch (OperationCanceledException) { return; }
         catch (Exception ex)

@@ -150,7 +150,7 @@ public partial class MainWindow
             return;
         }
 
-        if (_inspectorSnapshot.State is InspectorState.Snapshot or InspectorState.Refining)
+        if (_inspectorSnapshot.State is InspectorState.Current or InspectorState.Partial)
         {
             _inspectorSnapshot = _inspectorSnapshot.AsStale();
             RenderDesignInspector();

@@ -66,11 +66,7 @@ public partial class MainWindow
         if (!EmitSectionHeader(
                 section,
                 files.Count,
-                description: null,
-                repairHint: null,
-                showCount: true,
-                browseUrl: null,
-                canAddFiles: false))
+                showCount: true))
         {
             return;
         }
@@ -610,12 +606,12 @@ public partial class MainWindow
         ProjectRowPresentation presentation = ProjectRowPresentationBuilder.Build(
             node,
             isTopModule: isTopModule,
-            projectTopModuleName: ProjectService.Project?.TopModuleName,
-            supportRoleLabel: node.FilePath is not null && node.IsSupportFileByRole
+            topModuleName: ProjectService.Project?.TopModuleName,
+            supportRole: node.FilePath is not null && node.IsSupportFileByRole
                 ? RtlProjectFilePolicy.DescribeSupportRole(
                     RtlProjectFilePolicy.ClassifyFile(node.FilePath))
                 : null,
-            isIncludeOnlyFragment: node.IsSupportFileByRole
+            includeOnlyFragment: node.IsSupportFileByRole
                 && RtlProjectFilePolicy.IsIncludeOnlyFragment(node.FilePath),
             compilationRole: node.IsSupportFileByRole && RtlProjectFilePolicy.IsAnalyzableHdlSource(node.FilePath ?? "")
                 ? CompilationRoleOf(node.FilePath)

@@ -484,7 +484,7 @@ namespace TalnoLor
             // the walk avoids a selection flicker on every keystroke.
             if (IsStructureRowCurrent(match)) return;
             _structureSyncedIdentity = match.Identity;
-            SelectStructureItem(match, scroll: true, onlyIfUnclear: true);
+            SelectStructureItem(match, scrollIntoView: true, fromCaretSync: true);
         }
 
         /// <summary>Record that the user just clicked a structure row: live sync stops following the caret until
@@ -509,7 +509,7 @@ namespace TalnoLor
                 _structureProjection.VisibleIdentities);
             if (match == null) return;
             _structureSyncedIdentity = match.Identity;
-            SelectStructureItem(match, scroll: true, onlyIfUnclear: true);
+            SelectStructureItem(match, scrollIntoView: true, fromCaretSync: true);
         }
 
         /// <summary>Manually jump the Structure Browser selection to the structure the editor caret is on, using
@@ -549,7 +549,7 @@ namespace TalnoLor
             _structureUserBrowsing = false;
             _structureSyncedCaretLine = line;
             _structureSyncedIdentity = match.Identity;
-            SelectStructureItem(match, scroll: true, onlyIfUnclear: false);
+            SelectStructureItem(match, scrollIntoView: true, fromCaretSync: false);
         }
 
         /// <summary>The editor caret's 1-based line, or <see langword="null"/> (logged) when it cannot be read.</summary>

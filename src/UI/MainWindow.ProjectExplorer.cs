@@ -232,7 +232,7 @@ namespace TalnoLor
         {
             Dictionary<string, string> sourceOverrides = BuildProjectSourceOverrides();
             bool useCache = EffectiveUseWorkspaceCache && _workspaceCache != null;
-            RtlProjectIndexMode mode = useCache ? RtlProjectIndexMode.WorkspaceCache : RtlProjectIndexMode.Direct;
+            RtlProjectIndexMode mode = RtlProjectIndexMode.Full;
             WorkspaceCacheStore cache = useCache ? _workspaceCache : null;
             ProjectAnalysisContext analysis = ProjectAnalysisGate.ForModuleIndex(
                 AnalysisPolicyFactory.Create(_appSettings),

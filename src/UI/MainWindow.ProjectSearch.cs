@@ -140,22 +140,22 @@ public partial class MainWindow
 
         // The view model is rebuilt from the live project on every request.
         ProjectFilesWindow.Show(this,
-            viewModel: () =>
+            rows: () =>
             {
                 var index = CurrentHierarchy.ModuleIndex;
                 var active = index != null ? RtlActiveDesignAnalyzer.Classify(ProjectService.Project, dir, index) : null;
                 return ProjectFilesWindowModel.Build(ProjectService.Project, dir, active, index);
             },
-            onRemove: (owner, path) => RemoveProjectFileAndReport(path, owner),
-            onAddFiles: owner => ProjectPanelCtx_AddFiles(owner),
-            onExportTcl: ProjectPanelCtx_ExportTcl,
-            onRefresh: () =>
+            removeFile: (owner, path) => RemoveProjectFileAndReport(path, owner),
+            addFiles: owner => ProjectPanelCtx_AddFiles(owner),
+            exportTcl: ProjectPanelCtx_ExportTcl,
+            refresh: () =>
             {
                 // Same disk-presence recheck the open path runs, followed by a project refresh.
                 ProjectService.RefreshFileAvailability();
                 StartProjectRefresh();
             },
-            onAssignIpComponents: (owner, row, designated) =>
+            setIp: (owner, row, designated) =>
             {
                 var components = row.IpModules ?? Array.Empty<string>();
                 if (components.Count == 0) return;
@@ -166,7 +166,7 @@ public partial class MainWindow
                 RefreshProjectPanelUI();
                 ReportIpDesignationChange(components, designated);
             },
-            onToggleSupportedMarking: (owner, path, isSupported) =>
+            setSupported: (owner, path, isSupported) =>
             {
                 // Identical to the project-panel context-menu action.
                 ProjectPanelCtx_SetSupportedFileMarking(path, isSupported);

@@ -102,7 +102,7 @@ namespace TalnoLor
                 input.AnalysisVersion);
             var context = TalnoLor.Editor.IncludeContextAnalyzer.Analyze(request, cancellationToken);
 
-            if (context.Kind == TalnoLor.Editor.IncludeContextKind.Rejected)
+            if (context.Kind == TalnoLor.Editor.IncludeContextKind.NoKnownParent)
             {
                 outcome.Disabled = true;
                 outcome.Capability = TalnoLor.HdlEngine.Diagnostics.HdlAnalysisCapability.IncludeOnlyFragment(language);
@@ -167,7 +167,7 @@ namespace TalnoLor
         {
             if (TalnoLor.Diagnostics.DiagnosticPublicationModel.ResolveRevisionPublication(
                     analysedRevision, tab.AnalyzedChangeCounter)
-                != RevisionPublicationAction.Accept)
+                != TalnoLor.Diagnostics.RevisionPublicationAction.Accept)
                 return;
 
             tab.ActiveFileBaseline = outcome.Disabled ? null : outcome.Baseline;

@@ -104,9 +104,9 @@ namespace TalnoLor
             }
 
             _projectRefreshPassIsVerify = pass == ProjectRefreshPass.Verify;
-            var mode = canUseCache ? RtlProjectIndexMode.Full : RtlProjectIndexMode.FullIgnoringCache;
+            var mode = RtlProjectIndexMode.Full;
             var freshness = pass == ProjectRefreshPass.Warm
-                ? WorkspaceCacheFreshness.Metadata
+                ? WorkspaceCacheFreshness.StatOnly
                 : WorkspaceCacheFreshness.Content;
             var writeCache = canUseCache ? _workspaceCache : null;
             var priority = pass == ProjectRefreshPass.Verify ? BuildVerificationPriority() : null;
@@ -338,7 +338,7 @@ namespace TalnoLor
                 hierarchy.Root,
                 hierarchy.ModuleIndex,
                 RtlProjectAnalysisScope.Resolve(AnalysisPolicyFactory.Create(_appSettings),
-                    ProjectService.Project!, projectDir!, hierarchy.ModuleIndex)) with
+                    ProjectService.Project!, projectDir!, hierarchy.ModuleIndex, hierarchy.IsProvisional)) with
             { IsProvisional = hierarchy.IsProvisional });
             _scopeModuleIndex = hierarchy.ModuleIndex;
             OnIncludeGraphReplaced();
@@ -387,7 +387,7 @@ namespace TalnoLor
                     true, TopModuleChipText(ProjectService.Project!.TopModuleName), !context.TopModuleResolved))
             {
                 // The tree root row wraps the whole hierarchy.
-                _projectTreeRows.Add(ProjectTreeRow.ForNode(hierarchy.Root, isHierarchyWrapper: true, owningSection: ProjectPanelSection.Hierarchy));
+                _projectTreeRows.Add(ProjectTreeRow.ForNode(hierarchy.Root, isTopModule: true, section: ProjectPanelSection.Hierarchy));
             }
 
             EmitIncludeDirectoryRows();

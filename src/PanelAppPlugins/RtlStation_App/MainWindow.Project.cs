@@ -669,6 +669,16 @@ namespace TalnoLor
             return (true, file.IsSupportedFile);
         }
 
+        // The file's effective compilation role, whether that role is set explicitly, and how many files include it.
+        private (RtlCompilationRole, bool, int) CompilationRoleOf(string filePath)
+        {
+            RtlProjectFile entry = FindProjectFile(filePath);
+            RtlCompilationRole role = RtlProjectCompilationUnits.EffectiveRole(entry, filePath, this.ProjectService.Project);
+            int includers = CurrentIncludeGraph?.GetFilesIncluding(filePath)
+                .Select(e => e.IncluderPath).Distinct(StringComparer.OrdinalIgnoreCase).Count() ?? 0;
+            return (role, entry?.CompilationRoleOverride is not null, includers);
+        }
+
         private void RunProjectRowCommand(string id, RtlProjectHierarchyNode node)
         {
             switch (id)

@@ -214,8 +214,8 @@ namespace TalnoLor
         private UIElement BuildSymbolRowElement(HoverRow row)
         {
             // Value-only rows (Diagnostics) and label-less rows are full-width wrapped text.
-            bool fullWidth = row.Kind == HoverRowKind.DiagnosticErrorNoLabel
-                || row.Kind == HoverRowKind.DiagnosticWarningNoLabel
+            bool fullWidth = row.Kind == HoverRowKind.Notice
+                || row.Kind == HoverRowKind.Warning
                 || row.Label.Length == 0;
             if (fullWidth)
             {
@@ -433,7 +433,7 @@ namespace TalnoLor
 
             var declaredFile = info.Declaration?.FilePath is { Length: > 0 } declared ? declared : info.FilePath;
             var definition = ProjectReferenceSearch.MatchDefinition(moduleIndex, moduleName, declaredFile,
-                info.Declaration?.Line ?? 0, includeDuplicates: false);
+                info.Declaration?.Line ?? 0, isUnit: false);
             if (definition == null)
                 return info with { ElaborationState = HdlElaborationState.NotElaborated };
 

@@ -266,14 +266,13 @@ namespace TalnoLor
 
         /// <summary>Muted secondary-text run, styled from a theme resource so
         /// it recolors automatically when the theme changes.</summary>
-        internal static TextBlock MutedRunText(string text, bool bold = false)
+        internal static TextBlock MutedRunText(string text, bool small = false)
         {
             var run = new TextBlock
             {
                 Text = text,
                 VerticalAlignment = VerticalAlignment.Center,
-                FontSize = Typography.Body,
-                FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal
+                FontSize = small ? Typography.Caption : Typography.Body
             };
             run.SetResourceReference(TextBlock.ForegroundProperty, "ThemeMutedTextBrush");
             return run;

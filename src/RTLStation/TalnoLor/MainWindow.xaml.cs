@@ -653,7 +653,7 @@ namespace TalnoLor
             AddConsoleMessage(role == RtlCompilationRole.Standalone
                     ? $"'{name}' is now analyzed as a standalone source (its own compilation unit)."
                     : $"'{name}' is now an include fragment: analyzed inside each project source that includes it.",
-                ConsoleMessageType.Info, ConsoleSource.Project);
+                ConsoleMessageType.Info, ConsoleSource.Project, ConsoleCategory.General);
             ReclassifyProjectFileSections();
             RefreshProjectPanelUI();
         }

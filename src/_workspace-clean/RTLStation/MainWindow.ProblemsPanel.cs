@@ -7,6 +7,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
+using TalnoLor.CodeActions;
 using TalnoLor.Diagnostics;
 
 namespace TalnoLor;
@@ -584,5 +585,44 @@ public partial class MainWindow
         menu.Items.Add(includeIgnored);
 
         menu.IsOpen = true;
+    }
+
+    // ─────────────────────────────────────────────────────────────────────────
+    // QUICK FIX
+    // ─────────────────────────────────────────────────────────────────────────
+
+    private bool CanOfferQuickFix(ProblemsDiagnosticItem item) =>
+        CodeActionService.HasProvider(item.InternalId) && QuickFixTabFor(item) is not null;
+
+    // The open tab of the problem's file, when its analysis describes the text it holds now.
+    private EditorTab? QuickFixTabFor(ProblemsDiagnosticItem item) =>
+        _openTabs.FirstOrDefault(t => t.IsTextDocument && item.FilePath.Length > 0 && t.MatchesPath(item.FilePath)
+            && t.CodeActionContext is { } context && context.DescribesRevision(t.DocumentId, t.DocumentChangeCounter));
+
+    // Computes the fix, shows it in the preview window, and applies it as one undo step when the user accepts.
+    private void ExecuteQuickFixForProblem(ProblemsDiagnosticItem item)
+    {
+        if (QuickFixTabFor(item) is not { } tab)
+        {
+            ShowToolbarStatus("Open the file and run Check File (F7) before applying a quick fix.");
+            return;
+        }
+
+        string text = tab.Document.Text;
+        CodeAction? action = CodeActionService.GetActions(tab.CodeActionContext!, item.Diagnostic, text).Actions.FirstOrDefault();
+        CodeActionPreview? preview = action is null ? null : CodeActionPreviewBuilder.Build(action, text);
+        if (action is null || preview is null || preview.IsEmpty)
+        {
+            ShowToolbarStatus("RTLStation has no quick fix for this diagnostic.");
+            return;
+        }
+
+        var window = new QuickFixPreviewWindow(preview) { Owner = this };
+        if (window.ShowDialog() != true || !window.ApplyRequested)
+            return;
+        SourceEditOutcome outcome = SourceEditApplier.ApplyTo(tab.Document, action.Edits);
+        ShowToolbarStatus(outcome.Succeeded
+            ? "Applied: " + action.Title
+            : "The file changed after the fix was computed, so nothing was applied.");
     }
 }

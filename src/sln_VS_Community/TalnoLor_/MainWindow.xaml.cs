@@ -492,7 +492,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         foreach (var file in request.Files)
         {
-            OpenOrSwitchTab(file, persistActiveStateBeforeNavigation: true);
+            OpenOrSwitchTab(file, recordAsRecent: true);
         }
 
         if (request.SkippedFiles.Count > 0)
