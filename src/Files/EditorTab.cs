@@ -156,6 +156,9 @@ internal sealed class EditorTab
 
     public IReadOnlyList<HdlFoldRegion>? FoldRegions { get; set; }
 
+    /// <summary>Identities of the fold regions that were collapsed when the tab was last shown.</summary>
+    public HashSet<string> CollapsedFoldIdentities { get; set; } = new(StringComparer.Ordinal);
+
     public CodeActionContext? CodeActionContext { get; set; }
 
     public IncludeFragmentContext? FragmentContext { get; set; }
