@@ -24,6 +24,9 @@ internal sealed class ErrorLineMarkerRenderer : IBackgroundRenderer
     /// <summary>The marked lines: line number to true for an error, false for a warning.</summary>
     internal void SetLineMarkers(Dictionary<int, bool> lines) => _lines = lines ?? new Dictionary<int, bool>();
 
+    /// <summary>The marked lines: true for an error, false for a warning.</summary>
+    internal IReadOnlyDictionary<int, bool> LineMarkers => _lines;
+
     internal void UpdateColors(Color errorColor, Color warningColor)
     {
         _errorColor = errorColor;

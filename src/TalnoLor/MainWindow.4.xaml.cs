@@ -364,6 +364,32 @@ namespace TalnoLor
             ThemeManager.ApplyActiveWindowBorder(this, IsActive);
         }
 
+        // Marks on the scroll track: the lines that carry a problem, and the lines holding the selected word.
+        private void UpdateScrollMarkers()
+        {
+            ScrollMarkerCanvas.Children.Clear();
+            var document = Editor.Document;
+            double height = ScrollMarkerCanvas.ActualHeight;
+            if (_activeTab is not { IsTextDocument: true } || document == null || document.LineCount == 0 || height <= 0)
+                return;
+            foreach (var (line, isError) in _errorMarkerRenderer?.LineMarkers ?? new Dictionary<int, bool>())
+                AddScrollMarker(line, document.LineCount, height, isError ? "ThemeErrorTextBrush" : "ThemeWarningStrongBrush");
+            string word = Editor.SelectedText;
+            if (!_appSettings.EnableOccurrenceHighlighting || !IsWholeWord(word))
+                return;
+            var pattern = new System.Text.RegularExpressions.Regex(@"\b" + word + @"\b");
+            foreach (int line in pattern.Matches(document.Text).Select(m => document.GetLineByOffset(m.Index).LineNumber).Distinct())
+                AddScrollMarker(line, document.LineCount, height, "ThemeSearchMatchBg");
+        }
+
+        private void AddScrollMarker(int line, int lineCount, double height, string brushKey)
+        {
+            var mark = new System.Windows.Shapes.Rectangle { Width = ScrollMarkerCanvas.ActualWidth, Height = 2 };
+            mark.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, brushKey);
+            Canvas.SetTop(mark, (line - 1) * (height - 2) / Math.Max(1, lineCount - 1));
+            ScrollMarkerCanvas.Children.Add(mark);
+        }
+
         // Matches an identifier-shaped selection — letters, digits, underscore.
         internal static bool IsWholeWord(string text)
             => !string.IsNullOrEmpty(text) && System.Text.RegularExpressions.Regex.IsMatch(text, @"^\w+$");
