@@ -574,9 +574,9 @@ namespace TalnoLor
         }
 
         // Ends a progressive stream. When the run did not cover the whole project the store returns to
-        // exactly what it was before (restore = true), so a superseded or cancelled run never leaves a
+        // exactly what it was before (cancelled = true), so a superseded or cancelled run never leaves a
         // half-complete picture of the project behind.
-        private void EndProjectDiagnosticStream(long requestId, bool restore)
+        private void EndProjectDiagnosticStream(long requestId, bool cancelled)
         {
             if (requestId != _streamRequestId)
             {
@@ -586,7 +586,7 @@ namespace TalnoLor
             RtlProject? requestProject = _streamProject;
             bool current = requestProject is not null &&
                            _analysisCoordinator.IsProjectRequestCurrent(requestId, requestProject);
-            if (restore && current && _streamSavedStore is { } saved)
+            if (cancelled && current && _streamSavedStore is { } saved)
             {
                 DiagnosticPublicationModel.ReplaceProjectSnapshot(_projectCheckDiagnostics, saved);
                 _projectDiagnosticsGeneration++;
@@ -599,10 +599,10 @@ namespace TalnoLor
                 AppLog.Logger.Information(
                     "Analysis",
                     $"Progressive diagnostics: {_streamFlushCount} batch(es), {_streamFlushMs} ms on the UI thread" +
-                    (restore ? ", run did not complete - previous results restored." : "."));
+                    (cancelled ? ", run did not complete - previous results restored." : "."));
             }
 
-            if (!restore || current)
+            if (!cancelled || current)
             {
                 _streamSavedStore = null;
             }

@@ -345,7 +345,7 @@ namespace TalnoLor
                 if (!this.IsProjectAnalysisCurrentForRename())
                 {
                     ShowToolbarStatus($"Checking the project before renaming '{symbol.Name}'...", seconds: 3.5);
-                    await this.RunProjectCheckCoreAsync(AnalysisTrigger.Automatic);
+                    await this.RunProjectCheck(trigger: AnalysisTrigger.Automatic);
                     if (!StillAtTheSamePlace(tab, revision, offset, token.Text, out token))
                     {
                         return;

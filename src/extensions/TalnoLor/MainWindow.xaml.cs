@@ -181,12 +181,12 @@ namespace TalnoLor
             ShowProjectAnalysisRunning();
             var projectProgress = new Progress<AnalysisProgress>(p => ReportProjectAnalysisProgress(p));
             var streamProgress = new Progress<AnalysisFileDiagnostics>(
-                p => OnProjectFileDiagnostics(project, p));
+                p => OnProjectFileDiagnostics(request.RequestId, project, p));
             var observer = new AnalysisProgressObserver(request.RequestId, projectProgress, streamProgress);
             try
             {
                 var run = await Task.Run(
-                    () => RunProjectCheckProduct(project, projectDirectory, check, observer), request.CancellationToken);
+                    () => RunProjectCheckProduct(project, projectDirectory, check, observer, request.CancellationToken), request.CancellationToken);
                 var result = run.Check;
                 var panelHierarchy = run.PanelHierarchy;
 
@@ -202,7 +202,7 @@ namespace TalnoLor
                 {
                     EndProjectDiagnosticStream(request.RequestId, cancelled: true);
                     _analysisCoordinator.EndSession(session.SessionId, AnalysisOutcome.Cancelled, 0, 0);
-                    CancelConsoleRun(consoleRun);
+                    CancelConsoleRun(consoleRun, 0, 0, 0);
                     return;
                 }
 
@@ -251,7 +251,7 @@ namespace TalnoLor
                 }
                 EndProjectDiagnosticStream(request.RequestId, cancelled: true);
                 _analysisCoordinator.EndSession(session.SessionId, AnalysisOutcome.Cancelled, 0, 0);
-                CancelConsoleRun(consoleRun);
+                CancelConsoleRun(consoleRun, 0, 0, 0);
             }
             catch (ProjectAnalysisScopeException ex)
             {
