@@ -608,7 +608,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private void GoToIncludedFile_Click(object sender, RoutedEventArgs e) => GoToIncludedFileAt(_contextMenuOffset);
 
-    /// <summary>Opens the file the `include directive at <paramref name="offset"/> names, or says why it cannot.</summary>
+    /// <summary>Opens the file the `include directive at <paramref name="offset"/> names, or reports every location searched.</summary>
     private void GoToIncludedFileAt(int offset)
     {
         if (IncludeTargetAt(offset, out string? requested) is { } target)
@@ -617,9 +617,18 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             return;
         }
 
-        ShowToolbarStatus(requested != null
-            ? $"The included file '{requested}' was not found beside this file, in the include directories or in the project's folders."
-            : "Place the cursor on an `include line to open the file it includes.", seconds: 3.5);
+        if (requested == null)
+        {
+            ShowToolbarStatus("Place the cursor on an `include line to open the file it includes.", seconds: 3.5);
+            return;
+        }
+
+        var line = Editor.Document.GetLineByOffset(offset);
+        if (HdlPreprocessor.ResolveIncludeDirective(Editor.Document.GetText(line), _activeTab!.FilePath!,
+                ProjectService.ProjectDirectory, ProjectService.Project?.IncludeDirectories,
+                ProjectSourceAccess.BuildMemberIncludeRoots(ProjectService.ProjectDirectory,
+                    ProjectService.Project?.RtlFiles.Select(f => f.FilePath)), line.LineNumber) is { } resolution)
+            ReportUnresolvedInclude(resolution);
     }
 
     /// <summary>

@@ -189,6 +189,7 @@ public partial class MainWindow
 
         _hierarchySnapshot = candidate;
         UpdateHierarchySectionHeader();
+        OnInspectorProjectAnalysisPublished();
         return true;
     }
 

@@ -664,7 +664,12 @@ namespace TalnoLor
             && (graph.ContainsFile(path) || graph.IsUnresolvedCandidate(path));
 
         /// <summary>The project's include graph was rebuilt or dropped: the watched included files follow it.</summary>
-        private void OnIncludeGraphReplaced() => SyncIncludeGraphWatches();
+        private void OnIncludeGraphReplaced()
+        {
+            Interlocked.Increment(ref _includeGraphGeneration);
+            SyncIncludeGraphWatches();
+            OnInspectorIncludeGraphChanged();
+        }
 
         /// <summary>
         /// Keeps the include graph's watchers current as a project is edited:
