@@ -58,8 +58,7 @@ namespace TalnoLor
                 || ProjectService.ProjectDirectory is not { } projectDirectory)
                 return;
 
-            var identity = SnapshotIdentity.ForProject(project, CurrentProjectId,
-                AnalysisPolicyFactory.Create(_appSettings), AnalysisSnapshotRepository.EngineCompatibility());
+            var identity = SnapshotIdentityOf(project);
             var overrides = BuildProjectSourceOverrides();
             _ = Task.Run(() =>
             {
@@ -72,6 +71,11 @@ namespace TalnoLor
                     () => ReferenceEquals(_snapshotRepository, repository) && _hierarchyRevision.Current == hierarchyStamp);
             });
         }
+
+        // What a snapshot of this project must have been computed from to be restored.
+        private SnapshotIdentity SnapshotIdentityOf(RtlProject project) =>
+            SnapshotIdentity.ForProject(project, CurrentProjectId,
+                AnalysisPolicyFactory.Create(_appSettings), AnalysisSnapshotRepository.EngineCompatibility());
 
         /// <summary>
         /// Restores the saved results of the last project check once per opened project, on its first
@@ -86,8 +90,7 @@ namespace TalnoLor
                 return;
 
             _snapshotRestoreAttempted = true;
-            var identity = SnapshotIdentity.ForProject(project, CurrentProjectId,
-                AnalysisPolicyFactory.Create(_appSettings), AnalysisSnapshotRepository.EngineCompatibility());
+            var identity = SnapshotIdentityOf(project);
             _ = RestoreAnalysisSnapshotAsync(repository, identity, hierarchy,
                 _hierarchyRevision.Current, _projectDiagnosticsGeneration, NextSemanticAnalysisVersion());
         }
@@ -182,17 +185,8 @@ namespace TalnoLor
 
         private async Task RefreshSnapshotStaleFilesAsync(long snapshotId, IReadOnlyList<SnapshotFileEntry> files)
         {
-            HashSet<string> stale = await Task.Run(() =>
-            {
-                var changed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var file in files)
-                {
-                    if (!string.Equals(RtlProjectModuleIndexBuilder.ComputeCurrentFileFingerprint(file.Path),
-                            file.Fingerprint, StringComparison.Ordinal))
-                        changed.Add(file.Path);
-                }
-                return changed;
-            });
+            HashSet<string> stale = await Task.Run(() => AnalysisSnapshotRepository.ChangedFiles(
+                files, RtlProjectModuleIndexBuilder.ComputeCurrentFileFingerprint));
 
             if (snapshotId != _activeSnapshotId || stale.SetEquals(_snapshotStaleFiles))
                 return;

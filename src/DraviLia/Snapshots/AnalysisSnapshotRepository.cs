@@ -457,6 +457,21 @@ internal sealed class AnalysisSnapshotRepository : IDisposable
   /// <summary>
   /// The stable textual key for a definition: its file's comparison key, name, line and column.
   /// </summary>
+  /// <summary>The snapshot's files whose current fingerprint differs from the recorded one, or cannot be read.</summary>
+  public static HashSet<string> ChangedFiles(IReadOnlyList<SnapshotFileEntry> files, Func<string, string?> fingerprintOf)
+  {
+    var changed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    foreach (var file in files)
+    {
+      string? current = fingerprintOf(file.Path);
+      if (current == null || !string.Equals(current, file.Fingerprint, StringComparison.Ordinal))
+      {
+        changed.Add(file.Path);
+      }
+    }
+    return changed;
+  }
+
   public static string DefinitionKey(RtlProjectModuleDefinition definition) =>
       $"{ProjectPathPolicy.ComparisonKey(definition.FilePath)}|{definition.Name}|{definition.Line}|{definition.Column}";
 
@@ -487,17 +502,8 @@ internal sealed class AnalysisSnapshotRepository : IDisposable
           return null;
         }
         var files = _store.ReadFiles(descriptor.Id);
-        var changed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var file in files)
-        {
-          string? current = fingerprintOf(file.Path);
-          if (current == null || !string.Equals(current, file.Fingerprint, StringComparison.Ordinal))
-          {
-            changed.Add(file.Path);
-          }
-        }
         _restorations++;
-        return new RestoredSnapshotHeader(descriptor, files, changed);
+        return new RestoredSnapshotHeader(descriptor, files, ChangedFiles(files, fingerprintOf));
       }
       catch (Exception ex) when (IsStorageFailure(ex))
       {
