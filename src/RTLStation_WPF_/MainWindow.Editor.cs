@@ -370,6 +370,27 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         PinSymbolToDesignInspector(symbol, "Trace");
     }
 
+    // The Navigate menu's forms of the context menu's commands: they act at the caret.
+    private void RenameSymbolAtCaret_Click(object sender, RoutedEventArgs e) => RenameSymbolCommand();
+
+    private void ShowReferencesAtCaret_Click(object sender, RoutedEventArgs e) => _ = FindAllReferencesAfterCheckAsync(Editor.CaretOffset);
+
+    private void ShowTraceAtCaret_Click(object sender, RoutedEventArgs e)
+    {
+        if (CaretSymbol() is { } symbol) PinSymbolToDesignInspector(symbol, "Trace");
+    }
+
+    private void ShowInDesignInspectorAtCaret_Click(object sender, RoutedEventArgs e)
+    {
+        if (CaretSymbol() is { } symbol) PinSymbolToDesignInspector(symbol);
+    }
+
+    private HdlSymbolInfo? CaretSymbol()
+        => _activeTab is { IsTextDocument: true } tab && SymbolTokenAt(tab, Editor.CaretOffset) is { } token
+            && ResolveSymbol(tab, BuildSymbolRequest(tab, token), CaptureElaborationContext(), CancellationToken.None)
+                is { Outcome: HdlSymbolInfoOutcome.Resolved, Symbol: { } symbol }
+            ? symbol : null;
+
     internal void GoToDeclarationCommand()
     {
         if (_activeTab is { IsTextDocument: true } tab
