@@ -31,21 +31,16 @@ internal static class AppDocumentText
         AppInfo.WebsiteUrl,
     });
 
-    /// <summary>The shortcuts the editor binds and its menus show.</summary>
-    private static readonly (string Gesture, string Command)[] ShortcutTable =
+    /// <summary>The shortcuts the editor binds and its menus show: the editor's own keys, then every gesture of <see cref="CommandCatalog"/>.</summary>
+    private static readonly (string Gesture, string Command)[] ShortcutTable = new[]
     {
         ("Ctrl+Z", "Undo (a rename undoes as one step)"),
         ("Ctrl+Y", "Redo"),
         ("Ctrl+X / Ctrl+C / Ctrl+V", "Cut / Copy / Paste"),
         ("Ctrl+A", "Select all"),
-        ("Ctrl+F", "Find in the active file"),
-        ("Ctrl+G", "Go to line"),
-        ("Ctrl+/", "Toggle line comment"),
         ("Ctrl+D", "Duplicate the current line"),
         ("Ctrl+Space", "Show completions"),
-        ("F2", "Rename the symbol at the caret"),
-        ("F12", "Go to declaration"),
-    };
+    }.Concat(CommandCatalog.All.Where(c => c.Gesture.Length > 0).Select(c => (c.Gesture, c.Name))).ToArray();
 
     private static string Shortcuts() => string.Join(Environment.NewLine,
         ShortcutTable.Select(s => s.Gesture.PadRight(28) + s.Command));
@@ -54,7 +49,7 @@ internal static class AppDocumentText
     {
         AppInfo.DisplayName + " - " + AppInfo.Tagline,
         "",
-        "1. Create a project (File > New Project) or open one (" + AppInfo.ProjectFileExtension + " files), or open a folder to browse its files.",
+        "1. Create a project (Project > New Project) or open one (" + AppInfo.ProjectFileExtension + " files), or open a folder to browse its files.",
         "2. Add your Verilog, SystemVerilog or VHDL files to the project, and choose the top module.",
         "3. Edit: files are checked as you type; problems appear underlined and in the Problems panel.",
         "4. Check the whole project to see the design hierarchy, unresolved modules and cross-file problems.",
