@@ -422,7 +422,7 @@ namespace TalnoLor
             {
                 ActiveCacheDirectoryProvider = () => _workspaceCache?.Directory
                     ?? WorkspaceCacheLocation.ProjectDirectory(ProjectService.ProjectFilePath),
-                ActiveSnapshotDirectoryProvider = () => _snapshotRepository?.RepositoryPath
+                ActiveSnapshotDirectoryProvider = () => Path.GetDirectoryName(_snapshotRepository?.RepositoryPath)
                     ?? SnapshotLocation.RootDirectory
             };
             _ = Task.Run(() =>

@@ -188,8 +188,9 @@ namespace TalnoLor
             string replacement = ReplaceBox.Text;
 
             // Guard against stale offsets if the document changed since the
-            // match list was built.
-            if (offset + query.Length > Editor.Document.TextLength)
+            // match list was built: the matches are recomputed, and a stale one is not replaced.
+            ComputeMatches();
+            if (!_matchOffsets.Contains(offset))
             {
                 RunSearch();
                 return;
