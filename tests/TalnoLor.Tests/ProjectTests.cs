@@ -199,6 +199,20 @@ public sealed class ProjectTests : IDisposable
     }
 
     [Fact]
+    public void DeletedMemberIsMissingAndRecreatedOneIsPresentAgain()
+    {
+        string top = WriteFile("rtl/top.v", "module top; endmodule\n");
+        RtlProjectService service = NewService(out _);
+        service.AddFilesAndSave([top], "Add files");
+
+        // As the window's file-watch handler calls it: true on Deleted/Renamed, false on Recreated.
+        Assert.True(service.SetFileAvailability(top, true));
+        Assert.True(service.Project!.RtlFiles[0].IsMissing);
+        Assert.True(service.SetFileAvailability(top, false));
+        Assert.False(service.Project.RtlFiles[0].IsMissing);
+    }
+
+    [Fact]
     public void SaveAsRebasesProjectRelativePaths()
     {
         string top = WriteFile("rtl/top.v", "module top; endmodule\n");

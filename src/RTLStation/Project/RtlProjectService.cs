@@ -408,11 +408,11 @@ namespace TalnoLor.AppServices
             return count;
         }
 
-        /// <summary>Records whether a member is on disk; true when that changed.</summary>
-        internal bool SetFileAvailability(string path, bool exists)
+        /// <summary>Records whether a member is missing from disk; true when that changed.</summary>
+        internal bool SetFileAvailability(string path, bool missing)
         {
-            if (Project is null || FindEntry(Project, path) is not { } entry || entry.IsMissing == !exists) return false;
-            entry.IsMissing = !exists;
+            if (Project is null || FindEntry(Project, path) is not { } entry || entry.IsMissing == missing) return false;
+            entry.IsMissing = missing;
             return true;
         }
 
