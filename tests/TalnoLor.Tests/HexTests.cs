@@ -59,7 +59,7 @@ public class HexTests
         Assert.Equal("513 (0x0201)", result.UInt16.LittleEndian);
         Assert.Equal("258 (0x0102)", result.UInt16.BigEndian);
         Assert.Equal("67305985 (0x04030201)", result.UInt32.LittleEndian);
-        Assert.Equal("", result.UInt64.LittleEndian); // only six bytes
+        Assert.Null(result.UInt64); // only six bytes: the inspector shows "needs 8 bytes"
         Assert.Equal("....AB", result.Ascii);
         Assert.Equal("01 02 03 04 ...", HexInspector.Inspect(bytes.AsSpan(0, 4), 10).Hex);
 

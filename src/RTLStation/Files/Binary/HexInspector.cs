@@ -23,12 +23,12 @@ namespace TalnoLor.Files.Binary
         /// <summary>
         /// Decodes the window (at most <see cref="MaxInspectedBytes"/> bytes) of a selection of
         /// <paramref name="selectionLength"/> bytes: hex and binary previews, the first byte, 16-, 32- and 64-bit
-        /// integers in both byte orders (blank when the window is shorter), ASCII and UTF-8 text.
+        /// integers in both byte orders (null when the window is shorter), ASCII and UTF-8 text.
         /// </summary>
         public static HexInspectionResult Inspect(ReadOnlySpan<byte> bytes, long selectionLength)
         {
             ReadOnlySpan<byte> window = bytes.Length > MaxInspectedBytes ? bytes[..MaxInspectedBytes] : bytes;
-            var none = new HexEndianValues("", "");
+            HexEndianValues none = null!;
             return new HexInspectionResult(
                 Preview(window, HexPreviewBytes, selectionLength, b => b.ToString("X2", CultureInfo.InvariantCulture), " "),
                 Preview(window, BinaryPreviewBytes, selectionLength, b => Convert.ToString(b, 2).PadLeft(8, '0'), " "),
