@@ -22,6 +22,8 @@ internal static class FileTypeCatalog
         new(".sdc", "Synopsys design constraints", FileTypeCategory.ProjectFile, RtlProjectFileRole.ConstraintFile, FileDialogGroup.ConstraintAndTool, FileContentKind.Text, RtlLanguage.Constraint),
         new(".ucf", "User constraints", FileTypeCategory.ProjectFile, RtlProjectFileRole.ConstraintFile, FileDialogGroup.ConstraintAndTool, FileContentKind.Text, RtlLanguage.Constraint),
         new(".tcl", "Tcl script", FileTypeCategory.FpgaSupport, RtlProjectFileRole.ToolScript, FileDialogGroup.ConstraintAndTool, FileContentKind.Text),
+        new(".f", "File list", FileTypeCategory.FpgaSupport, RtlProjectFileRole.ToolScript, FileDialogGroup.ConstraintAndTool, FileContentKind.Text),
+        new(".vc", "File list", FileTypeCategory.FpgaSupport, RtlProjectFileRole.ToolScript, FileDialogGroup.ConstraintAndTool, FileContentKind.Text),
         new(".qsf", "Quartus settings", FileTypeCategory.FpgaSupport, RtlProjectFileRole.VendorProjectConfig, FileDialogGroup.ConstraintAndTool, FileContentKind.Text),
         new(".qpf", "Quartus project", FileTypeCategory.FpgaSupport, RtlProjectFileRole.VendorProjectConfig, FileDialogGroup.ConstraintAndTool, FileContentKind.Text),
         new(".xci", "Xilinx IP metadata", FileTypeCategory.FpgaSupport, RtlProjectFileRole.IpMetadata, FileDialogGroup.ConstraintAndTool, FileContentKind.Text),

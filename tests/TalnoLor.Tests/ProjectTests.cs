@@ -1,6 +1,7 @@
 using System.IO;
 using TalnoLor.Analysis;
 using TalnoLor.AppServices;
+using TalnoLor.Files;
 using TalnoLor.Import;
 using TalnoLor.Project;
 using TalnoLor.ProjectExport;
@@ -245,6 +246,18 @@ public sealed class ProjectTests : IDisposable
         Assert.True(result.HasProblems);
         Assert.Equal(2, result.DetailLines.Count);
         Assert.StartsWith("Add files from list 'sources.f': 1 file(s) added, 1 already in project", result.ConsoleLine);
+    }
+
+    [Fact]
+    public void OnePickedFileListPassesTheAddFilesCheckAndIsInTheDialogFilter()
+    {
+        string list = Path.Combine(_projectDir, "design.f");
+
+        Assert.Null(RtlProjectFilePolicy.GetRejectionReason(list));
+        Assert.True(ProjectImportSources.IsImportSource(list));
+        string[] patterns = FileTypeCatalog.BuildProjectAddFilesFilter().Split('|', ';');
+        Assert.Contains("*.f", patterns);
+        Assert.Contains("*.vc", patterns);
     }
 
     [Fact]
