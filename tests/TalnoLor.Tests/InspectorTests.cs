@@ -226,6 +226,21 @@ public class InspectorTests
     }
 
     [Fact]
+    public void ConnectionRowOfAPortPointsAtTheFormalNameTheRenameLocates()
+    {
+        const string top = "module top(input clk, output q);\n  sub u_sub (.clk(clk), .y(q));\nendmodule\n";
+        using var p = new TwoFileProject(top, "module sub(input clk, output y);\n  assign y = clk;\nendmodule\n");
+        HdlSymbolInfo clk = p.Symbol("sub.v", "clk");
+
+        var local = InspectorReferenceBuilder.Build(clk, p.Symbols("sub.v").GetReferences(clk.SymbolKey));
+        InspectorReferenceRow row = ProjectReferenceSearch.Find(clk, local, p.Index, CancellationToken.None).Rows
+            .Single(r => r.Category == InspectorReferenceCategory.Connection);
+
+        Assert.Equal((2, 15), (row.Link!.Line, row.Link.Column));
+        Assert.Equal(15, new Refactoring.RenameTokenMap(top, false).Locate(row.Link.Line, row.Link.Column, row.SymbolName!)?.Column);
+    }
+
+    [Fact]
     public void GoToDeclarationOfAnInstantiatedTypeAndANamedFormalLandsInTheSubModule()
     {
         using var p = new TwoFileProject(TopText, SubText);

@@ -2132,13 +2132,13 @@ internal sealed class HdlParser
                     }
                     string text = Text(_p + 1, c);
                     ExpressionSyntax? expr = c > _p + 1 && !IsTypeValue(_p + 1, c, context) ? ParseExpr(_p + 1, c, context) : null;
-                    add(formal.Text, text, expr, formal);
+                    add(formal.Text, text, expr, start);
                     _p = c + 1;
                 }
                 else
                 {
                     // .name — implicit connection to the signal of the same name
-                    add(formal.Text, formal.Text, ParseExpr(_p - 1, _p, context), formal);
+                    add(formal.Text, formal.Text, ParseExpr(_p - 1, _p, context), start);
                 }
             }
             else if (At(TokenKind.Comma) || At(TokenKind.RParen))
