@@ -1063,6 +1063,9 @@ internal static class InspectorSignalTraceBuilder
             HdlSymbol symbol = scope.FindLocal(name);
             if (symbol != null && symbol.Line > 0)
             {
+                // The scope holds lines of the include-expanded text; the file's source map gives its own line.
+                if (moduleIndex.ContextArtifactsByFile.TryGetValue(definition.FilePath, out RtlProjectFileContextArtifacts artifacts))
+                    return Link(definition.FilePath, artifacts.SourceMap.Resolve(symbol.Line, symbol.Column).OriginalLine, symbol.Column, selectionFile);
                 return Link(definition.FilePath, symbol.Line, symbol.Column, selectionFile);
             }
         }

@@ -209,6 +209,18 @@ public class InspectorTests
     }
 
     [Fact]
+    public void SignalTraceLinesOfAFileThatIncludesAHeaderAreTheFilesOwnLines()
+    {
+        using var p = new TwoFileProject(TopText, "`include \"defs.vh\"\n" + SubText);
+        File.WriteAllText(p.PathOf("defs.vh"), "`define A 1\n`define B 2\n`define C 3\n`define D 4\n`define E 5\n");
+        var index = RtlProjectModuleIndexBuilder.Build(p.Project, p.Dir, symbolIndexRequest: new RtlSymbolIndexRequest("p", 1));
+
+        InspectorSignalTrace trace = InspectorSignalTraceBuilder.Build(p.Symbol("top.v", "d"), index);
+
+        Assert.Equal((p.PathOf("sub.v"), 2), (trace.Steps[2].Link!.FilePath, trace.Steps[2].Link!.Line));
+    }
+
+    [Fact]
     public void ReferencesOfASubModulePortSpanItsOwnFileAndTheInstantiatingFile()
     {
         using var p = new TwoFileProject(TopText, SubText);
