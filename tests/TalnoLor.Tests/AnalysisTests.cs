@@ -102,6 +102,22 @@ public class AnalysisTests
     }
 
     [Fact]
+    public void PortWidthOfAnOverriddenParameterGivesNoWidthWarning()
+    {
+        const string source = """
+            module counter #(parameter WIDTH = 8) (input clk, output reg [WIDTH-1:0] count);
+              always @(posedge clk) count <= count + 1'b1;
+            endmodule
+            module top(input clk, output [3:0] cnt4);
+              counter #(.WIDTH(4)) u (.clk(clk), .count(cnt4));
+            endmodule
+            """;
+
+        Assert.DoesNotContain(Check(source).Diagnostics, d => d.InternalId == "HDLW0048");
+        Assert.Contains(Check(source.Replace("#(.WIDTH(4)) ", "")).Diagnostics, d => d.InternalId == "HDLW0048");
+    }
+
+    [Fact]
     public void IncompleteCaseNamesTheMissingValuesAndItsRule()
     {
         var r = Check("""

@@ -490,6 +490,9 @@ internal static class HdlTypeChecker
 
             var formalInfo = HdlTypeResolver.ResolveSymbolType(formal);
             var lhsWidth = formalInfo.PackedWidth;
+            // A range that names parameters is sized by the child's defaults, which this instance overrides: unknown.
+            if (inst.ParameterOverrides.Count > 0 && formal.RangeText.Any(c => char.IsLetter(c) || c == '_'))
+                lhsWidth = HdlWidthInfo.Unresolved("the port's range depends on parameters the instance overrides");
             var lhsInfo = new HdlExpressionInfo(lhsWidth, formalInfo.Signedness, HdlResolvedValue.Unknown, null, null, null);
             var rhsInfo = HdlTypeResolver.ResolveExpressionType(conn.ActualExpression, moduleScope);
             ReportWidthMismatchIfAny(moduleName, lhsInfo, rhsInfo, conn.Line, conn.Column, diags, isPortConnection: true, conn.ActualExpression);
