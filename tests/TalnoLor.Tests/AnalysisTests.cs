@@ -115,6 +115,8 @@ public class AnalysisTests
 
         Assert.DoesNotContain(Check(source).Diagnostics, d => d.InternalId == "HDLW0048");
         Assert.Contains(Check(source.Replace("#(.WIDTH(4)) ", "")).Diagnostics, d => d.InternalId == "HDLW0048");
+        Assert.Contains(Check(source.Replace("parameter WIDTH = 8", "parameter WIDTH = 8, DEPTH = 2").Replace(".WIDTH(4)", ".DEPTH(4)")).Diagnostics,
+            d => d.InternalId == "HDLW0048");
     }
 
     [Fact]

@@ -490,8 +490,8 @@ internal static class HdlTypeChecker
 
             var formalInfo = HdlTypeResolver.ResolveSymbolType(formal);
             var lhsWidth = formalInfo.PackedWidth;
-            // A range that names parameters is sized by the child's defaults, which this instance overrides: unknown.
-            if (inst.ParameterOverrides.Count > 0 && formal.RangeText.Any(c => char.IsLetter(c) || c == '_'))
+            // A range naming a parameter this instance overrides (by name, or any by position) is sized by the child's defaults: unknown.
+            if (inst.ParameterOverrides.Any(o => System.Text.RegularExpressions.Regex.IsMatch(formal.RangeText, o.Name.Length == 0 ? "[A-Za-z_]" : $@"\b{o.Name}\b")))
                 lhsWidth = HdlWidthInfo.Unresolved("the port's range depends on parameters the instance overrides");
             var lhsInfo = new HdlExpressionInfo(lhsWidth, formalInfo.Signedness, HdlResolvedValue.Unknown, null, null, null);
             var rhsInfo = HdlTypeResolver.ResolveExpressionType(conn.ActualExpression, moduleScope);
