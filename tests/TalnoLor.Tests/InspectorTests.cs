@@ -209,6 +209,18 @@ public class InspectorTests
     }
 
     [Fact]
+    public void SignalTraceLinesOfAFileThatIncludesAHeaderAreTheFilesOwnLines()
+    {
+        using var p = new TwoFileProject(TopText, "`include \"defs.vh\"\n" + SubText);
+        File.WriteAllText(p.PathOf("defs.vh"), "`define A 1\n`define B 2\n`define C 3\n`define D 4\n`define E 5\n");
+        var index = RtlProjectModuleIndexBuilder.Build(p.Project, p.Dir, symbolIndexRequest: new RtlSymbolIndexRequest("p", 1));
+
+        InspectorSignalTrace trace = InspectorSignalTraceBuilder.Build(p.Symbol("top.v", "d"), index);
+
+        Assert.Equal((p.PathOf("sub.v"), 2), (trace.Steps[2].Link!.FilePath, trace.Steps[2].Link!.Line));
+    }
+
+    [Fact]
     public void ReferencesOfASubModulePortSpanItsOwnFileAndTheInstantiatingFile()
     {
         using var p = new TwoFileProject(TopText, SubText);
@@ -223,6 +235,21 @@ public class InspectorTests
             all.Rows.Select(r => (r.Category, Path.GetFileName(r.Link!.FilePath), r.Link.Line)));
         Assert.Equal(("u_sub: d", "sub"), (all.Rows[2].Annotation, all.Rows[2].ConnectedModuleType));
         Assert.Equal([("sub.v", true, 2), ("top.v", false, 1)], all.Groups.Select(g => (g.FileName, g.IsDeclaringFile, g.Rows.Count)));
+    }
+
+    [Fact]
+    public void ConnectionRowOfAPortPointsAtTheFormalNameTheRenameLocates()
+    {
+        const string top = "module top(input clk, output q);\n  sub u_sub (.clk(clk), .y(q));\nendmodule\n";
+        using var p = new TwoFileProject(top, "module sub(input clk, output y);\n  assign y = clk;\nendmodule\n");
+        HdlSymbolInfo clk = p.Symbol("sub.v", "clk");
+
+        var local = InspectorReferenceBuilder.Build(clk, p.Symbols("sub.v").GetReferences(clk.SymbolKey));
+        InspectorReferenceRow row = ProjectReferenceSearch.Find(clk, local, p.Index, CancellationToken.None).Rows
+            .Single(r => r.Category == InspectorReferenceCategory.Connection);
+
+        Assert.Equal((2, 15), (row.Link!.Line, row.Link.Column));
+        Assert.Equal(15, new Refactoring.RenameTokenMap(top, false).Locate(row.Link.Line, row.Link.Column, row.SymbolName!)?.Column);
     }
 
     [Fact]

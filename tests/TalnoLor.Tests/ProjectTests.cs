@@ -1,6 +1,7 @@
 using System.IO;
 using TalnoLor.Analysis;
 using TalnoLor.AppServices;
+using TalnoLor.Files;
 using TalnoLor.Import;
 using TalnoLor.Project;
 using TalnoLor.ProjectExport;
@@ -199,6 +200,20 @@ public sealed class ProjectTests : IDisposable
     }
 
     [Fact]
+    public void DeletedMemberIsMissingAndRecreatedOneIsPresentAgain()
+    {
+        string top = WriteFile("rtl/top.v", "module top; endmodule\n");
+        RtlProjectService service = NewService(out _);
+        service.AddFilesAndSave([top], "Add files");
+
+        // As the window's file-watch handler calls it: true on Deleted/Renamed, false on Recreated.
+        Assert.True(service.SetFileAvailability(top, true));
+        Assert.True(service.Project!.RtlFiles[0].IsMissing);
+        Assert.True(service.SetFileAvailability(top, false));
+        Assert.False(service.Project.RtlFiles[0].IsMissing);
+    }
+
+    [Fact]
     public void SaveAsRebasesProjectRelativePaths()
     {
         string top = WriteFile("rtl/top.v", "module top; endmodule\n");
@@ -231,6 +246,18 @@ public sealed class ProjectTests : IDisposable
         Assert.True(result.HasProblems);
         Assert.Equal(2, result.DetailLines.Count);
         Assert.StartsWith("Add files from list 'sources.f': 1 file(s) added, 1 already in project", result.ConsoleLine);
+    }
+
+    [Fact]
+    public void OnePickedFileListPassesTheAddFilesCheckAndIsInTheDialogFilter()
+    {
+        string list = Path.Combine(_projectDir, "design.f");
+
+        Assert.Null(RtlProjectFilePolicy.GetRejectionReason(list));
+        Assert.True(ProjectImportSources.IsImportSource(list));
+        string[] patterns = FileTypeCatalog.BuildProjectAddFilesFilter().Split('|', ';');
+        Assert.Contains("*.f", patterns);
+        Assert.Contains("*.vc", patterns);
     }
 
     [Fact]
