@@ -491,7 +491,7 @@ internal static class HdlTypeChecker
             var formalInfo = HdlTypeResolver.ResolveSymbolType(formal);
             var lhsWidth = formalInfo.PackedWidth;
             // A range naming a parameter this instance overrides (by name, or any by position) is sized by the child's defaults: unknown.
-            if (inst.ParameterOverrides.Any(o => System.Text.RegularExpressions.Regex.IsMatch(formal.RangeText, o.Name.Length == 0 ? "[A-Za-z_]" : $@"\b{o.Name}\b")))
+            if (inst.ParameterOverrides.Any(o => System.Text.RegularExpressions.Regex.IsMatch(formal.RangeText, o.Name.Length == 0 ? "[A-Za-z_]" : $@"\b{System.Text.RegularExpressions.Regex.Escape(o.Name)}\b")))
                 lhsWidth = HdlWidthInfo.Unresolved("the port's range depends on parameters the instance overrides");
             var lhsInfo = new HdlExpressionInfo(lhsWidth, formalInfo.Signedness, HdlResolvedValue.Unknown, null, null, null);
             var rhsInfo = HdlTypeResolver.ResolveExpressionType(conn.ActualExpression, moduleScope);
