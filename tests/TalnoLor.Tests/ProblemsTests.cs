@@ -228,6 +228,9 @@ public class ProblemsTests
             .Cast<ProblemsDiagnosticRow>().Select(r => (r.Item.FileName, r.Item.Line)).ToList();
         // Canonical path first (sub.sv before top.sv), then line.
         Assert.Equal([("sub.sv", 4), ("sub.sv", 12), ("top.sv", 2), ("top.sv", 9)], warnings);
+        // An error row and a warning row show different severity glyphs.
+        var glyphs = all.Rows.OfType<ProblemsDiagnosticRow>().Select(r => r.SeverityGlyph).Distinct().ToList();
+        Assert.Equal(3, glyphs.Count);
 
         state.SetGroupExpanded("Warning", false);
         ProblemsProjectionResult collapsed = ProblemsViewProjection.Project(snapshot, state);
@@ -295,6 +298,10 @@ public class ProblemsTests
         var ignoredTab = ProblemsViewProjection.Project(suppressed, new ProblemsPanelState { ActiveTab = ProblemsTab.Ignored });
         Assert.Equal(2, ignoredTab.IgnoredCount);
         Assert.Equal(4, ignoredTab.AllCount);
+        // The row's state line says it is ignored; a row of the All tab has none.
+        Assert.All(ignoredTab.Rows.OfType<ProblemsDiagnosticRow>(), r => Assert.Equal("(ignored)", r.StateLine));
+        var allTab = ProblemsViewProjection.Project(suppressed, new ProblemsPanelState());
+        Assert.All(allTab.Rows.OfType<ProblemsDiagnosticRow>(), r => Assert.Null(r.StateLine));
 
         Assert.True(DiagnosticSuppressionService.RestoreFileScope(project, "SV1800_11_8", "rtl/top.sv"));
         ProblemsWorkspaceSnapshot restored = Snapshot(diagnostics, Index(project));
