@@ -228,7 +228,7 @@ public class ProblemsTests
             .Cast<ProblemsDiagnosticRow>().Select(r => (r.Item.FileName, r.Item.Line)).ToList();
         // Canonical path first (sub.sv before top.sv), then line.
         Assert.Equal([("sub.sv", 4), ("sub.sv", 12), ("top.sv", 2), ("top.sv", 9)], warnings);
-        // An error row and a warning row show different severity glyphs.
+        // Error, warning and info rows show three different severity glyphs.
         var glyphs = all.Rows.OfType<ProblemsDiagnosticRow>().Select(r => r.SeverityGlyph).Distinct().ToList();
         Assert.Equal(3, glyphs.Count);
 
