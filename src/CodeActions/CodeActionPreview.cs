@@ -24,23 +24,26 @@ internal static class CodeActionPreviewBuilder
 
         // Group edits by the first line they touch, ascending, widened by context.
         var regions = new List<CodeActionPreviewRegion>();
+        int shift = 0;
         foreach (var group in action.Edits
-            .Select(e => LineRangeOf(before, e))
-            .OrderBy(r => r.First)
-            .GroupBy(r => r.First))
+            .Select(e => (Edit: e, Range: LineRangeOf(before, e)))
+            .OrderBy(x => x.Range.First)
+            .GroupBy(x => x.Range.First))
         {
             int first = group.Key;
-            int last = group.Max(r => r.Last);
+            int last = group.Max(x => x.Range.Last);
             int f = Math.Max(1, first - ContextLines);
             int l = Math.Min(before.LineCount, last + ContextLines);
             string beforeText = Slice(before, f, l);
 
-            // The after text is sliced from the same first line, stretched by the
-            // document's overall line-count change.
+            // The after text is sliced from the first line shifted by earlier regions'
+            // line-count changes, stretched by this region's own line-count change.
             var afterNav = new SourceTextNavigator(after);
-            int lineDelta = afterNav.LineCount - before.LineCount;
-            int afterLast = Math.Min(afterNav.LineCount, Math.Max(f, l + lineDelta));
-            string afterText = Slice(afterNav, f, afterLast);
+            int lineDelta = LineDeltaOf(documentText, before.LineCount, group.Select(x => x.Edit).ToList());
+            int afterFirst = f + shift;
+            int afterLast = Math.Min(afterNav.LineCount, Math.Max(afterFirst, l + shift + lineDelta));
+            string afterText = Slice(afterNav, afterFirst, afterLast);
+            shift += lineDelta;
 
             regions.Add(new CodeActionPreviewRegion(f, beforeText, afterText));
         }
@@ -49,6 +52,12 @@ internal static class CodeActionPreviewBuilder
         {
             ResultingText = after
         };
+    }
+
+    private static int LineDeltaOf(string documentText, int beforeLines, List<SourceEdit> edits)
+    {
+        string? text = SourceEditApplier.Apply(documentText, edits);
+        return text == null ? 0 : new SourceTextNavigator(text).LineCount - beforeLines;
     }
 
     private static (int First, int Last) LineRangeOf(SourceTextNavigator nav, SourceEdit edit)
