@@ -89,6 +89,7 @@ internal static class ConstraintParser
             else
             {
                 cursor.SkipBareWord();
+                if (cursor.Position == wordStart) cursor.Advance();
                 string wordText = cursor.Text[wordStart..cursor.Position];
                 words.Add((wordText, wordText, KindOfBare(wordText), wordSpan with { Length = wordText.Length }, null));
             }
@@ -167,7 +168,7 @@ internal static class ConstraintParser
             {
                 char c = Current;
                 if (c is ' ' or '\t' or '\r' || (!stopAtNewline && c == '\n')) Advance();
-                else if (c == '\\' && Position + 1 < Text.Length && Text[Position + 1] is '\n' or '\r') { Advance(); Advance(); }
+                else if (c == '\\' && Position + 1 < Text.Length && Text[Position + 1] is '\n' or '\r') { Advance(); Advance(); if (!AtEnd && Text[Position - 1] == '\r' && Current == '\n') Advance(); }
                 else break;
             }
         }
@@ -177,6 +178,7 @@ internal static class ConstraintParser
             while (!AtEnd && Current != '\n')
             {
                 if (Current == '\\' && Position + 1 < Text.Length && Text[Position + 1] == '\n') Advance();
+                else if (Current == '\\' && Position + 2 < Text.Length && Text[Position + 1] == '\r' && Text[Position + 2] == '\n') { Advance(); Advance(); }
                 Advance();
             }
         }
