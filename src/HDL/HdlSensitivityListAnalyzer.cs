@@ -283,8 +283,17 @@ internal static class HdlSensitivityListAnalyzer
         if (block.Body is BlockStatementSyntax innerBlock && symbols.BlockScopes.TryGetValue(innerBlock, out HdlScope? bodyScope))
             CollectDeclaredSymbols(bodyScope, set);
 
+        HashSet<HdlSymbol> readSoFar = new();
         foreach (StatementSyntax s in HdlRtlAnalyzer.GetDirectStatements(block.Body))
         {
+            List<HdlReference> stmtRefs = [];
+            HdlReferenceGraphBuilder.WalkStatement(s, moduleScope, symbols, stmtRefs);
+            foreach (HdlReference sr in stmtRefs)
+            {
+                if (sr.Kind == HdlReferenceKind.Read && sr.ResolvedSymbol is not null)
+                    readSoFar.Add(sr.ResolvedSymbol);
+            }
+
             if (s is not ProceduralAssignmentSyntax { IsCompoundAssignment: false } pa)
                 continue;
 
@@ -297,7 +306,7 @@ internal static class HdlSensitivityListAnalyzer
                 if (sym is null)
                     continue;
 
-                if (rhsRefs.Any(rr => ReferenceEquals(rr.ResolvedSymbol, sym)))
+                if (rhsRefs.Any(rr => ReferenceEquals(rr.ResolvedSymbol, sym)) || readSoFar.Contains(sym))
                     continue;
 
                 set.Add(sym);
