@@ -356,6 +356,7 @@ namespace TalnoLor
                     e.Handled = true;
                     ShowFolderContextMenu(item);
                     break;
+                case Key.System when e.SystemKey == Key.F10 && Keyboard.Modifiers == ModifierKeys.Shift && item != null:
                 case Key.F10 when Keyboard.Modifiers == ModifierKeys.Shift && item != null:
                     e.Handled = true;
                     ShowFolderContextMenu(item);

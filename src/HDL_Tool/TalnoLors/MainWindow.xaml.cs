@@ -218,6 +218,7 @@ namespace TalnoLor
                     e.Handled = true;
                     OpenStructureContextMenuForSelection();
                     return;
+                case Key.System when e.SystemKey == Key.F10:
                 case Key.F10:
                     if ((Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift)
                     {

@@ -496,7 +496,7 @@ namespace TalnoLor
                 }
             }
 
-            if (e.Key != Key.Apps && !(e.Key == Key.F10 && Keyboard.Modifiers == ModifierKeys.Shift))
+            if (e.Key != Key.Apps && !((e.Key == Key.F10 || e.SystemKey == Key.F10) && Keyboard.Modifiers == ModifierKeys.Shift))
             {
                 return;
             }

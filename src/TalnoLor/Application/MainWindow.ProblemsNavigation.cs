@@ -102,6 +102,7 @@ public partial class MainWindow
             case Key.Right when SelectedProblemRow() is { HasRelatedLocations: true, IsRelatedExpanded: false } right: e.Handled = true; SetProblemsRelatedExpanded(right, true); break;
             case Key.Left when SelectedProblemRow() is { IsRelatedExpanded: true } left: e.Handled = true; SetProblemsRelatedExpanded(left, false); break;
             case Key.Apps: e.Handled = true; OpenProblemsContextMenuForSelection(); break;
+            case Key.System when e.SystemKey == Key.F10 && (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift:
             case Key.F10 when (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift:
                 e.Handled = true;
                 OpenProblemsContextMenuForSelection();
