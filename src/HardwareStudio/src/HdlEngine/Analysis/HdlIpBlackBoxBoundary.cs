@@ -245,6 +245,10 @@ internal static class HdlIpBlackBoxBoundary
             case "sequence":
                 // assert property / cover sequence and the like do not open a declaration.
                 return before.Kind != TokenKind.Keyword || !AssertionVerbs.Contains(before.Text);
+            case "function":
+            case "task":
+                // extern / pure virtual prototypes and DPI exports have no closing keyword.
+                return !IsPrototype(tokens, index);
             case "class":
                 return !IsKeyword(before, "typedef");
             case "interface":
@@ -269,6 +273,23 @@ internal static class HdlIpBlackBoxBoundary
             default:
                 return true;
         }
+    }
+
+    // Walks back over method qualifiers to an extern, pure or DPI export introducer.
+    private static bool IsPrototype(IReadOnlyList<Token> tokens, int index)
+    {
+        int? prev = Previous(tokens, index);
+        while (prev is int p)
+        {
+            Token t = tokens[p];
+            if (IsKeyword(t, "extern") || IsKeyword(t, "pure") || IsKeyword(t, "export") || t.Kind == TokenKind.StringLiteral)
+                return true;
+            if (!(IsKeyword(t, "virtual") || IsKeyword(t, "static") || IsKeyword(t, "protected") || IsKeyword(t, "local")
+                || IsKeyword(t, "forkjoin") || t.Text == "=" || t.Kind is TokenKind.Identifier or TokenKind.EscapedIdentifier))
+                return false;
+            prev = Previous(tokens, p);
+        }
+        return false;
     }
 
     private static string Owner(HdlPreprocessedLineMapping mapping, string filePath)
