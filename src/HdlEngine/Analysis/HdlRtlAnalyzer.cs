@@ -624,16 +624,24 @@ namespace TalnoLor.HdlEngine.Analysis
                     if (ifStmt.ConditionExpression != null)
                         CheckExpressionForUnwrittenReads(ifStmt.ConditionExpression, candidates, written, alreadyWarned, diags, moduleName);
 
+                    HashSet<string>? thenWritten = null;
                     if (ifStmt.ThenStatement != null)
                     {
                         var thenStms = GetDirectStatements(ifStmt.ThenStatement);
-                        WalkStatementsForReadBeforeWrite(thenStms, candidates, new HashSet<string>(written), alreadyWarned, diags, moduleName);
+                        thenWritten = new HashSet<string>(written, StringComparer.Ordinal);
+                        WalkStatementsForReadBeforeWrite(thenStms, candidates, thenWritten, alreadyWarned, diags, moduleName);
                     }
 
                     if (ifStmt.ElseStatement != null)
                     {
                         var elseStms = GetDirectStatements(ifStmt.ElseStatement);
-                        WalkStatementsForReadBeforeWrite(elseStms, candidates, new HashSet<string>(written), alreadyWarned, diags, moduleName);
+                        var elseWritten = new HashSet<string>(written, StringComparer.Ordinal);
+                        WalkStatementsForReadBeforeWrite(elseStms, candidates, elseWritten, alreadyWarned, diags, moduleName);
+                        if (thenWritten != null)
+                        {
+                            thenWritten.IntersectWith(elseWritten);
+                            written.UnionWith(thenWritten);
+                        }
                     }
                 }
                 else if (stmt is CaseStatementSyntax caseStmt)
@@ -641,14 +649,24 @@ namespace TalnoLor.HdlEngine.Analysis
                     if (caseStmt.SelectorExpression != null)
                         CheckExpressionForUnwrittenReads(caseStmt.SelectorExpression, candidates, written, alreadyWarned, diags, moduleName);
 
+                    bool hasDefault = caseStmt.CaseItems.Any(item =>
+                        string.Equals(item.LabelText.Trim(), "default", StringComparison.OrdinalIgnoreCase));
+                    HashSet<string>? commonWritten = null;
                     foreach (var caseItem in caseStmt.CaseItems)
                     {
+                        var itemWritten = new HashSet<string>(written, StringComparer.Ordinal);
                         if (caseItem.Statement != null)
                         {
                             var itemStms = GetDirectStatements(caseItem.Statement);
-                            WalkStatementsForReadBeforeWrite(itemStms, candidates, new HashSet<string>(written), alreadyWarned, diags, moduleName);
+                            WalkStatementsForReadBeforeWrite(itemStms, candidates, itemWritten, alreadyWarned, diags, moduleName);
                         }
+                        if (commonWritten == null)
+                            commonWritten = itemWritten;
+                        else
+                            commonWritten.IntersectWith(itemWritten);
                     }
+                    if (hasDefault && commonWritten != null)
+                        written.UnionWith(commonWritten);
                 }
                 else if (stmt is BlockStatementSyntax blockStmt)
                 {
