@@ -18,7 +18,7 @@ internal static class HdlStructureExtractor
     /// 組み合わせ回路の sensitivity (<c>@*</c> / <c>@(*)</c>) を検出する正規表現。
     /// </summary>
     private static readonly Regex CombSensRe = new(
-        @"@\s*(?:\(\s*\*\s*\)|\*\b)",
+        @"@\s*(?:\(\s*\*\s*\)|\*)",
         RegexOptions.Compiled);
 
     private static readonly Regex SensListRe = new(
