@@ -549,7 +549,7 @@ internal static class HdlTypeResolver
                 ? new ExprShape(target.Width, target.Signedness, target.Packed, unpacked.Skip(1).ToList())
                 : new ExprShape(HdlWidthInfo.Unresolved("an array slice has no packed width"), HdlSignedness.Unsigned);
         }
-        if (target.Packed is { Count: > 1 } packed && target.Width.IsKnown && packed[0].IsKnown && packed[0].BitWidth > 0)
+        if (target.Packed is { Count: > 0 } packed && target.Width.IsKnown && packed[0].IsKnown && packed[0].BitWidth > 0)
         {
             int elementBits = target.Width.BitWidth / packed[0].BitWidth;
             return new ExprShape(HdlWidthInfo.Known(count * elementBits), HdlSignedness.Unsigned, packed.Skip(1).ToList());
