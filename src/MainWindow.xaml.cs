@@ -722,7 +722,7 @@ namespace TalnoLor
             {
                 return;
             }
-            if (IsFolderSearchActive)
+            if (_nameNavigator.HasResults)
             {
                 return;
             }
