@@ -186,7 +186,7 @@ internal static class ProjectIncludeDirectoryService
             }
 
             var volume = ProjectPathPolicy.ComparisonKey(Path.GetPathRoot(baseDir));
-            return string.Equals(ProjectPathPolicy.ComparisonKey(ancestor), volume, StringComparison.Ordinal)
+            return climbs > 1 || string.Equals(ProjectPathPolicy.ComparisonKey(ancestor), volume, StringComparison.Ordinal)
                 ? stored
                 : relative;
         }
