@@ -838,6 +838,7 @@ namespace TalnoLor
             if (!confirmed)
                 return;
             bool directoriesChanged = CurrentProject?.IncludeDirectories.Count > 0;
+            bool rolesChanged = CurrentProject?.RtlFiles.Any(f => f.CompilationRole != null) == true;
             ApplyProjectMutation("Reset project settings", p =>
             {
                 bool changed = false;
@@ -894,7 +895,7 @@ namespace TalnoLor
                     }
                 }
                 return changed;
-            }, includeDirectoriesChanged: directoriesChanged);
+            }, includeDirectoriesChanged: directoriesChanged, compilationUnitsChanged: rolesChanged);
         }
     }
 }
