@@ -204,7 +204,7 @@ internal static class EditorStatusModel
         // checked.
         if (inputs.DiagnosticScope == EditorDiagnosticScope.None
             || state is EditorAnalysisState.NotAnalyzed or EditorAnalysisState.NotApplicable)
-            return "No problems reported";
+            return "";
 
         string scope = inputs.DiagnosticScope == EditorDiagnosticScope.ActiveProject ? "Project" : "File";
         return $"{scope}: {inputs.ErrorCount} error{Plural(inputs.ErrorCount)}, "
