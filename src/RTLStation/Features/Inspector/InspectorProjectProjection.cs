@@ -173,8 +173,10 @@ namespace TalnoLor.Inspector
                     ? reference.ParentModuleName : null,
                 Parameters = parameters,
                 Ports = ports,
-                ParametersNote = Truncation(InstanceParametersNote, parameters.Count),
-                PortsNote = Truncation(InstancePortsNote, ports.Count),
+                ParametersNote = Truncation(InstanceParametersNote,
+                    definition == null ? parameters.Count : definition.Parameters.Count),
+                PortsNote = Truncation(InstancePortsNote, elaborated.Ports.Count > 0
+                    ? elaborated.Ports.Count : definition?.Ports.Count ?? 0),
                 ElaborationStatus = definition == null
                     ? "Unresolved - no project file declares this design unit."
                     : "Elaborated",
@@ -222,7 +224,7 @@ namespace TalnoLor.Inspector
 
             // Localparams are not overridable and are not in the elaborated list at all - still owned.
             foreach (RtlProjectParameterDeclaration local in definition.Parameters
-                         .Where(p => p.IsLocalparam).Take(MaxRows))
+                         .Where(p => p.IsLocalparam).Take(MaxRows - rows.Count))
             {
                 bool known = elaborated.ParameterValues.TryGetValue(local.Name, out long? value)
                     && value.HasValue;
