@@ -794,6 +794,10 @@ internal static class HdlPreprocessor
             if (currentIdx >= rawLines.Length) return (sb.ToString(), linesConsumed);
 
             currentArgPart = rawLines[currentIdx];
+            bool continuationInComment = false;
+            if (ScanLine(currentArgPart, ref continuationInComment).LineCommentStart is int cs &&
+                string.CompareOrdinal(currentArgPart, cs, "//", 0, 2) == 0)
+                currentArgPart = currentArgPart[..cs];
             linesConsumed++;
         }
 
