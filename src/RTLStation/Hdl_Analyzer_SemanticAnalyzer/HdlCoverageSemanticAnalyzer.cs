@@ -509,7 +509,7 @@ internal static class HdlCoverageSemanticAnalyzer
         if (string.IsNullOrEmpty(r.Name))
             return;
 
-        if (!coverpointScopes.ContainsKey(r.Name))
+        if (!coverpointScopes.ContainsKey(r.Name) && !crossItems.Contains(r.Name))
         {
             if (cascade.TryEmitRoot($"crosssel-item:{containerName}:{cx.Label}:{r.Name}"))
                 diags.Add(Diag("HDLW0088",
@@ -544,7 +544,7 @@ internal static class HdlCoverageSemanticAnalyzer
         if (string.IsNullOrEmpty(bs.CoverpointName))
             return;
 
-        if (!coverpointScopes.ContainsKey(bs.CoverpointName))
+        if (!coverpointScopes.ContainsKey(bs.CoverpointName) && !crossItems.Contains(bs.CoverpointName))
         {
             if (cascade.TryEmitRoot($"binsof-cp:{containerName}:{cx.Label}:{bs.CoverpointName}"))
                 diags.Add(Diag("HDLW0088",
@@ -562,7 +562,8 @@ internal static class HdlCoverageSemanticAnalyzer
         if (bs.BinName is null)
             return;
 
-        HdlScope declaredScope = coverpointScopes[bs.CoverpointName];
+        if (!coverpointScopes.TryGetValue(bs.CoverpointName, out HdlScope? declaredScope))
+            return;
         if (declaredScope.FindLocal(bs.BinName) is null)
             diags.Add(Diag("HDLW0089",
                 $"Coverpoint '{bs.CoverpointName}' declares no bin named '{bs.BinName}'.",
