@@ -65,7 +65,7 @@ namespace TalnoLor.CodeActions
             var builder = new StringBuilder(text);
             // Applied back-to-front: an edit earlier in the text never shifts the offsets of the
             // ones after it. Safe only because the set is known non-overlapping.
-            foreach (var edit in edits.OrderByDescending(e => e.Offset))
+            foreach (var edit in edits.OrderByDescending(e => e.Offset).ThenByDescending(e => e.Length))
             {
                 builder.Remove(edit.Offset, edit.Length);
                 builder.Insert(edit.Offset, edit.ReplacementText);
@@ -85,7 +85,7 @@ namespace TalnoLor.CodeActions
 
             using (document.RunUpdate())
             {
-                foreach (var edit in edits.OrderByDescending(e => e.Offset))
+                foreach (var edit in edits.OrderByDescending(e => e.Offset).ThenByDescending(e => e.Length))
                 {
                     document.Replace(edit.Offset, edit.Length, edit.ReplacementText);
                 }
