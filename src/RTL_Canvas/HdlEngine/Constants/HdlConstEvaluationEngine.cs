@@ -247,7 +247,7 @@ namespace TalnoLor.HdlEngine.Constants
             }
 
             // A symbol the type resolver already decided a constant for.
-            if (symbol.TypeInfo != null)
+            if (symbol.TypeInfo != null && (symbol.TypeInfo.ConstantValue.IsKnown || symbol.ValueExpression == null))
             {
                 if (!symbol.TypeInfo.ConstantValue.IsKnown)
                 {
