@@ -102,7 +102,7 @@ internal static class HdlConstraintSemanticAnalyzer
             // The body sees the receiver object's visible members. With neither a lexical
             // class nor a resolvable receiver there is nothing to check the body against.
             ClassSite? visibleOwner = lexical ?? receiver;
-            if (visibleOwner is null || call.Form == RandomizeCallForm.ObjectMethod)
+            if (visibleOwner is null || (call.Form == RandomizeCallForm.ObjectMethod && receiver is null))
                 continue;
 
             // A §18.7 argument list and a §18.11 controlling expression are elaborated in the
@@ -204,7 +204,7 @@ internal static class HdlConstraintSemanticAnalyzer
     /// </summary>
     private static void DeclareVisibleMembers(HdlScope classScope, HdlScope target)
     {
-        foreach (HdlScope scope in classScope.BaseChain())
+        foreach (HdlScope scope in classScope.BaseChain().Prepend(classScope))
             foreach (HdlSymbol member in scope.Symbols)
                 if (target.FindLocal(member.Name) is null)
                     target.TryDeclare(member, out _);
