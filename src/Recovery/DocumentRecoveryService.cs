@@ -177,6 +177,7 @@ internal sealed class DocumentRecoveryService : IDisposable
             doc.IsUntitled = isUntitled;
             doc.CaptureText = captureText;
             doc.LastDirtyAt = now;
+            doc.Version++;
             doc.Pending = true;
             doc.FirstDirtyAt ??= now;
             ScheduleLocked();
@@ -354,6 +355,8 @@ internal sealed class DocumentRecoveryService : IDisposable
     private bool Capture(Guid documentId, TrackedDocument doc)
     {
         string text;
+        long version;
+        lock (_gate) version = doc.Version;
         try { text = doc.CaptureText?.Invoke() ?? ""; }
         catch (Exception ex)
         {
@@ -405,7 +408,7 @@ internal sealed class DocumentRecoveryService : IDisposable
             string content = _protector is null ? text : RecoveryContentProtection.Seal(text, _protector);
             WriteAtomically(ContentPathFor(meta), content);
             WriteAtomically(meta, JsonSerializer.Serialize(metadata, Json));
-            lock (_gate) doc.Pending = false;
+            lock (_gate) if (doc.Version == version) doc.Pending = false;
             return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException or CryptographicRecoveryException)
@@ -428,7 +431,7 @@ internal sealed class DocumentRecoveryService : IDisposable
         foreach (var (id, doc) in due)
         {
             if (Capture(id, doc))
-                lock (_gate) doc.FirstDirtyAt = null;
+                lock (_gate) if (!doc.Pending) doc.FirstDirtyAt = null;
         }
         lock (_gate) ScheduleLocked();
     }
@@ -436,9 +439,15 @@ internal sealed class DocumentRecoveryService : IDisposable
     private void ScheduleLocked()
     {
         if (_disposed || !_documents.Values.Any(d => d.Pending)) return;
-        var wait = Limits.IdleDelay < Limits.MaxInterval ? Limits.IdleDelay : Limits.MaxInterval;
+        var retry = Limits.IdleDelay < Limits.MaxInterval ? Limits.IdleDelay : Limits.MaxInterval;
+        var now = _clock.Now;
+        var wait = _documents.Values.Where(d => d.Pending)
+            .Select(d => Earlier(d.LastDirtyAt + Limits.IdleDelay, (d.FirstDirtyAt ?? d.LastDirtyAt) + Limits.MaxInterval) - now)
+            .Min(w => w > TimeSpan.Zero ? w : retry);
         _timer.Change(wait, Timeout.InfiniteTimeSpan);
     }
+
+    private static DateTimeOffset Earlier(DateTimeOffset a, DateTimeOffset b) => a < b ? a : b;
 
     /// <summary>
     /// Removes resolved and expired entries, then the oldest entries beyond the count and total-size budgets.
@@ -592,6 +601,7 @@ internal sealed class DocumentRecoveryService : IDisposable
         public Func<string>? CaptureText;
         public DateTimeOffset LastDirtyAt;
         public DateTimeOffset? FirstDirtyAt;
+        public long Version;
         public bool Pending;
         public bool SkippedForSize;
     }
