@@ -384,7 +384,7 @@ namespace TalnoLor
 
             // A trace built for another target would annotate rows with this target's
             // ports, so it is not display material.
-            if (!string.Equals(trace.TargetIdentity, _inspectorPendingRequest.Identity, StringComparison.Ordinal))
+            if (!string.Equals(trace.TargetIdentity, snapshot.Request.Identity, StringComparison.Ordinal))
             {
                 return InspectorTraceHierarchy.None;
             }
