@@ -269,21 +269,27 @@ namespace TalnoLor.HdlEngine.Lexer
                     rawValue.Append(Advance());
                     if (e >= '0' && e <= '7')
                     {
+                        var octal = 0;
                         for (var i = 0; i < 3 && Current is >= '0' and <= '7'; i++)
                         {
-                            content.Append(Current); rawValue.Append(Advance());
+                            octal = octal * 8 + (Current - '0'); rawValue.Append(Advance());
                         }
+                        content.Append((char)octal);
                         continue;
                     }
                     if (e == 'x')
                     {
                         rawValue.Append(Advance());
-                        int i = 0;
+                        int i = 0, hex = 0;
                         for (; i < 2 && char.IsAsciiHexDigit(Current); i++)
+                        {
+                            hex = hex * 16 + Convert.ToInt32(Current.ToString(), 16);
                             rawValue.Append(Advance());
+                        }
                         if (i == 0) Error("HDLL0013",
                             "'\\x' escape requires at least one hexadecimal digit.",
                             startLine, startCol);
+                        if (i > 0) content.Append((char)hex);
                         continue;
                     }
                     var d = Advance();
