@@ -773,7 +773,13 @@ internal static class RtlProjectElaborationService
         // Imported package constants are re-seeded over the bindings BEFORE unpinned
         // defaults evaluate, so the recomputed defaults see them.
         if (index is not null)
-            SeedImportedPackageParameters(targetDef, index!, bindings.Values);
+        {
+            var seeded = new Dictionary<string, long?>(bindings.Values, StringComparer.Ordinal);
+            SeedImportedPackageParameters(targetDef, index!, seeded);
+            foreach (var (key, value) in seeded)
+                if (!bindings.Pinned.Contains(key))
+                    bindings.Values[key] = value;
+        }
         foreach (var p in targetDef.Parameters)
         {
             if (p.IsTypeParameter || bindings.Pinned.Contains(p.Name))
