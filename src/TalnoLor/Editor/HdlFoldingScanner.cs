@@ -77,6 +77,13 @@ internal static class HdlFoldingScanner
     /// </summary>
     private const int MinimumFoldLines = 2;
 
+    /// <summary>Keywords that, ahead of an opener keyword, make it a declaration or statement with no body.</summary>
+    private static readonly HashSet<string> NonOpeningPrefixes = new(StringComparer.Ordinal)
+    {
+        "typedef", "extern", "pure", "wait", "disable", "import", "export",
+        "assert", "assume", "cover", "expect", "restrict",
+    };
+
     /// <summary>Whether <paramref name="kind"/> is a declaration body rather than bracketing syntax.</summary>
     public static bool IsScopeKind(HdlFoldKind kind) => kind is
         HdlFoldKind.Module or HdlFoldKind.Interface or HdlFoldKind.Package or HdlFoldKind.Class
@@ -131,6 +138,7 @@ internal static class HdlFoldingScanner
 
             if (Openers.TryGetValue(token.Text, out HdlFoldKind openKind))
             {
+                if (OpensNoBlock(tokens, index, openKind)) continue;
                 string? name = TakesName(openKind) ? NameAfter(tokens, index, openKind) : null;
                 string parentPath = stack.Count > 0 ? stack.Peek().Path : "";
                 stack.Push(new OpenEntry(openKind, token.StartOffset, token.Line, name,
@@ -161,6 +169,34 @@ internal static class HdlFoldingScanner
 
         regions.Sort(static (left, right) => left.StartOffset.CompareTo(right.StartOffset));
         return regions;
+    }
+
+    /// <summary>
+    /// Whether the opener keyword at <paramref name="keywordIndex"/> opens no body: a forward
+    /// <c>typedef class</c>, an <c>extern</c>, <c>pure</c> or DPI <c>import</c>/<c>export</c> prototype,
+    /// <c>wait fork</c>, <c>disable fork</c>, an assertion's <c>property</c>/<c>sequence</c>,
+    /// <c>virtual interface</c>, or the <c>interface</c> of <c>interface class</c>.
+    /// </summary>
+    private static bool OpensNoBlock(IReadOnlyList<Token> tokens, int keywordIndex, HdlFoldKind kind)
+    {
+        for (int next = keywordIndex + 1; next < tokens.Count; next++)
+        {
+            Token following = tokens[next];
+            if (following.IsTrivia) continue;
+            if (kind == HdlFoldKind.Interface && following.Kind == TokenKind.Keyword && following.Text == "class")
+                return true;
+            break;
+        }
+
+        for (int prev = keywordIndex - 1; prev >= 0; prev--)
+        {
+            Token candidate = tokens[prev];
+            if (candidate.IsTrivia || candidate.Kind == TokenKind.StringLiteral) continue;
+            if (candidate.Kind != TokenKind.Keyword) break;
+            if (NonOpeningPrefixes.Contains(candidate.Text)) return true;
+            if (kind == HdlFoldKind.Interface && candidate.Text == "virtual") return true;
+        }
+        return false;
     }
 
     private static void AddIfWorthFolding(List<HdlFoldRegion> regions, HdlFoldRegion region)
