@@ -30,7 +30,7 @@ internal sealed record SaveAllResult(SaveAllStatus Status, IReadOnlyList<Documen
     /// <summary>
     /// Whether closing the application should continue.
     /// </summary>
-    public bool MayContinueClosing => Outcomes.All(o => o.MayContinueClosing);
+    public bool MayContinueClosing => (Outcomes.Count > 0 || Status == SaveAllStatus.NothingToSave) && Outcomes.All(o => o.MayContinueClosing);
 
     /// <summary>
     /// Documents that still have unsaved changes after this request.
