@@ -953,8 +953,8 @@ public partial class MainWindow
         _folderPanelPreferred = true;
         _projectPanelPreferred = true;
 
-        SetFolderPanelVisible(FolderContextExists);
-        SetProjectPanelVisible(ProjectContextExists);
+        SetFolderPanelVisible(_folderPanelPreferred);
+        SetProjectPanelVisible(_projectPanelPreferred);
 
         ActiveLeftPanel = LeftRailState.Resolve(
             LeftPanel.Folder,
