@@ -99,8 +99,10 @@ internal static class ProjectComparison
         IEnumerable<string> mine, IEnumerable<string> theirs)
     {
         // paths are matched by their comparison key, but the displayed spelling is kept
-        var mineKeys = mine.ToDictionary(ProjectPathPolicy.ComparisonKey, p => p, StringComparer.Ordinal);
-        var theirsKeys = theirs.ToDictionary(ProjectPathPolicy.ComparisonKey, p => p, StringComparer.Ordinal);
+        var mineKeys = mine.GroupBy(ProjectPathPolicy.ComparisonKey, StringComparer.Ordinal)
+            .ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
+        var theirsKeys = theirs.GroupBy(ProjectPathPolicy.ComparisonKey, StringComparer.Ordinal)
+            .ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
         var onlyMine = mineKeys.Where(kv => !theirsKeys.ContainsKey(kv.Key)).Select(kv => kv.Value).ToList();
         var onlyTheirs = theirsKeys.Where(kv => !mineKeys.ContainsKey(kv.Key)).Select(kv => kv.Value).ToList();
         if (onlyMine.Count == 0 && onlyTheirs.Count == 0)
@@ -165,8 +167,11 @@ internal static class ProjectComparison
 
     private static string DescribeSupportedFiles(RtlProject project)
     {
-        int count = project.RtlFiles.Count(f => f.IsSupportedFile == true);
-        return count == 0 ? "none marked" : $"{count} marked";
+        var supported = project.RtlFiles
+            .Where(f => f.IsSupportedFile)
+            .Select(f => ProjectPathPolicy.ComparisonKey(f.FilePath))
+            .OrderBy(k => k, StringComparer.Ordinal).ToList();
+        return supported.Count == 0 ? "none marked" : string.Join(", ", supported);
     }
 
     private static string DescribeTestFiles(RtlProject project)
@@ -175,7 +180,7 @@ internal static class ProjectComparison
             .Where(f => f.IsTestFile == true)
             .Select(f => ProjectPathPolicy.ComparisonKey(f.FilePath))
             .OrderBy(k => k, StringComparer.Ordinal).ToList();
-        return tests.Count == 0 ? "none marked" : $"{tests.Count} marked";
+        return tests.Count == 0 ? "none marked" : string.Join(", ", tests);
     }
 
     private static string DescribeLanguageOverrides(RtlProject project)
@@ -185,7 +190,7 @@ internal static class ProjectComparison
             .Select(f => ProjectPathPolicy.ComparisonKey(f.FilePath) + "=" + f.Language!)
             .OrderBy(k => k, StringComparer.Ordinal)
             .ToList();
-        return overrides.Count == 0 ? "none" : $"{overrides.Count} set";
+        return overrides.Count == 0 ? "none" : string.Join(", ", overrides);
     }
 
     private static string DescribeNotes(string notes)
