@@ -17,7 +17,10 @@ internal readonly record struct ProjectSchemaMigrationReport(int FromSchema, int
 
     /// <summary>True when anything actually happened. A loaded project that is already current
     /// reports false and is not re-saved just for the sake of it.</summary>
-    public bool AnyChange => FromSchema != ToSchema || IdsAssigned > 0;
+    public bool AnyChange => FromSchema != ToSchema || IdsAssigned > 0 || MetadataUpgraded;
+
+    /// <summary>True when the metadata schema version was filled in.</summary>
+    public bool MetadataUpgraded { get; init; }
 
     /// <summary>
     /// The outcome of writing the project back to disk, or <c>null</c> if no write was attempted.
@@ -98,7 +101,7 @@ internal static class ProjectSchemaMigration
             return ProjectSchemaMigrationReport.None;
         }
 
-        return new ProjectSchemaMigrationReport(from, project.SchemaVersion, assigned);
+        return new ProjectSchemaMigrationReport(from, project.SchemaVersion, assigned) { MetadataUpgraded = metadataTouched };
     }
 
     /// <summary>True when <paramref name="project"/> is already at the current schema with every
