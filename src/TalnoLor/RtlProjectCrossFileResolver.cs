@@ -47,7 +47,7 @@ internal static class RtlProjectCrossFileResolver
 
             foreach (string targetInstanceName in bind.TargetInstanceNames)
             {
-                bool instanceExists = rootIsModule && index.InstancesByParentModule.Values
+                bool instanceExists = index.InstancesByParentModule.Values
                     .SelectMany(list => list)
                     .Any(inst => inst.InstanceType == rootName && inst.InstanceName == targetInstanceName);
 
