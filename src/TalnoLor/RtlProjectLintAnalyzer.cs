@@ -293,7 +293,7 @@ internal static class RtlProjectLintAnalyzer
                 .Select(d => d.Name)
                 .Distinct(StringComparer.Ordinal);
 
-            bool allReferencedElsewhere = otherFileModuleNames.All(fileModuleNames.Contains);
+            bool allReferencedElsewhere = fileModuleNames.All(n => otherFileModuleNames.Contains(n, StringComparer.Ordinal));
 
             if (!allReferencedElsewhere)
             {
