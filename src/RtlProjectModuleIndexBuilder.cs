@@ -28,13 +28,13 @@ namespace TalnoLor
                 AddInstanceOrArray(inst, moduleName, def, paramValues, null, refs, iterationLimitDiagnostics);
 
             // Instances inside generate blocks — expanded with concrete param values
+            var sourceOrderGenCounter = new GenblkCounter();
             foreach (var genBlk in moduleNode.Children.OfType<HdlGenerateBlockNode>())
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 foreach (var inst in genBlk.Instantiations)
                     AddInstanceOrArray(inst, moduleName, def, paramValues, null, refs, iterationLimitDiagnostics);
 
-                var sourceOrderGenCounter = new GenblkCounter();
                 ExpandNestedGenerateConstructsInSourceOrder(
                     genBlk.NestedForLoops,
                     genBlk.NestedConditionals,

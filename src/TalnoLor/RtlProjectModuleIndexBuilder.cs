@@ -332,6 +332,7 @@ internal static partial class RtlProjectModuleIndexBuilder
             {
                 AddInstanceOrArray(inst, moduleName, def, ownDefaults, null, target, null);
             }
+            var counter = new GenblkCounter();
             foreach (var genBlock in genBlocks)
             {
                 // The block's direct instantiations first, then its nested
@@ -341,7 +342,6 @@ internal static partial class RtlProjectModuleIndexBuilder
                     AddInstanceOrArray(inst, moduleName, def, ownDefaults, null, target, null);
                 }
 
-                var counter = new GenblkCounter();
                 ExpandNestedGenerateConstructsInSourceOrder(
                     genBlock.NestedForLoops, genBlock.NestedConditionals, genBlock.NestedCases,
                     moduleName, def, ownDefaults, target, null, null, counter, cancellationToken,
@@ -372,7 +372,8 @@ internal static partial class RtlProjectModuleIndexBuilder
         List<RtlProjectDefparamDirective>? scopedDefparams = null)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        var label = forNode.BlockLabel ?? $"genblk{counter.Next++}";
+        var genblkIndex = counter.Next++;
+        var label = forNode.BlockLabel ?? $"genblk{genblkIndex}";
         var init = RtlProjectConstantEvaluator.Evaluate(forNode.InitValue, paramValues, def.ConstantFunctions);
         var bound = RtlProjectConstantEvaluator.Evaluate(forNode.BoundValue, paramValues, def.ConstantFunctions);
         var step = RtlProjectConstantEvaluator.Evaluate(forNode.StepValue, paramValues, def.ConstantFunctions);
