@@ -45,8 +45,13 @@ internal static class RtlSubroutineOnlySource
     {
         int depth = 0;
         bool sawSubroutine = false;
+        bool foreign = false;
         foreach (Token token in tokens)
         {
+            if (token.Text == ";")
+                foreign = false;
+            else if (token.Text is "import" or "export")
+                foreign = true; // a Verilog-lexed file has them as identifiers
             if (token.Kind != TokenKind.Keyword)
                 continue;
             switch (token.Text)
@@ -55,7 +60,8 @@ internal static class RtlSubroutineOnlySource
                 case "task":
                     if (depth == 0)
                         sawSubroutine = true;
-                    depth++;
+                    if (!foreign)
+                        depth++;
                     break;
                 case "endfunction":
                 case "endtask":
