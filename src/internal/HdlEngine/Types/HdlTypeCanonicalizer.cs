@@ -111,8 +111,8 @@ internal sealed class HdlTypeCanonicalizer
                 return resolved switch
                 {
                     TypedefDeclarationSyntax td => CanonicalizeTypedef(td, visiting),
-                    EnumDeclarationSyntax e     => CanonicalizeEnum(e),
-                    StructDeclarationSyntax s   => CanonicalizeStruct(s),
+                    EnumDeclarationSyntax e     => CanonicalizeEnum(e, visiting),
+                    StructDeclarationSyntax s   => CanonicalizeStruct(s, visiting),
                     _ => HdlErrorType.Unresolved,
                 };
         }
@@ -181,8 +181,13 @@ internal sealed class HdlTypeCanonicalizer
     /// <summary>Canonicalize an enum declaration. The enum's base type is packed; the
     /// literal list becomes the enum's discriminant domain.</summary>
     public HdlCanonicalType CanonicalizeEnum(EnumDeclarationSyntax e)
+        => CanonicalizeEnum(e, new HashSet<string>(StringComparer.Ordinal));
+
+    private HdlCanonicalType CanonicalizeEnum(EnumDeclarationSyntax e, HashSet<string> visiting)
     {
-        var baseType = string.IsNullOrWhiteSpace(e.BaseTypeText) ? CanonicalizeBuiltIn("int", "int") : Canonicalize(e.BaseTypeText);
+        if (!visiting.Add(e.DeclaredName)) return CyclicType(e.DeclaredName, e.Line, e.Column);
+        var baseType = string.IsNullOrWhiteSpace(e.BaseTypeText) ? CanonicalizeBuiltIn("int", "int") : Canonicalize(e.BaseTypeText, visiting);
+        visiting.Remove(e.DeclaredName);
         return new HdlCanonicalType
         {
             Category = HdlTypeCategory.Enum,
@@ -201,11 +206,16 @@ internal sealed class HdlTypeCanonicalizer
     /// <summary>Canonicalize a struct / union. For a packed one, width = sum of field
     /// widths for a struct, max for a union (unresolved if any field width is not known).</summary>
     public HdlCanonicalType CanonicalizeStruct(StructDeclarationSyntax s)
+        => CanonicalizeStruct(s, new HashSet<string>(StringComparer.Ordinal));
+
+    private HdlCanonicalType CanonicalizeStruct(StructDeclarationSyntax s, HashSet<string> visiting)
     {
+        if (!visiting.Add(s.DeclaredName)) return CyclicType(s.DeclaredName, s.Line, s.Column);
         var fields = s.Fields.Select(f => new HdlTypeField(
             f.Name,
-            Canonicalize(string.IsNullOrEmpty(f.RangeText) ? f.TypeText : f.TypeText + " " + f.RangeText),
+            Canonicalize(string.IsNullOrEmpty(f.RangeText) ? f.TypeText : f.TypeText + " " + f.RangeText, visiting),
             f.Line, f.Column)).ToList();
+        visiting.Remove(s.DeclaredName);
 
         bool isUnion = s.IsUnion;
         var width = HdlTypeWidth.NotApplicable;
@@ -299,6 +309,17 @@ internal sealed class HdlTypeCanonicalizer
         return resolvedUnderlying with { Alias = alias };
     }
 
+    /// <summary>The error type of an enum or struct whose own declaration is met again while it is canonicalized.</summary>
+    private static HdlCanonicalType CyclicType(string name, int line, int column) => new()
+    {
+        Category = HdlTypeCategory.Error,
+        Width = HdlTypeWidth.Invalid,
+        SourceDeclarationName = name,
+        SourceLine = line,
+        SourceColumn = column,
+        Notes = $"cyclic type '{name}'",
+    };
+
     private static string ComposeTypedefText(TypedefDeclarationSyntax td)
         => string.IsNullOrEmpty(td.RangeText)
             ? td.UnderlyingTypeText
@@ -317,7 +338,7 @@ internal sealed class HdlTypeCanonicalizer
         string? indexOrBound = null;
         if (inner.Length == 0) cat = HdlTypeCategory.DynamicArray;
         else if (inner.StartsWith("$")) { cat = HdlTypeCategory.Queue; indexOrBound = inner; }
-        else if (inner == "*" || !RangePattern.IsMatch(text)) { cat = HdlTypeCategory.AssociativeArray; indexOrBound = inner; }
+        else if (inner == "*" || !HdlErrorType.IsError(Canonicalize(inner))) { cat = HdlTypeCategory.AssociativeArray; indexOrBound = inner; }
         else { cat = HdlTypeCategory.FixedUnpackedArray; indexOrBound = inner; }
 
         return new HdlCanonicalType
