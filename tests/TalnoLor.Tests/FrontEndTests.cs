@@ -326,4 +326,13 @@ public sealed class FrontEndTests : IDisposable
         Assert.Contains(result.Diagnostics, d => d.Id == "HDLX0010");
         Assert.Single(result.PreprocessedText.Split('\n'), l => l.Contains("from_b"));
     }
+
+    [Fact]
+    public void TrailingCommentOnTheLastContinuationLineStaysOutOfTheMacroBody()
+    {
+        HdlPreprocessResult result = HdlPreprocessor.Process(
+            "`define SUM a + \\\n  b // the sum\nassign y = `SUM;\n", false, "m.v");
+
+        Assert.Contains("assigny=a+b;", result.PreprocessedText.Replace(" ", ""));
+    }
 }
