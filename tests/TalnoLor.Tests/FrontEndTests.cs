@@ -335,4 +335,15 @@ public sealed class FrontEndTests : IDisposable
 
         Assert.Contains("assigny=a+b;", result.PreprocessedText.Replace(" ", ""));
     }
+
+    [Fact]
+    public void ForwardClassDeclarationInAClassBodyOpensNoFold()
+    {
+        const string source = "class a;\n  typedef class b;\n  int x;\nendclass\n";
+
+        IReadOnlyList<HdlFoldRegion> regions = HdlFoldingScanner.Scan(HdlLexer.Lex(source, isSystemVerilog: true).Tokens);
+
+        HdlFoldRegion cls = Assert.Single(regions);
+        Assert.Equal((HdlFoldKind.Class, "a", 1, 4), (cls.Kind, cls.Name, cls.StartLine, cls.EndLine));
+    }
 }
