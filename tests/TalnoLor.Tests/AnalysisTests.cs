@@ -524,4 +524,19 @@ public class AnalysisTests
             HdlRuleRegistry.ResetForTests();
         }
     }
+
+    [Fact]
+    public void BitSelectOfATypedefArrayIsOneElementWide()
+    {
+        var r = HdlEngine.HdlAnalysisService.Check("t.sv", """
+            module m(input logic [31:0] a, output logic [3:0] y);
+              typedef logic [7:0] byte_t;
+              byte_t [3:0] w;
+              assign w = a;
+              assign y = w[1];
+            endmodule
+            """, RtlLanguage.SystemVerilog);
+
+        Assert.Contains(r.Diagnostics, d => d.InternalId == "HDLW0007" && d.Line == 5 && d.Message.Contains("8-bit value to 4 bits"));
+    }
 }
