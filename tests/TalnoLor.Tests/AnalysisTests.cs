@@ -539,4 +539,18 @@ public class AnalysisTests
 
         Assert.Contains(r.Diagnostics, d => d.InternalId == "HDLW0007" && d.Line == 5 && d.Message.Contains("8-bit value to 4 bits"));
     }
+
+    [Fact]
+    public void ParameterReadsAWideParameterThroughItsValueExpression()
+    {
+        var r = Check("""
+            module m(output [3:0] y);
+              localparam [127:0] BIG = 128'h1 << 100;
+              localparam S = BIG >> 98;
+              assign y = S;
+            endmodule
+            """);
+
+        Assert.Equal(4, r.Scopes!.ModuleScopes["m"].Resolve("S")!.TypeInfo!.ConstantValue.Value);
+    }
 }
