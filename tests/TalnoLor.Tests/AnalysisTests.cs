@@ -553,4 +553,16 @@ public class AnalysisTests
 
         Assert.Equal(4, r.Scopes!.ModuleScopes["m"].Resolve("S")!.TypeInfo!.ConstantValue.Value);
     }
+
+    [Fact]
+    public void AlwaysStarBlockShowsNoClockInTheOutline()
+    {
+        var r = Check("""
+            module m(input a, output reg y);
+              always @* y = a;
+            endmodule
+            """);
+
+        Assert.Equal("clk: [none]", Assert.Single(r.Structure, i => i.Kind == HdlEngine.FileStructure.HdlStructureItemKind.AlwaysBlock).ClockDisplay);
+    }
 }
