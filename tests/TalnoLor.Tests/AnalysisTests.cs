@@ -565,4 +565,21 @@ public class AnalysisTests
 
         Assert.Equal("clk: [none]", Assert.Single(r.Structure, i => i.Kind == HdlEngine.FileStructure.HdlStructureItemKind.AlwaysBlock).ClockDisplay);
     }
+
+    [Fact]
+    public void SignalReadBeforeTheBlockAssignsItIsAMissingSensitivityEntry()
+    {
+        var r = Check("""
+            module m;
+              reg b, y, t;
+              always @(b) begin
+                y = t;
+                t = b;
+              end
+            endmodule
+            """);
+
+        var d = Assert.Single(r.Diagnostics, d => d.InternalId == "HDLR0008");
+        Assert.Contains("'t'", d.Message);
+    }
 }
