@@ -582,4 +582,19 @@ public class AnalysisTests
         var d = Assert.Single(r.Diagnostics, d => d.InternalId == "HDLR0008");
         Assert.Contains("'t'", d.Message);
     }
+
+    [Fact]
+    public void SignalAssignedInBothBranchesIsNotReadBeforeAssignedAfterThem()
+    {
+        var r = HdlEngine.HdlAnalysisService.Check("t.sv", """
+            module m(input logic s, input logic a, input logic b, output logic y, output logic z);
+              always_comb begin
+                if (s) y = a; else y = b;
+                z = y;
+              end
+            endmodule
+            """, RtlLanguage.SystemVerilog);
+
+        Assert.DoesNotContain(r.Diagnostics, d => d.InternalId == "HDLR0006");
+    }
 }
