@@ -77,6 +77,16 @@ public class InspectorTests
     }
 
     [Fact]
+    public void BackslashContinuationJoinsACommandInACrlfFile()
+    {
+        ConstraintDocument doc = ConstraintParser.Parse("t.xdc",
+            "create_clock -period 10.000 \\\r\n    -name sys_clk [get_ports clk]\r\n", ConstraintDialect.Xdc);
+
+        ConstraintCommand clock = Assert.Single(doc.Commands);
+        Assert.Equal("sys_clk", clock.OptionValue("-name")!.Value);
+    }
+
+    [Fact]
     public void CaretFollowingShowsOnlyOneNewResolvedSymbol()
     {
         var shown = new InspectorSelectionRequest { Kind = InspectorTargetKind.Symbol, FilePath = "top.sv", SymbolKey = "a", Line = 3 };
