@@ -583,6 +583,16 @@ public sealed class ProjectTests : IDisposable
     }
 
     [Fact]
+    public void SourceWithAForeignImportAndAModuleIsStandalone()
+    {
+        string top = WriteFile("rtl/top.v", "import \"DPI-C\" function int c_add(input int a, input int b);\nmodule top; endmodule\n");
+        RtlProjectService service = NewService(out _);
+        service.AddFilesAndSave([top], "Add files");
+
+        Assert.Equal(RtlCompilationRole.Standalone, RtlProjectCompilationUnits.EffectiveRole(service.Project!.RtlFiles[0], top, service.Project));
+    }
+
+    [Fact]
     public void HierarchicalReferencesResolveThroughInstancesAndGenerateScopes()
     {
         string leaf = WriteFile("rtl/leaf.v", "module leaf(output [1:0] q); assign q = 2'b01; endmodule\n");
