@@ -597,4 +597,21 @@ public class AnalysisTests
 
         Assert.DoesNotContain(r.Diagnostics, d => d.InternalId == "HDLR0006");
     }
+
+    [Fact]
+    public void BlackBoxBodyWithADpiExportIsCutToItsPorts()
+    {
+        const string source = """
+            module ip(input logic a, output logic y);
+              export "DPI-C" function ip_ping;
+              function void ip_ping(); endfunction
+              assign y = a;
+            endmodule
+            """;
+        var entry = HdlEngine.HdlAnalysisService.ParseOnly("ip.sv", source, RtlLanguage.SystemVerilog, "ip", source.Length);
+
+        var view = HdlEngine.HdlAnalysisService.InterfaceView(entry, new HashSet<string> { "ip" });
+
+        Assert.Equal("ip", Assert.Single(view.IpBlackBoxRegions!).ModuleName);
+    }
 }
