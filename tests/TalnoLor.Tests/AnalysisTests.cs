@@ -614,4 +614,18 @@ public class AnalysisTests
 
         Assert.Equal("ip", Assert.Single(view.IpBlackBoxRegions!).ModuleName);
     }
+
+    [Fact]
+    public void BinsofACrossedVariableIsNotAnUndeclaredCoverpoint()
+    {
+        var r = HdlEngine.HdlAnalysisService.Check("t.sv", """
+            module m(input logic clk, input logic [1:0] a, input logic [1:0] b);
+              covergroup cg @(posedge clk);
+                ab: cross a, b { bins low = binsof(a) intersect {0}; }
+              endgroup
+            endmodule
+            """, RtlLanguage.SystemVerilog);
+
+        Assert.DoesNotContain(r.Diagnostics, d => d.InternalId == "HDLW0088");
+    }
 }
