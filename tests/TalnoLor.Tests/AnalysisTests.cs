@@ -628,4 +628,25 @@ public class AnalysisTests
 
         Assert.DoesNotContain(r.Diagnostics, d => d.InternalId == "HDLW0088");
     }
+
+    [Fact]
+    public void InlineConstraintOnAnObjectSeesItsMembersAndReportsAnUndeclaredName()
+    {
+        var r = HdlEngine.HdlAnalysisService.Check("t.sv", """
+            class pkt;
+              rand bit [3:0] len;
+            endclass
+            class gen;
+              pkt p;
+              function void go(int lim);
+                p = new;
+                void'(p.randomize() with { len < lim; lenn > 0; });
+              endfunction
+            endclass
+            """, RtlLanguage.SystemVerilog);
+
+        var d = Assert.Single(r.Diagnostics);
+        Assert.Equal(("HDLW0069", 8), (d.InternalId, d.Line));
+        Assert.Contains("'lenn'", d.Message);
+    }
 }
