@@ -707,6 +707,24 @@ public sealed class ProjectTests : IDisposable
             rows.Select(r => (r.Section, r.Node.ModuleName)));
     }
 
+    [Fact]
+    public void InstanceOverrideOfAParameterNamedLikeAnImportedPackageParameterIsKept()
+    {
+        string pkg = WriteFile("rtl/pkg.sv", "package p;\n  parameter W = 4;\nendpackage\n");
+        string sub = WriteFile("rtl/sub.sv", "module sub import p::*; #(parameter W = 2)(output logic [W-1:0] q);\n  assign q = '0;\nendmodule\n");
+        string top = WriteFile("rtl/top.sv", "module top; logic [7:0] q;\n  sub #(.W(8)) u(.q(q));\nendmodule\n");
+        RtlProjectService service = NewService(out _);
+        service.AddFilesAndSave([pkg, sub, top], "Add files");
+        service.SetTopModuleAndSave(top, "top");
+
+        RtlProjectCheckResult result = RtlProjectAnalysisService.CheckProject(service.Project!, service.ProjectDirectory!);
+
+        RtlProjectElaboratedInstance u = result.Elaboration.Instances.Single(i => i.InstancePath == "top.u");
+        Assert.Equal(8L, u.ParameterValues["W"]);
+        Assert.Equal(8L, u.Ports.Single().Width);
+        Assert.DoesNotContain(result.Diagnostics, d => d.RuleId == "PROJ0005");
+    }
+
     private sealed class CancelAtStage(string stage, CancellationTokenSource cancellation) : IAnalysisStageObserver
     {
         public List<string> Stages { get; } = [];
