@@ -725,6 +725,27 @@ public sealed class ProjectTests : IDisposable
         Assert.DoesNotContain(result.Diagnostics, d => d.RuleId == "PROJ0005");
     }
 
+    [Fact]
+    public void UnnamedGenerateBlocksAreNumberedAcrossRegionsAndAfterALabeledLoop()
+    {
+        string leaf = WriteFile("rtl/leaf.v", "module leaf; endmodule\n");
+        string top = WriteFile("rtl/top.v",
+            "module top; genvar i;\n" +
+            "  generate for (i = 0; i < 1; i = i + 1) begin : g leaf a(); end\n  if (1) begin leaf b(); end endgenerate\n" +
+            "  generate if (1) begin leaf c(); end endgenerate\n" +
+            "endmodule\n");
+        RtlProjectService service = NewService(out _);
+        service.AddFilesAndSave([leaf, top], "Add files");
+        service.SetTopModuleAndSave(top, "top");
+
+        RtlProjectCheckResult result = RtlProjectAnalysisService.CheckProject(service.Project!, service.ProjectDirectory!);
+
+        Assert.Equal(["g[0].a", "genblk2.b", "genblk3.c"], result.ModuleIndex.InstancesByParentModule["top"]
+            .Where(i => i.GeneratedScopePath is not null).Select(i => i.DisplayName).Order(StringComparer.Ordinal));
+        Assert.Equal(["top.g[0].a", "top.genblk2.b", "top.genblk3.c"], result.Elaboration.Instances
+            .Where(i => i.Instance.GeneratedScopePath is not null).Select(i => i.InstancePath).Order(StringComparer.Ordinal));
+    }
+
     private sealed class CancelAtStage(string stage, CancellationTokenSource cancellation) : IAnalysisStageObserver
     {
         public List<string> Stages { get; } = [];
