@@ -746,6 +746,23 @@ public sealed class ProjectTests : IDisposable
             .Where(i => i.Instance.GeneratedScopePath is not null).Select(i => i.InstancePath).Order(StringComparer.Ordinal));
     }
 
+    [Fact]
+    public void BindToAnInterfaceFindsItsInstancesAndNamesTheMissingOne()
+    {
+        string bus = WriteFile("rtl/bus_if.sv", "interface bus_if; logic v; endinterface\n");
+        string chk = WriteFile("rtl/chk.sv", "module chk(input logic v); endmodule\n");
+        string top = WriteFile("rtl/top.sv", "module top; bus_if u_bus(); endmodule\n");
+        string binds = WriteFile("rtl/binds.sv", "bind bus_if : u_bus, u_none chk c(.v(v));\n");
+        RtlProjectService service = NewService(out _);
+        service.AddFilesAndSave([bus, chk, top, binds], "Add files");
+        service.SetTopModuleAndSave(top, "top");
+
+        RtlProjectCheckResult result = RtlProjectAnalysisService.CheckProject(service.Project!, service.ProjectDirectory!);
+
+        HdlSyntaxError missing = Assert.Single(result.Diagnostics, d => d.RuleId == "PROJ0033");
+        Assert.Contains("'bus_if : u_none'", missing.Message);
+    }
+
     private sealed class CancelAtStage(string stage, CancellationTokenSource cancellation) : IAnalysisStageObserver
     {
         public List<string> Stages { get; } = [];
