@@ -763,6 +763,21 @@ public sealed class ProjectTests : IDisposable
         Assert.Contains("'bus_if : u_none'", missing.Message);
     }
 
+    [Fact]
+    public void UnusedFileWhoseModulesOtherFilesDefineIsSuspectedOfBelongingElsewhere()
+    {
+        string old = WriteFile("rtl/old.v", "module helper; endmodule\n");
+        string top = WriteFile("rtl/top.v", "module top; endmodule\nmodule helper; endmodule\n");
+        RtlProjectService service = NewService(out _);
+        service.AddFilesAndSave([old, top], "Add files");
+        service.SetTopModuleAndSave(top, "top");
+
+        RtlProjectCheckResult result = RtlProjectAnalysisService.CheckProject(service.Project!, service.ProjectDirectory!);
+
+        HdlSyntaxError suspect = Assert.Single(result.Diagnostics, d => d.RuleId == "PROJ0038");
+        Assert.Equal(Path.GetFullPath(old), Path.GetFullPath(suspect.FilePath));
+    }
+
     private sealed class CancelAtStage(string stage, CancellationTokenSource cancellation) : IAnalysisStageObserver
     {
         public List<string> Stages { get; } = [];
