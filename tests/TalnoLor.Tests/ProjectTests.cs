@@ -469,6 +469,17 @@ public sealed class ProjectTests : IDisposable
         Assert.Equal("3 differences: Top module, Project files, File metadata.", ProjectComparison.Summarize(diff));
         Assert.True(ProjectComparison.AreEquivalent(mine, Make("rtl/a.v", "rtl/b.v")));
     }
+
+    [Fact]
+    public void SavingAProjectThatListsAnIncludeDirectoryUnderTwoSpellingsVerifies()
+    {
+        RtlProjectService service = NewService(out _);
+        service.Project!.IncludeDirectories.AddRange(["inc", "inc/"]);
+
+        ProjectMutationResult saved = service.SaveProject();
+
+        Assert.True(saved.Succeeded);
+    }
     // A three-file project: the top instantiates "sub" twice (one with a WIDTH override) and a module nobody declares.
     private RtlProjectService ThreeFileProject()
     {
