@@ -40,6 +40,33 @@ public class RecoveryTests
     }
 
     [Fact]
+    public void AnEditMadeWhileASnapshotIsWrittenIsStillSnapshotted()
+    {
+        string root = Directory.CreateTempSubdirectory("rtl-recovery").FullName;
+        var id = Guid.NewGuid();
+        var crashed = new DocumentRecoveryService(root, new RealRecoveryFileSystem());
+        crashed.StartSession();
+        string text = "module top; endmodule";
+        Func<string> capture = null!;
+        capture = () =>
+        {
+            string seen = text;
+            text = "module top(input clk); endmodule";
+            crashed.NotifyDirty(id, null, "Untitled-1", true, capture); // the user types while the snapshot is written
+            return seen;
+        };
+        crashed.NotifyDirty(id, null, "Untitled-1", true, capture);
+        Assert.True(crashed.CaptureNow(id));
+
+        Assert.Equal(1, crashed.CaptureAllForCrash(TimeSpan.FromSeconds(5)).Attempted);
+        crashed.Dispose();
+
+        var next = new DocumentRecoveryService(root, new RealRecoveryFileSystem());
+        next.StartSession();
+        Assert.Equal("module top(input clk); endmodule", File.ReadAllText(Assert.Single(next.LoadRecoverableDocuments()).ContentPath));
+    }
+
+    [Fact]
     public void ATamperedSnapshotIsReportedCorrupt()
     {
         string root = Directory.CreateTempSubdirectory("rtl-recovery").FullName;
