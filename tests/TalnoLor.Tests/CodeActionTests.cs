@@ -96,6 +96,19 @@ public class CodeActionTests
     }
 
     [Fact]
+    public void AnInsertListedBeforeAReplacementAtTheSameOffsetKeepsBoth()
+    {
+        const string text = "module m(input a, output y);\n  assign y = a;\nendmodule\n";
+        int at = text.IndexOf("a;", StringComparison.Ordinal);
+        var edits = new[] { new SourceEdit("m.v", at, 0, "", "~"), new SourceEdit("m.v", at, 1, "a", "b") };
+        var document = new TextDocument(text);
+
+        Assert.Equal("module m(input a, output y);\n  assign y = ~b;\nendmodule\n", SourceEditApplier.Apply(text, edits));
+        Assert.True(SourceEditApplier.ApplyTo(document, edits).Succeeded);
+        Assert.Equal("module m(input a, output y);\n  assign y = ~b;\nendmodule\n", document.Text);
+    }
+
+    [Fact]
     public void AFixPlannedForOtherTextIsNotApplied()
     {
         const string text = "module m(input a, output y);\n  wire unused_w;\n  assign y = a;\nendmodule\n";
