@@ -96,6 +96,22 @@ public class CodeActionTests
     }
 
     [Fact]
+    public void EachPreviewRegionShowsItsOwnLinesAfterEarlierRegionsInsertLines()
+    {
+        const string text = "module m(input a, output y);\n  wire t;\n  assign t = a;\n  assign y = t;\nendmodule\n";
+        int wire = text.IndexOf("  wire t;", StringComparison.Ordinal), assign = text.IndexOf("  assign y = t;", StringComparison.Ordinal);
+        var action = new CodeAction("a", CodeActionKind.DeclareMissingSignal, "t", "e",
+            new CodeActionTarget(Guid.NewGuid(), "m.v", 1, "", 1, 1, null),
+            [new SourceEdit("m.v", wire, 9, "  wire t;", "  wire t;\n  wire u;"),
+             new SourceEdit("m.v", assign, 15, "  assign y = t;", "  assign y = t;\n  assign u = a;")]);
+
+        CodeActionPreview preview = CodeActionPreviewBuilder.Build(action, text)!;
+
+        Assert.Equal("module m(input a, output y);\n  wire t;\n  wire u;\n  assign t = a;", preview.Regions[0].AfterText);
+        Assert.Equal("  assign t = a;\n  assign y = t;\n  assign u = a;\nendmodule", preview.Regions[1].AfterText);
+    }
+
+    [Fact]
     public void AnInsertListedBeforeAReplacementAtTheSameOffsetKeepsBoth()
     {
         const string text = "module m(input a, output y);\n  assign y = a;\nendmodule\n";
