@@ -142,6 +142,20 @@ public class EditorTests
     }
 
     [Fact]
+    public void StatusBarClaimsNoCleanResultForAFileNeverChecked()
+    {
+        const string text = "module m;\nendmodule\n";
+        var inputs = new EditorStatusInputs(true, false, EditorLanguage.Verilog, SourceTextEncoding.Default, true,
+            NewlineStyleDetector.Detect(text), IndentationDetector.Detect(text, 500), true, 4,
+            null, null, false, EditorDiagnosticScope.ActiveFile, 0, 0, false, false, false, false, 1, 0);
+
+        EditorStatusInfo status = EditorStatusModel.Build(in inputs);
+
+        Assert.Equal("Not analyzed", status.AnalysisState);
+        Assert.Equal("", status.Diagnostics);
+    }
+
+    [Fact]
     public void IndentationAndLineEndingDetectionEdgeCases()
     {
         Assert.Equal(IndentationKind.Mixed, IndentationDetector.Detect("a\n\tb\n  c\n", 500).Kind);
