@@ -524,4 +524,129 @@ public class AnalysisTests
             HdlRuleRegistry.ResetForTests();
         }
     }
+
+    [Fact]
+    public void BitSelectOfATypedefArrayIsOneElementWide()
+    {
+        var r = HdlEngine.HdlAnalysisService.Check("t.sv", """
+            module m(input logic [31:0] a, output logic [3:0] y);
+              typedef logic [7:0] byte_t;
+              byte_t [3:0] w;
+              assign w = a;
+              assign y = w[1];
+            endmodule
+            """, RtlLanguage.SystemVerilog);
+
+        Assert.Contains(r.Diagnostics, d => d.InternalId == "HDLW0007" && d.Line == 5 && d.Message.Contains("8-bit value to 4 bits"));
+    }
+
+    [Fact]
+    public void ParameterReadsAWideParameterThroughItsValueExpression()
+    {
+        var r = Check("""
+            module m(output [3:0] y);
+              localparam [127:0] BIG = 128'h1 << 100;
+              localparam S = BIG >> 98;
+              assign y = S;
+            endmodule
+            """);
+
+        Assert.Equal(4, r.Scopes!.ModuleScopes["m"].Resolve("S")!.TypeInfo!.ConstantValue.Value);
+    }
+
+    [Fact]
+    public void AlwaysStarBlockShowsNoClockInTheOutline()
+    {
+        var r = Check("""
+            module m(input a, output reg y);
+              always @* y = a;
+            endmodule
+            """);
+
+        Assert.Equal("clk: [none]", Assert.Single(r.Structure, i => i.Kind == HdlEngine.FileStructure.HdlStructureItemKind.AlwaysBlock).ClockDisplay);
+    }
+
+    [Fact]
+    public void SignalReadBeforeTheBlockAssignsItIsAMissingSensitivityEntry()
+    {
+        var r = Check("""
+            module m;
+              reg b, y, t;
+              always @(b) begin
+                y = t;
+                t = b;
+              end
+            endmodule
+            """);
+
+        var d = Assert.Single(r.Diagnostics, d => d.InternalId == "HDLR0008");
+        Assert.Contains("'t'", d.Message);
+    }
+
+    [Fact]
+    public void SignalAssignedInBothBranchesIsNotReadBeforeAssignedAfterThem()
+    {
+        var r = HdlEngine.HdlAnalysisService.Check("t.sv", """
+            module m(input logic s, input logic a, input logic b, output logic y, output logic z);
+              always_comb begin
+                if (s) y = a; else y = b;
+                z = y;
+              end
+            endmodule
+            """, RtlLanguage.SystemVerilog);
+
+        Assert.DoesNotContain(r.Diagnostics, d => d.InternalId == "HDLR0006");
+    }
+
+    [Fact]
+    public void BlackBoxBodyWithADpiExportIsCutToItsPorts()
+    {
+        const string source = """
+            module ip(input logic a, output logic y);
+              export "DPI-C" function ip_ping;
+              function void ip_ping(); endfunction
+              assign y = a;
+            endmodule
+            """;
+        var entry = HdlEngine.HdlAnalysisService.ParseOnly("ip.sv", source, RtlLanguage.SystemVerilog, "ip", source.Length);
+
+        var view = HdlEngine.HdlAnalysisService.InterfaceView(entry, new HashSet<string> { "ip" });
+
+        Assert.Equal("ip", Assert.Single(view.IpBlackBoxRegions!).ModuleName);
+    }
+
+    [Fact]
+    public void BinsofACrossedVariableIsNotAnUndeclaredCoverpoint()
+    {
+        var r = HdlEngine.HdlAnalysisService.Check("t.sv", """
+            module m(input logic clk, input logic [1:0] a, input logic [1:0] b);
+              covergroup cg @(posedge clk);
+                ab: cross a, b { bins low = binsof(a) intersect {0}; }
+              endgroup
+            endmodule
+            """, RtlLanguage.SystemVerilog);
+
+        Assert.DoesNotContain(r.Diagnostics, d => d.InternalId == "HDLW0088");
+    }
+
+    [Fact]
+    public void InlineConstraintOnAnObjectSeesItsMembersAndReportsAnUndeclaredName()
+    {
+        var r = HdlEngine.HdlAnalysisService.Check("t.sv", """
+            class pkt;
+              rand bit [3:0] len;
+            endclass
+            class gen;
+              pkt p;
+              function void go(int lim);
+                p = new;
+                void'(p.randomize() with { len < lim; lenn > 0; });
+              endfunction
+            endclass
+            """, RtlLanguage.SystemVerilog);
+
+        var d = Assert.Single(r.Diagnostics);
+        Assert.Equal(("HDLW0069", 8), (d.InternalId, d.Line));
+        Assert.Contains("'lenn'", d.Message);
+    }
 }

@@ -326,4 +326,24 @@ public sealed class FrontEndTests : IDisposable
         Assert.Contains(result.Diagnostics, d => d.Id == "HDLX0010");
         Assert.Single(result.PreprocessedText.Split('\n'), l => l.Contains("from_b"));
     }
+
+    [Fact]
+    public void TrailingCommentOnTheLastContinuationLineStaysOutOfTheMacroBody()
+    {
+        HdlPreprocessResult result = HdlPreprocessor.Process(
+            "`define SUM a + \\\n  b // the sum\nassign y = `SUM;\n", false, "m.v");
+
+        Assert.Contains("assigny=a+b;", result.PreprocessedText.Replace(" ", ""));
+    }
+
+    [Fact]
+    public void ForwardClassDeclarationInAClassBodyOpensNoFold()
+    {
+        const string source = "class a;\n  typedef class b;\n  int x;\nendclass\n";
+
+        IReadOnlyList<HdlFoldRegion> regions = HdlFoldingScanner.Scan(HdlLexer.Lex(source, isSystemVerilog: true).Tokens);
+
+        HdlFoldRegion cls = Assert.Single(regions);
+        Assert.Equal((HdlFoldKind.Class, "a", 1, 4), (cls.Kind, cls.Name, cls.StartLine, cls.EndLine));
+    }
 }

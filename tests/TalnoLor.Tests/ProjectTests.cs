@@ -469,6 +469,17 @@ public sealed class ProjectTests : IDisposable
         Assert.Equal("3 differences: Top module, Project files, File metadata.", ProjectComparison.Summarize(diff));
         Assert.True(ProjectComparison.AreEquivalent(mine, Make("rtl/a.v", "rtl/b.v")));
     }
+
+    [Fact]
+    public void SavingAProjectThatListsAnIncludeDirectoryUnderTwoSpellingsVerifies()
+    {
+        RtlProjectService service = NewService(out _);
+        service.Project!.IncludeDirectories.AddRange(["inc", "inc/"]);
+
+        ProjectMutationResult saved = service.SaveProject();
+
+        Assert.True(saved.Succeeded);
+    }
     // A three-file project: the top instantiates "sub" twice (one with a WIDTH override) and a module nobody declares.
     private RtlProjectService ThreeFileProject()
     {
@@ -580,6 +591,16 @@ public sealed class ProjectTests : IDisposable
         Assert.Equal("Standalone", service.Project.RtlFiles[0].CompilationRole);
         Assert.Equal(RtlCompilationRole.Standalone, RtlProjectCompilationUnits.EffectiveRole(service.Project.RtlFiles[0], funcs, service.Project));
         Assert.Equal(ProjectMutationOutcome.SuccessNoDiskChange, again.Outcome);
+    }
+
+    [Fact]
+    public void SourceWithAForeignImportAndAModuleIsStandalone()
+    {
+        string top = WriteFile("rtl/top.v", "import \"DPI-C\" function int c_add(input int a, input int b);\nmodule top; endmodule\n");
+        RtlProjectService service = NewService(out _);
+        service.AddFilesAndSave([top], "Add files");
+
+        Assert.Equal(RtlCompilationRole.Standalone, RtlProjectCompilationUnits.EffectiveRole(service.Project!.RtlFiles[0], top, service.Project));
     }
 
     [Fact]
@@ -695,6 +716,77 @@ public sealed class ProjectTests : IDisposable
         Assert.Equal(
             [(ProjectPanelSection.Hierarchy, "top"), (ProjectPanelSection.Hierarchy, "sub"), (ProjectPanelSection.TestFiles, "tb_top")],
             rows.Select(r => (r.Section, r.Node.ModuleName)));
+    }
+
+    [Fact]
+    public void InstanceOverrideOfAParameterNamedLikeAnImportedPackageParameterIsKept()
+    {
+        string pkg = WriteFile("rtl/pkg.sv", "package p;\n  parameter W = 4;\nendpackage\n");
+        string sub = WriteFile("rtl/sub.sv", "module sub import p::*; #(parameter W = 2)(output logic [W-1:0] q);\n  assign q = '0;\nendmodule\n");
+        string top = WriteFile("rtl/top.sv", "module top; logic [7:0] q;\n  sub #(.W(8)) u(.q(q));\nendmodule\n");
+        RtlProjectService service = NewService(out _);
+        service.AddFilesAndSave([pkg, sub, top], "Add files");
+        service.SetTopModuleAndSave(top, "top");
+
+        RtlProjectCheckResult result = RtlProjectAnalysisService.CheckProject(service.Project!, service.ProjectDirectory!);
+
+        RtlProjectElaboratedInstance u = result.Elaboration.Instances.Single(i => i.InstancePath == "top.u");
+        Assert.Equal(8L, u.ParameterValues["W"]);
+        Assert.Equal(8L, u.Ports.Single().Width);
+        Assert.DoesNotContain(result.Diagnostics, d => d.RuleId == "PROJ0005");
+    }
+
+    [Fact]
+    public void UnnamedGenerateBlocksAreNumberedAcrossRegionsAndAfterALabeledLoop()
+    {
+        string leaf = WriteFile("rtl/leaf.v", "module leaf; endmodule\n");
+        string top = WriteFile("rtl/top.v",
+            "module top; genvar i;\n" +
+            "  generate for (i = 0; i < 1; i = i + 1) begin : g leaf a(); end\n  if (1) begin leaf b(); end endgenerate\n" +
+            "  generate if (1) begin leaf c(); end endgenerate\n" +
+            "endmodule\n");
+        RtlProjectService service = NewService(out _);
+        service.AddFilesAndSave([leaf, top], "Add files");
+        service.SetTopModuleAndSave(top, "top");
+
+        RtlProjectCheckResult result = RtlProjectAnalysisService.CheckProject(service.Project!, service.ProjectDirectory!);
+
+        Assert.Equal(["g[0].a", "genblk2.b", "genblk3.c"], result.ModuleIndex.InstancesByParentModule["top"]
+            .Where(i => i.GeneratedScopePath is not null).Select(i => i.DisplayName).Order(StringComparer.Ordinal));
+        Assert.Equal(["top.g[0].a", "top.genblk2.b", "top.genblk3.c"], result.Elaboration.Instances
+            .Where(i => i.Instance.GeneratedScopePath is not null).Select(i => i.InstancePath).Order(StringComparer.Ordinal));
+    }
+
+    [Fact]
+    public void BindToAnInterfaceFindsItsInstancesAndNamesTheMissingOne()
+    {
+        string bus = WriteFile("rtl/bus_if.sv", "interface bus_if; logic v; endinterface\n");
+        string chk = WriteFile("rtl/chk.sv", "module chk(input logic v); endmodule\n");
+        string top = WriteFile("rtl/top.sv", "module top; bus_if u_bus(); endmodule\n");
+        string binds = WriteFile("rtl/binds.sv", "bind bus_if : u_bus, u_none chk c(.v(v));\n");
+        RtlProjectService service = NewService(out _);
+        service.AddFilesAndSave([bus, chk, top, binds], "Add files");
+        service.SetTopModuleAndSave(top, "top");
+
+        RtlProjectCheckResult result = RtlProjectAnalysisService.CheckProject(service.Project!, service.ProjectDirectory!);
+
+        HdlSyntaxError missing = Assert.Single(result.Diagnostics, d => d.RuleId == "PROJ0033");
+        Assert.Contains("'bus_if : u_none'", missing.Message);
+    }
+
+    [Fact]
+    public void UnusedFileWhoseModulesOtherFilesDefineIsSuspectedOfBelongingElsewhere()
+    {
+        string old = WriteFile("rtl/old.v", "module helper; endmodule\n");
+        string top = WriteFile("rtl/top.v", "module top; endmodule\nmodule helper; endmodule\n");
+        RtlProjectService service = NewService(out _);
+        service.AddFilesAndSave([old, top], "Add files");
+        service.SetTopModuleAndSave(top, "top");
+
+        RtlProjectCheckResult result = RtlProjectAnalysisService.CheckProject(service.Project!, service.ProjectDirectory!);
+
+        HdlSyntaxError suspect = Assert.Single(result.Diagnostics, d => d.RuleId == "PROJ0038");
+        Assert.Equal(Path.GetFullPath(old), Path.GetFullPath(suspect.FilePath));
     }
 
     private sealed class CancelAtStage(string stage, CancellationTokenSource cancellation) : IAnalysisStageObserver
