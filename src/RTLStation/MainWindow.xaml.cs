@@ -1,696 +1,662 @@
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Document;
-using ICSharpCode.AvalonEdit.Editing;
-using ICSharpCode.AvalonEdit.Rendering;
-using Microsoft.Win32;
+using TalnoLor.Files.Binary;
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Linq.Expressions;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Input;
+using System.Windows.Controls.Primitives;
 using System.Windows.Media;
+using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using System.Windows.Automation;
-using System.Threading.Tasks;
-using System.ComponentModel;
-using System.Windows.Media.Animation;
-using TalnoLor;
+using ICSharpCode.AvalonEdit.CodeCompletion;
+using ICSharpCode.AvalonEdit.Folding;
+using ICSharpCode.AvalonEdit.Rendering;
+using Microsoft.Win32;
 using TalnoLor.Analysis;
 using TalnoLor.ConsoleModel;
 using TalnoLor.Diagnostics;
+using TalnoLor.Import;
 using TalnoLor.Logging;
-using TalnoLor.Project;
-using TalnoLor.WorkspaceCache;
+using ICSharpCode.AvalonEdit.Document;
+using ICSharpCode.AvalonEdit.Editing;
+using ICSharpCode.AvalonEdit.Highlighting;
+using Microsoft.VisualBasic.CompilerServices;
+using RtlProjectService = TalnoLor.AppServices.RtlProjectService;
+using TalnoLor.Views.Controls;
+using TalnoLor.FileWatching;
+using TalnoLor.Recovery;
+using TalnoLor.Files;
+using TalnoLor.Inspector;
+using TalnoLor.HdlEngine.FileStructure;
+using TalnoLor.HdlEngine.RuleEngine;
+using TalnoLor.HdlEngine.Grammar;
+using TalnoLor.WindowGeometry;
 
-namespace TalnoLor
+namespace TalnoLor;
+
+public partial class MainWindow : Window, global::System.ComponentModel.INotifyPropertyChanged
 {
-    public partial class MainWindow : Window, INotifyPropertyChanged
+    // ─── SNAPSHOT STALE TRACKING ────────────────────────────────
+    private long _activeSnapshotId = -1;
+    private HashSet<string> _snapshotStaleFiles = new(StringComparer.OrdinalIgnoreCase);
+
+    #region Project Watched Paths
+
+    private readonly HashSet<string> _watchedIncludeGraphPaths = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _watchedProjectMemberPaths = new(StringComparer.OrdinalIgnoreCase);
+    #endregion
+
+    #region Console Monitor
+
+    private readonly ConsoleBuffer _consoleBuffer = new(5000);
+    private ConsoleFilter _consoleFilter = ConsoleFilter.None;
+    private ConsoleSnapshot _consoleSnapshot = ConsoleSnapshot.Empty;
+    private ConsoleProjection _consoleProjection = ConsoleProjection.Empty;
+    private bool _consoleFollowLatest = true;
+    private bool _consoleAutoScrollEnabled = true;
+    #endregion
+
+    #region Design Inspector
+
+    private readonly InspectorSnapshotCache _inspectorCache = new(64);
+    private InspectorSnapshot _inspectorSnapshot = InspectorSnapshot.Empty;
+    private InspectorSelectionRequest _inspectorRequest = InspectorSelectionRequest.None;
+    private InspectorSelectionRequest _inspectorPendingRequest = InspectorSelectionRequest.None;
+    private readonly InspectorTraceViewState _inspectorTraceViewState = new();
+    private readonly InspectorSectionViewState _inspectorSectionViewState = new();
+    private DroppedItemRequest _activeDrop = DroppedItemRequest.None;
+    private int _contextMenuOffset = -1;
+    #endregion
+
+    #region F6 — FOLDER SEARCH
+
+    private readonly FolderSearchCoordinator _folderSearch = new();
+    private readonly List<string> _nameResultPaths = new();
+    private readonly SearchResultNavigator _nameNavigator = new();
+
+    #endregion
+
+    #region FSM File Panel Fields
+
+    private long _fsmModelRevision = -1;
+    private string _fsmFilePath = "";
+    #endregion
+
+    #region Hex File Viewer
+
+    // ── Hex infrastructure (C.2) ─────────────────────────────────────
+    private readonly Files.Binary.AtomicBinaryFileWriter _binaryFileWriter = new();
+
+    // ---- Navigate back/forward -------------------------------------
+    private readonly TalnoLor.Editor.NavigationHistory _navigationHistory = new();
+    #endregion
+
+    #region Panel Visibility Toggle Handlers
+
+    // ── Folder Panel Visibility & Layout Restore (F10-2.7) ───────────
+
+    private int _rightClickOffset = -1;
+    private readonly InspectorTraceViewState _inspectorIncludeViewState = new();
+    private bool _folderPanelVisible = true;
+    private bool _folderPanelPreferred = true;
+    private double _leftWorkspaceLastWidth = 220;
+    #endregion
+
+    #region Problems — view + interaction (slice 5)
+
+    /// <summary>UI-thread–only display state (scroll, focus, expansion, selection, filter,
+    /// grouping).</summary>
+    internal readonly ProblemsPanelState _problemsState = new();
+
+    /// <summary>Most recent published snapshot.</summary>
+    private ProblemsWorkspaceSnapshot _problemsSnapshot = ProblemsWorkspaceSnapshot.Empty;
+    private ProblemsProjectionResult _problemsProjection = new();
+
+    private readonly ProblemsRowCache _problemsRowCache = new();
+    #endregion
+
+    #region Project Mode Controller
+
+    internal readonly RtlProjectService ProjectService = new(null);
+    internal readonly List<HdlSyntaxError> _projectCheckDiagnostics = new();
+    internal readonly Dictionary<string, List<HdlStructureItem>> _projectCheckStructureByFile
+        = new(StringComparer.OrdinalIgnoreCase);
+    #endregion
+
+    /// <summary>The analysis cache for aggregate project analysis.</summary>
+    internal readonly HdlProjectAnalysisCache _projectAnalysisCache = new();
+    #region Project Streaming State
+
+    private long _streamRequestId = -1L;
+    private readonly Dictionary<string, IReadOnlyList<HdlSyntaxError>> _streamedByFile
+        = new(StringComparer.OrdinalIgnoreCase);
+    private DateTime _streamLastFlushUtc = DateTime.MinValue;
+
+    #endregion
+    private RtlProjectWarningSummary _lastProjectWarningSummary = RtlProjectWarningSummary.None;
+    private string _lastModulePreferenceWarning = "";
+    private string _lastIpComponentWarning = "";
+    // Per-row data for project tree
+    private readonly List<ProjectTreeRow> _projectTreeRows = new();
+    #region Inactive (Dimmed) Project Sources
+
+    private readonly List<string> _inactiveDesignFilePaths = new();
+    #endregion
+
+    private readonly TalnoLor.Project.ProjectHierarchyRevision _hierarchyRevision = new();
+    private TalnoLor.Project.ProjectHierarchySnapshot _hierarchySnapshot
+        = TalnoLor.Project.ProjectHierarchySnapshot.None(0);
+    private readonly TalnoLor.Project.ProjectRefreshState _projectRefresh = new();
+    private readonly Dictionary<ProjectPanelSection, bool> _projectSectionExpansion = new();
+    private readonly HashSet<string> _projectTreeExpandedKeys = new(StringComparer.Ordinal);
+    #region Project Search (F7)
+
+    /// <summary>Engine driving the find/replace box directly under the Project Files tree.</summary>
+    private readonly FolderSearchCoordinator _projectSearch = new();
+    private readonly SearchResultNavigator _projectNavigator = new();
+    private bool _syncingProjectSearchOptions = true;
+    private readonly List<System.Windows.Controls.TreeViewItem> _projectContentMatches = new();
+    #endregion
+
+    #region Incremental analysis caches
+
+    private readonly Dictionary<string, RtlProjectFileSemantics> _projectSemanticIndexes = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, RtlProjectFileContextArtifacts> _projectContextArtifacts = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, RtlProjectFragmentContext> _projectFragmentContexts = new(StringComparer.OrdinalIgnoreCase);
+
+    // Document capture baseline for the structural workers.
+    private readonly Dictionary<string, (Guid DocumentId, long Revision)> _projectSemanticCapture
+        = new(StringComparer.OrdinalIgnoreCase);
+    #endregion
+
+    #region Safe rename (RENAME-PLAN-002)
+
+    private readonly TalnoLor.Refactoring.RenameJournal _renameJournal = new();
+    #endregion
+
+    #region Helpers
+
+    private string _activePanelName = "";
+    private double _rightPanelLastWidth = 280;
+    #endregion
+
+    #region Right Sidebar State (DF-002)
+
+    #region Capability Trail (CAP-2)
+
+    private long _scopeTrailRevision = long.MinValue;
+    private TalnoLor.HdlEngine.FileStructure.HdlOutlineModel _scopeTrailModel = TalnoLor.HdlEngine.FileStructure.HdlOutlineModel.Empty;
+    private int _scopeTrailLine = -1;
+    #endregion
+
+    #region FindReplace State (DF-007)
+
+    private readonly List<int> _matchOffsets = new();
+    private int _currentMatchIdx = -1;
+    #endregion
+
+    #region Controls State
+
+    // Caret position the tree was last synced to. AvalonEdit raises PositionChanged for undo,
+    // selection and edits that don't move the caret - those must not collapse the user's region.
+    private int _structureSyncedCaretLine = -1;
+    private int _structureSyncedCaretColumn = -1;
+
+    private HdlOutlineModel _structureModel = HdlOutlineModel.Empty;
+    private Guid _structureModelDocumentId = Guid.Empty;
+    private HdlOutlineProjection _structureProjection = HdlOutlineProjection.Empty;
+    private readonly HashSet<string> _collapsedStructureCategories = new(StringComparer.Ordinal);
+
+    private readonly SearchResultNavigator _structureNavigator = new();
+
+    #region Symbol Info Tooltip (DF-027)
+
+    private readonly TalnoLor.Editor.SymbolInfoCache _symbolInfoCache = new(256);
+    #endregion
+
+    #region Line Marker Margin (DF-026)
+
+    /// <summary>
+    /// Line with an active overlay mark (-1 = none).
+    /// </summary>
+    private int _overlayLine = -1;
+    #endregion
+
+    #endregion
+
+    #endregion
+
+    #region TODO View (DF-005)
+
+    /// <summary>
+    /// Document the TODO view models were built from
+    /// (<see cref="System.Guid.Empty"/> = never built).
+    /// </summary>
+    private Guid _todoDocumentId = Guid.Empty;
+
+    /// <summary>Revision of that document the view models were built from.</summary>
+    private long _todoTokenRevision = -1;
+    private string _todoFilter = "All";
+    #endregion
+
+    #region Tab Models & Helpers
+
+    private bool _toolbarVisible = true;
+
+    private double _toolbarNaturalHeight = double.NaN;
+    private readonly List<EditorTab> _openTabs = new();
+
+    // Undo/Redo proxy — reflects the active tab's document history (DF-010)
+    private readonly UndoStackProxy _undoProxy = new();
+    #endregion
+
+    #region File Watching (FW-2)
+
+    private readonly FileWatchManager _fileWatchManager = new();
+    #endregion
+
+    #region Recovery
+
+    private readonly DocumentRecoveryService _recoveryService = new();
+    #endregion
+
+    #region Analysis infrastructure (AN-3..AN-5)
+
+    private readonly AnalysisCoordinator _analysisCoordinator = new();
+    #endregion
+
+    private readonly FolderImportCoordinator _folderImportCoordinator = new();
+    #region Storage writes (STORAGE-1)
+
+    private readonly Files.ISourceFileWriter _sourceFileWriter = new Files.AtomicSourceFileWriter();
+    #endregion
+
+    #region Settings (F10-1)
+
+    /// <summary>
+    /// Current persisted settings. Populated from the settings file when the
+    /// window loads.
+    /// </summary>
+    private AppSettings _appSettings = new();
+
+    /// <summary>
+    /// How the settings file was loaded, and whether saving it is safe.
+    /// Treated as a first run until the settings file has been loaded.
+    /// </summary>
+    private SettingsPersistenceState _settingsPersistence = new(SettingsLoadStatus.FirstRun);
+
+    public MainWindow()
     {
-        // Per-tab listbox lookup. Each Problems tab has its own listbox;
-        // this finds the one matching _problemsState.ActiveTab.
-        internal ListBox CurrentProblemsListBox()
+        InitializeComponent();
+        InitializeKeyBindings();
+        InitActiveWindowBorder();
+        _userDecisions = new WpfUserDecisionService(this);
+        _fileWatchManager.FileEvent += evt =>
+            Dispatcher.BeginInvoke(new Action(() => HandleExternalFileEvent(evt)));
+        _fileWatchManager.DirectoryHealthChanged += (dir, health) =>
+            Dispatcher.BeginInvoke(new Action(() => HandleDirectoryHealthChanged(dir, health)));
+
+        Editor.Loaded += (_, _) =>
         {
-            return _problemsState.ActiveTab switch
+            if (_editorCaretHandlerWired) return;
+            _editorCaretHandlerWired = true;
+            Editor.TextArea.Caret.PositionChanged += (_, _) =>
             {
-                ProblemsTab.Errors => ProblemsErrorsListBox,
-                ProblemsTab.Warnings => ProblemsWarningsListBox,
-                ProblemsTab.Info => ProblemsInfoListBox,
-                ProblemsTab.Ignored => ProblemsIgnoredListBox,
-                _ => ProblemsAllListBox,
+                UpdateStatusBar();
+                if (_currentLineRenderer != null)
+                {
+                    _currentLineRenderer.SetCurrentLine(Editor.TextArea.Caret.Line);
+                    Editor.TextArea.TextView.Redraw();
+                }
+                RefreshDelimiterMatch();
+                SyncStructureToCaret();
+                SyncDesignInspectorToCaret();
             };
-        }
+        };
 
-        // Per-tab placeholder TextBlock. Mirrors CurrentProblemsListBox.
-        private TextBlock CurrentProblemsPlaceholder()
+        Loaded += (_, _) =>
         {
-            return _problemsState.ActiveTab switch
-            {
-                ProblemsTab.Errors => ProblemsErrorsPlaceholder,
-                ProblemsTab.Warnings => ProblemsWarningsPlaceholder,
-                ProblemsTab.Info => ProblemsInfoPlaceholder,
-                ProblemsTab.Ignored => ProblemsIgnoredPlaceholder,
-                _ => ProblemsAllPlaceholder,
-            };
-        }
+            HideToolBarOverflow();
+            InitUndoProxyVisual();
 
-        private IEnumerable<ListBox> AllProblemsListBoxes()
+            ReportStartupStage("Loading settings...", 0);
+            var loadResult = SettingsService.Load(null, null, null);
+            _appSettings = loadResult.Settings;
+            _settingsPersistence = new SettingsPersistenceState(loadResult.Status);
+            InitConsole();
+            if (loadResult.Warning != null)
+            {
+                AddConsoleMessage(loadResult.Warning,
+                    ConsoleMessageType.Warning, ConsoleSource.Application, ConsoleCategory.Persistence);
+                ShowToolbarStatus("Settings warning - see Console for details", StatusWarningBrush(), 6);
+            }
+            InitEditorSettingsService();
+
+            ReportStartupStage("Applying theme and window state...", 1);
+            ApplyStartupSettings(_appSettings);
+            SyncEditorToggleButtons(_appSettings.Editor);
+            InitToolbarVisibility();
+            InitSearchOptions();
+
+            ReportStartupStage("Preparing the editor...", 2);
+            _wordHighlighter = new SelectedWordHighlighter(Editor);
+            Editor.TextArea.TextView.BackgroundRenderers.Add(_wordHighlighter);
+            Editor.TextArea.SelectionChanged += Editor_SelectionChanged;
+            InitEditorContextMenu();
+            InitHighlightColorizer();
+            InitSyntaxErrorSystem();
+            InitSyntaxOverlay();
+            InitSymbolHover();
+            InitLineMarkerMargin();
+            InitDelimiterMatching();
+
+            ReportStartupStage("Preparing panels...", 3);
+            InitRightSidebar();
+            InitDesignInspector();
+            InitFsmPanel();
+            InitHexViewerPanel();
+            InitAnalysisSurface();
+            InitStructurePanel();
+            InitTodoPanel();
+            InitLeftWorkspaceLayout();
+            InitProjectSearch();
+            InitFolderSearch();
+
+            ReportStartupStage("Loading HDL rules and grammar...", 4);
+            HdlRuleRegistry.Initialize();
+            foreach (var error in HdlRuleRegistry.LoadErrors)
+                AddConsoleMessage("Warning: HDL rule file failed to load - " + error,
+                    ConsoleMessageType.Warning, ConsoleSource.Application, ConsoleCategory.Startup);
+            HdlGrammarRegistry.Initialize();
+            foreach (var error in HdlGrammarRegistry.LoadErrors)
+                AddConsoleMessage("Warning: HDL grammar file failed to load - " + error,
+                    ConsoleMessageType.Warning, ConsoleSource.Application, ConsoleCategory.Startup);
+
+            UpdateStatusBar();
+            OpenWelcomeTab();
+
+            ReportStartupStage("Checking for recovered documents...", 5);
+            InitializeDocumentRecovery();
+
+            ReportStartupStage("Restoring folder...", 6);
+            var folder = _appSettings.OpenedFolder;
+            if (folder != null && Directory.Exists(folder))
+            {
+                _currentFolderPath = folder;
+                OnFolderRootChanged();
+                FolderPanelHeader.Text = FolderPanelHeaderText(folder);
+                FolderPanelHeaderBorder.ToolTip = folder;
+                LoadFolderTree(folder);
+                StartFolderWatcher(folder);
+                OnLeftWorkspaceContextChanged();
+            }
+
+            ReportStartupStage("Restoring editor tabs...", 7);
+            if (_editorSettingsService.Current.RestoreTabsOnStartup)
+                RestoreLastOpenedFiles(_appSettings);
+            InstallProjectConflictPrompt();
+
+            ReportStartupStage("Restoring project...", 8);
+            if (StartupOpen?.Kind == StartupOpenKind.Project)
+                AppLog.Logger.Information("Project", "Last-project restore skipped: the command line named a project.");
+            else if (_appSettings.ReopenLastProject)
+                RestoreLastProject();
+            else if (_appSettings.LastOpenedProjectFile is { } lastProject)
+                AppLog.Logger.Information("Project",
+                    $"Not reopening '{lastProject}': the 'Reopen the last project' setting is off.");
+
+            ReportStartupStage("Preparing workspace...", 9);
+            HandleStartupOpenRequest();
+            StartStorageMaintenance();
+            MemoryTelemetry.Log("Startup complete", _projectAnalysisCache, null);
+        };
+    }
+
+    /// <summary>
+    /// Applies persisted settings (theme/window state) after the UI exists.
+    /// Called from the Loaded handler BEFORE opening the welcome tab so the
+    /// window lands at the right size before tabs render.
+    /// </summary>
+    private void ApplyStartupSettings(AppSettings s)
+    {
+        // Theme.
+        var mode = ThemeManager.Parse(s.ThemeMode);
+        ThemeManager.SetMode(mode);
+        var isDark = ThemeManager.IsDark(mode);
+        InstallHighContrastHook();
+        InstallPowerEventsHook();
+        ApplyFullTheme(isDark,
+            isDark ? Color.FromRgb(0x1E, 0x1E, 0x1E) : Color.FromRgb(0xFF, 0xFF, 0xFF),
+            isDark ? Color.FromRgb(0xD4, 0xD4, 0xD4) : Color.FromRgb(0x1E, 0x1E, 0x1E));
+        _editorSettingsService.ApplyToEditor(Editor);
+        ApplyConsoleWordWrap(s.ConsoleWordWrap);
+
+        // Window size/position. HiddenStartup means the window was materialized
+        // hidden; keep it off-screen until RevealRestoredWindow() reveals it,
+        // recording the final on-screen placement for that reveal. A position that
+        // no connected monitor still contains (detached monitor, shrunk resolution)
+        // is replaced by an on-screen placement before the window shows.
+        var hasPosition = !double.IsNaN(s.WindowLeft) && !double.IsNaN(s.WindowTop);
+        if (HiddenStartup)
         {
-            yield return ProblemsAllListBox;
-            yield return ProblemsErrorsListBox;
-            yield return ProblemsWarningsListBox;
-            yield return ProblemsInfoListBox;
-            yield return ProblemsIgnoredListBox;
-        }
-
-        private IEnumerable<TextBlock> AllProblemsPlaceholders()
-        {
-            yield return ProblemsAllPlaceholder;
-            yield return ProblemsErrorsPlaceholder;
-            yield return ProblemsWarningsPlaceholder;
-            yield return ProblemsInfoPlaceholder;
-            yield return ProblemsIgnoredPlaceholder;
-        }
-
-        internal static T? FindDescendant<T>(DependencyObject? root) where T : DependencyObject
-        {
-            if (root == null)
+            Width = s.WindowWidth;
+            Height = s.WindowHeight;
+            if (hasPosition)
             {
-                return null;
-            }
-            int count = VisualTreeHelper.GetChildrenCount(root);
-            for (int i = 0; i < count; i++)
-            {
-                DependencyObject child = VisualTreeHelper.GetChild(root, i);
-                if (child is T direct)
-                {
-                    return direct;
-                }
-
-                T? nested = FindDescendant<T>(child);
-                if (nested != null)
-                {
-                    return nested;
-                }
-            }
-            return null;
-        }
-
-        internal static T? FindAncestor<T>(DependencyObject? source) where T : DependencyObject
-        {
-            for (DependencyObject? current = source; current != null; current = ParentOf(current))
-            {
-                if (current is T typed)
-                {
-                    return typed;
-                }
-            }
-            return null;
-        }
-
-        internal bool EffectiveUseWorkspaceCache =>
-            ProjectService.Project?.UseWorkspaceCache ?? true;
-
-        private void ReportProjectPathMigration(ProjectPathMigrationReport report)
-        {
-            if (!report.AnyChange)
-            {
-                return;
-            }
-
-            string noun = report.Count == 1 ? "path" : "paths";
-            var persistResult = report.PersistResult;
-            if (persistResult is { Succeeded: false })
-            {
-                AppLog.Logger.Warning(
-                    "Project",
-                    $"Canonicalized {report.Count} stored project {noun} in memory, but the rewrite " +
-                    $"could not be saved to '{ProjectService.ProjectFilePath}' ({persistResult.Outcome}). " +
-                    persistResult.Detail,
-                    persistResult.Error);
-                AddConsoleMessage(
-                    $"Updated {report.Count} stored file {noun} for this session so RTLStation can read " +
-                    "them again, but the project file could not be rewritten. The update will be retried the " +
-                    "next time this project is opened or saved.",
-                    ConsoleMessageType.Warning,
-                    ConsoleSource.Project,
-                    ConsoleCategory.Persistence);
-                return;
-            }
-
-            AppLog.Logger.Information(
-                "Project",
-                $"Canonicalized {report.Count} stored project {noun} in '{ProjectService.ProjectFilePath}'.");
-            AddConsoleMessage(
-                $"Updated {report.Count} stored file {noun} in this project so RTLStation can read " +
-                "them again. Files outside the project folder are now recorded as full paths.",
-                ConsoleMessageType.Info,
-                ConsoleSource.Project,
-                ConsoleCategory.Persistence);
-        }
-
-        internal void RestoreLastProject()
-        {
-            string? lastProject = _appSettings.LastOpenedProjectFile;
-            if (lastProject == null)
-            {
-                EnsureProjectPanelHiddenWithoutProject();
-                return;
-            }
-
-            if (!System.IO.File.Exists(lastProject))
-            {
-                AppLog.Logger.Warning("Project", $"Last opened project '{lastProject}' no longer exists.");
-                AddConsoleMessage(
-                    $"Session restore: the last opened project no longer exists at '{lastProject}'.",
-                    ConsoleMessageType.Warning,
-                    ConsoleSource.Project,
-                    ConsoleCategory.Persistence);
-                EnsureProjectPanelHiddenWithoutProject();
-                return;
-            }
-            // A cold-start restore supersedes any still-draining background import.
-            _folderImportCoordinator.Cancel();
-
-            string? outgoingProjectId = CurrentProjectId;
-            ProjectLoadResult result = ProjectService.OpenProjectChecked(
-                lastProject,
-                out ProjectPathMigrationReport migration);
-            if (!result.Succeeded)
-            {
-                AppLog.Logger.Warning("Project", $"Could not restore last project '{lastProject}' ({result.Status}).", result.Exception);
-                AddConsoleMessage(
-                    "Could not restore last project: " + result.UserMessage,
-                    ConsoleMessageType.Warning,
-                    ConsoleSource.Project,
-                    ConsoleCategory.Persistence);
-                EnsureProjectPanelHiddenWithoutProject();
-                return;
-            }
-
-            ReportProjectPathMigration(migration);
-            _projectAnalysisCache.Clear();
-            ClearProjectSemanticIndexes();
-            ResetProjectBoundState(outgoingProjectId);
-            OnLeftWorkspaceContextChanged();
-            _projectRefresh.ResetForProjectChange();
-            RefreshProjectPanelUI();
-        }
-
-        // Everything tied to the project that was just replaced. The cache store is recreated rather than
-        // swapped underneath a handle that may still be reading it.
-        private void ResetProjectBoundState(string? outgoingProjectId)
-        {
-            _analysisCoordinator.CancelProjectRequest();
-            _analysisCoordinator.ForgetTarget(AnalysisScope.ActiveProject, Guid.Empty);
-            if (!string.IsNullOrEmpty(outgoingProjectId))
-            {
-                ClearInspectorForProject(outgoingProjectId);
-            }
-            CancelProjectRefreshWork();
-            Diagnostics.MemoryTelemetry.Log(
-                "Project state reset (peak working set " + Diagnostics.MemorySnapshot.Mb(Diagnostics.MemoryTelemetry.PeakWorkingSetBytes) + ")",
-                _projectAnalysisCache,
-                null);
-            _projectCheckDiagnostics.Clear();
-            _projectDiagnosticsGeneration++;
-            _projectCheckStructureByFile.Clear();
-            ClearProjectSemanticIndexes();
-            _projectAnalysisCache.Clear();
-            // Null when no .rtlproject path is available; never fabricate a global cache location.
-            _workspaceCache = ProjectService.ProjectFilePath is { Length: > 0 } resetProjectFile
-                ? new WorkspaceCacheStore(resetProjectFile)
-                : null;
-            OpenAnalysisSnapshotRepository();
-            _scopeModuleIndex = null;
-            InvalidateProjectHierarchy();
-            _hierarchySnapshot = ProjectHierarchySnapshot.None(_hierarchyRevision.Current);
-        }
-
-        private void EnsureProjectPanelHiddenWithoutProject()
-        {
-            if (ProjectService.IsProjectOpen)
-            {
-                return;
-            }
-
-            SetProjectPanelVisible(false);
-        }
-
-        internal void RefreshProjectPanelUI()
-        {
-            RefreshLeftWorkspaceLayout();
-            UpdateProjectDirtyIndicators();
-            ResetProjectSearchIfProjectChanged();
-            UpdateProjectWarningIndicator(RtlProjectWarningSummary.None);
-            RebuildProjectHierarchyTreeOrDefer();
-            SyncProjectMemberWatches();
-        }
-
-        private double GetProjectPanelOpenHeight()
-        {
-            double? stored = _appSettings.ProjectPanelHeight;
-            if (stored.HasValue && stored.Value > 10.0) return stored.Value;
-            double available = FolderProjectSplitGrid.ActualHeight;
-            if (available <= 40) return ToolbarAnimationDurationMs;
-            return (available - ProjectPanelSplitterRow.ActualHeight) / 2.0;
-        }
-
-        private void ProjectPanelSplitter_DragDelta(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
-        {
-            double height = ProjectPanelRow.ActualHeight;
-            if (height > 10.0)
-            {
-                _appSettings.ProjectPanelHeight = height;
-            }
-        }
-
-        internal void UpdateProjectDirtyIndicators()
-        {
-            bool open = ProjectService.IsProjectOpen;
-            bool dirty = open && ProjectService.Project!.IsDirty;
-            ProjectPanelHeader.Text = open
-                ? "Project: " + ProjectService.ProjectDisplayName + (dirty ? " *" : "")
-                : "Project";
-            ProjectOpenIndicator.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
-            AutomationProperties.SetName(ProjectMenuItem, open ? "Project, project open" : "Project");
-            ProjectSaveHeaderBtn.IsEnabled = dirty;
-            RefreshAnalysisSurface();
-            ProjectAddFileHeaderBtn.IsEnabled = open;
-            ProjectToolbarRefreshBtn.IsEnabled = open;
-            ProjectCloseHeaderBtn.IsEnabled = open;
-            ProjectSearchToggleBtn.IsEnabled = open;
-            ProjectFilesHeaderBtn.IsEnabled = open;
-            UpdateProjectRefreshIndicator();
-        }
-
-        internal void RefreshProjectHierarchyIfMember(string filePath)
-        {
-            if (!ProjectService.IsProjectOpen)
-            {
-                return;
-            }
-
-            bool member = IsFileInProject(filePath);
-            if (!member && !IsIncludeGraphRelevant(filePath))
-            {
-                return;
-            }
-
-            OnProjectContentChanged();
-        }
-
-        internal bool ConfirmCloseDirtyProjectIfNeeded()
-        {
-            if (!ProjectService.IsProjectOpen || !ProjectService.Project!.IsDirty)
-            {
-                return true;
-            }
-
-            MessageBoxResult result = RtlMessageBox.Show(
-                "Save changes to project '" + ProjectService.ProjectDisplayName + "' before closing?",
-                "Unsaved Project Changes",
-                MessageBoxButton.YesNoCancel,
-                MessageBoxImage.Warning);
-
-            if (result == MessageBoxResult.Cancel)
-            {
-                return false;
-            }
-
-            if (result == MessageBoxResult.Yes)
-            {
-                return ReportProjectMutation(ProjectService.SaveProject());
-            }
-
-            return true;
-        }
-
-        internal IProjectConflictPrompt ProjectConflictPrompt =>
-            _projectConflictPrompt ??= new WpfProjectConflictPrompt(
-                this,
-                message => AppLog.Logger.Information("Project", message));
-
-        internal void InstallProjectConflictPrompt() =>
-            ProjectService.InteractiveConflictPrompt = ProjectConflictPrompt;
-
-        // Explicit command: re-read the open project from its .rtlproject file, discarding unsaved
-        // in-memory changes. Rebuilds the project tree and drops the per-file analysis memo so nothing
-        // classified off the replaced project survives.
-        internal void ReloadProjectFromDisk()
-        {
-            string? path = ProjectService.ProjectFilePath;
-            if (path == null)
-            {
-                return;
-            }
-
-            ProjectLoadResult result = ProjectService.OpenProjectChecked(
-                path,
-                out ProjectPathMigrationReport migration);
-            if (!result.Succeeded)
-            {
-                // The current project stays open as it was; surface why instead of closing.
-                AppLog.Logger.Error("Project", $"Could not reload '{path}' ({result.Status}).", result.Exception);
-                RtlMessageBox.Show(this,
-                    $"'{System.IO.Path.GetFileName(path)}' could not be reloaded.\n\n{result.UserMessage}\n\n" +
-                    "The project is still open with your current changes.",
-                    "Reload Project", MessageBoxButton.OK, MessageBoxImage.Error);
-                return;
-            }
-
-            ReportProjectPathMigration(migration);
-            InvalidateProjectHierarchy();
-            _projectAnalysisCache?.Clear();
-            ClearProjectSemanticIndexes();
-            _projectCheckDiagnostics.Clear();
-            _projectDiagnosticsGeneration++;
-            _projectCheckStructureByFile.Clear();
-            _projectRefresh.ResetForProjectChange();
-            RefreshProjectPanelUI();
-            UpdateProblemsPanel();
-            TriggerStructureParse();
-            AddConsoleMessage(
-                "Reloaded '" + ProjectService.ProjectDisplayName + "' from disk.",
-                ConsoleMessageType.Info,
-                ConsoleSource.Project,
-                ConsoleCategory.Persistence);
-        }
-
-        /// <summary>
-        /// Rows that already describe the project before any index record has been read or a check has
-        /// run, so a restored project draws its rows immediately from the project file's last verified
-        /// metadata.
-        /// </summary>
-        private void EmitDescriptorPlaceholderRows()
-        {
-            _descriptorPlaceholderActive = false;
-            if (!ProjectService.IsProjectOpen || ProjectService.Project is not { } project)
-            {
-                return;
-            }
-
-            var timer = Stopwatch.StartNew();
-            var rows = ProjectDescriptorPlaceholder.Rows(project, ProjectService.ProjectDirectory);
-            if (rows.Count == 0)
-            {
-                return;
-            }
-
-            foreach (ProjectPanelSection section in new[]
-                { ProjectPanelSection.TestFiles, ProjectPanelSection.SupportedFiles, ProjectPanelSection.NotInActiveDesign })
-            {
-                var bucket = rows.Where(r => r.Section == section).ToList();
-                if (bucket.Count == 0)
-                {
-                    continue;
-                }
-
-                _projectTreeRows.Add(ProjectTreeRow.SectionHeader(
-                    section,
-                    bucket.Count,
-                    ProjectPanelAccessibility.SectionName(section, true, bucket.Count),
-                    true,
-                    true,
-                    "restoring",
-                    "Files are listed from the project file's last verified metadata while the hierarchy is rebuilt.",
-                    null));
-                foreach (ProjectDescriptorPlaceholder.Row row in bucket)
-                {
-                    _projectTreeRows.Add(ProjectTreeRow.ForNode(row.Node, false, row.Section));
-                }
-            }
-
-            // Hierarchy rows are listed now so the hierarchy never sits visibly empty while it is rebuilt.
-            foreach (ProjectDescriptorPlaceholder.Row row in rows.Where(r => r.Section == ProjectPanelSection.Hierarchy))
-            {
-                _projectTreeRows.Add(ProjectTreeRow.ForNode(row.Node, false, ProjectPanelSection.Hierarchy));
-            }
-
-            _descriptorPlaceholderActive = true;
-            AppLog.Logger.Information(
-                "Project",
-                $"Descriptor rows shown: {rows.Count} file(s), {ProjectDescriptorPlaceholder.ClassifiedCount(project)} classified, {timer.ElapsedMilliseconds} ms, before any index record was read.");
-        }
-        /// <summary>
-        /// Stamps the files of the project with their class and a content fingerprint, so the next project
-        /// open can classify locally. Skipped for provisional hierarchy results. Writing the updates is a
-        /// normal project mutation rather than a write of its own.
-        /// </summary>
-        private void UpdateProjectDescriptorMetadata(RtlProjectHierarchyResult built)
-        {
-            if (built.IsProvisional)
-            {
-                return;
-            }
-            if (!ProjectService.IsProjectOpen || ProjectService.Project is not { } project ||
-                ProjectService.ProjectDirectory is not { } resolveDirectory)
-            {
-                return;
-            }
-
-            RtlActiveDesignResult descriptor;
-            try
-            {
-                descriptor = RtlActiveDesignAnalyzer.Classify(project, resolveDirectory, built.ModuleIndex);
-            }
-            catch (Exception ex)
-            {
-                AppLog.Logger.Warning("Project", "Descriptor metadata not updated: the classification failed.", ex);
-                return;
-            }
-
-            var cacheStore = _workspaceCache;
-            var computed = ProjectDescriptorMetadata.Compute(
-                project,
-                resolveDirectory,
-                built.ModuleIndex,
-                descriptor,
-                cacheStore is null ? null : new Func<string, string>(cacheStore.ManifestFingerprintFor));
-            if (!ProjectDescriptorMetadata.Apply(RtlProjectFileStore.Clone(project), computed))
-            {
-                return;
-            }
-
-            ProjectMutationResult result = ProjectService.Mutate(
-                "Update project metadata",
-                candidate => ProjectDescriptorMetadata.Apply(candidate, computed));
-            if (result.Succeeded)
-            {
-                AppLog.Logger.Information("Project", $"Descriptor metadata updated for {computed.Count} file(s) after a verified build.");
+                var target = ClampedGeometry(s.WindowLeft, s.WindowTop, s.WindowWidth, s.WindowHeight);
+                Width = target.Width;
+                Height = target.Height;
+                _revealPosition = new Point(target.Left, target.Top);
             }
             else
             {
-                AppLog.Logger.Warning("Project", $"Descriptor metadata could not be saved ({result.Outcome}); the next verified build tries again.");
+                _revealPosition = null;
             }
-
-            UpdateProjectDirtyIndicators();
         }
-
-        /// <summary>
-        /// True while an all-source check is streaming partial results into the Problems lists. The
-        /// diagnostics held before the stream began are saved in <see cref="_streamSavedStore"/> and
-        /// restored when a run ends without covering the whole project.
-        /// </summary>
-        internal bool ProjectDiagnosticsStreaming => _streamRequestId >= 0 && _streamSavedStore != null;
-
-        private void OnProjectFileDiagnostics(long requestId, RtlProject project, AnalysisFileDiagnostics batch)
+        else if (hasPosition)
         {
-            if (!_analysisCoordinator.IsProjectRequestCurrent(requestId, project))
-            {
-                return;
-            }
-
-            if (_streamRequestId != requestId)
-            {
-                _streamRequestId = requestId;
-                _streamProject = project;
-                _streamedByFile.Clear();
-                _streamProgress = null;
-            }
-
-            _streamedByFile[batch.NormalizedPath] = batch.Diagnostics;
-            _streamProgress = (batch.CompletedFiles, batch.TotalFiles);
-
-            if (_streamFlushPending)
-            {
-                return;
-            }
-
-            _streamFlushPending = true;
-            double sinceFlushMs = (DateTime.UtcNow - _streamLastFlushUtc).TotalMilliseconds;
-            int delayMs = Math.Max(0, (int)(250 - sinceFlushMs));
-            _ = FlushProjectDiagnosticStreamAsync(requestId, delayMs);
+            Width = s.WindowWidth;
+            Height = s.WindowHeight;
+            Left = s.WindowLeft;
+            Top = s.WindowTop;
+            ClampWindowToScreen();
         }
-
-        private async Task FlushProjectDiagnosticStreamAsync(long requestId, int delayMs)
+        else
         {
-            if (delayMs > 0)
-            {
-                await Task.Delay(delayMs);
-            }
-
-            await Dispatcher.InvokeAsync(() => FlushProjectDiagnosticStream(requestId),
-                DispatcherPriority.Background);
+            Width = s.WindowWidth;
+            Height = s.WindowHeight;
         }
 
-        private void FlushProjectDiagnosticStream(long requestId)
-        {
-            _streamFlushPending = false;
-            if (requestId != _streamRequestId || _streamProject is not { } project ||
-                !_analysisCoordinator.IsProjectRequestCurrent(requestId, project))
-            {
-                return;
-            }
-
-            var stopwatch = Stopwatch.StartNew();
-            _streamSavedStore ??= _projectCheckDiagnostics.ToList();
-
-            List<HdlSyntaxError> complete = _streamedByFile
-                .OrderBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase)
-                .SelectMany(kv => kv.Value)
-                .ToList();
-
-            DiagnosticPublicationModel.ReplaceProjectSnapshot(
-                _projectCheckDiagnostics,
-                HdlDiagnosticOrdering.DedupeAndSort(complete));
-            _projectDiagnosticsGeneration++;
-            _diagnosticSession = DiagnosticSessionKind.ActiveProject;
-            _streamLastFlushUtc = DateTime.UtcNow;
-
-            UpdateProblemsPanel();
-            ApplyErrorMarkersForActiveTab();
-            RefreshProblemsScopeLabel();
-
-            _streamFlushMs += stopwatch.ElapsedMilliseconds;
-            _streamFlushCount++;
-        }
-
-        // Ends a progressive stream. When the run did not cover the whole project the store returns to
-        // exactly what it was before (cancelled = true), so a superseded or cancelled run never leaves a
-        // half-complete picture of the project behind.
-        private void EndProjectDiagnosticStream(long requestId, bool cancelled)
-        {
-            if (requestId != _streamRequestId)
-            {
-                return;
-            }
-
-            RtlProject? requestProject = _streamProject;
-            bool current = requestProject is not null &&
-                           _analysisCoordinator.IsProjectRequestCurrent(requestId, requestProject);
-            if (cancelled && current && _streamSavedStore is { } saved)
-            {
-                DiagnosticPublicationModel.ReplaceProjectSnapshot(_projectCheckDiagnostics, saved);
-                _projectDiagnosticsGeneration++;
-                UpdateProblemsPanel();
-                ApplyErrorMarkersForActiveTab();
-            }
-
-            if (_streamFlushCount > 0)
-            {
-                AppLog.Logger.Information(
-                    "Analysis",
-                    $"Progressive diagnostics: {_streamFlushCount} batch(es), {_streamFlushMs} ms on the UI thread" +
-                    (cancelled ? ", run did not complete - previous results restored." : "."));
-            }
-
-            if (!cancelled || current)
-            {
-                _streamSavedStore = null;
-            }
-
-            _streamRequestId = -1;
-            _streamProject = null;
-            _streamedByFile.Clear();
-            _streamProgress = null;
-            _streamFlushMs = 0;
-            _streamFlushCount = 0;
-            RefreshProblemsScopeLabel();
-        }
-
-        private string? StreamingScopeLabel()
-        {
-            if (!ProjectDiagnosticsStreaming || _streamProgress is not { } progress)
-            {
-                return null;
-            }
-
-            return $"Active project results - checking, {progress.Item1} of {progress.Item2} files so far (partial)";
-        }
-
-        // One diagnostics line per project check: how much work it did and how much it reused.
-        private string DescribeCheckWork(HdlProjectAnalysisMetrics m, RtlProjectCheckOptions options, bool automatic)
-        {
-            var memory = Diagnostics.MemoryTelemetry.Read("check", _projectAnalysisCache);
-            string reasons = m.FileResultInvalidations.Count == 0
-                ? "none"
-                : string.Join(", ", m.FileResultInvalidations
-                    .OrderBy(kv => kv.Key, StringComparer.Ordinal)
-                    .Select(kv => $"{kv.Key}={kv.Value}"));
-            string slowest = string.Join(", ", m.SlowestFiles
-                .Take(5)
-                .Select(f => $"{Path.GetFileName(f.Item1)} {f.Item2} ms"));
-            return $"Project check work ({(automatic ? "automatic" : "manual")}, reuse {(options.ReuseFileResults ? "on" : "off")}): " +
-                $"workers={m.WorkerCount} analyzed={m.FileResultsAnalyzed} reused={m.FileResultsReused} " +
-                $"early-cutoff={m.EarlyCutoffCount} dependents-invalidated={m.DependentsInvalidated} reasons=[{reasons}] " +
-                $"parse={m.ParallelParseMs} ms analysis={m.ParallelAnalysisMs} ms merge={m.MergeMs} ms " +
-                $"total={m.TotalElapsedMilliseconds} ms workingSet={Environment.WorkingSet / (1024 * 1024)} MB " +
-                $"heap={memory.HeapTotalBytes / (1024 * 1024)} MB committed={memory.HeapCommittedBytes / (1024 * 1024)} MB " +
-                $"parseCache=[{memory.Cache?.Describe()}] slowest=[{slowest}]";
-        }
-
-        // Request-priority paths for checks: the active tab first, then the other open tabs.
-        private RtlProjectCheckOptions BuildProjectCheckOptions()
-        {
-            var priority = new List<string>();
-            string? activeTabPath = _activeTab?.FilePath;
-            if (!string.IsNullOrEmpty(activeTabPath))
-            {
-                priority.Add(RtlProjectModuleIndexBuilder.NormalizePath(activeTabPath));
-            }
-            foreach (var tab in _openTabs)
-            {
-                if (string.IsNullOrEmpty(tab.FilePath))
-                {
-                    continue;
-                }
-                string normalized = RtlProjectModuleIndexBuilder.NormalizePath(tab.FilePath);
-                if (!priority.Contains(normalized, StringComparer.OrdinalIgnoreCase))
-                {
-                    priority.Add(normalized);
-                }
-            }
-            return new RtlProjectCheckOptions
-            {
-                ReuseFileResults = EffectiveUseWorkspaceCache,
-                PriorityPaths = priority,
-            };
-        }
-
-        // Include directories are configuration, not sources: they get a section of their own.
-        private void EmitIncludeDirectoryRows()
-        {
-            var entries = ProjectIncludeDirectoryService.Describe(
-                ProjectService.Project!.IncludeDirectories, ProjectService.ProjectDirectory, null);
-            if (entries.Count == 0)
-            {
-                return;
-            }
-
-            EmitSectionHeader(ProjectPanelSection.IncludeDirectories, entries.Count, null, null, true);
-            foreach (var entry in entries)
-            {
-                _projectTreeRows.Add(ProjectTreeRow.ForIncludeDirectory(entry));
-            }
-        }
-
+        if (HiddenStartup)
+            _revealMaximized = s.IsWindowMaximized;
+        else if (s.IsWindowMaximized)
+            WindowState = WindowState.Maximized;
     }
+
+    /// <summary>
+    /// Brings a window started hidden onto the screen at its recorded placement
+    /// (or centered on the primary work area), then makes it visible.
+    /// </summary>
+    internal void RevealRestoredWindow()
+    {
+        if (HiddenStartup)
+        {
+            if (_revealPosition is { } position)
+            {
+                Left = position.X;
+                Top = position.Y;
+            }
+            else
+            {
+                CenterOnPrimaryWorkArea();
+            }
+            if (_revealMaximized)
+                WindowState = WindowState.Maximized;
+            HiddenStartup = false;
+        }
+        Opacity = 1;
+    }
+
+    private void CenterOnPrimaryWorkArea()
+    {
+        var workAreas = TalnoLor.Views.MonitorTopology.GetWorkAreas(DipsPerPixel());
+        if (workAreas.Count == 0) return;
+        var primary = workAreas[0];
+        Left = primary.Left + (primary.Width - Width) / 2;
+        Top = primary.Top + (primary.Height - Height) / 2;
+        ClampWindowToScreen();
+    }
+
+    /// <summary>
+    /// Reopens the files captured in the last session, skipping files that no
+    /// longer exist: the rest still open, and the welcome tab goes away once
+    /// any tab opens.
+    /// </summary>
+    private void RestoreLastOpenedFiles(AppSettings settings)
+    {
+        var colors = settings.LastOpenedFileColors;
+        var existing = settings.LastOpenedFiles
+            .Select((f, i) => (Path: f, Color: i < colors.Count ? colors[i] : null))
+            .Where(x => !string.IsNullOrEmpty(x.Path) && File.Exists(x.Path))
+            .ToList();
+        if (existing.Count == 0)
+        {
+            AppLog.Logger.Information("Session",
+                $"No tabs to restore ({settings.LastOpenedFiles.Count} recorded, none available).");
+            return;
+        }
+
+        var welcome = _openTabs.Find(t => t.IsWelcomeTab);
+        var skipped = settings.LastOpenedFiles.Count - existing.Count;
+        var restoreIndex = 0;
+        foreach (var item in existing)
+        {
+            restoreIndex++;
+            StartupProgress?.Invoke(
+                $"Restoring editor tabs... ({restoreIndex} of {existing.Count})",
+                (7 + (double)restoreIndex / existing.Count) / 10);
+            OpenOrSwitchTab(item.Path, false);
+            var tab = _openTabs.Find(t => t.MatchesPath(item.Path));
+            if (tab == null) skipped++;
+            else if (item.Color != null) tab.TabHighlightColor = ParseHexColor(item.Color);
+        }
+
+        EditorTab active = null;
+        if (settings.LastActiveFile != null)
+            active = _openTabs.Find(t => !t.IsWelcomeTab && t.MatchesPath(settings.LastActiveFile));
+        active ??= _openTabs.LastOrDefault(t => !t.IsWelcomeTab);
+        if (active != null) SwitchToTab(active);
+        RestoreViewStatesForSession(settings);
+        if (active != null) RestoreViewState(active);
+
+        if (welcome != null)
+        {
+            _openTabs.Remove(welcome);
+            if (welcome.Header != null) TabBar.Children.Remove(welcome.Header);
+        }
+        AppLog.Logger.Information("Session",
+            $"Restored {_openTabs.Count(t => !t.IsWelcomeTab)} tab(s) of {settings.LastOpenedFiles.Count} recorded; " +
+            $"{skipped} skipped; active tab {(active != null ? "restored" : "not restored")}.");
+        if (skipped > 0)
+            AddConsoleMessage(
+                $"Session restore: {skipped} file(s) could not be reopened and were skipped.",
+                ConsoleMessageType.Info, ConsoleSource.Application, ConsoleCategory.Startup);
+    }
+
+    /// <summary>
+    /// Restores pins from the session, then reapplies the view state (caret,
+    /// selection, scroll) to every restored tab. Runs after the tabs exist but
+    /// before the welcome tab is removed, so the restored layout is in place
+    /// when the welcome tab goes away.
+    /// </summary>
+    private void RestoreViewStatesForSession(AppSettings settings)
+    {
+        foreach (var record in settings.LastOpenedFileViewStates)
+        {
+            if (record == null || string.IsNullOrWhiteSpace(record.NormalizedPath)) continue;
+            var tab = _openTabs.Find(t => !t.IsWelcomeTab && t.MatchesPath(record.NormalizedPath));
+            if (tab == null) continue;
+            // PersistedFileViewState is storage; EditorViewState is the editor contract.
+            tab.ViewState = new TalnoLor.Editor.EditorViewState(
+                record.CaretOffset, record.SelectionStart, record.SelectionLength,
+                record.VerticalOffset, record.HorizontalOffset);
+            tab.IsPinned = record.IsPinned && tab.CanBePinned;
+            RefreshTabHeader(tab);
+        }
+    }
+
+    internal static Color? ParseHexColor(string hex)
+    {
+        if (hex.Length < 7) return null;
+        try
+        {
+            return Color.FromRgb(
+                Convert.ToByte(hex.Substring(1, 2), 16),
+                Convert.ToByte(hex.Substring(3, 2), 16),
+                Convert.ToByte(hex.Substring(5, 2), 16));
+        }
+        catch { return null; }
+    }
+
+    private void ClampWindowToScreen()
+    {
+        var target = ClampedGeometry(Left, Top, Width, Height);
+        Left = target.Left;
+        Top = target.Top;
+        Width = target.Width;
+        Height = target.Height;
+    }
+
+    /// <summary>
+    /// Validates <paramref name="left"/>,<paramref name="top"/>,<paramref name="width"/>×
+    /// <paramref name="height"/> against the connected monitors' work areas and returns
+    /// the adjusted bounds, or the input unchanged when it already fits. Guards a saved
+    /// WindowLeft/Top that a detached monitor or shrunk resolution left offscreen.
+    /// </summary>
+    private ScreenRect ClampedGeometry(double left, double top, double width, double height)
+    {
+        var workAreas = TalnoLor.Views.MonitorTopology.GetWorkAreas(DipsPerPixel());
+        var result = WindowGeometryValidator.Validate(new ScreenRect(left, top, width, height), workAreas);
+        if (!result.WasChanged)
+            return new ScreenRect(left, top, width, height);
+        TalnoLor.Logging.AppLog.Logger.Information(
+            "Window", $"Restored window geometry was adjusted ({result.Adjustment}).");
+        return result.Bounds;
+    }
+
+    /// <summary>
+    /// DIPs per device pixel for this window (1.0 at 100% scaling). When no
+    /// positive scale is reported the answer is 1.0.
+    /// </summary>
+    private double DipsPerPixel()
+    {
+        var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+        return dpi.DpiScaleX > 0 ? 1 / dpi.DpiScaleX : 1;
+    }
+
+    /// <summary>
+    /// Suppresses the ToolBar's auto-populated chevron overflow button.
+    /// </summary>
+    private void HideToolBarOverflow()
+    {
+        var name = MainToolBar.Template.FindName("OverflowButton", MainToolBar) as FrameworkElement;
+        if (name != null) name.Visibility = Visibility.Collapsed;
+    }
+
+    // ─── Undo/Redo Visual Feedback (DF-010) ──────────────────────
+
+    private void InitUndoProxyVisual()
+    {
+        _undoProxy.PropertyChanged += (_, _) => UpdateUndoRedoVisual();
+        UpdateUndoRedoVisual();
+    }
+
+    private void UpdateUndoRedoVisual()
+    {
+        SetArrowBrush(UndoBtn, _undoProxy.CanUndo);
+        SetArrowBrush(RedoBtn, _undoProxy.CanRedo);
+    }
+    #endregion
 }
