@@ -31,7 +31,7 @@ using TalnoLor.Project;
 
 namespace TalnoLor
 {
-#if DECOMPILED_REPEAT // repeat of RunSyntaxCheckAsync (src/RTLStation/MainWindow/MainWindow.SymbolHover.cs): the compiler-generated state machine of that method, decompiled; the method is written from it
+#if DECOMPILED_REPEAT // repeat of RunSyntaxCheckAsync (src/MainWindow.SymbolHover.cs): the compiler-generated state machine of that method, decompiled; the method is written from it
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
         private partial struct sg : IAsyncStateMachine
