@@ -25,12 +25,12 @@ namespace TalnoLor
             int caret = Math.Clamp(Editor.CaretOffset, 0, Editor.Document.TextLength);
             TextLocation caretLoc = Editor.Document.GetLocation(caret);
 
-            // REV-09/11: caret lifecycle i prefix odredjuju se jednim odgovorom. Nijedan deo
+            // caret lifecycle i prefix odredjuju se jednim odgovorom. Nijedan deo
             // ovog metoda ne trazi granice ili prefiks lexerom ponovo.
             CaretProbeResult probe = CompletionCaretProbe.Probe(
                 tokens, tokensRevision, tab.DocumentChangeCounter, caret);
 
-            // AMI-006: leksikaliziran/preprocesovan include-fragment ima sopstveni
+            // leksikaliziran/preprocesovan include-fragment ima sopstveni
             // token som, indeks korenskih linija i SourceMap. Svaki silazni context/provider/
             // exclusion rad tada koristi TACNO te umetnute artefakte.
             (CodeActionContext? analysis, int caretLine, IReadOnlyList<HdlMacroDefinition> macros) =
@@ -72,7 +72,7 @@ namespace TalnoLor
         }
 
         /// <summary>
-        /// AMI-006: artefakti za kompletiranje/potpis iznutra preprocesovanog include fragmenta.
+        /// artefakti za kompletiranje/potpis iznutra preprocesovanog include fragmenta.
         /// Bez fragmenta vraca sacuvani artefakt sa caret-om u transformisanom (aktivnom) root-source-u.
         /// </summary>
         private static (CodeActionContext? analysis, int caretLine, IReadOnlyList<HdlMacroDefinition> macros) ResolveCompletionAnalysis(
@@ -128,7 +128,7 @@ namespace TalnoLor
                 Math.Max(0, Math.Min(Editor.CaretOffset, Editor.Document.TextLength) - result.ReplacementStartOffset)));
 
             ApplyCompletionTheme(_completionWindow);
-            // AMI-010: za providere koji nose detalj tipa/veze (instance-port, net, var)
+            // za providere koji nose detalj tipa/veze (instance-port, net, var)
             // prozor ide na sirinu koja ga prikazuje; ostali ostaju kompaktni.
             SizeForDetails(_completionWindow, result);
             _completionWindow.Closed += CompletionWindowClosed;

@@ -23,7 +23,7 @@ namespace TalnoLor
 {
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        // ---- Analysis snapshot persistence (Phase A) ----
+        // ---- Analysis snapshot persistence ----
         private AnalysisSnapshotRepository? _snapshotRepository;
         private bool _snapshotRestoreAttempted;
         // Hold unchanged per-file persisted entries while a rewrite is in flight so

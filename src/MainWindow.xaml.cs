@@ -86,7 +86,7 @@ public partial class MainWindow : Window, global::System.ComponentModel.INotifyP
 
     #region Hex File Viewer
 
-    // ── Hex infrastructure (C.2) ─────────────────────────────────────
+    // ── Hex infrastructure ─────────────────────────────────────
     private readonly Files.Binary.AtomicBinaryFileWriter _binaryFileWriter = new();
 
     // ---- Navigate back/forward -------------------------------------
@@ -104,7 +104,7 @@ public partial class MainWindow : Window, global::System.ComponentModel.INotifyP
     private double _leftWorkspaceLastWidth = 220;
     #endregion
 
-    #region Problems — view + interaction (slice 5)
+    #region Problems — view + interaction
 
     /// <summary>UI-thread–only display state (scroll, focus, expansion, selection, filter,
     /// grouping).</summary>
@@ -248,7 +248,7 @@ public partial class MainWindow : Window, global::System.ComponentModel.INotifyP
     private double _toolbarNaturalHeight = double.NaN;
     private readonly List<EditorTab> _openTabs = new();
 
-    // Undo/Redo proxy — reflects the active tab's document history (DF-010)
+    // Undo/Redo proxy — reflects the active tab's document history
     private readonly UndoStackProxy _undoProxy = new();
     #endregion
 
@@ -645,7 +645,7 @@ public partial class MainWindow : Window, global::System.ComponentModel.INotifyP
         if (name != null) name.Visibility = Visibility.Collapsed;
     }
 
-    // ─── Undo/Redo Visual Feedback (DF-010) ──────────────────────
+    // ─── Undo/Redo Visual Feedback ──────────────────────
 
     private void InitUndoProxyVisual()
     {

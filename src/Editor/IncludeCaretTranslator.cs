@@ -49,7 +49,7 @@ namespace TalnoLor.Editor
         }
 
         /// <summary>The macros in effect at <paramref name="expandedLine"/>: the events applied before that line of the
-        /// expansion, in event order, with define/undef/undefineall semantics (design doc §5.1 rule 1 step 3c).</summary>
+        /// expansion, in event order, with define/undef/undefineall semantics.</summary>
         public static IReadOnlyList<HdlMacroDefinition> MacrosVisibleAt(IReadOnlyList<HdlMacroEvent> events, int expandedLine)
         {
             if (events.Count == 0) return Array.Empty<HdlMacroDefinition>();

@@ -1,7 +1,7 @@
 namespace TalnoLor.Files.Binary
 {
     /// <summary>
-    /// Decodes one byte for the decoded-text panel of the Binary Inspector (issue #111).
+    /// Decodes one byte for the decoded-text panel of the Binary Inspector.
     /// <para>
     /// Printable ASCII (0x20-0x7E) is shown as its character; everything else - controls and bytes past 0x7E - gets the
     /// placeholder.

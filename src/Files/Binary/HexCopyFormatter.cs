@@ -1,7 +1,7 @@
 namespace TalnoLor.Files.Binary
 {
     /// <summary>
-    /// Turns a copied byte range into clipboard text (issue #112). Pure - no UI, clipboard or file access.
+    /// Turns a copied byte range into clipboard text. Pure - no UI, clipboard or file access.
     /// </summary>
     internal static class HexCopyFormatter
     {

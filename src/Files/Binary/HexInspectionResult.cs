@@ -1,7 +1,7 @@
 namespace TalnoLor.Files.Binary
 {
     /// <summary>
-    /// The values the Binary Inspector's Values panel binds to (issue #111).
+    /// The values the Binary Inspector's Values panel binds to.
     /// </summary>
     internal sealed record HexInspectionResult(
         string Hex,

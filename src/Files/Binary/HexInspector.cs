@@ -7,7 +7,7 @@ using System.Text.Unicode;
 namespace TalnoLor.Files.Binary
 {
     /// <summary>
-    /// Builds the Binary Inspector decoder values for a byte window (issue #111). Pure - no UI, clipboard or file access.
+    /// Builds the Binary Inspector decoder values for a byte window. Pure - no UI, clipboard or file access.
     /// </summary>
     internal static class HexInspector
     {

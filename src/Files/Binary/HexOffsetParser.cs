@@ -3,7 +3,7 @@ using System.Globalization;
 namespace TalnoLor.Files.Binary
 {
     /// <summary>
-    /// Turns a Go-to offset box's text into a byte offset (issue #113). Pure - no UI, clipboard or file access.
+    /// Turns a Go-to offset box's text into a byte offset. Pure - no UI, clipboard or file access.
     /// <para>
     /// Accepts plain hex digits, a "0x" prefix or an "h" suffix. Offsets outside the file are refused rather than
     /// clamped.

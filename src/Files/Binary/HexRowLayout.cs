@@ -4,12 +4,12 @@ using System.Text;
 namespace TalnoLor.Files.Binary
 {
     /// <summary>
-    /// One row of the Binary Inspector's table (issue #117): the offset, hex and text columns, in reading order.
+    /// One row of the Binary Inspector's table: the offset, hex and text columns, in reading order.
     /// </summary>
     internal readonly record struct HexRowText(string Offset, string Hex, string Text);
 
     /// <summary>
-    /// The geometry of the classic hex-viewer table (issue #117): an offsets column, the hex pairs and the decoded text.
+    /// The geometry of the classic hex-viewer table: an offsets column, the hex pairs and the decoded text.
     /// <para>
     /// Offsets are zero-padded upper-case hex, at least eight digits and wider for files past 0xFFFFFFFF bytes.
     /// </para>

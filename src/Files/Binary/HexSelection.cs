@@ -1,7 +1,7 @@
 namespace TalnoLor.Files.Binary
 {
     /// <summary>
-    /// The Binary Inspector's selection (issue #115): an anchor byte and a caret byte, both inclusive.
+    /// The Binary Inspector's selection: an anchor byte and a caret byte, both inclusive.
     /// <para>
     /// Pure - no UI, clipboard or file access.
     /// </para>
