@@ -13,7 +13,7 @@ internal enum HdlLanguageMode
     SystemVerilog,
 }
 
-/// <summary>Stable diagnostic IDs owned by the lexer (contract §4.1).</summary>
+/// <summary>Stable diagnostic IDs owned by the lexer.</summary>
 internal static class LexerDiagnosticId
 {
     public const string InvalidCharacter = "HDLL0001";

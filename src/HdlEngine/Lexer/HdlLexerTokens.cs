@@ -19,7 +19,7 @@ internal enum TokenKind
     CompilerDirective,
     Keyword,
 
-    // Operators (contract Section 5.5 set, longest-match).
+    // Operators (longest-match).
     Plus,
     Minus,
     Star,
@@ -83,7 +83,7 @@ internal enum TokenKind
     LineComment,
     BlockComment,
 
-    // Malformed-but-bounded tokens (contract Section 7.4).
+    // Malformed-but-bounded tokens.
     UnterminatedString,
     UnterminatedBlockComment,
     UnterminatedTripleQuotedString,
