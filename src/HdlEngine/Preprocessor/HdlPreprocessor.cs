@@ -272,12 +272,12 @@ internal static class HdlPreprocessor
             // region can be closed from within it.
             if (lineCommentStart.HasValue)
             {
-                bool offW = LineContainsTranslatePragma(line, lineCommentStart.Value, "translate_off");
-                bool onW = LineContainsTranslatePragma(line, lineCommentStart.Value, "translate_on");
+                bool hasTranslateOff = LineContainsTranslatePragma(line, lineCommentStart.Value, "translate_off");
+                bool hasTranslateOn = LineContainsTranslatePragma(line, lineCommentStart.Value, "translate_on");
 
                 if (ctx.InsideTranslateOff)
                 {
-                    if (onW)
+                    if (hasTranslateOn)
                     {
                         ctx.TranslateOffRegions.Add(new HdlTranslateOffRegion(
                             ctx.TranslateOffStartFile,
@@ -285,7 +285,7 @@ internal static class HdlPreprocessor
                             lineNumber));
                         ctx.InsideTranslateOff = false;
                     }
-                    else if (offW)
+                    else if (hasTranslateOff)
                         AddDiagnostic(ctx, "HDLX0017",
                             PreprocessorSeverity.Error,
                             "Nested 'translate_off' is not supported; the existing ignored region " +
@@ -296,7 +296,7 @@ internal static class HdlPreprocessor
                     continue;
                 }
 
-                if (offW)
+                if (hasTranslateOff)
                 {
                     ctx.InsideTranslateOff = true;
                     ctx.TranslateOffStartLine = lineNumber;
@@ -305,7 +305,7 @@ internal static class HdlPreprocessor
                     i++;
                     continue;
                 }
-                if (onW)
+                if (hasTranslateOn)
                 {
                     AddDiagnostic(ctx, "HDLX0016",
                         PreprocessorSeverity.Error,
