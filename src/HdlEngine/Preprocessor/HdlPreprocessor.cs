@@ -363,16 +363,16 @@ internal static class HdlPreprocessor
             {
                 if (gathered.Malformed)
                 {
-                    ctx.Macros.TryGet(gathered.MacroName!, out var md2);
-                    var def2 = md2 is not null ? $" (macro `{gathered.MacroName} defined at {DisplayPath(md2.OriginalFilePath)}:{md2.OriginalLine})" : "";
+                    ctx.Macros.TryGet(gathered.MacroName!, out var definition);
+                    var definedAt = definition is not null ? $" (macro `{gathered.MacroName} defined at {DisplayPath(definition.OriginalFilePath)}:{definition.OriginalLine})" : "";
                     AddDiagnostic(ctx, "HDLX0013", PreprocessorSeverity.Error,
                         $"Macro `{gathered.MacroName}(...) invocation never finds a matching ')' before " +
-                        $"end of file or the next compiler directive.{def2}",
+                        $"end of file or the next compiler directive.{definedAt}",
                         lineNumber,
                         filePath,
                         column: gathered.InvocationColumn,
-                        macroDefFilePath: md2?.OriginalFilePath,
-                        macroDefLine: md2?.OriginalLine);
+                        macroDefFilePath: definition?.OriginalFilePath,
+                        macroDefLine: definition?.OriginalLine);
                     for (int extra = 0; extra < gathered.LinesConsumed; extra++)
                         EmitLine(ctx, "", filePath, lineNumber + extra, isFromInclude: includeDepth > 0);
                     i += gathered.LinesConsumed;
