@@ -337,12 +337,12 @@ internal static class HdlPreprocessor
                 // A directive line that opens a block comment keeps the
                 // opener in its single output line so the following comment
                 // lines stay inside a comment.
-                int depthBefore = ctx.Output.Count;
+                int outputCountBefore = ctx.Output.Count;
                 HandleDirective(tokenStarts.Tokens[0].Name, tokenStarts.Tokens[0].Start,
                     lineCommentStart, rawLines, ref i, filePath, currentDir, ctx, includeDepth);
                 bool condActive = ctx.ConditionalStack.Count == 0 || ctx.ConditionalStack[^1].CurrentBranchActive;
                 if (insideBlockComment && condActive &&
-                    !ctx.InsideTranslateOff && ctx.Output.Count == depthBefore + 1)
+                    !ctx.InsideTranslateOff && ctx.Output.Count == outputCountBefore + 1)
                     ctx.Output[^1] = "/*";
                 continue;
             }
