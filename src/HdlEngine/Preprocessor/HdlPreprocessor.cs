@@ -2256,7 +2256,7 @@ internal static class HdlPreprocessor
         int i = 0;
         while (i < n)
         {
-            char ch = text(i);
+            char ch = CharAt(i);
             if (ch == '"')
             {
                 int start = i; i++;
@@ -2305,7 +2305,7 @@ internal static class HdlPreprocessor
         return sb.ToString();
 
         // Local helper kept tiny to avoid hiding the index arithmetic above.
-        char text(int idx) => body[idx];
+        char CharAt(int idx) => body[idx];
     }
 
     // ------------------------------------------------------------------
