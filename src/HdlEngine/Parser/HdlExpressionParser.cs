@@ -903,11 +903,11 @@ internal static class HdlExpressionParser
         {
             // A key is an identifier, a literal, `default`, or a castable type keyword, followed by ':'.
             bool isIdentKey = Current.Kind is TokenKind.Identifier or TokenKind.EscapedIdentifier;
-            bool isCharKey = Current.Kind is TokenKind.BasedIntegerLiteral or TokenKind.IntegerLiteral;
+            bool isIndexKey = Current.Kind is TokenKind.BasedIntegerLiteral or TokenKind.IntegerLiteral;
             bool isDefaultKey = Current.Kind == TokenKind.Keyword && Current.Text == "default";
             bool isCastTypeKeyKeyword = Current.Kind == TokenKind.Keyword && CastableTypeKeywords.Contains(Current.Text);
 
-            if (!(isIdentKey || isCharKey || isDefaultKey || isCastTypeKeyKeyword))
+            if (!(isIdentKey || isIndexKey || isDefaultKey || isCastTypeKeyKeyword))
             {
                 return (null, AssignmentPatternKeyKind.Positional);
             }
@@ -921,7 +921,7 @@ internal static class HdlExpressionParser
             Advance(); // consume ':'
             AssignmentPatternKeyKind kind = isDefaultKey ? AssignmentPatternKeyKind.Default
                 : isCastTypeKeyKeyword ? AssignmentPatternKeyKind.Type
-                : isCharKey ? AssignmentPatternKeyKind.Index
+                : isIndexKey ? AssignmentPatternKeyKind.Index
                 : AssignmentPatternKeyKind.Member;
             return (key, kind);
         }
