@@ -66,9 +66,9 @@ namespace TalnoLor.HdlEngine.Ast
         /// Missing mapping is allowed - the node keeps
         /// <see cref="HdlAstNode.GrammarProductionName"/> == null.
         /// </summary>
-        private static void ApplyGrammarLink(HdlAstNode node, HdlAstNodeKind kind, string langKey, string altText = null)
+        private static void ApplyGrammarLink(HdlAstNode node, HdlAstNodeKind kind, string langKey, string keywordText = null)
         {
-            string prodName = HdlGrammarParserBridge.TryGetProductionNameForAstKind(kind, langKey, altText);
+            string prodName = HdlGrammarParserBridge.TryGetProductionNameForAstKind(kind, langKey, keywordText);
             if (prodName == null) return;
             node.GrammarProductionName = prodName;
             HdlGrammarProduction prod = HdlGrammarParserBridge.TryGetProduction(langKey, prodName);

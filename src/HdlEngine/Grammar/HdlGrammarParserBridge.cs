@@ -91,12 +91,12 @@ internal static class HdlGrammarParserBridge
     };
 
     /// <summary>The production an AST node of <paramref name="kind"/> is built from, or null when the language has none.</summary>
-    public static string? TryGetProductionNameForAstKind(HdlAstNodeKind kind, string langKey, string? altText = null)
+    public static string? TryGetProductionNameForAstKind(HdlAstNodeKind kind, string langKey, string? keywordText = null)
     {
         if (!ProductionByKind.TryGetValue(kind, out var entry)) return null;
         bool isSystemVerilog = string.Equals(langKey, "systemverilog", StringComparison.OrdinalIgnoreCase);
         if (entry.SystemVerilogOnly && !isSystemVerilog) return null;
-        if (!isSystemVerilog && altText != null && SystemVerilogAlwaysKeywords.Contains(altText)) return null;
+        if (!isSystemVerilog && keywordText != null && SystemVerilogAlwaysKeywords.Contains(keywordText)) return null;
         return entry.Production;
     }
 
