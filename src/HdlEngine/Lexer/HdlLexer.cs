@@ -39,7 +39,7 @@ namespace TalnoLor.HdlEngine.Lexer
             CancellationToken cancellationToken = default,
             HdlDiagnosticBudget? budget = null)
         {
-            _budget = budget ?? new(200);
+            _budget = budget ?? new(HdlAnalysisLimits.MaxDiagnosticsPerAnalysis);
             _source = source; _keywords = VerilogKeywords.For(isSystemVerilog);
             _isSystemVerilog = isSystemVerilog;
             _language = isSystemVerilog

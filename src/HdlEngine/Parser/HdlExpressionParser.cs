@@ -73,7 +73,7 @@ internal static class HdlExpressionParser
             CancellationToken cancellationToken = default,
             HdlDiagnosticBudget? budget = null)
         {
-            _budget = budget ?? new HdlDiagnosticBudget(200);
+            _budget = budget ?? new HdlDiagnosticBudget(HdlAnalysisLimits.MaxDiagnosticsPerAnalysis);
             _tokens = tokens;
             _language = language;
             _context = context;
