@@ -1233,7 +1233,7 @@ internal static class HdlPreprocessor
             {
                 var outcome = ctx.IncludeTextSource != null
                     ? ctx.IncludeTextSource.Load(resolvedFile, ctx.CancellationToken)
-                    : HdlSourceTextLoader.TryLoad(resolvedFile, 16777216L,
+                    : HdlSourceTextLoader.TryLoad(resolvedFile, HdlSourceSizeLimit.MaxSourceBytes,
                         ctx.CancellationToken);
                 if (outcome.Status == HdlSourceLoadStatus.TooLarge)
                 {
@@ -2370,7 +2370,7 @@ internal static class HdlPreprocessor
     internal static string BuildTooLargeMessage(string path, long observedBytes)
     {
         return $"'{DisplayPath(path)}' is {HdlSourceSizeLimit.DescribeSize(observedBytes)}, " +
-               $"which exceeds the safe analysis limit of {HdlSourceSizeLimit.DescribeSize(16777216L)}. " +
+               $"which exceeds the safe analysis limit of {HdlSourceSizeLimit.DescribeSize(HdlSourceSizeLimit.MaxSourceBytes)}. " +
                $"Analysis of this file was skipped. Split generated source, or exclude " +
                $"it from the project if it was added unintentionally.";
     }
