@@ -238,9 +238,8 @@ internal static class HdlExpressionParser
 
         private ExpressionSyntax ParseUnary()
         {
-            IReadOnlySet<TokenKind> unaryOps = UnaryOps;
             Token t = Current;
-            if (unaryOps.Contains(t.Kind))
+            if (UnaryOps.Contains(t.Kind))
             {
                 // Unary operators recurse (ParseUnary -> ParseUnary) without passing through the
                 // ParseBinary/ParseExpression guards, so a long chain of unary operators is bounded here too.
@@ -483,8 +482,7 @@ internal static class HdlExpressionParser
 
         private ExpressionSyntax ParsePrimary()
         {
-            TokenKind startKind = Current.Kind;
-            switch (startKind)
+            switch (Current.Kind)
             {
                 case TokenKind.Identifier:
                 case TokenKind.EscapedIdentifier:
@@ -705,8 +703,7 @@ internal static class HdlExpressionParser
                 ErrorSvOnly(site, "an apostrophe cast expression", line, column);
             }
             // Check for assignment-pattern body: Type'{...}
-            Token next = PeekNext;
-            if (next.Kind == TokenKind.LBrace)
+            if (PeekNext.Kind == TokenKind.LBrace)
             {
                 Advance(); // consume '
                 return ParseAssignmentPatternBody(typeName, line, column);
@@ -1087,7 +1084,6 @@ internal static class HdlExpressionParser
 
             ExpressionSyntax? sizeExpr = null;
             string? sizeTypeKeyword = null;
-            System.Collections.Generic.HashSet<string> sizeKeywords = StreamingSliceSizeTypeKeywords;
             if (IsKind(TokenKind.LBrace))
             {
                 // No size prefix: next token is the body's `{`.
@@ -1095,10 +1091,9 @@ internal static class HdlExpressionParser
             else
             {
                 // Bare-type size: `{>> byte {...}}`.
-                if (IsKind(TokenKind.Keyword) && sizeKeywords.Contains(Current.Text))
+                if (IsKind(TokenKind.Keyword) && StreamingSliceSizeTypeKeywords.Contains(Current.Text))
                 {
-                    Token sizeTok = Advance();
-                    sizeTypeKeyword = sizeTok.Text;
+                    sizeTypeKeyword = Advance().Text;
                 }
                 else if (!IsKind(TokenKind.LBrace))
                 {
