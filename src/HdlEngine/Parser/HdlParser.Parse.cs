@@ -1261,8 +1261,7 @@ internal sealed class HdlParser
                 {
                     ErrorAt(Cur, ParseDiagnosticId.InvalidPortDeclaration, $"Expected a port name, found {Describe(Cur)}.");
                     setComplete(false);
-                    int next = ScanTo(_p, x => x.Kind == TokenKind.Comma);
-                    _p = next;
+                    _p = ScanTo(_p, x => x.Kind == TokenKind.Comma);
                     if (Accept(TokenKind.Comma)) continue;
                     Accept(TokenKind.RParen);
                     return;
@@ -2572,8 +2571,7 @@ internal sealed class HdlParser
 
     ForwardTypedefSyntax ParseForwardTypedef()
     {
-        Token kw = Advance();
-        return ParseForwardTypedefTail(kw);
+        return ParseForwardTypedefTail(Advance());
     }
 
     ForwardTypedefSyntax ParseForwardTypedefTail(Token kw)
@@ -4341,8 +4339,7 @@ internal sealed class HdlParser
             if (modifiers.Count > 0)
                 for (int i = first; i < cls.Properties.Count; i++)
                 {
-                    DeclarationSyntax d = cls.Properties[i];
-                    cls.Properties[i] = Requalify(d, string.Join(" ", modifiers));
+                    cls.Properties[i] = Requalify(cls.Properties[i], string.Join(" ", modifiers));
                 }
             return;
         }
@@ -4571,8 +4568,7 @@ internal sealed class HdlParser
         }
         if (AtIdent || AtKw("new"))
         {
-            Token n = Advance();
-            parts.Name = n.Text;
+            parts.Name = Advance().Text;
         }
         else
         {
