@@ -1532,8 +1532,7 @@ internal static class HdlPreprocessor
         if (currentDir.Length == 0) return Path.GetFileName(dir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
         try
         {
-            var rel = Path.GetRelativePath(currentDir, dir);
-            return rel.Replace('\\', '/');
+            return Path.GetRelativePath(currentDir, dir).Replace('\\', '/');
         }
         catch
         {
