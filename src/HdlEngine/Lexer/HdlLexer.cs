@@ -140,7 +140,7 @@ namespace TalnoLor.HdlEngine.Lexer
                     if (name.Length == 0
                         && (Current == ' ' || Current == '\t'))
                     {
-                        Error("HDLL0016",
+                        Error(LexerDiagnosticId.SystemTaskDollarWhitespace,
                             "The dollar sign in a system task or function identifier " +
                             "must be immediately followed by the name, with no whitespace.",
                             line, col);
@@ -162,7 +162,7 @@ namespace TalnoLor.HdlEngine.Lexer
                     // swallow everything to EOF - report it now, at the lexer.
                     if (_pos >= _source.Length)
                     {
-                        Error("HDLL0015", "An escaped identifier must be terminated " +
+                        Error(LexerDiagnosticId.EscapedIdentifierUnterminated, "An escaped identifier must be terminated " +
                             "by white space.", line, col);
                     }
                     Emit(TokenKind.EscapedIdentifier, "\\" + name, line, col);
@@ -194,7 +194,7 @@ namespace TalnoLor.HdlEngine.Lexer
 
                 Advance();
                 Emit(TokenKind.InvalidCharacter, c.ToString(), line, col);
-                Error("HDLL0001", $"Invalid character '{Escape(c)}' (U+{(int)c:X4}).",
+                Error(LexerDiagnosticId.InvalidCharacter, $"Invalid character '{Escape(c)}' (U+{(int)c:X4}).",
                     line, col);
             }
 
@@ -211,7 +211,7 @@ namespace TalnoLor.HdlEngine.Lexer
                 if (Current == '*' && PeekAt(1) == '/')
                 {
                     sb.Append(Advance()); sb.Append(Advance());
-                    if (nested) Error("HDLL0004",
+                    if (nested) Error(LexerDiagnosticId.NestedBlockComment,
                         "Nested block comments are illegal - this comment closes at the first '*/', " +
                         "so the inner '/*' does not start a real nested comment.", startLine, startCol);
                     Emit(TokenKind.BlockComment, sb.ToString(), startLine, startCol);
@@ -221,7 +221,7 @@ namespace TalnoLor.HdlEngine.Lexer
                 sb.Append(Advance());
             }
             Emit(TokenKind.UnterminatedBlockComment, sb.ToString(), startLine, startCol);
-            Error("HDLL0002",
+            Error(LexerDiagnosticId.UnterminatedBlockComment,
                 "Unterminated block comment '/*' - missing closing '*/'.",
                 startLine, startCol);
         }
@@ -254,7 +254,7 @@ namespace TalnoLor.HdlEngine.Lexer
                         if (!_isSystemVerilog)
                         {
                             rawValue.Append(Advance());
-                            Error("HDLL0012",
+                            Error(LexerDiagnosticId.StringNewlineMustBeEscaped,
                                 "A string literal cannot span multiple source lines.",
                                 startLine, startCol);
                             Emit(TokenKind.UnterminatedString, rawValue.ToString(),
@@ -286,7 +286,7 @@ namespace TalnoLor.HdlEngine.Lexer
                             hex = hex * 16 + Convert.ToInt32(Current.ToString(), 16);
                             rawValue.Append(Advance());
                         }
-                        if (i == 0) Error("HDLL0013",
+                        if (i == 0) Error(LexerDiagnosticId.InvalidStringEscapeSequence,
                             "'\\x' escape requires at least one hexadecimal digit.",
                             startLine, startCol);
                         if (i > 0) content.Append((char)hex);
@@ -294,7 +294,7 @@ namespace TalnoLor.HdlEngine.Lexer
                     }
                     var d = Advance();
                     rawValue.Append(d);
-                    if (!ValidSimpleEscapes.Contains(d)) Error("HDLL0013",
+                    if (!ValidSimpleEscapes.Contains(d)) Error(LexerDiagnosticId.InvalidStringEscapeSequence,
                         $"'\\{d}' is not a recognized string escape sequence.",
                         startLine, startCol);
                     content.Append(DecodeSimpleEscape(d));
@@ -304,7 +304,7 @@ namespace TalnoLor.HdlEngine.Lexer
                 {
                     Emit(TokenKind.UnterminatedString, rawValue.ToString(),
                         startLine, startCol);
-                    Error("HDLL0003",
+                    Error(LexerDiagnosticId.UnterminatedString,
                         "Unterminated string literal - missing closing '\"'.",
                         startLine, startCol);
                     return;
@@ -313,7 +313,7 @@ namespace TalnoLor.HdlEngine.Lexer
                 rawValue.Append(Advance());
             }
             Emit(TokenKind.UnterminatedString, rawValue.ToString(), startLine, startCol, content.ToString());
-            Error("HDLL0003",
+            Error(LexerDiagnosticId.UnterminatedString,
                 "Unterminated string literal - missing closing '\"'.",
                 startLine, startCol);
         }
@@ -349,7 +349,7 @@ namespace TalnoLor.HdlEngine.Lexer
             }
 
             EmitSpanToken(TokenKind.UnterminatedTripleQuotedString, startLine, startCol);
-            Error("HDLL0017", "Triple-quoted string literal was not closed with '\"\"\"'.",
+            Error(LexerDiagnosticId.UnterminatedTripleQuotedString, "Triple-quoted string literal was not closed with '\"\"\"'.",
                 startLine, startCol);
         }
         
@@ -417,7 +417,7 @@ namespace TalnoLor.HdlEngine.Lexer
                 if (hasDigitsAfterDot)
                     Span(char.IsDigit);
                 else
-                    Error("HDLL0011", "A real literal must have at least one digit after the decimal point.", startLine, startCol);
+                    Error(LexerDiagnosticId.MalformedRealLiteral, "A real literal must have at least one digit after the decimal point.", startLine, startCol);
                 
                 TryConsumeExponent(startLine, startCol);
                 var realKind = TokenKind.RealLiteral;
@@ -466,13 +466,13 @@ namespace TalnoLor.HdlEngine.Lexer
 
             if (checkPos >= _source.Length || !IsBaseLetterChar(_source[checkPos]))
             {
-                Error("HDLL0005", "A based number literal must have a valid base specifier (b, o, d, h, optionally preceded by s) after the apostrophe.",
+                Error(LexerDiagnosticId.InvalidBasedNumberSyntax, "A based number literal must have a valid base specifier (b, o, d, h, optionally preceded by s) after the apostrophe.",
                     startLine, startCol);
                 Emit(TokenKind.IntegerLiteral, sizeDigits, startLine, startCol); // TO RECOVER BTW
                 return;
             }
             if (gap > 0)
-                Error("HDLL0006", "White space is not allowed between the apostrophe and the base format character in a based number.", startLine, startCol);
+                Error(LexerDiagnosticId.BasedNumberBaseWhitespace, "White space is not allowed between the apostrophe and the base format character in a based number.", startLine, startCol);
 
             Advance();
             for (var i = 0; i < gap; i++) Advance();
@@ -505,7 +505,7 @@ namespace TalnoLor.HdlEngine.Lexer
 
             if (Current is '+' or '-')
             {
-                Error("HDLL0007", "A plus or minus sign immediately after the base format character is illegal.",
+                Error(LexerDiagnosticId.BasedNumberSignAfterBase, "A plus or minus sign immediately after the base format character is illegal.",
                     startLine, startCol);
                 EmitSpanToken(TokenKind.BasedIntegerLiteral, startLine, startCol); // recover
                 return;
@@ -514,14 +514,14 @@ namespace TalnoLor.HdlEngine.Lexer
             var value = Span(ch => char.IsLetterOrDigit(ch) || ch == '_' || ch == '?');
             if (value.Length > 0 && value[0] == '_')
             {
-                Error("HDLL0010", "An underscore cannot be the first character of a number's value.", startLine, startCol);
+                Error(LexerDiagnosticId.NumberLeadingUnderscore, "An underscore cannot be the first character of a number's value.", startLine, startCol);
             }
 
             ValidateBaseDigits(value, baseChar, startLine, startCol);
             
             var sizeClean = sizeDigits.Replace("_", "");
             if (sizeClean.Length > 0 && sizeClean.TrimStart('0').Length == 0)
-                Error("HDLL0018", "The size portion of a based number must be a nonzero unsigned decimal number.", startLine, startCol);
+                Error(LexerDiagnosticId.NumberZeroSize, "The size portion of a based number must be a nonzero unsigned decimal number.", startLine, startCol);
             
             if (_basedLiteralGapConsumed)
             {
@@ -529,7 +529,7 @@ namespace TalnoLor.HdlEngine.Lexer
                 var raw = _source[_tokenStartOffset.._pos];
                 var normalized = raw.Replace(" ", "").Replace("\t", "");
                 if (whitespaceGap)
-                    Warning("HDLL0020",
+                    Warning(LexerDiagnosticId.BasedNumberValueWhitespace,
                         $"White space separates the base format from the value digits in '{raw}'; " +
                         $"write '{normalized}' so every tool reads it as one literal.",
                         startLine, startCol);
@@ -592,11 +592,11 @@ namespace TalnoLor.HdlEngine.Lexer
             }
             if (baseChar == 'd' && fillCount > 0 && (decimalDigitCount > 0 || fillCount > 1))
             {
-                Error("HDLL0009", "A decimal number may only contain a single x, z, or ? digit, never mixed with ordinary digits or repeated.", line, col);
+                Error(LexerDiagnosticId.DecimalXzqMisuse, "A decimal number may only contain a single x, z, or ? digit, never mixed with ordinary digits or repeated.", line, col);
                 return;
             }
             if (invalidSeen)
-                Error("HDLL0008", $"The number literal contains a digit that is not legal for base '{baseChar}'.", line, col);
+                Error(LexerDiagnosticId.NumberIllegalDigitForBase, $"The number literal contains a digit that is not legal for base '{baseChar}'.", line, col);
         }
 
         private void TryConsumeExponent(int line, int col)
@@ -605,7 +605,7 @@ namespace TalnoLor.HdlEngine.Lexer
             Advance();
             if (Current is '+' or '-') Advance();
             if (Span(char.IsDigit).Length == 0)
-                Error("HDLL0011", "A real literal exponent must have at least one digit.", line, col);
+                Error(LexerDiagnosticId.MalformedRealLiteral, "A real literal exponent must have at least one digit.", line, col);
         }
         
         // True when the E or e is followed by an optional sign and then a digit.
@@ -639,11 +639,11 @@ namespace TalnoLor.HdlEngine.Lexer
 
             if (_isSystemVerilog && IsTimeUnitShapedRunAhead(out var unknownRun))
             {
-                Error("HDLL0019", $"'{unknownRun}' is not a valid time unit; use s, ms, us, ns, ps or fs.", line, col);
+                Error(LexerDiagnosticId.InvalidTimeLiteralUnit, $"'{unknownRun}' is not a valid time unit; use s, ms, us, ns, ps or fs.", line, col);
                 return;
             }
             if (char.IsLetter(Current) || Current == '_' || Current == '$')
-                Error("HDLL0014", "A simple identifier must start with a letter or underscore, " +
+                Error(LexerDiagnosticId.InvalidSimpleIdentifier, "A simple identifier must start with a letter or underscore, " +
                                   "not a digit.", line, col);
         }
 
