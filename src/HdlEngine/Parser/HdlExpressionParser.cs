@@ -24,7 +24,7 @@ internal static class HdlExpressionParser
         if (c.Pos < tokens.Count)
         {
             Token extra = tokens[c.Pos];
-            c.Error("HDLP0058", $"Unexpected '{extra.Text}' after expression.",
+            c.Error(ParseDiagnosticId.TrailingTokensAfterExpression, $"Unexpected '{extra.Text}' after expression.",
                 extra.Line, extra.Column, extra.Text,
                 c.Diagnostics.Count > 0 ? HdlDiagnosticOrigin.Recovery : HdlDiagnosticOrigin.Direct);
         }
@@ -106,7 +106,7 @@ internal static class HdlExpressionParser
         {
             if (!TryConsume(TokenKind.RBracket, out _))
             {
-                Error("HDLP0051", "Expected ']' to close the range.", Current.Line, Current.Column, Current.Text);
+                Error(ParseDiagnosticId.ExpectedCloseBracketInExpression, "Expected ']' to close the range.", Current.Line, Current.Column, Current.Text);
             }
         }
 
@@ -153,7 +153,7 @@ internal static class HdlExpressionParser
             if (!_depthReported)
             {
                 _depthReported = true;
-                Error("HDLP0147",
+                Error(ParseDiagnosticId.RecursionLimitExceeded,
                     $"Expression nesting exceeds the supported depth of {MaxDepth}. Parsing of this expression stopped.",
                     Current.Line, Current.Column, IsEof ? "" : Current.Text);
             }
@@ -194,7 +194,7 @@ internal static class HdlExpressionParser
             ExpressionSyntax whenTrue = ParseExpression();
             if (!TryConsume(TokenKind.Colon, out _))
             {
-                Error("HDLP0053", "Expected ':' in conditional expression.",
+                Error(ParseDiagnosticId.ExpectedColonInConditional, "Expected ':' in conditional expression.",
                     Current.Line, Current.Column, Current.Text);
             }
             ExpressionSyntax whenFalse = ParseExpression();
@@ -293,7 +293,7 @@ internal static class HdlExpressionParser
 
             if (!IsKind(TokenKind.LBrace))
             {
-                Error("HDLP0118", "Expected '{' to start the 'inside' set.",
+                Error(ParseDiagnosticId.MalformedInsideSet, "Expected '{' to start the 'inside' set.",
                     Current.Line, Current.Column, Current.Text);
                 return node;
             }
@@ -313,7 +313,7 @@ internal static class HdlExpressionParser
                     items.Add(ParseExpression());
                     if (Pos == itemStart)
                     {
-                        Error("HDLP0118", $"Unexpected '{Current.Text}' in the 'inside' set.",
+                        Error(ParseDiagnosticId.MalformedInsideSet, $"Unexpected '{Current.Text}' in the 'inside' set.",
                             Current.Line, Current.Column, Current.Text);
                         break;
                     }
@@ -321,7 +321,7 @@ internal static class HdlExpressionParser
                 while (TryConsume(TokenKind.Comma, out _));
                 if (!TryConsume(TokenKind.RBrace, out _))
                 {
-                    Error("HDLP0118", "Expected '}' to close the 'inside' set.",
+                    Error(ParseDiagnosticId.MalformedInsideSet, "Expected '}' to close the 'inside' set.",
                         inside.Line, inside.Column, inside.Text);
                 }
                 return node;
@@ -340,7 +340,7 @@ internal static class HdlExpressionParser
             ExpressionSyntax lower = ParseExpression();
             if (!TryConsume(TokenKind.Colon, out _))
             {
-                Error("HDLP0119", "Expected ':' between the bounds of a value range.",
+                Error(ParseDiagnosticId.MalformedValueRange, "Expected ':' between the bounds of a value range.",
                     Current.Line, Current.Column, Current.Text);
                 ExpectCloseBracket();
                 return new ValueRangeExpressionSyntax(lower, lower, open.Line, open.Column);
@@ -356,7 +356,7 @@ internal static class HdlExpressionParser
             if (!IsKind(TokenKind.Keyword) && !IsKind(TokenKind.Identifier)
                 && !IsKind(TokenKind.EscapedIdentifier))
             {
-                Error("HDLP0049", "Expected a member name after '.'.",
+                Error(ParseDiagnosticId.ExpectedExpressionOperand, "Expected a member name after '.'.",
                     Current.Line, Current.Column, Current.Text);
                 return target;
             }
@@ -381,7 +381,7 @@ internal static class HdlExpressionParser
             call.WithColumn = with.Column;
             if (!IsKind(TokenKind.LParen))
             {
-                Error("HDLP0121", "Expected '(' after 'with' in an array method clause.",
+                Error(ParseDiagnosticId.MalformedConstraintWithClause, "Expected '(' after 'with' in an array method clause.",
                     Current.Line, Current.Column, Current.Text);
                 return;
             }
@@ -395,7 +395,7 @@ internal static class HdlExpressionParser
             call.WithExpression = ParseExpression();
             if (!TryConsume(TokenKind.RParen, out _))
             {
-                Error("HDLP0121", "Expected ')' to close the 'with' clause.",
+                Error(ParseDiagnosticId.MalformedConstraintWithClause, "Expected ')' to close the 'with' clause.",
                     Current.Line, Current.Column, Current.Text);
             }
         }
@@ -416,7 +416,7 @@ internal static class HdlExpressionParser
 
             if (!TryConsume(TokenKind.RParen, out _))
             {
-                Error("HDLP0050", "Expected ')' to close the argument list.",
+                Error(ParseDiagnosticId.ExpectedCloseParenInExpression, "Expected ')' to close the argument list.",
                     Current.Line, Current.Column, Current.Text);
             }
             return args;
@@ -431,7 +431,7 @@ internal static class HdlExpressionParser
             {
                 if (!TryConsume(TokenKind.RBracket, out _))
                 {
-                    Error("HDLP0051", "Expected ']' to close select.",
+                    Error(ParseDiagnosticId.ExpectedCloseBracketInExpression, "Expected ']' to close select.",
                         Current.Line, Current.Column, Current.Text);
                 }
             }
@@ -465,7 +465,7 @@ internal static class HdlExpressionParser
             if (IsKind(TokenKind.Star) && PeekNext.Kind == TokenKind.Colon)
             {
                 Token bad = Current;
-                Error("HDLP0084",
+                Error(ParseDiagnosticId.InvalidIndexedPartSelectDirection,
                     "Invalid indexed part-select direction '*:' - expected '+:' or '-:'.",
                     bad.Line, bad.Column, "*:");
                 Advance(); // consume '*'
@@ -544,7 +544,7 @@ internal static class HdlExpressionParser
                         Advance(); // ::
                         if (!IsKind(TokenKind.Identifier))
                         {
-                            Error("HDLP0120", "Expected a name after 'local::'.",
+                            Error(ParseDiagnosticId.MalformedLocalScopeReference, "Expected a name after 'local::'.",
                                 Current.Line, Current.Column, Current.Text);
                             return new MissingExpressionSyntax(localKw.Line, localKw.Column);
                         }
@@ -593,7 +593,7 @@ internal static class HdlExpressionParser
                             }
                             if (!TryConsume(TokenKind.RParen, out _))
                             {
-                                Error("HDLP0056", "Expected ')' after 'new' constructor arguments.",
+                                Error(ParseDiagnosticId.MalformedFunctionCallArguments, "Expected ')' after 'new' constructor arguments.",
                                     Current.Line, Current.Column, Current.Text);
                             }
                         }
@@ -643,7 +643,7 @@ internal static class HdlExpressionParser
                     ExpressionSyntax inner = ParseExpression();
                     if (!TryConsume(TokenKind.RParen, out _))
                     {
-                        Error("HDLP0050", "Expected ')' to close parenthesized expression.",
+                        Error(ParseDiagnosticId.ExpectedCloseParenInExpression, "Expected ')' to close parenthesized expression.",
                             Current.Line, Current.Column, Current.Text);
                     }
                     return new ParenthesizedExpressionSyntax(inner, open.Line, open.Column);
@@ -678,7 +678,7 @@ internal static class HdlExpressionParser
             }
 
             string cur = IsEof ? "end of expression" : $"'{Current.Text}'";
-            Error("HDLP0049", $"Expected an expression, found {cur}.", Current.Line, Current.Column,
+            Error(ParseDiagnosticId.ExpectedExpressionOperand, $"Expected an expression, found {cur}.", Current.Line, Current.Column,
                 IsEof ? "" : Current.Text);
             Token p = Current;
             return new MissingExpressionSyntax(p.Line, p.Column);
@@ -687,7 +687,7 @@ internal static class HdlExpressionParser
         // Records a SystemVerilog-only construct used while parsing plain Verilog.
         private void ErrorSvOnly(string constructText, string displayName, int line, int column) =>
             Error(
-                "HDLP0149",
+                ParseDiagnosticId.SystemVerilogConstructInVerilog,
                 HdlLanguageFeaturePolicy.BuildMessage(constructText, displayName),
                 line, column, constructText);
 
@@ -713,7 +713,7 @@ internal static class HdlExpressionParser
             Token lp;
             if (!TryConsume(TokenKind.LParen, out lp))
             {
-                Error("HDLP0082", "Expected '(' after cast type/size - e.g. 8'(expr), signed'(expr), my_type'(expr).",
+                Error(ParseDiagnosticId.ExpectedOpenParenInCast, "Expected '(' after cast type/size - e.g. 8'(expr), signed'(expr), my_type'(expr).",
                     Current.Line, Current.Column, Current.Text);
                 return new CastExpressionSyntax(sizeExpr, typeName, signingKeyword, new MissingExpressionSyntax(Current.Line, Current.Column), line, column);
             }
@@ -721,7 +721,7 @@ internal static class HdlExpressionParser
             ExpressionSyntax inner = ParseExpression();
             if (!TryConsume(TokenKind.RParen, out _))
             {
-                Error("HDLP0050", "Expected ')' to close cast.", Current.Line, Current.Column, Current.Text);
+                Error(ParseDiagnosticId.ExpectedCloseParenInExpression, "Expected ')' to close cast.", Current.Line, Current.Column, Current.Text);
             }
             return new CastExpressionSyntax(sizeExpr, typeName, signingKeyword, inner, line, column);
         }
@@ -739,7 +739,7 @@ internal static class HdlExpressionParser
 
             if (_assignmentPatternDepth >= MaxAssignmentPatternDepth)
             {
-                Error("HDLP0189", "Assignment patterns are nested more than " + MaxAssignmentPatternDepth + " deep; "
+                Error(ParseDiagnosticId.MalformedAssignmentPattern, "Assignment patterns are nested more than " + MaxAssignmentPatternDepth + " deep; "
                     + "the rest of this pattern was not analyzed.",
                     line, column, "'{");
                 SkipToPatternEnd();
@@ -762,7 +762,7 @@ internal static class HdlExpressionParser
                 {
                     if (IsStrongBoundaryKeyword())
                     {
-                        Error("HDLP0189", "Expected '}' to close the assignment pattern before '" + Current.Text + "'.",
+                        Error(ParseDiagnosticId.MalformedAssignmentPattern, "Expected '}' to close the assignment pattern before '" + Current.Text + "'.",
                             line, column, Current.Text);
                         return pattern;
                     }
@@ -780,7 +780,7 @@ internal static class HdlExpressionParser
                     {
                         if (seenDefault && !defaultDiagEmitted)
                         {
-                            Error("HDLP0190", "An assignment pattern may contain at most one 'default:' entry.",
+                            Error(ParseDiagnosticId.DuplicateAssignmentPatternDefault, "An assignment pattern may contain at most one 'default:' entry.",
                                 entryLine, entryCol, "default");
                             defaultDiagEmitted = true;
                         }
@@ -811,7 +811,7 @@ internal static class HdlExpressionParser
 
             if (!TryConsume(TokenKind.RBrace, out _))
             {
-                Error("HDLP0189", "Expected '}' to close the assignment pattern.",
+                Error(ParseDiagnosticId.MalformedAssignmentPattern, "Expected '}' to close the assignment pattern.",
                     Current.Line, Current.Column, Current.Text);
             }
             return pattern;
@@ -847,7 +847,7 @@ internal static class HdlExpressionParser
             ConcatenationExpressionSyntax body = new(items, open.Line, open.Column);
             if (!TryConsume(TokenKind.RBrace, out _))
             {
-                Error("HDLP0189", "Expected '}' to close a replicated assignment-pattern entry.",
+                Error(ParseDiagnosticId.MalformedAssignmentPattern, "Expected '}' to close a replicated assignment-pattern entry.",
                     Current.Line, Current.Column, Current.Text);
             }
             return new ReplicationExpressionSyntax(count, body, count.Line, count.Column);
@@ -944,7 +944,7 @@ internal static class HdlExpressionParser
             }
             if (!TryConsume(TokenKind.RParen, out _))
             {
-                string id = isSystemCall ? "HDLP0057" : "HDLP0056";
+                string id = isSystemCall ? ParseDiagnosticId.MalformedSystemFunctionCall : ParseDiagnosticId.MalformedFunctionCallArguments;
                 Error(id, $"Expected ')' after arguments to '{name}'.", Current.Line, Current.Column, Current.Text);
             }
             return new CallExpressionSyntax(name, args, isSystemCall, line, column);
@@ -985,7 +985,7 @@ internal static class HdlExpressionParser
             // An empty concatenation `{}` is invalid; report it and return an empty concatenation.
             if (IsKind(TokenKind.RBrace))
             {
-                Error("HDLP0054", "Empty '{}' is not a valid concatenation.",
+                Error(ParseDiagnosticId.MalformedConcatenationItem, "Empty '{}' is not a valid concatenation.",
                     Current.Line, Current.Column, Current.Text);
                 Advance(); // consume }
                 return new ConcatenationExpressionSyntax(new List<ExpressionSyntax>(), open.Line, open.Column);
@@ -999,7 +999,7 @@ internal static class HdlExpressionParser
             if (first is MissingExpressionSyntax
                 && (IsKind(TokenKind.GreaterThan) || IsKind(TokenKind.LessThan)))
             {
-                Error("HDLP0089", "'" + Current.Text + "' is not a valid streaming concatenation operator here - did you mean '>>' or '<<'?",
+                Error(ParseDiagnosticId.InvalidStreamingConcatOperator, "'" + Current.Text + "' is not a valid streaming concatenation operator here - did you mean '>>' or '<<'?",
                     Current.Line, Current.Column, Current.Text);
                 Advance(); // consume the operator token
                 SkipToMatchingCloseBrace();
@@ -1020,12 +1020,12 @@ internal static class HdlExpressionParser
                         maybeInner.Line, maybeInner.Column);
                 if (!TryConsume(TokenKind.RBrace, out _))
                 {
-                    Error("HDLP0052", "Expected '}' to close replication.",
+                    Error(ParseDiagnosticId.ExpectedCloseBraceInExpression, "Expected '}' to close replication.",
                         Current.Line, Current.Column, Current.Text);
                 }
                 if (body.Items.Count == 0)
                 {
-                    Error("HDLP0055", "Replication body must not be empty.", open.Line, open.Column);
+                    Error(ParseDiagnosticId.MalformedReplication, "Replication body must not be empty.", open.Line, open.Column);
                 }
                 return new ReplicationExpressionSyntax(first, body, open.Line, open.Column);
             }
@@ -1038,7 +1038,7 @@ internal static class HdlExpressionParser
                 Token comma = Advance();
                 if (IsKind(TokenKind.RBrace))
                 {
-                    Error("HDLP0054", "Expected an expression after ',' in concatenation.",
+                    Error(ParseDiagnosticId.MalformedConcatenationItem, "Expected an expression after ',' in concatenation.",
                         comma.Line, comma.Column, comma.Text);
                     break;
                 }
@@ -1048,13 +1048,13 @@ internal static class HdlExpressionParser
             // Anything other than ',' or '}' after an item means a missing comma.
             if (!IsKind(TokenKind.Comma) && !IsKind(TokenKind.RBrace) && !IsEof)
             {
-                Error("HDLP0054", $"Expected ',' or '}}', found '{Current.Text}'.",
+                Error(ParseDiagnosticId.MalformedConcatenationItem, $"Expected ',' or '}}', found '{Current.Text}'.",
                     Current.Line, Current.Column, Current.Text);
             }
 
             if (!TryConsume(TokenKind.RBrace, out _))
             {
-                Error("HDLP0052", "Expected '}' to close concatenation.",
+                Error(ParseDiagnosticId.ExpectedCloseBraceInExpression, "Expected '}' to close concatenation.",
                     Current.Line, Current.Column, Current.Text);
             }
             return new ConcatenationExpressionSyntax(items, open.Line, open.Column);
@@ -1105,7 +1105,7 @@ internal static class HdlExpressionParser
             // Body: a required `{ e1, e2, ... }` (nested braces, replication, or concatenation).
             if (!IsKind(TokenKind.LBrace))
             {
-                Error("HDLP0083", "Expected '{' to open the streamed expression list after a streaming operator - "
+                Error(ParseDiagnosticId.ExpectedOpenBraceInStreamingConcat, "Expected '{' to open the streamed expression list after a streaming operator - "
                     + "e.g. {>>{a}}, {<<4{a,b}}.", Current.Line, Current.Column, Current.Text);
                 return new StreamingConcatenationExpressionSyntax(pushLeft, sizeExpr,
                     new ConcatenationExpressionSyntax(new List<ExpressionSyntax>(), open.Line, open.Column),
@@ -1120,7 +1120,7 @@ internal static class HdlExpressionParser
                     bodyParsed.Line, bodyParsed.Column);
             if (!TryConsume(TokenKind.RBrace, out _))
             {
-                Error("HDLP0052", "Expected '}' to close streaming concatenation.",
+                Error(ParseDiagnosticId.ExpectedCloseBraceInExpression, "Expected '}' to close streaming concatenation.",
                     Current.Line, Current.Column, Current.Text);
             }
             return new StreamingConcatenationExpressionSyntax(pushLeft, sizeExpr, bodyConcat,
