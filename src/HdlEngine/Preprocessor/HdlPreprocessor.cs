@@ -133,13 +133,13 @@ internal static class HdlPreprocessor
         cancellationToken.ThrowIfCancellationRequested();
 
         if (ctx.InsideTranslateOff)
-            AddDiagnostic(ctx, "HDLX0015",
+            AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.UnterminatedTranslateOff,
                 PreprocessorSeverity.Error,
                 "'translate_off' is missing a matching 'translate_on'.",
                 ctx.TranslateOffStartLine, file: ctx.TranslateOffStartFile);
 
         if (ctx.InsideProtected)
-            AddDiagnostic(ctx, "HDLX0024",
+            AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.UnterminatedProtectedRegion,
                 PreprocessorSeverity.Warning,
                 "'`pragma protect begin_protected' is missing a matching 'end_protected'; the rest of the file was treated as protected content.",
                 ctx.ProtectedStartLine, file: ctx.ProtectedStartFile);
@@ -286,7 +286,7 @@ internal static class HdlPreprocessor
                         ctx.InsideTranslateOff = false;
                     }
                     else if (hasTranslateOff)
-                        AddDiagnostic(ctx, "HDLX0017",
+                        AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.NestedTranslateOff,
                             PreprocessorSeverity.Error,
                             "Nested 'translate_off' is not supported; the existing ignored region " +
                             "continues unchanged (only the next 'translate_on' closes it).",
@@ -307,7 +307,7 @@ internal static class HdlPreprocessor
                 }
                 if (hasTranslateOn)
                 {
-                    AddDiagnostic(ctx, "HDLX0016",
+                    AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.TranslateOnWithoutTranslateOff,
                         PreprocessorSeverity.Error,
                         "'translate_on' has no matching 'translate_off'.", lineNumber, filePath);
                     EmitLine(ctx, "", filePath, lineNumber, isFromInclude: includeDepth > 0);
@@ -365,7 +365,7 @@ internal static class HdlPreprocessor
                 {
                     ctx.Macros.TryGet(gathered.MacroName!, out var definition);
                     var definedAt = definition is not null ? $" (macro `{gathered.MacroName} defined at {DisplayPath(definition.OriginalFilePath)}:{definition.OriginalLine})" : "";
-                    AddDiagnostic(ctx, "HDLX0013", PreprocessorSeverity.Error,
+                    AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.MalformedMacroInvocation, PreprocessorSeverity.Error,
                         $"Macro `{gathered.MacroName}(...) invocation never finds a matching ')' before " +
                         $"end of file or the next compiler directive.{definedAt}",
                         lineNumber,
@@ -415,7 +415,7 @@ internal static class HdlPreprocessor
             var unterminated = ctx.ConditionalStack[^1];
             ctx.ConditionalStack.RemoveAt(ctx.ConditionalStack.Count - 1);
             ctx.UnterminatedIfDirectiveLines.Add(unterminated.DirectiveLine);
-            AddDiagnostic(ctx, "HDLX0004",
+            AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.UnbalancedConditional,
                 PreprocessorSeverity.Error,
                 "`ifdef/`ifndef is missing a matching `endif.",
                 unterminated.DirectiveLine,
@@ -665,7 +665,7 @@ internal static class HdlPreprocessor
             case "endcelldefine":
                 if (!ctx.ActiveCelldefine)
                 {
-                    AddDiagnostic(ctx, "HDLX0001",
+                    AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.InvalidCompilerDirective,
                         PreprocessorSeverity.Warning, "`endcelldefine has no matching `celldefine.", line,
                         filePath, column);
                     Record(ctx, name, value, line, column, filePath, HdlDirectiveDisposition.Malformed);
@@ -684,7 +684,7 @@ internal static class HdlPreprocessor
                 }
                 else
                 {
-                    AddDiagnostic(ctx, "HDLX0001",
+                    AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.InvalidCompilerDirective,
                         PreprocessorSeverity.Warning,
                         "`unconnected_drive requires 'pull0' or 'pull1', found '" + value + "'.",
                         line, filePath, column);
@@ -694,7 +694,7 @@ internal static class HdlPreprocessor
             case "nounconnected_drive":
                 if (ctx.ActiveUnconnectedDrive == null)
                 {
-                    AddDiagnostic(ctx, "HDLX0001",
+                    AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.InvalidCompilerDirective,
                         PreprocessorSeverity.Warning,
                         "`nounconnected_drive has no matching `unconnected_drive.",
                         line, filePath, column);
@@ -711,7 +711,7 @@ internal static class HdlPreprocessor
                 // Recognized but not honoured: the file is analyzed under a
                 // single keyword set, so the user is told instead of the
                 // directive being silently ignored.
-                AddDiagnostic(ctx, "HDLX0019",
+                AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.UnsupportedCompilerDirective,
                     PreprocessorSeverity.Warning,
                     $"`{name} is recognized but keyword-version switching is not " +
                     "applied by this analyzer; the file is analyzed under its " +
@@ -726,7 +726,7 @@ internal static class HdlPreprocessor
                 Record(ctx, name, value, line, column, filePath, HdlDirectiveDisposition.Preserved);
                 return;
             case "endprotected":
-                AddDiagnostic(ctx, "HDLX0001",
+                AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.InvalidCompilerDirective,
                     PreprocessorSeverity.Warning, "`endprotected has no matching `protected.", line,
                     filePath, column);
                 Record(ctx, name, value, line, column, filePath, HdlDirectiveDisposition.Malformed);
@@ -854,7 +854,7 @@ internal static class HdlPreprocessor
     {
         if (ctx.ConditionalStack.Count == 0)
         {
-            AddDiagnostic(ctx, "HDLX0004",
+            AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.UnbalancedConditional,
                 PreprocessorSeverity.Error,
                 "`elsif has no matching `ifdef/`ifndef.", line, filePath);
             return;
@@ -862,7 +862,7 @@ internal static class HdlPreprocessor
         var frame = ctx.ConditionalStack[^1];
         if (frame.SeenElse)
         {
-            AddDiagnostic(ctx, "HDLX0004",
+            AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.UnbalancedConditional,
                 PreprocessorSeverity.Error,
                 "`elsif is not valid after `else.", line, filePath);
             return;
@@ -879,7 +879,7 @@ internal static class HdlPreprocessor
     {
         if (ctx.ConditionalStack.Count == 0)
         {
-            AddDiagnostic(ctx, "HDLX0004",
+            AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.UnbalancedConditional,
                 PreprocessorSeverity.Error,
                 "`else has no matching `ifdef/`ifndef.", line, filePath);
             return;
@@ -887,7 +887,7 @@ internal static class HdlPreprocessor
         var frame = ctx.ConditionalStack[^1];
         if (frame.SeenElse)
         {
-            AddDiagnostic(ctx, "HDLX0004",
+            AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.UnbalancedConditional,
                 PreprocessorSeverity.Error,
                 "Duplicate `else for the same `ifdef/`ifndef.", line, filePath);
             return;
@@ -902,7 +902,7 @@ internal static class HdlPreprocessor
     {
         if (ctx.ConditionalStack.Count == 0)
         {
-            AddDiagnostic(ctx, "HDLX0004",
+            AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.UnbalancedConditional,
                 PreprocessorSeverity.Error,
                 "Unmatched `endif - no matching `ifdef/`ifndef.", line, filePath);
             return;
@@ -920,7 +920,7 @@ internal static class HdlPreprocessor
         var name = args[nameStart..idx];
         if (name.Length == 0 || (!char.IsLetter(name[0]) && name[0] != '_'))
         {
-            AddDiagnostic(ctx, "HDLX0003",
+            AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.InvalidMacroDefine,
                 PreprocessorSeverity.Error,
                 "`define is missing a valid macro name.", line, filePath);
             return;
@@ -934,7 +934,7 @@ internal static class HdlPreprocessor
             var (parsedParams, afterParen, malformed) = ParseMacroParameterList(args, idx);
             if (malformed)
             {
-                AddDiagnostic(ctx, "HDLX0003", PreprocessorSeverity.Error,
+                AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.InvalidMacroDefine, PreprocessorSeverity.Error,
                     $"`define {name}(...) is missing a closing ')'.", line, filePath);
                 return;
             }
@@ -945,7 +945,7 @@ internal static class HdlPreprocessor
             {
                 if (parsedParams[p].IsVariadic && p != parsedParams.Count - 1)
                 {
-                    AddDiagnostic(ctx, "HDLX0003", PreprocessorSeverity.Error,
+                    AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.InvalidMacroDefine, PreprocessorSeverity.Error,
                         $"`define {name}(...): only the last parameter may be " +
                         $"variadic ('{parsedParams[p].Name}...').", line, filePath);
                     return;
@@ -961,7 +961,7 @@ internal static class HdlPreprocessor
                 if (parsedParams[p].DefaultValue != null) sawDefault = true;
                 else if (sawDefault)
                 {
-                    AddDiagnostic(ctx, "HDLX0003", PreprocessorSeverity.Error,
+                    AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.InvalidMacroDefine, PreprocessorSeverity.Error,
                         $"`define {name}(...): parameter '{parsedParams[p].Name}' " +
                         $"has no default value, but an earlier parameter does - " +
                         $"default values must be trailing.", line, filePath);
@@ -977,7 +977,7 @@ internal static class HdlPreprocessor
 
         if (ctx.Macros.Contains(name))
         {
-            AddDiagnostic(ctx, "HDLX0008",
+            AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.MacroRedefinition,
                 PreprocessorSeverity.Warning,
                 $"Macro `{name} redefines a previous definition.", line, filePath);
         }
@@ -1093,7 +1093,7 @@ internal static class HdlPreprocessor
             ctx.ActiveTimescale = normalized;
             return;
         }
-        AddDiagnostic(ctx, "HDLX0006",
+        AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.InvalidTimescale,
             PreprocessorSeverity.Error,
             "Invalid `timescale directive: '" + args.Trim() + "'.", line, filePath);
     }
@@ -1106,7 +1106,7 @@ internal static class HdlPreprocessor
             ctx.ActiveDefaultNettype = value;
             return;
         }
-        AddDiagnostic(ctx, "HDLX0002",
+        AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.InvalidDefaultNettype,
             PreprocessorSeverity.Error,
             "Invalid `default_nettype value: '" + value + "'.", line, filePath);
     }
@@ -1120,7 +1120,7 @@ internal static class HdlPreprocessor
         var raw = ExtractQuotedPath(args, out var malformed);
         if (malformed || raw.Length == 0)
         {
-            AddDiagnostic(ctx, "HDLX0005", PreprocessorSeverity.Error,
+            AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.InvalidInclude, PreprocessorSeverity.Error,
                 "Invalid `include directive syntax: '" + args.Trim() + "'.", line, filePath);
             return;
         }
@@ -1169,7 +1169,7 @@ internal static class HdlPreprocessor
                     0 => "no include directories are configured",
                     _ => ctx.IncludeDirectories.Count + " configured include directories were checked",
                 };
-                AddDiagnostic(ctx, "HDLX0022", PreprocessorSeverity.Error,
+                AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.IncludeOutsideAllowedRoots, PreprocessorSeverity.Error,
                     $"`include \"{raw}\" was not read: it resolves outside the folders " +
                     $"this analysis may read (the project folder, the folders of the " +
                     $"project's HDL files, the configured include directories, and this " +
@@ -1187,7 +1187,7 @@ internal static class HdlPreprocessor
                 raw, line, Reason: "File not found",
                 filePath, resolution, expandedLineIndex));
             ctx.Diagnostics.Add(new HdlPreprocessorDiagnostic(
-                "HDLX0009", PreprocessorSeverity.Error,
+                HdlPreprocessorDiagnosticId.IncludeFileNotFound, PreprocessorSeverity.Error,
                 BuildIncludeNotFoundMessage(resolution, currentDir), line, 1, filePath,
                 IncludeResolution: resolution));
             return;
@@ -1201,7 +1201,7 @@ internal static class HdlPreprocessor
                 filePath, resolution, expandedLineIndex));
             var chain = new List<string>(ctx.IncludeChain) { Path.GetFileName(raw) };
             var chainStr = string.Join(" -> ", chain);
-            AddDiagnostic(ctx, "HDLX0010",
+            AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.IncludeCycle,
                 PreprocessorSeverity.Error,
                 $"Recursive `include cycle detected for '{raw}': {chainStr}.", line, filePath);
             return;
@@ -1211,7 +1211,7 @@ internal static class HdlPreprocessor
             ctx.UnresolvedIncludes.Add(new HdlUnresolvedIncludeRecord(
                 raw, line, Reason: "Maximum include depth exceeded",
                 filePath, resolution, expandedLineIndex));
-            AddDiagnostic(ctx, "HDLX0010",
+            AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.IncludeCycle,
                 PreprocessorSeverity.Error,
                 "`include depth limit exceeded resolving '" + raw + "'.", line, filePath);
             return;
@@ -1240,7 +1240,7 @@ internal static class HdlPreprocessor
                     ctx.UnresolvedIncludes.Add(new HdlUnresolvedIncludeRecord(
                         raw, line, Reason: "File exceeds the safe size limit",
                         filePath, resolution, expandedLineIndex));
-                    AddDiagnostic(ctx, "HDLX0021", PreprocessorSeverity.Error,
+                    AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.SourceFileTooLarge, PreprocessorSeverity.Error,
                         BuildTooLargeMessage(resolvedFile, outcome.ObservedBytes),
                         line, filePath);
                     return;
@@ -1250,7 +1250,7 @@ internal static class HdlPreprocessor
                     ctx.UnresolvedIncludes.Add(new HdlUnresolvedIncludeRecord(
                         raw, line, Reason: "File could not be read",
                         filePath, resolution, expandedLineIndex));
-                    AddDiagnostic(ctx, "HDLX0009", PreprocessorSeverity.Error,
+                    AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.IncludeFileNotFound, PreprocessorSeverity.Error,
                         "Could not read include file '" + resolvedFile + "'.", line, filePath);
                     return;
                 }
@@ -1260,7 +1260,7 @@ internal static class HdlPreprocessor
                 {
                     // The content is accepted, but positions in it are not
                     // presented as trustworthy.
-                    AddDiagnostic(ctx, "HDLX0018", PreprocessorSeverity.Error,
+                    AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.SourceEncodingError, PreprocessorSeverity.Error,
                         $"Include file '{resolvedFile}' {textResult.ProblemDescription}. " +
                         $"Reported positions and names from this file may be wrong. " +
                         $"Re-save the file as UTF-8.", line, filePath);
@@ -1271,7 +1271,7 @@ internal static class HdlPreprocessor
                 ctx.UnresolvedIncludes.Add(new HdlUnresolvedIncludeRecord(
                     raw, line, Reason: "File could not be read",
                     filePath, resolution, expandedLineIndex));
-                AddDiagnostic(ctx, "HDLX0009", PreprocessorSeverity.Error,
+                AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.IncludeFileNotFound, PreprocessorSeverity.Error,
                     "Could not read include file '" + resolvedFile + "'.", line, filePath);
                 return;
             }
@@ -1841,7 +1841,7 @@ internal static class HdlPreprocessor
                     undefHint = $" It was undefined by `undef at {Path.GetFileName(prior.OriginalFilePath)}:{prior.OriginalLine}.";
                     break;
                 }
-                AddDiagnostic(ctx, "HDLX0007", PreprocessorSeverity.Error,
+                AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.UndefinedMacroUsage, PreprocessorSeverity.Error,
                     $"Macro `{name} is used but not defined.{hint}{undefHint}",
                     originalLine,
                     filePath,
@@ -1871,7 +1871,7 @@ internal static class HdlPreprocessor
                 var (parsed, end, malformed) = ParseInvocationArguments(result, afterName);
                 if (malformed)
                 {
-                    AddDiagnostic(ctx, "HDLX0013",
+                    AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.MalformedMacroInvocation,
                         PreprocessorSeverity.Error,
                         $"Macro `{name}(...) invocation is missing a closing ')' " +
                         $"(macro `{name} defined at {DisplayPath(def.OriginalFilePath)}:{def.OriginalLine}).",
@@ -1895,7 +1895,7 @@ internal static class HdlPreprocessor
                 var validationError = ValidateAndBuildArgumentValues(def, args!, out argValues);
                 if (validationError != null)
                 {
-                    AddDiagnostic(ctx, "HDLX0012",
+                    AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.MacroArgumentCountMismatch,
                         PreprocessorSeverity.Error, validationError, originalLine,
                         filePath, start + 1);
                     int remove = Math.Min(argsEnd - start, result.Length - start);
@@ -1984,7 +1984,7 @@ internal static class HdlPreprocessor
         if (ctx.ExpansionBudgetExceeded) return;
         ctx.ExpansionBudgetExceeded = true;
         ctx.RemainingExpansionBudget = 0;
-        AddDiagnostic(ctx, "HDLX0020",
+        AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.MacroExpansionBudgetExceeded,
             PreprocessorSeverity.Error,
             $"Macro expansion exceeded the safe output budget of " +
             $"{MaxMacroExpansionOutputChars.ToString("N0", CultureInfo.InvariantCulture)} characters while " +
@@ -2095,7 +2095,7 @@ internal static class HdlPreprocessor
                 bool nextOk = next is null || char.IsLetterOrDigit(next.Value) || next.Value == '_';
                 if (!prevOk || !nextOk)
                 {
-                    AddDiagnostic(ctx, "HDLX0014",
+                    AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.InvalidTokenPaste,
                         PreprocessorSeverity.Error,
                         $"Token paste ('``') would join '{prev}' and '{next}' into something that " +
                         $"cannot be a single valid token.",
@@ -2115,7 +2115,7 @@ internal static class HdlPreprocessor
         string filePath, int originalLine, int column)
     {
         var chain = string.Join(" -> ", visiting) + " -> " + name;
-        AddDiagnostic(ctx, "HDLX0011",
+        AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.RecursiveMacroExpansion,
             PreprocessorSeverity.Error,
             $"Recursive macro expansion detected for `{name} (chain: {chain}).",
             originalLine, filePath, column + 1);
@@ -2330,7 +2330,7 @@ internal static class HdlPreprocessor
             {
                 ctx.ExpansionBudgetExceeded = true;
                 ctx.RemainingExpansionBudget = 0;
-                AddDiagnostic(ctx, "HDLX0023", PreprocessorSeverity.Error,
+                AddDiagnostic(ctx, HdlPreprocessorDiagnosticId.IncludeOutputBudgetExceeded, PreprocessorSeverity.Error,
                     $"Included files produced more text than the safe budget of " +
                     $"{MaxMacroExpansionOutputChars.ToString("N0", System.Globalization.CultureInfo.InvariantCulture)} " +
                     $"characters. Preprocessing stopped and this file was not fully processed. " +
