@@ -95,7 +95,7 @@ internal enum HdlCorpusFindingDisposition
 }
 
 /// <summary>Corpus coverage is vertical: depth in one language region, never
-/// breadth across unrelated projects (ADR-0039's "one vertical slice"). A
+/// breadth across unrelated projects. A
 /// fixture advances exactly the categories it actually exercises — a file is
 /// never credited with an axis its integration table does not cover.</summary>
 [System.Flags]

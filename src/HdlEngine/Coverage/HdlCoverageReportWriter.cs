@@ -12,7 +12,7 @@ namespace TalnoLor.HdlEngine.Coverage;
 /// Deterministically renders the grammar/rule coverage JSON + human-readable Markdown reports
 /// directly from <see cref="HdlRuleRegistry"/>, <see cref="HdlDiagnosticRegistry"/> and
 /// <see cref="HdlGrammarCoverageManifest"/>' OWN computed data - never a hardcoded percentage
-/// string (Build Requirement 4/5's "do not hand-type numbers" rule). Regenerated (not hand-edited)
+/// string. Regenerated (not hand-edited)
 /// when the <c>DRAVILIA_REGENERATE_DOCS</c> environment variable is set.
 /// </summary>
 internal static class HdlCoverageReportWriter
@@ -20,7 +20,7 @@ internal static class HdlCoverageReportWriter
     private static readonly JsonSerializerOptions JsonOpts = new() { WriteIndented = true };
 
     /// <summary>
-    /// Build Requirement 1: a DOCUMENTATION-ONLY grammar support matrix (no third independently
+    /// A DOCUMENTATION-ONLY grammar support matrix (no third independently
     /// maintained grammar implementation). Every row is derived from the manifest's own fixture
     /// metadata, except the Component column (one of a small, fixed set of pipeline-stage
     /// names) which is NOT stored in the manifest itself and is computed here by
@@ -144,7 +144,7 @@ internal static class HdlCoverageReportWriter
     }
 
     /// <summary>
-    /// Build Requirement 5: a rule-to-implementation coverage matrix, indexed by EXACT rule ID
+    /// A rule-to-implementation coverage matrix, indexed by EXACT rule ID
     /// (never by title - HDLN0001/HDLN0002 and SV1800_0382/SV1800_0383 deliberately share titles).
     /// Built directly from <see cref="HdlRuleCoverageCatalog"/> - the same data that drives the
     /// app's own rule classification (<see cref="HdlRuleClassifier"/>), so this report can never
@@ -706,7 +706,7 @@ internal static class HdlCoverageReportWriter
     /// <summary>
     /// Partially-implemented rules get a dedicated table that explains - per rule, not as one
     /// generic blanket statement - WHY the rule is partial and what full implementation would
-    /// require (build requirement 5).
+    /// require.
     /// </summary>
     private static void AppendPartialRuleTable(StringBuilder sb, IEnumerable<HdlRuleCoverageRow> rows)
     {
@@ -733,7 +733,7 @@ internal static class HdlCoverageReportWriter
     }
 
     /// <summary>
-    /// Build Requirement 9: a diagnostics reference doc sourced DIRECTLY from
+    /// A diagnostics reference doc sourced DIRECTLY from
     /// <see cref="HdlRuleRegistry"/> + <see cref="HdlProjectDiagnosticCatalog"/>'s own
     /// in-memory data (the exact instances the running app itself loads). Initializes
     /// <see cref="HdlRuleRegistry"/> first if that has not happened yet.
@@ -833,7 +833,7 @@ internal static class HdlCoverageReportWriter
     }
 
     /// <summary>
-    /// Build Requirement 6: known unsupported/partial syntax. The count of manifest-tracked
+    /// Known unsupported/partial syntax. The count of manifest-tracked
     /// unsupported/partial cases is computed from the manifest; the narrative explanation
     /// below it lives in an embedded .md resource.
     /// </summary>
@@ -857,7 +857,7 @@ internal static class HdlCoverageReportWriter
     }
 
     /// <summary>
-    /// Build Requirement 8: a diagnostic-ID integrity report. Fails (Status: "Error") if a
+    /// A diagnostic-ID integrity report. Fails (Status: "Error") if a
     /// diagnostic ID is neither a known rule nor an approved fallback, a rule ID is duplicated,
     /// or a diagnostic's Verilog/SystemVerilog rule mirror is missing.
     /// </summary>
@@ -950,7 +950,7 @@ internal static class HdlCoverageReportWriter
     /// <summary>
     /// A machine-readable, versioned grammar-feature catalog derived DIRECTLY from
     /// <see cref="HdlSyntaxFeatureCatalog"/>'s own executable data - never a second
-    /// hand-maintained grammar (Build Requirement 1's whole point).
+    /// hand-maintained grammar.
     /// </summary>
     public static (string Markdown, string Json) BuildGrammarFeatureCatalog()
     {

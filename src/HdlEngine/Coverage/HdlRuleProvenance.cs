@@ -4,7 +4,7 @@ namespace TalnoLor.HdlEngine.Coverage;
 /// rules (a confirmed defect should either fire or not) and absence-based
 /// rules (e.g. "every case has a default") read empty evidence opposite ways,
 /// so one shared zero-finding policy cannot serve both — each rule owns its
-/// declared language (ADR-0036).</summary>
+/// declared language.</summary>
 internal enum HdlRuleEvidenceRequirement
 {
     PresenceBased,

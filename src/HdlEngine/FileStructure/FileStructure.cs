@@ -1,6 +1,6 @@
 namespace TalnoLor.HdlEngine.FileStructure;
 
-/// <summary>v1 code-map kinds (ADR-0041): the SystemVerilog-meaningful roster.
+/// <summary>Code-map kinds: the SystemVerilog-meaningful roster.
 /// Deliberately not "the elements a type exposes" — this tree serves navigation,
 /// and UVM/OOP breadth is inventory-drivable rather than novelty-driven.</summary>
 internal enum HdlStructureItemKind
@@ -34,7 +34,7 @@ internal enum HdlStructureItemKind
     Other,
 }
 
-/// <summary>Presentation grouping contract (structure-tree-v1 design). The
+/// <summary>Presentation grouping contract. The
 /// dedicated top-level bucket is DesignUnits rather than Modules because
 /// classes and covergroups are not modules — renaming is the contract change.</summary>
 internal enum HdlStructureCategory

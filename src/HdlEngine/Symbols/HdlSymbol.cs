@@ -20,7 +20,7 @@ internal sealed class HdlSymbol
 
     public string ModuleName     { get; }
 
-    // ── Phase-3 semantic tree links ───────────────────────────────────────────
+    // ── Semantic tree links ───────────────────────────────────────────
     public HdlScope? DeclaringScope { get; internal set; }           // optional backref
     public bool      IsAutomatic    { get; internal set; }           // for tasks/functions
     public RangeExpressionSyntax? RangeExpression { get; internal set; } // for Variable/Net/Port/Struct/Enum etc.
@@ -136,10 +136,10 @@ internal sealed class SymbolTableResult
     public System.Collections.Generic.IReadOnlyDictionary<string, HdlScope> CheckerScopes     { get; }
     public System.Collections.Generic.IReadOnlyList<SymbolDiagnostic> Diagnostics { get; }
 
-    // Phase-3 block scopes
+    // Block scopes
     public System.Collections.Generic.IReadOnlyDictionary<BlockStatementSyntax, HdlScope> BlockScopes { get; }
 
-    // Phase-3 task/function scopes — set of scope objects for task/function bodies
+    // Task/function scopes — set of scope objects for task/function bodies
     public System.Collections.Generic.IReadOnlyDictionary<TaskOrFunctionSyntax, HdlScope> TaskFunctionScopes    { get; }
     public System.Collections.Generic.IReadOnlyDictionary<GenerateForSyntax,   HdlScope>  GenerateForScopes      { get; }
     public System.Collections.Generic.IReadOnlyDictionary<GenerateIfSyntax,    (HdlScope? ThenScope, HdlScope? ElseScope)> GenerateIfScopes { get; }
