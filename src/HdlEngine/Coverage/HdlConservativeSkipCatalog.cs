@@ -32,7 +32,7 @@ namespace TalnoLor.HdlEngine.Coverage
         private const HdlConservativeSkipClassification Unsupported = HdlConservativeSkipClassification.UnsupportedSemantics;
         private const HdlConservativeSkipClassification Debt = HdlConservativeSkipClassification.ImplementationDebt;
 
-        private static HdlConservativeSkip S(string id, string component, string file, string method,
+        private static HdlConservativeSkip Skip(string id, string component, string file, string method,
             HdlAnalysisStage stage, string[] rules, HdlRuleEvidenceRequirement requirement,
             string trigger, string available, string missing, string behavior,
             HdlConservativeSkipClassification classification, string fpRisk, string fnRisk, string action,
@@ -49,7 +49,7 @@ namespace TalnoLor.HdlEngine.Coverage
         public static readonly System.Collections.Generic.IReadOnlyList<HdlConservativeSkip> Entries
             = new System.Collections.Generic.List<HdlConservativeSkip>
         {
-            S("DriverAnalysis.GenerateRegionNotDescended", "HdlRtlAnalyzer", Rtl,
+            Skip("DriverAnalysis.GenerateRegionNotDescended", "HdlRtlAnalyzer", Rtl,
                 "CheckMultipleDrivers", HdlAnalysisStage.DriverAnalysis,
                 new[] { "V1364_0104", "SV1800_0115" }, HdlRuleEvidenceRequirement.PresenceBased,
                 "Instantiations inside a generate region were not enumerated at all.",
@@ -63,7 +63,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 resolvedIn: "0.3.188",
                 tests: new[] { "FalseNegativeRemovalRegressionTests" }),
 
-            S("DriverAnalysis.OpaqueGenerateWholeModuleUnknown", "HdlOutputDriveAnalyzer", Drive,
+            Skip("DriverAnalysis.OpaqueGenerateWholeModuleUnknown", "HdlOutputDriveAnalyzer", Drive,
                 "FindOutputDriveFacts", HdlAnalysisStage.DriverAnalysis,
                 new[] { "V1364_0110", "SV1800_0122" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "A generate block whose body produced no AST children.",
@@ -75,7 +75,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "RETAINED. Evidence is already explicit (Unknown, not silence).",
                 tests: new[] { "RetainedSkipFalsePositiveTests" }),
 
-            S("DriverAnalysis.GatePrimitiveWholeModuleUnknown", "HdlOutputDriveAnalyzer", Drive,
+            Skip("DriverAnalysis.GatePrimitiveWholeModuleUnknown", "HdlOutputDriveAnalyzer", Drive,
                 "FindOutputDriveFacts", HdlAnalysisStage.DriverAnalysis,
                 new[] { "V1364_0110", "SV1800_0122" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "The module instantiates gate/switch primitives.",
@@ -87,7 +87,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "RETAINED. Closing it means modelling primitive port directions, not deleting a guard.",
                 tests: new[] { "RetainedSkipFalsePositiveTests" }),
 
-            S("DriverAnalysis.UnresolvedChildConnectionUnknown", "HdlInstancePortEvidence", Ports,
+            Skip("DriverAnalysis.UnresolvedChildConnectionUnknown", "HdlInstancePortEvidence", Ports,
                 "Resolve", HdlAnalysisStage.DriverAnalysis,
                 new[] { "V1364_0110", "SV1800_0122" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "The instantiated module type does not resolve, or two definitions claim the name.",
@@ -100,7 +100,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "RETAINED in single-file analysis. Project analysis resolves the child and the evidence becomes Proven - see DriverEvidenceProjectDepthTests.",
                 tests: new[] { "DriverEvidenceProjectDepthTests", "DriverEvidenceTests" }),
 
-            S("DriverAnalysis.WildcardOnUnresolvedChild", "HdlOutputDriveAnalyzer", Drive,
+            Skip("DriverAnalysis.WildcardOnUnresolvedChild", "HdlOutputDriveAnalyzer", Drive,
                 "FindOutputDriveFacts", HdlAnalysisStage.DriverAnalysis,
                 new[] { "V1364_0110", "SV1800_0122" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "'.*' on an instance whose child does not resolve or is ambiguous.",
@@ -112,7 +112,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "RETAINED.",
                 tests: new[] { "RetainedSkipFalsePositiveTests" }),
 
-            S("DriverAnalysis.MixedConnectionListNotIndexed", "HdlInstancePortEvidence", Ports,
+            Skip("DriverAnalysis.MixedConnectionListNotIndexed", "HdlInstancePortEvidence", Ports,
                 "Resolve", HdlAnalysisStage.DriverAnalysis,
                 new[] { "V1364_0110", "SV1800_0122" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "One connection list mixes named and positional entries, which no supported standard permits.",
@@ -124,7 +124,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Drivers in malformed connection lists are not counted - but such source is already reported by its own diagnostic.",
                 "RETAINED."),
 
-            S("DriverAnalysis.UnknownSliceNeverConflicts", "HdlRtlAnalyzer", Rtl,
+            Skip("DriverAnalysis.UnknownSliceNeverConflicts", "HdlRtlAnalyzer", Rtl,
                 "SlicesOverlap", HdlAnalysisStage.DriverAnalysis,
                 new[] { "V1364_0104", "SV1800_0115" }, HdlRuleEvidenceRequirement.PresenceBased,
                 "Either driven slice has DrivenSliceKind.Unknown (a dynamic or unevaluable index).",
@@ -136,7 +136,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "RETAINED. Closing it needs range analysis, not a guard change.",
                 tests: new[] { "RetainedSkipFalsePositiveTests" }),
 
-            S("WidthAnalysis.UnknownOperandWidth", "HdlTypeChecker", TypeC,
+            Skip("WidthAnalysis.UnknownOperandWidth", "HdlTypeChecker", TypeC,
                 "CheckAssignmentWidth", HdlAnalysisStage.WidthAndSign,
                 new[] { "V1364_0047", "V1364_0116", "SV1800_0130" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "Either side's width is not IsKnown.", "The expression tree.", "A reliable width for at least one side.",
@@ -144,7 +144,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "A width comparison against a guessed width is a fabricated diagnostic. The brief's own rule: do not report width violations from guessed widths.",
                 "Real truncation through an unresolvable subexpression is missed.", "RETAINED - this is the rule's logical precondition, not timidity."),
 
-            S("WidthAnalysis.UnresolvedIdentifierWidth", "HdlTypeResolver", TypeR,
+            Skip("WidthAnalysis.UnresolvedIdentifierWidth", "HdlTypeResolver", TypeR,
                 "ResolveExpressionType", HdlAnalysisStage.WidthAndSign,
                 new[] { "V1364_0047", "SV1800_0130" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "An identifier does not resolve to a symbol in the available scope.",
@@ -155,7 +155,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Width defects on cross-file signals are missed in single-file analysis.",
                 "RETAINED for single-file. Project analysis resolves the declaration."),
 
-            S("WidthAnalysis.UnknownPackedDimension", "HdlTypeResolver", TypeR,
+            Skip("WidthAnalysis.UnknownPackedDimension", "HdlTypeResolver", TypeR,
                 "ResolvePackedWidth", HdlAnalysisStage.WidthAndSign,
                 new[] { "V1364_0047", "SV1800_0130" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "Any packed dimension bound is not constant-evaluable.",
@@ -166,7 +166,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Width defects on parameterised types with unevaluable bounds are missed.",
                 "RETAINED."),
 
-            S("WidthAnalysis.NoRangeExpressionMeansScalar", "HdlTypeResolver", TypeR,
+            Skip("WidthAnalysis.NoRangeExpressionMeansScalar", "HdlTypeResolver", TypeR,
                 "ResolveOwnPackedDimensions", HdlAnalysisStage.WidthAndSign,
                 System.Array.Empty<string>(), HdlRuleEvidenceRequirement.NotApplicable,
                 "A symbol carries no range expression.", "The declaration.", "Nothing - a declaration with no range IS scalar.",
@@ -175,7 +175,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "None. This is a correct answer, not a bailout, and is catalogued so a future reader does not mistake the empty return for a skip.",
                 "None.", "RETAINED - correct by construction."),
 
-            S("WidthAnalysis.UnresolvedStructFieldWidth", "HdlTypeResolver", TypeR,
+            Skip("WidthAnalysis.UnresolvedStructFieldWidth", "HdlTypeResolver", TypeR,
                 "ResolveFieldWidth", HdlAnalysisStage.WidthAndSign,
                 new[] { "SV1800_0130" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "A struct field's type does not resolve, or the field has no packed dimensions.",
@@ -186,7 +186,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Width defects on struct members typed in another file are missed.",
                 "RETAINED for single-file."),
 
-            S("WidthAnalysis.FunctionReturnWidthNotModelled", "HdlTypeResolver", TypeR,
+            Skip("WidthAnalysis.FunctionReturnWidthNotModelled", "HdlTypeResolver", TypeR,
                 "ResolveExpressionType / ResolveFunctionReturnDimensions", HdlAnalysisStage.WidthAndSign,
                 new[] { "V1364_0047", "SV1800_0130" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "The expression is a call to a user-defined function.",
@@ -199,7 +199,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "REMOVED in v0.5.12: the parser records the return type it used to discard (TaskOrFunctionSyntax.ReturnTypeText), the symbol table types the function symbol with it, and ResolveExpressionType resolves the callee through the same ResolveTypeName every identifier uses. The width comes from the ordinary declaration machinery, so a parameterized or typedef return resolves exactly as the same type does on a signal. What the declaration does NOT prove is still Unknown: a bare built-in integral return (this engine models no built-in integral bit widths anywhere - see ResolveFunctionReturnDimensions), a void/string/chandle/event or real return, an unresolvable range bound or type name, an unresolved callee, a task, and a let.",
                 resolvedIn: "0.5.12", tests: new[] { "FunctionReturnWidthTests" }),
 
-            S("WidthAnalysis.MixedSignednessRequiresBothKnown", "HdlTypeChecker", TypeC,
+            Skip("WidthAnalysis.MixedSignednessRequiresBothKnown", "HdlTypeChecker", TypeC,
                 "CheckSignedUnsignedComparison", HdlAnalysisStage.WidthAndSign,
                 new[] { "V1364_0048" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "Either operand's signedness is unestablished.",
@@ -210,7 +210,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Mixed-sign defects involving an unresolvable operand are missed.",
                 "RETAINED."),
 
-            S("WidthAnalysis.CompoundAssignmentSourceIncomplete", "HdlTypeChecker", TypeC,
+            Skip("WidthAnalysis.CompoundAssignmentSourceIncomplete", "HdlTypeChecker", TypeC,
                 "WalkStatementForWidthChecks", HdlAnalysisStage.WidthAndSign,
                 new[] { "V1364_0047", "V1364_0116", "SV1800_0130" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "The statement is a compound assignment ('c += a').",
@@ -223,7 +223,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "RETAINED. Closing it means representing the implied binary expression, not reading the existing RHS more aggressively. Width behaviour for this shape is unchanged from before v0.5.13, when the null LHS produced the same silence for a weaker reason.",
                 tests: new[] { "CompoundAssignmentTargetTests" }),
 
-            S("WidthAnalysis.ConcatenationWidthNotSummed", "HdlTypeResolver", TypeR,
+            Skip("WidthAnalysis.ConcatenationWidthNotSummed", "HdlTypeResolver", TypeR,
                 "ResolveExpressionType", HdlAnalysisStage.WidthAndSign,
                 new[] { "V1364_0047", "SV1800_0130" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "A concatenation contains any operand of unknown width.",
@@ -234,7 +234,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Truncation into or out of a concatenation is missed whenever one element is unresolvable.",
                 "RETAINED."),
 
-            S("AssignmentCompat.UnresolvedTargetSymbol", "HdlAssignmentTargetAnalyzer", Assign,
+            Skip("AssignmentCompat.UnresolvedTargetSymbol", "HdlAssignmentTargetAnalyzer", Assign,
                 "CheckContinuousAssignment / CheckProceduralAssignment", HdlAnalysisStage.AssignmentCompatibility,
                 new[] { "V1364_0050", "V1364_0052", "SV1800_0067" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "The assignment target's base name does not resolve to a symbol.",
@@ -245,7 +245,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Illegal assignment forms to cross-file signals are missed.",
                 "RETAINED for single-file."),
 
-            S("AssignmentCompat.ConcatenationTargetSkipped", "HdlAssignmentTargetAnalyzer", Assign,
+            Skip("AssignmentCompat.ConcatenationTargetSkipped", "HdlAssignmentTargetAnalyzer", Assign,
                 "CheckContinuousTargetKind / CheckProceduralTargetKind / AssignmentTargets", HdlAnalysisStage.AssignmentCompatibility,
                 new[] { "V1364_0050", "V1364_0052" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "The target is a concatenation, so there is no single base name.",
@@ -258,7 +258,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "REMOVED in v0.5.12: AssignmentTargets flattens the lvalue - recursively, so a nested concatenation is reached, matching what IsAssignableShape has always done - and each element goes through the SAME per-target kind check a simple lvalue does, keeping every existing guard (the member-access/clocking-drive skip, the input-port HDLW0004 hand-off, the unresolved-symbol skip) per element. One object named twice in a concatenation is reported once. Element WIDTH was never part of this skip: ResolveExpressionType has summed concatenation widths since v0.2.37 - see WidthAnalysis.ConcatenationWidthNotSummed, which stays retained.",
                 resolvedIn: "0.5.12", tests: new[] { "ConcatenationAssignmentTargetTests" }),
 
-            S("AssignmentCompat.UnparsedLhsSkipped", "HdlAssignmentTargetAnalyzer", Assign,
+            Skip("AssignmentCompat.UnparsedLhsSkipped", "HdlAssignmentTargetAnalyzer", Assign,
                 "CheckContinuousAssignment / CheckProceduralAssignment", HdlAnalysisStage.AssignmentCompatibility,
                 new[] { "V1364_0050", "V1364_0052" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "The left-hand side has no expression node (parser recovery produced none).",
@@ -269,7 +269,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Assignment defects in files that already failed to parse are missed - but those files already carry a parse diagnostic.",
                 "RETAINED - Part 18: recovery-derived structure must not feed semantic rules."),
 
-            S("AssignmentCompat.NonStructTargetSkipped", "HdlTypeChecker", TypeC,
+            Skip("AssignmentCompat.NonStructTargetSkipped", "HdlTypeChecker", TypeC,
                 "CheckAssignmentPattern", HdlAnalysisStage.AssignmentCompatibility,
                 new[] { "SV1800_0055" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "The assignment-pattern target does not resolve to a struct symbol in this file.",
@@ -280,7 +280,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Field-count mismatches against cross-file struct types are missed.",
                 "RETAINED; already documented in HdlRuleDispositionCatalog.NarrowedRules."),
 
-            S("AssignmentCompat.NoUnpackedDimensionsSkipped", "HdlTypeChecker", TypeC,
+            Skip("AssignmentCompat.NoUnpackedDimensionsSkipped", "HdlTypeChecker", TypeC,
                 "CheckArrayAssignmentShape", HdlAnalysisStage.AssignmentCompatibility,
                 new[] { "SV1800_0130" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "The target declares no unpacked dimensions.",
@@ -290,7 +290,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "None; catalogued so the early return is not mistaken for a bailout.",
                 "None.", "RETAINED - correct by construction."),
 
-            S("ProceduralSemantics.UnparsedBlockBodySkipped", "HdlRtlAnalyzer", Rtl,
+            Skip("ProceduralSemantics.UnparsedBlockBodySkipped", "HdlRtlAnalyzer", Rtl,
                 "CheckMultipleDrivers / CheckLatch / CheckReadBeforeWrite", HdlAnalysisStage.ProceduralSemantics,
                 new[] { "V1364_0103", "V1364_0104", "SV1800_0120" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "A procedural block has no parsed body.",
@@ -301,7 +301,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Defects inside unparsed blocks are missed - but such source already carries a parse error.",
                 "RETAINED."),
 
-            S("ProceduralSemantics.NestedIndexBaseNameNull", "HdlRtlAnalyzer", Rtl,
+            Skip("ProceduralSemantics.NestedIndexBaseNameNull", "HdlRtlAnalyzer", Rtl,
                 "ResolveChain / ExtractDrivenTarget", HdlAnalysisStage.ProceduralSemantics,
                 new[] { "V1364_0104", "SV1800_0115" }, HdlRuleEvidenceRequirement.PresenceBased,
                 "The driven target's base is a nested index (a[i][j]) rather than a plain or dotted chain.",
@@ -313,7 +313,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "REMOVED in v0.5.13: ResolveChain walks through bit-selects, part-selects, indexed part-selects, member accesses and parentheses to the base name, reporting whether it crossed a select - the same shapes ConcatElementBaseName has walked since v0.3.106. Crossing one forces DrivenSlice.Unknown REGARDLESS of the outermost bounds, because a bit range of the base cannot describe a write inside one element: data[2][3] is not bit 3 of data, and Range(3,3) would falsely overlap data[0][3]. Since SlicesOverlap treats Unknown as overlapping nothing but Whole, this is a pure false-negative reduction - the driver can only conflict with a driver of the whole signal, which is a real conflict by construction. An unnameable base is still dropped.",
                 resolvedIn: "0.5.13", tests: new[] { "NestedIndexDriverTests" }),
 
-            S("ProceduralSemantics.InitialBlockNotADriver", "HdlRtlAnalyzer", Rtl,
+            Skip("ProceduralSemantics.InitialBlockNotADriver", "HdlRtlAnalyzer", Rtl,
                 "CheckMultipleDrivers", HdlAnalysisStage.ProceduralSemantics,
                 new[] { "V1364_0104", "SV1800_0115" }, HdlRuleEvidenceRequirement.PresenceBased,
                 "The procedural block is an 'initial' block.",
@@ -324,7 +324,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "A genuine conflict between an initial block and a continuous assign is not reported.",
                 "RETAINED - deliberate, matching common synthesis semantics."),
 
-            S("ProceduralSemantics.FunctionArgumentNeverFlagged", "HdlRtlAnalyzer", Rtl,
+            Skip("ProceduralSemantics.FunctionArgumentNeverFlagged", "HdlRtlAnalyzer", Rtl,
                 "CheckReadBeforeWrite", HdlAnalysisStage.ProceduralSemantics,
                 new[] { "SV1800_0120" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "The read appears inside a function or system-task argument list.",
@@ -335,7 +335,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "A genuine read-before-write through a function argument is missed.",
                 "RETAINED."),
 
-            S("ProceduralSemantics.StructFieldPartialDrive", "HdlRtlAnalyzer", Rtl,
+            Skip("ProceduralSemantics.StructFieldPartialDrive", "HdlRtlAnalyzer", Rtl,
                 "CheckPossibleLatches", HdlAnalysisStage.ProceduralSemantics,
                 new[] { "V1364_0103" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "A struct-typed signal is assigned field by field.",
@@ -346,7 +346,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "A genuine latch on a partially assigned struct is missed.",
                 "RETAINED. Closing it needs struct field-coverage analysis."),
 
-            S("ProceduralSemantics.UnresolvedNameNotSafeTemporary", "HdlRtlAnalyzer", Rtl,
+            Skip("ProceduralSemantics.UnresolvedNameNotSafeTemporary", "HdlRtlAnalyzer", Rtl,
                 "CheckPossibleLatches", HdlAnalysisStage.ProceduralSemantics,
                 new[] { "V1364_0103" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "A name in a combinational block does not resolve.",
@@ -357,7 +357,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "None; the direction of this skip creates false positives rather than negatives, and is accepted deliberately for this rule.",
                 "RETAINED."),
 
-            S("ProceduralSemantics.EmptyBodyLatchDetection", "HdlRtlAnalyzer", Rtl,
+            Skip("ProceduralSemantics.EmptyBodyLatchDetection", "HdlRtlAnalyzer", Rtl,
                 "CheckPossibleLatches", HdlAnalysisStage.ProceduralSemantics,
                 new[] { "V1364_0103" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "An if/case arm has an empty body.",
@@ -367,7 +367,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "None; catalogued for completeness of the procedural audit.",
                 "None.", "RETAINED."),
 
-            S("SensitivityAnalysis.RecursiveCallDropsReads", "HdlSensitivityListAnalyzer", Sens,
+            Skip("SensitivityAnalysis.RecursiveCallDropsReads", "HdlSensitivityListAnalyzer", Sens,
                 "CheckSensitivityList", HdlAnalysisStage.ProceduralSemantics,
                 new[] { "V1364_0112", "SV1800_0125" }, HdlRuleEvidenceRequirement.PresenceBased,
                 "Mutual recursion f -> g -> f: walking g hits f already on the stack, so g's walk is cut.",
@@ -381,7 +381,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 resolvedIn: "0.3.188",
                 tests: new[] { "FalseNegativeRemovalRegressionTests" }),
 
-            S("SensitivityAnalysis.NoEventControlSkipped", "HdlSensitivityListAnalyzer", Sens,
+            Skip("SensitivityAnalysis.NoEventControlSkipped", "HdlSensitivityListAnalyzer", Sens,
                 "CheckSensitivityList", HdlAnalysisStage.ProceduralSemantics,
                 new[] { "V1364_0112", "SV1800_0125" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "The block has no parsed sensitivity entries.",
@@ -392,7 +392,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "A genuinely incomplete list that failed to parse is missed.",
                 "RETAINED."),
 
-            S("SensitivityAnalysis.UnresolvedReadSkipped", "HdlSensitivityListAnalyzer", Sens,
+            Skip("SensitivityAnalysis.UnresolvedReadSkipped", "HdlSensitivityListAnalyzer", Sens,
                 "CheckSensitivityList", HdlAnalysisStage.ProceduralSemantics,
                 new[] { "V1364_0112", "SV1800_0125" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "A read reference does not resolve to a symbol.",
@@ -403,7 +403,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "A missing sensitivity entry for a cross-file signal is not reported.",
                 "RETAINED for single-file; the cascade policy that governs it is engine-wide."),
 
-            S("SensitivityAnalysis.UnresolvedCalleeSkipped", "HdlSensitivityListAnalyzer", Sens,
+            Skip("SensitivityAnalysis.UnresolvedCalleeSkipped", "HdlSensitivityListAnalyzer", Sens,
                 "CheckSensitivityList", HdlAnalysisStage.ProceduralSemantics,
                 new[] { "V1364_0112", "SV1800_0125" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "A called function/task does not resolve in this file.",
@@ -414,7 +414,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Reads performed by cross-file functions are missing from the required set.",
                 "RETAINED for single-file."),
 
-            S("SensitivityAnalysis.CompoundAssignmentLhsSkipped", "HdlSensitivityListAnalyzer", Sens,
+            Skip("SensitivityAnalysis.CompoundAssignmentLhsSkipped", "HdlSensitivityListAnalyzer", Sens,
                 "ComputeLocallyExcludedSymbols / WalkReachable", HdlAnalysisStage.ProceduralSemantics,
                 new[] { "V1364_0112", "SV1800_0125" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "A compound assignment ('x += 1') whose left side has no expression node.",
@@ -426,7 +426,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "REMOVED in v0.5.13: the lexer still never merges '+' and '=' (its v0.2.30 note), so the LHS slice still ends in the operator's first half - but TryParseLhsExpression now STRIPS that token and parses the remainder, which is exactly the target, instead of abandoning the slice. The operator is recorded on ProceduralAssignmentSyntax.CompoundOperatorText, so no consumer re-derives it from text; HdlReferenceGraphBuilder.WalkStatement records the read and the write together; and this analyzer's text-matching helpers are gone. Fixed two live false positives on the way (HDLW0003 unused, HDLW0045 undriven). Two conservative decisions had to be STATED rather than inherited from the null LHS - see WidthAnalysis.CompoundAssignmentSourceIncomplete and the explicit compound rejection in HdlConstFunctionExecutor, which both preserve their prior behaviour exactly.",
                 resolvedIn: "0.5.13", tests: new[] { "CompoundAssignmentTargetTests" }),
 
-            S("Elaboration.UnknownGenerateCondition", "RtlProjectLintAnalyzer", PLint,
+            Skip("Elaboration.UnknownGenerateCondition", "RtlProjectLintAnalyzer", PLint,
                 "CheckUnreachableIf", HdlAnalysisStage.Elaboration,
                 new[] { "PROJ0028" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "The generate condition does not constant-evaluate.",
@@ -437,7 +437,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "A genuinely dead generate branch is not reported.",
                 "RETAINED."),
 
-            S("Elaboration.NoElseNothingUnreachable", "RtlProjectLintAnalyzer", PLint,
+            Skip("Elaboration.NoElseNothingUnreachable", "RtlProjectLintAnalyzer", PLint,
                 "CheckUnreachableIf", HdlAnalysisStage.Elaboration,
                 new[] { "PROJ0028" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "A generate-if has no else branch.",
@@ -447,7 +447,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "None; catalogued so the early return is not read as a bailout.",
                 "None.", "RETAINED - correct by construction."),
 
-            S("Elaboration.UnknownParameterOverrideSkipped", "RtlProjectLintAnalyzer", PLint,
+            Skip("Elaboration.UnknownParameterOverrideSkipped", "RtlProjectLintAnalyzer", PLint,
                 "CollectIdentifierNames", HdlAnalysisStage.Elaboration,
                 new[] { "PROJ0055", "V1364_0037" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "An instance parameter override names something not found on the target.",
@@ -457,7 +457,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "None; the condition already has its own diagnostic.",
                 "None.", "RETAINED."),
 
-            S("Elaboration.InactiveGenerateBranchSkipped", "HdlSemanticAnalyzer",
+            Skip("Elaboration.InactiveGenerateBranchSkipped", "HdlSemanticAnalyzer",
                 "TalnoLor/HdlEngine/Analysis/HdlSemanticAnalyzer.cs",
                 "CheckUndeclaredSignals", HdlAnalysisStage.Elaboration,
                 System.Array.Empty<string>(), HdlRuleEvidenceRequirement.NotApplicable,
@@ -468,7 +468,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "None - an unelaborated branch produces no hardware, so reporting it would be a finding about code that does not exist. This is the capability v0.3.188 reuses to make DriverAnalysis.GenerateRegionNotDescended safe to remove.",
                 "None.", "RETAINED - correct, and load-bearing for this release's driver fix."),
 
-            S("PackageInterface.UnresolvedModportSkipped", "HdlTypeChecker", TypeC,
+            Skip("PackageInterface.UnresolvedModportSkipped", "HdlTypeChecker", TypeC,
                 "CheckUnknownInterfaceMember", HdlAnalysisStage.PackageAndInterface,
                 new[] { "SV1800_0139" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "The modport, or the interface declaring it, does not resolve.",
@@ -479,7 +479,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Illegal modport accesses across files are missed in single-file analysis.",
                 "RETAINED for single-file."),
 
-            S("PackageInterface.NonInterfaceTargetSkipped", "HdlTypeChecker", TypeC,
+            Skip("PackageInterface.NonInterfaceTargetSkipped", "HdlTypeChecker", TypeC,
                 "CheckUnknownInterfaceMember", HdlAnalysisStage.PackageAndInterface,
                 new[] { "SV1800_0139" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "The access target is not interface-typed at all.",
@@ -489,7 +489,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "None; catalogued for completeness.",
                 "None.", "RETAINED - correct by construction."),
 
-            S("PackageInterface.CrossFileTypeNotResolved", "HdlTypeResolver", TypeR,
+            Skip("PackageInterface.CrossFileTypeNotResolved", "HdlTypeResolver", TypeR,
                 "ResolveExpressionType", HdlAnalysisStage.PackageAndInterface,
                 new[] { "SV1800_0130", "SV1800_0055" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "A typedef imported from a package is used in single-file analysis.",
@@ -500,7 +500,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Type and width defects on package-typed signals are missed without project context.",
                 "RETAINED for single-file; project analysis resolves the package."),
 
-            S("AssertionSemantics.UnstructuredSvaSkipped", "HdlSvaAnalyzer", Sva,
+            Skip("AssertionSemantics.UnstructuredSvaSkipped", "HdlSvaAnalyzer", Sva,
                 "CheckClockingConsistency", HdlAnalysisStage.AssertionSemantics,
                 new[] { "SV1800_0093" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "The assertion's property expression did not parse into a structured SVA node.",
@@ -511,7 +511,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Clocking and property defects in assertions outside the supported SVA subset are not judged.",
                 "RETAINED. Closing it means extending the SVA grammar, explicitly out of scope here."),
 
-            S("AssertionSemantics.NoClockingEventSkipped", "HdlSvaAnalyzer", Sva,
+            Skip("AssertionSemantics.NoClockingEventSkipped", "HdlSvaAnalyzer", Sva,
                 "CheckClockingConsistency", HdlAnalysisStage.AssertionSemantics,
                 new[] { "SV1800_0093" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "A structured property carries no clocking event.",
@@ -522,7 +522,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Clock-inconsistency defects in assertions relying on default clocking are missed.",
                 "RETAINED. Needs clocking-context propagation."),
 
-            S("AssertionSemantics.InactiveGenerateAssertionSkipped", "HdlSvaAnalyzer", Sva,
+            Skip("AssertionSemantics.InactiveGenerateAssertionSkipped", "HdlSvaAnalyzer", Sva,
                 "WalkGenerateRegionForSva", HdlAnalysisStage.AssertionSemantics,
                 new[] { "SV1800_0093" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "An assertion sits in a generate branch that does not elaborate.",
@@ -532,7 +532,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "None - an assertion in an unelaborated branch does not exist in the design.",
                 "None.", "RETAINED - correct, and the precedent this release reuses for driver analysis."),
 
-            S("ProjectChecks.IncompletePortListSkipped", "RtlProjectSemanticAnalyzer", PSem,
+            Skip("ProjectChecks.IncompletePortListSkipped", "RtlProjectSemanticAnalyzer", PSem,
                 "CheckNamedPortsExist / CheckEmptyInputConnection / CheckOmittedPorts", HdlAnalysisStage.ProjectChecks,
                 new[] { "V1364_0077", "V1364_0119", "SV1800_0227", "V1364_0122", "SV1800_0231" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "The resolved child's port list is not complete (recovery dropped a header port).",
@@ -545,7 +545,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "RETAINED, and already narrow - it suppresses two checks, not the whole instance.",
                 tests: new[] { "RuleProjectFixtureTraceabilityTests" }),
 
-            S("ProjectChecks.OmittedPortUnprovable", "RtlProjectSemanticAnalyzer", PSem,
+            Skip("ProjectChecks.OmittedPortUnprovable", "RtlProjectSemanticAnalyzer", PSem,
                 "CheckOmittedPorts", HdlAnalysisStage.ProjectChecks,
                 new[] { "V1364_0122", "SV1800_0231" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "The instance's connection list did not close cleanly, uses '.*', mixes named and ordered connections, names an unknown formal, or is positional against a non-ANSI module; or the module name has several definitions that disagree about their ports.",
@@ -558,7 +558,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "RETAINED - each skip names a missing proof, not a convenience.",
                 tests: new[] { "MissingPortConnectionTests" }),
 
-            S("ProjectChecks.PositionalNotNameChecked", "RtlProjectSemanticAnalyzer", PSem,
+            Skip("ProjectChecks.PositionalNotNameChecked", "RtlProjectSemanticAnalyzer", PSem,
                 "CheckNamedPortsExist", HdlAnalysisStage.ProjectChecks,
                 new[] { "V1364_0077" }, HdlRuleEvidenceRequirement.NotApplicable,
                 "A connection is positional, so it names no formal.",
@@ -570,7 +570,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "RETAINED - correct division of labour.",
                 tests: new[] { "RuleProjectFixtureTraceabilityTests" }),
 
-            S("ProjectChecks.NoTopModuleSelected", "RtlProjectLintAnalyzer", PLint,
+            Skip("ProjectChecks.NoTopModuleSelected", "RtlProjectLintAnalyzer", PLint,
                 "CheckUnusedModules", HdlAnalysisStage.ProjectChecks,
                 new[] { "PROJ0006", "PROJ0027" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "The project selects no top module, or the selected top does not resolve.",
@@ -581,7 +581,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Genuinely disconnected modules are not reported until a top is chosen.",
                 "RETAINED."),
 
-            S("ProjectChecks.UnresolvedInstanceNodeSkipped", "RtlProjectSemanticAnalyzer", PSem,
+            Skip("ProjectChecks.UnresolvedInstanceNodeSkipped", "RtlProjectSemanticAnalyzer", PSem,
                 "Analyze", HdlAnalysisStage.ProjectChecks,
                 new[] { "PROJ0003" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "An instance reference has no AST node in the project index.",
@@ -592,7 +592,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "Per-connection defects on an unresolvable instance are missed.",
                 "RETAINED."),
 
-            S("CaseCoverage.WidthTooLargeToEnumerate", "HdlCaseCoverageAnalyzer", Case,
+            Skip("CaseCoverage.WidthTooLargeToEnumerate", "HdlCaseCoverageAnalyzer", Case,
                 "IsFullyCovered", HdlAnalysisStage.ProceduralSemantics,
                 new[] { "V1364_0059", "SV1800_0124" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "The selector width exceeds MaxSafeWidth, so the value space cannot be enumerated.",
@@ -603,7 +603,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "A case statement over a wide selector is never proven fully covered, so its default arm is always considered necessary.",
                 "RETAINED - a termination bound, not an evidence gap."),
 
-            S("CaseCoverage.NoPatternsSkipped", "HdlCaseCoverageAnalyzer", Case,
+            Skip("CaseCoverage.NoPatternsSkipped", "HdlCaseCoverageAnalyzer", Case,
                 "IsFullyCovered", HdlAnalysisStage.ProceduralSemantics,
                 new[] { "V1364_0059" }, HdlRuleEvidenceRequirement.AbsenceBased,
                 "The case statement has no parsed patterns.",
@@ -613,7 +613,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "None; erring toward 'not covered' keeps the default-arm advice.",
                 "None.", "RETAINED."),
 
-            S("CombFeedback.UnparsedRhsSkipped", "HdlCombinationalFeedbackAnalyzer", Feed,
+            Skip("CombFeedback.UnparsedRhsSkipped", "HdlCombinationalFeedbackAnalyzer", Feed,
                 "CollectReadIdentifiers", HdlAnalysisStage.ProceduralSemantics,
                 new[] { "V1364_0105" }, HdlRuleEvidenceRequirement.PresenceBased,
                 "A continuous assignment has no parsed right-hand side.",
@@ -624,7 +624,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "A real feedback loop passing through an unparsed assignment is missed.",
                 "RETAINED."),
 
-            S("CombFeedback.UnresolvedPathSkipped", "HdlCombinationalFeedbackAnalyzer", Feed,
+            Skip("CombFeedback.UnresolvedPathSkipped", "HdlCombinationalFeedbackAnalyzer", Feed,
                 "FindCycle", HdlAnalysisStage.ProceduralSemantics,
                 new[] { "V1364_0105" }, HdlRuleEvidenceRequirement.PresenceBased,
                 "A path segment does not resolve to a known signal.",
@@ -635,7 +635,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 "A feedback loop passing through a cross-file signal is missed.",
                 "RETAINED."),
 
-            S("UnusedDeclaration.NoScopeSkipped", "HdlUnusedParameterAnalyzer",
+            Skip("UnusedDeclaration.NoScopeSkipped", "HdlUnusedParameterAnalyzer",
                 "TalnoLor/HdlEngine/Analysis/HdlUnusedParameterAnalyzer.cs",
                 "CheckUnusedParameters", HdlAnalysisStage.ReferenceResolution,
                 new[] { "V1364_0115", "SV1800_0128" }, HdlRuleEvidenceRequirement.AbsenceBased,

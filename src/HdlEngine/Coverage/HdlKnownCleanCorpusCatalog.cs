@@ -6,8 +6,8 @@ namespace TalnoLor.HdlEngine.Coverage
 {
     internal static class HdlKnownCleanCorpusCatalog
     {
-        private const string TP = "Tests/Fixtures/ThirdParty/";
-        private const string CP = "Tests/Fixtures/Corpus/";
+        private const string ThirdPartyRoot = "Tests/Fixtures/ThirdParty/";
+        private const string CorpusRoot = "Tests/Fixtures/Corpus/";
         private const string Cva6Origin = "github.com/openhwgroup/cva6 @ fc5fffba6f61c25319f5d5cd50608195dcfd2607";
         private const string Cva6License = "Apache-2.0 WITH SHL-2.1 (Solderpad Hardware Licence 2.1), per the SPDX header in every vendored file and the repository LICENSE";
         private const string Cva6Evidence = "Selected by sweeping all 116 core/ files through HdlAnalysisService.Check: these 62 produce no discarded token, no fallback instantiation entry and no parse- or symbol-domain diagnostic standalone. Whatever they still report under project analysis is classified in HdlCorpusFindingLedger.";
@@ -83,7 +83,7 @@ namespace TalnoLor.HdlEngine.Coverage
 
         private static List<HdlKnownCleanCorpusEntry> BuildEntries()
         {
-            var e = new List<HdlKnownCleanCorpusEntry>();
+            var entries = new List<HdlKnownCleanCorpusEntry>();
 
             // ---------------------------------------------------------------- Verilog (vendored)
             // verilog-axis, pinned as above, MIT.
@@ -95,11 +95,11 @@ namespace TalnoLor.HdlEngine.Coverage
                 "axis_srl_register.v", "axis_switch.v", "priority_encoder.v", "sync_reset.v"
             })
             {
-                e.Add(Vendored($"{TP}verilog-axis/rtl/{f}", AxisOrigin, "VerilogAxisRtl"));
+                entries.Add(Vendored($"{ThirdPartyRoot}verilog-axis/rtl/{f}", AxisOrigin, "VerilogAxisRtl"));
             }
 
             // verilog-uart, pinned as above, MIT
-            e.Add(Vendored($"{TP}verilog-uart/rtl/uart_tx.v", UartOrigin, "VerilogUartRtl"));
+            entries.Add(Vendored($"{ThirdPartyRoot}verilog-uart/rtl/uart_tx.v", UartOrigin, "VerilogUartRtl"));
 
             // ---------------------------------------------------------------- SystemVerilog
 
@@ -127,7 +127,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 ("cc_unread.sv",             HdlCorpusCategory.SystemVerilogHeavy)
             })
             {
-                e.Add(VendoredSystemVerilog($"{TP}common_cells/src/{file}", CommonCellsOrigin, "CommonCellsSrc",
+                entries.Add(VendoredSystemVerilog($"{ThirdPartyRoot}common_cells/src/{file}", CommonCellsOrigin, "CommonCellsSrc",
                     cat, CommonCellsLicense, CommonCellsEvidence));
             }
 
@@ -147,7 +147,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 ("ibex_tracer_pkg.sv",      HdlCorpusCategory.InterfaceAndPackageHeavy)
             })
             {
-                e.Add(VendoredSystemVerilog($"{TP}ibex/rtl/{file}", IbexOrigin, "IbexRtl",
+                entries.Add(VendoredSystemVerilog($"{ThirdPartyRoot}ibex/rtl/{file}", IbexOrigin, "IbexRtl",
                     cat, IbexLicense, IbexEvidence));
             }
 
@@ -162,7 +162,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 ("svci_to_axi4.sv",     HdlCorpusCategory.SystemVerilogHeavy)
             })
             {
-                e.Add(VendoredSystemVerilog($"{TP}veer_eh1/design/{file}", VeerOrigin, "VeerEh1Design",
+                entries.Add(VendoredSystemVerilog($"{ThirdPartyRoot}veer_eh1/design/{file}", VeerOrigin, "VeerEh1Design",
                     cat, VeerLicense, VeerEvidence));
             }
 
@@ -181,7 +181,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 ("wt_cache_pkg.sv",               HdlCorpusCategory.InterfaceAndPackageHeavy)
             })
             {
-                e.Add(VendoredSystemVerilog($"{TP}cva6/src/{file}", Cva6Origin, "Cva6Core",
+                entries.Add(VendoredSystemVerilog($"{ThirdPartyRoot}cva6/src/{file}", Cva6Origin, "Cva6Core",
                     cat, Cva6License, Cva6Evidence));
             }
 
@@ -262,7 +262,7 @@ namespace TalnoLor.HdlEngine.Coverage
                 ("sha512_reg_pkg.sv",             HdlCorpusCategory.InterfaceAndPackageHeavy)
             })
             {
-                e.Add(VendoredSystemVerilog($"{TP}caliptra/src/{file}", CaliptraOrigin, "CaliptraRtl",
+                entries.Add(VendoredSystemVerilog($"{ThirdPartyRoot}caliptra/src/{file}", CaliptraOrigin, "CaliptraRtl",
                     cat, CaliptraLicense, CaliptraEvidence));
             }
 
@@ -285,38 +285,38 @@ namespace TalnoLor.HdlEngine.Coverage
                 "axil_register_rd.v", "axil_register_wr.v", "priority_encoder.v"
             })
             {
-                e.Add(Vendored($"{TP}verilog-axi/rtl/{f}", AxiOrigin, "VerilogAxiRtl"));
+                entries.Add(Vendored($"{ThirdPartyRoot}verilog-axi/rtl/{f}", AxiOrigin, "VerilogAxiRtl"));
             }
 
             // ---------------------------------------------------------------- Verilog (authored)
-            e.Add(Authored($"{CP}VerilogCore/fifo_sync.v", HdlCorpusCategory.VerilogHeavy, RtlLanguage.Verilog));
-            e.Add(Authored($"{CP}VerilogCore/shift_pipeline.v", HdlCorpusCategory.VerilogHeavy, RtlLanguage.Verilog));
-            e.Add(Authored($"{CP}VerilogCore/gate_mux.v", HdlCorpusCategory.VerilogHeavy, RtlLanguage.Verilog));
+            entries.Add(Authored($"{CorpusRoot}VerilogCore/fifo_sync.v", HdlCorpusCategory.VerilogHeavy, RtlLanguage.Verilog));
+            entries.Add(Authored($"{CorpusRoot}VerilogCore/shift_pipeline.v", HdlCorpusCategory.VerilogHeavy, RtlLanguage.Verilog));
+            entries.Add(Authored($"{CorpusRoot}VerilogCore/gate_mux.v", HdlCorpusCategory.VerilogHeavy, RtlLanguage.Verilog));
 
             // ---------------------------------------------------------------- SystemVerilog (authored)
-            e.Add(Authored($"{CP}SystemVerilogCore/sv_datapath.sv", HdlCorpusCategory.SystemVerilogHeavy, RtlLanguage.SystemVerilog));
-            e.Add(Authored($"{CP}SystemVerilogCore/sv_counter_pkg_user.sv", HdlCorpusCategory.SystemVerilogHeavy, RtlLanguage.SystemVerilog));
+            entries.Add(Authored($"{CorpusRoot}SystemVerilogCore/sv_datapath.sv", HdlCorpusCategory.SystemVerilogHeavy, RtlLanguage.SystemVerilog));
+            entries.Add(Authored($"{CorpusRoot}SystemVerilogCore/sv_counter_pkg_user.sv", HdlCorpusCategory.SystemVerilogHeavy, RtlLanguage.SystemVerilog));
 
             // ---------------------------------------------------------------- InterfaceAndPackageHeavy
-            e.Add(Authored($"{CP}InterfacePackage/bus_types_pkg.sv", HdlCorpusCategory.InterfaceAndPackageHeavy, RtlLanguage.SystemVerilog, projectName: "InterfacePackageBus"));
-            e.Add(Authored($"{CP}InterfacePackage/bus_config_pkg.sv", HdlCorpusCategory.InterfaceAndPackageHeavy, RtlLanguage.SystemVerilog, projectName: "InterfacePackageBus"));
-            e.Add(Authored($"{CP}InterfacePackage/simple_bus_if.sv", HdlCorpusCategory.InterfaceAndPackageHeavy, RtlLanguage.SystemVerilog, projectName: "InterfacePackageBus"));
-            e.Add(Authored($"{CP}InterfacePackage/bus_endpoint.sv", HdlCorpusCategory.InterfaceAndPackageHeavy, RtlLanguage.SystemVerilog, projectName: "InterfacePackageBus"));
+            entries.Add(Authored($"{CorpusRoot}InterfacePackage/bus_types_pkg.sv", HdlCorpusCategory.InterfaceAndPackageHeavy, RtlLanguage.SystemVerilog, projectName: "InterfacePackageBus"));
+            entries.Add(Authored($"{CorpusRoot}InterfacePackage/bus_config_pkg.sv", HdlCorpusCategory.InterfaceAndPackageHeavy, RtlLanguage.SystemVerilog, projectName: "InterfacePackageBus"));
+            entries.Add(Authored($"{CorpusRoot}InterfacePackage/simple_bus_if.sv", HdlCorpusCategory.InterfaceAndPackageHeavy, RtlLanguage.SystemVerilog, projectName: "InterfacePackageBus"));
+            entries.Add(Authored($"{CorpusRoot}InterfacePackage/bus_endpoint.sv", HdlCorpusCategory.InterfaceAndPackageHeavy, RtlLanguage.SystemVerilog, projectName: "InterfacePackageBus"));
 
             // ---------------------------------------------------------------- ParameterAndGenerateHeavy
-            e.Add(Authored($"{CP}ParameterGenerate/param_tree.sv", HdlCorpusCategory.ParameterAndGenerateHeavy, RtlLanguage.SystemVerilog, projectName: "ParameterGenerateTree"));
-            e.Add(Authored($"{CP}ParameterGenerate/param_override_top.sv", HdlCorpusCategory.ParameterAndGenerateHeavy, RtlLanguage.SystemVerilog, projectName: "ParameterGenerateTree"));
+            entries.Add(Authored($"{CorpusRoot}ParameterGenerate/param_tree.sv", HdlCorpusCategory.ParameterAndGenerateHeavy, RtlLanguage.SystemVerilog, projectName: "ParameterGenerateTree"));
+            entries.Add(Authored($"{CorpusRoot}ParameterGenerate/param_override_top.sv", HdlCorpusCategory.ParameterAndGenerateHeavy, RtlLanguage.SystemVerilog, projectName: "ParameterGenerateTree"));
 
             // ---------------------------------------------------------------- MacroHeavy
-            e.Add(Authored($"{CP}MacroHeavy/macro_regfile.v", HdlCorpusCategory.MacroHeavy, RtlLanguage.Verilog, includeDirs: new[] { $"{CP}MacroHeavy" }));
-            e.Add(Authored($"{CP}MacroHeavy/macro_conditional.v", HdlCorpusCategory.MacroHeavy, RtlLanguage.Verilog, includeDirs: new[] { $"{CP}MacroHeavy" }));
+            entries.Add(Authored($"{CorpusRoot}MacroHeavy/macro_regfile.v", HdlCorpusCategory.MacroHeavy, RtlLanguage.Verilog, includeDirs: new[] { $"{CorpusRoot}MacroHeavy" }));
+            entries.Add(Authored($"{CorpusRoot}MacroHeavy/macro_conditional.v", HdlCorpusCategory.MacroHeavy, RtlLanguage.Verilog, includeDirs: new[] { $"{CorpusRoot}MacroHeavy" }));
 
             // ---------------------------------------------------------------- ClassConstraintCoverageSva
-            e.Add(Authored($"{CP}SvaClassCoverage/verif_classes.sv", HdlCorpusCategory.ClassConstraintCoverageSva, RtlLanguage.SystemVerilog));
-            e.Add(Authored($"{CP}SvaClassCoverage/coverage_collection.sv", HdlCorpusCategory.ClassConstraintCoverageSva, RtlLanguage.SystemVerilog));
-            e.Add(Authored($"{CP}SvaClassCoverage/sva_collection.sv", HdlCorpusCategory.ClassConstraintCoverageSva, RtlLanguage.SystemVerilog));
+            entries.Add(Authored($"{CorpusRoot}SvaClassCoverage/verif_classes.sv", HdlCorpusCategory.ClassConstraintCoverageSva, RtlLanguage.SystemVerilog));
+            entries.Add(Authored($"{CorpusRoot}SvaClassCoverage/coverage_collection.sv", HdlCorpusCategory.ClassConstraintCoverageSva, RtlLanguage.SystemVerilog));
+            entries.Add(Authored($"{CorpusRoot}SvaClassCoverage/sva_collection.sv", HdlCorpusCategory.ClassConstraintCoverageSva, RtlLanguage.SystemVerilog));
 
-            return e;
+            return entries;
         }
 
         public static readonly IReadOnlyList<HdlKnownCleanCorpusEntry> Entries = BuildEntries();

@@ -22,12 +22,12 @@ internal sealed record HdlRuleProjectFixtureEvidence(
 /// rule, each carrying a negative and a positive project.
 /// </summary>
 internal static class HdlRuleProjectFixtureCatalog {
-    private const string P = "Tests/Fixtures/RuleProjects/";
+    private const string RuleProjectsRoot = "Tests/Fixtures/RuleProjects/";
 
-    private static HdlRuleProjectFixtureEvidence V(string ruleId, string topModule,
+    private static HdlRuleProjectFixtureEvidence Evidence(string ruleId, string topModule,
         HdlDiagnosticSeverity severity, string notes, string? expectedRuleId = null,
         int expectedOccurrences = 1) =>
-        new(ruleId, P + ruleId + "/negative", P + ruleId + "/positive",
+        new(ruleId, RuleProjectsRoot + ruleId + "/negative", RuleProjectsRoot + ruleId + "/positive",
             topModule, expectedRuleId ?? ruleId, severity, expectedOccurrences, notes);
 
     public static HdlRuleProjectFixtureEvidence? Find(string ruleId) =>
@@ -45,29 +45,29 @@ internal static class HdlRuleProjectFixtureCatalog {
     public static readonly IReadOnlyList<HdlRuleProjectFixtureEvidence> Entries =
         new List<HdlRuleProjectFixtureEvidence> {
             // ── named-port marquee bucket ────────────────────────────────────
-            V("V1364_0077", "cf_np_top", HdlDiagnosticSeverity.Error,
+            Evidence("V1364_0077", "cf_np_top", HdlDiagnosticSeverity.Error,
                 "Every named connection in the control project names a port the child really declares."),
-            V("V1364_0078", "cf_op_top", HdlDiagnosticSeverity.Error,
+            Evidence("V1364_0078", "cf_op_top", HdlDiagnosticSeverity.Error,
                 "The control project connects exactly as many ordered ports as the child declares.", 
                 expectedOccurrences: 1),
             // ── missing-connection marquee bucket ────────────────────────────
-            V("V1364_0119", "ep_v_top", HdlDiagnosticSeverity.Warning,
+            Evidence("V1364_0119", "ep_v_top", HdlDiagnosticSeverity.Warning,
                 "Every input port in the control project is connected to a real signal.", 
                 expectedOccurrences: 1),
-            V("SV1800_0227", "ep_sv_top", HdlDiagnosticSeverity.Warning,
+            Evidence("SV1800_0227", "ep_sv_top", HdlDiagnosticSeverity.Warning,
                 "Every input port in the control project is connected to a real signal.", 
                 expectedOccurrences: 1),
-            V("V1364_0122", "op_v_top", HdlDiagnosticSeverity.Warning,
+            Evidence("V1364_0122", "op_v_top", HdlDiagnosticSeverity.Warning,
                 "Every port in the control project is connected or explicitly left open with '()'.", 
                 expectedOccurrences: 1),
-            V("SV1800_0231", "op_sv_top", HdlDiagnosticSeverity.Warning,
+            Evidence("SV1800_0231", "op_sv_top", HdlDiagnosticSeverity.Warning,
                 "Every port in the control project is connected or explicitly left open with '()'.", 
                 expectedOccurrences: 1),
             // ── generate + parameter marquee buckets ─────────────────────────
-            V("V1364_0082", "gen_top", HdlDiagnosticSeverity.Error,
+            Evidence("V1364_0082", "gen_top", HdlDiagnosticSeverity.Error,
                 "The control project's generate condition is a parameter, constant at elaboration.", 
                 expectedOccurrences: 1),
-            V("V1364_0037", "lp_top", HdlDiagnosticSeverity.Error,
+            Evidence("V1364_0037", "lp_top", HdlDiagnosticSeverity.Error,
                 "The control project overrides a parameter, which is legal; localparam is left alone.", 
                 expectedOccurrences: 1),
         };
