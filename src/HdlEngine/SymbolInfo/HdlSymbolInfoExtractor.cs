@@ -97,7 +97,7 @@ static class HdlSymbolInfoExtractor
         }
 
         // Pass 2: usage counts, keyed by the owning symbol.
-        var usage = new Dictionary<string, (int w, int r, int pa, bool opaque, int pu)>(StringComparer.Ordinal);
+        var usage = new Dictionary<string, (int writes, int reads, int portActuals, bool opaque, int unclassifiedPortActuals)>(StringComparer.Ordinal);
         var refsByKey = new Dictionary<string, List<HdlSymbolReferenceInfo>>(StringComparer.Ordinal);
         var graph = check.References;
         if (graph != null)
@@ -229,9 +229,9 @@ static class HdlSymbolInfoExtractor
                 StringComparison.OrdinalIgnoreCase);
             // A provenance line that points past the end of the map counts as
             // not coming from an include.
-            var afterSourceLineIsRemapped = check.SourceMap is { } sm0
-                && e.AfterExpandedLine > 0 && e.AfterExpandedLine <= sm0.Lines.Count
-                && sm0.Lines[e.AfterExpandedLine - 1].IsFromInclude;
+            var afterSourceLineIsRemapped = check.SourceMap is { } sourceMap
+                && e.AfterExpandedLine > 0 && e.AfterExpandedLine <= sourceMap.Lines.Count
+                && sourceMap.Lines[e.AfterExpandedLine - 1].IsFromInclude;
             var location = new HdlSymbolLocation(def.OriginalFilePath, def.OriginalLine,
                 def.OriginalColumn, def.OriginalColumn > 0, afterSourceLineIsRemapped,
                 IsFromMacroExpansion: false);
@@ -240,7 +240,7 @@ static class HdlSymbolInfoExtractor
             // them; a macro changed after this event is not expanded, so the
             // panel shows the text the reader is looking at. null when no
             // expansion could be rendered.
-            var at = HdlMacroExpansionPreview.TryExpand(def, n => table.TryGet(n, out var d) ? d : null,
+            var expansion = HdlMacroExpansionPreview.TryExpand(def, n => table.TryGet(n, out var d) ? d : null,
                 n => !lastMutation.TryGetValue(n, out var mutatedAt) || mutatedAt <= i);
 
             refsByKey.TryGetValue(key, out var uses);
@@ -253,7 +253,7 @@ static class HdlSymbolInfoExtractor
                 DeclarationState = HdlSymbolInfoState.Known,
                 DeclarationNote = DeclarationNote(location, filePath),
                 MacroSignature = def.Signature, MacroBody = def.Body,
-                MacroExpansion = at is { } a && a != def.Body ? a : null,
+                MacroExpansion = expansion is { } a && a != def.Body ? a : null,
                 RuntimeValueNotice = null,
                 ReferencesAvailable = uses is { Count: > 0 },
                 ReferenceCount = uses?.Count ?? 0,
@@ -403,7 +403,7 @@ static class HdlSymbolInfoExtractor
     private static void CollectReferences(ReferenceGraphResult graph,
         Dictionary<HdlSymbol, string> keyBySymbol, HdlSourceMap? sourceMap,
         string filePath, List<HdlSymbolInfoIndex.Entry> entries,
-        Dictionary<string, (int w, int r, int pa, bool opaque, int pu)> usage,
+        Dictionary<string, (int writes, int reads, int portActuals, bool opaque, int unclassifiedPortActuals)> usage,
         Dictionary<string, List<HdlSymbolReferenceInfo>> refsByKey,
         CancellationToken cancellationToken)
     {
@@ -419,11 +419,11 @@ static class HdlSymbolInfoExtractor
             usage.TryGetValue(key, out var c);
             switch (reference.Kind)
             {
-                case HdlReferenceKind.Write: c.w++; break;
-                case HdlReferenceKind.Read: c.r++; break;
+                case HdlReferenceKind.Write: c.writes++; break;
+                case HdlReferenceKind.Read: c.reads++; break;
                 case HdlReferenceKind.PortConnectionActual:
-                    c.pa++;
-                    if (reference.DriverEvidence == HdlDriverEvidence.Unknown) c.pu++;
+                    c.portActuals++;
+                    if (reference.DriverEvidence == HdlDriverEvidence.Unknown) c.unclassifiedPortActuals++;
                     break;
                 case HdlReferenceKind.Opaque: c.opaque = true; break;
             }
@@ -451,7 +451,7 @@ static class HdlSymbolInfoExtractor
     private static HdlSymbolInfo BuildSymbolInfo(HdlSymbol symbol, string key, string scopePath,
         HdlSymbolLocation declaration, string projectId, string filePath,
         long documentRevision, long analysisVersion,
-        (int w, int r, int pa, bool opaque, int pu) counts,
+        (int writes, int reads, int portActuals, bool opaque, int unclassifiedPortActuals) counts,
         int referenceCount,
         CancellationToken cancellationToken)
     {
@@ -497,14 +497,14 @@ static class HdlSymbolInfoExtractor
                 ? "Runtime value unavailable in static analysis. Use simulation to inspect signal values."
                 : null,
             Usage = CountableKinds.Contains(symbol.Kind)
-                ? new HdlUsageCounts(true, counts.w, counts.r, counts.pa,
+                ? new HdlUsageCounts(true, counts.writes, counts.reads, counts.portActuals,
                     counts.opaque,
                     counts.opaque
                         ? "in this file, from the current analysis - partial: some references come from an unstructured scan"
                         : "in this file, from the current analysis",
-                    counts.pu,
-                    DriverEvidence: counts.pu == 0 ? HdlDriverEvidenceState.Complete
-                        : counts.w > 0 ? HdlDriverEvidenceState.Complete
+                    counts.unclassifiedPortActuals,
+                    DriverEvidence: counts.unclassifiedPortActuals == 0 ? HdlDriverEvidenceState.Complete
+                        : counts.writes > 0 ? HdlDriverEvidenceState.Complete
                         : HdlDriverEvidenceState.Unknown)
                 : HdlUsageCounts.NotApplicable,
             ReferencesAvailable = referenceCount > 0,
@@ -811,12 +811,12 @@ static class HdlSymbolInfoExtractor
                 v.Width, v.IsSigned, true, false,
                 "Every bit of the value is unknown.");
 
-        if (v.HasUnknownBits && v.Width is { } ww)
+        if (v.HasUnknownBits && v.Width is { } knownWidth)
         {
             // A partially-unknown value is shown bit by bit, x and z included.
-            var bits = FormatBinary(v.Value, v.XMask, v.ZMask, ww);
+            var bits = FormatBinary(v.Value, v.XMask, v.ZMask, knownWidth);
             return new HdlConstantInfo(HdlConstantValueState.PartiallyUnknown,
-                $"{ww}'b{bits}", $"{ww}'b{bits}", null, null, ww, v.IsSigned,
+                $"{knownWidth}'b{bits}", $"{knownWidth}'b{bits}", null, null, knownWidth, v.IsSigned,
                 !v.XMask.IsZero, !v.ZMask.IsZero,
                 "Some bits are x or z, so there is no single numeric value.");
         }
