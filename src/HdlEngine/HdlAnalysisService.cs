@@ -391,8 +391,8 @@ namespace TalnoLor.HdlEngine
         private static HdlSyntaxError Relocate(HdlSyntaxError d, HdlSourceMap sourceMap, string? filePath)
         {
             if (d.Line < 1 || !string.Equals(d.FilePath, filePath, StringComparison.Ordinal)) return d;
-            var (filePath2, line, column) = MapPosition(sourceMap, d.FilePath, d.Line, d.Column);
-            bool primaryMoved = !ReferenceEquals(filePath2, d.FilePath) || line != d.Line || column != d.Column;
+            var (mappedFilePath, line, column) = MapPosition(sourceMap, d.FilePath, d.Line, d.Column);
+            bool primaryMoved = !ReferenceEquals(mappedFilePath, d.FilePath) || line != d.Line || column != d.Column;
             // Every related location resolves to its include provenance the same
             // way as the primary.
             var related = new List<HdlRelatedLocation>(d.RelatedLocations.Count);
@@ -414,11 +414,11 @@ namespace TalnoLor.HdlEngine
             if (!primaryMoved && !relatedMoved) return d;
             // Move the diagnostic; the end position is kept only when it maps into
             // the same file.
-            var relocated = d.WithLocation(filePath2, line, column);
+            var relocated = d.WithLocation(mappedFilePath, line, column);
             if (d.EndLine is >= 1)
             {
                 var (endFile, endLine, endColumn) = MapPosition(sourceMap, d.FilePath, d.EndLine.Value, d.EndColumn ?? 0);
-                bool sameFile = string.Equals(endFile, filePath2, StringComparison.OrdinalIgnoreCase);
+                bool sameFile = string.Equals(endFile, mappedFilePath, StringComparison.OrdinalIgnoreCase);
                 relocated.EndLine = sameFile ? endLine : null;
                 relocated.EndColumn = sameFile && endColumn > 0 ? endColumn : null;
                 if (!sameFile) relocated.Length = null;

@@ -238,9 +238,9 @@ namespace TalnoLor.HdlEngine.Analysis
                     : "the base declares a task but this declares a function");
 
             int derivedParamCount = derived.Parameters.Count;
-            int basedParamCount = BaseParameterCount(baseSym, declarationsByScope);
-            if (basedParamCount >= 0 && derivedParamCount != basedParamCount)
-                problems.Add($"the base takes {basedParamCount} argument(s) but this takes {derivedParamCount}");
+            int baseParamCount = BaseParameterCount(baseSym, declarationsByScope);
+            if (baseParamCount >= 0 && derivedParamCount != baseParamCount)
+                problems.Add($"the base takes {baseParamCount} argument(s) but this takes {derivedParamCount}");
 
             var (_, derivedVisibility, _) = HdlClassMemberQualifierRules.Parse(derived.Modifiers);
             if (derivedVisibility != baseSym.Visibility)

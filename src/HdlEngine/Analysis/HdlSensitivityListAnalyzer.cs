@@ -227,7 +227,7 @@ internal static class HdlSensitivityListAnalyzer
                     foreach (ExpressionSyntax labelExpr in item.LabelExpressions)
                         HdlReferenceGraphBuilder.WalkExpr(labelExpr, scope, HdlReferenceKind.Read, refs);
 
-                    bool labelMatched = !item.IsDefault
+                    bool neverMatches = !item.IsDefault
                         && selectorValue.IsKnown
                         && item.LabelExpressions.Count > 0
                         && item.LabelExpressions.All(label =>
@@ -236,7 +236,7 @@ internal static class HdlSensitivityListAnalyzer
                             return labelValue.IsKnown && labelValue.Value != selectorValue.Value;
                         });
 
-                    if (!labelMatched)
+                    if (!neverMatches)
                         WalkReachable(item.Statement, scope, symbols, refs);
                 }
                 break;

@@ -581,20 +581,20 @@ internal static class HdlSvaAnalyzer
                     CheckPlainSignal(argName, argLine, argColumn, context: "assertion", localNames, scope, filePath, language, diagnostics);
         }
 
-        if (isCall && expr is CallExpressionSyntax callExpr2 && callables.TryGetValue(name, out var callableDecl))
+        if (isCall && expr is CallExpressionSyntax callableCall && callables.TryGetValue(name, out var callableDecl))
         {
             var kind = callableDecl.IsSequence ? "sequence" : "property";
             var capitalKind = char.ToUpper(kind[0]) + kind[1..];
             var declKindLiteral = callableDecl.IsSequence ? "sequenceDefinition" : "propertyDefinition";
 
-            if (callExpr2.Arguments.Count > callableDecl.FormalCount)
+            if (callableCall.Arguments.Count > callableDecl.FormalCount)
             {
                 var diag = MakeDiagnostic(
                     filePath,
                     language,
                     line,
                     column,
-                    $"{capitalKind} '{name}' is passed {callExpr2.Arguments.Count} argument(s), " +
+                    $"{capitalKind} '{name}' is passed {callableCall.Arguments.Count} argument(s), " +
                     $"but declares only {callableDecl.FormalCount} formal(s).",
                     ruleId: "PROJ0064",
                     ruleTitle: "Sequence/property argument count mismatch");
@@ -606,7 +606,7 @@ internal static class HdlSvaAnalyzer
                     Message: $"{capitalKind} '{name}' declared here with {callableDecl.FormalCount} formal(s)."));
                 diagnostics.Add(diag);
             }
-            else if (callExpr2.Arguments.Count < callableDecl.RequiredCount)
+            else if (callableCall.Arguments.Count < callableDecl.RequiredCount)
             {
                 var requirement = callableDecl.FormalCount - callableDecl.RequiredCount > 0
                     ? $"{callableDecl.RequiredCount} of its {callableDecl.FormalCount} formal(s) have no default and must be supplied"
@@ -616,7 +616,7 @@ internal static class HdlSvaAnalyzer
                     language,
                     line,
                     column,
-                    $"{capitalKind} '{name}' is passed {callExpr2.Arguments.Count} argument(s), but {requirement}.",
+                    $"{capitalKind} '{name}' is passed {callableCall.Arguments.Count} argument(s), but {requirement}.",
                     ruleId: "PROJ0066",
                     ruleTitle: "Missing required sequence/property argument");
                 diag.RelatedLocations.Add(new HdlRelatedLocation(

@@ -184,11 +184,11 @@ internal static class HdlTypeChecker
                 isPortConnection: false))
             return;
 
-        var lhsWidth = HdlTypeResolver.ResolveExpressionType(lhs, scope);
+        var lhsInfo = HdlTypeResolver.ResolveExpressionType(lhs, scope);
         var rhsInfo = HdlTypeResolver.ResolveExpressionType(rhs, scope);
 
-        ReportWidthMismatchIfAny(moduleName, lhsWidth, rhsInfo, line, column, diags, isPortConnection: false, rhs);
-        CheckUnsizedLiteralOverflow(moduleName, lhsWidth.Width, rhs, rhsInfo.ConstantValue, line, column, diags);
+        ReportWidthMismatchIfAny(moduleName, lhsInfo, rhsInfo, line, column, diags, isPortConnection: false, rhs);
+        CheckUnsizedLiteralOverflow(moduleName, lhsInfo.Width, rhs, rhsInfo.ConstantValue, line, column, diags);
     }
 
     /// <summary>
@@ -836,17 +836,17 @@ internal static class HdlTypeChecker
         // the target has unpacked dimensions.
         if (lhs is IdentifierExpressionSyntax lhsName)
         {
-            var lhsName2 = scope.Resolve(lhsName.Name);
-            if (lhsName2 != null && lhsName2.AllUnpackedDimensions.Count > 0 && lhsName2.StructFields == null && lhsSymbol == null)
+            var resolvedLhs = scope.Resolve(lhsName.Name);
+            if (resolvedLhs != null && resolvedLhs.AllUnpackedDimensions.Count > 0 && resolvedLhs.StructFields == null && lhsSymbol == null)
             {
                 int depth = PatternNestingDepth(pattern);
-                if (depth > lhsName2.AllUnpackedDimensions.Count)
+                if (depth > resolvedLhs.AllUnpackedDimensions.Count)
                 {
                     diags.Add(new HdlSemanticDiagnostic(
                         "HDLW0112",
                         SemanticSeverity.Error,
-                        $"Assignment pattern nests {depth} level(s) of braces but '{lhsName2.Name}' " +
-                        $"declares {lhsName2.AllUnpackedDimensions.Count} dimension(s).",
+                        $"Assignment pattern nests {depth} level(s) of braces but '{resolvedLhs.Name}' " +
+                        $"declares {resolvedLhs.AllUnpackedDimensions.Count} dimension(s).",
                         moduleName,
                         pattern.Line,
                         pattern.Column));

@@ -36,7 +36,7 @@ internal sealed class RemoveUnusedDeclarationProvider : ICodeActionProvider
         }
 
         DeclarationSyntax declaration = null;
-        var found = CodeActionRefusal.TargetNotFound;
+        var lastRefusal = CodeActionRefusal.TargetNotFound;
         foreach (var module in CodeActionTargetResolver.Modules(context))
         {
             foreach (var candidate in module.Declarations)
@@ -53,7 +53,7 @@ internal sealed class RemoveUnusedDeclarationProvider : ICodeActionProvider
                 }
                 if (refusal != CodeActionRefusal.None)
                 {
-                    found = refusal;
+                    lastRefusal = refusal;
                 }
             }
             if (declaration != null)
@@ -63,7 +63,7 @@ internal sealed class RemoveUnusedDeclarationProvider : ICodeActionProvider
         }
         if (declaration == null)
         {
-            return CodeActionResult.None(found);
+            return CodeActionResult.None(lastRefusal);
         }
 
         var geometry = declaration.Geometry;

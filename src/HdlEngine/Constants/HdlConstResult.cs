@@ -174,9 +174,9 @@ internal sealed class HdlConstScopeQueryProvider : IHdlConstQueryProvider
         var t = HdlTypeResolver.ResolveTypeName(name, _scope!);
         if (t != null)
         {
-            var struct1 = HdlTypeResolver.ChaseToStructSymbol(t, _scope!, new HashSet<HdlSymbol>());
-            if (struct1 != null)
-                return struct1;
+            var structSymbol = HdlTypeResolver.ChaseToStructSymbol(t, _scope!, new HashSet<HdlSymbol>());
+            if (structSymbol != null)
+                return structSymbol;
         }
 
         // 2) The name is a signal whose declared type is the last word of its type text.
@@ -184,8 +184,8 @@ internal sealed class HdlConstScopeQueryProvider : IHdlConstQueryProvider
         if (typeText == null)
             return null;
 
-        var item = HdlTypeResolver.ResolveTypeName(typeText, _scope!);
-        return item == null ? null : HdlTypeResolver.ChaseToStructSymbol(item, _scope!, new HashSet<HdlSymbol>());
+        var typeSymbol = HdlTypeResolver.ResolveTypeName(typeText, _scope!);
+        return typeSymbol == null ? null : HdlTypeResolver.ChaseToStructSymbol(typeSymbol, _scope!, new HashSet<HdlSymbol>());
     }
 
     /// <summary>The last space-separated word of a type-text, or null.</summary>

@@ -748,7 +748,7 @@ internal static class HdlCoverageReportWriter
             .GetRulesForLanguage("verilog")
             .OrderBy(r => r.SafeId, StringComparer.Ordinal)
             .ToList();
-        var sv2017Rules = HdlRuleRegistry
+        var systemVerilogRules = HdlRuleRegistry
             .GetRulesForLanguage("systemverilog")
             .OrderBy(r => r.SafeId, StringComparer.Ordinal)
             .ToList();
@@ -790,7 +790,7 @@ internal static class HdlCoverageReportWriter
 
         sb.AppendLine("## SystemVerilog IEEE 1800-2023");
         sb.AppendLine();
-        AppendDiagnosticsTable(sb, sv2017Rules.Select(r => (
+        AppendDiagnosticsTable(sb, systemVerilogRules.Select(r => (
             r.SafeId, r.SafeSeverity, r.SafeCategory, r.SafeTitle,
             r.SafeMessage, r.SafeSuggestion)));
         sb.AppendLine("---");

@@ -183,7 +183,7 @@ internal static class HdlRuleCoverageCatalog
                     .Where(PositiveTriggerFixtureProof.ContainsKey)
                     .Select(id => PositiveTriggerFixtureProof[id])
                     .FirstOrDefault() ?? "";
-                var noFixture = internalIds
+                var noDiagnosticFixture = internalIds
                     .Where(NoDiagnosticFixtureProof.ContainsKey)
                     .Select(id => NoDiagnosticFixtureProof[id])
                     .FirstOrDefault() ?? "";
@@ -194,8 +194,8 @@ internal static class HdlRuleCoverageCatalog
                 {
                     if (positiveFixture.Length == 0)
                         positiveFixture = recordedFixture.NegativeFixture;
-                    if (noFixture.Length == 0)
-                        noFixture = recordedFixture.PositiveFixture;
+                    if (noDiagnosticFixture.Length == 0)
+                        noDiagnosticFixture = recordedFixture.PositiveFixture;
                 }
 
                 var partialExplanation = "";
@@ -240,7 +240,7 @@ internal static class HdlRuleCoverageCatalog
                     fixturePath,
                     notes,
                     positiveFixture,
-                    noFixture,
+                    noDiagnosticFixture,
                     partialExplanation));
             }
         }

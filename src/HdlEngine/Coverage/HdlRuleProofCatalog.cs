@@ -103,7 +103,7 @@ namespace TalnoLor.HdlEngine.Coverage
         {
                 if (!HdlRuleRegistry.IsInitialized)
                         HdlRuleRegistry.Initialize();
-                var conformance = HdlRuleCoverageCatalog.BuildRuleIdToInternalIds();
+                var ruleIdToInternalIds = HdlRuleCoverageCatalog.BuildRuleIdToInternalIds();
                 var records = new List<HdlRuleProofRecord>();
 
                 foreach (HdlRuleSet set in HdlRuleRegistry.AllRuleSets)
@@ -112,7 +112,7 @@ namespace TalnoLor.HdlEngine.Coverage
                         {
                                 if (string.IsNullOrEmpty(rule.Id))
                                         continue;
-                                records.Add(BuildOne(rule, conformance));
+                                records.Add(BuildOne(rule, ruleIdToInternalIds));
                         }
                 }
 

@@ -178,12 +178,12 @@ namespace TalnoLor.HdlEngine.RuleEngine
         {
             foreach (var rule in allRules)
             {
-                var cn = rule.SafeCheckerName;
-                if (cn.Length == 0) continue;
-                if (!_rulesByCheckerName.TryGetValue(cn, out var list))
+                var checkerName = rule.SafeCheckerName;
+                if (checkerName.Length == 0) continue;
+                if (!_rulesByCheckerName.TryGetValue(checkerName, out var list))
                 {
                     list = new List<HdlRule>();
-                    _rulesByCheckerName[cn] = list;
+                    _rulesByCheckerName[checkerName] = list;
                 }
                 list.Add(rule);
             }

@@ -34,7 +34,7 @@ internal static class HdlTypeCompatibility
                     $"a value of {Describe(source)} cannot be assigned to enum '{target.SourceDeclarationName}' without a cast");
             case HdlTypeCategory.Class:
                 if (source.Category != HdlTypeCategory.Class)
-                    return Category(target, source);
+                    return CategoryMismatch(target, source);
                 if (DerivesFrom(source, target, classScopeOf))
                     return Result.Compatible;
                 return new Result(HdlCompatibilityKind.IncompatibleClass, "HDLW0098",
@@ -43,11 +43,11 @@ internal static class HdlTypeCompatibility
                 return source.Category is HdlTypeCategory.Interface or HdlTypeCategory.VirtualInterface
                     && string.Equals(source.InterfaceName, target.InterfaceName, StringComparison.Ordinal)
                     ? Result.Compatible
-                    : Category(target, source);
+                    : CategoryMismatch(target, source);
         }
 
         if (source.Category is HdlTypeCategory.Class or HdlTypeCategory.Interface or HdlTypeCategory.VirtualInterface)
-            return Category(target, source);
+            return CategoryMismatch(target, source);
         if (targetIntegral && (sourceIntegral || source.Category == HdlTypeCategory.Real))
             return Result.Compatible;
         if (target.Category == HdlTypeCategory.Real && sourceIntegral)
@@ -56,11 +56,11 @@ internal static class HdlTypeCompatibility
             return Result.Compatible;
         if ((target.Category == HdlTypeCategory.Struct && !target.IsPacked && sourceIntegral)
             || (source.Category == HdlTypeCategory.Struct && !source.IsPacked && targetIntegral))
-            return Category(target, source);
+            return CategoryMismatch(target, source);
         return Result.Compatible;
     }
 
-    private static Result Category(HdlCanonicalType target, HdlCanonicalType source) =>
+    private static Result CategoryMismatch(HdlCanonicalType target, HdlCanonicalType source) =>
         new(HdlCompatibilityKind.IncompatibleTypeCategory, "HDLW0096",
             $"{Describe(source)} cannot be assigned to {Describe(target)}");
 
