@@ -59,7 +59,7 @@ namespace TalnoLor.HdlEngine
                     projectMemberDirectories,
                     includeTextOverrides,
                     includeTextSource);
-                var diagnosticBudget = new HdlDiagnosticBudget(200);
+                var diagnosticBudget = new HdlDiagnosticBudget(HdlAnalysisLimits.MaxDiagnosticsPerAnalysis);
                 onStage?.Invoke("Parsing");
                 lex = HdlLexer.Lex(preprocess.PreprocessedText, isSystemVerilog, cancellationToken, diagnosticBudget);
                 parse = HdlParser.Parse(lex, cancellationToken, diagnosticBudget, hasIncludes: HasIncludes(preprocess));
@@ -123,7 +123,7 @@ namespace TalnoLor.HdlEngine
             // disk (see HdlParsedFileCacheEntry.IncludeFingerprints).
             var preprocess = HdlPreprocessor.Process(source ?? string.Empty, isSystemVerilog, filePath, projectRootDirectory,
                 includeDirectories, cancellationToken, projectMemberDirectories, includeTextOverrides, includeTextSource);
-            var diagnosticBudget = new HdlDiagnosticBudget(200);
+            var diagnosticBudget = new HdlDiagnosticBudget(HdlAnalysisLimits.MaxDiagnosticsPerAnalysis);
             var lex = HdlLexer.Lex(preprocess.PreprocessedText, isSystemVerilog, cancellationToken, diagnosticBudget);
             var parse = HdlParser.Parse(lex, cancellationToken, diagnosticBudget, hasIncludes: HasIncludes(preprocess));
             var ast = HdlAstBuilder.Build(parse, lex, preprocess.SourceMap, filePath,
@@ -172,7 +172,7 @@ namespace TalnoLor.HdlEngine
                 var boundary = HdlIpBlackBoxBoundary.Apply(entry.Lex, set, entry.Preprocess.SourceMap, entry.NormalizedPath);
                 if (boundary.Regions.Count == 0) return entry; // no entry module matched — pure cached
                 bool isSystemVerilog = entry.Language == RtlLanguage.SystemVerilog;
-                var budget = new HdlDiagnosticBudget(200);
+                var budget = new HdlDiagnosticBudget(HdlAnalysisLimits.MaxDiagnosticsPerAnalysis);
                 var parse = HdlParser.Parse(boundary.Lex, cancellationToken, budget, hasIncludes: HasIncludes(entry.Preprocess));
                 var ast = HdlAstBuilder.Build(parse, boundary.Lex, entry.Preprocess.SourceMap, entry.NormalizedPath,
                     isSystemVerilog ? HdlLanguageMode.SystemVerilog : HdlLanguageMode.Verilog, cancellationToken);
