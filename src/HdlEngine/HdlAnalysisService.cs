@@ -314,9 +314,8 @@ namespace TalnoLor.HdlEngine
                 expandedMap, filePath));
             // Modules black-boxed in the cached parse, passed to the drive and
             // unused-parameter checks.
-            var ntc = System.StringComparer.Ordinal;
             IReadOnlySet<string>? blackBoxModules = cachedParse?.IpBlackBoxRegions is { Count: > 0 } boundaryRegions
-                ? boundaryRegions.Select(r => r.ModuleName).ToHashSet(ntc)
+                ? boundaryRegions.Select(r => r.ModuleName).ToHashSet(System.StringComparer.Ordinal)
                 : null;
             diagnostics.AddRange(TalnoLor.HdlEngine.Analysis.HdlOutputDriveDiagnostics.Analyze(
                 analysis.Ast, analysis.ModulePorts, filePath, language, cancellationToken, blackBoxModules));

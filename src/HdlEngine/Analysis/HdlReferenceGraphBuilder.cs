@@ -99,12 +99,11 @@ internal static class HdlReferenceGraphBuilder
     {
         if (!string.IsNullOrEmpty(inst.ModuleType))
         {
-            var typeRef = new HdlReference(inst.ModuleType, HdlReferenceKind.InstanceReference,
+            refs.Add(new HdlReference(inst.ModuleType, HdlReferenceKind.InstanceReference,
                 inst.TypeNameLine > 0 ? inst.TypeNameLine : inst.Line, inst.TypeNameLine > 0 ? inst.TypeNameColumn : inst.Column, scope)
             {
                 ConnectedModuleType = inst.ModuleType,
-            };
-            refs.Add(typeRef);
+            });
         }
         WalkExpr(inst.ArrayRange, scope, HdlReferenceKind.Read, refs);
         foreach (var param in inst.ParameterOverrides)
@@ -121,14 +120,13 @@ internal static class HdlReferenceGraphBuilder
                 var r = refs[i];
                 if (r.Kind != HdlReferenceKind.PortConnectionActual)
                     continue;
-                var copy = new HdlReference(r.Name, r.Kind, r.Line, r.Column, r.OwningScope)
+                refs[i] = new HdlReference(r.Name, r.Kind, r.Line, r.Column, r.OwningScope)
                 {
                     ConnectedModuleType = inst.ModuleType,
                     Form = HdlReferenceForm.PortConnection,
                     DriverEvidence = r.DriverEvidence,
                     ResolvedSymbol = r.ResolvedSymbol,
                 };
-                refs[i] = copy;
             }
         }
     }
@@ -418,9 +416,8 @@ internal static class HdlReferenceGraphBuilder
             case ScopedNameSyntax scoped:
             {
                 var symbol = HdlTypeResolver.ResolveTypeName(scoped.FullName, scope);
-                var reference = new HdlReference(scoped.FullName, symbol == null ? HdlReferenceKind.PackageImport : kind,
-                    scoped.Line, scoped.Column, scope) { ResolvedSymbol = symbol };
-                refs.Add(reference);
+                refs.Add(new HdlReference(scoped.FullName, symbol == null ? HdlReferenceKind.PackageImport : kind,
+                    scoped.Line, scoped.Column, scope) { ResolvedSymbol = symbol });
                 return;
             }
             case RangeExpressionSyntax range:

@@ -67,8 +67,7 @@ internal static class HdlConstSystemFunctions
                     return HdlConstResult.Fail(HdlConstFailureReason.UnknownBitsWhereFullyKnownRequired, "$clog2 of an unknown value");
                 // The argument is read as unsigned (IEEE 1800 20.8.1).
                 BigInteger n = v.Value;
-                int result = n <= 1 ? 0 : (int)(n - 1).GetBitLength();
-                return Int(result);
+                return Int(n <= 1 ? 0 : (int)(n - 1).GetBitLength());
             }
             default:
             {

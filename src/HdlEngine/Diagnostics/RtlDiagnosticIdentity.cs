@@ -21,8 +21,7 @@ internal static class RtlDiagnosticIdentity
     /// </summary>
     public static string CanonicalPath(string path)
     {
-        string trimmed = path ?? "";
-        return RtlProjectFilePolicy.NormalizePath(trimmed).ToLowerInvariant();
+        return RtlProjectFilePolicy.NormalizePath(path ?? "").ToLowerInvariant();
     }
 
     /// <summary>

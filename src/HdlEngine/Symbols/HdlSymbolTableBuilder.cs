@@ -209,8 +209,7 @@ internal static class HdlSymbolTableBuilder
         {
             if (!string.IsNullOrEmpty(prop.Name))
             {
-                var psym = new HdlSymbol(prop.Name, HdlSymbolKind.Property, HdlPortDirection.None, "", "", pkg.Name, prop.Line, prop.Column, "PropertyDeclaration");
-                TryDeclareSymbol(scope, psym, diagnostics);
+                TryDeclareSymbol(scope, new HdlSymbol(prop.Name, HdlSymbolKind.Property, HdlPortDirection.None, "", "", pkg.Name, prop.Line, prop.Column, "PropertyDeclaration"), diagnostics);
             }
         }
 
@@ -218,8 +217,7 @@ internal static class HdlSymbolTableBuilder
         {
             if (!string.IsNullOrEmpty(seq.Name))
             {
-                var seqSym = new HdlSymbol(seq.Name, HdlSymbolKind.Sequence, HdlPortDirection.None, "", "", pkg.Name, seq.Line, seq.Column, "SequenceDeclaration");
-                TryDeclareSymbol(scope, seqSym, diagnostics);
+                TryDeclareSymbol(scope, new HdlSymbol(seq.Name, HdlSymbolKind.Sequence, HdlPortDirection.None, "", "", pkg.Name, seq.Line, seq.Column, "SequenceDeclaration"), diagnostics);
             }
         }
 
@@ -237,8 +235,7 @@ internal static class HdlSymbolTableBuilder
         {
             if (!string.IsNullOrEmpty(let.Name))
             {
-                var letSym = new HdlSymbol(let.Name, HdlSymbolKind.Function, HdlPortDirection.None, "", "", pkg.Name, let.Line, let.Column, "LetDeclaration");
-                TryDeclareSymbol(scope, letSym, diagnostics);
+                TryDeclareSymbol(scope, new HdlSymbol(let.Name, HdlSymbolKind.Function, HdlPortDirection.None, "", "", pkg.Name, let.Line, let.Column, "LetDeclaration"), diagnostics);
             }
         }
 
@@ -480,8 +477,7 @@ internal static class HdlSymbolTableBuilder
         {
             if (!string.IsNullOrEmpty(inst.InstanceName))
             {
-                var instSym = new HdlSymbol(inst.InstanceName, HdlSymbolKind.Instance, HdlPortDirection.None, inst.ModuleType, "", module.Name, inst.Line, inst.Column, "ModuleInstantiation");
-                TryDeclareSymbol(scope, instSym, diagnostics);
+                TryDeclareSymbol(scope, new HdlSymbol(inst.InstanceName, HdlSymbolKind.Instance, HdlPortDirection.None, inst.ModuleType, "", module.Name, inst.Line, inst.Column, "ModuleInstantiation"), diagnostics);
             }
         }
 
@@ -490,8 +486,7 @@ internal static class HdlSymbolTableBuilder
         {
             if (!string.IsNullOrEmpty(prop.Name))
             {
-                var psym = new HdlSymbol(prop.Name, HdlSymbolKind.Property, HdlPortDirection.None, "", "", module.Name, prop.Line, prop.Column, "PropertyDeclaration");
-                TryDeclareSymbol(scope, psym, diagnostics);
+                TryDeclareSymbol(scope, new HdlSymbol(prop.Name, HdlSymbolKind.Property, HdlPortDirection.None, "", "", module.Name, prop.Line, prop.Column, "PropertyDeclaration"), diagnostics);
             }
         }
 
@@ -499,8 +494,7 @@ internal static class HdlSymbolTableBuilder
         {
             if (!string.IsNullOrEmpty(seq.Name))
             {
-                var seqSym = new HdlSymbol(seq.Name, HdlSymbolKind.Sequence, HdlPortDirection.None, "", "", module.Name, seq.Line, seq.Column, "SequenceDeclaration");
-                TryDeclareSymbol(scope, seqSym, diagnostics);
+                TryDeclareSymbol(scope, new HdlSymbol(seq.Name, HdlSymbolKind.Sequence, HdlPortDirection.None, "", "", module.Name, seq.Line, seq.Column, "SequenceDeclaration"), diagnostics);
             }
         }
 
@@ -510,8 +504,7 @@ internal static class HdlSymbolTableBuilder
         {
             if (!string.IsNullOrEmpty(clk.Name))
             {
-                var clkSym = new HdlSymbol(clk.Name, HdlSymbolKind.Clocking, HdlPortDirection.None, "", "", module.Name, clk.Line, clk.Column, "ClockingBlockDeclaration");
-                TryDeclareSymbol(scope, clkSym, diagnostics);
+                TryDeclareSymbol(scope, new HdlSymbol(clk.Name, HdlSymbolKind.Clocking, HdlPortDirection.None, "", "", module.Name, clk.Line, clk.Column, "ClockingBlockDeclaration"), diagnostics);
             }
         }
 
@@ -574,9 +567,8 @@ internal static class HdlSymbolTableBuilder
 
         if (!string.IsNullOrEmpty(forGen.GenVar))
         {
-            var gvSym = new HdlSymbol(forGen.GenVar, HdlSymbolKind.Genvar, HdlPortDirection.None,
-                "genvar", "", moduleName, forGen.GenVarLine, forGen.GenVarColumn, "GenerateForHeader");
-            TryDeclareSymbol(forScope, gvSym, diagnostics);
+            TryDeclareSymbol(forScope, new HdlSymbol(forGen.GenVar, HdlSymbolKind.Genvar, HdlPortDirection.None,
+                "genvar", "", moduleName, forGen.GenVarLine, forGen.GenVarColumn, "GenerateForHeader"), diagnostics);
         }
 
         BuildGenerateBodyScope(forGen.Body, forScope, moduleName, blockScopes, taskFunctionScopes, generateForScopes, generateIfScopes, generateCaseItemScopes, diagnostics);
@@ -694,8 +686,7 @@ internal static class HdlSymbolTableBuilder
         {
             if (!string.IsNullOrEmpty(inst.InstanceName))
             {
-                var instSym = new HdlSymbol(inst.InstanceName, HdlSymbolKind.Instance, HdlPortDirection.None, inst.ModuleType, "", moduleName, inst.Line, inst.Column, "ModuleInstantiation");
-                TryDeclareSymbol(scope, instSym, diagnostics);
+                TryDeclareSymbol(scope, new HdlSymbol(inst.InstanceName, HdlSymbolKind.Instance, HdlPortDirection.None, inst.ModuleType, "", moduleName, inst.Line, inst.Column, "ModuleInstantiation"), diagnostics);
             }
         }
 
@@ -851,8 +842,7 @@ internal static class HdlSymbolTableBuilder
                     loopScope = new HdlScope(HdlScopeKind.Block, "", currentScope);
                     foreach (var iterName in foreachStmt.IteratorNames)
                     {
-                        var iterSym = new HdlSymbol(iterName, HdlSymbolKind.Variable, HdlPortDirection.None, "int", "", containerName, foreachStmt.Line, foreachStmt.Column, "ForeachIterator");
-                        loopScope.TryDeclare(iterSym, out _);
+                        loopScope.TryDeclare(new HdlSymbol(iterName, HdlSymbolKind.Variable, HdlPortDirection.None, "int", "", containerName, foreachStmt.Line, foreachStmt.Column, "ForeachIterator"), out _);
                     }
                 }
                 WalkStatementForScopes(foreachStmt.Body, loopScope, containerName, blockScopes, diagnostics);
@@ -1114,9 +1104,8 @@ internal static class HdlSymbolTableBuilder
         {
             if (!string.IsNullOrEmpty(con.Name))
             {
-                var conSym = new HdlSymbol(con.Name, HdlSymbolKind.Constraint, HdlPortDirection.None,
-                    "constraint", "", containerName, con.Line, con.Column, "ClassConstraint");
-                TryDeclareSymbol(classScope, conSym, diagnostics);
+                TryDeclareSymbol(classScope, new HdlSymbol(con.Name, HdlSymbolKind.Constraint, HdlPortDirection.None,
+                    "constraint", "", containerName, con.Line, con.Column, "ClassConstraint"), diagnostics);
             }
         }
 
@@ -1124,9 +1113,8 @@ internal static class HdlSymbolTableBuilder
         {
             if (!string.IsNullOrEmpty(cov.Name))
             {
-                var covSym = new HdlSymbol(cov.Name, HdlSymbolKind.Covergroup, HdlPortDirection.None,
-                    "covergroup", "", containerName, cov.Line, cov.Column, "ClassCovergroup");
-                TryDeclareSymbol(classScope, covSym, diagnostics);
+                TryDeclareSymbol(classScope, new HdlSymbol(cov.Name, HdlSymbolKind.Covergroup, HdlPortDirection.None,
+                    "covergroup", "", containerName, cov.Line, cov.Column, "ClassCovergroup"), diagnostics);
             }
         }
 
@@ -1159,18 +1147,16 @@ internal static class HdlSymbolTableBuilder
     {
         if (string.IsNullOrEmpty(chk.Name))
             return;
-        var sym = new HdlSymbol(chk.Name, HdlSymbolKind.Checker, HdlPortDirection.None,
-            "checker", "", containerName, chk.Line, chk.Column, "CheckerDeclaration");
-        TryDeclareSymbol(scope, sym, diagnostics);
+        TryDeclareSymbol(scope, new HdlSymbol(chk.Name, HdlSymbolKind.Checker, HdlPortDirection.None,
+            "checker", "", containerName, chk.Line, chk.Column, "CheckerDeclaration"), diagnostics);
     }
 
     private static void DeclareProgram(ProgramDeclarationSyntax prog, HdlScope scope, string containerName, System.Collections.Generic.List<SymbolDiagnostic> diagnostics)
     {
         if (string.IsNullOrEmpty(prog.Name))
             return;
-        var sym = new HdlSymbol(prog.Name, HdlSymbolKind.Program, HdlPortDirection.None,
-            "program", "", containerName, prog.Line, prog.Column, "ProgramDeclaration");
-        TryDeclareSymbol(scope, sym, diagnostics);
+        TryDeclareSymbol(scope, new HdlSymbol(prog.Name, HdlSymbolKind.Program, HdlPortDirection.None,
+            "program", "", containerName, prog.Line, prog.Column, "ProgramDeclaration"), diagnostics);
     }
 
     private static HdlScope BuildCheckerScope(CheckerDeclarationSyntax chk,
