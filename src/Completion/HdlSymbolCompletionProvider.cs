@@ -81,8 +81,8 @@ namespace TalnoLor.Completion {
         port, candidate, candidateScope, analysis.Scopes.InterfaceNames,
         !context.AnalysisIsStale);
       int bonus = fit switch {
-        PortSignalFit.Match => 300,
-        PortSignalFit.Unknown => 150,
+        PortSignalFit.Match => CompletionRank.CompatibleSignal,
+        PortSignalFit.Unknown => CompletionRank.UnknownCompatibility,
         _ => 0,
       };
       return bonus + NameAffinity(port.Name, candidate.Name);
@@ -92,8 +92,8 @@ namespace TalnoLor.Completion {
     // clk, because designs name related wiring consistently.
     private static int NameAffinity(string portName, string candidateName) {
       if(portName.Length == 0) return 0;
-      if(string.Equals(portName, candidateName, StringComparison.Ordinal)) return 80;
-      if(candidateName.Contains(portName, StringComparison.Ordinal)) return 40;
+      if(string.Equals(portName, candidateName, StringComparison.Ordinal)) return CompletionRank.NameAffinityExact;
+      if(candidateName.Contains(portName, StringComparison.Ordinal)) return CompletionRank.NameAffinityRelated;
       return 0;
     }
 
@@ -101,12 +101,12 @@ namespace TalnoLor.Completion {
     // beat imports, and every file symbol beats the project preview. When the analysis is stale
     // only imports are told apart, because those positions no longer address this document.
     private static int BandFor(VisibleSymbolCollector.SymbolOrigin origin, CompletionContext context) {
-      if(context.AnalysisIsStale) return origin == VisibleSymbolCollector.SymbolOrigin.Imported ? 400 : 500;
+      if(context.AnalysisIsStale) return origin == VisibleSymbolCollector.SymbolOrigin.Imported ? CompletionRank.Imported : CompletionRank.DesignUnit;
       return origin switch {
-        VisibleSymbolCollector.SymbolOrigin.Local => 700,
-        VisibleSymbolCollector.SymbolOrigin.Enclosing => 600,
-        VisibleSymbolCollector.SymbolOrigin.DesignUnit => 500,
-        _ => 400,
+        VisibleSymbolCollector.SymbolOrigin.Local => CompletionRank.Local,
+        VisibleSymbolCollector.SymbolOrigin.Enclosing => CompletionRank.Enclosing,
+        VisibleSymbolCollector.SymbolOrigin.DesignUnit => CompletionRank.DesignUnit,
+        _ => CompletionRank.Imported,
       };
     }
 
@@ -144,12 +144,12 @@ namespace TalnoLor.Completion {
                                           string file, CompletionContext context) =>
       new CompletionItem(name, name, kind,
         string.IsNullOrEmpty(file) ? detail : detail + " in " + file, detail,
-        Score(name, context.Prefix, 300), "hdl.symbols", null);
+        Score(name, context.Prefix, CompletionRank.Project), "hdl.symbols", null);
 
     private static bool Matches(string name, string prefix) => CompletionPrefix.Matches(name, prefix);
 
     private static int Score(string name, string prefix, int band) =>
-      band + (CompletionPrefix.IsExact(name, prefix) ? 1000 : 0);
+      band + (CompletionPrefix.IsExact(name, prefix) ? CompletionRank.ExactName : 0);
 
     private static string DescribeOrigin(VisibleSymbolCollector.VisibleSymbol entry, string designUnitName) =>
       entry.Origin switch {
