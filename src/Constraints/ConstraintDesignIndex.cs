@@ -252,7 +252,7 @@ internal sealed class ConstraintDesignIndex
             if (ConstraintQueryMatcher.Matches(target.BaseName, port.Name))
             {
                 matches.Add(new ConstraintPortMatch(port.Name, port.Direction, port.FilePath, port.Line, port.Column, target.BitIndex));
-                if (matches.Count >= 512) break;
+                if (matches.Count >= ConstraintQueryMatcher.MaxWildcardMatches) break;
             }
         }
 
