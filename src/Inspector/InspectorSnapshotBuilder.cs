@@ -377,7 +377,7 @@ internal static class InspectorSnapshotBuilder
         {
             rows.Add(InspectorRow.Notice(string.Create(
                 System.Globalization.CultureInfo.InvariantCulture,
-                $"Showing the first {64} members. The declaration has more.")));
+                $"Showing the first {InspectorTypeDetail.MaxRows} members. The declaration has more.")));
         }
         return rows;
     }
@@ -430,7 +430,7 @@ internal static class InspectorSnapshotBuilder
         {
             rows.Add(InspectorRow.Notice(string.Create(
                 System.Globalization.CultureInfo.InvariantCulture,
-                $"Showing the first {64} arguments.")));
+                $"Showing the first {InspectorTypeDetail.MaxRows} arguments.")));
         }
         return rows;
     }
