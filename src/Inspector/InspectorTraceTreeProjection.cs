@@ -368,12 +368,12 @@ internal static class InspectorTraceStepProjection
                 link: null),
             InspectorTraceNoticeKind.MoreWrites => Notice(depth,
                 "More recorded writes",
-                $"Showing the first {32}; " +
+                $"Showing the first {InspectorSignalTraceBuilder.MaxReferenceSteps}; " +
                 $"{node.OverflowCount} more recorded writers of {designName} are not listed.",
                 link: null),
             InspectorTraceNoticeKind.MoreReads => Notice(depth,
                 "More recorded reads",
-                $"Showing the first {32}; " +
+                $"Showing the first {InspectorSignalTraceBuilder.MaxReferenceSteps}; " +
                 $"{node.OverflowCount} more recorded reads of {designName} are not listed.",
                 link: null),
             InspectorTraceNoticeKind.MorePins => new InspectorTraceStep
