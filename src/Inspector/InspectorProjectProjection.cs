@@ -10,9 +10,9 @@ namespace TalnoLor.Inspector
 {
     /// <summary>
     /// Projects an RtlProject model into an <see cref="InspectorDesignUnitData"/>. The one place
-    /// where ownership is decided (F5 spec §3.3): a value belongs to a design unit iff the
+    /// where ownership is decided: a value belongs to a design unit iff the
     /// corresponding row is in that unit's own model.
-    /// Filler rule (spec §3.5): <see cref="InspectorValueState.NotApplicable"/> on a definition
+    /// Filler rule: <see cref="InspectorValueState.NotApplicable"/> on a definition
     /// row only (there is no instance to differ from), <see cref="InspectorValueState.Unresolved"/>
     /// anywhere a width is genuinely computed and comes back unknown, and
     /// <see cref="InspectorValueState.Unknown"/> for everything else.
@@ -20,7 +20,7 @@ namespace TalnoLor.Inspector
     internal static class InspectorProjectProjection
     {
         /// <summary>
-        /// The row cap. A port or parameter list is not attacker-bounded (spec §8), so 3,000
+        /// The row cap. A port or parameter list is not attacker-bounded, so 3,000
         /// generated ports must not put 3,000 controls on the panel.
         /// </summary>
         internal const int MaxRows = 500;
@@ -70,7 +70,7 @@ namespace TalnoLor.Inspector
                     IsTypeParameter = parameter.IsTypeParameter,
                     DeclaredType = parameter.IsTypeParameter ? parameter.DefaultTypeText : null,
                     DefaultValue = defaultValue,
-                    // §3.5: a definition has no instance to override it.
+                    // A definition has no instance to override it.
                     EffectiveState = InspectorValueState.NotApplicable,
                     Link = SiteOf(definition.FilePath, parameter.Line, parameter.Column),
                 });
@@ -252,7 +252,7 @@ namespace TalnoLor.Inspector
 
             if (elaborated.Ports.Count == 0)
             {
-                // Spec §3.4: when elaboration produced no ports, show declared facts from the
+                // When elaboration produced no ports, show declared facts from the
                 // module and say that is what is shown and why.
                 if (definition == null)
                     return rows;
@@ -309,9 +309,9 @@ namespace TalnoLor.Inspector
         }
 
         /// <summary>
-        /// What the instantiation's connection list actually says about each port
-        /// (spec W18). The parser is the single reader of these lists - this projection consumes
-        /// the nodes it produced rather than re-tokenising (spec §3.3).
+        /// What the instantiation's connection list actually says about each port.
+        /// The parser is the single reader of these lists - this projection consumes
+        /// the nodes it produced rather than re-tokenising.
         /// </summary>
         internal static InstanceConnections ReadConnections(RtlProjectInstanceReference reference)
         {
