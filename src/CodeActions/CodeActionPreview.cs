@@ -83,9 +83,9 @@ internal static class CodeActionPreviewBuilder
 
     private static string Slice(SourceTextNavigator nav, int firstLine, int lastLine)
     {
-        var sb = new List<string>();
+        var lines = new List<string>();
         for (int l = firstLine; l <= lastLine && l <= nav.LineCount; l++)
-            sb.Add(nav.LineText(l));
-        return string.Join("\n", sb);
+            lines.Add(nav.LineText(l));
+        return string.Join("\n", lines);
     }
 }
