@@ -326,10 +326,10 @@ internal static class ConstraintSemanticAnalyzer
                 System.Globalization.CultureInfo.InvariantCulture,
                 $"The top module '{index.TopModuleName}' does not declare a port named " +
                 $"'{resolution.Query.Text}'.");
-            string? foldRelation = resolution.NearMiss;
-            if (foldRelation is { Length: > 0 })
+            string? nearMiss = resolution.NearMiss;
+            if (nearMiss is { Length: > 0 })
             {
-                message += $" It declares '{foldRelation}'.";
+                message += $" It declares '{nearMiss}'.";
             }
 
             diagnostics.Add(HdlDiagnosticFactory.ConstraintSemantic(
