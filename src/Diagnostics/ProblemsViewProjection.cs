@@ -188,22 +188,22 @@ internal static class ProblemsViewProjection
             OrderedBuckets(sorted, i => i.ModuleGroupKey);
 
         var groups = new List<Group>(buckets.Count);
-        Group? untested = null;
+        Group? noDesignUnit = null;
 
         foreach ((string key, List<ProblemsDiagnosticItem> items) in buckets)
         {
             var group = new Group(key, Header(items[0].ModuleGroupLabel, items.Count), items);
 
             if (items[0].ModuleName is null)
-                untested = group; // Pinned last.
+                noDesignUnit = group; // Pinned last.
             else
                 groups.Add(group);
         }
 
         groups.Sort((a, b) => string.CompareOrdinal(a.Key, b.Key));
 
-        if (untested is not null)
-            groups.Add(untested);
+        if (noDesignUnit is not null)
+            groups.Add(noDesignUnit);
 
         return groups;
     }
