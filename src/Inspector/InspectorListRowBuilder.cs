@@ -141,8 +141,8 @@ internal static class InspectorListRowBuilder
             afterLink = true;
         }
 
-        string? once = trace.LimitNote;
-        if (once is { Length: > 0 }) rows.Add(new InspectorNoteRow(once));
+        string? limitNote = trace.LimitNote;
+        if (limitNote is { Length: > 0 }) rows.Add(new InspectorNoteRow(limitNote));
 
         foreach (string note in trace.Notes) rows.Add(new InspectorNoteRow(note));
         return rows;
