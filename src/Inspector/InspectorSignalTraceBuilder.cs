@@ -537,7 +537,7 @@ internal static class InspectorSignalTraceBuilder
         // No scope was built for this definition, so find the entry by the scope
         // path and name the index records.
         string scopePath = "module " + definition.Name;
-        string matchWholeFile = null;
+        string matchingKey = null;
         foreach (string key in index.SymbolKeys)
         {
             HdlSymbolInfo symbol = index.GetSymbol(key);
@@ -553,15 +553,15 @@ internal static class InspectorSignalTraceBuilder
                 continue;
             }
 
-            if (matchWholeFile != null)
+            if (matchingKey != null)
             {
                 return null;
             }
 
-            matchWholeFile = key;
+            matchingKey = key;
         }
 
-        return matchWholeFile;
+        return matchingKey;
     }
 
     /// <summary>Every instance the analysis recorded as instantiated inside <paramref name="definition"/>'s own file.</summary>
