@@ -279,14 +279,14 @@ internal static class InspectorTraceStepProjection
         InspectorTraceInstance instance = node.Instance!;
 
         // The instance owns the inspected signal only through a part-select connection.
-        string outlining = instance.IsPartSelect ? " - part of this signal" : "";
+        string partNote = instance.IsPartSelect ? " - part of this signal" : "";
         return node.Kind switch
         {
             InspectorTraceNodeKind.EnterInstance => new InspectorTraceStep
             {
                 RelationshipLabel = "Passed into instance",
                 SubjectText = instance.DisplayName + " : " + instance.ChildScope?.ModuleName,
-                Detail = $".{instance.FormalPort}({instance.ActualText}){outlining}",
+                Detail = $".{instance.FormalPort}({instance.ActualText}){partNote}",
                 DirectionLabel = "into the child instance",
                 Link = node.Link,
                 Depth = depth,
@@ -295,7 +295,7 @@ internal static class InspectorTraceStepProjection
             {
                 RelationshipLabel = "Drives the signal",
                 SubjectText = instance.DisplayName + " : " + node.Scope.ModuleName,
-                Detail = $".{instance.FormalPort}({instance.ActualText}){outlining}",
+                Detail = $".{instance.FormalPort}({instance.ActualText}){partNote}",
                 DirectionLabel = "into the parent module",
                 Link = node.Link,
                 Depth = depth,
