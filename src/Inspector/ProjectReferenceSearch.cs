@@ -102,9 +102,9 @@ internal static class ProjectReferenceSearch
             return SearchKind.PackageMember;
         }
 
-        bool isDesignUnit = ModuleNameOf(symbol.ScopePath) is not null;
+        bool declaredInModule = ModuleNameOf(symbol.ScopePath) is not null;
 
-        return (symbol.Kind, isDesignUnit) switch
+        return (symbol.Kind, declaredInModule) switch
         {
             (HdlSymbolKind.Port, true) => SearchKind.Port,
             (HdlSymbolKind.Parameter, true) => SearchKind.Parameter,
