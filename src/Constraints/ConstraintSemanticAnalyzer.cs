@@ -217,10 +217,9 @@ internal static class ConstraintSemanticAnalyzer
 
                 if (role == QueryRole.PinAssignment && pinValue is { Length: > 0 })
                 {
-                    string literalPin = pinValue;
                     if (target.BaseName.Length > 0 && ConstraintQueryMatcher.IsLiteral(target.BaseName))
                     {
-                        pins.Add(new PinAssignment(query.Text, target.BaseName, literalPin, filePath, query.Span));
+                        pins.Add(new PinAssignment(query.Text, target.BaseName, pinValue, filePath, query.Span));
                     }
                 }
             }
