@@ -85,9 +85,8 @@ internal sealed class SuppressionImpact
 
     public string BuildAccessibleSummary()
     {
-        var cc = System.Globalization.CultureInfo.CurrentCulture;
         return string.Format(
-            cc,
+            System.Globalization.CultureInfo.CurrentCulture,
             "{0} scope {1}, rule {2}. {3} shown, {4} in the complete results. {5}",
             IsRestore ? "Restore" : "Suppress",
             ScopeLabel(Scope),
