@@ -193,8 +193,7 @@ internal static class InspectorTraceStepProjection
         int destinations = 0;
         bool StartBranch()
         {
-            int ordinal = destinations++;
-            return ordinal > 0;
+            return destinations++ > 0;
         }
 
         foreach (InspectorTraceNode descriptor in node.Children)
