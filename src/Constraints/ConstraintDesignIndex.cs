@@ -208,10 +208,9 @@ internal sealed class ConstraintDesignIndex
     {
         if (!_byName.TryGetValue(target.BaseName, out var port))
         {
-            string nearMiss = FindNearMiss(target.BaseName);
             return ConstraintPortResolution.Of(ConstraintPortResolutionState.NotFound, query) with
             {
-                NearMiss = nearMiss,
+                NearMiss = FindNearMiss(target.BaseName),
                 BitIndex = target.BitIndex,
             };
         }
