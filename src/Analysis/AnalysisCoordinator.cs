@@ -118,7 +118,7 @@ namespace TalnoLor.Analysis
             {
                 AnalysisSession Stamp(AnalysisSession s)
                 {
-                    var ended = s with
+                    return s with
                     {
                         Outcome = outcome,
                         Stage = outcome switch
@@ -132,7 +132,6 @@ namespace TalnoLor.Analysis
                         ErrorCount = errorCount,
                         WarningCount = warningCount,
                     };
-                    return ended;
                 }
 
                 // Only the session in the scope's current slot may end here. A late call for a
