@@ -250,7 +250,6 @@ namespace TalnoLor.Documentation
         private static HdlDocSection BuildTypesSection(
             List<TypedefDeclarationSyntax> typedefs, List<EnumDeclarationSyntax> enums, List<StructDeclarationSyntax> structs)
         {
-            const string header = "Name";
             var rows = new List<IReadOnlyList<string>>();
             foreach (var td in typedefs)
                 rows.Add(Row(Cell(td.Name), "typedef", JoinTypeAndRange(td.UnderlyingTypeText, td.RangeText)));
@@ -267,7 +266,7 @@ namespace TalnoLor.Documentation
                 string fields = st.Fields.Count == 1 ? "field" : "fields";
                 rows.Add(Row(Cell(st.DeclaredName), kind, $"{st.Fields.Count} {fields}"));
             }
-            return new HdlDocSection("Types", new[] { header, "Kind", "Details" }, rows);
+            return new HdlDocSection("Types", new[] { "Name", "Kind", "Details" }, rows);
         }
 
         private static HdlDocSection BuildInstancesSection(List<ModuleInstantiationSyntax> instantiations)
