@@ -283,7 +283,7 @@ internal sealed class ConstraintDesignIndex
         // One-edit Levenshtein scan.
         foreach (var port in TopPorts)
         {
-            if (Math.Abs(port.Name.Length - name.Length) > 1) continue;
+            if (Math.Abs(port.Name.Length - name.Length) > MaxNearMissEdits) continue;
             if (!WithinOneEdit(name, port.Name)) continue;
             if (oneEdit != null) return null;
             oneEdit = port.Name;
