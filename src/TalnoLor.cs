@@ -135,7 +135,7 @@ namespace TalnoLor
         }
 
         internal bool ProjectSettingsAvailable
-            => Owner1()?.ProjectService.IsProjectOpen == true;
+            => OwnerMainWindow()?.ProjectService.IsProjectOpen == true;
 
         internal void ShowSection(SettingsSection section)
         {
@@ -248,7 +248,7 @@ namespace TalnoLor
         {
             SettingsSearchStatus.Text = message;
             SettingsSearchStatus.Visibility = Visibility.Visible;
-            Owner1()?.ShowToolbarStatus(message);
+            OwnerMainWindow()?.ShowToolbarStatus(message);
         }
 
         // ---------------------------------------------------------------- render
@@ -591,19 +591,19 @@ namespace TalnoLor
                     return Toggle(descriptor, s => s.EnableCodeFolding, (s, v) =>
                     {
                         s.EnableCodeFolding = v;
-                        Owner1()?.OnCodeFoldingSettingChanged(v);
+                        OwnerMainWindow()?.OnCodeFoldingSettingChanged(v);
                     });
                 case "editor.bracketMatching":
                     return Toggle(descriptor, s => s.EnableBracketMatching, (s, v) =>
                     {
                         s.EnableBracketMatching = v;
-                        Owner1()?.RefreshDelimiterMatch();
+                        OwnerMainWindow()?.RefreshDelimiterMatch();
                     });
                 case "editor.highlightOccurrences":
                     return Toggle(descriptor, s => s.EnableOccurrenceHighlighting, (s, v) =>
                     {
                         s.EnableOccurrenceHighlighting = v;
-                        Owner1()?.RefreshWordHighlights();
+                        OwnerMainWindow()?.RefreshWordHighlights();
                     });
                 case "editor.showDiagnosticUnderlines":
                     return Toggle(descriptor, s => s.Editor.ShowDiagnosticUnderlines,
@@ -642,14 +642,14 @@ namespace TalnoLor
                         (s, v) =>
                         {
                             s.AnalyzeFilesOutsideActiveDesign = v;
-                            Owner1()?.OnAnalysisPolicySettingChanged();
+                            OwnerMainWindow()?.OnAnalysisPolicySettingChanged();
                         });
                 case "analysis.ignoreIpComponentDiagnostics":
                     return Toggle(descriptor, s => s.IgnoreIpComponentDiagnostics,
                         (s, v) =>
                         {
                             s.IgnoreIpComponentDiagnostics = v;
-                            Owner1()?.OnAnalysisPolicySettingChanged();
+                            OwnerMainWindow()?.OnAnalysisPolicySettingChanged();
                         });
                 case "problems.exportIncludeIgnored":
                     return Toggle(descriptor, s => s.ProblemsExportIncludeIgnored,
@@ -661,7 +661,7 @@ namespace TalnoLor
                     {
                         s.FolderPanelFollowsActiveFile = v;
                         if (v)
-                            Owner1()?.SyncFolderTreeSelectionToActiveTab();
+                            OwnerMainWindow()?.SyncFolderTreeSelectionToActiveTab();
                     });
                 case "panels.railFocusOnOpen":
                     return Toggle(descriptor, s => s.RailFocusOnOpen,
@@ -674,7 +674,7 @@ namespace TalnoLor
                     {
                         s.StructurePanelFollowsEditorCursor = v;
                         if (v)
-                            Owner1()?.ResyncStructureToCaret();
+                            OwnerMainWindow()?.ResyncStructureToCaret();
                     });
                 case "panels.inspectorDefaultTab":
                     return BuildNamedChoice(descriptor, InspectorTabs.All,
@@ -683,16 +683,16 @@ namespace TalnoLor
                 // --- Console
                 case "console.wordWrap":
                     return Toggle(descriptor, s => s.ConsoleWordWrap,
-                        (s, v) => Owner1()?.OnConsoleWordWrapSettingChanged(v));
+                        (s, v) => OwnerMainWindow()?.OnConsoleWordWrapSettingChanged(v));
                 case "console.maxEntries":
                     return Number(descriptor, s => s.ConsoleMaxEntries,
-                        (s, v) => Owner1()?.OnConsoleMaxEntriesSettingChanged(v), 200, 100000);
+                        (s, v) => OwnerMainWindow()?.OnConsoleMaxEntriesSettingChanged(v), 200, 100000);
                 case "console.autoScroll":
                     return Toggle(descriptor, s => s.ConsoleAutoScroll,
-                        (s, v) => Owner1()?.OnConsoleAutoScrollSettingChanged(v));
+                        (s, v) => OwnerMainWindow()?.OnConsoleAutoScrollSettingChanged(v));
                 case "console.showTimestamps":
                     return Toggle(descriptor, s => s.ConsoleShowTimestamps,
-                        (s, v) => Owner1()?.ApplyConsoleTimestampVisibility(v));
+                        (s, v) => OwnerMainWindow()?.ApplyConsoleTimestampVisibility(v));
 
                 // --- Recovery
                 case "recovery.enabled":
@@ -787,7 +787,7 @@ namespace TalnoLor
                 {
                     if (_initializing)
                         return;
-                    Owner1()?.OnThemeModeSettingChanged(captured);
+                    OwnerMainWindow()?.OnThemeModeSettingChanged(captured);
                     RefreshModifiedMarkers();
                 };
                 panel.Children.Add(radio);
@@ -846,12 +846,12 @@ namespace TalnoLor
         }
         private List<string> _installedFontNames;
         private (RtlProjectModuleIndex Index, Dictionary<string, List<string>> Paths)? _declaredModules;
-        private RtlProjectService ProjectService => Owner1()?.ProjectService;
+        private RtlProjectService ProjectService => OwnerMainWindow()?.ProjectService;
 
         /// <summary>The modules one project file declares. Null when unknown.</summary>
         private IEnumerable<string> DeclaredModulesFor(string storedPath)
         {
-            RtlProjectModuleIndex index = Owner1()?.ProjectScopeModuleIndex;
+            RtlProjectModuleIndex index = OwnerMainWindow()?.ProjectScopeModuleIndex;
             string directory = ProjectService?.ProjectDirectory;
             if (index == null || directory == null)
                 return null;
@@ -885,12 +885,12 @@ namespace TalnoLor
         };
 
         private double SettingsContentMeasure => (double)FindResource("SettingsContentMaxWidth");
-        private MainWindow Owner1() => Owner as MainWindow;
-        private EditorSettingsService EditorService() => Owner1()?.EditorSettingsService;
-        private AppSettings CurrentSettings() => Owner1()?.CurrentAppSettings ?? _fallbackSettings;
-        private void MarkChanged() => Owner1()?.MarkSettingsExplicitlyChanged();
-        private void ApplyRecovery() => Owner1()?.ApplyRecoverySettings();
-        private void NotifyStructureChanged() => Owner1()?.OnHdlStructureSettingsChanged();
+        private MainWindow OwnerMainWindow() => Owner as MainWindow;
+        private EditorSettingsService EditorService() => OwnerMainWindow()?.EditorSettingsService;
+        private AppSettings CurrentSettings() => OwnerMainWindow()?.CurrentAppSettings ?? _fallbackSettings;
+        private void MarkChanged() => OwnerMainWindow()?.MarkSettingsExplicitlyChanged();
+        private void ApplyRecovery() => OwnerMainWindow()?.ApplyRecoverySettings();
+        private void NotifyStructureChanged() => OwnerMainWindow()?.OnHdlStructureSettingsChanged();
 
         /// <summary>The folder the documentation writes into, with a browse button rather than a bare path box.</summary>
         private FrameworkElement BuildDocumentationFolderControl(SettingDescriptor descriptor)

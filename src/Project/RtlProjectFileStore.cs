@@ -169,7 +169,7 @@ namespace TalnoLor
 
         private async Task ChooseTopModuleAsync()
         {
-            MainWindow owner = Owner1();
+            MainWindow owner = OwnerMainWindow();
             if (owner == null)
                 return;
             await owner.PromptForTopModuleFromSettings();
@@ -241,7 +241,7 @@ namespace TalnoLor
                 int index = i;
                 row.Children.Add(SmallButton("Edit", "Edit include directory " + entry.StoredPath, () =>
                 {
-                    Owner1()?.EditIncludeDirectoryFromSettings(index);
+                    OwnerMainWindow()?.EditIncludeDirectoryFromSettings(index);
                     ShowSection(SettingsSection.Project);
                 }));
                 Button up = SmallButton("Up", "Move include directory " + entry.StoredPath + " up", () =>
@@ -275,7 +275,7 @@ namespace TalnoLor
 
         private void AddDirectory()
         {
-            Owner1()?.AddIncludeDirectoryFromSettings();
+            OwnerMainWindow()?.AddIncludeDirectoryFromSettings();
             ShowSection(SettingsSection.Project);
         }
 
@@ -527,7 +527,7 @@ namespace TalnoLor
             RtlProject project = CurrentProject;
             StackPanel panel = new StackPanel();
             bool isDefault = project.RefreshAfterChanges == null;
-            bool enabled = project.RefreshAfterChanges ?? Owner1()?.EffectiveRefreshAfterChanges == true;
+            bool enabled = project.RefreshAfterChanges ?? OwnerMainWindow()?.EffectiveRefreshAfterChanges == true;
             panel.Children.Add(new TextBlock
             {
                 Text = "Reconstructs the project hierarchy in the background after a project "
@@ -621,7 +621,7 @@ namespace TalnoLor
             AutomationProperties.SetHelpText(clear,
                 "Removes the cached declaration index for this project. The next refresh "
                 + "rebuilds it from the files.");
-            clear.Click += (_, _) => Owner1()?.ClearWorkspaceCache();
+            clear.Click += (_, _) => OwnerMainWindow()?.ClearWorkspaceCache();
             panel.Children.Add(clear);
 
             return panel;
@@ -779,23 +779,23 @@ namespace TalnoLor
             }
             else if (result.Outcome == ProjectMutationOutcome.SuccessDiskChanged)
             {
-                Owner1()?.ShowToolbarStatus(operation + ": saved to the project.");
+                OwnerMainWindow()?.ShowToolbarStatus(operation + ": saved to the project.");
                 // These changes write no source file, so the watcher stays
                 // silent; each refreshes its own consumer.
                 if (includeDirectoriesChanged)
-                    Owner1()?.NotifyIncludeDirectoriesChanged();
+                    OwnerMainWindow()?.NotifyIncludeDirectoriesChanged();
                 if (compilationUnitsChanged)
-                    Owner1()?.NotifyCompilationUnitsChanged();
+                    OwnerMainWindow()?.NotifyCompilationUnitsChanged();
                 if (suppressionsChanged)
-                    Owner1()?.OnSuppressionsChangedFromSettings();
+                    OwnerMainWindow()?.OnSuppressionsChangedFromSettings();
                 if (affectsProjectModel)
                 {
-                    Owner1()?.InvalidateProjectHierarchy();
-                    Owner1()?.RefreshProjectPanelUI();
+                    OwnerMainWindow()?.InvalidateProjectHierarchy();
+                    OwnerMainWindow()?.RefreshProjectPanelUI();
                 }
                 else
                 {
-                    Owner1()?.UpdateProjectDirtyIndicators();
+                    OwnerMainWindow()?.UpdateProjectDirtyIndicators();
                 }
             }
 
