@@ -42,7 +42,7 @@ internal static class HdlStructuralRecordJson
             using var stream = new MemoryStream();
             using (var writer = new Utf8JsonWriter(stream, new JsonWriterOptions { Indented = false, SkipValidation = false }))
             {
-                var node_writer = new Writer(writer);
+                var nodeWriter = new Writer(writer);
                 writer.WriteStartObject();
                 writer.WriteNumber("v", FormatVersion);
                 writer.WriteString("app", "1.0.74");
@@ -105,9 +105,9 @@ internal static class HdlStructuralRecordJson
                 WriteUnits(writer, "prog", record.Programs);
 
                 writer.WritePropertyName("ast");
-                node_writer.WriteNode(record.Ast.Root, null);
+                nodeWriter.WriteNode(record.Ast.Root, null);
                 writer.WriteStartArray("files");
-                foreach (var path in node_writer.Files) writer.WriteStringValue(path);
+                foreach (var path in nodeWriter.Files) writer.WriteStringValue(path);
                 writer.WriteEndArray();
 
                 writer.WriteEndObject();
@@ -243,16 +243,16 @@ internal static class HdlStructuralRecordJson
             // Child roles. The role is what places a child back under its parent, and list order is the child
             // order.
             Dictionary<HdlAstNode, string>? roles = null;
-            var all_children_literal = false;
+            var allChildrenLiteral = false;
 
             // Per-kind encoding: the kind tag plus the node's scalar members — text, names, flags. Kinds that set
-            // all_children_literal also write their children of writable kinds without a role.
+            // allChildrenLiteral also write their children of writable kinds without a role.
             switch (node)
             {
                 case HdlSourceFileNode f:
                     _w.WriteString("k", "F");
                     _w.WriteString("path", f.FilePath);
-                    all_children_literal = true;
+                    allChildrenLiteral = true;
                     break;
                 case HdlModuleNode m:
                     _w.WriteString("k", "M");
@@ -263,17 +263,17 @@ internal static class HdlStructuralRecordJson
                     // A module that declares a function cannot be written as a record.
                     if (m.Children.OfType<HdlFunctionNode>().Any())
                         throw new UncacheableException("declares a function");
-                    all_children_literal = true;
+                    allChildrenLiteral = true;
                     break;
                 case HdlInterfaceDeclarationNode i:
                     _w.WriteString("k", "IF");
                     _w.WriteString("n", i.Name);
-                    all_children_literal = true;
+                    allChildrenLiteral = true;
                     break;
                 case HdlPackageDeclarationNode pk:
                     _w.WriteString("k", "PK");
                     _w.WriteString("n", pk.Name);
-                    all_children_literal = true;
+                    allChildrenLiteral = true;
                     break;
                 case HdlPortNode p:
                     _w.WriteString("k", "P");
@@ -443,7 +443,7 @@ internal static class HdlStructuralRecordJson
                     foreach (var raw in mi.ParameterOverrideRawTexts) _w.WriteStringValue(raw);
                     _w.WriteEndArray();
                     _w.WriteStartArray("pit");
-                    foreach (var is_type in mi.ParameterOverrideIsType) _w.WriteBooleanValue(is_type);
+                    foreach (var isType in mi.ParameterOverrideIsType) _w.WriteBooleanValue(isType);
                     _w.WriteEndArray();
                     _w.WriteBoolean("wc", mi.HasWildcardConnection);
                     _w.WriteBoolean("ccl", mi.HasCompleteConnectionList);
@@ -452,12 +452,12 @@ internal static class HdlStructuralRecordJson
                     roles = new Dictionary<HdlAstNode, string>();
                     Roles(roles, mi.ParameterOverrideExpressions, "ov");
                     Role(roles, mi.ArrayRange, "ar");
-                    all_children_literal = true;
+                    allChildrenLiteral = true;
                     break;
                 case HdlModuleInstanceNode mi:
                     _w.WriteString("k", "IN");
                     _w.WriteString("n", mi.InstanceName);
-                    all_children_literal = true;
+                    allChildrenLiteral = true;
                     break;
                 case HdlPortConnectionNode pc:
                     _w.WriteString("k", "PC");
@@ -504,7 +504,7 @@ internal static class HdlStructuralRecordJson
                     _w.WriteString("n", en.Name);
                     _w.WriteBoolean("td", en.IsTypedef);
                     _w.WriteString("bt", en.BaseTypeText);
-                    all_children_literal = true;
+                    allChildrenLiteral = true;
                     break;
                 case HdlEnumLiteralNode el:
                     _w.WriteString("k", "EL");
@@ -518,7 +518,7 @@ internal static class HdlStructuralRecordJson
                     _w.WriteString("n", st.Name);
                     _w.WriteBoolean("td", st.IsTypedef);
                     _w.WriteBoolean("pk", st.IsPacked);
-                    all_children_literal = true;
+                    allChildrenLiteral = true;
                     break;
                 case HdlStructFieldNode sf:
                     _w.WriteString("k", "SF");
@@ -545,13 +545,13 @@ internal static class HdlStructuralRecordJson
                     _w.WriteString("k", "fc");
                     _w.WriteString("n", e.Name);
                     WriteExpressionBase(e);
-                    all_children_literal = true;
+                    allChildrenLiteral = true;
                     break;
                 case HdlSystemFunctionCallExpressionNode e:
                     _w.WriteString("k", "sf");
                     _w.WriteString("n", e.Name);
                     WriteExpressionBase(e);
-                    all_children_literal = true;
+                    allChildrenLiteral = true;
                     break;
                 case HdlUnaryExpressionNode e:
                     _w.WriteString("k", "u");
@@ -577,7 +577,7 @@ internal static class HdlStructuralRecordJson
                 case HdlConcatenationExpressionNode e:
                     _w.WriteString("k", "cc");
                     WriteExpressionBase(e);
-                    all_children_literal = true;
+                    allChildrenLiteral = true;
                     break;
                 case HdlAssignmentPatternEntryNode e:
                     _w.WriteString("k", "ape");
@@ -591,7 +591,7 @@ internal static class HdlStructuralRecordJson
                     _w.WriteString("k", "ap");
                     WriteNullableString(_w, "tn", e.TypeName);
                     WriteExpressionBase(e);
-                    all_children_literal = true;
+                    allChildrenLiteral = true;
                     break;
                 case HdlReplicationExpressionNode e:
                     _w.WriteString("k", "r");
@@ -687,8 +687,8 @@ internal static class HdlStructuralRecordJson
             {
                 // A child with a role is written under it; the others only where this kind writes its literal
                 // child list, and only if they are of a writable kind.
-                if (roles is not null && roles.TryGetValue(child, out var child_role)) WriteNode(child, child_role);
-                else if (all_children_literal && IsWritableKind(child)) WriteNode(child, null);
+                if (roles is not null && roles.TryGetValue(child, out var childRole)) WriteNode(child, childRole);
+                else if (allChildrenLiteral && IsWritableKind(child)) WriteNode(child, null);
             }
             _w.WriteEndArray();
             _w.WriteEndObject();
@@ -761,13 +761,13 @@ internal static class HdlStructuralRecordJson
 
             // A record of another format version or with an unknown language is a cache miss, not a fault.
             var files = root.GetProperty("files").EnumerateArray().Select(f => f.GetString() ?? "").ToList();
-            var normalized_path = root.GetProperty("path").GetString() ?? "";
+            var normalizedPath = root.GetProperty("path").GetString() ?? "";
             var language = (RtlLanguage)root.GetProperty("lang").GetInt32();
             if (!Enum.IsDefined(language)) return null;
             var fingerprint = root.GetProperty("fp").GetString() ?? "";
-            var include_fingerprints = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var includeFingerprints = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var pair in root.GetProperty("inc").EnumerateObject())
-                include_fingerprints[pair.Name] = pair.Value.GetString() ?? "";
+                includeFingerprints[pair.Name] = pair.Value.GetString() ?? "";
 
             var includes = new List<HdlIncludeRecord>();
             foreach (var e in root.GetProperty("incs").EnumerateArray())
@@ -791,8 +791,8 @@ internal static class HdlStructuralRecordJson
                     fields[2].GetInt32(), fields[3].GetInt32(), fields[4].GetInt32(), fields[5].GetInt32()));
             }
 
-            var protected_region_count = root.GetProperty("prot").GetInt32();
-            var has_module_syntax = root.GetProperty("hm").GetBoolean();
+            var protectedRegionCount = root.GetProperty("prot").GetInt32();
+            var hasModuleSyntax = root.GetProperty("hm").GetBoolean();
             var primitives = ReadUnits(root.GetProperty("prim"));
             var checkers = ReadUnits(root.GetProperty("chk"));
             var programs = ReadUnits(root.GetProperty("prog"));
@@ -801,8 +801,8 @@ internal static class HdlStructuralRecordJson
             var tree = reader.ReadNode(root.GetProperty("ast")) as HdlSourceFileNode
                 ?? throw new InvalidDataException("root is not a source file node");
 
-            return new HdlStructuralRecord(normalized_path, language, fingerprint, include_fingerprints, includes,
-                unresolved, instances, protected_region_count, has_module_syntax, primitives, checkers, programs,
+            return new HdlStructuralRecord(normalizedPath, language, fingerprint, includeFingerprints, includes,
+                unresolved, instances, protectedRegionCount, hasModuleSyntax, primitives, checkers, programs,
                 new HdlAstResult(tree)) { FromDisk = true };
         }
         catch (Exception ex) when (ex is JsonException or InvalidDataException or InvalidCastException
@@ -958,11 +958,11 @@ internal static class HdlStructuralRecordJson
             {
                 foreach (var assignment in e.GetProperty("as").EnumerateArray())
                 {
-                    var path_segments = assignment.GetProperty("ps").EnumerateArray().Select(s => s.GetString() ?? "").ToList();
+                    var pathSegments = assignment.GetProperty("ps").EnumerateArray().Select(s => s.GetString() ?? "").ToList();
                     var value = assignment.GetProperty("v");
-                    var value_expression = value.ValueKind == JsonValueKind.Null ? null : Expr(ReadNode(value));
-                    defparamNode.AddAssignment(new HdlDefparamAssignment(path_segments, Str(assignment, "tt"),
-                        value_expression, assignment.GetProperty("l").GetInt32(), assignment.GetProperty("c").GetInt32()));
+                    var valueExpression = value.ValueKind == JsonValueKind.Null ? null : Expr(ReadNode(value));
+                    defparamNode.AddAssignment(new HdlDefparamAssignment(pathSegments, Str(assignment, "tt"),
+                        valueExpression, assignment.GetProperty("l").GetInt32(), assignment.GetProperty("c").GetInt32()));
                 }
                 return node;
             }
