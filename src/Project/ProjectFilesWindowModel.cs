@@ -154,7 +154,7 @@ internal static class ProjectFilesWindowModel
             : null;
 
         // The designated IP component module names.
-        var supported = new HashSet<string>(project.IpComponents,
+        var ipComponents = new HashSet<string>(project.IpComponents,
             StringComparer.Ordinal);
 
         var rows = new List<ProjectFileRow>(project.RtlFiles.Count);
@@ -211,7 +211,7 @@ internal static class ProjectFilesWindowModel
             IReadOnlyList<string> candidates = moduleNamesByFile.TryGetValue(key, out var names)
                 ? names
                 : Array.Empty<string>();
-            var ipCount = candidates.Count(supported.Contains);
+            var ipCount = candidates.Count(ipComponents.Contains);
             var ipState = candidates.Count == 0 || ipCount == 0
                 ? ProjectFileIpState.None
                 : ipCount == candidates.Count
