@@ -522,16 +522,16 @@ internal static class StorageMaintenance
         {
             return false;
         }
-        string? root2;
+        string? projectDriveRoot;
         try
         {
-            root2 = Path.GetPathRoot(Path.GetFullPath(projectPath));
+            projectDriveRoot = Path.GetPathRoot(Path.GetFullPath(projectPath));
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException or IOException)
         {
             return false;
         }
-        if (string.IsNullOrEmpty(root2) || !Directory.Exists(root2))
+        if (string.IsNullOrEmpty(projectDriveRoot) || !Directory.Exists(projectDriveRoot))
         {
             return false;
         }
