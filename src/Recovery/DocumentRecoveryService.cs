@@ -323,8 +323,8 @@ internal sealed class DocumentRecoveryService : IDisposable
             foreach (string meta in fs.EnumerateFiles(entriesDirectory, "*" + MetaSuffix))
             {
                 string name = Path.GetFileName(meta);
-                int dot = name.IndexOf('_');
-                if (dot > 0) referenced.Add(name[..dot]);
+                int underscore = name.IndexOf('_');
+                if (underscore > 0) referenced.Add(name[..underscore]);
             }
 
         foreach (string path in fs.EnumerateFiles(sessionsDirectory, "*" + SessionSuffix))
