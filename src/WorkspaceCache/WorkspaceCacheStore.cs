@@ -546,7 +546,7 @@ internal sealed class WorkspaceCacheStore
         }
 
         int removed = 0;
-        var keptBytes = new List<FileInfo>();
+        var keptFiles = new List<FileInfo>();
         foreach (FileInfo file in new DirectoryInfo(RecordsDirectory).GetFiles())
         {
             if (file.Name.Contains(TempInfix, StringComparison.Ordinal))
@@ -571,10 +571,10 @@ internal sealed class WorkspaceCacheStore
                 continue;
             }
 
-            keptBytes.Add(file);
+            keptFiles.Add(file);
         }
 
-        long totalBytes = keptBytes.Sum(f => f.Length);
+        long totalBytes = keptFiles.Sum(f => f.Length);
         if (totalBytes > ProjectByteCap)
         {
             // The guideline is only reported: every record here is one of this project's current
