@@ -20,7 +20,7 @@ internal static class SettingsValidator
         if (string.IsNullOrWhiteSpace(editor.FontFamily))
             editor.FontFamily = new EditorSettings().FontFamily;
 
-        settings.RecentFileCount = Math.Clamp(settings.RecentFileCount, 5, 50);
+        settings.RecentFileCount = Math.Clamp(settings.RecentFileCount, RecentFilesModel.MinEntries, RecentFilesModel.MaxEntries);
         settings.ConsoleMaxEntries = Math.Clamp(settings.ConsoleMaxEntries, 200, 100_000);
         settings.RecoveryIdleDelaySeconds = Math.Clamp(settings.RecoveryIdleDelaySeconds, 1, 60);
         settings.RecoveryMaxIntervalSeconds = Math.Clamp(settings.RecoveryMaxIntervalSeconds, 10, 600);

@@ -238,7 +238,7 @@ internal static class SettingsValidationService
         AddRange("editor.fontSize", settings.Editor.FontSize, 8, 48);
         AddRange("editor.indentWidth", settings.Editor.IndentWidth, 1, 16);
         AddRange("analysis.liveCheckDebounceMs", settings.Editor.LiveSyntaxCheckDebounceMs, 200, 5_000);
-        AddRange("general.recentFileCount", settings.RecentFileCount, 5, 50);
+        AddRange("general.recentFileCount", settings.RecentFileCount, RecentFilesModel.MinEntries, RecentFilesModel.MaxEntries);
         AddRange("console.maxEntries", settings.ConsoleMaxEntries, 200, 100_000);
         AddRange("recovery.idleDelaySeconds", settings.RecoveryIdleDelaySeconds, 1, 60);
         AddRange("recovery.maxIntervalSeconds", settings.RecoveryMaxIntervalSeconds, 10, 600);
