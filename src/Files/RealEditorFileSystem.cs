@@ -20,7 +20,7 @@ internal sealed class RealEditorFileSystem : IEditorFileSystem
     /// </remarks>
     public byte[] ReadAllBytes(string path)
     {
-        byte[] bytes = HdlSourceTextLoader.ReadBounded(path, 16777216L, default(System.Threading.CancellationToken), out bool tooLarge, out long length);
+        byte[] bytes = HdlSourceTextLoader.ReadBounded(path, HdlSourceSizeLimit.MaxSourceBytes, default(System.Threading.CancellationToken), out bool tooLarge, out long length);
         if (tooLarge)
         {
             throw new HdlSourceTooLargeException(path, length);

@@ -289,7 +289,7 @@ internal static partial class RtlProjectModuleIndexBuilder
         try
         {
             // Bounded read; oversized inputs surface HDLX0021 instead.
-            HdlSourceLoadOutcome loaded = HdlSourceTextLoader.TryLoad(resolvedPath, 16L * 1024 * 1024, args.CancellationToken);
+            HdlSourceLoadOutcome loaded = HdlSourceTextLoader.TryLoad(resolvedPath, HdlSourceSizeLimit.MaxSourceBytes, args.CancellationToken);
             if (loaded.Status == HdlSourceLoadStatus.TooLarge)
             {
                 args.LoadDiagnostics.Add(MakeDiagnostic(normalizedPath, language, 1,
