@@ -16,7 +16,7 @@ internal sealed class RealRecoveryFileSystem : IRecoveryFileSystem
     public bool DirectoryExists(string path) => Directory.Exists(path);
 
     public string ReadAllText(string path, long? maxBytes = null)
-        => BoundedTextFileReader.ReadAllText(path, maxBytes ?? 16L * 1024 * 1024, Utf8NoBom);
+        => BoundedTextFileReader.ReadAllText(path, maxBytes ?? BoundedTextFileReader.DefaultMaxBytes, Utf8NoBom);
 
     public void WriteAllTextWithFlush(string path, string content)
     {
