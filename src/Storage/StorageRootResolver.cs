@@ -1,5 +1,6 @@
 using System;
 using TalnoLor.Recovery;
+using TalnoLor.WorkspaceCache;
 
 namespace TalnoLor.Storage;
 
@@ -32,7 +33,7 @@ internal sealed record StorageMaintenanceOptions
         this.SnapshotRoot = SnapshotRoot;
         this.ActiveSnapshotDirectory = ActiveSnapshotDirectory;
         SnapshotDirectoryCap = 32;
-        MaxManifestBytes = 16L * 1024 * 1024;
+        MaxManifestBytes = WorkspaceCacheStore.MaxManifestBytes;
         QuarantinedSnapshotMaxAge = TimeSpan.FromDays(7);
         SettingsTempMaxAge = TimeSpan.FromHours(1);
         CorruptSnapshotMaxAge = TimeSpan.FromDays(90);
