@@ -408,7 +408,7 @@ internal sealed class WorkspaceCacheStore
                         && version.GetInt32() == ManifestFormatVersion
                         && root.TryGetProperty("fmt", out JsonElement format)
                         && format.ValueKind == JsonValueKind.Number
-                        && format.GetInt32() == 4)
+                        && format.GetInt32() == HdlStructuralRecordJson.FormatVersion)
                     {
                         _generation = root.TryGetProperty("gen", out JsonElement generation)
                                       && generation.ValueKind == JsonValueKind.Number
@@ -506,7 +506,7 @@ internal sealed class WorkspaceCacheStore
         {
             writer.WriteStartObject();
             writer.WriteNumber("v", ManifestFormatVersion);
-            writer.WriteNumber("fmt", 4);
+            writer.WriteNumber("fmt", HdlStructuralRecordJson.FormatVersion);
             writer.WriteString("app", "1.0.74");
             writer.WriteString("project", ProjectFilePath);
             writer.WriteNumber("lastUsedUtc", DateTime.UtcNow.Ticks);
