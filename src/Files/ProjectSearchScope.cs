@@ -42,12 +42,11 @@ internal static class ProjectSearchScope
             }
 
             string? absolute = TryResolve(projectDirectory, file.FilePath);
-            string display = DescribeLocation(absolute, projectDirectory);
             result.Add(new ProjectSearchEntry(
                 StoredPath: file.FilePath,
                 AbsolutePath: absolute,
                 FileName: SafeFileName(absolute ?? file.FilePath),
-                DisplayPath: display,
+                DisplayPath: DescribeLocation(absolute, projectDirectory),
                 Exists: !file.IsMissing && absolute is not null));
         }
 

@@ -69,8 +69,7 @@ internal static class ProjectPathPolicy
         }
 
         if (string.IsNullOrWhiteSpace(projectDirectory) || !IsContainedIn(full, projectDirectory)) return full;
-        string relative = Path.GetRelativePath(Path.GetFullPath(projectDirectory), full);
-        return relative.Replace('\\', '/');
+        return Path.GetRelativePath(Path.GetFullPath(projectDirectory), full).Replace('\\', '/');
     }
 
     /// <summary>Resolves a stored path: an absolute path is an external reference, a relative one must stay inside the project folder.</summary>

@@ -797,8 +797,7 @@ internal static class HdlStructuralRecordJson
             var checkers = ReadUnits(root.GetProperty("chk"));
             var programs = ReadUnits(root.GetProperty("prog"));
 
-            var reader = new Reader(files);
-            var tree = reader.ReadNode(root.GetProperty("ast")) as HdlSourceFileNode
+            var tree = new Reader(files).ReadNode(root.GetProperty("ast")) as HdlSourceFileNode
                 ?? throw new InvalidDataException("root is not a source file node");
 
             return new HdlStructuralRecord(normalizedPath, language, fingerprint, includeFingerprints, includes,
@@ -983,8 +982,7 @@ internal static class HdlStructuralRecordJson
             foreach (var child in e.GetProperty("c").EnumerateArray())
             {
                 var role = child.TryGetProperty("r", out var r) ? r.GetString() ?? "" : "";
-                var sub = ReadNode(child);
-                Attach(node, role, sub, ref overrideIndex, overrideNames, overrideRaw, overrideIsType);
+                Attach(node, role, ReadNode(child), ref overrideIndex, overrideNames, overrideRaw, overrideIsType);
             }
 
             return node;
