@@ -124,7 +124,7 @@ internal sealed record ProjectHierarchySnapshot(
     ///
     /// The verbose descriptive text lives in <see cref="DescribeState"/> and is shown as a hint, not
     /// as header content: the panel is narrow in tree-only mode and the tree's horizontal space may
-    /// be undersized in simulation mode (docs/hierarchy-item-status-specs.md, Critical Rule).
+    /// be undersized in simulation mode.
     /// </summary>
     public string HeaderSuffix => State switch
     {

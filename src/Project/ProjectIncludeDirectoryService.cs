@@ -10,7 +10,7 @@ namespace TalnoLor.Project;
 /// Validation and normalization for the project's include directories.
 ///
 /// This service is the single point that turns typed and default-discovered text into the portable
-/// stored form the whole application uses (`docs/project-structure-specs.md`, Core Rules item 4).
+/// stored form the whole application uses.
 /// </summary>
 internal static class ProjectIncludeDirectoryService
 {
@@ -115,7 +115,7 @@ internal static class ProjectIncludeDirectoryService
     ///
     /// The portable policy rejects every relative path that leaves the project root. That CLI rule
     /// is sound for data paths, but an include directory is different: Verilog points a project at
-    /// its parent tree (`docs/project-structure-specs.md`, Core Rules item 4). An entry this service
+    /// its parent tree. An entry this service
     /// wrote itself (below) is therefore resolved relative to the project's own directory rather
     /// than being discarded.
     /// </summary>
