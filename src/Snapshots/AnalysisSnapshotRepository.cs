@@ -236,7 +236,7 @@ internal sealed class AnalysisSnapshotRepository : IDisposable
       {
         using var tx = _store.BeginImmediate();
         long id = _store.InsertSnapshot(
-            tx, SnapshotScope.Project, "", "1.0.74",
+            tx, SnapshotScope.Project, "", AppInfo.Version,
             payload.Identity, payload.HierarchyStamp, payload.AnalysisVersion,
             payload.AnalyzedFileCount, payload.ExpectedFileCount);
         rows += WriteFiles(tx, id, payload.Files);
@@ -289,7 +289,7 @@ internal sealed class AnalysisSnapshotRepository : IDisposable
         string fileKey = payload.Identity.FileKey;
         using var tx = _store.BeginImmediate();
         long id = _store.InsertSnapshot(
-            tx, SnapshotScope.File, fileKey, "1.0.74",
+            tx, SnapshotScope.File, fileKey, AppInfo.Version,
             payload.Identity, 0, payload.AnalysisVersion, 1, 1);
         WriteFiles(tx, id, [payload.File]);
         WriteDiagnostics(tx, id, payload.Diagnostics);

@@ -45,7 +45,7 @@ internal static class HdlStructuralRecordJson
                 var nodeWriter = new Writer(writer);
                 writer.WriteStartObject();
                 writer.WriteNumber("v", FormatVersion);
-                writer.WriteString("app", "1.0.74");
+                writer.WriteString("app", AppInfo.Version);
                 writer.WriteString("path", record.NormalizedPath);
                 writer.WriteNumber("lang", (int)record.Language);
                 writer.WriteString("fp", record.ContentFingerprint);

@@ -507,7 +507,7 @@ internal sealed class WorkspaceCacheStore
             writer.WriteStartObject();
             writer.WriteNumber("v", ManifestFormatVersion);
             writer.WriteNumber("fmt", HdlStructuralRecordJson.FormatVersion);
-            writer.WriteString("app", "1.0.74");
+            writer.WriteString("app", AppInfo.Version);
             writer.WriteString("project", ProjectFilePath);
             writer.WriteNumber("lastUsedUtc", DateTime.UtcNow.Ticks);
             writer.WriteNumber("gen", ++_generation);
