@@ -116,7 +116,7 @@ namespace TalnoLor
                 CaptureTextForRecovery(tab));
         }
 
-        // ----- Problems Panel Mode (Item 29) -----
+        // ----- Problems Panel Mode -----
 
         internal void InitRightSidebar()
         {
@@ -320,7 +320,7 @@ namespace TalnoLor
         internal static Brush ValidationErrorBrush() => StatusBrush("ThemeErrorTextBrush");
         private static Brush StatusBrush(string key) => (Brush)Application.Current.Resources[key];
 
-        // ----- Save and dirty-document lifecycle (V154) -----
+        // ----- Save and dirty-document lifecycle -----
         // Save, Save All, explicit Discard and Recover are the only routes that may remove a
         // buffer's unsaved content. A user who cancels leaves the document exactly as it was,
         // dirty marker, autosave snapshot and all.

@@ -185,7 +185,7 @@ namespace TalnoLor
                 _completionWindow = null;
         }
 
-        // MIGRIRANO: Bottom panel konzola kao IDE read-only output panel (z153).
+        // MIGRIRANO: Bottom panel konzola kao IDE read-only output panel.
         // Kanonski tok: mutator -> changed -> jedan coalesced paint -> list render.
         // Nema direktnog Console.Text pisanja izvan RenderConsole.
 

@@ -18,11 +18,11 @@ namespace TalnoLor
     /// <see cref="ProblemsViewProjection"/>: the workspace snapshot is rebuilt on a panel update and the
     /// projection on every view refresh. Automation names and the rail badge model are set on every surface.
     /// <para/>
-    /// Selection and scroll restore (R2) reconcile by stable identity.
+    /// Selection and scroll restore reconcile by stable identity.
     /// </summary>
     public partial class MainWindow
     {
-        #region Export plumbing (R6)
+        #region Export plumbing
 
         /// <summary>
         /// Builds one headered export submenu: three format items that carry the format eagerly and the
@@ -63,7 +63,7 @@ namespace TalnoLor
         /// <summary>
         /// Exports diagnostics of the requested source: Save As suggests a file name built from the request,
         /// the bytes come from the request's diagnostics, and a failed build or write reports inline.
-        /// Never silent (R6.5-R6.8).
+        /// Never silent.
         /// </summary>
         internal void ExportDiagnostics(DiagnosticExportSource source, DiagnosticExportFormat format)
         {
@@ -72,7 +72,7 @@ namespace TalnoLor
                 source, format, _problemsExportIncludeIgnored,
                 ProblemsSortMode.SourcePosition, DateTimeOffset.UtcNow);
 
-            // Decide before touching any dialog: an empty choice reports inline and exits (R6.8).
+            // Decide before touching any dialog: an empty choice reports inline and exits.
             if (!request.HasItems)
             {
                 ShowToolbarStatus(
@@ -209,7 +209,7 @@ namespace TalnoLor
 
         /// <summary>
         /// Renders the title-bar rail badge from the same snapshot the panel shows: one model (text,
-        /// class, automation name), with the visual class resolved through theme-resource references (R2.7).
+        /// class, automation name), with the visual class resolved through theme-resource references.
         /// </summary>
         private void RenderProblemsRailBadge()
         {
@@ -228,7 +228,7 @@ namespace TalnoLor
 
         /// <summary>
         /// Renders the tabs, rows, group headers, and honest empty-state text from one projection, and
-        /// preserves the viewport anchor and selected diagnostic across the rebuild (R2.1-R2.2).
+        /// preserves the viewport anchor and selected diagnostic across the rebuild.
         /// </summary>
         private void RefreshProblemsView()
         {
@@ -261,7 +261,7 @@ namespace TalnoLor
         /// <summary>
         /// The panel's session block: the visible kind, completed diagnostic session (with its outcome and
         /// staleness), the outcome of a later ended session, the running flag, and the target
-        /// display name (R2.5).
+        /// display name.
         /// </summary>
         private ProblemsSessionInfo BuildProblemsSessionInfo()
         {
@@ -296,7 +296,7 @@ namespace TalnoLor
         }
 
         /// <summary>
-        /// The stale-file union (R2.5 / R2.10): the snapshot's stale file set, widened — when the project
+        /// The stale-file union: the snapshot's stale file set, widened — when the project
         /// diagnostics were restored from the snapshot — with every open text document that has unsaved
         /// changes.
         /// </summary>
@@ -332,7 +332,7 @@ namespace TalnoLor
 
         /// <summary>
         /// The visible banner summary is the exact string the coordinator publishes — never
-        /// recomposed (R2.5).
+        /// recomposed.
         /// </summary>
         private void RenderProblemsHeader()
         {
@@ -345,7 +345,7 @@ namespace TalnoLor
 
         /// <summary>
         /// All / Errors / Warnings / Info / Ignored counts from the projection, with matching automation
-        /// names (R2.2).
+        /// names.
         /// </summary>
         private void RenderProblemsTabHeaders()
         {
@@ -382,7 +382,7 @@ namespace TalnoLor
             {
                 if (!ReferenceEquals(list, activeList))
                 {
-                    // Detach inactive sources (R9.2): a hidden surface must not keep the shared
+                    // Detach inactive sources: a hidden surface must not keep the shared
                     // rows reachable.
                     if (list.ItemsSource != null)
                         list.ItemsSource = null;
@@ -413,7 +413,7 @@ namespace TalnoLor
         }
 
         /// <summary>
-        /// Honest empty state (R2.6): distinguishes filter misses from genuinely clean sessions, and a
+        /// Honest empty state: distinguishes filter misses from genuinely clean sessions, and a
         /// stale/cancelled/failed session with no surfaced results never reads as a clean zero.
         /// </summary>
         private string BuildProblemsEmptyStateText()
@@ -448,7 +448,7 @@ namespace TalnoLor
 
         /// <summary>
         /// Captures the current panel's selected diagnostic, top-visible row key, and keyboard focus
-        /// before a rebuild (R2.1). An empty viewport leaves the key null.
+        /// before a rebuild. An empty viewport leaves the key null.
         /// </summary>
         private ProblemsViewStateSnapshot CaptureProblemsViewState()
         {
@@ -473,7 +473,7 @@ namespace TalnoLor
         }
 
         /// <summary>
-        /// Restores the captured anchor by identity (R2.1): selection returns only when the diagnostic
+        /// Restores the captured anchor by identity: selection returns only when the diagnostic
         /// survived, the viewport lands on the same row key when present or on the selected row when not,
         /// and focus follows only when the list itself owned it before.
         /// </summary>
@@ -532,7 +532,7 @@ namespace TalnoLor
         }
 
         /// <summary>
-        /// Export availability from the current snapshot (R6.6-R6.7), set while the refresh guard is up
+        /// Export availability from the current snapshot, set while the refresh guard is up
         /// so panel syncs never loop back into handler work.
         /// </summary>
         private void SyncProblemsToolbar()
@@ -564,10 +564,10 @@ namespace TalnoLor
 
         #endregion
 
-        #region Filters, tabs, refresh actions (R2)
+        #region Filters, tabs, refresh actions
 
         /// <summary>
-        /// Clears the panel filters and the search box without mutating tab or sort (R2.3).
+        /// Clears the panel filters and the search box without mutating tab or sort.
         /// </summary>
         internal void ClearProblemsFilters()
         {
@@ -637,7 +637,7 @@ namespace TalnoLor
 
         /// <summary>
         /// Moves the active tab by <paramref name="delta"/>, wrapping
-        /// All → Errors → Warnings → Info → Ignored → All, and focuses the new tab's list (R2.3).
+        /// All → Errors → Warnings → Info → Ignored → All, and focuses the new tab's list.
         /// </summary>
         internal void MoveProblemsTab(int delta)
         {
