@@ -224,7 +224,7 @@ namespace TalnoLor
             _projectCheckStructureByFile.Clear();
             ClearProjectSemanticIndexes();
             _projectAnalysisCache.Clear();
-            // Null when no .rtlproject path is available; never fabricate a global cache location.
+            // Null when no .rtlstation path is available; never fabricate a global cache location.
             _workspaceCache = ProjectService.ProjectFilePath is { Length: > 0 } resetProjectFile
                 ? new WorkspaceCacheStore(resetProjectFile)
                 : null;
@@ -341,7 +341,7 @@ namespace TalnoLor
         internal void InstallProjectConflictPrompt() =>
             ProjectService.InteractiveConflictPrompt = ProjectConflictPrompt;
 
-        // Explicit command: re-read the open project from its .rtlproject file, discarding unsaved
+        // Explicit command: re-read the open project from its .rtlstation file, discarding unsaved
         // in-memory changes. Rebuilds the project tree and drops the per-file analysis memo so nothing
         // classified off the replaced project survives.
         internal void ReloadProjectFromDisk()
