@@ -12,8 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media.Effects;
 using System.Windows.Media.TextFormatting;
 using System.Windows.Threading;
-using FileSystemChange = System.IO.WatcherChangeTypes;
-using VB6 = Microsoft.VisualBasic;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Rendering;
 using ICSharpCode.AvalonEdit.Editing;
