@@ -35,16 +35,16 @@ namespace TalnoLor
             MainWindow.FsmMeasure measure = new MainWindow.FsmMeasure();
             measure.pixelsPerDip = System.Windows.Media.VisualTreeHelper.GetDpi((System.Windows.Media.Visual)this).PixelsPerDip;
             measure.typeface = new System.Windows.Media.Typeface(base.FontFamily, System.Windows.FontStyles.Normal, System.Windows.FontWeights.SemiBold, System.Windows.FontStretches.Normal);
-            System.Collections.Generic.List<FsmNodeSize> list = new System.Collections.Generic.List<FsmNodeSize>(fsm.States.Count);
+            System.Collections.Generic.List<FsmNodeSize> nodeSizes = new System.Collections.Generic.List<FsmNodeSize>(fsm.States.Count);
             foreach (TalnoLor.HdlEngine.Analysis.HdlFsmState state in fsm.States)
             {
-                double num2 = System.Math.Clamp(measure.StateNameWidth(state.Name) + 22, FsmNodeMinWidth, FsmNodeMaxWidth);
-                list.Add(new FsmNodeSize(num2, FsmNodeHeight));
+                double nodeWidth = System.Math.Clamp(measure.StateNameWidth(state.Name) + 22, FsmNodeMinWidth, FsmNodeMaxWidth);
+                nodeSizes.Add(new FsmNodeSize(nodeWidth, FsmNodeHeight));
             }
             measure.labelTypeface = new System.Windows.Media.Typeface(base.FontFamily, System.Windows.FontStyles.Normal, System.Windows.FontWeights.Normal, System.Windows.FontStretches.Normal);
             measure.widths = new System.Collections.Generic.Dictionary<string, double>(System.StringComparer.Ordinal);
-            System.Collections.Generic.List<FsmLabelText> list2 = new System.Collections.Generic.List<FsmLabelText>(fsm.Transitions.Count);
-            System.Collections.Generic.List<FsmLabelSize?> list3 = new System.Collections.Generic.List<FsmLabelSize?>(fsm.Transitions.Count);
+            System.Collections.Generic.List<FsmLabelText> labelTexts = new System.Collections.Generic.List<FsmLabelText>(fsm.Transitions.Count);
+            System.Collections.Generic.List<FsmLabelSize?> labelSizes = new System.Collections.Generic.List<FsmLabelSize?>(fsm.Transitions.Count);
             foreach (TalnoLor.HdlEngine.Analysis.HdlFsmTransition transition in fsm.Transitions)
             {
                 string text = transition.ConditionText;
@@ -53,17 +53,17 @@ namespace TalnoLor
                     FsmLabelText fsmLabelText = FsmConditionWrap.Wrap(text, 150.0, new System.Func<string, double>(measure.LabelWidth));
                     System.Windows.Media.FormattedText formattedText = new System.Windows.Media.FormattedText(fsmLabelText.Display, System.Globalization.CultureInfo.CurrentUICulture, System.Windows.FlowDirection.LeftToRight, measure.labelTypeface, Typography.Label, System.Windows.Media.Brushes.Black, measure.pixelsPerDip);
 
-                    list2.Add(fsmLabelText);
-                    list3.Add(new FsmLabelSize(System.Math.Ceiling(fsmLabelText.Lines.Max(measure.LabelWidth)), System.Math.Ceiling(formattedText.Height)));
+                    labelTexts.Add(fsmLabelText);
+                    labelSizes.Add(new FsmLabelSize(System.Math.Ceiling(fsmLabelText.Lines.Max(measure.LabelWidth)), System.Math.Ceiling(formattedText.Height)));
                 }
                 else
                 {
-                    list2.Add((FsmLabelText)null);
-                    list3.Add(null);
+                    labelTexts.Add((FsmLabelText)null);
+                    labelSizes.Add(null);
                 }
             }
-            FsmDiagramLayoutResult fsmDiagramLayoutResult = FsmDiagramLayout.Compute(fsm, list, list3);
-            return new MainWindow.FsmDiagramBuild(fsmDiagramLayoutResult, list2, fsmDiagramLayoutResult.Nodes.Select(measure.NodeLabel).ToList());
+            FsmDiagramLayoutResult fsmDiagramLayoutResult = FsmDiagramLayout.Compute(fsm, nodeSizes, labelSizes);
+            return new MainWindow.FsmDiagramBuild(fsmDiagramLayoutResult, labelTexts, fsmDiagramLayoutResult.Nodes.Select(measure.NodeLabel).ToList());
         }
         private System.Windows.Controls.TextBlock BuildFsmLabel(HdlFsmTransition transition, FsmLabelText wrapped)
         {
@@ -178,31 +178,31 @@ namespace TalnoLor
                 return;
             }
             Caret caret = Editor.TextArea.Caret;
-            NavigationLocation nl = new NavigationLocation(activeTab.DocumentId, activeTab.FilePath, caret.Line, caret.Column);
+            NavigationLocation origin = new NavigationLocation(activeTab.DocumentId, activeTab.FilePath, caret.Line, caret.Column);
             // A jump to the same file and line is not recorded.
-            if (destinationLine > 0 && destinationLine == nl.Line)
+            if (destinationLine > 0 && destinationLine == origin.Line)
             {
-                string h = activeTab.FilePath;
-                if (destinationPath != null && destinationPath.Length > 0 && h != null && h.Length > 0 && RtlProjectFilePolicy.AreSameFile(destinationPath, h))
+                string activePath = activeTab.FilePath;
+                if (destinationPath != null && destinationPath.Length > 0 && activePath != null && activePath.Length > 0 && RtlProjectFilePolicy.AreSameFile(destinationPath, activePath))
                 {
                     return;
                 }
             }
 
-            _navigationHistory.Push(nl);
+            _navigationHistory.Push(origin);
             UpdateGoBackEnablement();
         }
         // Alt+Left / toolbar "Go Back".
         internal void GoBackCommand()
         {
-            NavigationLocation nl;
-            if (!_navigationHistory.TryPop(out nl))
+            NavigationLocation location;
+            if (!_navigationHistory.TryPop(out location))
             {
                 ShowToolbarStatus("No earlier location to go back to.", null, 3.5);
                 return;
             }
             UpdateGoBackEnablement();
-            if (!TryReturnTo(nl))
+            if (!TryReturnTo(location))
             {
                 UpdateGoBackEnablement();
             }
@@ -261,12 +261,12 @@ namespace TalnoLor
         private void PlaceCaret(int line, int column)
         {
             TextDocument document = Editor.Document;
-            int line2 = Math.Clamp(line, 1, document.LineCount);
-            DocumentLine lineByNumber = document.GetLineByNumber(line2);
-            int offset = lineByNumber.Offset + Math.Clamp(column, 1, lineByNumber.Length + 1) - 1;
+            int clampedLine = Math.Clamp(line, 1, document.LineCount);
+            DocumentLine documentLine = document.GetLineByNumber(clampedLine);
+            int offset = documentLine.Offset + Math.Clamp(column, 1, documentLine.Length + 1) - 1;
             ExpandFoldsAt(offset);
             Editor.CaretOffset = offset;
-            Editor.ScrollToLine(line2);
+            Editor.ScrollToLine(clampedLine);
         }
         // Go Back enablement: empty stack = disabled Back.
         private void UpdateGoBackEnablement()
@@ -332,7 +332,7 @@ namespace TalnoLor
             {
                 return;
             }
-            if (!int.TryParse(GoToLineBox.Text.Trim(), out var result) || result <= 0)
+            if (!int.TryParse(GoToLineBox.Text.Trim(), out var requestedLine) || requestedLine <= 0)
             {
                 GoToLineBox.BorderBrush = ValidationErrorBrush();
                 GoToLineErrorText.Visibility = Visibility.Visible;
@@ -340,9 +340,9 @@ namespace TalnoLor
             }
             GoToLineBox.ClearValue(Control.BorderBrushProperty);
             GoToLineErrorText.Visibility = Visibility.Collapsed;
-            int line = Math.Clamp(result, 1, Editor.Document.LineCount);
-            DocumentLine lineByNumber = Editor.Document.GetLineByNumber(line);
-            Editor.CaretOffset = lineByNumber.Offset;
+            int line = Math.Clamp(requestedLine, 1, Editor.Document.LineCount);
+            DocumentLine documentLine = Editor.Document.GetLineByNumber(line);
+            Editor.CaretOffset = documentLine.Offset;
             Editor.ScrollToLine(line);
             GoToLineBox.SelectAll();
         }
@@ -381,23 +381,23 @@ namespace TalnoLor
         private void RefreshHexEditState()
         {
             TalnoLor.Files.Binary.HexEditDocument activeHexDocument = ActiveHexDocument;
-            bool flag = activeHexDocument != null;
-            bool flag2 = activeHexDocument == null || activeHexDocument.IsReadOnly;
-            bool isEditable = flag && !flag2 && !HexEditingBlocked;
+            bool hasDocument = activeHexDocument != null;
+            bool isReadOnly = activeHexDocument == null || activeHexDocument.IsReadOnly;
+            bool isEditable = hasDocument && !isReadOnly && !HexEditingBlocked;
             HexViewSurface.IsEditable = isEditable;
             _syncingHexReadOnlyToggle = true;
-            HexViewerReadOnlyToggle.IsChecked = flag2;
+            HexViewerReadOnlyToggle.IsChecked = isReadOnly;
             _syncingHexReadOnlyToggle = false;
-            HexViewerReadOnlyToggle.IsEnabled = flag && activeHexDocument.SystemReadOnlyReason == null && !HexEditingBlocked;
+            HexViewerReadOnlyToggle.IsEnabled = hasDocument && activeHexDocument.SystemReadOnlyReason == null && !HexEditingBlocked;
             HexViewerReadOnlyToggle.ToolTip = ((activeHexDocument == null) ? "The raw view of a text document is read-only - edit it in its text tab" : ((activeHexDocument.SystemReadOnlyReason != null) ? (activeHexDocument.SystemReadOnlyReason + " Use Save As to write an edited copy elsewhere.") : "Stop typed digits and Replace from changing this file"));
             ToolTipService.SetShowOnDisabled(HexViewerReadOnlyToggle, value: true);
             HexViewerReplaceBtn.IsEnabled = isEditable;
             HexViewerReplaceAllBtn.IsEnabled = isEditable;
             HexViewerReplaceBox.IsEnabled = isEditable;
-            HexViewerUndoBtn.IsEnabled = flag && !flag2 && !HexEditingBlocked && activeHexDocument.History.CanUndo;
-            HexViewerRedoBtn.IsEnabled = flag && !flag2 && !HexEditingBlocked && activeHexDocument.History.CanRedo;
-            HexViewerSaveBtn.IsEnabled = flag && !_hexSaveActive && activeHexDocument.IsModified;
-            HexViewerSaveAsBtn.IsEnabled = flag && !_hexSaveActive;
+            HexViewerUndoBtn.IsEnabled = hasDocument && !isReadOnly && !HexEditingBlocked && activeHexDocument.History.CanUndo;
+            HexViewerRedoBtn.IsEnabled = hasDocument && !isReadOnly && !HexEditingBlocked && activeHexDocument.History.CanRedo;
+            HexViewerSaveBtn.IsEnabled = hasDocument && !_hexSaveActive && activeHexDocument.IsModified;
+            HexViewerSaveAsBtn.IsEnabled = hasDocument && !_hexSaveActive;
             RefreshHexChecksumCaption();
         }
         private void HexViewerReadOnlyToggle_Changed(object sender, RoutedEventArgs e)
