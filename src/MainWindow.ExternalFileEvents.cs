@@ -141,8 +141,8 @@ public partial class MainWindow : Window
 
         AddConsoleMessage(detail, ConsoleMessageType.Warning, ConsoleSource.Application, ConsoleCategory.FileSystem,
             null,
-            tab.FilePath is { Length: > 0 } toolbarLocation
-                ? new ConsoleSourceLocation(toolbarLocation, 1, 0, 0)
+            tab.FilePath is { Length: > 0 } filePath
+                ? new ConsoleSourceLocation(filePath, 1, 0, 0)
                 : null);
 
         ShowToolbarStatus(

@@ -243,10 +243,10 @@ namespace TalnoLor
         private void FolderTreeItem_Expanded(object sender, RoutedEventArgs e)
         {
             var item = (TreeViewItem)sender;
-            if (item.Header is StackPanel expHeader && expHeader.Children.Count > 0
-                && expHeader.Children[0] is ContentControl expSlot)
+            if (item.Header is StackPanel expandedHeader && expandedHeader.Children.Count > 0
+                && expandedHeader.Children[0] is ContentControl expandedSlot)
             {
-                expSlot.Content = MakeOpenFolderIcon();
+                expandedSlot.Content = MakeOpenFolderIcon();
             }
             if (item.Items.Count == 1 && item.Items[0] is TreeViewItem placeholder
                 && placeholder.Header is string ph && ph == "...")
@@ -263,10 +263,10 @@ namespace TalnoLor
         private void FolderTreeItem_Collapsed(object sender, RoutedEventArgs e)
         {
             var item = (TreeViewItem)sender;
-            if (item.Header is StackPanel colHeader && colHeader.Children.Count > 0
-                && colHeader.Children[0] is ContentControl colSlot)
+            if (item.Header is StackPanel collapsedHeader && collapsedHeader.Children.Count > 0
+                && collapsedHeader.Children[0] is ContentControl collapsedSlot)
             {
-                colSlot.Content = MakeClosedFolderIcon();
+                collapsedSlot.Content = MakeClosedFolderIcon();
             }
             e.Handled = true;
         }

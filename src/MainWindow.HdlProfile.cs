@@ -183,7 +183,7 @@ public partial class MainWindow
         // The entry dies with the re-render: focus is captured before and
         // restored AFTER, and the re-focus uses the CONTAINER for the row's
         // NEW item.
-        bool traceFocused = DesignInspectorReferenceList.IsKeyboardFocusWithin;
+        bool hadFocus = DesignInspectorReferenceList.IsKeyboardFocusWithin;
         string targetKey = row.Key;
 
         RenderInspectorReferences(_inspectorSnapshot);
@@ -196,7 +196,7 @@ public partial class MainWindow
                 DesignInspectorReferenceList.SelectedItem = item;
                 DesignInspectorReferenceList.ScrollIntoView(item);
 
-                if (traceFocused == false)
+                if (hadFocus == false)
                 {
                     break;
                 }

@@ -461,11 +461,11 @@ public partial class MainWindow
         };
         header.SetResourceReference(FrameworkElement.StyleProperty, "ProjectSectionHeaderControl");
 
-        string gridName = ProjectPanelAccessibility.SectionName(
+        string accessibleName = ProjectPanelAccessibility.SectionName(
             row.Section,
             isExpanded,
             row.ItemCount);
-        AutomationProperties.SetName(header, gridName);
+        AutomationProperties.SetName(header, accessibleName);
         if (row.StatusDescription is not null)
         {
             header.ToolTip = row.StatusDescription;
@@ -482,7 +482,7 @@ public partial class MainWindow
         TreeViewItem item = new() { Header = header };
         item.Tag = section;
         item.SetResourceReference(FrameworkElement.StyleProperty, "ProjectSectionHeaderItem");
-        AutomationProperties.SetName(item, gridName);
+        AutomationProperties.SetName(item, accessibleName);
         if (row.StatusDescription is not null)
             AutomationProperties.SetHelpText(item, row.StatusDescription);
         return item;

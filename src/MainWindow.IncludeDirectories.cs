@@ -323,14 +323,14 @@ namespace TalnoLor
             try
             {
                 _folderImportCoordinator.Cancel();
-                var blockedImports = CurrentProjectId;
+                var closedProject = CurrentProjectId;
                 ProjectService.NewProject(filePath, projectName);
                 _appSettings.LastOpenedProjectFile = ProjectService.ProjectFilePath;
                 // New project: its directory layout is unknown, so drop any cached index built for a
                 // previous project folder.
                 _projectAnalysisCache.Clear();
                 ClearProjectSemanticIndexes();
-                ResetProjectBoundState(blockedImports);
+                ResetProjectBoundState(closedProject);
                 SetProjectPanelVisible(true);
                 _projectRefresh.ResetForProjectChange();
                 RefreshProjectPanelUI();

@@ -24,8 +24,8 @@ public partial class MainWindow
                 break;
             }
         }
-        int safeInserIndex = insertIndex >= 0 ? insertIndex + 1 : leftMargins.Count;
-        leftMargins.Insert(safeInserIndex, _lineMarkerMargin);
+        int safeInsertIndex = insertIndex >= 0 ? insertIndex + 1 : leftMargins.Count;
+        leftMargins.Insert(safeInsertIndex, _lineMarkerMargin);
 
         // Re-render when document changes
         Editor.TextChanged += (_, _) => _lineMarkerMargin?.InvalidateVisual();
@@ -119,10 +119,10 @@ public partial class MainWindow
 
     private void UpdateMarkerNavButtons()
     {
-        var has = _activeTab is { IsTextDocument: true } && _activeTab.LineMarkers.Markers.Count > 0;
-        if (PrevMarkerBtn is not null) PrevMarkerBtn.IsEnabled = has;
-        if (NextMarkerBtn is not null) NextMarkerBtn.IsEnabled = has;
-        _lineMarkerMargin?.SetNavigationEnabled(has);
+        var hasMarkers = _activeTab is { IsTextDocument: true } && _activeTab.LineMarkers.Markers.Count > 0;
+        if (PrevMarkerBtn is not null) PrevMarkerBtn.IsEnabled = hasMarkers;
+        if (NextMarkerBtn is not null) NextMarkerBtn.IsEnabled = hasMarkers;
+        _lineMarkerMargin?.SetNavigationEnabled(hasMarkers);
     }
 
     internal void RestoreMarkersForTab(EditorTab tab)

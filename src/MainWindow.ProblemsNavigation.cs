@@ -23,8 +23,8 @@ public partial class MainWindow
         // A related-location row is its own button; its click must never also navigate the
         // enclosing diagnostic row's main target.
         if (IsWithinRelatedLocationArea(e.OriginalSource as DependencyObject)) return;
-        if (FindAncestor<System.Windows.Controls.ListBoxItem>(e.OriginalSource as DependencyObject) is not { } lbi) return;
-        switch (lbi.DataContext)
+        if (FindAncestor<System.Windows.Controls.ListBoxItem>(e.OriginalSource as DependencyObject) is not { } listBoxItem) return;
+        switch (listBoxItem.DataContext)
         {
             case ProblemsGroupRow group:
                 ToggleProblemsGroup(group);

@@ -88,10 +88,10 @@ namespace TalnoLor
                 return; // cancelling the dialog writes nothing
             }
 
-            string json;
+            string content;
             try
             {
-                json = SerializeExport(request);
+                content = SerializeExport(request);
             }
             catch (Exception ex)
             {
@@ -101,7 +101,7 @@ namespace TalnoLor
                 return;
             }
 
-            var write = DiagnosticExportFileWriter.Write(path, json);
+            var write = DiagnosticExportFileWriter.Write(path, content);
             if (write.Succeeded)
             {
                 var count = request.Items.Count;

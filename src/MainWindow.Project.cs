@@ -604,7 +604,7 @@ namespace TalnoLor
             string target = ResolveExplorerTarget(node);
             bool fileExists = target != null && File.Exists(target);
 
-            bool otherResourceOwned = node.FilePath != null
+            bool canMarkTestFile = node.FilePath != null
                 && (node.IsInactiveDesign || node.IsTestFile || (node.IsSupportedFile && node.SupportedCanBecomeTestFile));
 
             bool eligibleForTopModule = !node.IsMissingFile
@@ -628,7 +628,7 @@ namespace TalnoLor
                 node.AllDefinitions?.Count > 1,
                 node.FilePath != null,
                 node.IsTestFile,
-                otherResourceOwned,
+                canMarkTestFile,
                 true,
                 node.FilePath != null && !node.IsUnresolvedModuleGroup && !node.IsUnresolvedReference && !node.IsMissingFile,
                 false,

@@ -409,10 +409,10 @@ namespace TalnoLor
                         IsDisconnected = true,
                         IsLibraryOnly = true,
                     };
-                    if (hierarchy.ModuleIndex.DefinitionsByName.TryGetValue(module.Name, out var disconDefs))
+                    if (hierarchy.ModuleIndex.DefinitionsByName.TryGetValue(module.Name, out var definitions))
                     {
-                        disconnectedNode.AllDefinitions = disconDefs;
-                        if (disconDefs.Count > 1)
+                        disconnectedNode.AllDefinitions = definitions;
+                        if (definitions.Count > 1)
                         {
                             disconnectedNode.SelectionWasExplicit =
                                 hierarchy.ModuleIndex.ExplicitlySelectedModules.Contains(module.Name);

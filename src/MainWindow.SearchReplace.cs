@@ -269,14 +269,14 @@ namespace TalnoLor
         /// it recolors automatically when the theme changes.</summary>
         internal static TextBlock MutedRunText(string text, bool small = false)
         {
-            var run = new TextBlock
+            var block = new TextBlock
             {
                 Text = text,
                 VerticalAlignment = VerticalAlignment.Center,
                 FontSize = small ? Typography.Caption : Typography.Body
             };
-            run.SetResourceReference(TextBlock.ForegroundProperty, "ThemeMutedTextBrush");
-            return run;
+            block.SetResourceReference(TextBlock.ForegroundProperty, "ThemeMutedTextBrush");
+            return block;
         }
 
         /// <summary>Append the primary-run text with the matched substring in
