@@ -525,7 +525,7 @@ public partial class MainWindow
     /// preference in app settings (<see cref="AppSettings.ProblemsExportIncludeIgnored"/>),
     /// never project data: project suppressions already shape what the project itself reports.
     /// </summary>
-    private bool _problemsExportIncludeIgnored
+    private bool ProblemsExportIncludeIgnored
     {
         get => _appSettings.ProblemsExportIncludeIgnored;
         set
@@ -576,12 +576,12 @@ public partial class MainWindow
         {
             Header = "Include Ignored Diagnostics",
             IsCheckable = true,
-            IsChecked = _problemsExportIncludeIgnored,
+            IsChecked = ProblemsExportIncludeIgnored,
             ToolTip = "When off, suppressed diagnostics are left out of the export. The choice is recorded in the exported file either way.",
         };
         AutomationProperties.SetName(includeIgnored,
-            $"Include ignored diagnostics in exports, currently {(_problemsExportIncludeIgnored ? "included" : "excluded")}");
-        includeIgnored.Click += (_, _) => _problemsExportIncludeIgnored = !_problemsExportIncludeIgnored;
+            $"Include ignored diagnostics in exports, currently {(ProblemsExportIncludeIgnored ? "included" : "excluded")}");
+        includeIgnored.Click += (_, _) => ProblemsExportIncludeIgnored = !ProblemsExportIncludeIgnored;
         menu.Items.Add(includeIgnored);
 
         menu.IsOpen = true;

@@ -69,7 +69,7 @@ namespace TalnoLor
         {
             var request = ProblemsExportRequest.Resolve(
                 _problemsSnapshot, _problemsProjection.VisibleItems, _problemsState.ActiveTab,
-                source, format, _problemsExportIncludeIgnored,
+                source, format, ProblemsExportIncludeIgnored,
                 ProblemsSortMode.SourcePosition, DateTimeOffset.UtcNow);
 
             // Decide before touching any dialog: an empty choice reports inline and exits.
