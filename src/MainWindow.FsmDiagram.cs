@@ -33,7 +33,7 @@ namespace TalnoLor
         private MainWindow.FsmDiagramBuild BuildFsmDiagram(TalnoLor.HdlEngine.Analysis.HdlFsm fsm)
         {
             MainWindow.FsmMeasure measure = new MainWindow.FsmMeasure();
-            measure.pixelsPerDip = System.Windows.Media.VisualTreeHelper.GetDpi((System.Windows.Media.Visual)this).PixelsPerDip;
+            measure.pixelsPerDip = System.Windows.Media.VisualTreeHelper.GetDpi(this).PixelsPerDip;
             measure.typeface = new System.Windows.Media.Typeface(base.FontFamily, System.Windows.FontStyles.Normal, System.Windows.FontWeights.SemiBold, System.Windows.FontStretches.Normal);
             System.Collections.Generic.List<FsmNodeSize> nodeSizes = new System.Collections.Generic.List<FsmNodeSize>(fsm.States.Count);
             foreach (TalnoLor.HdlEngine.Analysis.HdlFsmState state in fsm.States)
@@ -58,7 +58,7 @@ namespace TalnoLor
                 }
                 else
                 {
-                    labelTexts.Add((FsmLabelText)null);
+                    labelTexts.Add(null);
                     labelSizes.Add(null);
                 }
             }
@@ -67,7 +67,7 @@ namespace TalnoLor
         }
         private System.Windows.Controls.TextBlock BuildFsmLabel(HdlFsmTransition transition, FsmLabelText wrapped)
         {
-            System.Windows.Controls.TextBlock textBlock = new System.Windows.Controls.TextBlock { Text = wrapped.Display, FontFamily = base.FontFamily, FontSize = Typography.Label, TextWrapping = System.Windows.TextWrapping.NoWrap, ToolTip = (System.Object)wrapped.Full };
+            System.Windows.Controls.TextBlock textBlock = new System.Windows.Controls.TextBlock { Text = wrapped.Display, FontFamily = base.FontFamily, FontSize = Typography.Label, TextWrapping = System.Windows.TextWrapping.NoWrap, ToolTip = wrapped.Full };
             textBlock.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "ThemeMutedTextBrush");
             textBlock.SetResourceReference(System.Windows.Controls.TextBlock.BackgroundProperty, "ThemeWindowBg");
             System.Windows.Automation.AutomationProperties.SetName(textBlock, "Transition " + transition.FromState + " to " + transition.ToState + ": " + wrapped.Full);
@@ -126,11 +126,11 @@ namespace TalnoLor
             };
             System.Windows.Controls.Button button = new System.Windows.Controls.Button
             {
-                Content = (System.Object)textBlock,
+                Content = textBlock,
                 Width = node.Width,
                 Height = node.Height,
-                Tag = (System.Object)state,
-                ToolTip = (System.Object)((!node.IsReset) ? (state.Name + " - click to open in the editor") : (state.Name + " (reset state) - click to open in the editor"))
+                Tag = state,
+                ToolTip = ((!node.IsReset) ? (state.Name + " - click to open in the editor") : (state.Name + " (reset state) - click to open in the editor"))
             };
             System.Windows.Style style = System.Windows.Application.Current?.TryFindResource("FsmStateNodeBtn") as System.Windows.Style;
             if (style != null)

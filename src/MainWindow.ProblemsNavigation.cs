@@ -30,7 +30,7 @@ public partial class MainWindow
                 ToggleProblemsGroup(group);
                 break;
             case ProblemsDiagnosticRow row:
-                ((System.Windows.Controls.Primitives.Selector)(System.Windows.Controls.ListBox)sender).SelectedItem = row;
+                ((System.Windows.Controls.ListBox)sender).SelectedItem = row;
                 _problemsState.SelectedIdentity = row.Item.Identity;
                 NavigateToProblem(row.Item);
                 break;
