@@ -396,8 +396,7 @@ namespace TalnoLor
 
         internal void SetTopRow(long row)
         {
-            var maxTop = MaxTopRow;
-            row = Math.Clamp(row, 0, maxTop);
+            row = Math.Clamp(row, 0, MaxTopRow);
             if (row == _topRow && Math.Abs(_vertical.Value - row) < 0.5)
             {
                 return;

@@ -439,10 +439,9 @@ namespace TalnoLor
 
         private ConflictResolution ResolveConflict(EditorTab tab, string destination, DocumentDiskBaseline current)
         {
-            string conflictPath = destination;
             string changedDescription = tab.DiskBaseline.DescribeChange(current);
             SaveFailureInfo conflict = SaveFailureClassifier.ExternalConflict(
-                conflictPath, changedDescription, tab.DiskBaseline.CompareWith(current));
+                destination, changedDescription, tab.DiskBaseline.CompareWith(current));
             while (true)
             {
                 ConflictChoice choice = _userDecisions.AskConflictResolution(tab.DisplayName, conflict);
@@ -465,8 +464,7 @@ namespace TalnoLor
         {
             try
             {
-                SourceFileLoadResult load = SourceFileService.Load(path);
-                return load.Text;
+                return SourceFileService.Load(path).Text;
             }
             catch (Exception reviewError)
             {

@@ -499,10 +499,9 @@ namespace TalnoLor
                 label.SetResourceReference(TextBlock.ForegroundProperty, ProblemsPanelOrganizer.SeverityBrushKey(err.Severity));
                 ErrorOverlayContent.Children.Add(label);
 
-                var ruleText = ProblemsPanelOrganizer.ClassificationLine(err);
                 var rule = new TextBlock
                 {
-                    Text = ruleText,
+                    Text = ProblemsPanelOrganizer.ClassificationLine(err),
                     FontFamily = Typography.CodeFont,
                     FontSize = Typography.Label,
                     TextWrapping = TextWrapping.Wrap,

@@ -423,8 +423,7 @@ namespace TalnoLor
 
             DesignInspectorSymbolPlaceholder.Visibility = Visibility.Collapsed;
             DesignInspectorReferenceList.Visibility = Visibility.Visible;
-            var rows = InspectorListRowBuilder.BuildReferences(snapshot, _inspectorSectionViewState);
-            DesignInspectorReferenceList.ItemsSource = rows;
+            DesignInspectorReferenceList.ItemsSource = InspectorListRowBuilder.BuildReferences(snapshot, _inspectorSectionViewState);
         }
 
         // ------------------------------------------------------------------
@@ -594,13 +593,12 @@ namespace TalnoLor
 
         private string? SelectedInspectorTraceKey()
         {
-            string? key = DesignInspectorTraceList.SelectedItem switch
+            return DesignInspectorTraceList.SelectedItem switch
             {
                 InspectorTraceNodeRow nodeRow => nodeRow.Node.Key,
                 InspectorTraceTreeRow rowModel => rowModel.Key,
                 _ => null
             };
-            return key;
         }
 
         // The selection is restored by key on every render.

@@ -577,8 +577,7 @@ public partial class MainWindow
     private bool SaveDirtyTabBeforeDelete(EditorTab tab)
     {
         if (tab.FilePath is null) return false;
-        var result = SaveDocument(tab, explicitDestination: null);
-        return result.Succeeded;
+        return SaveDocument(tab, explicitDestination: null).Succeeded;
     }
 
     private bool TryDeleteToRecycleBin(string path, bool isFile)

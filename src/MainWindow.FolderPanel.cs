@@ -477,7 +477,7 @@ namespace TalnoLor
         {
             var brush = new SolidColorBrush(bg);
             brush.Freeze();
-            var border = new Border
+            return new Border
             {
                 Background = brush,
                 CornerRadius = Metrics.RadiusSmall,
@@ -492,7 +492,6 @@ namespace TalnoLor
                     VerticalAlignment = VerticalAlignment.Center
                 }
             };
-            return border;
         }
 
         private static Viewbox MakeGenericFileIcon()

@@ -223,32 +223,30 @@ namespace TalnoLor
                     string filePath = location.FilePath;
                     editorTab = ((filePath != null && filePath.Length > 0) ? _openTabs.Find((EditorTab t) => t.IsTextDocument && t.MatchesPath(filePath)) : null);
                 }
-                EditorTab editorTab2 = editorTab;
-                if (editorTab2 != null)
+                if (editorTab != null)
                 {
-                    if (editorTab2 != _activeTab)
+                    if (editorTab != _activeTab)
                     {
-                        SwitchToTab(editorTab2);
+                        SwitchToTab(editorTab);
                     }
                     // Caret first, then the scroll position is committed for the tab.
                     PlaceCaret(location.Line, location.Column);
-                    CommitNavigationScroll(editorTab2, Math.Clamp(location.Line, 1, Editor.Document.LineCount));
+                    CommitNavigationScroll(editorTab, Math.Clamp(location.Line, 1, Editor.Document.LineCount));
                     Editor.Focus();
                     return true;
                 }
-                string filePath2 = location.FilePath;
-                if (filePath2 != null && filePath2.Length > 0 && File.Exists(filePath2))
+                string locationPath = location.FilePath;
+                if (locationPath != null && locationPath.Length > 0 && File.Exists(locationPath))
                 {
-                    NavigationFailureKind navigationFailureKind = NavigateEditorToSpan(filePath2, location.Line, location.Column, null, null, null);
+                    NavigationFailureKind navigationFailureKind = NavigateEditorToSpan(locationPath, location.Line, location.Column, null, null, null);
                     if (navigationFailureKind == NavigationFailureKind.None)
                     {
                         return true;
                     }
-                    ShowToolbarStatus("Could not return to " + System.IO.Path.GetFileName(filePath2) + ": " + navigationFailureKind + ".", null, 3.5);
+                    ShowToolbarStatus("Could not return to " + System.IO.Path.GetFileName(locationPath) + ": " + navigationFailureKind + ".", null, 3.5);
                     return false;
                 }
-                string filePath3 = location.FilePath;
-                ShowToolbarStatus((filePath3 != null && filePath3.Length > 0) ? (System.IO.Path.GetFileName(filePath3) + " is no longer open or on disk; that location was skipped.") : "That document is no longer open; the location was skipped.", null, 3.5);
+                ShowToolbarStatus((locationPath != null && locationPath.Length > 0) ? (System.IO.Path.GetFileName(locationPath) + " is no longer open or on disk; that location was skipped.") : "That document is no longer open; the location was skipped.", null, 3.5);
                 return false;
             }
             finally

@@ -412,10 +412,9 @@ public partial class MainWindow : Window
         }
         HexViewSurface.SelectRange(found.Start, pattern.Length);
         string where = HexViewerFileInfo.FormatOffset(found.Start, HexViewSurface.Layout.OffsetDigits);
-        string suffix = found.Wrapped
+        SetHexToolStatus(found.Wrapped
             ? $"Match at {where} (wrapped to the {(forward ? "beginning" : "end")})."
-            : $"Match at {where}.";
-        SetHexToolStatus(suffix);
+            : $"Match at {where}.");
     }
 
     // ---- Copy ----

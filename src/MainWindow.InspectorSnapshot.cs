@@ -88,7 +88,7 @@ namespace TalnoLor
             cancellationToken.ThrowIfCancellationRequested();
             var designUnit = ProjectSymbolDesignUnit(resolvedSymbol);
             var projectReferences = ProjectReferenceSearch.Find(resolvedSymbol, snapshot.References, hierarchy.ModuleIndex, cancellationToken);
-            var result = snapshot with
+            return snapshot with
             {
                 References = projectReferences,
                 Trace = ProjectSignalTrace(resolvedSymbol, hierarchy, request),
@@ -100,7 +100,6 @@ namespace TalnoLor
                 Connectivity = designUnit.Connectivity,
                 ModuleSummary = designUnit.ModuleSummary
             };
-            return result;
         }
 
         private async System.Threading.Tasks.Task RunProjectCheck(bool focusProblemsOnFailure = false,

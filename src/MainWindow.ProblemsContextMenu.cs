@@ -21,7 +21,7 @@ public partial class MainWindow
 
     private ContextMenu BuildProblemsContextMenu()
     {
-        var menu = new ContextMenu
+        return new ContextMenu
         {
             Items =
             {
@@ -63,7 +63,6 @@ public partial class MainWindow
                     r => OpenContainingFolder(r.Item))
             }
         };
-        return menu;
     }
 
     // Builds a context-menu entry that acts on whatever row the menu is opened for.
@@ -283,8 +282,7 @@ public partial class MainWindow
 
     private void CopyDiagnosticToClipboard(HdlSyntaxError err)
     {
-        var text = ProblemsPanelOrganizer.BuildCopyText(err);
-        TrySetClipboardText(text);
+        TrySetClipboardText(ProblemsPanelOrganizer.BuildCopyText(err));
     }
 
     private void OpenContainingFolder(ProblemsDiagnosticItem item)

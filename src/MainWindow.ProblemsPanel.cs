@@ -272,7 +272,7 @@ namespace TalnoLor
             var ended = _analysisCoordinator.LastEndedSession(scope);
             var current = _analysisCoordinator.CurrentSession(scope);
 
-            var info = new ProblemsSessionInfo
+            return new ProblemsSessionInfo
             {
                 Kind = _diagnosticSession,
                 SessionId = completed?.SessionId ?? -1,
@@ -292,7 +292,6 @@ namespace TalnoLor
                 CompletionSummary = _lastAnalysisCompletionSummary,
                 StaleFiles = ProblemsStaleFiles()
             };
-            return info;
         }
 
         /// <summary>
