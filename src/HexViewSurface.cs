@@ -43,7 +43,7 @@ namespace TalnoLor
         private readonly ScrollBar _vertical;
         private readonly ScrollBar _horizontal;
         private IBinaryByteSource _source;
-        private int _bytesPerRow = 16;
+        private int _bytesPerRow = HexRowLayout.DefaultBytesPerRow;
         private long _topRow;
         private double _horizontalOffset;
         private HexSelection _selection = HexSelection.None;

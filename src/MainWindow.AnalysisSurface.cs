@@ -741,7 +741,7 @@ namespace TalnoLor
                 if (!char.IsLetterOrDigit(prev) && prev != '_') break;
                 wordStart--;
             }
-            if (caret - wordStart < 2) return false;
+            if (caret - wordStart < AutoTriggerMinimumPrefix) return false;
             // A letter only reaching back over letters and digits is not an
             // identifier start but the tail of a number (the 'b' in 8'b1010).
             return !char.IsDigit(Editor.Document.GetCharAt(wordStart));

@@ -380,7 +380,7 @@ namespace TalnoLor
             if (e.ExtentHeightChange != 0)
                 return; // izmena visine sadrzaja, ne korisnicko skrolovanje
             double bottom = e.ExtentHeight - e.ViewportHeight - e.VerticalOffset;
-            _consoleFollowLatest = bottom <= 4; // auto-follow samo ako je na samom dnu
+            _consoleFollowLatest = bottom <= ConsoleScrollBottomTolerance; // auto-follow samo ako je na samom dnu
         }
 
         private void RequestConsoleScrollToEnd()

@@ -42,7 +42,7 @@ public partial class MainWindow
     {
         _inspectorFollowTimer = new DispatcherTimer
         {
-            Interval = TimeSpan.FromMilliseconds(250)
+            Interval = TimeSpan.FromMilliseconds(InspectorFollowDelayMs)
         };
         _inspectorFollowTimer.Tick += (_, _) =>
         {

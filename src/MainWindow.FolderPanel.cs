@@ -334,7 +334,7 @@ namespace TalnoLor
 
         private static void ApplyStateToHeader(StackPanel header, Files.TreeItemStateFlags flags)
         {
-            if (header.Children.Count <= 3)
+            if (header.Children.Count <= StateMarkerIndex)
             {
                 return;
             }
@@ -342,13 +342,13 @@ namespace TalnoLor
             {
                 activeMarker.Visibility = Files.TreeItemPresentationState.ShowsActiveMarker(flags) ? Visibility.Visible : Visibility.Collapsed;
             }
-            if (header.Children[2] is TextBlock nameText)
+            if (header.Children[NameTextIndex] is TextBlock nameText)
             {
                 nameText.FontWeight = Files.TreeItemPresentationState.ShowsActiveMarker(flags)
                     ? System.Windows.FontWeights.SemiBold
                     : System.Windows.FontWeights.Normal;
             }
-            if (header.Children[3] is TextBlock marker)
+            if (header.Children[StateMarkerIndex] is TextBlock marker)
             {
                 string label = Files.TreeItemPresentationState.MarkerGlyph(flags);
                 marker.Text = label;

@@ -490,7 +490,7 @@ namespace TalnoLor
                 SetHexToolStatus("This file is read-only in the hex editor.");
                 return false;
             case TalnoLor.Files.Binary.HexEditRefusal.TooManyChanges:
-                SetHexToolStatus($"This would change more than {4000000:N0} bytes. Save the edits so far, then continue.");
+                SetHexToolStatus($"This would change more than {HexPatchStore.MaxPatchedBytes:N0} bytes. Save the edits so far, then continue.");
                 return false;
             default:
                 SetHexToolStatus("That change is outside the file.");

@@ -113,8 +113,8 @@ public partial class MainWindow : Window
             HexViewerInspectorGrid.Visibility = Visibility.Collapsed;
             return;
         }
-        Span<byte> buffer = stackalloc byte[64];
-        int wanted = (int)Math.Min(64L, selection.Length);
+        Span<byte> buffer = stackalloc byte[HexInspector.MaxInspectedBytes];
+        int wanted = (int)Math.Min(HexInspector.MaxInspectedBytes, selection.Length);
         int read = (_hexViewerLogical ?? (IBinaryByteSource)_hexViewerSource).Read(selection.Start, buffer[..wanted]);
         HexInspectionResult result = HexInspector.Inspect(
             buffer[..read],
@@ -467,9 +467,9 @@ public partial class MainWindow : Window
             SetHexToolStatus("Select bytes to copy.");
             return;
         }
-        if (selection.Length > 1048576L)
+        if (selection.Length > HexCopyFormatter.MaxCopyBytes)
         {
-            SetHexToolStatus($"Selections over {HexViewerFileInfo.FormatSize(1048576L)} " +
+            SetHexToolStatus($"Selections over {HexViewerFileInfo.FormatSize(HexCopyFormatter.MaxCopyBytes)} " +
                              $"are not copied ({HexViewerFileInfo.FormatSize(selection.Length)} selected).", error: true);
             return;
         }

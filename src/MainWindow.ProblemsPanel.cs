@@ -685,7 +685,7 @@ namespace TalnoLor
             _problemsSearchTimer ??= new System.Windows.Threading.DispatcherTimer(
                 System.Windows.Threading.DispatcherPriority.Background)
             {
-                Interval = TimeSpan.FromMilliseconds(150)
+                Interval = TimeSpan.FromMilliseconds(ProblemsSearchDebounceMs)
             };
             _problemsSearchTimer.Stop();
             _problemsSearchTimer.Tick -= OnProblemsSearchTick;

@@ -526,7 +526,7 @@ namespace TalnoLor
 
             _streamFlushPending = true;
             double sinceFlushMs = (DateTime.UtcNow - _streamLastFlushUtc).TotalMilliseconds;
-            int delayMs = Math.Max(0, (int)(250 - sinceFlushMs));
+            int delayMs = Math.Max(0, (int)(StreamFlushIntervalMs - sinceFlushMs));
             _ = FlushProjectDiagnosticStreamAsync(requestId, delayMs);
         }
 
