@@ -42,7 +42,7 @@ internal static partial class InspectorConnectivityProjection
             var port = design.Ports[i];
             var connection = connections.For(port.Name, i);
             var declaration = definition?.Ports.FirstOrDefault(p => string.Equals(p.Name, port.Name, StringComparison.Ordinal));
-            var siteLine = connection.Node?.Span.StartLine is > 0 and var point ? point : instance.Line;
+            var siteLine = connection.Node?.Span.StartLine is > 0 and var startLine ? startLine : instance.Line;
             var (connectedWidth, connectedState, connectedBits) = ConnectedWidth(connection, parentDefinition, parentVariables);
             var row = new InspectorPortMappingRow
             {

@@ -447,8 +447,8 @@ public partial class MainWindow : Window
                 ConsoleSource.FileWatcher,
                 ConsoleCategory.FileSystem,
                 null,
-                tab.FilePath is { Length: > 0 } ioLocation
-                    ? new ConsoleSourceLocation(ioLocation, 1, 0, 0)
+                tab.FilePath is { Length: > 0 } filePath
+                    ? new ConsoleSourceLocation(filePath, 1, 0, 0)
                     : null);
             return;
         }
