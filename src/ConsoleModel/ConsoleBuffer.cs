@@ -170,7 +170,7 @@ namespace TalnoLor.ConsoleModel
             return null;
         }
 
-        // `Clear` (ADR-031) clears the selected session's entries.
+        // `Clear` clears the selected session's entries.
         public void ClearSession(long sessionId)
         {
             lock (_gate)
@@ -183,7 +183,7 @@ namespace TalnoLor.ConsoleModel
             Changed?.Invoke();
         }
 
-        // `Clear All` (ADR-031) removes every entry, including Permanent's.
+        // `Clear All` removes every entry, including Permanent's.
         public void ClearAll()
         {
             lock (_gate)

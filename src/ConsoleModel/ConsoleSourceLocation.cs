@@ -1,6 +1,6 @@
 namespace TalnoLor.ConsoleModel
 {
-    // ADR-029. Navigable source location. Line/column are one-based; 0 = unknown.
+    // Navigable source location. Line/column are one-based; 0 = unknown.
     internal sealed record ConsoleSourceLocation(string FilePath, int Line,
         int Column = 0, int EndLine = 0, int EndColumn = 0)
     {

@@ -6,7 +6,7 @@ using TalnoLor.HdlEngine.Preprocessor;
 
 namespace TalnoLor.Editor
 {
-    /// <summary>The include-context translation helpers (design doc §5.1 rule 1 / §4.5): mapping a fragment line to an expanded line,
+    /// <summary>The include-context translation helpers: mapping a fragment line to an expanded line,
     /// recovering a project line from an expanded line, and the macro versions visible in scope at a point.</summary>
     internal static class IncludeCaretTranslator
     {

@@ -11,8 +11,8 @@ namespace TalnoLor.Editor
 {
     /// <summary>A resolved includer for the include-context request: the host file, its language, its open-document
     /// text (null when the host is not open in the editor), its instance count of the fragment (a host with more than
-    /// one instance of the same fragment reports an explicit context picker — design doc §5.1 rule 3), and its
-    /// project-list order (the deterministic MRU tiebreak — §5.1 rule 1, §12).</summary>
+    /// one instance of the same fragment reports an explicit context picker), and its
+    /// project-list order (the deterministic MRU tiebreak).</summary>
     internal sealed record IncludeContextHost(
         string Path,
         RtlLanguage Language,
@@ -20,11 +20,11 @@ namespace TalnoLor.Editor
         int InstanceCount,
         int ProjectOrder = int.MaxValue);
 
-    /// <summary>The background include-context analysis request (design doc §5.1): the include fragment, its in-editor
+    /// <summary>The background include-context analysis request: the include fragment, its in-editor
     /// text, the included-file-search host candidates (MRU / project list / single-file-mode chain order), the project
     /// directory and include directories that make resolution identical to a normal parse, the project-member basenames
     /// the resolver consults (so a `include "x.v"` that is also a top-level project member resolves the same way the
-    /// project's own analysis resolves it, design doc §5.2.6), the document revision, the analysis version, and the
+    /// project's own analysis resolves it), the document revision, the analysis version, and the
     /// cache identity (project id).</summary>
     internal sealed record IncludeContextRequest(
         string FragmentPath,
@@ -50,14 +50,14 @@ namespace TalnoLor.Editor
         public IncludeFragmentContext Context { get; init; }
     }
 
-    /// <summary>Background include-context analysis (design doc §5.1 / §5.3): the included-file-search host resolution,
+    /// <summary>Background include-context analysis: the included-file-search host resolution,
     /// expanded ranges, fragment preprocessor context, fragment + including-file diagnostics, and the preprocessor-aware
     /// symbol index of an open `` `include `` fragment. Pure (no <c>System.Windows</c>) and deterministic; cancellable
     /// between includer parses. Every analysis is bounded to at most <see cref="MaxHosts"/> candidate hosts — a fragment's
-    /// include tree is unbounded otherwise (design doc §9.1's "limits for diagnostics/includers/chains with truncation notices").</summary>
+    /// include tree is unbounded otherwise.</summary>
     internal static class IncludeContextAnalyzer
     {
-        /// <summary>The upper bound on candidate hosts analyzed per fragment (design doc §9.1 performance limit: a
+        /// <summary>The upper bound on candidate hosts analyzed per fragment (a performance limit: a
         /// fragment included from many hosts is analyzed through this prefix of the MRU/project-list order — the
         /// remaining hosts are not consulted, so the reported `includers` list can grow beyond <c>MaxHosts</c> but the
         /// number of full host analyses never does).</summary>
@@ -70,7 +70,7 @@ namespace TalnoLor.Editor
             // include from disk would otherwise attribute nothing until the fragment is saved).
             var textOverrides = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { [fragment] = request.FragmentText ?? "" };
             // Deterministic host prefix: one host per distinct path (first wins in MRU / project-list order), bounded
-            // to MaxHosts — the analysis cost is independent of how many hosts include the fragment (design doc §9.1).
+            // to MaxHosts — the analysis cost is independent of how many hosts include the fragment.
             List<IncludeContextHost> hosts = request.Hosts
                 .Where(h => !string.IsNullOrEmpty(h.Path) && !IncludeCaretTranslator.SamePath(h.Path, fragment))
                 .GroupBy(h => IncludeCaretTranslator.FullPath(h.Path), StringComparer.OrdinalIgnoreCase)
@@ -119,7 +119,7 @@ namespace TalnoLor.Editor
             }
 
             // Diagnostics: the fragment's own (real-file) errors plus the including files' errors whose FilePath is the
-            // fragment (includer diagnostics inside the included text — design doc §9.6).
+            // fragment (includer diagnostics inside the included text).
             List<HdlSyntaxError> diagnostics = HdlDiagnosticOrdering.DedupeAndSort(includers
                 .SelectMany(a => a.Check.Diagnostics)
                 .Where(d => IncludeCaretTranslator.SamePath(d.FilePath, fragment)), cancellationToken);

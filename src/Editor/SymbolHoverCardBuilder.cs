@@ -11,10 +11,10 @@ namespace TalnoLor.Editor;
 /// Maps a shared <see cref="HdlSymbolInfo"/> to the display-agnostic
 /// <see cref="SymbolHoverCardModel"/>.
 ///
-/// This is the whole of P6.3's policy in one place, and the reason it is a
-/// separate, pure class is that every rule here has to be testable without a
-/// WPF window: renaming "caused by the selected module" to "selected by the
-/// current module" is P6.1's lesson, and fixing it in the window was exactly
+/// This is the whole of the hover card's policy in one place, and the reason it
+/// is a separate, pure class is that every rule here has to be testable without
+/// a WPF window: renaming "caused by the selected module" to "selected by the
+/// current module" is an old lesson, and fixing it in the window was exactly
 /// how it kept happening.
 ///
 /// No name in this file says who caused what. The hover describes the symbol;
@@ -166,7 +166,7 @@ internal static class SymbolHoverCardBuilder
 
     // ----------------------------------------------------------------- Value
     //
-    // P6.2's HdlConstantInfo is the single classification. It is not re-derived
+    // HdlConstantInfo is the single classification. It is not re-derived
     // here: asking "is this known?" in two places is how Width and Value come
     // to disagree about exactly the case that matters.
 
@@ -272,7 +272,7 @@ internal static class SymbolHoverCardBuilder
             return rows;
         }
 
-        // P6.3 addition: a macro signature, shown separately from the body.
+        // A macro signature, shown separately from the body.
         if (info.MacroSignature is { Length: > 0 } signature)
         {
             rows.Add(HoverRow.Normal("Signature", signature));
@@ -390,8 +390,8 @@ internal static class SymbolHoverCardBuilder
             }
         }
 
-        // P6.3 rows: effective values per instance, shown from a parameter's
-        // own declaration.
+        // Effective values per instance, shown from a parameter's own
+        // declaration.
         if (info.Kind == HdlSymbolKind.Parameter && info.EffectiveValues.Count > 0)
         {
             foreach (var effective in info.EffectiveValues.Take(MaxOverridesOnCard))
