@@ -244,13 +244,13 @@ internal static class FsmDiagramLayout
             rowGaps[k] = Math.Max(RowGap, spineLabelHeight + 12d);
         }
 
-        double forwardMax = edges
+        double widestBackwardLabel = edges
             .Where(e => e.Kind == EdgeKind.Backward && e.HasLabel)
             .Select(e => e.Size!.Value.Width)
             .DefaultIfEmpty(0d)
             .Max();
-        double backwardMax = maxBackwardLane + (forwardMax > 0d ? forwardMax + LabelGap : 0d);
-        double centerX = Margin + backwardMax + (spineWidth / 2d);
+        double backwardExtent = maxBackwardLane + (widestBackwardLabel > 0d ? widestBackwardLabel + LabelGap : 0d);
+        double centerX = Margin + backwardExtent + (spineWidth / 2d);
         double spineLeft = centerX - (spineWidth / 2d);
         double spineRight = centerX + (spineWidth / 2d);
         double topMargin = fsm.ResetStateName != null ? TopMarginWithReset : Margin;
@@ -322,20 +322,20 @@ internal static class FsmDiagramLayout
             {
                 continue;
             }
-            double laterLeftWall = labelled
+            double widestForwardLane = labelled
                 .Where(e => e.Kind == EdgeKind.Forward)
                 .Select(e => e.Lane)
                 .DefaultIfEmpty(0d)
                 .Max();
-            double laterLeft = laterLeftWall > 0d ? spineRight + laterLeftWall + LabelGap : centerX + LabelGap;
+            double labelLeft = widestForwardLane > 0d ? spineRight + widestForwardLane + LabelGap : centerX + LabelGap;
             double stackTop = nodes[i].Y + nodes[i].Height;
             double requiredHeight = StackHeight(labelled);
-            double laterTop = stackTop + ((rowGaps[i] - requiredHeight) / 2d);
+            double labelTop = stackTop + ((rowGaps[i] - requiredHeight) / 2d);
             foreach (Edge e in labelled)
             {
-                e.LabelX = laterLeft;
-                e.LabelY = laterTop;
-                laterTop += e.Size!.Value.Height + LabelGap;
+                e.LabelX = labelLeft;
+                e.LabelY = labelTop;
+                labelTop += e.Size!.Value.Height + LabelGap;
             }
         }
 
@@ -373,19 +373,19 @@ internal static class FsmDiagramLayout
         List<Rect> rects = nodes.Select(n => new Rect(n.X, n.Y, n.Width, n.Height)).ToList();
         foreach (Edge e in edges.Where(e => e.HasLabel))
         {
-            Rect marginRect = new Rect(e.LabelX, e.LabelY, e.Size!.Value.Width, e.Size!.Value.Height);
+            Rect labelRect = new Rect(e.LabelX, e.LabelY, e.Size!.Value.Width, e.Size!.Value.Height);
             int remaining = rects.Count + labels.Count + 1;
             while (remaining-- > 0)
             {
-                Rect previous = rects.Concat(labels).FirstOrDefault(o => o.Intersects(marginRect));
-                if (previous.Width <= 0d)
+                Rect overlapped = rects.Concat(labels).FirstOrDefault(o => o.Intersects(labelRect));
+                if (overlapped.Width <= 0d)
                 {
                     break;
                 }
-                marginRect = marginRect with { Y = previous.Y + previous.Height + LabelGap };
+                labelRect = labelRect with { Y = overlapped.Y + overlapped.Height + LabelGap };
             }
-            e.LabelY = marginRect.Y;
-            labels.Add(marginRect);
+            e.LabelY = labelRect.Y;
+            labels.Add(labelRect);
         }
 
         // The arrowhead of each route follows the curve's final tangent, from its control
