@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using TalnoLor.HdlEngine.Diagnostics;
 using TalnoLor.HdlEngine.Grammar.Features;
 using TalnoLor.HdlEngine.RuleEngine;
 
@@ -247,7 +248,7 @@ internal static class HdlShippingManifest
             unorderedDuplicateSuppression =
                 "HdlDiagnosticOrdering.DedupeAndSort - total order over path, line, severity, column, " +
                 "rule id and stable key",
-            diagnosticBudgetLimit = 200,
+            diagnosticBudgetLimit = HdlAnalysisLimits.MaxDiagnosticsPerAnalysis,
             truncationBehaviour =
                 "Producer-side budget (HdlDiagnosticBudget): every stage asks before recording, and the " +
                 "top-level parse loop stops once spent, so a pathological file cannot do unbounded work. " +

@@ -90,7 +90,7 @@ namespace TalnoLor.Editor
                 string text = host.OpenText;
                 if (text == null)
                 {
-                    HdlSourceLoadOutcome load = HdlSourceTextLoader.TryLoad(hostPath, 16L * 1024 * 1024, cancellationToken);
+                    HdlSourceLoadOutcome load = HdlSourceTextLoader.TryLoad(hostPath, HdlSourceSizeLimit.MaxSourceBytes, cancellationToken);
                     if (load.Status != HdlSourceLoadStatus.Loaded) continue;
                     text = load.Result.Text;
                 }

@@ -141,7 +141,7 @@ namespace TalnoLor
 
             _lastAnalysisCompletionSummary = HdlAnalysisCompletionSummary.Build(
                 result.Coverage.IsComplete ? HdlAnalysisCompletionState.Completed : HdlAnalysisCompletionState.Incomplete,
-                result.Coverage.AnalyzedCount, visible, "1.0.74", result.Coverage.ExpectedCount);
+                result.Coverage.AnalyzedCount, visible, HdlEngineStatusInfo.EngineVersion, result.Coverage.ExpectedCount);
             UpdateProblemsPanel();
             ApplyErrorMarkersForActiveTab();
             RefreshProblemsScopeLabel();
