@@ -53,8 +53,6 @@ internal static class EditorStatusModel
         if (DescribeSession(inputs.Session) is { } sessionLine)
             analysis = sessionLine;
 
-        var sessionTooltip = SessionTooltip(inputs.Session);
-
         return new EditorStatusInfo(
             Language: EditorLanguageResolver.DisplayName(inputs.Language),
             LanguageTooltip: EditorLanguageResolver.CapabilityNote(inputs.Language),
@@ -68,7 +66,7 @@ internal static class EditorStatusModel
             Diagnostics: DescribeDiagnostics(inputs, state),
             DiagnosticsTooltip: DiagnosticsTooltip(inputs, state),
             AnalysisState: analysis,
-            AnalysisTooltip: sessionTooltip ?? AnalysisTooltip(inputs, state));
+            AnalysisTooltip: SessionTooltip(inputs.Session) ?? AnalysisTooltip(inputs, state));
     }
 
     /// Nothing worth reporting: the Welcome page, or an editor with no document. Blanks

@@ -216,9 +216,8 @@ internal static class HdlFoldingScanner
         string parentPath, HdlFoldKind kind, string? name)
     {
         string key = $"{kind}";
-        string segment = name is { Length: > 0 } ? $"{parentPath}/{key}:{name}"
-                                                 : $"{parentPath}/{key}:#{NextOrdinal(ordinals, (parentPath, kind))}";
-        return segment;
+        return name is { Length: > 0 } ? $"{parentPath}/{key}:{name}"
+                                       : $"{parentPath}/{key}:#{NextOrdinal(ordinals, (parentPath, kind))}";
     }
 
     private static int NextOrdinal(

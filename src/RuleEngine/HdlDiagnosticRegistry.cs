@@ -37,8 +37,7 @@ internal static class HdlDiagnosticRegistry
         var collected = new List<string>();
         foreach (var type in IdCatalogTypes)
         {
-            var fields = type.GetFields(BindingFlags.Public | BindingFlags.Static);
-            foreach (var field in fields)
+            foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.Static))
             {
                 if (field.FieldType == typeof(string) && field.IsLiteral && !field.IsInitOnly)
                 {
@@ -80,8 +79,7 @@ internal static class HdlDiagnosticRegistry
         string? fallbackReason = null;
         if (isFallback)
         {
-            var fallbackEntry = HdlDiagnosticFallbackCatalog.Entries.FirstOrDefault(e => e.InternalId == internalId);
-            fallbackReason = fallbackEntry?.Reason;
+            fallbackReason = HdlDiagnosticFallbackCatalog.Entries.FirstOrDefault(e => e.InternalId == internalId)?.Reason;
         }
 
         return new HdlDiagnosticClassification(

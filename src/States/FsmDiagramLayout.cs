@@ -182,9 +182,8 @@ internal static class FsmDiagramLayout
                 : toIndex == fromIndex + 1 && parallelIndex == 0 ? EdgeKind.Spine
                 : toIndex > fromIndex ? EdgeKind.Forward
                 : EdgeKind.Backward;
-            string? conditionText = transition.ConditionText;
             FsmLabelSize? labelSize =
-                string.IsNullOrEmpty(conditionText) ? null : labelSizes[i];
+                string.IsNullOrEmpty(transition.ConditionText) ? null : labelSizes[i];
             edges.Add(new Edge(
                 i, transition, fromIndex, toIndex, parallelIndex, kind, labelSize));
         }
