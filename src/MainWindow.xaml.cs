@@ -70,7 +70,7 @@ public partial class MainWindow : Window, global::System.ComponentModel.INotifyP
     private int _contextMenuOffset = -1;
     #endregion
 
-    #region F6 — FOLDER SEARCH
+    #region FOLDER SEARCH
 
     private readonly FolderSearchCoordinator _folderSearch = new();
     private readonly List<string> _nameResultPaths = new();
@@ -95,7 +95,7 @@ public partial class MainWindow : Window, global::System.ComponentModel.INotifyP
 
     #region Panel Visibility Toggle Handlers
 
-    // ── Folder Panel Visibility & Layout Restore (F10-2.7) ───────────
+    // ── Folder Panel Visibility & Layout Restore ───────────
 
     private int _rightClickOffset = -1;
     private readonly InspectorTraceViewState _inspectorIncludeViewState = new();
@@ -151,7 +151,7 @@ public partial class MainWindow : Window, global::System.ComponentModel.INotifyP
     private readonly TalnoLor.Project.ProjectRefreshState _projectRefresh = new();
     private readonly Dictionary<ProjectPanelSection, bool> _projectSectionExpansion = new();
     private readonly HashSet<string> _projectTreeExpandedKeys = new(StringComparer.Ordinal);
-    #region Project Search (F7)
+    #region Project Search
 
     /// <summary>Engine driving the find/replace box directly under the Project Files tree.</summary>
     private readonly FolderSearchCoordinator _projectSearch = new();
@@ -171,7 +171,7 @@ public partial class MainWindow : Window, global::System.ComponentModel.INotifyP
         = new(StringComparer.OrdinalIgnoreCase);
     #endregion
 
-    #region Safe rename (RENAME-PLAN-002)
+    #region Safe rename
 
     private readonly TalnoLor.Refactoring.RenameJournal _renameJournal = new();
     #endregion
@@ -182,16 +182,16 @@ public partial class MainWindow : Window, global::System.ComponentModel.INotifyP
     private double _rightPanelLastWidth = 280;
     #endregion
 
-    #region Right Sidebar State (DF-002)
+    #region Right Sidebar State
 
-    #region Capability Trail (CAP-2)
+    #region Capability Trail
 
     private long _scopeTrailRevision = long.MinValue;
     private TalnoLor.HdlEngine.FileStructure.HdlOutlineModel _scopeTrailModel = TalnoLor.HdlEngine.FileStructure.HdlOutlineModel.Empty;
     private int _scopeTrailLine = -1;
     #endregion
 
-    #region FindReplace State (DF-007)
+    #region FindReplace State
 
     private readonly List<int> _matchOffsets = new();
     private int _currentMatchIdx = -1;
@@ -211,12 +211,12 @@ public partial class MainWindow : Window, global::System.ComponentModel.INotifyP
 
     private readonly SearchResultNavigator _structureNavigator = new();
 
-    #region Symbol Info Tooltip (DF-027)
+    #region Symbol Info Tooltip
 
     private readonly TalnoLor.Editor.SymbolInfoCache _symbolInfoCache = new(256);
     #endregion
 
-    #region Line Marker Margin (DF-026)
+    #region Line Marker Margin
 
     /// <summary>
     /// Line with an active overlay mark (-1 = none).
@@ -228,7 +228,7 @@ public partial class MainWindow : Window, global::System.ComponentModel.INotifyP
 
     #endregion
 
-    #region TODO View (DF-005)
+    #region TODO View
 
     /// <summary>
     /// Document the TODO view models were built from
@@ -252,7 +252,7 @@ public partial class MainWindow : Window, global::System.ComponentModel.INotifyP
     private readonly UndoStackProxy _undoProxy = new();
     #endregion
 
-    #region File Watching (FW-2)
+    #region File Watching
 
     private readonly FileWatchManager _fileWatchManager = new();
     #endregion
@@ -262,18 +262,18 @@ public partial class MainWindow : Window, global::System.ComponentModel.INotifyP
     private readonly DocumentRecoveryService _recoveryService = new();
     #endregion
 
-    #region Analysis infrastructure (AN-3..AN-5)
+    #region Analysis infrastructure
 
     private readonly AnalysisCoordinator _analysisCoordinator = new();
     #endregion
 
     private readonly FolderImportCoordinator _folderImportCoordinator = new();
-    #region Storage writes (STORAGE-1)
+    #region Storage writes
 
     private readonly Files.ISourceFileWriter _sourceFileWriter = new Files.AtomicSourceFileWriter();
     #endregion
 
-    #region Settings (F10-1)
+    #region Settings
 
     /// <summary>
     /// Current persisted settings. Populated from the settings file when the

@@ -69,7 +69,7 @@ internal static partial class RtlProjectModuleIndexBuilder
         var sw = Stopwatch.StartNew();
 
         // 1. Daten laden — own source files only. Dependency/library modules are
-        //    never globbed or included here; they load on demand in step 3b.
+        //    never globbed or included here; they load on demand.
         //    The (length, ticks) a successful read resolved to, keyed by the exact path read.
         //    A miss can mean the file was read and failed — the store then leaves it uncached
         //    and reports it unreadable — or that the cache served a verified copy without
@@ -590,7 +590,7 @@ internal static partial class RtlProjectModuleIndexBuilder
         cancellationToken.ThrowIfCancellationRequested();
         // `HdlAnalysisService.Build` reports per-file instantiation checking for unresolved
         // instances, but that is not an authoritative project-wide check: dependency library
-        // modules load on demand (step 3b) and are legitimately outside the project. HDLW0006
+        // modules load on demand and are legitimately outside the project. HDLW0006
         // belongs to the project-wide instance resolver and is recomputed correctly in
         // ResolveInstances — drop the per-file advisory duplicate so each trigger is reported
         // exactly once, at its correct (Warning) severity.
