@@ -91,11 +91,11 @@ internal static class RtlProjectAnalysisScope
             if (top != null)
             {
                 var seen = new HashSet<RtlProjectModuleDefinition>();
-                var stack = new Queue<RtlProjectModuleDefinition>();
-                stack.Enqueue(top);
-                while (stack.Count > 0)
+                var queue = new Queue<RtlProjectModuleDefinition>();
+                queue.Enqueue(top);
+                while (queue.Count > 0)
                 {
-                    var def = stack.Dequeue();
+                    var def = queue.Dequeue();
                     if (!seen.Add(def))
                     {
                         continue;
@@ -106,7 +106,7 @@ internal static class RtlProjectAnalysisScope
                         var target = Target(inst, index);
                         if (target != null)
                         {
-                            stack.Enqueue(target);
+                            queue.Enqueue(target);
                         }
                     }
                 }
@@ -217,9 +217,9 @@ internal static class RtlProjectAnalysisScope
                 files.Add(new AnalysisScopeFile(path, status, why.Reason, true, why.RequiredBy));
                 continue;
             }
-            if (kind[path] is { } not_)
+            if (kind[path] is { } nonCompilationReason)
             {
-                files.Add(new AnalysisScopeFile(path, status, not_, false, null));
+                files.Add(new AnalysisScopeFile(path, status, nonCompilationReason, false, null));
                 continue;
             }
 
