@@ -75,9 +75,9 @@ internal static class RtlProjectCompilationUnits
             return RtlCompilationRole.IncludeFragment;
         }
 
-        var fromTexture = kind == RtlProjectFileRole.VerilogSource
+        var isSource = kind == RtlProjectFileRole.VerilogSource
             || kind == RtlProjectFileRole.SystemVerilogSource;
-        if (fromTexture)
+        if (isSource)
         {
             var included = includedDesignless ?? IncludedDesignlessOf(project);
             if (included is { Count: > 0 }
