@@ -102,9 +102,9 @@ internal static class RtlProjectElaborationService
                         map[decl.Name] = RtlProjectConstantEvaluator.Evaluate(decl.ValueExpression, map);
                     continue;
                 }
-                var decl2 = pkg.Parameters.FirstOrDefault(pp => pp.Name == importedName);
-                if (decl2 is not null)
-                    map[decl2.Name] = RtlProjectConstantEvaluator.Evaluate(decl2.ValueExpression, map);
+                var importedParameter = pkg.Parameters.FirstOrDefault(pp => pp.Name == importedName);
+                if (importedParameter is not null)
+                    map[importedParameter.Name] = RtlProjectConstantEvaluator.Evaluate(importedParameter.ValueExpression, map);
             }
         }
     }
@@ -535,11 +535,11 @@ internal static class RtlProjectElaborationService
 
     private static (int Line, int Column) OverrideSite(HdlModuleInstantiationNode instNode, int i, RtlProjectInstanceReference? edge)
     {
-        var os = i < instNode.ParameterOverrideExpressions.Count
+        var span = i < instNode.ParameterOverrideExpressions.Count
             ? instNode.ParameterOverrideExpressions[i].Span
             : HdlAstSourceSpan.Unknown;
-        if (os.StartLine > 0)
-            return (os.StartLine, os.StartColumn);
+        if (span.StartLine > 0)
+            return (span.StartLine, span.StartColumn);
         return edge is null ? (0, 0) : (edge.Line, edge.Column);
     }
 
@@ -640,9 +640,9 @@ internal static class RtlProjectElaborationService
         List<RtlProjectPendingDefparam>? local = null;
         List<RtlProjectPendingDefparam>? passThrough = null;
         var instSegments = edge.DisplayName.Split('.');
-        foreach (var def in pendingHere)
+        foreach (var pending in pendingHere)
         {
-            var segs = def.RemainingSegments;
+            var segs = pending.RemainingSegments;
             if (segs.Count <= instSegments.Length)
                 continue;
             bool prefix = true;
@@ -657,11 +657,11 @@ internal static class RtlProjectElaborationService
 
             if (!prefix)
                 continue;
-            var recalled = segs.Skip(instSegments.Length).ToList();
-            if (recalled.Count == 1)
-                (local ??= []).Add(new RtlProjectPendingDefparam(def.Source, recalled, def.Value) { InsideIp = def.InsideIp });
+            var remaining = segs.Skip(instSegments.Length).ToList();
+            if (remaining.Count == 1)
+                (local ??= []).Add(new RtlProjectPendingDefparam(pending.Source, remaining, pending.Value) { InsideIp = pending.InsideIp });
             else
-                (passThrough ??= []).Add(new RtlProjectPendingDefparam(def.Source, recalled, def.Value) { InsideIp = def.InsideIp });
+                (passThrough ??= []).Add(new RtlProjectPendingDefparam(pending.Source, remaining, pending.Value) { InsideIp = pending.InsideIp });
         }
 
         return (local ?? EmptyPendingList, passThrough ?? EmptyPendingList);
@@ -690,19 +690,19 @@ internal static class RtlProjectElaborationService
         var lastPerParam = new Dictionary<string, RtlProjectPendingDefparam>(StringComparer.Ordinal);
         // Apply in source order (file, then line/column) so the last-wins rule is deterministic
         // regardless of enumeration order.
-        foreach (var def in pins
+        foreach (var pin in pins
             .OrderBy(p => p.Source.FilePath, StringComparer.OrdinalIgnoreCase)
             .ThenBy(p => p.Source.Line)
             .ThenBy(p => p.Source.Column))
         {
-            var remaining = def.RemainingSegments;
+            var remaining = pin.RemainingSegments;
             string paramName = remaining[^1];
 
             RtlProjectParameterDeclaration? formal = targetDef.Parameters.FirstOrDefault(p => p.Name == paramName);
 
             if (formal is null)
             {
-                tracking.RecordFailure(def.Source,
+                tracking.RecordFailure(pin.Source,
                     $"instance path resolves, but '{paramName}' is not a parameter of {TargetNoun(targetDef)} '{targetDef.Name}'");
                 continue;
             }
@@ -711,50 +711,50 @@ internal static class RtlProjectElaborationService
             // and a TYPE parameter carries a type, not a value.
             if (formal.IsLocalparam)
             {
-                var locd = RtlProjectModuleIndexBuilder.MakeDiagnostic(def.Source.FilePath, targetDef.Language, def.Source.Line,
-                    $"defparam target '{def.Source.TargetText}' is a localparam of {TargetNoun(targetDef)} '{targetDef.Name}' and cannot be overridden.",
-                    "V1364_0037", "localparam cannot be directly overridden", HdlDiagnosticSeverity.Error, def.Source.Column);
-                locd.StableArguments = new[] { def.Source.TargetText };
+                var locd = RtlProjectModuleIndexBuilder.MakeDiagnostic(pin.Source.FilePath, targetDef.Language, pin.Source.Line,
+                    $"defparam target '{pin.Source.TargetText}' is a localparam of {TargetNoun(targetDef)} '{targetDef.Name}' and cannot be overridden.",
+                    "V1364_0037", "localparam cannot be directly overridden", HdlDiagnosticSeverity.Error, pin.Source.Column);
+                locd.StableArguments = new[] { pin.Source.TargetText };
                 locd.RelatedLocations.Add(new HdlRelatedLocation("declaration", targetDef.FilePath, formal.Line, formal.Column,
                     "Localparam '" + paramName + "' declared here."));
-                if (!def.InsideIp)
+                if (!pin.InsideIp)
                     diagnostics?.Add(locd);
-                tracking.MarkConsumed(def.Source);
+                tracking.MarkConsumed(pin.Source);
                 continue;
             }
 
             if (formal.IsTypeParameter)
             {
-                var typed = RtlProjectModuleIndexBuilder.MakeDiagnostic(def.Source.FilePath, targetDef.Language, def.Source.Line,
-                    "defparam target '" + def.Source.TargetText + "' is a TYPE parameter; defparam can only assign value parameters.",
-                    "PROJ0058", "Type/value parameter override mismatch", HdlDiagnosticSeverity.Warning, def.Source.Column);
-                typed.StableArguments = new[] { def.Source.TargetText };
-                if (!def.InsideIp)
+                var typed = RtlProjectModuleIndexBuilder.MakeDiagnostic(pin.Source.FilePath, targetDef.Language, pin.Source.Line,
+                    "defparam target '" + pin.Source.TargetText + "' is a TYPE parameter; defparam can only assign value parameters.",
+                    "PROJ0058", "Type/value parameter override mismatch", HdlDiagnosticSeverity.Warning, pin.Source.Column);
+                typed.StableArguments = new[] { pin.Source.TargetText };
+                if (!pin.InsideIp)
                     diagnostics?.Add(typed);
-                tracking.MarkConsumed(def.Source);
+                tracking.MarkConsumed(pin.Source);
                 continue;
             }
 
             if (lastPerParam.TryGetValue(paramName, out var prior))
             {
-                if (prior.Value != def.Value)
+                if (prior.Value != pin.Value)
                 {
-                    var conflict = RtlProjectModuleIndexBuilder.MakeDiagnostic(def.Source.FilePath, targetDef.Language, def.Source.Line,
-                        "defparam target '" + def.Source.TargetText + "' is assigned more than once with different values; this " +
+                    var conflict = RtlProjectModuleIndexBuilder.MakeDiagnostic(pin.Source.FilePath, targetDef.Language, pin.Source.Line,
+                        "defparam target '" + pin.Source.TargetText + "' is assigned more than once with different values; this " +
                         "assignment (latest in source order) wins.", "PROJ0060", "Conflicting defparam assignments",
-                        HdlDiagnosticSeverity.Warning, def.Source.Column);
-                    conflict.StableArguments = new[] { def.Source.TargetText };
+                        HdlDiagnosticSeverity.Warning, pin.Source.Column);
+                    conflict.StableArguments = new[] { pin.Source.TargetText };
                     conflict.RelatedLocations.Add(new HdlRelatedLocation("overrideSource", prior.Source.FilePath, prior.Source.Line, prior.Source.Column,
                         "Earlier conflicting defparam here."));
-                    if (!def.InsideIp)
+                    if (!pin.InsideIp)
                         diagnostics?.Add(conflict);
                 }
             }
 
-            bindings.Values[paramName] = def.Value; // pre-evaluated in the DEFINING scope at registration
+            bindings.Values[paramName] = pin.Value; // pre-evaluated in the DEFINING scope at registration
             bindings.Pinned.Add(paramName);
-            lastPerParam[paramName] = def;
-            tracking.MarkConsumed(def.Source);
+            lastPerParam[paramName] = pin;
+            tracking.MarkConsumed(pin.Source);
             applied = true;
         }
 
