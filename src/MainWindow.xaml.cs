@@ -641,8 +641,8 @@ public partial class MainWindow : Window, global::System.ComponentModel.INotifyP
     /// </summary>
     private void HideToolBarOverflow()
     {
-        var name = MainToolBar.Template.FindName("OverflowButton", MainToolBar) as FrameworkElement;
-        if (name != null) name.Visibility = Visibility.Collapsed;
+        var overflowButton = MainToolBar.Template.FindName("OverflowButton", MainToolBar) as FrameworkElement;
+        if (overflowButton != null) overflowButton.Visibility = Visibility.Collapsed;
     }
 
     // ─── Undo/Redo Visual Feedback ──────────────────────
