@@ -349,11 +349,11 @@ namespace TalnoLor
                 index.InstancesByParentModule[module.Name] = instList;
             }
 
-            foreach (var instList_item in HdlAstQuery.FindInstances(module))
+            foreach (var instantiation in HdlAstQuery.FindInstances(module))
             {
-                if (PrimitiveGateTypes.Contains(instList_item.ModuleType)) continue;
-                if (instList_item.ArrayRange != null) continue;
-                instList.Add(MakeInstanceReference(instList_item, module.Name, def));
+                if (PrimitiveGateTypes.Contains(instantiation.ModuleType)) continue;
+                if (instantiation.ArrayRange != null) continue;
+                instList.Add(MakeInstanceReference(instantiation, module.Name, def));
             }
 
             return def;
