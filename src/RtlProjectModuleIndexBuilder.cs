@@ -163,14 +163,14 @@ namespace TalnoLor
             if (string.IsNullOrEmpty(projectDir))
                 return null;
 
-            var cache = new Dictionary<string, RtlProjectFile>(StringComparer.OrdinalIgnoreCase);
+            var entryByPath = new Dictionary<string, RtlProjectFile>(StringComparer.OrdinalIgnoreCase);
             // Pre-resolve known entries to absolute paths to avoid repeated IO.Path queries
             foreach (var f in project.RtlFiles)
             {
                 var abs = NormalizePath(RtlProjectFileStore.ResolvePath(projectDir, f.FilePath));
-                cache[abs] = f;
+                entryByPath[abs] = f;
             }
-            return cache;
+            return entryByPath;
         }
 
         // ── Diagnostics ───────────────────────────────────────────────────────
