@@ -173,17 +173,17 @@ namespace TalnoLor
 
             // The whole-project fingerprint covers constraint file contents too.
             var constraintFiles = ConstraintFileLoader.Load(project, projectDir, sourceOverrides, cancellationToken);
-            var freshFingerprints = allRtlFiles.ToDictionary(f => f.Item1, f => f.Item4, StringComparer.OrdinalIgnoreCase);
+            var freshFingerprints = allRtlFiles.ToDictionary(f => f.Path, f => f.Fingerprint, StringComparer.OrdinalIgnoreCase);
             foreach (var constraint in constraintFiles)
                 freshFingerprints[constraint.NormalizedPath] = constraint.Fingerprint;
 
             // Seed the run's source provider with every file not overridden by an
             // editor draft.
             RtlProjectRunSources runSources = new RtlProjectRunSources();
-            foreach ((string, RtlLanguage, string, string) rtlFile in allRtlFiles)
+            foreach ((string Path, RtlLanguage Language, string Text, string Fingerprint) rtlFile in allRtlFiles)
             {
-                if (sourceOverrides == null || !sourceOverrides.ContainsKey(rtlFile.Item1))
-                    runSources.Seed(rtlFile.Item1, rtlFile.Item3, rtlFile.Item4);
+                if (sourceOverrides == null || !sourceOverrides.ContainsKey(rtlFile.Path))
+                    runSources.Seed(rtlFile.Path, rtlFile.Text, rtlFile.Fingerprint);
             }
 
             if (cache != null && !hasSourceOverrides)

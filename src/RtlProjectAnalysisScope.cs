@@ -171,7 +171,7 @@ internal static class RtlProjectAnalysisScope
                         }
                         else if (index.PrimitivesByName.TryGetValue(inst.InstanceType, out var prim))
                         {
-                            Include(prim.Item1, AnalysisScopeFileReason.ModuleDependency, requiredBy: containing);
+                            Include(prim.FilePath, AnalysisScopeFileReason.ModuleDependency, requiredBy: containing);
                         }
                     }
                 }
