@@ -795,13 +795,12 @@ namespace TalnoLor
             if (items == null)
                 return false;
 
-            HdlOutlineModel model = HdlOutlineBuilder.Build(
+            _structureModel = HdlOutlineBuilder.Build(
                 items,
                 tab.SymbolIndex,
                 tab.FoldRegions,
                 tab.FilePath ?? "",
                 tab.AnalyzedChangeCounter);
-            _structureModel = model;
             _structureModelDocumentId = tab.DocumentId;
             return true;
         }

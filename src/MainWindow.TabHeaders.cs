@@ -222,20 +222,19 @@ namespace TalnoLor
                 FocusVisualStyle = (Style)Application.Current.Resources["KeyboardFocusVisualStyle"]
             };
             header.Activate = delegate () { SwitchToTab(tab); };
-            TabHeaderBorder border = header;
-            AutomationProperties.SetName(border, BuildTabAccessibleName(tab));
-            border.MouseLeftButtonDown += delegate (object s, MouseButtonEventArgs e) { border.Activate(); };
-            border.KeyDown += delegate (object s, KeyEventArgs e)
+            AutomationProperties.SetName(header, BuildTabAccessibleName(tab));
+            header.MouseLeftButtonDown += delegate (object s, MouseButtonEventArgs e) { header.Activate(); };
+            header.KeyDown += delegate (object s, KeyEventArgs e)
             {
                 if (e.Key != Key.Enter && e.Key != Key.Space)
                     return;
                 e.Handled = true;
-                border.Activate();
+                header.Activate();
             };
-            border.MouseEnter += delegate (object s, MouseEventArgs e) { if (!_isDragging) ApplyTabHeaderVisualState(tab); };
-            border.MouseLeave += delegate (object s, MouseEventArgs e) { if (!_isDragging) ApplyTabHeaderVisualState(tab); };
-            AttachTabContextMenu(border, tab);
-            return border;
+            header.MouseEnter += delegate (object s, MouseEventArgs e) { if (!_isDragging) ApplyTabHeaderVisualState(tab); };
+            header.MouseLeave += delegate (object s, MouseEventArgs e) { if (!_isDragging) ApplyTabHeaderVisualState(tab); };
+            AttachTabContextMenu(header, tab);
+            return header;
         }
 
         private void ApplyTabHeaderVisualState(EditorTab tab)

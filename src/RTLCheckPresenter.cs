@@ -227,7 +227,7 @@ namespace TalnoLor
                 }
             }
 
-            var hierarchyBuildResult = RtlProjectHierarchyBuilder.Build(
+            RtlProjectHierarchyResult hierarchyResult = RtlProjectHierarchyBuilder.Build(
                 project,
                 projectDir,
                 cache,
@@ -240,8 +240,6 @@ namespace TalnoLor
                 runSources,
                 ipBlackBox: ipBlackBox,
                 options: options);
-
-            RtlProjectHierarchyResult hierarchyResult = hierarchyBuildResult;
 
             if (cache != null)
             {

@@ -259,9 +259,8 @@ internal static partial class RtlProjectModuleIndexBuilder
         // what this global's case-insensitive order would otherwise make the first document
         // dump impose on every other one it clones.
         Dictionary<string, HdlModulePortSignature> caseSensitive = new(StringComparer.Ordinal);
-        foreach (KeyValuePair<string, HdlModulePortSignature> entry in index.ModulePortSignatures)
+        foreach ((string moduleName, HdlModulePortSignature signature) in index.ModulePortSignatures)
         {
-            (string moduleName, HdlModulePortSignature signature) = entry;
             caseSensitive[moduleName] = new HdlModulePortSignature(
                 signature.Ports, signature.HasCompletePortList, signature.IsAmbiguous);
         }
@@ -481,9 +480,8 @@ internal static partial class RtlProjectModuleIndexBuilder
 
                 if (result.Scopes is not null)
                 {
-                    foreach (var ifaceScopeEntry in result.Scopes.InterfaceScopes)
+                    foreach (var (ifaceName, ifaceScope) in result.Scopes.InterfaceScopes)
                     {
-                        var (ifaceName, ifaceScope) = ifaceScopeEntry;
                         if (!index.InterfaceScopeByName.ContainsKey(ifaceName))
                             index.InterfaceScopeByName[ifaceName] = ifaceScope;
                     }

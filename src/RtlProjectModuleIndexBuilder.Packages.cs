@@ -212,9 +212,8 @@ namespace TalnoLor
             RtlLanguage lang,
             RtlProjectModuleIndex index)
         {
-            var fallback = normalizedPath;
             var effectivePath = module.Span.IsFromInclude && module.Span.FilePath.Length > 0
-                ? NormalizePath(module.Span.FilePath) : fallback;
+                ? NormalizePath(module.Span.FilePath) : normalizedPath;
             var def = new RtlProjectModuleDefinition
             {
                 Name = module.Name,
@@ -367,9 +366,8 @@ namespace TalnoLor
         {
             if (index.InterfaceDefinitionsByName.ContainsKey(iface.Name)) return;
 
-            var fallback = normalizedPath;
             var effectivePath = iface.Span.IsFromInclude && iface.Span.FilePath.Length > 0
-                ? NormalizePath(iface.Span.FilePath) : fallback;
+                ? NormalizePath(iface.Span.FilePath) : normalizedPath;
             var def = new RtlProjectModuleDefinition
             {
                 Name = iface.Name,

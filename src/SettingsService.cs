@@ -237,8 +237,7 @@ namespace TalnoLor
             var baseName = BaseNameOf(primaryPath);
             var ext = ExtensionOf(primaryPath);
             var stamp = DateTime.UtcNow.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
-            var first = Path.Combine(dir, $"{baseName}.corrupt.{stamp}" + ext);
-            var candidate = first;
+            var candidate = Path.Combine(dir, $"{baseName}.corrupt.{stamp}" + ext);
             for (var seq = 1; seq < 100 && SafeExists(fs, candidate); seq++)
                 candidate = Path.Combine(dir, $"{baseName}.corrupt.{stamp}.{seq.ToString(CultureInfo.InvariantCulture)}" + ext);
             return candidate;
