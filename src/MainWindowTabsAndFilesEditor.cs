@@ -80,7 +80,7 @@ namespace TalnoLor
             var snapshot = document.Patches.Snapshot();
             var version = document.Patches.Version;
             long fileLength = HexViewSurface.Length;
-            int maxMatches = 4000000 / Math.Max(1, find.Length);
+            int maxMatches = HexPatchStore.MaxPatchedBytes / Math.Max(1, find.Length);
 
             _hexReplaceAllActive = true;
             RefreshHexEditState();
@@ -138,7 +138,7 @@ namespace TalnoLor
             if (matches == null)
             {
                 SetHexToolStatus(
-                    $"Replace All would change more than {4000000:N0} bytes - nothing was replaced.",
+                    $"Replace All would change more than {HexPatchStore.MaxPatchedBytes:N0} bytes - nothing was replaced.",
                     error: true);
                 return;
             }
