@@ -60,7 +60,7 @@ internal static partial class RtlProjectModuleIndexBuilder
             fingerprint = "";
             try
             {
-                var snapshot = HdlSourceTextLoader.TryLoad(normalizedPath, 16_777_216L, cancellationToken);
+                var snapshot = HdlSourceTextLoader.TryLoad(normalizedPath, HdlSourceSizeLimit.MaxSourceBytes, cancellationToken);
                 if (snapshot.Status == HdlSourceLoadStatus.TooLarge)
                 {
                     index.Diagnostics.Add(MakeDiagnostic(normalizedPath, lang, 1, HdlPreprocessor.BuildTooLargeMessage(normalizedPath, snapshot.ObservedBytes), "HDLX0021", "Source file exceeds the safe analysis limit", HdlDiagnosticSeverity.Error));

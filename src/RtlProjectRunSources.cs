@@ -61,7 +61,7 @@ internal sealed class RtlProjectRunSources : IHdlIncludeTextSource
             if (!_inFlight.TryGetValue(key, out attempt!))
             {
                 attempt = new Lazy<HdlSourceLoadOutcome>(() => HdlSourceTextLoader.TryLoad(
-                    resolvedPath, 16777216L, cancellationToken),
+                    resolvedPath, HdlSourceSizeLimit.MaxSourceBytes, cancellationToken),
                     LazyThreadSafetyMode.ExecutionAndPublication);
                 _inFlight[key] = attempt;
             }
