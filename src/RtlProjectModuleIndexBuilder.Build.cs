@@ -676,7 +676,7 @@ internal static partial class RtlProjectModuleIndexBuilder
             // is the store's own, not this build's alone: a build that wrote nothing left the
             // previous build's records registered for collection, so its pass is the one that
             // reclaims them.
-            bool meaningfulRecordPass = recordMisses + recordUncacheable >= 32;
+            bool meaningfulRecordPass = recordMisses + recordUncacheable >= MemoryTelemetry.ColdBuildCompactionThreshold;
             if (meaningfulRecordPass || workspaceCache.CompactionPending)
                 MemoryTelemetry.CompactAfterLargeBuild(
                     recordMisses + recordUncacheable, cache: cache);
