@@ -378,7 +378,7 @@ internal static class RtlProjectAnalysisScope
 
         foreach (var file in index.IncludeGraph.Files.OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
         {
-            foreach (var (target, _) in index.IncludeGraph.GetTransitiveIncludes(file, 32))
+            foreach (var (target, _) in index.IncludeGraph.GetTransitiveIncludes(file, RtlIncludeGraph.MaxDepth))
             {
                 Add(file, target);
             }
