@@ -50,7 +50,7 @@ public partial class MainWindow : Window, global::System.ComponentModel.INotifyP
 
     #region Console Monitor
 
-    private readonly ConsoleBuffer _consoleBuffer = new(5000);
+    private readonly ConsoleBuffer _consoleBuffer = new(ConsoleBuffer.DefaultMaxEntries);
     private ConsoleFilter _consoleFilter = ConsoleFilter.None;
     private ConsoleSnapshot _consoleSnapshot = ConsoleSnapshot.Empty;
     private ConsoleProjection _consoleProjection = ConsoleProjection.Empty;
