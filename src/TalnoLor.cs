@@ -554,7 +554,7 @@ namespace TalnoLor
                         (s, v) => s.RestorePanelLayout = v);
                 case "general.recentFileCount":
                     return Number(descriptor, s => s.RecentFileCount,
-                        (s, v) => s.RecentFileCount = v, 5, 50);
+                        (s, v) => s.RecentFileCount = v, RecentFilesModel.MinEntries, RecentFilesModel.MaxEntries);
 
                 // --- Personalization
                 case "appearance.themeMode":
