@@ -52,7 +52,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         if (_isLoading) return;
         if (_activeTab is { IsTextDocument: false }) return;
 
-        _hasUnsavedChanges = true;
+        ActiveTabHasUnsavedChanges = true;
         InvalidateSymbolHover();
         InvalidateCompletionRequest();
         if (_activeTab is not null)

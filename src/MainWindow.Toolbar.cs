@@ -428,12 +428,12 @@ namespace TalnoLor
         // ================================================================
         // File state
         // ================================================================
-        private string _currentFilePath
+        private string ActiveTabFilePath
         {
             get => _activeTab?.FilePath;
             set { if (_activeTab != null) _activeTab.FilePath = value; }
         }
-        private bool _hasUnsavedChanges
+        private bool ActiveTabHasUnsavedChanges
         {
             get => _activeTab?.HasUnsavedChanges ?? false;
             set { if (_activeTab != null) _activeTab.HasUnsavedChanges = value; }
