@@ -51,10 +51,10 @@ internal static partial class RtlProjectModuleIndexBuilder
             var key = GenerateSourceOrderKey(n);
             ordered.Add((key.Line, key.Col, n));
         }
-        var ordered_sorted = ordered.Count <= 1
+        var inSourceOrder = ordered.Count <= 1
             ? ordered.AsEnumerable()
             : ordered.OrderBy(e => e.Line).ThenBy(e => e.Col);
-        foreach (var e in ordered_sorted)
+        foreach (var e in inSourceOrder)
         {
             switch (e.Node)
             {

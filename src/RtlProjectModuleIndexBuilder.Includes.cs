@@ -272,7 +272,7 @@ internal static partial class RtlProjectModuleIndexBuilder
             lang,
             fingerprint,
             currentIncludeFingerprint,
-            out bool include_invalidated,
+            out bool includeInvalidated,
             out string _);
         if (cached is not null)
         {
@@ -298,7 +298,7 @@ internal static partial class RtlProjectModuleIndexBuilder
         if (metrics is not null)
         {
             metrics.ParsedFileCount++;
-            if (include_invalidated)
+            if (includeInvalidated)
                 metrics.InvalidatedFileCount++;
         }
         return fresh;
