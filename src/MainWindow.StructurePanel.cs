@@ -665,7 +665,7 @@ namespace TalnoLor
                 }
                 HideSymbolHoverCard();
             };
-            _symbolHoverTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
+            _symbolHoverTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(SymbolHoverDelayMs) };
             _symbolHoverTimer.Tick += (_, _) =>
             {
                 _symbolHoverTimer.Stop();

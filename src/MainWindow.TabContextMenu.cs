@@ -242,7 +242,7 @@ namespace TalnoLor
                 if (!_isDragging)
                 {
                     // Wait until pointer moves at least 6 px to distinguish click from drag
-                    if (Math.Abs(pos.X - _dragStartPoint.X) > 6)
+                    if (Math.Abs(pos.X - _dragStartPoint.X) > DragThreshold)
                         _isDragging = true;
                     else
                         return;

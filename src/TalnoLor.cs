@@ -5,6 +5,7 @@ using TalnoLor.Inspector;
 using TalnoLor.AppServices;
 using TalnoLor.Project;
 using TalnoLor.SettingsModel;
+using TalnoLor.ConsoleModel;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -686,7 +687,7 @@ namespace TalnoLor
                         (s, v) => OwnerMainWindow()?.OnConsoleWordWrapSettingChanged(v));
                 case "console.maxEntries":
                     return Number(descriptor, s => s.ConsoleMaxEntries,
-                        (s, v) => OwnerMainWindow()?.OnConsoleMaxEntriesSettingChanged(v), 200, 100000);
+                        (s, v) => OwnerMainWindow()?.OnConsoleMaxEntriesSettingChanged(v), ConsoleBuffer.MinMaxEntries, ConsoleBuffer.MaxMaxEntries);
                 case "console.autoScroll":
                     return Toggle(descriptor, s => s.ConsoleAutoScroll,
                         (s, v) => OwnerMainWindow()?.OnConsoleAutoScrollSettingChanged(v));

@@ -1,3 +1,5 @@
+using TalnoLor.ConsoleModel;
+
 namespace TalnoLor;
 
 /// <summary>
@@ -21,7 +23,7 @@ internal static class SettingsValidator
             editor.FontFamily = new EditorSettings().FontFamily;
 
         settings.RecentFileCount = Math.Clamp(settings.RecentFileCount, RecentFilesModel.MinEntries, RecentFilesModel.MaxEntries);
-        settings.ConsoleMaxEntries = Math.Clamp(settings.ConsoleMaxEntries, 200, 100_000);
+        settings.ConsoleMaxEntries = Math.Clamp(settings.ConsoleMaxEntries, ConsoleBuffer.MinMaxEntries, ConsoleBuffer.MaxMaxEntries);
         settings.RecoveryIdleDelaySeconds = Math.Clamp(settings.RecoveryIdleDelaySeconds, 1, 60);
         settings.RecoveryMaxIntervalSeconds = Math.Clamp(settings.RecoveryMaxIntervalSeconds, 10, 600);
         if (settings.RecoveryMaxIntervalSeconds <= settings.RecoveryIdleDelaySeconds)

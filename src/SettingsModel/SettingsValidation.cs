@@ -1,3 +1,5 @@
+using TalnoLor.ConsoleModel;
+
 namespace TalnoLor.SettingsModel;
 
 /// <summary>How a proposed value was unacceptable.</summary>
@@ -239,7 +241,7 @@ internal static class SettingsValidationService
         AddRange("editor.indentWidth", settings.Editor.IndentWidth, 1, 16);
         AddRange("analysis.liveCheckDebounceMs", settings.Editor.LiveSyntaxCheckDebounceMs, 200, 5_000);
         AddRange("general.recentFileCount", settings.RecentFileCount, RecentFilesModel.MinEntries, RecentFilesModel.MaxEntries);
-        AddRange("console.maxEntries", settings.ConsoleMaxEntries, 200, 100_000);
+        AddRange("console.maxEntries", settings.ConsoleMaxEntries, ConsoleBuffer.MinMaxEntries, ConsoleBuffer.MaxMaxEntries);
         AddRange("recovery.idleDelaySeconds", settings.RecoveryIdleDelaySeconds, 1, 60);
         AddRange("recovery.maxIntervalSeconds", settings.RecoveryMaxIntervalSeconds, 10, 600);
         AddRange("recovery.maxEntryCount", settings.RecoveryMaxEntryCount, 10, 1000);
