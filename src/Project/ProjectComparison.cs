@@ -165,22 +165,17 @@ internal static class ProjectComparison
         return roles.Count == 0 ? "none set" : string.Join(", ", roles);
     }
 
-    private static string DescribeSupportedFiles(RtlProject project)
-    {
-        var supported = project.RtlFiles
-            .Where(f => f.IsSupportedFile)
-            .Select(f => ProjectPathPolicy.ComparisonKey(f.FilePath))
-            .OrderBy(k => k, StringComparer.Ordinal).ToList();
-        return supported.Count == 0 ? "none marked" : string.Join(", ", supported);
-    }
+    private static string DescribeSupportedFiles(RtlProject project) => DescribeMarked(project, f => f.IsSupportedFile);
 
-    private static string DescribeTestFiles(RtlProject project)
+    private static string DescribeTestFiles(RtlProject project) => DescribeMarked(project, f => f.IsTestFile == true);
+
+    private static string DescribeMarked(RtlProject project, Func<RtlProjectFile, bool> marked)
     {
-        var tests = project.RtlFiles
-            .Where(f => f.IsTestFile == true)
+        var paths = project.RtlFiles
+            .Where(marked)
             .Select(f => ProjectPathPolicy.ComparisonKey(f.FilePath))
             .OrderBy(k => k, StringComparer.Ordinal).ToList();
-        return tests.Count == 0 ? "none marked" : string.Join(", ", tests);
+        return paths.Count == 0 ? "none marked" : string.Join(", ", paths);
     }
 
     private static string DescribeLanguageOverrides(RtlProject project)
