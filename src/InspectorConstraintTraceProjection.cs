@@ -82,9 +82,9 @@ internal static class InspectorConstraintTraceProjection
     /// identically to <see cref="NodesFor"/>, appending the same overflow
     /// notice when the index holds more.
     /// </summary>
-    public static IReadOnlyList<InspectorTraceStep> StepsFor(ConstraintDesignIndex? constraints, string moduleName, string portName, string direction, int depth)
+    public static IReadOnlyList<InspectorTraceStep> StepsFor(ConstraintDesignIndex? constraints, string moduleName, string portName, string direction, int depth, string topFilePath)
     {
-        var nodes = NodesFor(constraints, new InspectorTraceScope(moduleName, "", 0), portName, direction, "pins", InspectorTraceRelation.Destination, 0, Array.Empty<InspectorTracePathStep>());
+        var nodes = NodesFor(constraints, new InspectorTraceScope(moduleName, topFilePath, 0), portName, direction, "pins", InspectorTraceRelation.Destination, 0, Array.Empty<InspectorTracePathStep>(), topFilePath);
         var steps = new List<InspectorTraceStep>(nodes.Count);
         foreach (var node in nodes)
         {

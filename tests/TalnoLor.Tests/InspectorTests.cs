@@ -126,6 +126,8 @@ public class InspectorTests
             Assert.Contains("[3:0]", range.Message);
             Assert.Equal("portDefinition", range.RelatedLocations.Single().Role);
             Assert.True(result.Index.CanProvePortAbsence);
+            InspectorTraceStep pin = Assert.Single(InspectorConstraintTraceProjection.StepsFor(result.Index, "top", "clk", "input", 0, Path.Combine(dir, "top.v")));
+            Assert.Equal("clk -> W5", pin.SubjectText);
         }
         finally
         {
